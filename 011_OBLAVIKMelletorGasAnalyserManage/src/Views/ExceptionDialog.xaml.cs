@@ -1,0 +1,42 @@
+using GalaSoft.MvvmLight.Messaging;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
+using System.Windows;
+
+namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
+{
+    /// <summary>
+    /// Exception popup for unhandled exceptions
+    /// </summary>
+    public partial class ExceptionDialog : Window
+    {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ExceptionDialog"/> class.
+        /// </summary>
+        public ExceptionDialog()
+        {
+            // Registering before InitializeComponent means a close request sent while the window
+            // is still being built is already handled. Nothing here unregisters, so the messenger
+            // keeps this registration after the window closes.
+            Messenger.Default.Register<NotificationMessage<bool>>(
+                this,
+                MessengerTokens.CloseExceptionDialog,
+                i => OnCloseExceptionDialog(i));
+
+            InitializeComponent();
+            Style = (Style)FindResource(typeof(Window));
+        }
+
+        /// <summary>
+        /// Called when the close exception dialog is notificated.
+        /// </summary>
+        /// <param name="i">The i.</param>
+        private void OnCloseExceptionDialog(NotificationMessage<bool> i)
+        {
+            // The cast assumes the sender sent a GenericMessage<bool>; any other
+            // NotificationMessage type gives null and throws here. The bool content becomes the
+            // dialog result.
+            DialogResult = (i as GenericMessage<bool>).Content;
+            Close();
+        }
+    }
+}

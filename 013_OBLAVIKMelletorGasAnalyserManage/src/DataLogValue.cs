@@ -1,0 +1,16 @@
+using System;
+
+namespace OBLAVIK.Melletor.GasAnalyserManager.Data
+{
+    public class DataLogValue
+    {
+        public int DataLogId { get; set; }
+        public int? ChannelId { get; set; }
+        public int? DeviceChannelId { get; set; }
+        public ChannelReadingTypes ValueType { get; set; }
+        public object Value { get; set; }
+        public ReadingProperty Property { get; set; }
+        public int Instrumentid { get; set; }
+        public string InstrumentSerialNumber { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace OBLAVIK.Melletor.GasAnalyserManager.Data
+{
+    public class ReadingTagTypeCollection : List<ReadingTagType>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace OBLAVIK.Melletor.GasAnalyserManager.Data
+{
+    public class ReadingsExportConfigCollection : List<ReadingsExportConfig>
+    {
+    
+    }
+}

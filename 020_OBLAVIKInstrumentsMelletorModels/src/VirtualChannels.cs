@@ -1,0 +1,8 @@
+using OBLAVIK.Instruments.Melletor.Models;
+
+namespace OBLAVIK.Instruments.Melletor.Models
+{
+    public partial class VirtualChannels
+    {
+    }
+}
