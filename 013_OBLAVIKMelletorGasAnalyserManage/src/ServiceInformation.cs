@@ -32,7 +32,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         public String SupportEmail { get; set; }
     }
 
-    public enum ServerStatus { Started, Running, Stopping, Stopped}
     public enum AlarmTargetTypes { Alarm, Target}
     /// <summary>
     /// Flag values are powers of two so several reading types can be combined, e.g. Raw | Filtered
