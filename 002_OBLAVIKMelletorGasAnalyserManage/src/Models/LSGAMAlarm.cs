@@ -30,9 +30,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
             toreturn.ChannelId = actual.Id;
             toreturn.Value1 = Value;
             if (Type == "Low")
-                toreturn.Rule = TriggerRules.BelowValue;
+                toreturn.Rule = TriggerRules.Below;
             else if (Type == "High")
-                toreturn.Rule = TriggerRules.AboveValue;
+                toreturn.Rule = TriggerRules.Above;
 
             return toreturn;
         }

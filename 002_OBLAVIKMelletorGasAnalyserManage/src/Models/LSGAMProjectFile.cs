@@ -155,7 +155,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
             TopLevelGroup tlg = new TopLevelGroup();
             tlg.Name = Name;
             tlg.Groups = new SecondLevelGroupList();
-            tlg.Questions = new List<Question>();
+            tlg.Questions = new List<Data.Question>();
             SecondLevelGroup sg = new SecondLevelGroup()
             {
                 Name = GroupName,
@@ -237,7 +237,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
             // throws if the device lists no instruments.
             var currentInstrument = InstrumentTypeSettings.FirstOrDefault(x => x.ContainsQuestions()) ?? InstrumentTypeSettings.First();
 
-            List<Question> questions = new List<Question>();
+            List<Data.Question> questions = new List<Data.Question>();
 
             foreach (var prop in currentInstrument.Questions)
             {

@@ -68,7 +68,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
         /// Returns null for "None" or any unknown type so callers can skip it. A blank prompt is
         /// replaced by a default, and the replacement stays on this object.
         /// </summary>
-        public Question ConvertToData(List<string> CommentList)
+        public Data.Question ConvertToData(List<string> CommentList)
         {
             switch (QuestionType)
             {

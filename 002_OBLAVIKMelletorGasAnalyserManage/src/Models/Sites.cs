@@ -394,21 +394,21 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
             {
                 case "GreaterThan": 
                     {
-                        toreturn.Rule = TriggerRules.AboveValue;
+                        toreturn.Rule = TriggerRules.Above;
 
                         toreturn.Value1 = upper;
                     }
                     break;
                 case "LowerThan":
                     {
-                        toreturn.Rule = TriggerRules.BelowValue;
+                        toreturn.Rule = TriggerRules.Below;
 
                         toreturn.Value1 = lower;
                     }
                     break;
                 case "InsideOf":
                     {
-                        toreturn.Rule = TriggerRules.WithinRange;
+                        toreturn.Rule = TriggerRules.Between;
 
                         toreturn.Value1 = lower;
                         toreturn.Value2 = upper;
@@ -416,7 +416,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
                     break;
                 case "OutsideOf":
                     {
-                        toreturn.Rule = TriggerRules.OutsideOfRange;
+                        toreturn.Rule = TriggerRules.OutsideOf;
                         toreturn.Value1 = lower;
                         toreturn.Value2 = upper;
                     }
