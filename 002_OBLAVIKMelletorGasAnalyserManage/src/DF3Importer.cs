@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -76,7 +77,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader
 
         /// <summary>
         /// Position in this array becomes the device kind value, for example "Probe" gives 2. The
-        /// trailing null ends the search loop; no match leaves the index on it, giving 7.
+        /// trailing null ends the search loop; no match falls back to 0, "Other".
         /// </summary>
         public static string[] DeviceTypeNames = { "Other", "Well", "Probe", "Sample Port", "Horizontal Collector", "BIOGAS", "Calibration", null };
 
@@ -316,7 +317,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader
                     sp.PropertyList.Add(new SamplePointPropertyValue
                     {
                         PropertyTypeId = 7,
-                        Value = Convert.ToDouble(values[5]) * 25.4,
+                        Value = Convert.ToDouble(values[5], CultureInfo.InvariantCulture) * 25.4,
                         PropertyDataTypeId = 1
                     });
                 }
@@ -326,7 +327,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader
                     sp.PropertyList.Add(new SamplePointPropertyValue
                     {
                         PropertyTypeId = 8,
-                        Value = Convert.ToDouble(values[4]) * 25.4,
+                        Value = Convert.ToDouble(values[4], CultureInfo.InvariantCulture) * 25.4,
                         PropertyDataTypeId = 1
                     });
                 }
@@ -342,6 +343,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader
                         if (string.Compare(DeviceTypeNames[deviceType], values[13]) == 0)
                             break;
 					}
+                    if (DeviceTypeNames[deviceType] == null) deviceType = 0;
 				}
 
                 sp.PropertyList.Add(new SamplePointPropertyValue { PropertyTypeId = 2, Value = deviceType });

@@ -108,9 +108,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader
                 string serial = includeserial ? r.DownloadSession.InstrumentSerialNumber : "";
                 mpr += WriteMPRLine(r.TimeStamp, r.SiteLabel, r.SamplePointLabel, "ID", serial, r.SamplePointLabel);
                 mpr += Environment.NewLine;
-                // "hh" is the 12-hour clock with no AM/PM marker, so 14:05 and 02:05 print the
-                // same.
-                mpr += WriteMPRLine(r.TimeStamp, r.SiteLabel, r.SamplePointLabel, "DATE", serial, r.TimeStamp.ToString("dd/MM/yyyy hh:mm:ss"));
+                mpr += WriteMPRLine(r.TimeStamp, r.SiteLabel, r.SamplePointLabel, "DATE", serial, r.TimeStamp.ToString("dd/MM/yyyy HH:mm:ss"));
                 mpr += Environment.NewLine;
                 foreach(ReadingValue rv in r.Values)
                 {
@@ -133,7 +131,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader
         /// </summary>
         private static string WriteMPRLine(DateTime date, string site, string sp, string var, string source, string value)
         {
-            string mpr = "\"" + date.ToString("dd/MM/yyyy hh:mm:ss") + "\",\"" + site + "\",\"" + sp + "\",\"" + var + "\",\"";
+            string mpr = "\"" + date.ToString("dd/MM/yyyy HH:mm:ss") + "\",\"" + site + "\",\"" + sp + "\",\"" + var + "\",\"";
             if (!string.IsNullOrWhiteSpace(source))
             {
                 mpr = mpr + source + "\",\"";
@@ -142,7 +140,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader
             {
                 mpr = mpr + value + "\",\"";
             }
-            mpr += "\",\"\",";
+            mpr += "\",\"\"";
             return mpr;
         }
 

@@ -72,7 +72,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
 
                 // Only XML files directly under Projects\Local are read; if that folder is absent
                 // the list is left empty and no error is returned.
-                string sPath = folderPath + "\\Projects\\Local";
+                string sPath = Path.Join(folderPath, "Projects", "Local");
                 if (Directory.Exists(sPath))
                 {
                     foreach (string file in Directory.EnumerateFiles(sPath, "*.xml"))
@@ -168,7 +168,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
             {
                 // Both parent group ids are 0; order follows the device sequence in the file,
                 // starting at 0.
-                sg.SamplePoints.Add(sp.ConvertToData(0, 0, order, SelectedInstrumentData.ActualComments, ch, useOBLAVIKPlates));
+                sg.SamplePoints.Add(sp.ConvertToData(0, 0, order, SelectedInstrumentData.Comments, ch, useOBLAVIKPlates, Units));
                 order++;
             }
             #endregion
@@ -225,7 +225,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
         /// Builds a sample point with its properties; the label is upper-cased with '.', '#' and
         /// '@' replaced by '_', so "ab.c#1" becomes "AB_C_1".
         /// </summary>
-        public SamplePoint ConvertToData(int top, int second, int order, List<string> Comments, ChannelCollection channels, bool useOBLAVIKPlates) 
+        public SamplePoint ConvertToData(int top, int second, int order, List<string> Comments, ChannelCollection channels, bool useOBLAVIKPlates, LSGAMUnits units = LSGAMUnits.Imperial) 
         {
             SamplePoint sp = new SamplePoint();
             sp.Label = SamplePointID.ToUpper().Replace('.', '_').Replace('#', '_').Replace('@', '_');
@@ -318,9 +318,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
                 });
             }
 
-            // Inches to millimetres: 2 in gives 50.8 mm. A missing element deserialises as 0 and
-            // yields 0 mm.
-            double pipeDiam = PipeDiameter * 25.4f; // conversion to mm
+            // Imperial inches to millimetres: 2 in gives 50.8 mm; metric files hold millimetres. A
+            // missing element deserialises as 0 and yields 0 mm.
+            double pipeDiam = PipeDiameter * (units == LSGAMUnits.Metric ? 1 : 25.4f); // conversion to mm
             sp.PropertyList.Add(new SamplePointPropertyValue
             {
                 PropertyTypeId = (int)SamplePointPropertyType.PipeDiameter,
@@ -328,7 +328,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
                 Value = pipeDiam
             });
 
-            double orDiam = OrificeDiameter * 25.4f; // conversion to mm
+            double orDiam = OrificeDiameter * (units == LSGAMUnits.Metric ? 1 : 25.4f); // conversion to mm
             sp.PropertyList.Add(new SamplePointPropertyValue
             {
                 PropertyTypeId = (int)SamplePointPropertyType.OrificeDiameter,

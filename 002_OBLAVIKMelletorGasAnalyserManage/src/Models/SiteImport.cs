@@ -37,9 +37,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
                 XmlSerializer commentsSerializer = new XmlSerializer(typeof(Comments));
                 XmlSerializer questionSerializer = new XmlSerializer(typeof(QuestionFile));
 
-                // Paths are joined with backslashes, so datapath is expected without a trailing
-                // separator.
-                String sitespath = datapath + "\\Sites.xml";
+                String sitespath = Path.Join(datapath, "Sites.xml");
 
                 if (File.Exists(sitespath))
                 {
@@ -60,9 +58,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
                 {
                     // Boreholes sit in a folder named after the site; comments and questions are
                     // shared folders named by the site's entries.
-                    String boreholespath = datapath + "\\" + site.name + "\\Boreholes.xml";
-                    String commentspath = datapath + "\\Comments\\" + site.Comments;
-                    String questionspath = datapath + "\\Questions\\" + site.Questions;
+                    String boreholespath = Path.Join(datapath, site.name, "Boreholes.xml");
+                    String commentspath = Path.Join(datapath, "Comments", site.Comments);
+                    String questionspath = Path.Join(datapath, "Questions", site.Questions);
 
                     if (File.Exists(boreholespath))
                     {
