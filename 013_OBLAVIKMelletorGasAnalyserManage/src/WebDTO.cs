@@ -42,7 +42,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         SingleChoice,
         MultiChoice,
         FlowDevice,
-        OrificePlate
+        OrificePlate,
+        Channel,
+        PumpStatus,
+        AggregatePercentage
     }
 
 

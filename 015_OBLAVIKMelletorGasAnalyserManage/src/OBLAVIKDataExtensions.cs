@@ -19,28 +19,28 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
 
                 // HasFlag(3) is true only when both bits are set, so either error style alone does
                 // not trigger hyphens.
-                if (options.HasFlag(ExportOptions.AllSpecialValuesAsHyphens) && result.Status != ReadingStatus.Value)
+                if (options.HasFlag(ExportOptions.AllSpecialValuesAsHyphens) && result.Status != ReadingStatus.Good)
                 {
                     return "-";
                 }
 
                 // MonitorPro has its own style of putting in custom errors
-                if (options.HasFlag(ExportOptions.MonitorProError) && result.Status != ReadingStatus.Value)
+                if (options.HasFlag(ExportOptions.MonitorProError) && result.Status != ReadingStatus.Good)
                 {
                     return "ERROR";
                 }
 
                 switch (result.Status)
                 {
-                    case ReadingStatus.Override:
+                    case ReadingStatus.Error:
                         return options.HasFlag(ExportOptions.LSGAMStyleError) ? "<<>>" : "(Error)";
-                    case ReadingStatus.Value:
+                    case ReadingStatus.Good:
                         return UoMConverter.ConvertToDisplayUnitsFormat(value.Property.UoMId, result.Number);
-                    case ReadingStatus.NoChange:
+                    case ReadingStatus.NoData:
                         return "----";
-                    case ReadingStatus.AboveMax:
+                    case ReadingStatus.OverRange:
                         return ">>>>";
-                    case ReadingStatus.BelowSensitivity:
+                    case ReadingStatus.UnderRange:
                         return "<<<<";
                     default:
                         return ".";
