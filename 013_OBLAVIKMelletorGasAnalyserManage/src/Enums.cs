@@ -124,12 +124,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         [System.ComponentModel.Description("Configuration error")]
         ConfigurationError = 12,
         /// <summary>
-        /// OtherError is the highest defined value, but values are not range checked by the enum
-        /// itself; an integer above 13 still casts to ServerStatus and simply has no Description
+        /// Values are not range checked by the enum
+        /// itself; an integer above 14 still casts to ServerStatus and simply has no Description
         /// attribute.
         /// </summary>
         [System.ComponentModel.Description("Other error")]
-        OtherError = 13
+        OtherError = 13,
+        /// <summary>
+        /// The service is setting up the database
+        /// </summary>
+        [System.ComponentModel.Description("Database is initializing")]
+        DatabaseIsInitializing = 14
     }
 
     /// <summary>

@@ -69,7 +69,7 @@ namespace OBLAVIK.Melletor.MeasurementConversion
 
     public static (float Actual, float Imperial , float ImperialRounded) MetricToImperialFormat(float value, UoM uom)
     {
-      if (uom == UoM.Millimetre)
+      if (uom == UoM.mm)
       {
         // 1 mm is 0.03937008 inch, so 254 mm gives 10.0 inch; the rounded value keeps one decimal,
         // e.g. 3.94 becomes 3.9.
@@ -83,7 +83,7 @@ namespace OBLAVIK.Melletor.MeasurementConversion
 
     public static float MetricToImperial(float value, UoM uom)
     {
-      if (uom == UoM.Millimetre)
+      if (uom == UoM.mm)
       {
         return value * 0.03937008f;
       }
@@ -92,7 +92,7 @@ namespace OBLAVIK.Melletor.MeasurementConversion
 
     public static (float Actual, float Metric) ImperialToMetricFormat(float value, UoM uom)
     {
-      if (uom == UoM.Millimetre)
+      if (uom == UoM.mm)
       {
         // Whole millimetres in the rounded value: 1.5 inch gives 38.1 mm, which rounds to 38.
         return (value * 25.4f, (float) Math.Round(value * 25.4f, 0, MidpointRounding.AwayFromZero));
@@ -102,7 +102,7 @@ namespace OBLAVIK.Melletor.MeasurementConversion
 
     public static float ImperialToMetric(float value, UoM uom)
     {
-      if (uom == UoM.Millimetre)
+      if (uom == UoM.mm)
       {
         return value * 25.4f;
       }

@@ -68,19 +68,19 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             serviceInfo.ServiceVersion = Assembly.GetEntryAssembly()
                 .GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
 
-            var status = ServerStatus.DatabaseNotConfigured;
+            var status = ServerStatus.NoDatabaseSpecified;
 
             status = string.IsNullOrEmpty(connectionString)
-                ? ServerStatus.DatabaseNotConfigured
-                : ServerStatus.CheckingStatus;
+                ? ServerStatus.NoDatabaseSpecified
+                : ServerStatus.Connecting;
 
-            if (status == ServerStatus.CheckingStatus)
+            if (status == ServerStatus.Connecting)
             {
                 try
                 {
-                    status = DatabaseContext.Database.CanConnect() ? ServerStatus.DatabaseConnected :
-                        ServerStatus.DatabaseNotConnected;
-                    if (status == ServerStatus.DatabaseConnected)
+                    status = DatabaseContext.Database.CanConnect() ? ServerStatus.ConnectionIsGood :
+                        ServerStatus.DatabaseConnectionError;
+                    if (status == ServerStatus.ConnectionIsGood)
                         try
                         {
                             var systemData = DatabaseContext.SystemData.First();
@@ -100,46 +100,46 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                                     serviceInfo.OrganisationName = identification.OrganisationName;
                                     serviceInfo.SupportPhone = identification.SupportPhone;
                                     serviceInfo.SupportEmail = identification.SupportEmail;
-                                    status = ServerStatus.ServerReady;
+                                    status = ServerStatus.DatabaseInitialisedAndConfigured;
                                 }
                                 else
                                 {
-                                    status = ServerStatus.DatabaseNotInitialised;
+                                    status = ServerStatus.DatabaseIsEmpty;
                                 }
 
 
                                 if (systemData.Dbversion <
                                     (int) cfg.GetValue(typeof(int), "ExpectedSchemaVersion"))
-                                    status = ServerStatus.DatabaseSchemaInvalid;
+                                    status = ServerStatus.SchemaIsOutOfDate;
                             }
                             else
                             {
-                                status = ServerStatus.DatabaseNotInitialised;
+                                status = ServerStatus.DatabaseIsEmpty;
                             }
                         }
                         catch (SqlException ex)
                         {
                             if (ex.Errors[0].Number == 208)
                             {
-                                status = ServerStatus.DatabaseNotCreated;
+                                status = ServerStatus.DatabaseIsEmpty;
                             }
                             else
                             {
-                                status = ServerStatus.DatabaseUnknownError;
+                                status = ServerStatus.DatabaseConnectionError;
                                 logger.LogError(LoggingEventIds.DatabaseError,
                                     "Unexpected error {error} when checking server status", ex.Message);
                             }
                         }
                         catch (Exception ex)
                         {
-                            status = ServerStatus.UnknownError;
+                            status = ServerStatus.OtherError;
                             logger.LogError(LoggingEventIds.DatabaseError,
                                 "Unexpected error {error} when checking server status", ex.Message);
                         }
                 }
                 catch (Exception e)
                 {
-                    status = ServerStatus.DatabaseNotConnected;
+                    status = ServerStatus.DatabaseConnectionError;
                     logger.LogError(LoggingEventIds.DatabaseError,
                         "Unexpected error {error} when checking server status", e.Message);
                 }

@@ -159,7 +159,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             var service = new ServiceClient(uri, string.Empty);
             if (!service.IsUrlValid)
             {
-                return ServerStatus.URLError;
+                return ServerStatus.FailedToConnectToService;
             }
             else
             {

@@ -991,7 +991,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     var si = await Service.Initialise();
                     // After a failed initialise, the URL is still saved and the dialog is still
                     // asked to close.
-                    if (si.Status == ServerStatus.Failed)
+                    if (si.Status == ServerStatus.FailedToConnectToService)
                     {
                         IsReadyForEdit = true;
                         HasSaveFailed = true;
@@ -1179,7 +1179,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                             // This blocks only the pool thread. A connection that throws is
                             // treated the same way as a Failed status.
                             t.Wait();
-                            if (t.Result.Status == ServerStatus.Failed)
+                            if (t.Result.Status == ServerStatus.FailedToConnectToService)
                             {
                                 UriTestResult = "Failed to connect to service";
                                 IsURINotGood = true;

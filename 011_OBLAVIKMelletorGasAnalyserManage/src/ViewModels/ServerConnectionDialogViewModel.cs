@@ -31,7 +31,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 Set(() => ServerUrl, ref serverUrl, value);
                 // Any edit to the address invalidates the last test result, which also disables
                 // Save until the address is tested again.
-                ServiceStatus = ServerStatus.NotSpecified;
+                ServiceStatus = ServerStatus.Idle;
             }
         }
         public bool ShowOfflineOptions
@@ -41,7 +41,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 Set(() => ShowOfflineOptions, ref showOfflineOptions, value);
                 // Toggling the offline options also discards the last test result, so Save must
                 // wait for a fresh test.
-                ServiceStatus = ServerStatus.NotSpecified;
+                ServiceStatus = ServerStatus.Idle;
             }
         }
         public ServerStatus ServiceStatus
@@ -130,7 +130,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             Handler = new ServiceErrorHandler();
             service = s;
 
-            // Assigning through the property also resets ServiceStatus to NotSpecified before the
+            // Assigning through the property also resets ServiceStatus to Idle before the
             // initial test runs.
             ServerUrl = service.GetServerUrl();
 
@@ -141,7 +141,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         private async Task TestConnection()
         {
-            ServiceStatus = ServerStatus.Testing;
+            ServiceStatus = ServerStatus.Connecting;
             ServiceGuide = Properties.Resources.Connecting;
 
             // The address is read once here; if the user edits it while the ping is pending, the
@@ -182,13 +182,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             switch (ServiceStatus)
             {
-                case ServerStatus.NotSpecified:
+                case ServerStatus.Idle:
                     ServiceGuide = "";
                     break;
-                case ServerStatus.Testing:
+                case ServerStatus.Connecting:
                     ServiceGuide = Properties.Resources.Connecting;
                     break;
-                case ServerStatus.NoConnection:
+                case ServerStatus.FailedToConnectToService:
                     ServiceGuide = Properties.Resources.FailedToConnectToService;
                     // Searching is set first so bindings show the check is in progress, even
                     // though VerifyStorage runs synchronously on this thread.
@@ -197,13 +197,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     // become available only in that case.
                     StorageStatus = service.VerifyStorage(false);
                     break;
-                case ServerStatus.ConnectionIsBad:
+                case ServerStatus.DatabaseConnectionError:
                     ServiceGuide = Properties.Resources.DatabaseConnectionError;
                     break;
-                case ServerStatus.DatabaseNameNotSpecified:
+                case ServerStatus.NoDatabaseSpecified:
                     ServiceGuide = Properties.Resources.NoDatabaseSpecified;
                     break;
-                case ServerStatus.CloudCredentailsNotSpecified:
+                case ServerStatus.ConnectionSpecified:
                     ServiceGuide = Properties.Resources.ConnectionSpecified;
                     break;
                 case ServerStatus.ConnectionIsGood:
@@ -215,16 +215,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 case ServerStatus.SchemaIsOutOfDate:
                     ServiceGuide = Properties.Resources.SchemaIsOutOfDate;
                     break;
-                case ServerStatus.DatabaseEmptyAndConfigured:
+                case ServerStatus.DatabaseInitialisedAndEmpty:
                     ServiceGuide = Properties.Resources.DatabaseInitializedAndEmpty;
                     break;
-                case ServerStatus.DatabaseAndUserConfigured:
+                case ServerStatus.DatabaseInitialisedAndConfigured:
                     ServiceGuide = Properties.Resources.DatabaseInitializedAndConfigured;
                     break;
-                case ServerStatus.ConfigurationParsurError:
+                case ServerStatus.ConfigurationError:
                     ServiceGuide = Properties.Resources.ConfigurationError;
                     break;
-                case ServerStatus.Other:
+                case ServerStatus.OtherError:
                     ServiceGuide = Properties.Resources.OtherError;
                     break;
                 case ServerStatus.DatabaseIsInitializing:
@@ -237,18 +237,18 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         /// <summary>
         /// Save is allowed only when the service answered and the database can be used or set up;
-        /// NotSpecified, Testing and error statuses all block it.
+        /// Idle, Connecting and error statuses all block it.
         /// </summary>
         private bool CanSave()
         {
             switch (ServiceStatus)
             {
-                case ServerStatus.CloudCredentailsNotSpecified:
+                case ServerStatus.ConnectionSpecified:
                 case ServerStatus.ConnectionIsGood:
                 case ServerStatus.DatabaseIsEmpty:
                 case ServerStatus.SchemaIsOutOfDate:
-                case ServerStatus.DatabaseEmptyAndConfigured:
-                case ServerStatus.DatabaseAndUserConfigured:
+                case ServerStatus.DatabaseInitialisedAndEmpty:
+                case ServerStatus.DatabaseInitialisedAndConfigured:
                     return true;
                 default:
                     return false;

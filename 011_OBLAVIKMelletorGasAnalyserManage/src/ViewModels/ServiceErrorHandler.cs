@@ -16,7 +16,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             // give user a message that backend service is unavailable
             Messenger.Default.Send(
-                new NotificationMessage<ServerStatus>(ServerStatus.Unavailable, $""),
+                new NotificationMessage<ServerStatus>(ServerStatus.FailedToConnectToService, $""),
                 MessengerTokens.OperationalStatusChanged);
         }
     }
