@@ -468,9 +468,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
 
                     // First write the channel Id
                     sw.WriteLine(WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, "ID", source, reading.SPLabel));
-                    // "hh" is the 12-hour clock with no AM/PM marker, so morning and afternoon
-                    // times look the same.
-                    sw.WriteLine(WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, "DATE", source, reading.TimeStamp.ToString("dd/MM/yyyy hh:mm:ss")));
+                    sw.WriteLine(WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, "DATE", source, reading.TimeStamp.ToString("dd/MM/yyyy HH:mm:ss")));
                     sw.WriteLine();
 
                     foreach(var column in Readings.Columns)
@@ -530,7 +528,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
 
                     returnString += WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, "ID", source, reading.Id.ToString());
                     returnString += System.Environment.NewLine;
-                    returnString += WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, "DATE", source, reading.TimeStamp.ToString("dd/MM/yyyy hh:mm:ss"));
+                    returnString += WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, "DATE", source, reading.TimeStamp.ToString("dd/MM/yyyy HH:mm:ss"));
                     returnString += System.Environment.NewLine;
 
                 foreach (var column in Readings.Columns)
@@ -596,7 +594,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
         /// </summary>
         public static string WriteMPRLine(DateTime date, string site, string sp, string var, string source, string value)
         {
-            string returnString = "\"" + date.ToString("dd/MM/yyyy hh:mm:ss") + "\",\"" + site + "\",\"" + sp + "\",\"" + var + "\",\"";
+            string returnString = "\"" + date.ToString("dd/MM/yyyy HH:mm:ss") + "\",\"" + site + "\",\"" + sp + "\",\"" + var + "\",\"";
             if (!string.IsNullOrWhiteSpace(source))
             {
                 returnString += source + "\",\"";
@@ -607,7 +605,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
                 returnString += value + "\",\"";
             }
 
-            returnString += "\",\"\",";
+            returnString += "\",\"\"";
             return returnString;
         }
 
