@@ -6,4 +6,4 @@ cd "$(dirname "$0")/../.."
 if ! command -v cabextract >/dev/null || ! command -v gcab >/dev/null; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq cabextract gcab >/dev/null
 fi
-ln -sf "$PWD/stubs/expand/expand.exe" '/usr/local/bin/c:\windows\system32\expand.exe'
+install -m 755 stubs/expand/expand.exe '/usr/local/bin/c:\windows\system32\expand.exe'
