@@ -30,7 +30,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
         }
 
         [HttpGet]
-        public async Task<ActionResult<(List<GasMix> Mixes, List<GasComponent> AllComponents, List<UoM> AllUoMs)>> GetMixes(int? Id, bool onlyppm)
+        public async Task<ActionResult<(List<GasMix> Mixes, List<GasComponent> AllComponents, List<DataAccess.UoM> AllUoMs)>> GetMixes(int? Id, bool onlyppm)
         {
             var Mixes = new List<GasMix>();
             var mixes = await db.GasMixes.Where(x => Id == null || (Id != null && x.Id == Id)).ToListAsync();
@@ -122,7 +122,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 return BadRequest("Gas components for " + gasMix.MixName + " could not be saved.");
             }
 
-            auditLogger.Log(userId, 1, auditObject: 12, loggedObject: dbNewMix, elementId: dbNewMix.Id);
+            auditLogger.Log(userId, 1, null, 12, Guid.Empty, dbNewMix, dbNewMix.Id);
 
             return dbNewMix.Id;
         }
@@ -183,7 +183,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 if (changes > 0)
                 {
-                    auditLogger.Log(userId, 2, auditObject: 12, loggedObject: gasMix, elementId: gasMix.Id);
+                    auditLogger.Log(userId, 2, null, 12, Guid.Empty, gasMix, gasMix.Id);
                     return Ok();
                 }
 
@@ -213,7 +213,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 if (deletions > 0)
                 {
-                    auditLogger.Log(userId, 3, auditObject: 12, loggedObject: gasMix.Id, elementId: gasMix.Id);
+                    auditLogger.Log(userId, 3, null, 12, Guid.Empty, gasMix.Id, gasMix.Id);
                     return Ok();
                 }
 

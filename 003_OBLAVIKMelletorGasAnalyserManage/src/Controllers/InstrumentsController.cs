@@ -104,7 +104,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 };
                 db.Instruments.Add(InstrumentRecord);
                 var result = await db.SaveChangesAsync();
-                auditLogger.Log<int>(userId, DataAccess.ActivityConsequence.Addition, null, Equipment.Instrument, Guid.Empty, InstrumentRecord.Id, InstrumentRecord.Id);
+                auditLogger.Log<int>(userId, DataAccess.ActivityCodes.Create, null, ObjectTypes.Instrument, Guid.Empty, InstrumentRecord.Id, InstrumentRecord.Id);
 
                 return InstrumentRecord.Id;
 
@@ -154,7 +154,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 db.Instruments.Update(existingInstrument);
                 var result = await db.SaveChangesAsync();
-                auditLogger.Log<int>(userId, DataAccess.ActivityConsequence.Change, null, Equipment.Instrument, Guid.Empty, existingInstrument.Id, existingInstrument.Id);
+                auditLogger.Log<int>(userId, DataAccess.ActivityCodes.Update, null, ObjectTypes.Instrument, Guid.Empty, existingInstrument.Id, existingInstrument.Id);
 
                 return result;
 
@@ -193,7 +193,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 db.Instruments.Update(existingInstrument);
                 var result = await db.SaveChangesAsync();
-                auditLogger.Log<int>(userId, DataAccess.ActivityConsequence.Change, null, Equipment.Instrument, Guid.Empty, existingInstrument.Id, existingInstrument.Id);
+                auditLogger.Log<int>(userId, DataAccess.ActivityCodes.Update, null, ObjectTypes.Instrument, Guid.Empty, existingInstrument.Id, existingInstrument.Id);
 
                 return result;
             }
@@ -231,7 +231,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 db.Instruments.Remove(existingInstrument);
                 var result = await db.SaveChangesAsync();
-                auditLogger.Log<int>(userId, DataAccess.ActivityConsequence.Deletion, null, Equipment.Instrument, Guid.Empty, existingInstrument.Id, existingInstrument.Id);
+                auditLogger.Log<int>(userId, DataAccess.ActivityCodes.Delete, null, ObjectTypes.Instrument, Guid.Empty, existingInstrument.Id, existingInstrument.Id);
 
                 return result;
 
@@ -262,7 +262,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 var instlist = db.Instruments.Where(inst => idlist.Contains(inst.Id) == false);
                 db.Instruments.RemoveRange(instlist);
                 var result = await db.SaveChangesAsync();
-                auditLogger.Log<int>(userId, DataAccess.ActivityConsequence.Deletion, null, Equipment.Instrument, Guid.Empty, -1, -1L);
+                auditLogger.Log<int>(userId, DataAccess.ActivityCodes.Delete, null, ObjectTypes.Instrument, Guid.Empty, -1, -1L);
                 return result;
             }
             catch (System.Exception ex)

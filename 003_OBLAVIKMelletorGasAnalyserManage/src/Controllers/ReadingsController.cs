@@ -56,7 +56,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 rm.SamplePointId = spId;
                 int rowNo = await db.SaveChangesAsync();
 
-                auditLogger.Log(userId, LogTypes.LogTypesEntities.ReadingMaster, null, LogTypes.LogTypeEvent.Update, Guid.Empty, readingId);
+                auditLogger.Log(userId, ActivityCodes.Update, null, ObjectTypes.Reading, Guid.Empty, readingId);
 
                 if (rowNo > 0)
                 {
@@ -106,7 +106,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 }
                 else
                 {
-                    auditLogger.Log(userId, LogTypes.LogTypesEntities.ReadingMaster, null, LogTypes.LogTypeEvent.Update, Guid.Empty, readingId);
+                    auditLogger.Log(userId, ActivityCodes.Update, null, ObjectTypes.Reading, Guid.Empty, readingId);
                     return Ok();
                 }
             }
@@ -434,7 +434,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 rowNo = await db.SaveChangesAsync();
 
-                auditLogger.Log(userId, LogTypes.LogTypesEntities.ReadingMaster, null, LogTypes.LogTypeEvent.Update, Guid.Empty, rmNew.Id);
+                auditLogger.Log(userId, ActivityCodes.Update, null, ObjectTypes.Reading, Guid.Empty, rmNew.Id);
 
                 return Ok(rmNew.Id);
             }

@@ -238,7 +238,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
         /// <param name="id">The id of the record (identified by UserId) to be retrieved</param>
         /// <returns></returns>
         [HttpGet("Identification/{id}")]
-        public async Task<Identification> GetIdentificationAsync(Guid id)
+        public async Task<DataAccess.Identification> GetIdentificationAsync(Guid id)
         {
             var query = await DatabaseContext.Identification
                 .Where(identification => identification.CreatedByUserId == id)
@@ -284,7 +284,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             var claim = ControllerContext.HttpContext.User.Claims;
             var usrId = new Guid(claim.Where(x => x.Type == "user_id").FirstOrDefault()?.Value);
             
-            auditLogger.Log(usrId, (short) LogType.Info, "Client connected", (short) LoggingEventIds.ClientConnected,
+            auditLogger.Log(usrId, ActivityCodes.Access, "Client connected", ObjectTypes.Client,
                 client.InstallationId);
             var clientRecord = await DatabaseContext.Clients.FindAsync(client.InstallationId);
 

@@ -473,7 +473,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<TopLevelGroups>(user,
-                    (Int16) SamplePointAuditTypes.Add, // Activity type
+                    (Int16) ActivityCodes.Create, // Activity type
                     null, // Source
                     (Int16) 3, // App Code
                     Guid.Empty, // Feature
@@ -569,7 +569,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<TopLevelGroup>(user,
-                    (Int16)SamplePointAuditTypes.Update, // Activity type
+                    (Int16)ActivityCodes.Update, // Activity type
                     null, // Source
                     (Int16)3, // App Code
                     Guid.Empty, // Feature
@@ -664,7 +664,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<int>(user,
-                    (Int16)SamplePointAuditTypes.Delete, // Activity type
+                    (Int16)ActivityCodes.Delete, // Activity type
                     null, // Source
                     (Int16)3, // App Code
                     Guid.Empty, // Feature
@@ -792,7 +792,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<SecondLevelGroup>(user,
-                    (Int16)SamplePointAuditTypes.Add, // Activity type
+                    (Int16)ActivityCodes.Create, // Activity type
                     null, // Source
                     (Int16)4, // App Code
                     Guid.Empty, // Feature
@@ -885,7 +885,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<SecondLevelGroup>(user,
-                    (Int16)SamplePointAuditTypes.Update, // Activity type
+                    (Int16)ActivityCodes.Update, // Activity type
                     null, // Source
                     (Int16)4, // App Code
                     Guid.Empty, // Feature
@@ -973,7 +973,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<SecondLevelGroups>(user,
-                    (Int16)SamplePointAuditTypes.Delete, // Activity type
+                    (Int16)ActivityCodes.Delete, // Activity type
                     null, // Source
                     (Int16)4, // App Code
                     Guid.Empty, // Feature

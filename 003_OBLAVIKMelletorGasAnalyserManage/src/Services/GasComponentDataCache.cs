@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.DataAccess;
-using OBLAVIK.Melletor.GasAnalyserManager.Services.Configuration;
 using OBLAVIK.Melletor.GasAnalyserManager.Service.Services;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,12 +5,9 @@ using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.DataAccess;
-using ActivityLog = OBLAVIK.Melletor.GasAnalyserManager.Data.ActivityLog;
-using ActivityLogType = OBLAVIK.Melletor.GasAnalyserManager.Data.ActivityLogType;
-using ActivityObjectType = OBLAVIK.Melletor.GasAnalyserManager.Data.ActivityObjectType;
-using DbActivityLog = OBLAVIK.Melletor.GasAnalyserManager.DataAccess.ActivityLog;
-using DbActivityLogType = OBLAVIK.Melletor.GasAnalyserManager.DataAccess.ActivityLogType;
-using DbActivityObjectType = OBLAVIK.Melletor.GasAnalyserManager.DataAccess.ActivityObjectType;
+using DbActivityLog = OBLAVIK.Melletor.GasAnalyserManager.DataAccess.ChangesLog;
+using DbActivityLogType = OBLAVIK.Melletor.GasAnalyserManager.DataAccess.ActivityCodes;
+using DbActivityObjectType = OBLAVIK.Melletor.GasAnalyserManager.DataAccess.ObjectTypes;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
 {

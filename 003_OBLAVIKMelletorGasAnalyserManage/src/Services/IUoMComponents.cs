@@ -10,10 +10,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
 		/// <summary>
 		/// Looks up a single unit of measure by its integer key.
 		/// </summary>
-		UoM GetUoMComponent(int id);
+		DataAccess.UoM GetUoMComponent(int id);
 		/// <summary>
 		/// Lists every unit of measure as a List.
 		/// </summary>
-		List<UoM> GetAllUoMComponents();
+		List<DataAccess.UoM> GetAllUoMComponents();
 	}
 }

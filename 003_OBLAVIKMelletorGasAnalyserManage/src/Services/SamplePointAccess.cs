@@ -1,6 +1,5 @@
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.DataAccess;
-using OBLAVIK.Melletor.GasAnalyserManager.Services.Configuration;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
