@@ -418,7 +418,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         /// <summary>
         /// A user with the permission ManageUserPW
         /// </summary>
-        ManageUserPW = 26
+        ManageUserPW = 26,
+        /// <summary>
+        /// A user who may see the technicians' PINs
+        /// </summary>
+        ACCESS_TECH_PIN = 27
     }
 
     /// <summary>

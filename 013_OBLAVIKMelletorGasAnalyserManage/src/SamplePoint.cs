@@ -25,6 +25,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         /// <value>The parent top level group identifier.</value>
         public int ParentTopLevelGroupId { get; set; }
         public byte CreationMethod { get; set; }
+        /// <summary>
+        /// How a sample point came to be; stored in CreationMethod as a byte.
+        /// </summary>
+        public enum CreationMethodEnum : byte { ManualUiCreation }
         public bool CanEdit { get; set; }
         public DateTime TimeCreatedUTC { get; set; }
         public DateTime? TimeModifiedUTC { get; set; }

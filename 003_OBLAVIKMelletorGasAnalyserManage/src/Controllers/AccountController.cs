@@ -58,14 +58,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 switch (data.IProvider)
                 {
                     //Basic Account
-                    case IdentityProvider.Basic:
+                    case IdentityProvider.GAM:
                         if (rep.FindUser(data.LoginName) != null)
                         {
                             res.Message = "This user has already been registered .";
                             return res;
                         }
                         break;
-                    case IdentityProvider.ActiveDirectory:
+                    case IdentityProvider.AD:
                         var adAccount = data.LoginName.Split(@"\");
                         if (adAccount.Length != 2)
                         {

@@ -84,11 +84,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         switch (user.IdentityProvider)
                         {
                             //Process the authorisation
-                            case (int)IdentityProvider.Basic:
+                            case (int)IdentityProvider.GAM:
 
                                 success = rep.AuthorizePW(user, request.Password);
                                 break;
-                            case (int)IdentityProvider.ActiveDirectory:
+                            case (int)IdentityProvider.AD:
 
                                 var adAccount = request.Username.Split(@"\");
                                 if (adAccount.Length != 2)

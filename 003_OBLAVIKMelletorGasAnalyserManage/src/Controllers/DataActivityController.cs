@@ -46,7 +46,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             var result = new List<DataActivity>();
             var changes = db.ChangesLog.Where(x => 
                 x.TimeStamp >= From &&
-                x.ActivityCode != (int)OBLAVIK.Melletor.GasAnalyserManager.Data.DataActivityType.Login &&
+                x.ActivityCode != DataAccess.ActivityCodes.Access &&
                 ((!user.HasValue) || (user.HasValue && x.UserId != user)) &&
                 ((!type.HasValue) || (type.HasValue && x.ObjectTypeId == type))
                 ).ToList();

@@ -214,7 +214,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 {
                     if (v.Value != null && v.Property.PropertyType == ReadingPropertyTypes.PumpStatus)
                     {
-                        Channel pump = channels.GetChannel(HardwarePlatform.GasAnalyserManager, v.Property.Name, (short)v.Property.UoMId, true);
+                        Channel pump = channels.GetChannel(HardwarePlatform.Melletor, v.Property.Name, (short)v.Property.UoMId, true);
                         ChannelValue vv = (ChannelValue)v.Value;
                         var rdgvalue = new DataAccess.DataLogValues()
                         {
@@ -222,7 +222,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                             Value = (float)vv.Number,
                             ValueStatus = (byte)vv.Status,
                             ChannelId = pump.Id,
-                            ValueType = (byte)ChannelReadingTypes.Value,
+                            ValueType = (byte)ChannelReadingTypes.AgentLinear,
                             InstrumentId=v.Instrumentid
                         };
                         db.DataLogValues.Add(rdgvalue);

@@ -89,11 +89,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 case ReadingTagDataType.Text:
                     tag.StringValue = Convert.ToString(rtag.Value);
                     break;
-                case ReadingTagDataType.FormattedNumber:
+                case ReadingTagDataType.Float:
                     tag.NumberValue = Convert.ToDouble(Convert.ToSingle(rtag.Value));
                     break;
-                case ReadingTagDataType.Integer:
-                case ReadingTagDataType.GasCode:
+                case ReadingTagDataType.Int:
+                case ReadingTagDataType.Option:
                     tag.IntValue = Convert.ToInt32(rtag.Value);
                     break;
                 default:

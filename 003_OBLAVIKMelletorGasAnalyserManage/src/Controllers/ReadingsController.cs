@@ -246,7 +246,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 var flowDeviceProperty = set.Values.Where(x => x.Property.PropertyType == ReadingPropertyTypes.FlowDevice).FirstOrDefault();
                 if (flowDeviceProperty != null && ((ChannelValue)flowDeviceProperty.Value).Number == 13)
                 {
-                    var orificeDiameter = set.Values.Where(x => x.Property.PropertyType == ReadingPropertyTypes.OrificeDiameter).FirstOrDefault();
+                    var orificeDiameter = set.Values.Where(x => x.Property.PropertyType == ReadingPropertyTypes.OrificePlate).FirstOrDefault();
                     if (orificeDiameter != null)
                     {
                         await UpdateSPOrificePanel(set.SamplePointId, ((ChannelValue)orificeDiameter.Value).Number);
@@ -295,7 +295,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     case 65:
                     case 66:
                     case 67:
-                        hwPlatform = HardwarePlatform.G5Klcd;
+                        hwPlatform = HardwarePlatform.G5000;
                         channelList = channels.GetCreatedChannels(true).Where(x => x.G5K).ToList();
                         break;
                     default:
@@ -633,7 +633,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                             //get the value and string from the propertyValue
                             switch (dataValue)
                             {
-                                case DataType.Int:
+                                case DataType.Int32:
                                     {
                                         samplePointProperty.IntValue = Convert.ToInt32(property.Value);
                                         break;
@@ -644,7 +644,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                                         samplePointProperty.NumberValue = value;
                                         break;
                                     }
-                                case DataType.Bool:
+                                case DataType.Flag:
                                     {
                                         samplePointProperty.IntValue = Convert.ToBoolean(property.Value) ? 1 : 0;
                                         break;
@@ -654,8 +654,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                                         samplePointProperty.StringValue = Convert.ToString(property.Value);
                                         break;
                                     }
-                                case DataType.Autofill:
-                                case DataType.ListSelect:
+                                case DataType.FlowDeviceType:
+                                case DataType.Option:
                                     {
                                         samplePointProperty.IntValue = Convert.ToInt32(property.Value);
                                         break;
@@ -690,7 +690,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 case QEDPLATES:
                     return new SamplePointPropertyValue
                     {
-                        PropertyDataTypeId = (int)DataType.JsonList,
+                        PropertyDataTypeId = (int)DataType.Questions,
                         PropertyTypeId = QEDPLATES,
                         Value = "[]"
                     };
@@ -737,7 +737,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         {
                             PropertyTypeId = propertyId,
                             Value = set.RequireH2S,
-                            PropertyDataTypeId = (int)DataType.Bool
+                            PropertyDataTypeId = (int)DataType.Flag
                         };
                     }
                 case (int)SamplePointPropertyIds.FlowDevice:
@@ -891,7 +891,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     case ReadingTagDataType.Int:
                         tag.Value = dbTag.IntValue;
                         break;
-                    case ReadingTagDataType.Enum:
+                    case ReadingTagDataType.Option:
                         tag.Value = tag.TagType.Data.Where(x => x.Id == dbTag.IntValue).FirstOrDefault().Value;
                         break;
                     case ReadingTagDataType.Text:
@@ -940,7 +940,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     case ReadingTagDataType.Float:
                         prop.PropertyType = ReadingPropertyTypes.Channel;
                         break;
-                    case ReadingTagDataType.Enum:
+                    case ReadingTagDataType.Option:
                     case ReadingTagDataType.Text:
                         prop.PropertyType = ReadingPropertyTypes.Text;
                         break;

@@ -232,25 +232,25 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                                 dbsppv.NumberValue = null;
                                 switch ((DataType)updatedProp.PropertyDataTypeId)
                                 {
-                                    case DataType.Int:
+                                    case DataType.Int32:
                                         dbsppv.IntValue = Convert.ToInt32(updatedProp.Value);
                                         break;
 
-                                    case DataType.Number:
+                                    case DataType.Float:
                                         var dbl = Convert.ToDouble(updatedProp.Value);
                                         dbsppv.NumberValue = dbl;
                                         break;
 
-                                    case DataType.Boolean:
+                                    case DataType.Flag:
                                         dbsppv.IntValue = (Convert.ToBoolean(updatedProp.Value) == true ? 1 : 0);
                                         break;
 
-                                    case DataType.String:
+                                    case DataType.Text:
                                         dbsppv.StringValue = Convert.ToString(updatedProp.Value);
                                         break;
 
-                                    case DataType.ReferenceType:
-                                    case DataType.BindingList:
+                                    case DataType.FlowDeviceType:
+                                    case DataType.Option:
                                         dbsppv.IntValue = Convert.ToInt32(updatedProp.Value);
                                         break;
                                     default:
@@ -357,25 +357,25 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             {
                 switch ((DataType)p.PropertyDataTypeId)
                 {
-                    case DataType.Int:
+                    case DataType.Int32:
                         newSpProp.IntValue = Convert.ToInt32(p.Value);
                         break;
 
-                    case DataType.Number:
+                    case DataType.Float:
                         var dbl = Convert.ToDouble(p.Value);
                         newSpProp.NumberValue = dbl;
                         break;
 
-                    case DataType.Boolean:
+                    case DataType.Flag:
                         newSpProp.IntValue = (Convert.ToBoolean(p.Value) == true ? 1 : 0);
                         break;
 
-                    case DataType.String:
+                    case DataType.Text:
                         newSpProp.StringValue = Convert.ToString(p.Value);
                         break;
 
-                    case DataType.ReferenceType:
-                    case DataType.BindingList:
+                    case DataType.FlowDeviceType:
+                    case DataType.Option:
                         newSpProp.IntValue = Convert.ToInt32(p.Value);
                         break;
                     default:

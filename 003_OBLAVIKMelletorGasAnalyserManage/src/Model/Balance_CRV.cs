@@ -52,7 +52,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Model
                 Value = new ChannelValue()
                 {
                     Number = val,
-                    Status = ReadingStatus.Ok
+                    Status = ReadingStatus.Good
                 }
             };
         }

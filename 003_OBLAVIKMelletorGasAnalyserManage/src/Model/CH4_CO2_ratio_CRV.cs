@@ -32,7 +32,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Model
                     Value = new ChannelValue()
                     {
                         Number = CH4 / CO2,
-                        Status = ReadingStatus.Ok
+                        Status = ReadingStatus.Good
                 }
                 };
             }
@@ -45,7 +45,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Model
                     Value = new ChannelValue()
                     {
                         Number = -1,
-                        Status = ReadingStatus.InvalidCreatePct
+                        Status = ReadingStatus.Error
                     }
                 };
             }

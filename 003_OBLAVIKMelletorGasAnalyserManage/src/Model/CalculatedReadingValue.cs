@@ -16,7 +16,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Model
                 Value = new ChannelValue()
                 {
                     Number = -1,
-                    Status = ReadingStatus.InvalidCreatePct
+                    Status = ReadingStatus.Error
                 }
             };
         }

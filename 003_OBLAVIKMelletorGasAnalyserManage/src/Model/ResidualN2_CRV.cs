@@ -51,7 +51,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Model
                 Value = new ChannelValue()
                 {
                     Number = val2,
-                    Status = ReadingStatus.Ok
+                    Status = ReadingStatus.Good
                 }
             };
         }

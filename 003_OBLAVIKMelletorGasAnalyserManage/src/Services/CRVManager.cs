@@ -66,7 +66,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                             ReadingId = readingid,
                             Value = bal,
                             ChannelId = item.Channel,
-                            ValueStatus = (byte)ReadingValuesEVF.None,
+                            ValueStatus = (byte)ReadingStatus.Good,
                             ValueType = (byte)EVFTransmission.NotTransmitted
                         });
                         break;
@@ -92,7 +92,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                             ReadingId = readingid,
                             Value = val,
                             ChannelId = item.Channel,
-                            ValueStatus = (byte)ReadingValuesEVF.None,
+                            ValueStatus = (byte)ReadingStatus.Good,
                             ValueType = (byte)EVFTransmission.NotTransmitted
                         });
                         break;
@@ -101,7 +101,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                             continue;
                         
                         // Zero CO2 avoids division by zero; the reading is stored as -1 with the
-                        // NegativeSuction status.
+                        // Error status.
                         if (CO2 != 0)
                         {
                             CRVReadings.Add(new ReadingValues
@@ -109,7 +109,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                                 ReadingId = readingid,
                                 Value = CH4 / CO2,
                                 ChannelId = item.Channel,
-                                ValueStatus = (byte)ReadingValuesEVF.None,
+                                ValueStatus = (byte)ReadingStatus.Good,
                                 ValueType = (byte)EVFTransmission.NotTransmitted
                             });
                         }
@@ -120,7 +120,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                                 ReadingId = readingid,
                                 Value = -1,
                                 ChannelId = item.Channel,
-                                ValueStatus = (byte)ReadingValuesEVF.NegativeSuction,
+                                ValueStatus = (byte)ReadingStatus.Error,
                                 ValueType = (byte)EVFTransmission.NotTransmitted
                             });
                         }

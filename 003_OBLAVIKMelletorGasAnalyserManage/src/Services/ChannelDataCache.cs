@@ -81,12 +81,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
         {
             switch (platform)
             {
-                case HardwarePlatform.NGA5000:
+                case HardwarePlatform.Melletor:
                     // Name match ignores case; with requireUoMMatch false the first channel of
                     // that name wins, whatever its UoM.
                     return channels.FirstOrDefault(c => string.Compare(c.Name, name, true) == 0 &&
                                                         (!requireUoMMatch || (requireUoMMatch && c.UoM == uomId)));
-                case HardwarePlatform.GAManager2014:                    
+                case HardwarePlatform.G5000:                    
                     return channels.FirstOrDefault(c =>
                     {
                         // The protocol name falls back to the channel name and may hold several
@@ -158,13 +158,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
 
         public Channel GetChannel(HardwarePlatform platform ,int channelId, short uomId, bool requireUoMMatch)
         {
-            // Each platform matches a different id field: NGA uses INCAChannelId, GAManager2014
-            // uses GAM1ChannelId, NGA5000 uses the own Id.
-            return channels.FirstOrDefault(c => platform == HardwarePlatform.NGA && c.INCAChannelId == channelId &&
+            // Each platform matches a different id field: Inca uses INCAChannelId, G5000
+            // uses GAM1ChannelId, Melletor uses the own Id.
+            return channels.FirstOrDefault(c => platform == HardwarePlatform.Inca && c.INCAChannelId == channelId &&
                                                             (!requireUoMMatch || (requireUoMMatch && c.UoM == uomId)) ||
-                                                        (platform == HardwarePlatform.GAManager2014 && c.GAM1ChannelId == channelId &&
+                                                        (platform == HardwarePlatform.G5000 && c.GAM1ChannelId == channelId &&
                                                             (!requireUoMMatch || (requireUoMMatch && c.UoM == uomId))) ||
-                                                        (platform == HardwarePlatform.NGA5000 && c.Id == channelId &&
+                                                        (platform == HardwarePlatform.Melletor && c.Id == channelId &&
                                                             (!requireUoMMatch || (requireUoMMatch && c.UoM == uomId))));
         }
 

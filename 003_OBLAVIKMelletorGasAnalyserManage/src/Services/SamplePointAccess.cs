@@ -193,15 +193,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
             // StringValue, which may be null.
             switch ((DataType)type)
             {
-                case DataType.property_int:
-                case DataType.property_picklist:
-                case DataType.property_timespan_hours:
+                case DataType.Int32:
+                case DataType.Option:
+                case DataType.FlowDeviceType:
                     val.Value = dbpv.IntValue.GetValueOrDefault();
                     break;
-                case DataType.property_float:
+                case DataType.Float:
                     val.Value = dbpv.NumberValue.GetValueOrDefault();
                     break;
-                case DataType.property_bool:
+                case DataType.Flag:
                     // Only exactly 1 counts as true; 0, 2 and null are all false.
                     val.Value = dbpv.IntValue.GetValueOrDefault() == 1;
                     break;

@@ -67,7 +67,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                 LastName = data.LastName,
                 MobilePhone = data.MobilePhone,
                 IdentityProvider = (int)data.IProvider,
-                Password = data.IProvider == IdentityProvider.Melletor ? UManager.EncodePW(data.Password) : "windowslogin",
+                Password = data.IProvider == IdentityProvider.GAM ? UManager.EncodePW(data.Password) : "windowslogin",
                 TimeCreatedUtc = DateTime.UtcNow
             };
 
@@ -221,7 +221,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                                     UserId = user.Id,
                                     FirstName = user.FirstName,
                                     LastName = user.LastName,
-                                    Password = user.IdentityProvider == (int)IdentityProvider.Melletor ? UManager.DecodePW(user.Password) : "",
+                                    Password = user.IdentityProvider == (int)IdentityProvider.GAM ? UManager.DecodePW(user.Password) : "",
                                     LoginName = user.LoginName,
                                     MobilePhone = user.MobilePhone,
                                     IProvider = (IdentityProvider)user.IdentityProvider,
