@@ -40,7 +40,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="byteValue"></param>
         public void Add(byte byteValue)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.Byte) { Value = byteValue });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.U8) { Value = byteValue });
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void Add(sbyte value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.SByte) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.S8) { Value = value });
         }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void Add(UInt16 value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.UInt16) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.U16) { Value = value });
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void Add(Int16 value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.Int16) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.S16) { Value = value });
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void Add(UInt32 value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.UInt32) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.U32) { Value = value });
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void Add(Int32 value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.Int32) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.S32) { Value = value });
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void Add(UInt64 value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.UInt64) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.U64) { Value = value });
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void Add(Int64 value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.Int64) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.S64) { Value = value });
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void AddNullTerminatedString(string value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.StringZeroEnded) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.NullTerminatedString) { Value = value });
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void AddLengthPrefixedString(string value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.String) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.LengthPrefixedString) { Value = value });
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="value"></param>
         public void Add(DateTime value)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.FileTime) { Value = value });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.DateTime) { Value = value });
         }
         
         /// <summary>
@@ -184,7 +184,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <param name="data">Bytes to add</param>
         public void Add(byte[] data)
         {
-            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.ByteArray) { Value = data });
+            Properties.Add(new MelletorPropertyValue(MelletorDataTypes.Array) { Value = data });
         }
 
         /// <summary>

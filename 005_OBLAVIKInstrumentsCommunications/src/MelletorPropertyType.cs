@@ -45,7 +45,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         public MelletorPropertyType(System.IO.BinaryReader br)
         {
             DataType = (MelletorDataTypes)(br.ReadByte());
-            Name = MelletorPropertyValue.ReadValue(MelletorDataTypes.String, br) as String;
+            Name = MelletorPropertyValue.ReadValue(MelletorDataTypes.LengthPrefixedString, br) as String;
             var metaCount = br.ReadByte();
             MetaData = new List<Object>(metaCount);
             while(metaCount-- > 0)

@@ -35,30 +35,30 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
             // Speed appears twice, first scaled by 1.852 and then raw; 10 becomes 18 because the
             // cast truncates.
             return new List<MelletorPropertyValue> {
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, (UInt32)((Math.Abs(this.Latitude)* 1000))),
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, this.Latitude < 0 ? (byte)'S' : (byte)'N'),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, (UInt32)((Math.Abs(this.Longitude) * 1000))),
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, this.Longitude < 0 ? (byte)'W' : (byte)'E'),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, (UInt32)(this.SpeedOverGround * 1.852)),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, (UInt32)this.SpeedOverGround),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, (UInt32)this.Course),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, (UInt32)this.PDOP),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, (UInt32)this.HDOP),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, (UInt32)this.VDOP),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, (UInt32)1), //SatsInView
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, (byte)(this.SatelliteCount - 1)), //SatsInSolution
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, (byte)this.SatelliteCount), //SatsUsed
-                new MelletorPropertyValue(MelletorDataTypes.SINT32, (int)this.Altitude),
-                new MelletorPropertyValue(MelletorDataTypes.SINT32, (int)0), //GeoidalSeparation
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, (byte)this.FixType),
-                new MelletorPropertyValue(MelletorDataTypes.TIMESTAMP, this.TimeOfFix),
-                new MelletorPropertyValue(MelletorDataTypes.TIMESTAMP, this.UTC),
-                new MelletorPropertyValue(MelletorDataTypes.BOOL, this.UTC.HasValue),
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, (byte)this.FixQuality),
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, (byte)this.FixMode),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, this.DGPSAge),
-                new MelletorPropertyValue(MelletorDataTypes.UINT32, this.DGPS_Id),
-                new MelletorPropertyValue(MelletorDataTypes.BOOL, this.IsValid)
+                new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)((Math.Abs(this.Latitude)* 1000))),
+                new MelletorPropertyValue(MelletorDataTypes.U8, this.Latitude < 0 ? (byte)'S' : (byte)'N'),
+                new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)((Math.Abs(this.Longitude) * 1000))),
+                new MelletorPropertyValue(MelletorDataTypes.U8, this.Longitude < 0 ? (byte)'W' : (byte)'E'),
+                new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)(this.SpeedOverGround * 1.852)),
+                new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)this.SpeedOverGround),
+                new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)this.Course),
+                new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)this.PDOP),
+                new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)this.HDOP),
+                new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)this.VDOP),
+                new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)1), //SatsInView
+                new MelletorPropertyValue(MelletorDataTypes.U8, (byte)(this.SatelliteCount - 1)), //SatsInSolution
+                new MelletorPropertyValue(MelletorDataTypes.U8, (byte)this.SatelliteCount), //SatsUsed
+                new MelletorPropertyValue(MelletorDataTypes.S32, (int)this.Altitude),
+                new MelletorPropertyValue(MelletorDataTypes.S32, (int)0), //GeoidalSeparation
+                new MelletorPropertyValue(MelletorDataTypes.U8, (byte)this.FixType),
+                new MelletorPropertyValue(MelletorDataTypes.DateTime, this.TimeOfFix),
+                new MelletorPropertyValue(MelletorDataTypes.DateTime, this.UTC),
+                new MelletorPropertyValue(MelletorDataTypes.Boolean, this.UTC.HasValue),
+                new MelletorPropertyValue(MelletorDataTypes.U8, (byte)this.FixQuality),
+                new MelletorPropertyValue(MelletorDataTypes.U8, (byte)this.FixMode),
+                new MelletorPropertyValue(MelletorDataTypes.U32, this.DGPSAge),
+                new MelletorPropertyValue(MelletorDataTypes.U32, this.DGPS_Id),
+                new MelletorPropertyValue(MelletorDataTypes.Boolean, this.IsValid)
             };
         }
     }

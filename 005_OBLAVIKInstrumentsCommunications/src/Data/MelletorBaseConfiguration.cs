@@ -52,7 +52,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
                 this.IsBluetoothFitted = (bool)properties[12].Value;
                 this.IsWiFiFitted = (bool)properties[13].Value;
                 // A prerelease entry that is not a string gives a null prerelease.
-                this.ReleaseVersion = new SemVersion((ushort)properties[14].Value, (ushort)properties[15].Value, (ushort)properties[16].Value, properties[17].Value as string);
+                this.ReleaseVersion = SemVersion.ParsedFrom((ushort)properties[14].Value, (ushort)properties[15].Value, (ushort)properties[16].Value, properties[17].Value as string ?? "");
             }
         }
 
@@ -65,24 +65,24 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         public List<MelletorPropertyValue> ToPropertyList()
         {
             return new List<MelletorPropertyValue>{
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, this.ModelCode),
-                new MelletorPropertyValue(MelletorDataTypes.STRING, this.ProductName),
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, (ushort)this.SoMDataVersion.Major),
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, (ushort)this.SoMDataVersion.Minor),
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, (ushort)this.SoMDataVersion.Patch),
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, (ushort)this.SoMUIVersion.Major),
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, (ushort)this.SoMUIVersion.Minor),
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, (ushort)this.SoMUIVersion.Patch),
-                new MelletorPropertyValue(MelletorDataTypes.STRING, this.SerialNumber),
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, this.BatteryType),
-                new MelletorPropertyValue(MelletorDataTypes.BOOL, this.IsGPSFitted),
-                new MelletorPropertyValue(MelletorDataTypes.BOOL, this.IsCompassFitted),
-                new MelletorPropertyValue(MelletorDataTypes.BOOL, this.IsBluetoothFitted),
-                new MelletorPropertyValue(MelletorDataTypes.BOOL, this.IsWiFiFitted),
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, (ushort)this.ReleaseVersion.Major),
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, (ushort)this.ReleaseVersion.Minor),
-                new MelletorPropertyValue(MelletorDataTypes.UINT16, (ushort)this.ReleaseVersion.Patch),
-                new MelletorPropertyValue(MelletorDataTypes.STRING, this.ReleaseVersion.Prerelease)
+                new MelletorPropertyValue(MelletorDataTypes.U16, this.ModelCode),
+                new MelletorPropertyValue(MelletorDataTypes.LengthPrefixedString, this.ProductName),
+                new MelletorPropertyValue(MelletorDataTypes.U16, (ushort)this.SoMDataVersion.Major),
+                new MelletorPropertyValue(MelletorDataTypes.U16, (ushort)this.SoMDataVersion.Minor),
+                new MelletorPropertyValue(MelletorDataTypes.U16, (ushort)this.SoMDataVersion.Patch),
+                new MelletorPropertyValue(MelletorDataTypes.U16, (ushort)this.SoMUIVersion.Major),
+                new MelletorPropertyValue(MelletorDataTypes.U16, (ushort)this.SoMUIVersion.Minor),
+                new MelletorPropertyValue(MelletorDataTypes.U16, (ushort)this.SoMUIVersion.Patch),
+                new MelletorPropertyValue(MelletorDataTypes.LengthPrefixedString, this.SerialNumber),
+                new MelletorPropertyValue(MelletorDataTypes.U8, this.BatteryType),
+                new MelletorPropertyValue(MelletorDataTypes.Boolean, this.IsGPSFitted),
+                new MelletorPropertyValue(MelletorDataTypes.Boolean, this.IsCompassFitted),
+                new MelletorPropertyValue(MelletorDataTypes.Boolean, this.IsBluetoothFitted),
+                new MelletorPropertyValue(MelletorDataTypes.Boolean, this.IsWiFiFitted),
+                new MelletorPropertyValue(MelletorDataTypes.U16, (ushort)this.ReleaseVersion.Major),
+                new MelletorPropertyValue(MelletorDataTypes.U16, (ushort)this.ReleaseVersion.Minor),
+                new MelletorPropertyValue(MelletorDataTypes.U16, (ushort)this.ReleaseVersion.Patch),
+                new MelletorPropertyValue(MelletorDataTypes.LengthPrefixedString, this.ReleaseVersion.Prerelease)
             };
         }
     }

@@ -37,9 +37,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         public virtual List<MelletorPropertyValue> ToPropertyList()
         {
             return new List<MelletorPropertyValue> {
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, this.Index),
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, this.ModuleId),
-                new MelletorPropertyValue(MelletorDataTypes.UINT8, this.ChannelIndex)
+                new MelletorPropertyValue(MelletorDataTypes.U8, this.Index),
+                new MelletorPropertyValue(MelletorDataTypes.U8, this.ModuleId),
+                new MelletorPropertyValue(MelletorDataTypes.U8, this.ChannelIndex)
             };
         }
     }

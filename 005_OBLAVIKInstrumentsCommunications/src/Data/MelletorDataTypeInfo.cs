@@ -34,7 +34,6 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
             { MelletorDataTypes.NullTerminatedWideString, -1 },
             { MelletorDataTypes.Array, -1 },
             { ( MelletorDataTypes.Array | MelletorDataTypes.S8 ), -1 },
-            { MelletorDataTypes.ByteArray, -1 },
             { ( MelletorDataTypes.Nullable | MelletorDataTypes.U8 ), 2 },
             { ( MelletorDataTypes.Nullable | MelletorDataTypes.S8 ), 2 },
             { ( MelletorDataTypes.Nullable | MelletorDataTypes.U16 ), 3 },

@@ -84,19 +84,19 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         public override List<MelletorPropertyValue> ToPropertyList()
         {
             var result = base.ToPropertyList();
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT16, this.ChannelType));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.UoMId));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.Index));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT16, this.ChannelType));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.ModuleId));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.ChannelIndex));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.UoMId));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.Precision));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.Category));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.FLOAT, this.UnderRangeAt));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.FLOAT, this.MinimumReading));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.FLOAT, this.MaximumReading));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.FLOAT, this.OverRangeAt));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U16, this.ChannelType));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.UoMId));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.Index));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U16, this.ChannelType));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.ModuleId));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.ChannelIndex));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.UoMId));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.Precision));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.Category));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.Single, this.UnderRangeAt));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.Single, this.MinimumReading));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.Single, this.MaximumReading));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.Single, this.OverRangeAt));
             return result;
         }
 
@@ -106,24 +106,24 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         public List<MelletorPropertyValue> ToDetailedPropertyList()
         {
             var result = this.ToPropertyList();
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.InternalChannelNumber));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.LinMode));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT16, this.Flags));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.TempCompensation));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.PressureCompensation));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.CrossGasCompensation));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT16, this.POSTFilteredMinimum));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT16, this.POSTFilteredMaximum));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT16, this.POSTFilteredRange));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.FilterType));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.FilterLength));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.Gain));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.SigmaMax));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.DeadZone));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.FLOAT, this.H2WarningLevel));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.FLOAT, this.H2PreWarnLevel));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, this.CurveId));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.STRING, this.SerialNumber));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.InternalChannelNumber));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.LinMode));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U16, this.Flags));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.TempCompensation));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.PressureCompensation));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.CrossGasCompensation));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U16, this.POSTFilteredMinimum));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U16, this.POSTFilteredMaximum));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U16, this.POSTFilteredRange));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.FilterType));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.FilterLength));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.Gain));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.SigmaMax));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.DeadZone));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.Single, this.H2WarningLevel));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.Single, this.H2PreWarnLevel));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, this.CurveId));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.LengthPrefixedString, this.SerialNumber));
             return result;
         }
 

@@ -31,11 +31,11 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         public override List<MelletorPropertyValue> ToPropertyList()
         {
             var result = base.ToPropertyList();
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT8, (byte)this.OutputChannelType));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U8, (byte)this.OutputChannelType));
             // Flags is written as UINT16 although it is read back as a byte, so the two directions
             // differ in width.
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT16, this.Flags));
-            result.Add(new MelletorPropertyValue(MelletorDataTypes.UINT16, this.ChannelCode));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U16, this.Flags));
+            result.Add(new MelletorPropertyValue(MelletorDataTypes.U16, this.ChannelCode));
             return result;
         }
     }

@@ -34,6 +34,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         DateTime = 0x10,
         Multiple = 0x11,
         LengthPrefixedWideString = 0x12,
+        Integer = 0x13,
+        Decimal = 0x14,
+        NullTerminatedWideString = 0x15,
         Nullable = 0x20,
         Record = 0x40,
         /// <summary>

@@ -45,14 +45,14 @@
                         // Seven bits can hold up to 127, so values above 100 are flagged as
                         // unreliable.
                         if(BatteryPercent > 100) {
-                            StatusErrors.Add(MelletorInstrumentStatusError.DataNotReliable);
+                            StatusErrors.Add(MelletorInstrumentStatusError.BatteryPctOutofBounds);
                         }
 
                         CurrentDisplayLanguage = (string)properties[1].Value;
                         MemoryUsedPercent = (byte)properties[2].Value;
 
                         if(MemoryUsedPercent > 100) {
-                            StatusErrors.Add(MelletorInstrumentStatusError.DataNotReliable);
+                            StatusErrors.Add(MelletorInstrumentStatusError.MemoryUsedPctOutofBounds);
                         }
 
                         // A value of the wrong type is recorded as an error instead of aborting
@@ -61,14 +61,14 @@
                             LastServiceDate = (DateTime?)properties[3].Value;
                         }
                         catch(InvalidCastException) {
-                            StatusErrors.Add(MelletorInstrumentStatusError.ServiceDueDateUnknown);
+                            StatusErrors.Add(MelletorInstrumentStatusError.InvalidLastServiceDate);
                         }
 
                         try {
                             NextServiceDueDate = (DateTime?)properties[4].Value;
                         }
                         catch(InvalidCastException) {
-                            StatusErrors.Add(MelletorInstrumentStatusError.NextServiceDueDateUnknown);
+                            StatusErrors.Add(MelletorInstrumentStatusError.InvalidNextServiceDate);
                         }
 
                         ReadingCount = (ushort)properties[5].Value;
@@ -78,29 +78,29 @@
                             TimeOfMostRecentReading = (DateTime?)properties[7].Value;
                         }
                         catch(InvalidCastException) {
-                            StatusErrors.Add(MelletorInstrumentStatusError.TimeOfMostRecentReadingUnknown);
+                            StatusErrors.Add(MelletorInstrumentStatusError.InvalidRecentReadingTime);
                         }
 
                         GPSState = (GpsMode)(byte)properties[8].Value;
                         if(GPSState == GpsMode.GNSSSTATE_FAILED) {
-                            StatusErrors.Add(MelletorInstrumentStatusError.TimeOfMostRecentReadingUnknown);
+                            StatusErrors.Add(MelletorInstrumentStatusError.InvalidGPSState);
                         }
 
                         BluetoothMode = (byte)properties[9].Value;
                         if(BluetoothMode > 1) {
                             // this is an invalid mode
-                            StatusErrors.Add(MelletorInstrumentStatusError.BluetoothPairingModeFailed);
+                            StatusErrors.Add(MelletorInstrumentStatusError.InvalidBlueToothMode);
                         }
 
                         WiFiMode = (WifiMode)(byte)properties[10].Value;
                         if(WiFiMode == WifiMode.WIFI_DISABLED_NOT_FITTED) {
-                            StatusErrors.Add(MelletorInstrumentStatusError.WifiPairingModeFailed);
+                            StatusErrors.Add(MelletorInstrumentStatusError.InvalidWifiMode);
                         }
 
                         CellVoltage = (Single)properties[11].Value;
                         // Cell voltages outside 0 to 4 V are flagged.
                         if(CellVoltage < 0 || CellVoltage > 4f) {
-                            StatusErrors.Add(MelletorInstrumentStatusError.BatteryVoltageFailed);
+                            StatusErrors.Add(MelletorInstrumentStatusError.CellVoltageOutOfBounds);
                         }
 
                         // Older replies may not include the serial number.

@@ -31,7 +31,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         {
             return new List<MelletorPropertyValue> {
                 new MelletorPropertyValue(MelletorDataTypes.LengthPrefixedString, SSID),
-                new MelletorPropertyValue(MelletorDataTypes.ByteArray, MAC),
+                new MelletorPropertyValue(MelletorDataTypes.Array, MAC),
                 new MelletorPropertyValue(MelletorDataTypes.U8, RCPI),
                 new MelletorPropertyValue(MelletorDataTypes.U8, Mode)
             };
