@@ -20,6 +20,10 @@ namespace OBLAVIK.Instruments.Communications
         Alarms                  = 0x00000100,
         Technicians             = 0x00000200,
         SystemCounters          = 0x00000400,
-        ReadingsWithTWA         = 0x00000800
+        ReadingsWithTWA         = 0x00000800,
+        Configurations          = 0x00001000,
+        Templates               = 0x00002000,
+        ModbusInputRegisters    = 0x00004000,
+        ModbusHoldingRegisters  = 0x00008000
     }
 }

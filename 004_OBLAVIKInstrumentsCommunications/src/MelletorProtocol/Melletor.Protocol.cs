@@ -21,14 +21,14 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 		public async Task<ModuleTransactionOption> GetDataWriteInSomDb()
 		{
 			var value = await melletorCommands
-				.GetConfigurationParameterAsync(ConfigurationTypes.IQModel, (byte)ConfigurationItems.DataWriteInSoMDb);
+				.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, (byte)IdentitySettings.IDENTITY_MODULE_TRANSACTION);
 
 			// Clears the DataWriteInSoMDb item on the device straight after reading it, so each
 			// call consumes the flag.
 			await melletorCommands
 				.SetConfigurationParameterAsync(
-					(byte)ConfigurationTypes.IQModel,
-					(byte)ConfigurationItems.DataWriteInSoMDb,
+					(byte)ConfigurationTypes.TYPE_CFG_IDENTITY,
+					(byte)IdentitySettings.IDENTITY_MODULE_TRANSACTION,
 					0,
 					(byte)0,
 					MelletorDataTypes.U8);
@@ -65,9 +65,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 					cfg.ReleaseVersion == null ? cfg.SoMDataVersion.ToString() : cfg.ReleaseVersion.ToString();
 				instrumentInformation.ModelCode = cfg.ModelCode;
 				instrumentInformation.Model = (IQModel)cfg.ModelCode;
-				instrumentInformation.IsPro = instrumentInformation.Model == IQModel.o3Pro1
-											  || instrumentInformation.Model == IQModel.o3Pro2
-											  || instrumentInformation.Model == IQModel.o3Pro3;
+				instrumentInformation.IsPro = instrumentInformation.Model == IQModel.GAPRO
+											  || instrumentInformation.Model == IQModel.GEMPRO
+											  || instrumentInformation.Model == IQModel.BIOGASPRO;
 				instrumentInformation.ModelName = cfg.ProductName;
 				instrumentInformation.Platform = HardwarePlatform.Melletor;
 				instrumentInformation.SerialNumber = cfg.SerialNumber;
@@ -83,7 +83,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 				instrumentLogger.LogInformation(
 					$"Before GetConfigurationParameterAsync melletorCommands==null {melletorCommands == null}; IsConnected == {IsConnected}");
 				var modelValue = await melletorCommands
-					.GetConfigurationParameterAsync(ConfigurationTypes.IQModel, (byte)ConfigurationItems.Brand);
+					.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, (byte)IdentitySettings.IDENTITY_BRANDINGNAME);
 				instrumentInformation.Brand = modelValue.ToString();
 			}
 			else
@@ -105,7 +105,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 		{
 			var prg = progress;
 
-			// Only o3Pro1, o3Pro2 and o3Pro3 have a database to update; other models get an error
+			// Only the Pro models (GAPRO, GEMPRO, BIOGASPRO) have a database to update; other models get an error
 			// report and -1.
 			if (await CheckIsPro(token))
 			{
@@ -202,7 +202,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
 		public async Task<List<ChannelReading>> RequestChannelReadings(
 			List<int> channels,
-			ChannelReadingTypes readingTypes = ChannelReadingTypes.LinU | ChannelReadingTypes.LinI | ChannelReadingTypes.LinP | ChannelReadingTypes.Overall,
+			ChannelReadingTypes readingTypes = ChannelReadingTypes.AgentLinear | ChannelReadingTypes.FactoryLinear | ChannelReadingTypes.UserLinear | ChannelReadingTypes.Filtered,
 			CancellationToken cancellationToken = default(CancellationToken))
 		{
 			ushort[] list = new ushort[channels.Count];
@@ -227,7 +227,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
 				// All four values are always filled and share one status, whatever readingTypes
 				// asked for.
-				reading.Values[ChannelReadingTypes.Overall] =
+				reading.Values[ChannelReadingTypes.Filtered] =
 					new ChannelValue()
 					{
 						Number = item.Filtered,
@@ -236,19 +236,19 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
 				// Source fields map to reading types by different names: LinA to LinU, LinF to
 				// LinI, LinU to LinP. Keep this mapping when changing either side.
-				reading.Values[ChannelReadingTypes.LinU] =
+				reading.Values[ChannelReadingTypes.AgentLinear] =
 					new ChannelValue()
 					{
 						Number = item.LinA,
 						Status = (ReadingStatus)status
 					};
-				reading.Values[ChannelReadingTypes.LinI] =
+				reading.Values[ChannelReadingTypes.FactoryLinear] =
 					new ChannelValue()
 					{
 						Number = item.LinF,
 						Status = (ReadingStatus)status
 					};
-				reading.Values[ChannelReadingTypes.LinP] =
+				reading.Values[ChannelReadingTypes.UserLinear] =
 					new ChannelValue()
 					{
 						Number = item.LinU,
@@ -276,7 +276,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
 			var model = (IQModel)cfg.ModelCode;
 
-			return model == IQModel.o3Pro1 || model == IQModel.o3Pro2 || model == IQModel.o3Pro3;
+			return model == IQModel.GAPRO || model == IQModel.GEMPRO || model == IQModel.BIOGASPRO;
 		}
 
 		/// <summary>

@@ -445,7 +445,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
         public async Task<bool> GetGpsConfigurationAsync(CancellationToken cancellationToken)
         {
-            var gpsActive = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.DeviceAttributes, (byte) DeviceAttributeConfigurationSubtypeFlags.GPSFitted, (byte) 0);
+            var gpsActive = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, (byte) IdentitySettings.IDENTITY_GPSFITTED, (byte) 0);
             // The configuration value is expected to be a boolean. Any other type makes this cast
             // throw.
             return (bool)gpsActive;

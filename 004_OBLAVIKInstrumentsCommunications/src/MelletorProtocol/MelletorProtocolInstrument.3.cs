@@ -28,13 +28,13 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         public async Task<InstrumentConfiguration> GetConfigurationAsync(CancellationToken cancellationToken)
         {
             InstrumentConfiguration config = new InstrumentConfiguration();
-            var gps = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 2);
+            var gps = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 2);
 
             config[ConfigurationId.GNSSInstalled] = new ConfigurationSetting(gps);
 
             config[ConfigurationId.WiFiInstalled] = new ConfigurationSetting(true);
 
-            var gamsoftConnected = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 35);
+            var gamsoftConnected = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 35);
 
             // Writers pass the category as a raw number (0 here, 4 for the LCD settings) while
             // reads use ConfigurationTypes. Each pair must stay matched to the category read above
@@ -44,7 +44,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 v => melletorCommands.SetConfigurationParameterAsync(0, 35, 0, v, MelletorDataTypes.Boolean));
 
             var bt =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 12);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 12);
 
             config[ConfigurationId.BluetoothInstalled] = new ConfigurationSetting(bt);
 
@@ -63,12 +63,12 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             config[ConfigurationId.SupportedReadingTypes] = new ConfigurationSetting(readingTypes);
 
 
-            var recordTemperature = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 21);
+            var recordTemperature = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 21);
 
             config[ConfigurationId.DefaultRecordTemperature] = new ConfigurationSetting(recordTemperature, false,
                 v => melletorCommands.SetConfigurationParameterAsync(0, 21, 0, v));
 
-            var residualN = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 32);
+            var residualN = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 32);
 
             // A null reply means the device does not have this parameter. The setting is then
             // built without a writer, so SetConfigurationAsync never writes it.
@@ -82,7 +82,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 config[ConfigurationId.ReadResidualN] = new ConfigurationSetting(false, true);
             }
 
-            var recordPressure = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 45);
+            var recordPressure = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 45);
 
             // Same rule as ReadResidualN: with no value there is no writer.
             if (recordPressure != null)
@@ -98,54 +98,54 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             config[ConfigurationId.MaximumSiteQuestionCount] = new ConfigurationSetting(12);
             config[ConfigurationId.MaximumIDQuestionCount] = new ConfigurationSetting(12);
 
-            var sampleCount = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 4);
+            var sampleCount = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 4);
 
             // The unboxing cast needs a boxed ushort exactly. Any other boxed type, or null,
             // throws instead of converting.
             config[ConfigurationId.MaximumSamplePointCount] = new ConfigurationSetting((int)(ushort)sampleCount);
 
-            var readingCount = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 3);
+            var readingCount = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 3);
 
             config[ConfigurationId.MaximumReadingCount] = new ConfigurationSetting((int)(ushort)readingCount);
 
             var flowIsInstalled =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 10);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 10);
 
             config[ConfigurationId.InternalFlowInstalled] = new ConfigurationSetting(flowIsInstalled);
 
             var isMCertsCertified =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 5);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 5);
 
             config[ConfigurationId.IsMCertsCertified] = new ConfigurationSetting(isMCertsCertified);
 
             var isTecnicianLoginInstalled =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 11);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 11);
 
             config[ConfigurationId.TechnicianLoginInstalled] = new ConfigurationSetting(isTecnicianLoginInstalled);
 
             var isTecnicianLoginErabled =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 23);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 23);
 
             config[ConfigurationId.TechnicianLoginEnabled] = new ConfigurationSetting(isTecnicianLoginErabled, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 23, 0, v));
 
-            var autoPowerOffEnabled = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 14);
+            var autoPowerOffEnabled = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 14);
             config[ConfigurationId.AutoPowerOffEnabled] = new ConfigurationSetting(autoPowerOffEnabled, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 14, 0, v));
 
-            var autoPowerOffDelay = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 1);
+            var autoPowerOffDelay = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 1);
 
             // The value reads as a ushort and is exposed as an int; the writer narrows it back to
             // ushort.
             config[ConfigurationId.AutoPowerOffDelaysSeconds] = new ConfigurationSetting((int)(ushort)autoPowerOffDelay, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 1, 0, (ushort)(int)v));
 
-            var gpsAvailable = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 38);
+            var gpsAvailable = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 38);
             // A missing parameter is shown as false but stays writable.
             config[ConfigurationId.GPSLocation] = new ConfigurationSetting(gpsAvailable ?? false, false,
                 v => melletorCommands.SetConfigurationParameterAsync(0, 38, 0, v));
 
-            var gps_timeoffset = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.CentralConfiguration, 39);
+            var gps_timeoffset = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, 39);
 
             // A missing offset falls back to 5. The writer narrows the int to ushort, so negative
             // or very large values wrap.
@@ -153,21 +153,21 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 v => melletorCommands.SetConfigurationParameterAsync(0, 39, 0, (ushort)(int)v));
 
             var purgeTime =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 13);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 13);
 
             config[ConfigurationId.PowerOffPurgeTime] = new ConfigurationSetting((int)(ushort)purgeTime, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 13, 0, (ushort)(int)v));
 
             var autoBacklightDim =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 51);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 51);
 
             config[ConfigurationId.AutoBacklightEnabled] = new ConfigurationSetting(autoBacklightDim, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 51, 0, v));
 
-            var min = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 49);
+            var min = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 49);
             // This unboxes straight to byte, so the parameter must come back boxed as a byte; a
             // null or another type throws here.
-            var secs = (byte)await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 50);
+            var secs = (byte)await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 50);
 
 
             // The device keeps this delay as two byte parameters, minutes (49) and seconds (50),
@@ -184,31 +184,31 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             });
 
             var isDST =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 45);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 45);
 
             config[ConfigurationId.InDST] = new ConfigurationSetting(isDST, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 45, 0, v));
 
             var canSetFromGNSS =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 43);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 43);
 
             config[ConfigurationId.SetClockFromGNSS] = new ConfigurationSetting(canSetFromGNSS, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 43, 0, v));
 
-            var timeZoneId = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 44);
+            var timeZoneId = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 44);
             // The time zone id is a byte on the device, so values above 255 wrap on write.
             config[ConfigurationId.TimeZoneId] = new ConfigurationSetting((int)(byte)timeZoneId, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 44, 0, (byte)(int)v));
 
             var flowFailPoint =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 20);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 20);
 
             // This unboxes to float, so the device must return a boxed float.
             config[ConfigurationId.FlowFailPoint] = new ConfigurationSetting((float)flowFailPoint, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 20, 0, (float)v));
 
             var canEditId =
-                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.LCDSettings, 5);
+                await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_CFG, 5);
 
             config[ConfigurationId.CanEditID] = new ConfigurationSetting(canEditId, false,
                 v => melletorCommands.SetConfigurationParameterAsync(4, 5, 0, v));
@@ -308,7 +308,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         {
             // The whole statement goes in a single call that both opens and ends its own
             // transaction. The size sent is the text length plus 2; "SELECT 1" sends 10.
-            return melletorCommands.ExecuteSQLCommand(SQLFlags.StartTransaction | SQLFlags.FirstCall | SQLFlags.LastCall | SQLFlags.EndTransaction, (ushort)(sql.Length + 2), sql);
+            return melletorCommands.ExecuteSQLCommand(SQLFlags.Open | SQLFlags.Command | SQLFlags.Run | SQLFlags.Close, (ushort)(sql.Length + 2), sql);
         }
 
 
@@ -331,10 +331,10 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             // This starts a transaction but does not end it; the EndTransaction call below closes
             // it.
             var dataResponse = await melletorCommands.ExecuteSQLQuery(
-                SQLFlags.FirstCall | SQLFlags.LastCall | SQLFlags.StartTransaction,
+                SQLFlags.Command | SQLFlags.Run | SQLFlags.Open,
                 querySize, sql);
 
-            SQLFlags flags = SQLFlags.Start;
+            SQLFlags flags = SQLFlags.Read;
 
 
             // dataResponse is never reassigned in this loop, so it ends only when GetNextSQLRecord
@@ -356,7 +356,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             }
 
             // The transaction opened by the query is ended even when no further rows came back.
-            await melletorCommands.ExecuteSQLCommand(SQLFlags.EndTransaction, querySize, sql);
+            await melletorCommands.ExecuteSQLCommand(SQLFlags.Close, querySize, sql);
 
             stopWatch.Stop();
             return dataResponse;

@@ -12,11 +12,9 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
-using Zeroconf;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using OBLAVIK.Instruments.Melletor.Models;
 using OBLAVIK.Instruments.Communications.MelletorProtocol.Data;
-using OBLAVIK.Instruments.Communications.MelletorProtocol.Responses;
 
 
 namespace OBLAVIK.Instruments.Communications.MelletorProtocol

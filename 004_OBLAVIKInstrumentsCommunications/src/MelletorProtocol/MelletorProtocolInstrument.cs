@@ -258,20 +258,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
         public async Task<bool> ControlDeviceAsync(ControlCommands message, object data, CancellationToken cancellationToken)
         {
-            switch (message)
-            {
-                case ControlCommands.Reset:
-                    break;
-                case ControlCommands.SetSensorTypes:
-                case ControlCommands.SwitchPump:
-                    break;
-                case ControlCommands.SwitchSolenoid:
-                    break;
-                case ControlCommands.ExecuteModule:
-                    break;
-            }
-
-            return false;
+            return await ControlDevice(message, data, cancellationToken);
         }
 
         public async Task<bool> ControlOutputAsync(Communications.Data.DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)
@@ -303,7 +290,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         {
             switch (areas)
             {
-                case MemoryAreas.Ids:
+                case MemoryAreas.SamplePoints:
                     return await Task.Run(async () =>
                     {
                         byte result = await melletorCommands.DeleteSamplePointsAsync(0, token);
@@ -317,7 +304,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
                         return result == 0;
                     }, token);
-                case MemoryAreas.Alerts:
+                case MemoryAreas.Alarms:
                     break;
                 case MemoryAreas.Configurations:
                     break;
@@ -500,64 +487,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
         public async Task<bool> SetCurrentTimeAsync(DateTime time, CancellationToken cancellationToken)
         {
-            var result = await melletorCommands.SetTimeAsync(MelletorSetTimeDate.InternalClock, time, null, null, null, null, null, cancellationToken);
+            var result = await melletorCommands.SetTimeAsync(MelletorSetTimeDate.SetTimeAndDate, time, null, null, null, null, null, cancellationToken);
 
             return result == 0;
-        }
-
-        public async Task<bool> CheckIsPro(CancellationToken token)
-        {
-            return true;
-        }
-
-
-        public async Task<InstrumentInformation> GetInformationAsync(CancellationToken token)
-        {
-            NativeVersion version = await melletorCommands.GetVersionAsync(token);
-
-            var result = new InstrumentInformation
-            {
-                Type = InstrumentTypes.Melletor,
-                FirmwareVersion = version.AsSemanticVersion(),
-                MinimumSupportedDecoderVersion = version.MinimumSupportedDecoderVersion.AsSemanticVersion()
-            };
-
-            result.DeviceName = await melletorCommands.GetDeviceNameAsync(CancellationToken.None);
-
-            switch (melletorCommands.protocol.Transport)
-            {
-                case OBLAVIK.Instruments.Communications.Transports.Serial:
-                    break;
-                case OBLAVIK.Instruments.Communications.Transports.USB:
-
-                    result.Port = Communications.Instruments.GetPort(0);
-
-                    break;
-                case OBLAVIK.Instruments.Communications.Transports.Ethernet:
-                    if (Communications.Services.UPNPServices.CheckThisIPAddress(ipAddress))
-                    {
-                        var portResult = Communications.Services.UPNPServices.EstablishBestEthernetPort(ipAddress, loggerFactory);
-
-                        if (portResult)
-                        {
-                            result.Port = "TCP:" + Communications.Services.UPNPServices.ExternalClientForEthernetConnectionPort;
-                        }
-                        else
-                        {
-                            result.Port = "TCP:" + ipAddress.ToString();
-                        }
-                    }
-
-                    break;
-                case OBLAVIK.Instruments.Communications.Transports.Bluetooth:
-                    result.Port = "BT:" + DeviceAddress;
-
-                    break;
-                default:
-                    break;
-            }
-
-            return result;
         }
 
         public MelletorProtocolCommands GetCommandsInstance()
@@ -653,18 +585,18 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             if (status == null)
                 return null;
 
-            var availableIds = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.Measurement, (byte)MeasurementConfigurationParameters.MaximumIdsAllowed, 0);
+            var availableIds = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, (byte)IdentitySettings.IDENTITY_MAXSAMPLEPOINTQTY, 0);
 
             if (status.SamplePointCount > (ushort)availableIds)
             {
-                status.StatusErrors.Add(MelletorInstrumentStatusError.RamNearlyFull);
+                status.StatusErrors.Add(MelletorInstrumentStatusError.SamplePointCountOutofBounds);
             }
 
-            var availableReadings = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.Measurement, (byte)MeasurementConfigurationParameters.MaximumReadingsAllowed, 0);
+            var availableReadings = await melletorCommands.GetConfigurationParameterAsync(ConfigurationTypes.TYPE_CFG_IDENTITY, (byte)IdentitySettings.IDENTITY_MAXREADINGQTY, 0);
 
             if (status.ReadingCount > (ushort)availableReadings)
             {
-                status.StatusErrors.Add(MelletorInstrumentStatusError.NorFlashNearlyFull);
+                status.StatusErrors.Add(MelletorInstrumentStatusError.ReadingCountOutofBounds);
             }
 
             var cultures = System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.SpecificCultures | System.Globalization.CultureTypes.InstalledWin32Cultures);
@@ -675,7 +607,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
                 if (test == null || !test.Any())
                 {
-                    status.StatusErrors.Add(MelletorInstrumentStatusError.DisplayLanguageChanged);
+                    status.StatusErrors.Add(MelletorInstrumentStatusError.InvalidLanguageCode);
                 }
             }
 

@@ -1,0 +1,98 @@
+// Stand-in for the 32feet.NET Bluetooth package (InTheHand.Net.Bluetooth / InTheHand.Net.Sockets),
+// which no registry here serves. A plain device host: this machine has no Bluetooth radio, so a
+// search finds no device and a connection attempt fails as it would with the radio switched off.
+// Only the members that 004 calls are here.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net.Sockets;
+
+namespace InTheHand.Net.Bluetooth
+{
+    /// <summary>A 48-bit Bluetooth device address.</summary>
+    public sealed class BluetoothAddress
+    {
+        private readonly ulong address;
+
+        public BluetoothAddress(ulong address)
+        {
+            this.address = address & 0xFFFFFFFFFFFFUL;
+        }
+
+        public static BluetoothAddress Parse(string text)
+        {
+            return new BluetoothAddress(ulong.Parse(text.Replace(":", string.Empty), NumberStyles.HexNumber));
+        }
+
+        public override string ToString()
+        {
+            return address.ToString("X12", CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>Service class ids.</summary>
+    public static class BluetoothService
+    {
+        /// <summary>The Serial Port Profile (SPP) service class.</summary>
+        public static readonly Guid SerialPort = new Guid("00001101-0000-1000-8000-00805F9B34FB");
+    }
+}
+
+namespace InTheHand.Net.Sockets
+{
+    using InTheHand.Net.Bluetooth;
+
+    /// <summary>A device seen by a search.</summary>
+    public class BluetoothDeviceInfo
+    {
+        public BluetoothDeviceInfo(BluetoothAddress address, string deviceName)
+        {
+            DeviceAddress = address;
+            DeviceName = deviceName;
+        }
+
+        public BluetoothAddress DeviceAddress { get; }
+
+        public string DeviceName { get; }
+    }
+
+    /// <summary>RFCOMM client on the local radio; there is none on this host.</summary>
+    public class BluetoothClient : IDisposable
+    {
+        private Stream stream;
+
+        public bool Connected
+        {
+            get { return stream != null; }
+        }
+
+        public IReadOnlyCollection<BluetoothDeviceInfo> DiscoverDevices()
+        {
+            return Array.Empty<BluetoothDeviceInfo>();
+        }
+
+        public void Connect(BluetoothAddress address, Guid service)
+        {
+            throw new SocketException((int)SocketError.NetworkDown);
+        }
+
+        public Stream GetStream()
+        {
+            if (stream == null)
+                throw new InvalidOperationException("Not connected.");
+            return stream;
+        }
+
+        public void Close()
+        {
+            stream?.Dispose();
+            stream = null;
+        }
+
+        public void Dispose()
+        {
+            Close();
+        }
+    }
+}
