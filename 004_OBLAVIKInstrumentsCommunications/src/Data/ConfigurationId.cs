@@ -182,5 +182,9 @@ namespace OBLAVIK.Instruments.Communications.Data
         /// stores the global position of the instrument.
         /// </summary>
         GPSPosition,
+        /// <summary>
+        /// offset of the instrument clock from UTC.
+        /// </summary>
+        TimeZoneOffset,
     }
 }

@@ -118,7 +118,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 				await ReadFileAsync("/som.db", tmpFile, new Progress<CommunicationProgress>(x =>
 				{
 					x.Stage = 1;
-					x.Stages = 3;
+					x.NumberOfStages = 3;
 					x.State = ProgressStates.Initialising;
 					prg.Report(x);
 				}), token);
@@ -180,7 +180,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 				await WriteFileAsync(tmpFile, "/som_updated.db", FileMode.Create, this.blocksize, new Progress<CommunicationProgress>(x =>
 				{
 					x.Stage = 2;
-					x.Stages = 3;
+					x.NumberOfStages = 3;
 					x.State = ProgressStates.Transferring;
 					prg.Report(x);
 				}), token);

@@ -125,11 +125,11 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 if (captured_files.ContainsKey(item.Name) )
                 {
 					SemVersion captured =  captured_files[item.Name];
-					if (captured < item.Version)
+					if (captured.ComparePrecedenceTo(item.Version) < 0)
 					{
 						state = VersionRelationship.IsNewer;
 					}
-					else if (captured > item.Version)
+					else if (captured.ComparePrecedenceTo(item.Version) > 0)
 					{
 						state = VersionRelationship.IsOlder;
 					}
@@ -324,7 +324,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 }
                 else
                 {
-                    return new SemVersion(Int32.Parse(VersionString), 0, 0, "", "");
+                    return new SemVersion(Int32.Parse(VersionString), 0, 0);
                 }
             }
         }

@@ -160,7 +160,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 var sampleDb = sampleTable.Rows
                     .FirstOrDefault(x => (long) (uint) x[1] == (int) readingDb[5]);
                 if(progress!=null)
-                    progress.Report(new CommunicationProgress(ProgressStates.Dowloading, index++, readingTable.Rows.Count, 0, int.MaxValue));
+                    progress.Report(new CommunicationProgress(ProgressStates.Transferring, index++, readingTable.Rows.Count, 0, int.MaxValue));
                 var siteLabel = "";
                 if (sampleDb != null)
                 {
@@ -246,7 +246,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                             p = new ReadingProperty
                             {
                                 ChannelId = channelId,
-                                PropertyType = ReadingPropertyTypes.ChannelValue,
+                                PropertyType = ReadingPropertyTypes.Channel,
                                 Name = MelletorInputChannel.ChannelNames[(ushort) (short) channel[2]],
                                 UoMId = uom.Id,
                                 UoMName = uom.Name
@@ -255,12 +255,12 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                         }
                     }
 
-                    ReadingStatus stat = ReadingStatus.NotPublished;
+                    ReadingStatus stat = ReadingStatus.NoData;
 
                     // The status byte keeps its state in bits 1 to 3, so shift right once and mask
                     // with 7. For example, a raw 0x06 gives 3, which is OverRange, and a raw 0x01
                     // gives 0, which is Good. Results 5 to 7 match no branch and stay
-                    // NotPublished.
+                    // NoData.
                     var st = (byte)readingDataQuery[i][5];
                     st = (byte) (st >> 1);
                     st = (byte) (st & 7);
@@ -282,7 +282,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                                 Number = (double) readingDataQuery[i][4],
                                 Status = stat
                             },
-                            ValueType = ChannelReadingTypes.Measured
+                            ValueType = ChannelReadingTypes.Filtered
                         };
                         
                     reading.Values.Add(newValue);

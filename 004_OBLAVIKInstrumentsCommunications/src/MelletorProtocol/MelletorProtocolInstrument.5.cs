@@ -188,7 +188,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                                         // Only single and multiple choice questions get option
                                         // rows. Other question types fall through with just a
                                         // prompt and type.
-                                        case ChoiceQuestion _ when question.QuestionType == QuestionTypes.MultipleChoice || question.QuestionType == QuestionTypes.SingleChoice:
+                                        case ChoiceQuestion _ when question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.MultipleChoice || question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.SingleChoice:
                                             foreach (var option in (question as OBLAVIK.Melletor.GasAnalyserManager.Data.ChoiceQuestion).OptionList)
                                             {
                                                 var row = new QuestionChoices();
@@ -245,7 +245,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                                 currentSamplePoint++;
                                 progress.Report(new CommunicationProgress(ProgressStates.Transferring, currentStage, totalStageCount, currentSamplePoint, totalSamplePoints));
 
-                                var samplePointRow = new SamplePoints();
+                                var samplePointRow = new Instruments.Melletor.Models.SamplePoints();
                                 samplePointRow.SamplePointId = samplePoint.Id;
                                 // Both parent ids come from the enclosing loops, so each sample
                                 // point is tied to exactly one group pair.
@@ -356,7 +356,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                                                         questionRow.Max = (double)numericQuestion.Max;
                                                     }
                                                     break;
-                                                case ChoiceQuestion _ when question.QuestionType == QuestionTypes.MultipleChoice || question.QuestionType == QuestionTypes.SingleChoice:
+                                                case ChoiceQuestion _ when question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.MultipleChoice || question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.SingleChoice:
                                                     var choiceQuestion = question as OBLAVIK.Melletor.GasAnalyserManager.Data.ChoiceQuestion;
                                                     if (choiceQuestion.OptionList != null)
                                                     {
@@ -428,10 +428,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                                 // would store a usage row with an unset Id.
                                 context.SaveChanges();
 
-                                // The usage row starts as unmeasured with no status events.
+                                // The usage row starts as unmeasured.
                                 context.SamplePointsUsage.Add(new SamplePointsUsage
                                 {
-                                    SpStatusEvents = null,
                                     Id = samplePointRow.Id,
                                     IsMeasured = 0,
                                 });

@@ -118,7 +118,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
     public enum MelletorSetTimeDate : byte
     {
         SetDate     = 0x01,
-        SetTime     = 0x01,
+        SetTime     = 0x02,
         SetTimeAndDate = 0x03,
         /// <summary>
         /// SetTimeZone, SetDST, SetDateFormat, SetTimeFormat and SetFromGNSS are single bits that
