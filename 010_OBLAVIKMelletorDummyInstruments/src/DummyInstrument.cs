@@ -8,6 +8,7 @@ using System.Data;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Channel = OBLAVIK.Instruments.Communications.Channel;
 
 namespace OBLAVIK.Melletor.DummyInstruments
 {
@@ -41,7 +42,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
             // by device id in this set.
             uoms = CreateUOM();
             ChannelValues = new Dictionary<int, double>();
-            supportedTypes = new ChannelReadingTypes[] { ChannelReadingTypes.Current, ChannelReadingTypes.Integer10thPercision, ChannelReadingTypes.Integer100thPercision };
+            supportedTypes = new ChannelReadingTypes[] { ChannelReadingTypes.Filtered, ChannelReadingTypes.Integer10thPercision, ChannelReadingTypes.Integer100thPercision };
             rand = new Random();
             Channels = new List<Channel>();
             // Ref uses the "N/A" unit (device id 0). The gas channels use "%" (device id 1).
@@ -112,7 +113,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
                             // value to the channel's Minimum or Maximum, so repeated reads can
                             // leave that range, including going below zero.
                             var number = ChannelValues[channel] + rand.Next(-2, 2);
-                            reading.Values[requestedType] = new ChannelValue() { Number = number, Status = ReadingStatus.Ok };
+                            reading.Values[requestedType] = new ChannelValue() { Number = number, Status = ReadingStatus.Good };
                             // The drifted number is written back so the next read starts from it.
                             // This makes the readings a random walk instead of fresh noise around
                             // a fixed value.
@@ -247,8 +248,8 @@ namespace OBLAVIK.Melletor.DummyInstruments
             // A new configuration is built on each call, so a caller changing it has no effect on
             // later calls.
             configuration[ConfigurationId.MeasurementInterval] = new ConfigurationSetting() { Value = 500, IsReadOnly = true };
-            // The value is a combination of the reading-type flags rather than a channel id.
-            configuration[ConfigurationId.FirstChanelToBeDisplayed] = new ConfigurationSetting() { Value = ChannelReadingTypes.Integer10thPercision | ChannelReadingTypes.Current | ChannelReadingTypes.Integer100thPercision };
+            // The value is a combination of the reading-type flags.
+            configuration[ConfigurationId.SupportedReadingTypes] = new ConfigurationSetting() { Value = ChannelReadingTypes.Integer10thPercision | ChannelReadingTypes.Filtered | ChannelReadingTypes.Integer100thPercision };
             configuration[ConfigurationId.AveragingTime] = new ConfigurationSetting() { Value = 5, IsReadOnly = true };
             // The explicit int cast fixes the boxed type of this value as int.
             configuration[ConfigurationId.ExpectedRefPresent] = new ConfigurationSetting() { Value = (int)-155, IsReadOnly = true };

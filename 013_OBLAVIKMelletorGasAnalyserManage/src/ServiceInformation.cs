@@ -46,7 +46,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         Raw = 8,
         Filtered = 16,
         PeakMin = 32,
-        PeakMax = 64
+        PeakMax = 64,
+        Integer10thPercision = 128,
+        Integer100thPercision = 256
     }
 
     /// <summary>

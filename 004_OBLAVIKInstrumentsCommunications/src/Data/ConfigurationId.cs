@@ -186,5 +186,21 @@ namespace OBLAVIK.Instruments.Communications.Data
         /// offset of the instrument clock from UTC.
         /// </summary>
         TimeZoneOffset,
+        /// <summary>
+        /// milliseconds between live readings.
+        /// </summary>
+        MeasurementInterval,
+        /// <summary>
+        /// seconds over which readings are averaged.
+        /// </summary>
+        AveragingTime,
+        /// <summary>
+        /// the reference channel value expected when no gas is present.
+        /// </summary>
+        ExpectedRefPresent,
+        /// <summary>
+        /// is barometric pressure measured.
+        /// </summary>
+        BarometricPressureEnabled,
     }
 }
