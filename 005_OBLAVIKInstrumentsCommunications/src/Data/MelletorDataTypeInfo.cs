@@ -33,6 +33,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
             { MelletorDataTypes.DateTime, 7 },
             { MelletorDataTypes.NullTerminatedWideString, -1 },
             { MelletorDataTypes.Array, -1 },
+            { MelletorDataTypes.Record, -1 },
+            { MelletorDataTypes.RecordData, -1 },
             { ( MelletorDataTypes.Array | MelletorDataTypes.S8 ), -1 },
             { ( MelletorDataTypes.Nullable | MelletorDataTypes.U8 ), 2 },
             { ( MelletorDataTypes.Nullable | MelletorDataTypes.S8 ), 2 },
