@@ -137,6 +137,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         {
             blocksize = 900;//1024 is max for bluetooth
             this.loggerFactory = loggerFactory;
+            instrumentLogger = loggerFactory.CreateLogger<MelletorProtocolInstrument>();
             this.tcpConnection = tcpConnection;
             IsConnected = true;
 
