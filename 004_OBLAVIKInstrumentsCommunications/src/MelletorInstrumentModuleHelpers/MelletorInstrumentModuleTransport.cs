@@ -133,7 +133,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorInstrumentModuleHelpers
 
                     if (lastReply == null)
                     {
-                        throw new ModuleCommunicationsException(lastCommandCode);
+                        throw new ModuleCommunicationsException(lastCommandCode, "No reply", 0, PacketStatuses.ReceiveTimeout);
                     }
                     return new ModuleReply()
                     {
