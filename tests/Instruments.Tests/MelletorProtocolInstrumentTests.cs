@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -38,6 +39,65 @@ namespace Instruments.Tests
 
             peer.Reply(command.Id, MelletorReplyStatues.COMMAND_OK);
             Assert.True(await set);
+        }
+
+        [Fact]
+        public async Task GetInformation_reads_the_base_configuration_and_the_brand()
+        {
+            using var peer = await MelletorPeer.StartAsync();
+            var instrument = new MelletorProtocolInstrument(peer.Client, NullLoggerFactory.Instance);
+
+            var information = instrument.GetInformationAsync(CancellationToken.None);
+            var command = await peer.ReadCommandAsync();
+            Assert.Equal(MelletorCommandIds.GET_BASE_CONFIGURATION, command.Id);
+            peer.Reply(command.Id, 0,
+                V(MelletorDataTypes.U16, (ushort)IQModel.GEMPRO), V(MelletorDataTypes.LengthPrefixedString, "GEM Pro"),
+                V(MelletorDataTypes.U16, (ushort)1), V(MelletorDataTypes.U16, (ushort)2), V(MelletorDataTypes.U16, (ushort)3),
+                V(MelletorDataTypes.LengthPrefixedString, "GP01234"), V(MelletorDataTypes.U8, (byte)1), V(MelletorDataTypes.Boolean, true));
+            command = await peer.ReadCommandAsync();
+            Assert.Equal(new object[] { (byte)ConfigurationTypes.TYPE_CFG_IDENTITY, (byte)IdentitySettings.IDENTITY_BRANDINGNAME, (byte)0 }, command.Properties.Select(p => p.Value));
+            peer.Reply(command.Id, 0, V(MelletorDataTypes.LengthPrefixedString, "Melletor"));
+
+            var result = await information;
+            Assert.Equal("GP01234", result.SerialNumber);
+            Assert.Equal("1.2.3", result.FirmwareVersion);
+            Assert.Equal(IQModel.GEMPRO, result.Model);
+            Assert.True(result.IsPro);
+            Assert.Equal("Melletor", result.Brand);
+        }
+
+        [Fact]
+        public async Task GetChannelReadings_gives_each_asked_reading_type_of_a_channel_with_its_status()
+        {
+            using var peer = await MelletorPeer.StartAsync();
+            var instrument = new MelletorProtocolInstrument(peer.Client, NullLoggerFactory.Instance);
+
+            var readings = instrument.GetChannelReadingsAsync(new List<int> { 1 }, ChannelReadingTypes.Filtered | ChannelReadingTypes.Raw, CancellationToken.None);
+            var command = await peer.ReadCommandAsync();
+            Assert.Equal(MelletorCommandIds.GET_LIVE_READINGS, command.Id);
+            Assert.Equal((byte)24, command.Properties[0].Value);
+            Assert.Equal(new ushort[] { 1 }, command.Properties[1].Value);
+            peer.Reply(command.Id, 0, Rows(new[] { V(MelletorDataTypes.U16, (ushort)1), V(MelletorDataTypes.U8, (byte)0x06), V(MelletorDataTypes.U8, (byte)0),
+                V(MelletorDataTypes.U8, (byte)0), V(MelletorDataTypes.Single, 812f), V(MelletorDataTypes.Single, 42.5f) }));
+
+            // The channel list: an input channel (direction 0), code 1 (CH4), in % (unit 3).
+            command = await peer.ReadCommandAsync();
+            Assert.Equal(MelletorCommandIds.GET_CHANNELS, command.Id);
+            peer.Reply(command.Id, 0, Rows(new[] { V(MelletorDataTypes.U8, (byte)0), V(MelletorDataTypes.U16, (ushort)ChannelTypes.CH4),
+                V(MelletorDataTypes.U8, (byte)0), V(MelletorDataTypes.U8, (byte)1), V(MelletorDataTypes.U8, (byte)0), V(MelletorDataTypes.U8, (byte)3),
+                V(MelletorDataTypes.U8, (byte)3), V(MelletorDataTypes.U8, (byte)1), V(MelletorDataTypes.U8, (byte)0),
+                V(MelletorDataTypes.Single, -1f), V(MelletorDataTypes.Single, 0f), V(MelletorDataTypes.Single, 100f), V(MelletorDataTypes.Single, 101f) }));
+
+            var reading = Assert.Single(await readings);
+            Assert.Equal(1, reading.Id);
+            Assert.Equal(42.5, reading.Values[ChannelReadingTypes.Filtered].Number);
+            Assert.Equal(812, reading.Values[ChannelReadingTypes.Raw].Number);
+            Assert.Equal(ReadingStatus.OverRange, reading.Values[ChannelReadingTypes.Filtered].Status);
+        }
+
+        private static MelletorMultiplePropertyArray Rows(params MelletorPropertyValue[][] rows)
+        {
+            return new MelletorMultiplePropertyArray { Rows = rows.Select(r => r.ToList()).ToList() };
         }
 
         [Fact]

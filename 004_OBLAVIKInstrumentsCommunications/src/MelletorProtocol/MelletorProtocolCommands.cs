@@ -117,7 +117,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 Value(MelletorDataTypes.U8, firstIndex), Value(MelletorDataTypes.U8, count), Value(MelletorDataTypes.Boolean, detailed)
             });
             var result = new List<MelletorChannel>();
-            foreach (var property in reply.Properties.OfType<MelletorMultiplePropertyArray>())
+            foreach (var property in reply.Properties.Select(p => p.Value).OfType<MelletorMultiplePropertyArray>())
             {
                 foreach (var row in property.Rows)
                 {
@@ -144,7 +144,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 Value(MelletorDataTypes.U8, (byte)readingTypes), Value(MelletorDataTypes.U16 | MelletorDataTypes.Array, channels)
             });
             var result = new List<MelletorReading>();
-            foreach (var property in reply.Properties.OfType<MelletorMultiplePropertyArray>())
+            foreach (var property in reply.Properties.Select(p => p.Value).OfType<MelletorMultiplePropertyArray>())
             {
                 foreach (var row in property.Rows)
                     result.Add(new MelletorReading((ushort)row[0].Value, (MelletorReadingTypes)(int)readingTypes, row.Skip(1).ToList()));
@@ -166,7 +166,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         {
             var reply = await ExchangeAsync(MelletorCommandIds.READ_CURRENT_MODULES);
             var result = new List<MelletorModule>();
-            foreach (var property in reply.Properties.OfType<MelletorMultiplePropertyArray>())
+            foreach (var property in reply.Properties.Select(p => p.Value).OfType<MelletorMultiplePropertyArray>())
             {
                 foreach (var row in property.Rows)
                     result.Add(new MelletorModule(row));

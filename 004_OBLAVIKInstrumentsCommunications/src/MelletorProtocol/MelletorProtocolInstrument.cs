@@ -424,8 +424,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                     ConvertedValue = melletorChannelReading.DoubleValue,
                     ConvertedValueUOM_TYPE = UomTypesMap.Translate(Convert.ToInt32(defaultTypedUnit.UomType)),
 
-                    ConvertedValueUOMId = Convert.ToInt32(uom.Symbol),
+                    ConvertedValueUOMId = uom.Id,
                     ChannelId = melletorChannelReading.ChannelId,
+                    Values = melletorChannelReading.Values,
                     SignedBits = melletorChannelReading.SignedBits, //simple int32 copy (presup. different Rep)
                     DoubleValue = melletorChannelReading.DoubleValue,//simple double copy
                     SingleValue = melletorChannelReading.SingleValue,//simple float copy
