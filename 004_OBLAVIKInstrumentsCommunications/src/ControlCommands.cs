@@ -50,5 +50,10 @@ namespace OBLAVIK.Instruments.Communications
         /// Unlock User interface:  F1H
         /// </summary>
         UnlockUI = 0xF1,
+
+        /// <summary>
+        /// Reboot to the boot loader (the G2000 sends it as power off); not a Melletor code
+        /// </summary>
+        RebootToBootLoader = 0xF2,
     };
 }

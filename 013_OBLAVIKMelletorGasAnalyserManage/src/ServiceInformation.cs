@@ -48,7 +48,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         PeakMin = 32,
         PeakMax = 64,
         Integer10thPercision = 128,
-        Integer100thPercision = 256
+        Integer100thPercision = 256,
+        Logarithmic = 512
     }
 
     /// <summary>

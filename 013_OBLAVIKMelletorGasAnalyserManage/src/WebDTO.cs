@@ -53,5 +53,5 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
     /// Serialised by name rather than number, so renaming a member changes the JSON.
     /// </summary>
     [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
-    public enum QuestionTypes { None=0, Alphanumeric, Numeric, MultipleChoice, SingleChoice }
+    public enum QuestionTypes { None=0, Alphanumeric, Numeric, MultipleChoice, SingleChoice, Number }
 }

@@ -19,16 +19,16 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 switch (question.QuestionType)
                 {
-                    case OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Text:
+                    case OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Alphanumeric:
                         questionType = 0x00;
                         break;
                     case OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Number:
                         questionType = 0x01;
                         break;
-                    case OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.NumericSelect:
+                    case OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Numeric:
                         questionType = 0x02;
                         break;
-                    case OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.TextSelect:
+                    case OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.SingleChoice:
                         questionType = 0x03;
                         break;
                     case OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.MultipleChoice:
@@ -40,7 +40,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 // Text questions carry no prompt: the type byte and a zero terminator make up the
                 // whole two-byte record.
-                if (question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Text)
+                if (question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Alphanumeric)
                 {
                     writer.Write((byte)0);
                     return ms.ToArray();
@@ -49,7 +49,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                 var prompt = new StringBuilder();
 
                 if (question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Number ||
-                    question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.NumericSelect)
+                    question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Numeric)
                 {
                     prompt.Append(question.Prompt);
 
@@ -59,7 +59,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                         prompt.Append('?');
                     }
 
-                    if (question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.NumericSelect)
+                    if (question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Numeric)
                     {
                         var numeric = question as OBLAVIK.Melletor.GasAnalyserManager.Data.NumericQuestion;
                         // Example: format "0.0" and unit "ppm" on "Level" give "Level?(0.0){ppm}".
@@ -68,7 +68,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                 }               
 
                 if (question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.MultipleChoice ||
-                    question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.TextSelect)
+                    question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.SingleChoice)
                 {
                     var options = question as OBLAVIK.Melletor.GasAnalyserManager.Data.ChoiceQuestion;
                     foreach (var answer in options.OptionList)

@@ -10,7 +10,6 @@ using System.Data.Common;
 
 using OBLAVIK.Instruments.Communications.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
-using OBLAVIK.Melletor.GasAnalyserManager.Data.Linq;
 
 namespace OBLAVIK.Instruments.Communications.G2000Protocol
 {
@@ -65,6 +64,8 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         protected const byte GetReadingsForMode = (byte)'5';
         protected const byte GetReadingDownloadFormatForCurrentMode = (byte)'u';
         protected const byte GetReadingDownloadFormatForMode = (byte)'4';
+
+        protected const byte ReplyHeaderSuccess = ReplyStart;
 
         protected const byte ReadTechniciansCommand = (byte)'I';
         protected const byte WriteTechniciansCommand = (byte)'i';
@@ -459,7 +460,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         /// </summary>
         public async Task<bool> ControlOutputAsync(DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)
         {
-            if (output != DigitalOutputs.Output0)
+            if (output != DigitalOutputs.Pump)
             {
                 //Only the pump may be controlled via the output controls
                 return await Task.FromResult<bool>(false);
@@ -471,7 +472,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                 return await Task.FromResult<bool>(false);
             }
 
-            if (output == DigitalOutputs.Output0)
+            if (output == DigitalOutputs.Pump)
             {
                 DataPacket dataPacket = new DataPacket();
                 dataPacket.Add((byte)(newState == DigitalStates.On ? 1 : 0));
@@ -580,7 +581,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 // Rebooting to the boot loader sends the same power-off command.
                 case ControlCommands.RebootToBootLoader:
-                case ControlCommands.PowerOff:
+                case ControlCommands.PowerOffWithoutPurge:
                     {
                         operation.Wait();
 
@@ -607,7 +608,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     continue;
                 }
 
-                ChannelReadingTypes[] ReadingTypes = { ChannelReadingTypes.Target, ChannelReadingTypes.Ambient, ChannelReadingTypes.Raw };
+                ChannelReadingTypes[] ReadingTypes = { ChannelReadingTypes.Filtered, ChannelReadingTypes.UserLinear, ChannelReadingTypes.Raw };
                 ChannelReading reading = new ChannelReading() { Id = channelId };
 
                 channelData.Add(reading);
@@ -639,7 +640,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                         float value = new BinaryReader(new MemoryStream(rxBuffer)).ReadSingleBE();
 
-                        reading.Values[mode] = new ChannelValue() { Number = value, Status = ReadingStatus.OK };
+                        reading.Values[mode] = new ChannelValue() { Number = value, Status = ReadingStatus.Good };
                     }
                 }
             }
@@ -648,7 +649,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         }
 
         /// <summary>
-        /// Maps a reading type to the instrument's mode byte: Target 0, Ambient 1, Raw 2.
+        /// Maps a reading type to the instrument's mode byte: Filtered 0, UserLinear 1, Raw 2.
         /// </summary>
         private byte Get2000ReadingType(ChannelReadingTypes mode)
         {
@@ -657,7 +658,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                 case ChannelReadingTypes.Raw:
                     return 2;
 
-                case ChannelReadingTypes.Ambient:
+                case ChannelReadingTypes.UserLinear:
                     return 1;
             }
 
@@ -791,7 +792,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 // The field count is sent as up to three ASCII digits ended by 'P', and ':' must
                 // come after it.
-                int count = int.Parse(ReadBytesAsStringTo(3, 'P', ref chksum).ToString());
+                int count = int.Parse(ReadBytesAsStringTo(3, (byte)'P', ref chksum).ToString());
 
                 transport.ReadBytes(fieldCount, 0, 1);
                 chksum += fieldCount[0];
@@ -811,7 +812,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     for (int i = 0; i < count; i++)
                     {
                         //Read the line
-                        String line = ReadBytesAsStringTo(0x014, ':', ref chksum);
+                        String line = ReadBytesAsStringTo(0x014, (byte)':', ref chksum);
                         int indexOfOpenBracket = line.IndexOf('(');
                         int indexOfCloseBracket = line.IndexOf(')');
                         String name = line.Substring(0, indexOfOpenBracket);
@@ -914,7 +915,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 operation.Wait();
 
-                foreach (var point in samplePoints.Root.Children)
+                foreach (SamplePoints.SamplePoint point in samplePoints.Root.Children)
                 {
                     MemoryStream dataStream = new MemoryStream();
                     BinaryWriter bw = new BinaryWriter(dataStream);
@@ -949,7 +950,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                         transport.WriteBytes(bytes1, 0, bytes1.Length);
                         blockAcknowledgement = WaitForBlockAcknowledgement();
 
-                        if (token.IsCancellationRequested || blockAcknowledgement == BlockAcknowledgements.Success)
+                        if (token.IsCancellationRequested || blockAcknowledgement == BlockAcknowledgements.Good)
                         {
                             break;
                         }
@@ -1137,7 +1138,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
             byte chksum = 0x3E;
             byte[] fieldCount = new byte[1];
 
-            int count = int.Parse(ReadBytesAsStringTo(3, 'P', ref chksum).ToString());
+            int count = int.Parse(ReadBytesAsStringTo(3, (byte)'P', ref chksum).ToString());
 
             transport.ReadBytes(fieldCount, 0, 1);
 
@@ -1147,7 +1148,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
             {
                 for (int P = 0; P < count; P++)
                 {
-                    String line = ReadBytesAsStringTo(0x01E, ':', ref chksum);
+                    String line = ReadBytesAsStringTo(0x01E, (byte)':', ref chksum);
                     int indexOfOpenBracket = line.IndexOf('(');
                     int indexOfCloseBracket = line.IndexOf(')');
                     String name = line.Substring(0, indexOfOpenBracket);
@@ -1301,7 +1302,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     {
                         readingPropertyList.Add(new ReadingProperty()
                         {
-                            PropertyType = ReadingPropertyTypes.StringList,
+                            PropertyType = ReadingPropertyTypes.AnswerText,
                             Name = item.Name
                         });
                     }
@@ -1309,7 +1310,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     {
                         readingPropertyList.Add(new ReadingProperty()
                         {
-                            PropertyType = ReadingPropertyTypes.StringList,
+                            PropertyType = ReadingPropertyTypes.AnswerText,
                             Name = item.Name
                         });
                     }
@@ -1321,7 +1322,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                             readingPropertyList.Add(
                                 new ReadingProperty()
                                 {
-                                    PropertyType = ReadingPropertyTypes.IntegerList,
+                                    PropertyType = ReadingPropertyTypes.MultiChoice,
                                     Name = item.Name
                                 }); ;
                     }
@@ -1331,7 +1332,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                             readingPropertyList.Add(
                                 new ReadingProperty()
                                 {
-                                    PropertyType = ReadingPropertyTypes.IntegerList,
+                                    PropertyType = ReadingPropertyTypes.MultiChoice,
                                     Name = item.Name
                                 }); ;
                     }
@@ -1343,7 +1344,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                             readingPropertyList.Add(
                                 new ReadingProperty()
                                 {
-                                    PropertyType = ReadingPropertyTypes.String,
+                                    PropertyType = ReadingPropertyTypes.Text,
                                     Name = item.Name
                                 });;
 
@@ -1563,11 +1564,11 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
             {
                 case CommunicationDataTypes.FixedLengthAnsiString:
                     {
-                        s = ReadBytesAsStringTo(commsDataItem.NativeLength, '\0', ref chksum);
+                        s = ReadBytesAsStringTo(commsDataItem.NativeLength, (byte)'\0', ref chksum);
 
                         if (!string.IsNullOrWhiteSpace(s))
                         {
-                            if (rp.PropertyType == ReadingPropertyTypes.String)
+                            if (rp.PropertyType == ReadingPropertyTypes.Text)
                             {
                                 readingValue.Value = s;
                             }
@@ -1594,7 +1595,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                 case CommunicationDataTypes.Byte:
                     {
                         cr.Number = ReadByte(ref chksum);
-                        cr.Status = ReadingStatus.OK;
+                        cr.Status = ReadingStatus.Good;
                         readingValue.Value = cr;
                         return readingValue;
                     }
@@ -1622,7 +1623,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                                 }
                             case NoDataShort:
                                 {
-                                    cr.Status = ReadingStatus.NoReading;
+                                    cr.Status = ReadingStatus.NoData;
                                     break;
                                 }
                             default:
@@ -1630,7 +1631,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                                     // The value is scaled by ten to the power of the divisor; for
                                     // example 1234 with a divisor of 2 becomes 12.34.
                                     cr.Number = commsDataItem.Divisor == 0 ? value : (Double)value / (Math.Pow(10, commsDataItem.Divisor));
-                                    cr.Status = ReadingStatus.OK;
+                                    cr.Status = ReadingStatus.Good;
                                     break;
                                 }
                         }
@@ -1661,13 +1662,13 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                                 }
                             case NoDataUShort:
                                 {
-                                    cr.Status = ReadingStatus.NoReading;
+                                    cr.Status = ReadingStatus.NoData;
                                     break;
                                 }
                             default:
                                 {
                                     cr.Number = (commsDataItem.Divisor == 0) ? value : (Double)value / (Math.Pow(10, commsDataItem.Divisor));
-                                    cr.Status = ReadingStatus.OK;
+                                    cr.Status = ReadingStatus.Good;
                                     break;
                                 }
                         }
@@ -1698,13 +1699,13 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                                 }
                             case NoDataInt32:
                                 {
-                                    cr.Status = ReadingStatus.NoReading;
+                                    cr.Status = ReadingStatus.NoData;
                                     break;
                                 }
                             default:
                                 {
                                     cr.Number = commsDataItem.Divisor == 0 ? value : (Double)value / (Math.Pow(10, commsDataItem.Divisor));
-                                    cr.Status = ReadingStatus.OK;
+                                    cr.Status = ReadingStatus.Good;
                                     break;
                                 }
                         }

@@ -13,12 +13,11 @@ using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
-using OBLAVIK.Instruments.Communications.BaseTypes;
 using OBLAVIK.Instruments.Communications.UPnP;
 using OBLAVIK.Instruments.Communications.Data;
 using OBLAVIK.Instruments.Communications.SamplePoints;
 using System.Diagnostics.CodeAnalysis;
-using OBLAVIK.Instruments.Communications.Exceptions;
+using Module = OBLAVIK.Instruments.Communications.Data.Module;
 
 namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
 {
@@ -28,7 +27,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
     /// </summary>
     [ExcludeFromCodeCoverage]
 
-    public class G5000ProtocolInstrument : IInstrument
+    public partial class G5000ProtocolInstrument : IInstrument
     {
         private string presentationURL;
         private EventLogDecoder g5000EventLogDecoder;
@@ -39,7 +38,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
         private HttpClient client;
         private ILogger<G5000ProtocolInstrument> logger;
         private ILoggerFactory loggerFactory;
-        private List<Channel> channelCache;
+        private List<OBLAVIK.Instruments.Communications.Channel> channelCache;
 
         /// <summary>
         /// This is the HttpClient itself, so it is null until ConnectAsync has run.
@@ -382,7 +381,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
             foreach (int id in ids)
             {
                 var channelValues = new Dictionary<ChannelReadingTypes, ChannelValue>();
-                ReadingStatus status = ReadingStatus.NoValidValue;
+                ReadingStatus status = ReadingStatus.NoData;
 
                 // Every requested id must appear in the logchans response. An absent id leaves
                 // channelResult null, and the status switch then throws.
@@ -393,40 +392,40 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                 switch (channelResult.Status)
                 {
                     case 3:
-                        status = ReadingStatus.NoValidValue;
+                        status = ReadingStatus.NoData;
                         break;
                     case 4:
-                        status = ReadingStatus.BadSampleImprecision;
+                        status = ReadingStatus.Error;
                         break;
                     case 1:
-                        status = ReadingStatus.IgnoredAsBackground;
+                        status = ReadingStatus.Bottomed;
                         break;
                     case 2:
-                        status = ReadingStatus.Saturated;
+                        status = ReadingStatus.Topped;
                         break;
                     case 0:
-                        status = ReadingStatus.AllOk;
+                        status = ReadingStatus.Good;
                         break;
                     default:
-                        status = ReadingStatus.NoValidValue;
+                        status = ReadingStatus.NoData;
                         break;
                 }
 
                 // Reading types are flags. Only the requested ones get a dictionary entry, and all
                 // of them share the same status. Linear100 takes the filtered value, Linear the
                 // linear one, and Logarithmic the LinZ field.
-                if ((readingTypes & ChannelReadingTypes.Linear100) == ChannelReadingTypes.Linear100)
+                if ((readingTypes & ChannelReadingTypes.Filtered) == ChannelReadingTypes.Filtered)
                 {
-                    channelValues[ChannelReadingTypes.Linear100] = new ChannelValue()
+                    channelValues[ChannelReadingTypes.Filtered] = new ChannelValue()
                     {
                         Number = channelResult.Filtered,
                         Status = status
                     };
                 }
 
-                if ((readingTypes & ChannelReadingTypes.Linear) == ChannelReadingTypes.Linear)
+                if ((readingTypes & ChannelReadingTypes.UserLinear) == ChannelReadingTypes.UserLinear)
                 {
-                    channelValues[ChannelReadingTypes.Linear] = new ChannelValue()
+                    channelValues[ChannelReadingTypes.UserLinear] = new ChannelValue()
                     {
                         Number = channelResult.Lin,
                         Status = status
@@ -785,8 +784,8 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                 [ConfigurationId.GNSSEnabled] = new ConfigurationSetting(false, false),
                 [ConfigurationId.CanDisableGNSS] = new ConfigurationSetting(false, false),
                 [ConfigurationId.NavigationEnabled] = null,
-                [ConfigurationId.SupportedReadingTypes] = new ConfigurationSetting(ChannelReadingTypes.Logarithmic | ChannelReadingTypes.Linear |
-                                        ChannelReadingTypes.Linear100, true),
+                [ConfigurationId.SupportedReadingTypes] = new ConfigurationSetting(ChannelReadingTypes.Logarithmic | ChannelReadingTypes.UserLinear |
+                                        ChannelReadingTypes.Filtered, true),
                 [ConfigurationId.AutoPowerOffDelaysSeconds] = new ConfigurationSetting(30, true),
                 [ConfigurationId.MaximumIDQuestionCount] = new ConfigurationSetting(3, true),
                 [ConfigurationId.MaximumSiteQuestionCount] = new ConfigurationSetting(5, true),
@@ -807,12 +806,12 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
             String commandName;
             switch (output)
             {
-                case ControlCommands.Reset:
+                case ControlCommands.ControlledReset:
                 case ControlCommands.HardReset:
                     commandName = "reset";
                     break;
-                case ControlCommands.Off:
-                case ControlCommands.LowPowerOff:
+                case ControlCommands.PowerOffWithoutPurge:
+                case ControlCommands.PowerOffWithPurge:
                     commandName = "off";
                     break;
                 default:

@@ -36,9 +36,9 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
 
             this.Values = new Dictionary<ChannelReadingTypes, ChannelValue>();
             // The peak-hold value is not scaled.
-            this.Values[ChannelReadingTypes.PeakHoldValue] = DecodeUInt16Reading(instantValue, null);
-            this.Values[ChannelReadingTypes.Smoothed_Value] = DecodeUInt16Reading(smoothedValue, channel.ScaleFactor);
-            this.Values[ChannelReadingTypes.Instant_Delayed] = DecodeUInt16Reading(instantDelayed, channel.ScaleFactor);
+            this.Values[ChannelReadingTypes.PeakMax] = DecodeUInt16Reading(instantValue, null);
+            this.Values[ChannelReadingTypes.Filtered] = DecodeUInt16Reading(smoothedValue, channel.ScaleFactor);
+            this.Values[ChannelReadingTypes.UserLinear] = DecodeUInt16Reading(instantDelayed, channel.ScaleFactor);
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
             }
             else
             {
-                value.Status = ReadingStatus.Ok;
+                value.Status = ReadingStatus.Good;
             }
 
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading;
-using OBLAVIK.Instruments.Communications.IncaProtocol.Commands;
 
 namespace OBLAVIK.Instruments.Communications.IncaProtocol
 {

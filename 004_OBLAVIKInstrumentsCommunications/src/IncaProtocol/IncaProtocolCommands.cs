@@ -1,4 +1,3 @@
-using OBLAVIK.Instruments.Communications.IncaProtocol.Commands;
 
 namespace OBLAVIK.Instruments.Communications.IncaProtocol
 {

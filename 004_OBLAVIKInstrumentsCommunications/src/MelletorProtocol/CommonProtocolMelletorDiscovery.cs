@@ -145,7 +145,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                                 {
                                     Information = new InstrumentInformation
                                     {
-                                        Platform = HardwarePlatform.EthernetDevice,
+                                        Platform = HardwarePlatform.Melletor,
                                         Port = servicekvp.Value.Port.ToString(),
                                         ModelName = productname,
                                         SerialNumber = sn

@@ -1,5 +1,4 @@
-using OBLAVIK.Melletor.Modules.Communications.Adaptors;
-using OBLAVIK.Melletor.Modules.Communications.DeviceDiscovery;
+using OBLAVIK.Melletor.Modules.Communications;
 using Microsoft.Extensions.Logging;
 using OBLAVIK.Instruments.Communications;
 using OBLAVIK.Instruments.Communications.MelletorProtocol;

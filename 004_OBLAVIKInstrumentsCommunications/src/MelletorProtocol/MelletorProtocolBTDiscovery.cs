@@ -67,7 +67,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                     {
                         Information = new InstrumentInformation()
                         {
-                            Platform = OBLAVIK.Melletor.GasAnalyserManager.Data.HardwarePlatform.Bluetooth,
+                            Platform = OBLAVIK.Melletor.GasAnalyserManager.Data.HardwarePlatform.Melletor,
                             Port = d.DeviceAddress.ToString(),
                             ModelCode = 90,
                             ModelName = "Melletor Instrument",
