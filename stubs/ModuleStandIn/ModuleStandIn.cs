@@ -100,7 +100,11 @@ namespace ModuleStandIn
             return new[] { (byte)code };
         }
 
-        private byte[] Answer(CommandCode code, byte[] data)
+        /// <summary>
+        /// The reply payload to one request; also usable without a port (e.g. behind an
+        /// instrument's module pass-through).
+        /// </summary>
+        public byte[] Answer(CommandCode code, byte[] data)
         {
             switch (code)
             {
