@@ -44,12 +44,18 @@ namespace Modules.Tests
 
         public void Dispose()
         {
-            this.module?.Close();
-            this.stop.Cancel();
-            this.standIn?.Wait(5000);
-            this.socat.Kill();
-            this.socat.WaitForExit();
-            Directory.Delete(this.folder, true);
+            try
+            {
+                this.module?.Close();
+                this.stop.Cancel();
+                this.standIn?.Wait(5000);
+            }
+            finally
+            {
+                this.socat.Kill();
+                this.socat.WaitForExit();
+                Directory.Delete(this.folder, true);
+            }
         }
     }
 }
