@@ -45,7 +45,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorInstrumentModuleHelpers
             var foundModules = new List<ModuleCommands>();
             foreach(var instrument in instrumentList)
             {
-                InstrumentInformation info = null;
+                InstrumentInformation info = instrument.Information;
                 // Instruments that are already connected and have information loaded are not
                 // reconnected.
                 if (!instrument.IsConnected || instrument.Information == null)
