@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using Microsoft.Extensions.Logging.Abstractions;
+using OBLAVIK.Instruments.Communications;
+using OBLAVIK.Instruments.Communications.Data;
+using OBLAVIK.Instruments.Communications.G2000Protocol;
+using OBLAVIK.Instruments.Communications.G5000RNDISProtocol;
+using OBLAVIK.Instruments.Communications.G5000RNDISProtocol.Data;
+using OBLAVIK.Instruments.Communications.IncaProtocol;
+using Xunit;
+
+namespace Instruments.Tests
+{
+    /// <summary>
+    /// One job of each of the other instrument families: the G2000 on a serial port and the INCA on
+    /// a HID device (each a pty pair), the G5000 over HTTP (a loopback listener).
+    /// </summary>
+    public class FamilyTests
+    {
+        [Fact]
+        public async Task G2000_GetCurrentTime_sends_the_t_command_and_reads_the_time_reply()
+        {
+            using var pty = new PtyPair();
+            var transport = new SerialTransport(pty.Host);
+            transport.Open();
+            var instrument = new G2000ProtocolInstrument(transport, NullLoggerFactory.Instance);
+
+            var time = instrument.GetCurrentTimeAsync(CancellationToken.None);
+            Assert.Equal(new byte[] { (byte)'<', (byte)'t', (byte)('<' + 't') }, pty.Read(3));
+            // Hour, minute, second, day, month, year after 2000; the time reply's checksum leaves
+            // out the start byte.
+            var data = new byte[] { 7, 8, 9, 6, 5, 24 };
+            pty.Write(new[] { (byte)'>' }.Concat(data).Append((byte)data.Sum(b => b)).ToArray());
+
+            Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), await time);
+            transport.Close();
+        }
+
+        [Theory]
+        [InlineData(new byte[] { (byte)'%', (byte)'%' }, G2000SerialProtocol.ExceptionCommandNotSupported)]
+        [InlineData(new byte[] { (byte)'>', 0x55 }, G2000SerialProtocol.ExceptionChecksumError)]
+        [InlineData(new byte[] { (byte)'?', 0 }, G2000SerialProtocol.ExceptionExpectedReplyStart)]
+        public async Task G2000_a_bad_reply_throws_with_its_error_code(byte[] reply, int errorCode)
+        {
+            using var pty = new PtyPair();
+            var transport = new SerialTransport(pty.Host);
+            transport.Open();
+            var instrument = new G2000ProtocolInstrument(transport, NullLoggerFactory.Instance);
+
+            var set = instrument.SetCurrentTimeAsync(new DateTime(2024, 5, 6, 7, 8, 0), CancellationToken.None);
+            // '<' 'T', hour, minute, day, month, year after 2000, checksum.
+            Assert.Equal(new byte[] { 0x3C, 0x54, 7, 8, 6, 5, 24, (byte)(0x3C + 0x54 + 7 + 8 + 6 + 5 + 24) }, pty.Read(8));
+            pty.Write(reply);
+
+            var error = await Assert.ThrowsAsync<InstrumentCommunicationsException>(() => set);
+            Assert.Equal(errorCode, error.ErrorCode);
+            transport.Close();
+        }
+
+        private static byte[] Report(CommandCode code, byte[] payload = null, Packet.PacketMarker end = Packet.PacketMarker.EOT)
+        {
+            var packet = new Packet { CommandCode = code, EOPMarker = end };
+            if (payload != null)
+                packet.Payload = payload;
+            var report = new byte[HIDTransport.ReportLength];
+            packet.ToArray().CopyTo(report, 0);
+            return report;
+        }
+
+        [Fact]
+        public async Task Inca_GetCurrentTime_sends_one_report_and_acknowledges_the_time_reply()
+        {
+            using var pty = new PtyPair();
+            var transport = new HIDTransport(pty.Host);
+            transport.Open();
+            var instrument = new IncaProtocolInstrument(transport);
+
+            var time = instrument.GetCurrentTimeAsync(CancellationToken.None);
+            Assert.Equal(Report(CommandCode.GetCurrentTimeDate), pty.Read(HIDTransport.ReportLength));
+            pty.Write(Report(CommandCode.CurrentTimeDate, new IncaDateTime(new DateTime(2024, 5, 6, 7, 8, 9)).ToArray()));
+            Assert.Equal(Report(CommandCode.ACK, end: Packet.PacketMarker.ETX), pty.Read(HIDTransport.ReportLength));
+            pty.Write(Report(CommandCode.ACK));
+
+            Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), await time);
+            transport.Close();
+        }
+
+        [Fact]
+        public async Task Inca_a_reply_with_a_bad_checksum_throws()
+        {
+            using var pty = new PtyPair();
+            var transport = new HIDTransport(pty.Host);
+            transport.Open();
+            var instrument = new IncaProtocolInstrument(transport);
+
+            var time = instrument.GetCurrentTimeAsync(CancellationToken.None);
+            pty.Read(HIDTransport.ReportLength);
+            var reply = Report(CommandCode.CurrentTimeDate, new byte[] { 7, 8, 9, 6, 5, 24 });
+            reply[3 + 6]++;
+            pty.Write(reply);
+
+            var error = await Assert.ThrowsAsync<IncaCommunicationsException>(() => time);
+            Assert.Equal("Checksum error", error.Message);
+            transport.Close();
+        }
+
+        [Fact]
+        public async Task G5000_connects_over_http_and_switches_the_pump()
+        {
+            var listenerPort = new TcpListener(IPAddress.Loopback, 0);
+            listenerPort.Start();
+            var port = ((IPEndPoint)listenerPort.LocalEndpoint).Port;
+            listenerPort.Stop();
+            using var http = new HttpListener();
+            http.Prefixes.Add($"http://127.0.0.1:{port}/ga5k/");
+            http.Start();
+            var requests = new List<string>();
+            var serving = Task.Run(async () =>
+            {
+                while (http.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await http.GetContextAsync(); } catch (Exception) { return; }
+                    var path = context.Request.Url.PathAndQuery;
+                    lock (requests) requests.Add(context.Request.HttpMethod + " " + path);
+                    if (path == "/ga5k/sys/status")
+                        new XmlSerializer(typeof(Status)).Serialize(context.Response.OutputStream,
+                            new Status { SerialNumber = "G500123", ModelCode = "65", ModelName = "GA5000", Version = "2.1.0" });
+                    else if (path == "/ga5k/config/System/Branding?detail=1")
+                        new XmlSerializer(typeof(DeviceSettings)).Serialize(context.Response.OutputStream,
+                            new DeviceSettings { new DeviceSetting { Category = "System", Name = "Branding", StringValue = "Melletor" } });
+                    else if (context.Request.HttpMethod != "POST")
+                        context.Response.StatusCode = 404;
+                    context.Response.Close();
+                }
+            });
+            var instrument = new G5000ProtocolInstrument($"http://127.0.0.1:{port}/ga5k/", NullLoggerFactory.Instance);
+
+            Assert.True(await instrument.ConnectAsync());
+            Assert.Equal("G500123", instrument.Information.SerialNumber);
+            Assert.Equal("Melletor", instrument.Information.Brand);
+            Assert.True(await instrument.TurnOnOffPump(DigitalOutputs.Pump, DigitalStates.On, CancellationToken.None));
+
+            http.Stop();
+            Assert.Equal("POST /ga5k/hw/pump/1", requests.Last());
+        }
+    }
+}
