@@ -28,11 +28,11 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
         public Task<bool> TurnOnOffSolenoid(DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)
             => ControlOutputAsync(output, newState, cancellationToken);
 
-        /// <summary>Each installed application with its file version.</summary>
+        /// <summary>Each installed application whose file version can be read, with that version.</summary>
         public async Task<List<ComponentVersion>> GetComponentVersionsAsync()
         {
             var apps = await GetSoftwareComponentsAsync(CancellationToken.None);
-            return apps.Select(a => new ComponentVersion(a.Filename,
+            return apps.Where(a => a.FileVersion != null).Select(a => new ComponentVersion(a.Filename,
                 new SemVersion(a.FileVersion.Major, Math.Max(a.FileVersion.Minor, 0), Math.Max(a.FileVersion.Build, 0)))).ToList();
         }
 
