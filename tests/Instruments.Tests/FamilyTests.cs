@@ -64,6 +64,72 @@ namespace Instruments.Tests
             transport.Close();
         }
 
+        /// <summary>
+        /// A G2000's side of the EEPROM read ('R') and write ('E') commands and the supported
+        /// features (15), until the port closes.
+        /// </summary>
+        private static void G2000Eeprom(PtyPair pty, byte[] eeprom, byte[] features)
+        {
+            static byte[] Reply(params byte[] data) => new[] { (byte)'>' }.Concat(data).Append((byte)(data.Sum(b => b) + '>')).ToArray();
+            try
+            {
+                while (true)
+                {
+                    var command = pty.Read(2)[1];
+                    if (command == (byte)'R')
+                    {
+                        var args = pty.Read(5);
+                        int address = args[0] << 8 | args[1], length = args[2] << 8 | args[3];
+                        pty.Write(Reply(eeprom.Skip(address).Take(length).ToArray()));
+                    }
+                    else if (command == (byte)'E')
+                    {
+                        var args = pty.Read(4);
+                        int address = args[0] << 8 | args[1], count = args[2] << 8 | args[3];
+                        pty.Read(count + 1).Take(count).ToArray().CopyTo(eeprom, address);
+                        pty.Write(Reply());
+                    }
+                    else if (command == 15)
+                    {
+                        pty.Read(1);
+                        pty.Write(Reply(new[] { (byte)features.Length, (byte)0 }.Concat(features).ToArray()));
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        [Fact]
+        public async Task G2000_configuration_comes_from_the_EEPROM_and_a_changed_flow_fail_point_is_written_back()
+        {
+            using var pty = new PtyPair();
+            var eeprom = new byte[256];
+            eeprom[16] = 40;   // flow fail point (big-endian at 15)
+            eeprom[142] = 1;   // technician login installed
+            // Flags, then capacities: 2000 readings, 500 sample points.
+            var features = new byte[] { 0x01, 0, 0, 0, 0x07, 0xD0, 0x01, 0xF4, 0, 16, 0, 3, 0, 0, 0, 0, 0, 0, 0, 0 };
+            var peer = Task.Run(() => G2000Eeprom(pty, eeprom, features));
+            var transport = new SerialTransport(pty.Host);
+            transport.Open();
+            var instrument = new G2000ProtocolInstrument(transport, NullLoggerFactory.Instance);
+
+            var configuration = await instrument.GetConfigurationAsync(CancellationToken.None);
+            Assert.Equal((short)40, configuration[ConfigurationId.FlowFailPoint].Value);
+            Assert.Equal(true, configuration[ConfigurationId.TechnicianLoginInstalled].Value);
+            Assert.Equal(false, configuration[ConfigurationId.TechnicianLoginEnabled].Value);
+            Assert.Equal(2000, configuration[ConfigurationId.MaximumReadingCount].Value);
+            Assert.Equal(500, configuration[ConfigurationId.MaximumSamplePointCount].Value);
+
+            configuration[ConfigurationId.FlowFailPoint].UpdateValue((short)300);
+            configuration[ConfigurationId.TechnicianLoginInstalled].UpdateValue(false);
+            Assert.Equal(1, await instrument.SetConfigurationAsync(configuration, CancellationToken.None));
+            Assert.Equal(new byte[] { 0x01, 0x2C }, eeprom.Skip(15).Take(2));
+            Assert.Equal(1, eeprom[142]);
+            transport.Close();
+        }
+
         private static byte[] Report(CommandCode code, byte[] payload = null, Packet.PacketMarker end = Packet.PacketMarker.EOT)
         {
             var packet = new Packet { CommandCode = code, EOPMarker = end };

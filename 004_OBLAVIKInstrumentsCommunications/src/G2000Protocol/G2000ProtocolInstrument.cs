@@ -164,6 +164,64 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         public async Task<int> WriteTechniciansAsync(List<Technician> list, IProgress<CommunicationProgress> progress, CancellationToken cancellationToken)
             => await WriteTechniciansAsync(list, cancellationToken);
 
+        /// <summary>
+        /// The settings kept in the instrument's EEPROM (the flow fail point and technician login
+        /// can be written back), its capacities from the supported features, and what this
+        /// protocol can control: the pump only, and the filtered, user linear and raw readings.
+        /// </summary>
+        public Task<InstrumentConfiguration> GetConfigurationAsync(CancellationToken cancellationToken)
+        {
+            return Task.Run(() =>
+            {
+                bool Flag(ushort address) => ReadEEPROMBytes(address, 1)[0] != 0;
+                var configuration = new InstrumentConfiguration
+                {
+                    [ConfigurationId.FlowFailPoint] = new ConfigurationSetting(ReadEEPROMInt16(EEPROMAddresses.FlowFailPoint), false,
+                        value => WriteEEPROMAsync(EEPROMAddresses.FlowFailPoint, Convert.ToInt16(value)).Wait()),
+                    [ConfigurationId.TechnicianLoginInstalled] = new ConfigurationSetting(Flag(EEPROMAddresses.TechnicianLoginInstalled), true),
+                    [ConfigurationId.TechnicianLoginEnabled] = new ConfigurationSetting(Flag(EEPROMAddresses.TechnicianLoginEnabled), false,
+                        value => WriteEEPROMAsync(EEPROMAddresses.TechnicianLoginEnabled, (byte)(Convert.ToBoolean(value) ? 1 : 0)).Wait()),
+                    [ConfigurationId.IsMCertsCertified] = new ConfigurationSetting(Flag(EEPROMAddresses.IsMCertsCertified), true),
+                    [ConfigurationId.InternalFlowInstalled] = new ConfigurationSetting(Flag(EEPROMAddresses.InternalFlowInstalled), true),
+                    [ConfigurationId.GNSSInstalled] = new ConfigurationSetting(Flag(EEPROMAddresses.GPSFItted), true),
+                    [ConfigurationId.CanControlPump] = new ConfigurationSetting(true, true),
+                    [ConfigurationId.CanControlSolenoid] = new ConfigurationSetting(false, true),
+                    [ConfigurationId.SupportedReadingTypes] = new ConfigurationSetting(ChannelReadingTypes.Filtered | ChannelReadingTypes.UserLinear | ChannelReadingTypes.Raw, true)
+                };
+                var features = GetSupportedFeatures(cancellationToken);
+                if (features != null)
+                {
+                    configuration[ConfigurationId.MaximumReadingCount] = new ConfigurationSetting((int)features.ReadingCapacity, true);
+                    configuration[ConfigurationId.MaximumSamplePointCount] = new ConfigurationSetting((int)features.IDCapacity, true);
+                    configuration[ConfigurationId.MaximumIDQuestionCount] = new ConfigurationSetting((int)features.IDQuestionCount, true);
+                    configuration[ConfigurationId.IDLabelLength] = new ConfigurationSetting((int)features.MaxIDLength, true);
+                }
+                return configuration;
+            }, cancellationToken);
+        }
+
+        /// <summary>
+        /// Writes the changed, writable settings; returns how many were written.
+        /// </summary>
+        public Task<int> SetConfigurationAsync(InstrumentConfiguration configuration, CancellationToken cancellationToken)
+        {
+            return Task.Run(() =>
+            {
+                int written = 0;
+                foreach (var setting in configuration.Values)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    if (setting != null && setting.IsDirty && !setting.IsReadOnly && setting.Writer != null)
+                    {
+                        setting.Write();
+                        setting.IsDirty = false;
+                        written++;
+                    }
+                }
+                return written;
+            }, cancellationToken);
+        }
+
         private static NotSupportedException NotSupported(string job) => new NotSupportedException(job + " is not offered by the G2000 protocol");
 
         public Task<IFirmwareUpdate> PrepareForFirmwareUpdateAsync(FirmwareUpdateConfiguration configuration, CancellationToken token) => throw NotSupported("Firmware update");
@@ -174,8 +232,6 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         public Task<int> DeleteFileAsync(string remoteFilename) => throw NotSupported("Deleting a file");
         public Task<LocationInformation> GetLocationAsync() => throw NotSupported("The location");
         public Task<bool> GetGpsConfigurationAsync(CancellationToken cancellationToken) => throw NotSupported("The GPS configuration");
-        public Task<InstrumentConfiguration> GetConfigurationAsync(CancellationToken cancellationToken) => throw NotSupported("Reading the configuration");
-        public Task<int> SetConfigurationAsync(InstrumentConfiguration configuration, CancellationToken cancellationToken) => throw NotSupported("Writing the configuration");
         public Task<Dictionary<byte, Dictionary<byte, object>>> GetConfigValuesAsync(string file, CancellationToken Token) => throw NotSupported("Reading a configuration map");
         public Task<byte[]> ModulePassThroughAsync(byte moduleAddress, byte[] rawPacket) => throw NotSupported("Module pass-through");
         public Task<byte[]> ModulePassThroughAsync(byte moduleAddress, byte commandId, byte[] commandData) => throw NotSupported("Module pass-through");
