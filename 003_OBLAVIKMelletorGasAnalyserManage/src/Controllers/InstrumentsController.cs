@@ -149,6 +149,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 //Only allow a subset to be updated
                 existingInstrument.ModelCode = instrument.ModelCode;
                 existingInstrument.ModelName = instrument.ModelName;
+                existingInstrument.FirmwareVersion = instrument.FirmwareVersion;
                 existingInstrument.NextServiceDueDate = instrument.NextServiceDueDate;
                 existingInstrument.TimeMostRecentConnection = instrument.TimeMostRecentConnection;
 

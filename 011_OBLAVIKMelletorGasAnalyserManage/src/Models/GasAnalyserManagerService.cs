@@ -505,7 +505,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                             // Need to transfer values from seperate collection
                             r.Values = this.OfflineStore.ReadingValues[r.Id];
 
-                            this.CreateReadingAsync(r.DownloadSession.Id, r);
+                            await this.CreateReadingAsync(r.DownloadSession.Id, r).ConfigureAwait(true);
                         }
 
                         if (this.OfflineStore.TagActivities != null)
@@ -516,7 +516,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                                 // group is posted, so repeated Ids are sent once.
                                 foreach (var ta in this.OfflineStore.TagActivities.Values.GroupBy(t => t.Id).Select(g => g.First()).ToList())
                                 {
-                                    this.CreateTagActivityAsync(ta);
+                                    await this.CreateTagActivityAsync(ta).ConfigureAwait(true);
                                 }
                             }
                         }
