@@ -58,7 +58,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     {
                         User = change.UserId,
                         ActivityTipe = (DataActivityType)(change.ActivityCode.Value),
-                        TargetId = (int)change.IntObjectId.Value,
+                        TargetId = (int)change.IntObjectId.GetValueOrDefault(),
                         TargetType = (ObjectType)(change.ObjectTypeId.Value),
                         Timestamp = change.TimeStamp,
                         TargetItem = change.ChangeData

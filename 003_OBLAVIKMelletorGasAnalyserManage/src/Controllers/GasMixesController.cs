@@ -54,7 +54,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                     if (onlyppm)
                     {
-                        NewCon = comp.UoM == 3 ? (float)comp.Concentration : (float)comp.Concentration * 10000;
+                        NewCon = comp.UoM == 3 ? (float)comp.Concentration * 10000 : (float)comp.Concentration;
                     }
 
                     mix.Components
@@ -63,7 +63,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                             MixId = comp.GasMixId,
                             Concentration = NewCon,
                             Gas = Gases.GetGasComponent(comp.GasId),
-                            UoM = comp.UoM
+                            UoM = onlyppm && comp.UoM == 3 ? 4 : comp.UoM
                         });
                 }
                 Mixes.Add(mix);
@@ -172,7 +172,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 {
                     db.GasMixesComponents.Add(new GasMixesComponents
                     {
-                        GasMixId = comp.MixId,
+                        GasMixId = gasMix.Id,
                         GasId = comp.Gas.Id,
                         Concentration = comp.Concentration,
                         UoM = comp.UoM

@@ -230,9 +230,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers {
 					slg = tlg.Groups.FirstOrDefault(g => g.Id == route.SecondLevelGroupId);
 					if (slg == null) {
 						var dbG = db.SecondLevelGroups.Find(route.SecondLevelGroupId);
-						// ParentId is not set on this path, so the later call using slg.ParentId
-						// passes its default value.
 						slg = new SecondLevelGroup {
+							ParentId = tlg.Id,
 							Id = dbG.Id, 
 							Name = dbG.Name
 						};
