@@ -951,5 +951,83 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
             return list;
         }
+
+        /// <summary>
+        /// The stored readings that match the query, with their channel values and strings (answers among them)
+        /// </summary>
+        [HttpPost("Query")]
+        public async Task<ActionResult<ReadingSet>> GetReadingsAsync([FromBody] ReadingsQuery query)
+        {
+            var spIds = query.SPIdFilters ?? new List<int>();
+            var channelIds = query.ChannelFilters ?? new List<int>();
+            var properties = (await GetAllReadingPropertiesAsync()).Value;
+            var rms = await db.ReadingMaster
+                .Include(r => r.SamplePoint).Include(r => r.Site).Include(r => r.ReadingValues)
+                .Include(r => r.ReadingStrings)
+                .Include(r => r.DownloadSession).ThenInclude(d => d.Instrument)
+                .Include(r => r.DownloadSession).ThenInclude(d => d.User)
+                .Where(r => (!query.Downloadid.HasValue || r.DownloadSessionId == query.Downloadid)
+                    && (!query.User.HasValue || r.DownloadSession.UserId == query.User)
+                    && (!query.FromTime.HasValue || r.TimeStamp >= query.FromTime)
+                    && (!query.ToTime.HasValue || r.TimeStamp < query.ToTime)
+                    && (!query.instrument.HasValue || r.DownloadSession.InstrumentId == query.instrument)
+                    && (spIds.Count == 0 || spIds.Contains(r.SamplePointId)))
+                .OrderBy(r => r.TimeStamp).AsSplitQuery().ToListAsync();
+
+            var set = new ReadingSet { Readings = new List<Reading>() };
+            foreach (var rm in rms)
+            {
+                var session = rm.DownloadSession;
+                var reading = new Reading
+                {
+                    Id = rm.Id,
+                    TimeStamp = rm.TimeStamp,
+                    SamplePointId = rm.SamplePointId,
+                    SamplePointLabel = rm.SamplePoint?.Label,
+                    ParentSLGId = rm.SamplePoint?.ParentSecondLevelGroupId ?? 0,
+                    SiteId = rm.SiteId ?? 0,
+                    SiteLabel = rm.Site?.Name,
+                    DownloadSession = session == null ? null : new Data.ReadingDownloadActivity
+                    {
+                        Id = session.Id,
+                        TimeDownloadedUTC = session.TimeDownloaded ?? default,
+                        ComputerName = session.ComputerName,
+                        UserId = session.UserId ?? Guid.Empty,
+                        UserName = session.User?.LoginName,
+                        InstrumentId = session.InstrumentId ?? 0,
+                        InstrumentSerialNumber = session.Instrument?.SerialNumber
+                    },
+                    Values = new List<ReadingValue>(),
+                    Answers = new List<Answer>()
+                };
+                foreach (var rv in rm.ReadingValues.Where(v => channelIds.Count == 0 || channelIds.Contains(v.ChannelId ?? 0)))
+                {
+                    reading.Values.Add(new ReadingValue
+                    {
+                        Id = rv.Id,
+                        ReadingId = rm.Id,
+                        ChannelId = rv.ChannelId,
+                        DeviceChannelId = rv.DeviceChannelId,
+                        ValueType = (ChannelReadingTypes)(rv.ValueType ?? 0),
+                        Value = new ChannelValue { Number = rv.Value ?? 0, Status = (ReadingStatus)(rv.ValueStatus ?? 0) },
+                        Property = properties.FirstOrDefault(p => p.ChannelId.HasValue && p.ChannelId == rv.ChannelId)
+                    });
+                }
+                foreach (var rs in rm.ReadingStrings)
+                {
+                    reading.Values.Add(new ReadingValue
+                    {
+                        Id = rs.StringId,
+                        ReadingId = rm.Id,
+                        Value = rs.Text,
+                        Property = properties.FirstOrDefault(p => !p.ChannelId.HasValue && p.Id == rs.ReadingValueTypeId)
+                    });
+                }
+                set.Readings.Add(reading);
+            }
+            set.PropertyList = set.Readings.SelectMany(r => r.Values).Select(v => v.Property).Where(p => p != null).Distinct().ToList();
+
+            return set;
+        }
     }
 }
