@@ -61,7 +61,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service
       services.AddDataProtection();
       SaveableConfiguration cfg = new SaveableConfiguration();
       X509Certificate2 cert;
-      using (var store = new X509Store("GAMSoft", StoreLocation.LocalMachine))
+      using (var store = new X509Store("GAMSoft", OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser))
       {
         store.Open(OpenFlags.ReadOnly);
         System.Security.Cryptography.X509Certificates.X509Certificate2Collection result = store.Certificates.Find(X509FindType.FindBySubjectName, cfg.Settings["ServiceDomain"], false);
