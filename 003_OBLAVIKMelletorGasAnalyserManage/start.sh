@@ -46,7 +46,7 @@ if [ ! -f "$db" ]; then
 INSERT INTO Identification (Id, CreatedByUserId, TimeCreated, ServiceId, OrganisationName, Address1, Address2, Address3,
   CountryISOCode, PostalCode, SupportPhone, SupportEmail, SupportName, IsRegistered)
 VALUES (@database, @user, strftime('%Y-%m-%d %H:%M:%f', 'now'), @service, @organisation, '(not provided)', '(not provided)',
-  '(not provided)', 'GB', '(not provided)', '(not provided)', 'support@example.com', 'Support', 0);
+  '(not provided)', 826, '(not provided)', '(not provided)', 'support@example.com', 'Support', 0);
 INSERT INTO Clients (InstallationId, ApplicationId, InstallTimeUtc, LastAccessedUtc, Os, DeviceName, ClientVersion, Status)
 VALUES (@service, 'GAM2_SERVICE', strftime('%Y-%m-%d %H:%M:%f', 'now'), strftime('%Y-%m-%d %H:%M:%f', 'now'),
   @os, @device, '1.0.0', 0);

@@ -17,11 +17,11 @@ namespace Service.Tests
         public ServerTests(ServiceFixture service) => this.service = service;
 
         [Fact]
-        public async Task Status_is_ServerReady_with_the_installation_and_its_identification()
+        public async Task Status_is_ready_with_the_installation_and_its_identification()
         {
             var info = await ServiceFixture.ReadAsync<ServiceInformation>(await service.Client().GetAsync("api/Server/Status"));
 
-            Assert.Equal(ServerStatus.ServerReady, info.Status);
+            Assert.Equal(ServerStatus.DatabaseInitialisedAndConfigured, info.Status);
             Assert.Equal(service.ServiceRegistration.InstallationId, info.ServiceInstallationId);
             Assert.Equal(1, info.DatabaseVersion);
             Assert.Equal("Example Gas Monitoring", info.OrganisationName);

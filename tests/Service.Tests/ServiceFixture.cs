@@ -99,7 +99,7 @@ namespace Service.Tests
                 OrganisationName = "Example Gas Monitoring",
                 Address1 = "(not provided)",
                 Address2 = "(not provided)",
-                CountryIsocode = "GB",
+                CountryIsocode = 826,
                 SupportName = "Support",
                 SupportEmail = "support@example.com",
                 SupportPhone = "(not provided)"
