@@ -184,10 +184,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             {
                 TopLevelGroupCollectionName = query
                     .FirstOrDefault(x => x.Name == "TopLevelGroupCollectionName")?.StringValue,
-                TopLevelGroupName = query.FirstOrDefault(x => x.Name == "TopLevelGroupname")?.StringValue,
+                TopLevelGroupName = query.FirstOrDefault(x => x.Name == "TopLevelGroupName")?.StringValue,
                 SecondLevelGroupCollectionName = query
                     .FirstOrDefault(x => x.Name == "SecondLevelGroupCollectionName")?.StringValue,
-                SecondLevelGroupName = query.FirstOrDefault(x => x.Name == "SecondLevelGroupname")?.StringValue,
+                SecondLevelGroupName = query.FirstOrDefault(x => x.Name == "SecondLevelGroupName")?.StringValue,
                 MaxQtySiteQuestions =
                     (int) query.FirstOrDefault(x => x.Name == "MaxSiteQuestionCount")?.NumberValue,
                 MaxQtyIdQuestions = (int) query.FirstOrDefault(x => x.Name == "MaxIdQuestionCount")?.NumberValue,
