@@ -375,17 +375,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                                 {
                                     case 1:
                                         {
-                                            calculations.CH4 = (float)cv.Number;
+                                            calculations.CH4 = mlaValue.Value;
                                             break;
                                         }
                                     case 2:
                                         {
-                                            calculations.CO2 = (float)cv.Number;
+                                            calculations.CO2 = mlaValue.Value;
                                             break;
                                         }
                                     case 3:
                                         {
-                                            calculations.O2 = (float)cv.Number;
+                                            calculations.O2 = mlaValue.Value;
                                             break;
                                         }
                                 }
