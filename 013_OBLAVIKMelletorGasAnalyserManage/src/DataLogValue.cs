@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.Data
@@ -8,6 +9,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         public int? ChannelId { get; set; }
         public int? DeviceChannelId { get; set; }
         public ChannelReadingTypes ValueType { get; set; }
+        [JsonProperty(TypeNameHandling = TypeNameHandling.All)]
         public object Value { get; set; }
         public ReadingProperty Property { get; set; }
         public int Instrumentid { get; set; }
