@@ -3,8 +3,16 @@ namespace ServiceClient.Tests
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
+    using System.IO;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
+    using System.Threading;
     using System.Threading.Tasks;
+    using FubarDev.FtpServer;
+    using FubarDev.FtpServer.FileSystem.DotNet;
+    using Microsoft.Extensions.DependencyInjection;
     using OBLAVIK.Melletor.GasAnalyserManager.Data;
     using OBLAVIK.Melletor.GasAnalyserManager.DataExport;
     using Service.Tests;
@@ -228,6 +236,38 @@ namespace ServiceClient.Tests
         }
 
         [Fact]
+        public async Task FilesAreUploadedToTheFtpServerOfTheStoredCredentials()
+        {
+            var client = this.NewClient();
+            var root = Path.Combine(this.service.RunFolder, "ftp");
+            Directory.CreateDirectory(root);
+            var port = FreePort();
+            var services = new ServiceCollection();
+            services.Configure<DotNetFileSystemOptions>(o => o.RootPath = root);
+            services.Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = port; });
+            services.AddFtpServer(b => b.UseDotNetFileSystem().EnableAnonymousAuthentication());
+            using var provider = services.BuildServiceProvider();
+            var ftp = provider.GetRequiredService<IFtpServerHost>();
+            await ftp.StartAsync(CancellationToken.None);
+            try
+            {
+                var credentials = new UploadCredentials { Host = $"ftp://127.0.0.1:{port}", Type = UploadServerType.FTP, UserId = "anonymous", Password = "test@example.com" };
+                Assert.True((await client.SetCredentialsAsync(credentials)).Value >= 0);
+                var stored = await client.GetCredentialsAsync();
+                Assert.Equal(credentials.Host, stored.Host);
+                Assert.Equal(credentials.Password, stored.Password);
+
+                var uploaded = await client.UploadFileAsync(new UploadFileData { FileFolder = "exports", FileName = "r.csv", FileContent = "a,b" });
+                Assert.True(uploaded.Value > 0, uploaded.Message);
+                Assert.Equal("a,b", Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(root, "exports", "r.csv"))));
+            }
+            finally
+            {
+                await ftp.StopAsync(CancellationToken.None);
+            }
+        }
+
+        [Fact]
         public async Task UserSettingsAndEmailAreSavedAndRead()
         {
             var (client, _) = await this.SignedInClientAsync();
@@ -296,6 +336,15 @@ namespace ServiceClient.Tests
             var signedIn = await client.GetTokenAsync(login, Password);
             Assert.True(signedIn.Value > 0, signedIn.Message);
             return (client, login);
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private async Task<(int, int)> CreateSiteAndGroupAsync(Client client)
