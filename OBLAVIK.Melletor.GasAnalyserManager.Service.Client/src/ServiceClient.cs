@@ -247,7 +247,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
 
         /// <summary>Gets the changes made since a time, leaving out the user given, of one object type.</summary>
         public Task<List<DataActivity>> GetDataActivityAsync(DateTime from, Guid? user, ObjectType type)
-            => this.GetAsync<List<DataActivity>>($"api/DataActivity?from={Uri.EscapeDataString(from.ToString("o"))}&user={user}&type={(int)type}");
+            => this.GetAsync<List<DataActivity>>($"api/DataActivity?from={Uri.EscapeDataString(from.ToString("o"))}&type={(int)type}" + (user.HasValue ? $"&user={user}" : string.Empty));
 
         public Task<ChannelCollection> GetChannelsAsync() => this.GetAsync<ChannelCollection>("api/Channels");
 
