@@ -956,3 +956,5 @@ INSERT INTO SecondLevelGroups (Id, TopLevelGroupId, Name, MaximumSamplePointIdLe
 INSERT INTO SamplePoints (Id, "Order", ParentTopLevelGroupId, ParentSecondLevelGroupId, Label, CreationMethod, TimeCreatedUTC)
   VALUES (1, 0, 1, 1, '********', 0, '2024-01-01 00:00:00');
 INSERT INTO TagDataTypes (Id, Description, IsGeneric) VALUES (0, 'Int', 1), (1, 'Float', 1), (2, 'Text', 1), (3, 'Option', 1);
+INSERT INTO TagTypes (Id, DataType, Name, Prompt, IsRequired, UoMId, Data) VALUES (1, 2, 'Comment', 'Comment', 0, 0, NULL),
+  (2, 3, 'Weather', 'Weather', 0, 0, '[{"Id":1,"Value":"Dry"},{"Id":2,"Value":"Wet"}]'), (3, 1, 'Barometric', 'Barometric pressure', 0, 16, NULL);
