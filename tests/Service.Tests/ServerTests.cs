@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
+using OBLAVIK.Software.Management.Client;
 using OBLAVIK.Software.Management.Data;
 using Xunit;
 
@@ -22,7 +23,7 @@ namespace Service.Tests
             var info = await ServiceFixture.ReadAsync<ServiceInformation>(await service.Client().GetAsync("api/Server/Status"));
 
             Assert.Equal(ServerStatus.DatabaseInitialisedAndConfigured, info.Status);
-            Assert.Equal(service.ServiceRegistration.InstallationId, info.ServiceInstallationId);
+            Assert.Equal((await new LocalRegistration("GAM2_SERVICE").ReadAsync()).InstallationId, info.ServiceInstallationId);
             Assert.Equal(1, info.DatabaseVersion);
             Assert.Equal("Example Gas Monitoring", info.OrganisationName);
             Assert.Equal("support@example.com", info.SupportEmail);
