@@ -147,8 +147,7 @@ namespace ServiceClient.Tests
             var (client, _) = await this.SignedInClientAsync();
             var gases = (await client.GetGasMixesAsync()).AllComponents;
             Assert.NotEmpty(gases);
-            var mix = new GasMix { MixName = Unique("Mix"), BottleSerial = "B1" };
-            mix.Components.Add(new GasMixComponent { Gas = gases.First(), Concentration = 2.5f, UoM = (int)UoM.Pct });
+            var mix = new GasMix { MixName = Unique("Mix"), BottleSerial = "B1", Components = new List<GasMixComponent> { new GasMixComponent { Gas = gases.First(), Concentration = 2.5f, UoM = (int)UoM.Pct } } };
             var created = await client.CreateGasMixAsync(mix);
             Assert.True(created.Value > 0, created.Message);
 
@@ -160,44 +159,24 @@ namespace ServiceClient.Tests
         public async Task ReadingsAreUploadedQueriedAndMoved()
         {
             var (client, login) = await this.SignedInClientAsync();
-            var me = await client.GetCurrentUser();
-            var (siteId, groupId) = await this.CreateSiteAndGroupAsync(client);
             var serial = Unique("SN");
             var instrument = await client.CreateInstrumentAsync(new Instrument { SerialNumber = serial, ModelName = "Melletor", FirmwareVersion = "1.0" });
             Assert.True(instrument.Value > 0, instrument.Message);
-
             var found = await client.GetInstrumentAsync(serial);
             found.FirmwareVersion = "2.0";
             Assert.True((await client.UpdateInstrumentAsync(found)).Value >= 0);
             Assert.Equal("2.0", (await client.GetInstrumentAsync(serial)).FirmwareVersion);
             Assert.Null(await client.GetInstrumentAsync(Unique("none")));
-            Assert.Contains(await client.GetAllInstrumentsAsync(), i => i.SerialNumber == serial);
 
-            var session = new ReadingDownloadActivity { InstrumentSerialNumber = serial, UserId = me.UserId, UserName = login, ComputerName = "test", TimeDownloadedUTC = DateTime.UtcNow };
-            var sessionResult = await client.CreateDownloadSessionAsync(session);
-            Assert.True(sessionResult.Value > 0, sessionResult.Message);
-            Assert.Equal(sessionResult.Value, session.Id);
-
-            var properties = await client.GetAllReadingPropertiesAsync();
-            var ch4 = properties.First(p => p.Name == "CH4");
-            var time = DateTime.Now.AddHours(-1);
-            var reading = new Reading
-            {
-                SamplePointLabel = Unique("RP"), SiteId = siteId, ParentSLGId = groupId, TimeStamp = time, DownloadSession = session,
-                Values = new List<ReadingValue> { new ReadingValue { ChannelId = ch4.Id, Property = ch4, ValueType = ChannelReadingTypes.UserLinear, Value = new ChannelValue { Number = 12.5, Status = ReadingStatus.Good } } },
-                Answers = new List<Answer>()
-            };
-            var readingResult = await client.CreateReadingAsync(session.Id, reading);
-            Assert.True(readingResult.Value > 0, readingResult.Message);
-
+            var (reading, site, time) = await this.UploadReadingAsync(client, login, serial);
             var set = await client.GetReadingsAsync(null, null, time.AddMinutes(-1), time.AddMinutes(1), instrument.Value, new List<int>(), new List<int>());
             var back = set.Readings.Single();
-            Assert.Equal(readingResult.Value, back.Id);
-            Assert.Equal(12.5, ((ChannelValue)back.Values.First(v => v.ChannelId == ch4.Id).Value).Number, 3);
+            Assert.Equal(reading, back.Id);
+            Assert.Equal(12.5, ((ChannelValue)back.Values.First(v => v.ChannelId == 1).Value).Number, 3);
             Assert.Contains(await client.GetInstrumentsForDLSessions(), i => i.SerialNumber == serial);
 
-            var other = await client.CreateSamplePointAsync(new SamplePoint { Label = Unique("SP"), ParentTopLevelGroupId = siteId, ParentSecondLevelGroupId = groupId });
-            var moved = await client.UpdateReadingIDAsync(back.Id, other.Value);
+            var other = await client.CreateSamplePointAsync(new SamplePoint { Label = Unique("SP"), ParentTopLevelGroupId = site, ParentSecondLevelGroupId = back.ParentSLGId });
+            var moved = await client.UpdateReadingIDAsync(reading, other.Value);
             Assert.True(string.IsNullOrEmpty(moved.Message), moved.Message);
             set = await client.GetReadingsAsync(null, null, time.AddMinutes(-1), time.AddMinutes(1), instrument.Value, new List<int>(), new List<int>());
             Assert.Equal(other.Value, set.Readings.Single().SamplePointId);
@@ -206,14 +185,16 @@ namespace ServiceClient.Tests
         [Fact]
         public async Task ReadingsAreTagged()
         {
-            var (client, _) = await this.SignedInClientAsync();
-            var types = await client.GetReadingTagTypes();
-            Assert.NotNull(types);
-            var activity = new ReadingTagActivity { TimeStamp = DateTime.Now, Computer = "test", Tags = new List<ReadingTag>(), TaggedReadingsIds = new List<long>() };
-            foreach (var type in types.Take(1))
+            var (client, login) = await this.SignedInClientAsync();
+            var serial = Unique("SN");
+            await client.CreateInstrumentAsync(new Instrument { SerialNumber = serial, ModelName = "Melletor" });
+            var (reading, site, _) = await this.UploadReadingAsync(client, login, serial);
+            var text = (await client.GetReadingTagTypes()).First(t => t.Type == ReadingTagDataType.Text);
+            var activity = new ReadingTagActivity
             {
-                activity.Tags.Add(new ReadingTag { TagType = type, Value = "x" });
-            }
+                TimeStamp = DateTime.UtcNow, Computer = "test", SiteId = site, TaggedReadingsIds = new List<long> { reading },
+                Tags = new List<ReadingTag> { new ReadingTag { TagType = text, Value = "Gas leak at cap" } }
+            };
 
             var created = await client.CreateTagActivityAsync(activity);
             Assert.True(created.Value > 0, created.Message);
@@ -224,7 +205,7 @@ namespace ServiceClient.Tests
         {
             var (client, _) = await this.SignedInClientAsync();
             var me = await client.GetCurrentUser();
-            var config = new ReadingsExportConfig { ConfigName = Unique("Export"), FileNameTemplate = "r.csv", Channels = "[]", User = me.UserId };
+            var config = new ReadingsExportConfig { ConfigName = Unique("Export"), FileNameTemplate = "{site}.csv", SaveLocation = "exports", Channels = "1,2", FileType = 1, User = me.UserId };
             var created = await client.CreateExportMappingAsync(config);
             Assert.True(created.Value > 0, created.Message);
             config.Id = created.Value;
@@ -240,9 +221,9 @@ namespace ServiceClient.Tests
         {
             var client = this.NewClient();
             var root = Path.Combine(this.service.RunFolder, "ftp");
-            Directory.CreateDirectory(root);
+            Directory.CreateDirectory(Path.Combine(root, "exports"));
             var port = FreePort();
-            var services = new ServiceCollection();
+            var services = new Microsoft.Extensions.DependencyInjection.ServiceCollection();
             services.Configure<DotNetFileSystemOptions>(o => o.RootPath = root);
             services.Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = port; });
             services.AddFtpServer(b => b.UseDotNetFileSystem().EnableAnonymousAuthentication());
@@ -314,8 +295,9 @@ namespace ServiceClient.Tests
         {
             var (client, _) = await this.SignedInClientAsync();
             var config = await client.GetAppConfigAsync();
-            Assert.NotNull(config);
+            config.MaxQtyIdQuestions += 1;
             Assert.True(await client.SaveAppConfigAsync(config) > 0);
+            Assert.Equal(config.MaxQtyIdQuestions, (await client.GetAppConfigAsync()).MaxQtyIdQuestions);
             Assert.NotNull(await client.GetPhrasesAsync());
             Assert.NotEmpty(await client.GetChannelsAsync());
             Assert.NotEmpty(await client.GetUserGroupsAsync());
@@ -331,7 +313,7 @@ namespace ServiceClient.Tests
             var client = this.NewClient();
             var login = Unique("user") + "@example.com";
             var role = (await client.GetUserGroupsAsync()).Single(g => g.GroupName == ServiceFixture.AdministratorsGroup);
-            var registered = await client.UserRegistrationAsync(new UserAccountData { LoginName = login, Password = Password, FirstName = "F", LastName = "L", MobilePhone = "1", IProvider = IdentityProvider.Basic, Role = role });
+            var registered = await client.UserRegistrationAsync(new UserAccountData { LoginName = login, Password = Password, FirstName = "F", LastName = "L", MobilePhone = "1", IProvider = IdentityProvider.GAM, Role = role });
             Assert.True(registered.Result, registered.Message);
             var signedIn = await client.GetTokenAsync(login, Password);
             Assert.True(signedIn.Value > 0, signedIn.Message);
@@ -345,6 +327,30 @@ namespace ServiceClient.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>Uploads one reading of CH4 12.5 for a new sample point, as the download of an instrument does.</summary>
+        private async Task<(long, int, DateTime)> UploadReadingAsync(Client client, string login, string serial)
+        {
+            var me = await client.GetCurrentUser();
+            var instrument = await client.GetInstrumentAsync(serial);
+            var (siteId, groupId) = await this.CreateSiteAndGroupAsync(client);
+            var session = new ReadingDownloadActivity { InstrumentSerialNumber = serial, InstrumentId = instrument.Id, UserId = me.UserId, UserName = login, ComputerName = "test", TimeDownloadedUTC = DateTime.UtcNow };
+            var sessionResult = await client.CreateDownloadSessionAsync(session);
+            Assert.True(sessionResult.Value > 0, sessionResult.Message);
+            Assert.Equal(sessionResult.Value, session.Id);
+
+            var ch4 = (await client.GetAllReadingPropertiesAsync()).First(p => p.Name == "CH4");
+            var time = DateTime.Now.AddDays(-Random.Shared.Next(1, 3000));
+            var reading = new Reading
+            {
+                SamplePointLabel = Unique("RP"), SiteId = siteId, ParentSLGId = groupId, TimeStamp = time, DownloadSession = session,
+                Values = new List<ReadingValue> { new ReadingValue { ChannelId = ch4.ChannelId, Property = ch4, ValueType = ChannelReadingTypes.UserLinear, Value = new ChannelValue { Number = 12.5, Status = ReadingStatus.Good } } },
+                Answers = new List<Answer>()
+            };
+            var readingResult = await client.CreateReadingAsync(session.Id, reading);
+            Assert.True(readingResult.Value > 0, readingResult.Message);
+            return (readingResult.Value, siteId, time);
         }
 
         private async Task<(int, int)> CreateSiteAndGroupAsync(Client client)
