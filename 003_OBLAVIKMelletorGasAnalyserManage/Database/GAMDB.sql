@@ -898,7 +898,7 @@ INSERT INTO PermissionTypes (Id, Description) VALUES (1, 'UploadToInstrument'), 
   (9, 'EditSLG'), (10, 'DeleteSLG'), (11, 'CreateTLG'), (12, 'EditTLG'), (13, 'DeleteTLG'), (14, 'CreateRoute'),
   (15, 'EditRoute'), (16, 'DeleteRoute'), (17, 'CreateTech'), (18, 'EditTech'), (19, 'DeleteTech'), (20, 'CreateGasMix'),
   (21, 'EditGasMix'), (22, 'DeleteGasMix'), (23, 'ApproveUser'), (24, 'EditUser'), (25, 'DeleteUser'),
-  (26, 'ManageUserPW');
+  (26, 'ManageUserPW'), (27, 'ACCESS_TECH_PIN');
 INSERT INTO Permissions (MemberType, MemberId, PermissionTypeId)
   SELECT 1, '5C3E0A71-2B6D-4F0E-9A41-000000000001', Id FROM PermissionTypes;
 INSERT INTO Permissions (MemberType, MemberId, PermissionTypeId) VALUES

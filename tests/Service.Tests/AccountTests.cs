@@ -73,7 +73,7 @@ namespace Service.Tests
             var listed = accounts.Single(a => a.LoginName == "listed");
             Assert.Equal("listed-password", listed.Password);
             Assert.Equal("Users", listed.Role.GroupName);
-            Assert.Equal(26, groups.Single(g => g.GroupName == ServiceFixture.AdministratorsGroup).UserPermissions.Count);
+            Assert.Equal(27, groups.Single(g => g.GroupName == ServiceFixture.AdministratorsGroup).UserPermissions.Count);
             Assert.Contains(UserPermission.ExportReadings, groups.Single(g => g.GroupName == "Users").UserPermissions);
         }
 
