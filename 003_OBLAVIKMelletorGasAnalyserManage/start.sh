@@ -59,6 +59,6 @@ EOF
 fi
 
 dll="$here/bin/Debug/net10.0/OBLAVIK.Melletor.GasAnalyserManager.Service.dll"
-[ -f "$dll" ] || dotnet build "$here" -v q --nologo
+[ -f "$dll" ] || dotnet build "$here" -v q --nologo -clp:ErrorsOnly
 echo "Service on https://127.0.0.1:$port (certificate $run/service.pem), database $db"
 exec dotnet "$dll" --console

@@ -120,7 +120,10 @@ namespace Service.Tests
                 });
                 db.SaveChanges();
             }
-            new LocalRegistration("GAM2_SERVICE").WriteAsync(ServiceRegistration).Wait();
+            // The local registration is machine-wide: written, as 016 writes it, where no installation has one.
+            var registration = new LocalRegistration("GAM2_SERVICE");
+            try { registration.ReadAsync().Wait(); }
+            catch (Exception) { registration.WriteAsync(ServiceRegistration).Wait(); }
 
             var port = FreePort();
             ManagementServerUrl = $"http://127.0.0.1:{port}/";
