@@ -102,7 +102,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
                 ?? new ServiceInformation { Status = ServerStatus.FailedToConnectToService };
         }
 
-        public Task<ApplicationConfig> GetAppConfigAsync() => this.GetAsync<ApplicationConfig>("api/Server/AppConfig");
+        public Task<ApplicationConfig> GetAppConfigAsync() => this.ReadAsync("api/Server/AppConfig", s => s.Config);
 
         public async Task<int> SaveAppConfigAsync(ApplicationConfig config)
         {
@@ -112,7 +112,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
         public Task<Identification> GetIdentificationAsync(Guid id) => this.GetAsync<Identification>($"api/Server/Identification/{id}");
 
         public Task<PhraseList> GetPhrasesAsync(short languageCode = 9, short subLanguageCode = 0)
-            => this.GetAsync<PhraseList>($"api/Server/Phrases/{languageCode}/{subLanguageCode}");
+            => this.ReadAsync($"api/Server/Phrases/{languageCode}/{subLanguageCode}", s => s.Phrases);
 
         /// <summary>
         /// Signs in with the password flow; the token is kept for later requests.
@@ -148,7 +148,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
             }
         }
 
-        public Task<UserAccountData> GetCurrentUser() => this.GetAsync<UserAccountData>("api/Account/CurrentUser");
+        public Task<UserAccountData> GetCurrentUser() => this.ReadAsync("api/Account/CurrentUser", s => s.User);
 
         public Task<List<UserAccountData>> GetUsersAccounts() => this.GetAsync<List<UserAccountData>>("api/Account/Accounts");
 
@@ -174,74 +174,138 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
         #region Sites, groups, sample points, routes
 
         /// <summary>Gets every site with its groups (levels 2).</summary>
-        public Task<TopLevelGroupList> GetSitesAsync() => this.GetAsync<TopLevelGroupList>("api/Sites?levels=2");
+        public Task<TopLevelGroupList> GetSitesAsync() => this.ReadAsync("api/Sites?levels=2", s => s.TopLevels);
 
-        public Task<SecondLevelGroupList> GetGroupsAsync() => this.GetAsync<SecondLevelGroupList>("api/Sites/Groups");
+        public Task<SecondLevelGroupList> GetGroupsAsync() => this.ReadAsync("api/Sites/Groups", s => Listed(new SecondLevelGroupList(), s.SLGSearch.Values));
 
-        public Task<RequestResult> CreateSiteAsync(TopLevelGroup site) => this.SendAsync(HttpMethod.Post, "api/Sites/Create", site);
+        public Task<RequestResult> CreateSiteAsync(TopLevelGroup site) => this.WriteAsync(HttpMethod.Post, "api/Sites/Create", site, s =>
+        {
+            site.Id = NextId(s.TLGSearch.Keys);
+            site.CanEdit = true;
+            site.Groups = site.Groups ?? new SecondLevelGroupList();
+            s.TopLevels.Add(site);
+            s.TLGSearch.Add(site.Id, site);
+            return site.Id;
+        });
 
         /// <summary>Creates a group under the site given by its ParentId.</summary>
-        public Task<RequestResult> CreateGroupAsync(SecondLevelGroup group) => this.SendAsync(HttpMethod.Post, $"api/Sites/{group.ParentId}/Groups/Create", group);
+        public Task<RequestResult> CreateGroupAsync(SecondLevelGroup group) => this.WriteAsync(HttpMethod.Post, $"api/Sites/{group.ParentId}/Groups/Create", group, s =>
+        {
+            group.Id = NextId(s.SLGSearch.Keys);
+            group.CanEdit = true;
+            group.SamplePoints = group.SamplePoints ?? new SamplePointCollection();
+            s.TLGSearch[group.ParentId].Groups.Add(group);
+            s.SLGSearch.Add(group.Id, group);
+            return group.Id;
+        });
 
         /// <summary>Gets the sample points of a site that have the labels given (a GET with a body, as the service reads it).</summary>
         public Task<SamplePointCollection> GetSamplePointsForSiteByNameAsync(int siteId, string[] labels)
-            => this.GetAsync<SamplePointCollection>($"api/Sites/{siteId}/SamplePoints", labels);
+            => this.OfflineMode ? Task.FromResult(Listed(new SamplePointCollection(), this.OfflineStore.SPSearch.Values.Where(p => p.ParentTopLevelGroupId == siteId && labels.Contains(p.Label))))
+            : this.GetAsync<SamplePointCollection>($"api/Sites/{siteId}/SamplePoints", labels);
 
-        public Task<SamplePointCollection> GetSamplePoints() => this.GetAsync<SamplePointCollection>("api/SamplePoints");
+        public Task<SamplePointCollection> GetSamplePoints() => this.ReadAsync("api/SamplePoints", s => Listed(new SamplePointCollection(), s.SPSearch.Values));
 
-        public Task<SamplePointCollection> GetSamplePointsForGroupAsync(int groupId) => this.GetAsync<SamplePointCollection>($"api/SamplePoints?groupId={groupId}");
+        public Task<SamplePointCollection> GetSamplePointsForGroupAsync(int groupId) => this.ReadAsync($"api/SamplePoints?groupId={groupId}", s => s.SLGSearch[groupId].SamplePoints);
 
-        public Task<bool> IsExistsSamplePointsAsync(int siteId, int groupId) => this.GetAsync<bool>($"api/SamplePoints/IsExistsSamplePoints/{siteId}/{groupId}");
+        public Task<bool> IsExistsSamplePointsAsync(int siteId, int groupId) => this.ReadAsync($"api/SamplePoints/IsExistsSamplePoints/{siteId}/{groupId}", s => s.SPSearch.Values.Any(p => p.ParentTopLevelGroupId == siteId && p.ParentSecondLevelGroupId == groupId));
 
-        public Task<SamplePoint> GetSamplePointAsync(int samplePointId) => this.GetAsync<SamplePoint>($"api/SamplePoints/{samplePointId}");
+        public Task<SamplePoint> GetSamplePointAsync(int samplePointId) => this.ReadAsync($"api/SamplePoints/{samplePointId}", s => s.SPSearch[samplePointId]);
 
-        public Task<SamplePoint> GetNOIDSamplePoint() => this.GetAsync<SamplePoint>("api/SamplePoints/NoID");
+        public Task<SamplePoint> GetNOIDSamplePoint() => this.ReadAsync("api/SamplePoints/NoID", s => s.NoId);
 
-        public Task<RequestResult> CreateSamplePointAsync(SamplePoint samplePoint) => this.SendAsync(HttpMethod.Post, "api/SamplePoints/Create", samplePoint);
+        public Task<RequestResult> CreateSamplePointAsync(SamplePoint samplePoint) => this.WriteAsync(HttpMethod.Post, "api/SamplePoints/Create", samplePoint, s =>
+        {
+            samplePoint.Id = NextId(s.SPSearch.Keys);
+            samplePoint.CanEdit = true;
+            s.SLGSearch[samplePoint.ParentSecondLevelGroupId].SamplePoints.Add(samplePoint);
+            s.SPSearch.Add(samplePoint.Id, samplePoint);
+            return samplePoint.Id;
+        });
 
-        public Task<RequestResult> UpdateSamplePointAsync(SamplePoint samplePoint) => this.SendAsync(HttpMethod.Put, "api/SamplePoints/Update", samplePoint);
+        public Task<RequestResult> UpdateSamplePointAsync(SamplePoint samplePoint) => this.WriteAsync(HttpMethod.Put, "api/SamplePoints/Update", samplePoint, s =>
+        {
+            var points = s.SLGSearch[samplePoint.ParentSecondLevelGroupId].SamplePoints;
+            points[points.FindIndex(p => p.Id == samplePoint.Id)] = samplePoint;
+            s.SPSearch[samplePoint.Id] = samplePoint;
+            return 1;
+        });
 
         /// <summary>Gets the sample point profiles, or only the one given.</summary>
         public Task<List<SamplePointProfile>> GetSamplePointProfilesListAsync(int? defaultId = null)
-            => this.GetAsync<List<SamplePointProfile>>($"api/SamplePointSetup/Profiles/{defaultId}");
+            => this.ReadAsync($"api/SamplePointSetup/Profiles/{defaultId}", s => s.ProfileList);
 
         public Task<List<SamplingRoute>> GetRoutesAsync(int? id = null, bool getMembers = false)
-            => this.GetAsync<List<SamplingRoute>>($"api/Routes/{id}?getMembers={getMembers}");
+            => this.ReadAsync($"api/Routes/{id}?getMembers={getMembers}", s => s.Routes.Where(r => id == null || r.Id == id).ToList());
 
-        public Task<RequestResult> CreateRouteAsync(SamplingRoute route) => this.SendAsync(HttpMethod.Post, "api/Routes", route);
+        public Task<RequestResult> CreateRouteAsync(SamplingRoute route) => this.WriteAsync(HttpMethod.Post, "api/Routes", route, s =>
+        {
+            route.Id = NextId(s.Routes.Select(r => r.Id));
+            route.CanEdit = true;
+            s.Routes.Add(route);
+            return route.Id;
+        });
 
-        public Task<RequestResult> UpdateRouteAsync(SamplingRoute route) => this.SendAsync(HttpMethod.Put, "api/Routes", route);
+        public Task<RequestResult> UpdateRouteAsync(SamplingRoute route) => this.WriteAsync(HttpMethod.Put, "api/Routes", route, s =>
+        {
+            s.Routes.RemoveAll(r => r.Id == route.Id);
+            s.Routes.Add(route);
+            return 1;
+        });
 
-        public Task<RequestResult> DeleteRouteAsync(int id) => this.SendAsync(HttpMethod.Delete, $"api/Routes/{id}", null);
+        public Task<RequestResult> DeleteRouteAsync(int id) => this.WriteAsync(HttpMethod.Delete, $"api/Routes/{id}", null, s => s.Routes.RemoveAll(r => r.Id == id));
 
         #endregion
 
         #region Technicians, gas mixes, instruments, activity
 
-        public Task<List<Technician>> GetTechniciansAsync() => this.GetAsync<List<Technician>>("api/Technicians");
+        public Task<List<Technician>> GetTechniciansAsync() => this.ReadAsync("api/Technicians", s => s.Technicians);
 
-        public Task<RequestResult> CreateTechnicianAsync(Technician technician) => this.SendAsync(HttpMethod.Post, "api/Technicians", technician);
+        public Task<RequestResult> CreateTechnicianAsync(Technician technician) => this.WriteAsync(HttpMethod.Post, "api/Technicians", technician, s =>
+        {
+            technician.Id = NextId(s.Technicians.Select(t => t.Id));
+            technician.CanEditId = 1;
+            s.Technicians.Add(technician);
+            return technician.Id;
+        });
 
-        public Task<RequestResult> UpdateTechnicianAsync(Technician technician) => this.SendAsync(HttpMethod.Put, "api/Technicians", technician);
+        public Task<RequestResult> UpdateTechnicianAsync(Technician technician) => this.WriteAsync(HttpMethod.Put, "api/Technicians", technician, s =>
+        {
+            s.Technicians.RemoveAll(t => t.Id == technician.Id);
+            s.Technicians.Add(technician);
+            return 1;
+        });
 
-        public Task<RequestResult> DeleteTechnicianAsync(int id) => this.SendAsync(HttpMethod.Delete, $"api/Technicians/{id}", null);
+        public Task<RequestResult> DeleteTechnicianAsync(int id) => this.WriteAsync(HttpMethod.Delete, $"api/Technicians/{id}", null, s => s.Technicians.RemoveAll(t => t.Id == id));
 
         /// <summary>Gets the gas mixes and the gases they can hold.</summary>
         public Task<(List<GasMix> Mixes, List<GasComponent> AllComponents)> GetGasMixesAsync()
-            => this.GetAsync<(List<GasMix>, List<GasComponent>)>("api/GasMixes");
+            => this.ReadAsync("api/GasMixes", s => (s.GasMixes, s.GasComponents));
 
-        public Task<RequestResult> CreateGasMixAsync(GasMix mix) => this.SendAsync(HttpMethod.Post, "api/GasMixes/Create", mix);
+        public Task<RequestResult> CreateGasMixAsync(GasMix mix) => this.WriteAsync(HttpMethod.Post, "api/GasMixes/Create", mix, s =>
+        {
+            mix.Id = NextId(s.GasMixes.Select(m => m.Id));
+            mix.CanEdit = true;
+            s.GasMixes.Add(mix);
+            return mix.Id;
+        });
 
-        public async Task<InstrumentList> GetAllInstrumentsAsync() => await this.GetAsync<InstrumentList>("api/Instruments").ConfigureAwait(false) ?? new InstrumentList();
+        public async Task<InstrumentList> GetAllInstrumentsAsync() => await this.ReadAsync("api/Instruments", s => Listed(new InstrumentList(), s.Instruments ?? new List<Instrument>())).ConfigureAwait(false) ?? new InstrumentList();
 
         /// <summary>Gets an instrument by serial number, or null when the service has none.</summary>
         public async Task<Instrument> GetInstrumentAsync(string serialNumber)
         {
-            var list = await this.GetAsync<InstrumentList>("api/Instruments?serialNumber=" + Uri.EscapeDataString(serialNumber ?? string.Empty)).ConfigureAwait(false);
+            var list = await this.ReadAsync("api/Instruments?serialNumber=" + Uri.EscapeDataString(serialNumber ?? string.Empty), s => Listed(new InstrumentList(), s.Instruments ?? new List<Instrument>())).ConfigureAwait(false);
             return list?.FirstOrDefault(i => i.SerialNumber == serialNumber);
         }
 
-        public Task<RequestResult> CreateInstrumentAsync(Instrument instrument) => this.SendAsync(HttpMethod.Post, "api/Instruments/Create", instrument);
+        public Task<RequestResult> CreateInstrumentAsync(Instrument instrument) => this.WriteAsync(HttpMethod.Post, "api/Instruments/Create", instrument, s =>
+        {
+            s.Instruments = s.Instruments ?? new List<Instrument>();
+            instrument.Id = NextId(s.Instruments.Select(i => i.Id));
+            s.Instruments.Add(instrument);
+            return instrument.Id;
+        });
 
         public Task<RequestResult> UpdateInstrumentAsync(Instrument instrument) => this.SendAsync(HttpMethod.Put, "api/Instruments/Update", instrument);
 
@@ -249,7 +313,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
         public Task<List<DataActivity>> GetDataActivityAsync(DateTime from, Guid? user, ObjectType type)
             => this.GetAsync<List<DataActivity>>($"api/DataActivity?from={Uri.EscapeDataString(from.ToString("o"))}&type={(int)type}" + (user.HasValue ? $"&user={user}" : string.Empty));
 
-        public Task<ChannelCollection> GetChannelsAsync() => this.GetAsync<ChannelCollection>("api/Channels");
+        public Task<ChannelCollection> GetChannelsAsync() => this.ReadAsync("api/Channels", s => s.Channels);
 
         #endregion
 
@@ -258,7 +322,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
         /// <summary>Creates a download session; its Id is set to the one the service gives.</summary>
         public async Task<RequestResult> CreateDownloadSessionAsync(ReadingDownloadActivity session)
         {
-            var result = await this.SendAsync(HttpMethod.Post, "api/Readings/DownloadActivity/Create", session).ConfigureAwait(false);
+            var result = await this.WriteAsync(HttpMethod.Post, "api/Readings/DownloadActivity/Create", session, s =>
+            {
+                var id = NextId(s.ReadingDownloads.Select(d => (int)d.Id));
+                s.ReadingDownloads.Add(session);
+                return id;
+            }).ConfigureAwait(false);
             if (result.Value > 0)
             {
                 session.Id = result.Value;
@@ -268,7 +337,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
         }
 
         public Task<RequestResult> CreateReadingAsync(long sessionId, Reading reading, int profileId = 0)
-            => this.SendAsync(HttpMethod.Post, $"api/Readings/DownloadActivity/{sessionId}/CreateReading/{profileId}", reading);
+            => this.WriteAsync(HttpMethod.Post, $"api/Readings/DownloadActivity/{sessionId}/CreateReading/{profileId}", reading, s =>
+            {
+                reading.Id = NextId(s.Readings.Select(r => (int)r.Id));
+                reading.DownloadSession = reading.DownloadSession ?? s.ReadingDownloads.First(d => d.Id == sessionId);
+                s.ReadingValues[reading.Id] = reading.Values;
+                s.Readings.Add(reading);
+                return (int)reading.Id;
+            });
 
         /// <summary>Moves a reading to another sample point.</summary>
         public Task<RequestResult> UpdateReadingIDAsync(long readingId, int samplePointId)
@@ -276,7 +352,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
 
         public Task<InstrumentList> GetInstrumentsForDLSessions() => this.GetAsync<InstrumentList>("api/Readings/DownloadActivity/Instruments");
 
-        public Task<List<ReadingProperty>> GetAllReadingPropertiesAsync() => this.GetAsync<List<ReadingProperty>>("api/Readings/Properties");
+        public Task<List<ReadingProperty>> GetAllReadingPropertiesAsync() => this.ReadAsync("api/Readings/Properties", s => s.Properties);
 
         /// <summary>Finds the readings that match a query.</summary>
         public Task<ReadingSet> GetReadingsAsync(long? downloadId, Guid? user, DateTime? fromTime, DateTime? toTime, int? instrument, List<int> samplePoints, List<int> channels)
@@ -294,17 +370,29 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
             return this.GetAsync<ReadingSet>("api/Readings/Query", query, HttpMethod.Post);
         }
 
-        public Task<ReadingTagTypeCollection> GetReadingTagTypes() => this.GetAsync<ReadingTagTypeCollection>("api/ReadingTags/TagTypes");
+        public Task<ReadingTagTypeCollection> GetReadingTagTypes() => this.ReadAsync("api/ReadingTags/TagTypes", s => s.TagTypes);
 
-        public Task<RequestResult> CreateTagActivityAsync(ReadingTagActivity activity) => this.SendAsync(HttpMethod.Post, "api/ReadingTags/TagActivity/Create", activity);
+        public Task<RequestResult> CreateTagActivityAsync(ReadingTagActivity activity) => this.WriteAsync(HttpMethod.Post, "api/ReadingTags/TagActivity/Create", activity, s =>
+        {
+            s.TagActivities = s.TagActivities ?? new Dictionary<long, ReadingTagActivity>();
+            activity.Id = NextId(s.TagActivities.Values.Select(a => a.Id));
+            activity.TaggedReadingsIds.ForEach(r => s.TagActivities[r] = activity);
+            return activity.Id;
+        });
 
         #endregion
 
         #region Export, upload, settings, data log, CSV mappings
 
-        public Task<ReadingsExportConfigCollection> GetExportMappingsAsync(Guid user) => this.GetAsync<ReadingsExportConfigCollection>($"api/ReadingsExport?user={user}");
+        public Task<ReadingsExportConfigCollection> GetExportMappingsAsync(Guid user) => this.ReadAsync($"api/ReadingsExport?user={user}", s => s.ReadingsExports);
 
-        public Task<RequestResult> CreateExportMappingAsync(ReadingsExportConfig config) => this.SendAsync(HttpMethod.Post, "api/ReadingsExport/Create", config);
+        public Task<RequestResult> CreateExportMappingAsync(ReadingsExportConfig config) => this.WriteAsync(HttpMethod.Post, "api/ReadingsExport/Create", config, s =>
+        {
+            config.Id = NextId(s.ReadingsExports.Select(c => c.Id));
+            config.CanEdit = true;
+            s.ReadingsExports.Add(config);
+            return config.Id;
+        });
 
         public Task<RequestResult> DeleteExportMappingAsync(ReadingsExportConfig config) => this.SendAsync(HttpMethod.Delete, $"api/ReadingsExport/{config.Id}", null);
 
@@ -315,15 +403,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
 
         public Task<RequestResult> SetCredentialsAsync(UploadCredentials credentials) => this.SendAsync(HttpMethod.Post, "api/FileUpload/SetCredentials", credentials);
 
-        public Task<List<UserSettings>> GetUserSettingsAsync() => this.GetAsync<List<UserSettings>>("api/UserSettings");
+        public Task<List<UserSettings>> GetUserSettingsAsync() => this.ReadAsync("api/UserSettings", s => new List<UserSettings> { s.UserSettings });
 
-        public Task<RequestResult> UpdateUserSettingsAsync(UserSettings settings) => this.SendAsync(HttpMethod.Put, "api/UserSettings/Update", settings);
+        public Task<RequestResult> UpdateUserSettingsAsync(UserSettings settings) => this.WriteAsync(HttpMethod.Put, "api/UserSettings/Update", settings, s => (s.UserSettings = settings) == null ? 0 : 1);
 
         public Task<Guid> GetDefaultUserIdAsync() => this.GetAsync<Guid>("api/UserSettings/Default/Id");
 
-        public Task<EmailCredentials> GetUserEmailAsync() => this.GetAsync<EmailCredentials>("api/UserSettings/Email");
+        public Task<EmailCredentials> GetUserEmailAsync() => this.ReadAsync("api/UserSettings/Email", s => s.Email);
 
-        public Task<RequestResult> UpdateUserEmailAsync(EmailCredentials email) => this.SendAsync(HttpMethod.Put, "api/UserSettings/Update/Email", email);
+        public Task<RequestResult> UpdateUserEmailAsync(EmailCredentials email) => this.WriteAsync(HttpMethod.Put, "api/UserSettings/Update/Email", email, s => (s.Email = email) == null ? 0 : 1);
 
         public Task<RequestResult> StartSession(ReadingLoggingSession session) => this.SendAsync(HttpMethod.Post, "api/DataLog/LogSession/Start", session);
 
@@ -331,9 +419,47 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
 
         public Task<RequestResult> EndSession(int sessionId, DateTime end) => this.SendAsync(HttpMethod.Put, $"api/DataLog/LogSession/{sessionId}/End", end);
 
-        public Task<CsvMappingCollection> GetCsvMappingsAsync() => this.GetAsync<CsvMappingCollection>("api/CsvMappings");
+        public Task<CsvMappingCollection> GetCsvMappingsAsync() => this.ReadAsync("api/CsvMappings", s => s.CsvMaps);
 
-        public Task<RequestResult> CreateCsvMappingAsync(CsvMapping mapping) => this.SendAsync(HttpMethod.Post, "api/CsvMappings/Create", mapping);
+        public Task<RequestResult> CreateCsvMappingAsync(CsvMapping mapping) => this.WriteAsync(HttpMethod.Post, "api/CsvMappings/Create", mapping, s =>
+        {
+            mapping.Id = NextId(s.CsvMaps.Select(m => m.Id));
+            mapping.CanEdit = true;
+            s.CsvMaps.Add(mapping);
+            return mapping.Id;
+        });
+
+        #endregion
+
+        #region Offline store
+
+        /// <summary>Reads from the offline store in offline mode, else from the service.</summary>
+        private Task<T> ReadAsync<T>(string uri, Func<LocalStore, T> offline)
+            => this.OfflineMode ? Task.FromResult(offline(this.OfflineStore)) : this.GetAsync<T>(uri);
+
+        /// <summary>
+        /// Writes to the offline store in offline mode, marking it changed so it is saved, else to
+        /// the service. New offline items get a local Id and are marked for upload by SyncOfflineToDB.
+        /// </summary>
+        private Task<RequestResult> WriteAsync(HttpMethod method, string uri, object body, Func<LocalStore, int> offline)
+        {
+            if (!this.OfflineMode)
+            {
+                return this.SendAsync(method, uri, body);
+            }
+
+            this.datachanged = true;
+            return Task.FromResult(new RequestResult { Value = offline(this.OfflineStore) });
+        }
+
+        private static int NextId(IEnumerable<int> ids) => ids.DefaultIfEmpty(0).Max() + 1;
+
+        private static TList Listed<TList, T>(TList list, IEnumerable<T> items)
+            where TList : List<T>
+        {
+            list.AddRange(items);
+            return list;
+        }
 
         #endregion
 

@@ -303,6 +303,41 @@ namespace ServiceClient.Tests
             Assert.NotEmpty(await client.GetUserGroupsAsync());
         }
 
+        [Fact]
+        public async Task OfflineModeWorksFromTheStoreAndMarksWhatIsMadeThereForUpload()
+        {
+            // The store as DownloadLocalStore fetches it and LoadStorage indexes it.
+            var (client, _) = await this.SignedInClientAsync();
+            var store = new OBLAVIK.Melletor.GasAnalyserManager.Service.Client.LocalStore { User = await client.GetCurrentUser(), TopLevels = await client.GetSitesAsync(), Technicians = await client.GetTechniciansAsync() };
+            foreach (var tl in store.TopLevels)
+            {
+                store.TLGSearch.Add(tl.Id, tl);
+                foreach (var g in tl.Groups)
+                {
+                    store.SLGSearch.Add(g.Id, g);
+                    g.SamplePoints = await client.GetSamplePointsForGroupAsync(g.Id);
+                    g.SamplePoints.ForEach(p => store.SPSearch.Add(p.Id, p));
+                }
+            }
+
+            client.OfflineStore = store;
+            client.OfflineMode = true;
+
+            var site = await client.CreateSiteAsync(new TopLevelGroup { Name = Unique("Offline") });
+            var group = await client.CreateGroupAsync(new SecondLevelGroup { Name = "G", ParentId = site.Value });
+            var point = await client.CreateSamplePointAsync(new SamplePoint { Label = Unique("SP"), ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value });
+            var tech = await client.CreateTechnicianAsync(new Technician { TechID = "OF", Name = Unique("Tech") });
+
+            var stored = (await client.GetSitesAsync()).Single(s => s.Id == site.Value);
+            Assert.True(stored.CanEdit && stored.Groups.Single().CanEdit);
+            Assert.True((await client.GetSamplePointsForGroupAsync(group.Value)).Single(p => p.Id == point.Value).CanEdit);
+            Assert.Equal(1, (await client.GetTechniciansAsync()).Single(t => t.Id == tech.Value).CanEditId);
+            Assert.Equal(store.User.LoginName, (await client.GetCurrentUser()).LoginName);
+
+            client.OfflineMode = false;
+            Assert.DoesNotContain(await client.GetSitesAsync(), s => s.Name == stored.Name);
+        }
+
         /// <summary>A ServiceClient that reaches the in-process service.</summary>
         private Client NewClient() => new InProcessClient(this.service.Client());
 

@@ -496,6 +496,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                             rda.ComputerName = ComputerName;
 
                             // We need the download session id before uploading readings
+                            this.OfflineStore.Readings.Where(x => x.DownloadSession.Id == rda.Id).ToList().ForEach(x => x.DownloadSession = rda);
                             await this.CreateDownloadSessionAsync(rda).ConfigureAwait(true);
                         }
 
