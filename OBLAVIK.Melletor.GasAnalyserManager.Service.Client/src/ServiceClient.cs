@@ -18,7 +18,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
     /// Reads return null (or the type's default) when the service cannot be reached or refuses.
     /// Writes return a RequestResult: the number the service returned (0 for an empty answer),
     /// -1 with the service's message when it refused, -2 with the error when it could not be
-    /// reached.
+    /// reached. In offline mode the jobs that work offline read and write the offline store instead.
     /// </summary>
     public class ServiceClient
     {
