@@ -43,6 +43,8 @@ namespace ServiceClient.Tests
             var status = await this.NewClient().GetServerStatusAsync();
             Assert.NotEqual(ServerStatus.FailedToConnectToService, status.Status);
             Assert.False(string.IsNullOrEmpty(status.ServiceVersion));
+            var identification = await this.NewClient().GetIdentificationAsync(this.service.Identification.CreatedByUserId);
+            Assert.Equal(this.service.Identification.SupportEmail, identification.SupportEmail);
 
             var nowhere = new Client("https://127.0.0.1:1/", string.Empty);
             Assert.Equal(ServerStatus.FailedToConnectToService, (await nowhere.GetServerStatusAsync()).Status);
@@ -67,6 +69,10 @@ namespace ServiceClient.Tests
             Assert.True(refused.Value <= 0);
             Assert.False(string.IsNullOrEmpty(refused.Message));
             Assert.Null(await this.NewClient().GetCurrentUser());
+
+            var (other, otherLogin) = await this.SignedInClientAsync();
+            Assert.True((await client.DeleteUserAccountAsync(await other.GetCurrentUser())).Value >= 0);
+            Assert.DoesNotContain(await client.GetUsersAccounts(), a => a.LoginName == otherLogin);
         }
 
         [Fact]
