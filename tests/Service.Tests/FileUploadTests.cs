@@ -36,8 +36,10 @@ namespace Service.Tests
         public async Task Ftp_credentials_are_kept_protected_tested_and_a_file_is_uploaded_into_its_folder()
         {
             var root = Directory.CreateTempSubdirectory("gam-ftp-").FullName;
+            // The upload folder is there already: this server answers LIST of a missing folder as if it were empty.
+            Directory.CreateDirectory(Path.Combine(root, "exports"));
             var port = FreePort();
-            var services = new ServiceCollection();
+            var services = new Microsoft.Extensions.DependencyInjection.ServiceCollection();
             services.Configure<DotNetFileSystemOptions>(o => o.RootPath = root);
             services.Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = port; });
             services.AddFtpServer(b => b.UseDotNetFileSystem().EnableAnonymousAuthentication());
@@ -63,6 +65,7 @@ namespace Service.Tests
             finally
             {
                 await ftp.StopAsync(CancellationToken.None);
+                Directory.Delete(root, true);
             }
         }
 

@@ -55,8 +55,8 @@ namespace Service.Tests
             var me = (await admin.GetAsync<UserAccountData>("api/Account/CurrentUser")).UserId;
             var other = Guid.NewGuid();
             var mine = new ReadingsExportConfig { ConfigName = DataJobs.Unique("Mine"), FileNameTemplate = "{site}.csv", SaveLocation = "exports", Channels = "1,2,3", FileType = 1, User = me };
-            var shared = new ReadingsExportConfig { ConfigName = DataJobs.Unique("Shared"), Shared = true, User = other };
-            var private_ = new ReadingsExportConfig { ConfigName = DataJobs.Unique("Private"), User = other };
+            var shared = new ReadingsExportConfig { ConfigName = DataJobs.Unique("Shared"), FileNameTemplate = "{date}.csv", SaveLocation = "", Channels = "1", Shared = true, User = other };
+            var private_ = new ReadingsExportConfig { ConfigName = DataJobs.Unique("Private"), FileNameTemplate = "{date}.csv", SaveLocation = "", Channels = "1", User = other };
 
             mine.Id = await admin.SendAsync<int>(HttpMethod.Post, "api/ReadingsExport/Create", mine);
             shared.Id = await admin.SendAsync<int>(HttpMethod.Post, "api/ReadingsExport/Create", shared);

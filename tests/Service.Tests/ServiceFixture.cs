@@ -179,7 +179,7 @@ namespace Service.Tests
                 FirstName = "First " + loginName,
                 LastName = "Last " + loginName,
                 MobilePhone = "0000",
-                IProvider = IdentityProvider.Basic,
+                IProvider = IdentityProvider.GAM,
                 Role = role
             });
             response.EnsureSuccessStatusCode();

@@ -76,7 +76,7 @@ namespace Service.Tests
 
             var session = await client.SendAsync<int>(HttpMethod.Post, "api/DataLog/LogSession/Start", new ReadingLoggingSession
             {
-                SessionName = name, StartTime = start, Interval = 60, ComputerName = "BENCH", InstrumentsIDs = new List<int> { instrument.Id }
+                SessionName = name, StartTime = start, Interval = 60, ComputerName = "BENCH", UserId = await client.GetAsync<Guid>("api/UserSettings/Default/Id"), InstrumentsIDs = new List<int> { instrument.Id }
             });
             var gas = new DataLogValue { Instrumentid = instrument.Id, Property = new ReadingProperty { Name = "CH4", PropertyType = ReadingPropertyTypes.Channel, UoMId = 3 }, Value = new ChannelValue { Number = 5 } };
             Assert.Equal(1, await client.SendAsync<int>(HttpMethod.Post, $"api/DataLog/LogSession/{session}/LogData", new DataLog { TimeStamp = start.AddMinutes(1), Values = new List<DataLogValue> { Pump(instrument, 1), gas } }));
@@ -134,9 +134,9 @@ namespace Service.Tests
             Assert.Equal(1.25, JsonConvert.DeserializeObject<List<AlarmTargetSetting>>(found.DefaultAlarms).Single().Value1);
 
             var fitted = new DateTime(2024, 1, 1);
-            await admin.SendAsync<int>(HttpMethod.Post, $"api/Instruments/{instrument.SerialNumber}/ModuleHistory", new InstrumentModulesHistory { new InstrumentModuleRecord { InstrumentSerial = instrument.SerialNumber, Position = 1, ModuleSerial = "M-A", TimeFitted = fitted } });
-            Assert.Equal(2, await admin.SendAsync<int>(HttpMethod.Post, $"api/Instruments/{instrument.SerialNumber}/ModuleHistory", new InstrumentModulesHistory { new InstrumentModuleRecord { InstrumentSerial = instrument.SerialNumber, Position = 1, ModuleSerial = "M-B", TimeFitted = fitted.AddDays(1) } }));
-            var history = await admin.GetAsync<InstrumentModulesHistory>($"api/Instruments/{instrument.SerialNumber}/ModuleHistory");
+            await admin.SendAsync<int>(HttpMethod.Post, $"api/Instruments/{instrument.SerialNumber}/ModuleHistory", new OBLAVIK.Melletor.GasAnalyserManager.Data.InstrumentModulesHistory { new InstrumentModuleRecord { InstrumentSerial = instrument.SerialNumber, Position = 1, ModuleSerial = "M-A", TimeFitted = fitted } });
+            Assert.Equal(2, await admin.SendAsync<int>(HttpMethod.Post, $"api/Instruments/{instrument.SerialNumber}/ModuleHistory", new OBLAVIK.Melletor.GasAnalyserManager.Data.InstrumentModulesHistory { new InstrumentModuleRecord { InstrumentSerial = instrument.SerialNumber, Position = 1, ModuleSerial = "M-B", TimeFitted = fitted.AddDays(1) } }));
+            var history = await admin.GetAsync<OBLAVIK.Melletor.GasAnalyserManager.Data.InstrumentModulesHistory>($"api/Instruments/{instrument.SerialNumber}/ModuleHistory");
             Assert.Equal(new[] { ("M-A", false), ("M-B", true) }, history.OrderBy(m => m.ModuleSerial).Select(m => (m.ModuleSerial, m.CurrentlyFitted)));
 
             Assert.Equal(1, await admin.SendAsync<int>(HttpMethod.Delete, $"api/Instruments/{instrument.Id}", null));
@@ -185,8 +185,8 @@ namespace Service.Tests
                 db.SaveChanges();
             }
 
-            var all = await service.Client().GetAsync<List<DataActivity>>($"api/DataActivity?from={from:o}");
-            var notMine = await service.Client().GetAsync<List<DataActivity>>($"api/DataActivity?from={from:o}&user={me}&type=11");
+            var all = await service.Client().GetAsync<List<DataActivity>>($"api/DataActivity?from={Uri.EscapeDataString(from.ToString("o"))}");
+            var notMine = await service.Client().GetAsync<List<DataActivity>>($"api/DataActivity?from={Uri.EscapeDataString(from.ToString("o"))}&user={me}&type=11");
 
             Assert.Contains(all, a => a.User == me && a.TargetId == siteId && a.TargetType == (ObjectType)3);
             Assert.Equal(other, notMine.Single(a => a.User == other).User);

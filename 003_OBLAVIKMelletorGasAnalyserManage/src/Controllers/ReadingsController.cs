@@ -272,7 +272,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 if (set.DownloadSession == null)
                 {
-                    var session = db.ReadingDownloadActivity.First(x => x.Id == sessionId);
+                    var session = db.ReadingDownloadActivity.Include(x => x.Instrument).First(x => x.Id == sessionId);
                     set.DownloadSession = new Data.ReadingDownloadActivity()
                     {
                         InstrumentId = session.InstrumentId ?? default(int),
