@@ -35,10 +35,11 @@ find "$store" -name '*.pfx' ! -name "$thumb.pfx" -delete
 registration=/usr/share/OBLAVIK/SoftwareManagement/GAM2_SERVICE.json
 if [ ! -f "$db" ]; then
   service=$(tr a-f A-F < /proc/sys/kernel/random/uuid)
+  user=$(tr a-f A-F < /proc/sys/kernel/random/uuid)
   sqlite3 -bail "$db" < "$here/Database/GAMDB.sql"
   sqlite3 -bail "$db" <<EOF
 .parameter set @database "'$(tr a-f A-F < /proc/sys/kernel/random/uuid)'"
-.parameter set @user "'$(tr a-f A-F < /proc/sys/kernel/random/uuid)'"
+.parameter set @user "'$user'"
 .parameter set @service "'$service'"
 .parameter set @organisation "'${GAM_ORGANISATION:-Example Gas Monitoring}'"
 .parameter set @os "'$(uname -sr)'"
@@ -51,6 +52,7 @@ INSERT INTO Clients (InstallationId, ApplicationId, InstallTimeUtc, LastAccessed
 VALUES (@service, 'GAM2_SERVICE', strftime('%Y-%m-%d %H:%M:%f', 'now'), strftime('%Y-%m-%d %H:%M:%f', 'now'),
   @os, @device, '1.0.0', 0);
 EOF
+  echo "New database; its Identification: api/Server/Identification/$user"
   # Local registration, as 016 writes it (006 LocalRegistration: CommonApplicationData is /usr/share here)
   mkdir -p "$(dirname "$registration")"
   cat > "$registration" <<EOF

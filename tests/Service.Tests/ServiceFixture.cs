@@ -218,6 +218,8 @@ namespace Service.Tests
         {
             base.Dispose(disposing);
             ManagementServer.Dispose();
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(RunFolder, true);
         }
 
         /// <summary>
