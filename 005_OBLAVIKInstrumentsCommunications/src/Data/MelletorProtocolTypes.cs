@@ -34,6 +34,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         DateTime = 0x10,
         Multiple = 0x11,
         LengthPrefixedWideString = 0x12,
+        Integer = 0x13,
+        Decimal = 0x14,
+        NullTerminatedWideString = 0x15,
         Nullable = 0x20,
         Record = 0x40,
         /// <summary>
@@ -115,7 +118,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
     public enum MelletorSetTimeDate : byte
     {
         SetDate     = 0x01,
-        SetTime     = 0x01,
+        SetTime     = 0x02,
         SetTimeAndDate = 0x03,
         /// <summary>
         /// SetTimeZone, SetDST, SetDateFormat, SetTimeFormat and SetFromGNSS are single bits that
