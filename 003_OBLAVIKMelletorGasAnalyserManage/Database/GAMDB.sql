@@ -904,7 +904,6 @@ INSERT INTO Permissions (MemberType, MemberId, PermissionTypeId)
 INSERT INTO Permissions (MemberType, MemberId, PermissionTypeId) VALUES
   (1, '5C3E0A71-2B6D-4F0E-9A41-000000000002', 1), (1, '5C3E0A71-2B6D-4F0E-9A41-000000000002', 2),
   (1, '5C3E0A71-2B6D-4F0E-9A41-000000000002', 3), (1, '5C3E0A71-2B6D-4F0E-9A41-000000000002', 4);
-INSERT INTO PermissionTypes (Id, Description) VALUES (27, 'ACCESS_TECH_PIN');
 INSERT INTO SecuredObjects (Id, ObjectType, ObjectId) VALUES ('5C3E0A71-2B6D-4F0E-9A41-0000000000C1', 0, 'MasterCfg');
 
 -- Measurement data

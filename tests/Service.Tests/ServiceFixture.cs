@@ -219,7 +219,8 @@ namespace Service.Tests
             base.Dispose(disposing);
             ManagementServer.Dispose();
             SqliteConnection.ClearAllPools();
-            Directory.Delete(RunFolder, true);
+            if (Directory.Exists(RunFolder))
+                Directory.Delete(RunFolder, true);
         }
 
         /// <summary>

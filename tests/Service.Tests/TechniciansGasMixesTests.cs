@@ -4,9 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
-using OBLAVIK.Melletor.GasAnalyserManager.DataAccess;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using Xunit;
 
@@ -47,16 +45,12 @@ namespace Service.Tests
         {
             var admin = await service.AdministratorAsync();
             var id = await admin.SendAsync<int>(HttpMethod.Post, "api/Technicians", new Technician { Name = DataJobs.Unique("Pin tech"), TechID = Guid.NewGuid().ToString("N").Substring(0, 4), TechPin = "2468" });
-            using var db = service.Database();
-            var supervisors = new Groups { Id = Guid.NewGuid(), Name = DataJobs.Unique("Supervisors"), TimeCreatedUtc = DateTime.UtcNow };
-            db.Groups.Add(supervisors);
-            db.SaveChanges();
-            db.Database.ExecuteSqlRaw("INSERT INTO Permissions (MemberType, MemberId, PermissionTypeId) VALUES (1, {0}, {1})", supervisors.Id.ToString().ToUpperInvariant(), (int)UserPermission.ACCESS_TECH_PIN);
-            await service.RegisterAsync("pin-supervisor", "pin-password", supervisors.Name);
-            var supervisor = await service.SignInAsync("pin-supervisor", "pin-password");
+            await service.RegisterAsync("pin-user", "pin-password", "Users");
+            var user = await service.SignInAsync("pin-user", "pin-password");
 
-            Assert.Equal("2468", (await supervisor.GetAsync<List<Technician>>($"api/Technicians/Admin/{id}")).Single().TechPin);
-            Assert.Equal("", (await admin.GetAsync<List<Technician>>($"api/Technicians/Admin/{id}")).Single().TechPin);
+            Assert.Equal("2468", (await admin.GetAsync<List<Technician>>($"api/Technicians/Admin/{id}")).Single().TechPin);
+            Assert.Equal("", (await user.GetAsync<List<Technician>>($"api/Technicians/Admin/{id}")).Single().TechPin);
+            using var db = service.Database();
             Assert.NotEqual("2468", db.Technicians.Find(id).TechPin);
         }
 
