@@ -218,6 +218,9 @@ namespace Service.Tests
         {
             base.Dispose(disposing);
             ManagementServer.Dispose();
+            SqliteConnection.ClearAllPools();
+            if (Directory.Exists(RunFolder))
+                Directory.Delete(RunFolder, true);
         }
 
         /// <summary>

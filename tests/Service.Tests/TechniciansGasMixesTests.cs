@@ -73,8 +73,8 @@ namespace Service.Tests
 
         private static async Task<List<GasMix>> MixesAsync(HttpClient client, string query)
         {
-            var answer = JObject.Parse(await (await client.GetAsync("api/GasMixes" + query)).Content.ReadAsStringAsync());
-            return answer["Item1"].ToObject<List<GasMix>>();
+            var answer = await client.GetAsync<JObject>("api/GasMixes" + query);
+            return answer["item1"].ToObject<List<GasMix>>();
         }
 
         [Fact]

@@ -182,5 +182,25 @@ namespace OBLAVIK.Instruments.Communications.Data
         /// stores the global position of the instrument.
         /// </summary>
         GPSPosition,
+        /// <summary>
+        /// offset of the instrument clock from UTC.
+        /// </summary>
+        TimeZoneOffset,
+        /// <summary>
+        /// milliseconds between live readings.
+        /// </summary>
+        MeasurementInterval,
+        /// <summary>
+        /// seconds over which readings are averaged.
+        /// </summary>
+        AveragingTime,
+        /// <summary>
+        /// the reference channel value expected when no gas is present.
+        /// </summary>
+        ExpectedRefPresent,
+        /// <summary>
+        /// is barometric pressure measured.
+        /// </summary>
+        BarometricPressureEnabled,
     }
 }
