@@ -21,7 +21,7 @@ EOF
 
 # Certificate for ServiceDomain, the store's one certificate (the current user's store "GAMSoft")
 if [ ! -f "$run/service.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=$domain" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=$domain" -addext "basicConstraints=critical,CA:FALSE" \
     -addext "subjectAltName=DNS:$domain,IP:127.0.0.1" -addext "keyUsage=critical,digitalSignature,keyEncipherment" \
     -addext "extendedKeyUsage=serverAuth" -keyout "$run/service.key" -out "$run/service.pem" 2>/dev/null
 fi
