@@ -2,6 +2,7 @@ using System;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.IO;
+using OBLAVIK.Melletor.GasAnalyserManager.Service.Services;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole
 {

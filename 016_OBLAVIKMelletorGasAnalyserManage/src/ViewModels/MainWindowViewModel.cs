@@ -33,6 +33,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using Application = System.Windows.Application;
+using UserManager = OBLAVIK.Melletor.GasAnalyserManager.Service.Services.UserManager;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
 {
