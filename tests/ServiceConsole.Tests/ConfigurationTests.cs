@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole;
+using OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.Models;
+using OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.Properties;
+using Xunit;
+
+namespace ServiceConsole.Tests
+{
+    public class ConfigurationTests
+    {
+        [Fact]
+        public void EmbeddedCountryListAndTextsLoad()
+        {
+            CountryData countries = new CountryData();
+            Assert.Equal("United Kingdom", countries.FindCountry(826).EnglishName);
+            Assert.Equal("FRA", countries.FindCountry(250).ThreeLetterCode);
+            Assert.Null(countries.FindCountry(0));
+            Assert.Equal("Succeeded: {0}", Resource.SucceededMessage);
+        }
+
+        [Fact]
+        public void ConfigFileGivesThePagesTheirStartingValues()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, "{ \"OrganisationName\": \"Acme\", \"CountryCode\": 826, \"ServicePort\": 8443, \"SQLRunTimeAuthentication\": { \"Name\": \"SQL\", \"IsPasswordRequired\": true } }");
+                ServiceConfiguration loaded = ServiceConfiguration.Load(path);
+                Assert.Equal("Acme", loaded.OrganisationName);
+                Assert.Equal(8443, loaded.ServicePort);
+                Assert.Equal("SQL", new SQLAuthenticationTypes().Find(loaded.SQLRunTimeAuthentication.Name).Name);
+                // What the file leaves out keeps the defaults the pages dereference.
+                Assert.Equal("Integrated", loaded.SQLInstallationAuthentication.Name);
+                Assert.Equal(ServiceConfiguration.Default.ServiceAccount, loaded.ServiceAccount);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void SettingsTheConsoleSavesAreReadByTheService()
+        {
+            string programData = Directory.CreateTempSubdirectory().FullName;
+            string saved = Environment.GetEnvironmentVariable("PROGRAMDATA");
+            Environment.SetEnvironmentVariable("PROGRAMDATA", programData);
+            try
+            {
+                SaveableConfiguration console = new SaveableConfiguration();
+                console.Settings["GAMDBContext"] = "Data Source=gam.db";
+                console.Settings["https_port"] = "5001";
+                console.Settings["SignIn"] = true;
+                console.Save();
+
+                var service = new OBLAVIK.Melletor.GasAnalyserManager.Service.Services.SaveableConfiguration();
+                Assert.Equal("Data Source=gam.db", service.Settings["GAMDBContext"]);
+                Assert.Equal("5001", service.Settings["https_port"]);
+                Assert.Equal(true, service.Settings["SignIn"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PROGRAMDATA", saved);
+                Directory.Delete(programData, true);
+            }
+        }
+    }
+}
