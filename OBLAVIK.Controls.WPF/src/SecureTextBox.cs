@@ -1,18 +1,27 @@
+using System.Windows;
 using System.Windows.Controls;
 
 namespace OBLAVIK.Controls.WPF
 {
     /// <summary>
     /// A password entry box: the text is shown masked, and InternalPassword holds it in plain form
-    /// for the window's code. A value set on InternalPassword from code is shown once
-    /// SetDataToInternalControls is called.
+    /// (bound two-way by default, so what is typed reaches the bound property). A value set on
+    /// InternalPassword from code is shown once SetDataToInternalControls is called.
     /// </summary>
     public class SecureTextBox : ContentControl
     {
+        public static readonly DependencyProperty InternalPasswordProperty = DependencyProperty.Register(
+            nameof(InternalPassword), typeof(string), typeof(SecureTextBox),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+
         private readonly PasswordBox passwordBox = new PasswordBox();
         private bool updating;
 
-        public string InternalPassword { get; set; }
+        public string InternalPassword
+        {
+            get => (string)GetValue(InternalPasswordProperty);
+            set => SetValue(InternalPasswordProperty, value);
+        }
 
         public SecureTextBox()
         {
