@@ -34,6 +34,7 @@ namespace ServiceConsole.Tests
             X509Certificate2 server = SSLGenerator.CreateSelfSignedCertificateBasedOnCertificateAuthorityPrivateKey("gam.example.test", "CN=GAMServiceCA", key, password);
 
             Assert.True(key.IsPrivate);
+            Assert.False(ca.HasPrivateKey);
             Assert.True(ca.Extensions.OfType<X509BasicConstraintsExtension>().Single().CertificateAuthority);
             Assert.True(server.HasPrivateKey);
             Assert.Equal("CN=gam.example.test", server.Subject);

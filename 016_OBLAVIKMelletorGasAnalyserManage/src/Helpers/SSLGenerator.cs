@@ -17,13 +17,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.Helpers
 {
     /// <summary>
     /// Makes the service's TLS certificates with BouncyCastle: a certificate authority, and a server
-    /// certificate for the service's host name signed by it. Each comes back with its private key,
-    /// read from a PKCS#12 protected by the given password.
+    /// certificate for the service's host name signed by it. The server certificate comes back with
+    /// its private key, read from a PKCS#12 protected by the given password.
     /// </summary>
     public static class SSLGenerator
     {
         private static readonly SecureRandom Random = new SecureRandom();
 
+        /// <summary>
+        /// A self-signed CA certificate; its private key comes back in caPrivateKey.
+        /// </summary>
         public static X509Certificate2 CreateCertificateAuthorityCertificate(string subjectName, string password, ref AsymmetricKeyParameter caPrivateKey)
         {
             AsymmetricCipherKeyPair keyPair = GenerateKeyPair();
@@ -32,8 +35,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.Helpers
             generator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.KeyCertSign | KeyUsage.CrlSign));
 
             Org.BouncyCastle.X509.X509Certificate certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keyPair.Private, Random));
+            // The key is handed back apart, so the certificate (which goes to the Root store and is exported for the clients) carries none.
             caPrivateKey = keyPair.Private;
-            return ToX509Certificate2(certificate, keyPair.Private, password);
+            return X509CertificateLoader.LoadCertificate(certificate.GetEncoded());
         }
 
         /// <summary>
