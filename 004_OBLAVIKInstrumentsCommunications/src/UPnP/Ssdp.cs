@@ -44,9 +44,11 @@ namespace OBLAVIK.Instruments.Communications.UPnP
                 {
                     break;
                 }
-                var headers = Encoding.ASCII.GetString(receive.Result.Buffer).Split("\r\n").Skip(1)
-                    .Select(l => l.Split(':', 2)).Where(h => h.Length == 2)
-                    .ToDictionary(h => h[0].Trim().ToUpperInvariant(), h => h[1].Trim());
+                var headers = new Dictionary<string, string>();
+                foreach (var header in Encoding.ASCII.GetString(receive.Result.Buffer).Split("\r\n").Skip(1).Select(l => l.Split(':', 2)).Where(h => h.Length == 2))
+                {
+                    headers[header[0].Trim().ToUpperInvariant()] = header[1].Trim();
+                }
                 if (headers.TryGetValue("LOCATION", out var location) && headers.TryGetValue("ST", out var st)
                     && st == searchTarget && !found.Any(f => f.Location == location))
                 {
