@@ -1,7 +1,7 @@
 /* Stand-in for the modem-control lines (DTR, RTS, CTS, DSR, DCD) of a serial port, for the pty
  * pair that socat makes: a pty has no such lines and refuses their ioctls (ENOTTY), which makes
  * .NET's SerialPort.Open fail, as it sets DTR and RTS. Loaded with LD_PRELOAD into the test host
- * only (tests/Modules.Tests/modules.runsettings), it answers those requests on a pty as a line that
+ * only (the runsettings that tests/Modules.Tests writes at build), it answers those requests on a pty as a line that
  * is always up, and passes every other ioctl on unchanged. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
