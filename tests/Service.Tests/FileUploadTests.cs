@@ -38,7 +38,7 @@ namespace Service.Tests
             var root = Directory.CreateTempSubdirectory("gam-ftp-").FullName;
             // The upload folder is there already: this server answers LIST of a missing folder as if it were empty.
             Directory.CreateDirectory(Path.Combine(root, "exports"));
-            var port = FreePort();
+            var port = ServiceFixture.FreePort();
             var services = new Microsoft.Extensions.DependencyInjection.ServiceCollection();
             services.Configure<DotNetFileSystemOptions>(o => o.RootPath = root);
             services.Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = port; });
@@ -92,15 +92,6 @@ namespace Service.Tests
         {
             var answer = await service.Client().SendAsync(HttpMethod.Post, "api/FileUpload", null);
             Assert.Equal(HttpStatusCode.BadRequest, answer.StatusCode);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         /// <summary>Debian's sshd on 127.0.0.1:22 (the port SSH.NET's SftpClient dials), with a host key of its own and password logins.</summary>

@@ -248,7 +248,7 @@ namespace Service.Tests
             return certificate;
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -5,8 +5,6 @@ namespace ServiceClient.Tests
     using System.Collections.ObjectModel;
     using System.IO;
     using System.Linq;
-    using System.Net;
-    using System.Net.Sockets;
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
@@ -228,7 +226,7 @@ namespace ServiceClient.Tests
             var client = this.NewClient();
             var root = Path.Combine(this.service.RunFolder, "ftp");
             Directory.CreateDirectory(Path.Combine(root, "exports"));
-            var port = FreePort();
+            var port = ServiceFixture.FreePort();
             var services = new Microsoft.Extensions.DependencyInjection.ServiceCollection();
             services.Configure<DotNetFileSystemOptions>(o => o.RootPath = root);
             services.Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = port; });
@@ -359,15 +357,6 @@ namespace ServiceClient.Tests
             var signedIn = await client.GetTokenAsync(login, Password);
             Assert.True(signedIn.Value > 0, signedIn.Message);
             return (client, login);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         /// <summary>Uploads one reading of CH4 12.5 for a new sample point, as the download of an instrument does.</summary>
