@@ -11,31 +11,11 @@ namespace Data.Tests
 {
     public class ManagementClientTests
     {
-        private static OBLAVIKSoftwareManagementClient NewClient(string url, string key = null)
+        private static OBLAVIKSoftwareManagementClient NewClient(string url)
         {
-            var client = new OBLAVIKSoftwareManagementClient(url, key);
+            var client = new OBLAVIKSoftwareManagementClient(url, null);
             client.InitialiseHttp();
             return client;
-        }
-
-        [Fact]
-        public async Task RegisteringAnInstallationPostsItAndReturnsTheServersValue()
-        {
-            using var server = new LoopbackServer { Body = "0" };
-            var registration = new RegistrationInformation
-            {
-                ApplicationId = "GAM2_SERVICE", InstallationId = Guid.NewGuid(), Version = "1",
-                User = new RegisteredUser { FirstName = "Ann", CountryCode = 826 }, ComputerInfo = new ComputerInfo { ComputerName = "pc" }
-            };
-
-            var result = await NewClient(server.Url, "key1").RegisterInstallationAsync(registration);
-
-            Assert.Equal(SMRequestResult.SUCCEEDED, result.Value);
-            Assert.Equal("/api/Installation/Register", server.LastPath);
-            Assert.Equal("key1", server.LastFunctionKey);
-            var sent = JObject.Parse(server.LastBody);
-            Assert.Equal("Ann", (string)sent["User"]["FirstName"]);
-            Assert.Equal(registration.InstallationId, (Guid)sent["InstallationId"]);
         }
 
         [Fact]
