@@ -51,7 +51,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
                 this.IsCompassFitted = (bool)properties[11].Value;
                 this.IsBluetoothFitted = (bool)properties[12].Value;
                 this.IsWiFiFitted = (bool)properties[13].Value;
-                // A prerelease entry that is not a string gives a null prerelease.
+                // A prerelease entry that is not a string gives an empty prerelease.
                 this.ReleaseVersion = SemVersion.ParsedFrom((ushort)properties[14].Value, (ushort)properties[15].Value, (ushort)properties[16].Value, properties[17].Value as string ?? "");
             }
         }
