@@ -997,8 +997,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         InstrumentId = session.InstrumentId ?? 0,
                         InstrumentSerialNumber = session.Instrument?.SerialNumber
                     },
-                    Values = new List<ReadingValue>(),
-                    Answers = new List<Answer>()
+                    Values = new List<ReadingValue>()
                 };
                 foreach (var rv in rm.ReadingValues.Where(v => channelIds.Count == 0 || channelIds.Contains(v.ChannelId ?? 0)))
                 {
