@@ -21,14 +21,14 @@ namespace Import.Tests
             $"<Project name=\"{name}\" type=\"t\" uom=\"{uom}\"><Ids>" +
             "<Device deviceid=\"1\" gamreq=\"\" name=\"bh.1\"><Coordinates x=\"0\" y=\"0\" z=\"0\"/><Type>Well</Type><FlowDevice>PITOT_TUBE_SP</FlowDevice>" +
             "<PipeDiameter>2</PipeDiameter><OrificeDiameter>0.5</OrificeDiameter><Sequence>1</Sequence><LAT>51.5</LAT><LONG>-0.1</LONG><DeviceCategory/>" +
-            "<Instrument name=\"GA5000\"><PumpRunTime>30</PumpRunTime><Mode/><Info>i</Info><Questions>" +
+            "<Instrument name=\"G5000\"><PumpRunTime>30</PumpRunTime><Mode/><Info>i</Info><Questions>" +
             "<Question type=\"Numeric\"><Text>Depth</Text><Format>##.#</Format><Units>m</Units></Question>" +
             "<Question type=\"ExclusiveComments\"><Text>State</Text><Index>2</Index></Question>" +
             "<Question type=\"Alarms\"><Trigger><Channel>CH4</Channel><Type>High</Type><Value>5</Value><Enabled>true</Enabled></Trigger></Question>" +
             "</Questions><H2S read=\"no\"/></Instrument></Device>" +
             "<Device deviceid=\"2\" gamreq=\"\" name=\"p#2\"><Type>Probe</Type><FlowDevice>NONE</FlowDevice><Sequence>2</Sequence>" +
-            "<Instrument name=\"GA5000\"><PumpRunTime>20</PumpRunTime><Questions><Question type=\"None\"/></Questions></Instrument></Device></Ids>" +
-            "<Instrument name=\"GA5000\"><Comments><Comment>Cracked</Comment><Comment></Comment><Comment>Flooded</Comment></Comments>" +
+            "<Instrument name=\"G5000\"><PumpRunTime>20</PumpRunTime><Questions><Question type=\"None\"/></Questions></Instrument></Device></Ids>" +
+            "<Instrument name=\"G5000\"><Comments><Comment>Cracked</Comment><Comment></Comment><Comment>Flooded</Comment></Comments>" +
             "<SiteQuestions><Question type=\"ExclusiveComments\"><Text>Cond</Text><Index>0</Index><Index>2</Index></Question></SiteQuestions></Instrument></Project>";
 
         [Theory]

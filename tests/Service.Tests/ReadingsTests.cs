@@ -21,7 +21,7 @@ namespace Service.Tests
         public static async Task<(HttpClient admin, Instrument instrument, long session, int siteId, int groupId)> DownloadAsync(ServiceFixture service)
         {
             var admin = await service.AdministratorAsync();
-            var instrument = new Instrument { SerialNumber = DataJobs.Unique("GA").Replace(" ", ""), ModelCode = 1, ModelName = "GA5000", FirmwareVersion = "1.2" };
+            var instrument = new Instrument { SerialNumber = DataJobs.Unique("GA").Replace(" ", ""), ModelCode = 1, ModelName = "G5000", FirmwareVersion = "1.2" };
             instrument.Id = await admin.SendAsync<int>(HttpMethod.Post, "api/Instruments/Create", instrument);
             var user = await admin.GetAsync<UserAccountData>("api/Account/CurrentUser");
             var session = await admin.SendAsync<long>(HttpMethod.Post, "api/Readings/DownloadActivity/Create", new ReadingDownloadActivity

@@ -54,7 +54,7 @@ namespace Service.Tests
         private async Task<(HttpClient admin, Instrument instrument)> InstrumentAsync()
         {
             var admin = await service.AdministratorAsync();
-            var instrument = new Instrument { SerialNumber = DataJobs.Unique("LOG").Replace(" ", ""), ModelCode = 1, ModelName = "GA5000", FirmwareVersion = "1.0" };
+            var instrument = new Instrument { SerialNumber = DataJobs.Unique("LOG").Replace(" ", ""), ModelCode = 1, ModelName = "G5000", FirmwareVersion = "1.0" };
             instrument.Id = await admin.SendAsync<int>(HttpMethod.Post, "api/Instruments/Create", instrument);
             return (admin, instrument);
         }
@@ -123,14 +123,14 @@ namespace Service.Tests
         {
             var (admin, instrument) = await InstrumentAsync();
 
-            Assert.Equal("GA5000", (await admin.GetAsync<InstrumentList>($"api/Instruments?serialNumber={instrument.SerialNumber}")).Single().ModelName);
+            Assert.Equal("G5000", (await admin.GetAsync<InstrumentList>($"api/Instruments?serialNumber={instrument.SerialNumber}")).Single().ModelName);
             Assert.Contains("already exists", await (await admin.SendAsync(HttpMethod.Post, "api/Instruments/Create", new Instrument { SerialNumber = instrument.SerialNumber.ToLowerInvariant() })).Content.ReadAsStringAsync());
-            instrument.ModelName = "GA5000 Plus";
+            instrument.ModelName = "G5000 Plus";
             Assert.Equal(1, await admin.SendAsync<int>(HttpMethod.Put, "api/Instruments/Update", instrument));
             var alarms = new List<AlarmTargetSetting> { new AlarmTargetSetting { ChannelId = 1, Value1 = 1.25 } };
             Assert.Equal(1, await admin.SendAsync<int>(HttpMethod.Put, $"api/Instruments/{instrument.SerialNumber}/UpdateAlarms", alarms));
             var found = (await admin.GetAsync<InstrumentList>($"api/Instruments?id={instrument.Id}")).Single();
-            Assert.Equal("GA5000 Plus", found.ModelName);
+            Assert.Equal("G5000 Plus", found.ModelName);
             Assert.Equal(1.25, JsonConvert.DeserializeObject<List<AlarmTargetSetting>>(found.DefaultAlarms).Single().Value1);
 
             var fitted = new DateTime(2024, 1, 1);
