@@ -1,4 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Services;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Views;
 using System.Threading.Tasks;

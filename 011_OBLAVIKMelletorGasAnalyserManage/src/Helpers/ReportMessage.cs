@@ -1,3 +1,4 @@
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Services;
 namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
 {
     /// <summary>

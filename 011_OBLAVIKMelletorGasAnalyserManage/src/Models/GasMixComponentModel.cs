@@ -1,3 +1,4 @@
+using UoM = OBLAVIK.Melletor.GasAnalyserManager.DataAccess.UoM;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using GalaSoft.MvvmLight.Messaging;

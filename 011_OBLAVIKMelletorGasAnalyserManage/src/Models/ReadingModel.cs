@@ -1,6 +1,6 @@
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using ImportDataReader;
+using OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader;
 using Microsoft.Extensions.Logging;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels;

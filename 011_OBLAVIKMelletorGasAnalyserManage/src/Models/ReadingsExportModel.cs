@@ -1,15 +1,10 @@
-using Fluent;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Newtonsoft.Json;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
-using OBLAVIK.Melletor.GasAnalyserManager.Client.View;
-using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModel;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
-using OBLAVIK.Melletor.GasAnalyserManager.DataAccess.Models;
 using OBLAVIK.Melletor.GasAnalyserManager.DataExport;
-using OBLAVIK.Melletor.GasAnalyserManager.DataRepository;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -11,7 +11,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
     /// Holds the sample point view models of one top/second-level group pair; new points get ids
     /// counting down from zero so they never clash with stored positive ids.
     /// </summary>
-    public class SamplePointModels : WpfObservableRangeCollection<SamplePointViewModel>
+    public class SamplePointModels : ObservableCollectionWithRangeAdd<SamplePointViewModel>
     {
         LevelConfig Config { get; set; }
         int newidcounter { get; set; }

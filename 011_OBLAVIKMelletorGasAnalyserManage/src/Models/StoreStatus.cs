@@ -1,3 +1,4 @@
+using OBLAVIK.Melletor.GasAnalyserManager.DataExport;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using System.ComponentModel;
 

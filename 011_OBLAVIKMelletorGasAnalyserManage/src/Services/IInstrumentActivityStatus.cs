@@ -1,3 +1,4 @@
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using System.Windows;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
-using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers.BindingProxy;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Properties;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
