@@ -96,7 +96,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         /// Raw and Calculated are never listed. With showreadingtypes false, ReadingTypes stays
         /// null.
         /// </summary>
-        public InstrumentChannelFilter(string serial, Instruments.Communications.Channel ch, bool showreadingtypes, bool selected = false, Data.ChannelReadingTypes supportedReadingTypes = Data.ChannelReadingTypes.None)
+        public InstrumentChannelFilter(string serial, Instruments.Communications.Channel ch, bool showreadingtypes, bool selected = false, Data.ChannelReadingTypes supportedReadingTypes = default)
         {
             ChannelOnly = !showreadingtypes;
             if (showreadingtypes)
@@ -107,17 +107,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 {
                     ReadingTypes.Add(new ChannelReadingTypeFilter(serial, ch.Name, Data.ChannelReadingTypes.Filtered));
                 }
-                if (supportedReadingTypes.HasFlag(Data.ChannelReadingTypes.Factory))
+                if (supportedReadingTypes.HasFlag(Data.ChannelReadingTypes.FactoryLinear))
                 {
-                    ReadingTypes.Add(new ChannelReadingTypeFilter(serial, ch.Name, Data.ChannelReadingTypes.Factory));
+                    ReadingTypes.Add(new ChannelReadingTypeFilter(serial, ch.Name, Data.ChannelReadingTypes.FactoryLinear));
                 }
-                if (supportedReadingTypes.HasFlag(Data.ChannelReadingTypes.User))
+                if (supportedReadingTypes.HasFlag(Data.ChannelReadingTypes.UserLinear))
                 {
-                    ReadingTypes.Add(new ChannelReadingTypeFilter(serial, ch.Name, Data.ChannelReadingTypes.User));
+                    ReadingTypes.Add(new ChannelReadingTypeFilter(serial, ch.Name, Data.ChannelReadingTypes.UserLinear));
                 }
-                if (supportedReadingTypes.HasFlag(Data.ChannelReadingTypes.Agent))
+                if (supportedReadingTypes.HasFlag(Data.ChannelReadingTypes.AgentLinear))
                 {
-                    ReadingTypes.Add(new ChannelReadingTypeFilter(serial, ch.Name, Data.ChannelReadingTypes.Agent));
+                    ReadingTypes.Add(new ChannelReadingTypeFilter(serial, ch.Name, Data.ChannelReadingTypes.AgentLinear));
                 }
 
             }
@@ -221,13 +221,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 case Data.ChannelReadingTypes.Filtered:
                     Name += " Filt";
                     break;
-                case Data.ChannelReadingTypes.User:
+                case Data.ChannelReadingTypes.UserLinear:
                     Name += " User";
                     break;
-                case Data.ChannelReadingTypes.Agent:
+                case Data.ChannelReadingTypes.AgentLinear:
                     Name += " Agent";
                     break;
-                case Data.ChannelReadingTypes.Factory:
+                case Data.ChannelReadingTypes.FactoryLinear:
                     Name += " Factory";
                     break;
                 case Data.ChannelReadingTypes.Calculated:

@@ -1,4 +1,3 @@
-using OBLAVIK.Controls.WPF.Commands;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.DataExport;

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Services;
-using OBLAVIK.Prompting;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Properties;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
@@ -271,7 +270,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {  
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    if (configurationMessage.Prompt(Resources.CancelConfirmationMessage) == MessageResult.Ok)
+                    if (configurationMessage.Prompt(Resources.CancelConfirmationMessage) == PromptResults.Yes)
                     {
                         // The order matters: the service is told to cancel first, then the state
                         // is flipped so CancelButtonText changes to the close label before the

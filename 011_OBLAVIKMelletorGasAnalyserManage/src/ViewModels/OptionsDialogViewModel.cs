@@ -1,3 +1,4 @@
+using OBLAVIK.Melletor.GasAnalyserManager.Service.Client;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,0 +1,207 @@
+using GalaSoft.MvvmLight.Messaging;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using OBLAVIK.Instruments.Communications;
+using OBLAVIK.Instruments.Communications.Data;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels;
+using OBLAVIK.Melletor.GasAnalyserManager.Data;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using Instrument = OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels.Instrument;
+
+namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
+{
+    /// <summary>
+    /// Finds instruments, keeps the connected ones and runs the jobs that talk to them (download,
+    /// delete, alarm and route upload), one at a time, reporting each through the activity monitor.
+    /// </summary>
+    public class ConnectedInstrumentsService : IProgress<IInstrument>
+    {
+        private readonly GasAnalyserManagerService service;
+        private readonly IInstrumentActivityStatus activity;
+        private readonly ICurrentUser currentUser;
+        private readonly Discovery discovery;
+        private CancellationTokenSource cancellation;
+
+        public ConnectedInstrumentsService(GasAnalyserManagerService service, IInstrumentActivityStatus activity, ICurrentUser currentUser, ILoggerFactory loggerFactory)
+        {
+            this.service = service;
+            this.activity = activity;
+            this.currentUser = currentUser;
+            discovery = new Discovery(loggerFactory);
+            discovery.Found += (s, i) => Report(i);
+            discovery.Disconnected += (s, i) => Messenger.Default.Send(new InstrumentDisconnectedMessage(i));
+        }
+
+        public ObservableCollection<Instrument> ConnectedInstruments { get; } = new ObservableCollection<Instrument>();
+
+        public Instrument InstrumentSelectedForConnection { get; set; }
+
+        public bool IsCommunicationsTaskRunning { get; private set; }
+
+        public void BeginInstrumentSearch(DiscoveryType type) => discovery.BeginSearch(type);
+
+        public void EndInstrumentSearch() => discovery.EndSearch();
+
+        /// <summary>
+        /// A found instrument: its record from the service (a new one if the service has none) goes
+        /// to the instruments list with the way to talk to it.
+        /// </summary>
+        public async void Report(IInstrument instrument)
+        {
+            var info = instrument.Information;
+            var record = await service.GetInstrumentAsync(info.SerialNumber) ?? new Data.Instrument { SerialNumber = info.SerialNumber, ProductName = info.ProductName };
+            Messenger.Default.Send(new InstrumentDiscoveredMessage(record, instrument));
+        }
+
+        public async Task<bool> Connect(Instrument instrument)
+        {
+            foreach (var comms in instrument.CommunicationChannels)
+            {
+                if (await comms.ConnectAsync())
+                {
+                    instrument.Communications = comms;
+                    instrument.ConnectionState = InstrumentConnectionStates.Connected;
+                    instrument.TimeLastConnected = DateTime.Now;
+                    Application.Current.Dispatcher.Invoke(() => ConnectedInstruments.Add(instrument));
+                    Messenger.Default.Send(new InstrumentConnectedMessage(comms));
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public void Disconnect(Instrument instrument)
+        {
+            instrument.Communications?.Disconnect();
+            instrument.ConnectionState = InstrumentConnectionStates.Disconnected;
+            ConnectedInstruments.Remove(instrument);
+            Messenger.Default.Send(new InstrumentDisconnectedMessage(instrument.Communications));
+        }
+
+        public void CancelCurrentCommand() => cancellation?.Cancel();
+
+        /// <summary>
+        /// Runs one job on the instrument in focus (the one selected for connection, else the first
+        /// connected) inside the activity monitor; the monitor shows how it ended.
+        /// </summary>
+        private async Task RunAsync(Window window, string title, Func<Instrument, IProgress<CommunicationProgress>, CancellationToken, Task> job)
+        {
+            var instrument = ConnectedInstruments.Contains(InstrumentSelectedForConnection) ? InstrumentSelectedForConnection : ConnectedInstruments.FirstOrDefault();
+            if (instrument == null || IsCommunicationsTaskRunning) return;
+            IsCommunicationsTaskRunning = true;
+            cancellation = new CancellationTokenSource();
+            activity.Begin(window, title, instrument.SerialNumber, 1);
+            var result = ActivityResults.Success;
+            try
+            {
+                await job(instrument, new Progress<CommunicationProgress>(p => activity.Update(1, p.Message, p.Percentage)), cancellation.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                result = ActivityResults.Cancelled;
+            }
+            catch (Exception ex)
+            {
+                activity.AddReport(new ReportMessage(ActivityResults.Failure, ex.Message));
+                result = ActivityResults.Failure;
+            }
+            finally
+            {
+                IsCommunicationsTaskRunning = false;
+            }
+            activity.End(result);
+        }
+
+        /// <summary>
+        /// Reads the instrument's readings and stores them in the service as one download session.
+        /// </summary>
+        public Task DownloadReadingsAsync(Window window, bool resetMeasured)
+        {
+            return RunAsync(window, "Download readings", async (instrument, progress, token) =>
+            {
+                var set = await instrument.Communications.GetReadingsAsync(progress, token, resetMeasured);
+                var session = new ReadingDownloadActivity
+                {
+                    TimeDownloadedUTC = DateTime.UtcNow,
+                    ComputerName = currentUser.ComputerName,
+                    UserId = currentUser.User?.UserId ?? Guid.Empty,
+                    UserName = currentUser.LoginName,
+                    InstrumentSerialNumber = instrument.SerialNumber,
+                    InstrumentId = instrument.Data.Id,
+                };
+                var created = await service.CreateDownloadSessionAsync(session);
+                if (created.Value <= 0) throw new InvalidOperationException(created.Message);
+                foreach (var reading in set.Readings)
+                {
+                    var saved = await service.CreateReadingAsync(created.Value, reading);
+                    if (saved.Value <= 0) throw new InvalidOperationException(saved.Message);
+                }
+                activity.AddReport(new ReportMessage(ActivityResults.Info, set.Readings.Count + " readings downloaded"));
+            });
+        }
+
+        public Task DeleteReadings(Window window)
+        {
+            return RunAsync(window, "Delete readings", (instrument, progress, token) => instrument.Communications.DeleteReadings(progress, token));
+        }
+
+        public Task DeleteSamplepoints(Window window)
+        {
+            return RunAsync(window, "Delete IDs", (instrument, progress, token) => instrument.Communications.DeleteSamplePoints(progress, token));
+        }
+
+        public Task UploadAlarms(Window window, List<AlarmTargetSetting> alarms, bool showWarning)
+        {
+            return RunAsync(window, "Upload alarms", (instrument, progress, token) => instrument.Communications.WriteGenericAlarmsAsync(alarms, progress, token));
+        }
+
+        public Task UploadRoutesAsync(Window window, List<SamplingRouteModel> routes, bool showWarning)
+        {
+            return RunAsync(window, "Upload routes", (instrument, progress, token) => instrument.Communications.WriteRoutesAsync(routes.Select(r => r.Route).ToList(), progress, token));
+        }
+
+        /// <summary>
+        /// Keeps the alarms with the instrument's record in the service.
+        /// </summary>
+        public async Task UpdateInstrumentAlarms(string serialNumber, List<AlarmTargetSetting> alarms)
+        {
+            var record = await service.GetInstrumentAsync(serialNumber);
+            if (record == null) return;
+            record.DefaultAlarms = JsonConvert.SerializeObject(alarms);
+            await service.UpdateInstrumentAsync(record);
+        }
+
+        /// <summary>
+        /// The channels of the service that the instrument has, which alarms can be set on.
+        /// </summary>
+        public async Task<ChannelCollection> GetInstrumentAllarmableChannels(List<int> channelIds)
+        {
+            var channels = new ChannelCollection();
+            channels.AddRange((await service.GetChannelsAsync() ?? new ChannelCollection()).Where(c => channelIds.Contains(c.Id)));
+            return channels;
+        }
+
+        /// <summary>
+        /// The modules now fitted to the instrument, as its module history records.
+        /// </summary>
+        public Task<InstrumentModulesHistory> UpdateandGetInstrumentModulesHistory(string serialNumber, ModulesList modules, ModuleTransactionOption option)
+        {
+            var history = new InstrumentModulesHistory();
+            history.AddRange(modules.Select(m => new InstrumentModuleRecord { InstrumentSerial = serialNumber, Position = m.Position, ModuleSerial = m.SerialNumber, CurrentlyFitted = true, TimeFitted = m.TimeFitted }));
+            return Task.FromResult(history);
+        }
+
+        public async Task DeleteAllInstruments()
+        {
+            foreach (var instrument in ConnectedInstruments.ToList()) Disconnect(instrument);
+        }
+    }
+}
