@@ -1,3 +1,4 @@
+using OBLAVIK.Instruments.Communications.MelletorProtocol.Data;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

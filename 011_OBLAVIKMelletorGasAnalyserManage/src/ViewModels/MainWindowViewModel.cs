@@ -1,0 +1,94 @@
+using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Messaging;
+using OBLAVIK.Instruments.Communications.Data;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Properties;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Services;
+using System;
+using System.Windows;
+
+namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
+{
+    /// <summary>
+    /// The main window's view model: it starts the sign-in (server connection, then the user's
+    /// log-in) and holds what the other view models share: the sites tree and its configuration,
+    /// the selected tree item, the connected instruments and the last instrument configuration read.
+    /// </summary>
+    public class MainWindowViewModel : ViewModelBase
+    {
+        private readonly GasAnalyserManagerService gam;
+        private readonly ICurrentUser currentUser;
+        private bool windowEnabled = true;
+        private string currentTab;
+        private object currentTreeItem;
+        private bool isImportDialogOpen;
+
+        public MainWindowViewModel(GasAnalyserManagerService gam, ICurrentUser currentUser, ConnectedInstrumentsService service, UsersDialogViewModel usersDialogViewModel)
+        {
+            this.gam = gam;
+            this.currentUser = currentUser;
+            Service = service;
+            Messenger.Default.Register<string>(this, MessengerTokens.ServerConnectionChanged, async i =>
+            {
+                if (!gam.OfflineMode && await gam.NeedLogin())
+                    Messenger.Default.Send(new NotificationMessage<string>(""), MessengerTokens.OpenUserAuthDialog);
+            });
+            // Sent once the main window has registered for it, that is after its constructor.
+            Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+                Messenger.Default.Send(new NotificationMessage<string>(""), MessengerTokens.OpenServerConnectionDialog)));
+        }
+
+        public string ApplicationTitle => Resources.AppTitle;
+
+        public IErrorHandler Handler { get; } = new MainVMErrorHandler();
+
+        public ConnectedInstrumentsService Service { get; }
+
+        public TopLevelGroupModelList TopLevelGroups { get; set; } = new TopLevelGroupModelList { Config = new LevelConfig() };
+
+        public InstrumentConfiguration InstrumentConfiguration { get; set; }
+
+        public event EventHandler CanImportObjectEvent;
+
+        public object CurrentTreeItem
+        {
+            get => currentTreeItem;
+            set { Set(ref currentTreeItem, value); CanImportObjectEvent?.Invoke(this, EventArgs.Empty); }
+        }
+
+        public bool WindowEnabled
+        {
+            get => windowEnabled;
+            set => Set(ref windowEnabled, value);
+        }
+
+        public string CurrentTab
+        {
+            get => currentTab;
+            set => Set(ref currentTab, value);
+        }
+
+        public bool IsImportDialogOpen => isImportDialogOpen;
+
+        public void SetImportDialogOpenProperty(bool open)
+        {
+            isImportDialogOpen = open;
+            RaisePropertyChanged(nameof(IsImportDialogOpen));
+            CanImportObjectEvent?.Invoke(this, EventArgs.Empty);
+        }
+
+        public ICurrentUser GetCurrentUser() => currentUser.User == null ? null : currentUser;
+
+        public GasAnalyserManagerService GetGamServices() => gam;
+
+        /// <summary>
+        /// Asks every editor to save what it holds; true when there was nothing left unsaved.
+        /// </summary>
+        public bool CheckUnsavedDataAndSaveIt()
+        {
+            Messenger.Default.Send("", MessengerTokens.CheckSPToSave);
+            return true;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
+{
+    public partial class ReadingsTabView : UserControl
+    {
+        public ReadingsTabView()
+        {
+            InitializeComponent();
+        }
+    }
+}
