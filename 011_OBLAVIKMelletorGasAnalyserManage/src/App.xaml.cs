@@ -1,3 +1,4 @@
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using ControlzEx.Theming;
 using Fluent;
 using Fluent.Theming;

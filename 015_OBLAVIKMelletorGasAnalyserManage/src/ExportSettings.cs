@@ -9,7 +9,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
         TimeStamp,
         InstrumentSerialNumber,
         InstrumentChannel,
-        InstrumentString
+        InstrumentString,
+        Reading,
+        DataItem,
+        BinaryValue
     }
 
     /// <summary>
@@ -21,6 +24,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
         None = 0,
         LSGAMStyleError = 1,
         MonitorProError = 0x02,
-        AllSpecialValuesAsHyphens = 0x03
+        AllSpecialValuesAsHyphens = 0x03,
+        GenerateHeaderSerialRow = 0x04,
+        GenerateHeaderUOMRow = 0x08,
+        GenerateHeaderChannelRow = 0x10
     }
 }

@@ -22,5 +22,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
 		RunGas,
 		[Description("SCS file")]
         SCS,
+		// Formats the client offers that no exporter here writes (the export answers UnsupportedFileType)
+		[Description("CEDA Trend file")]
+		CEDATrend,
+		[Description("Binary file")]
+		BinaryFile,
+		[Description("DWSIM file")]
+		DWSIM,
+		[Description("ChemCAD file")]
+		ChemCAD,
     }
 }

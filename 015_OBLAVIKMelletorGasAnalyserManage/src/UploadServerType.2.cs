@@ -7,5 +7,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
     {
         FTP,
         SFTP,
+        Unsupported,
     }
 }

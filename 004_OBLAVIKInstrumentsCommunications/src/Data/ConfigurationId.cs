@@ -202,5 +202,9 @@ namespace OBLAVIK.Instruments.Communications.Data
         /// is barometric pressure measured.
         /// </summary>
         BarometricPressureEnabled,
+        /// <summary>
+        /// are readings converted to volume.
+        /// </summary>
+        SetToVol,
     }
 }

@@ -210,5 +210,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
         SpWereDeleted,
         TreeElementChanged,
         LoadTree,
+        NewLevelConfirmed,
+        UpdateConfirmed,
     }
 }

@@ -127,34 +127,34 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             DataType type = (DataType)p.Property.TypeId;
             switch (type)
             {
-                case DataType.DataTypeInt32:
+                case DataType.Int32:
                     Int32 iparse;
                     // Values that fail to parse become 0, 0f or false instead of failing the
                     // import, so bad text cannot be told apart from a real zero.
                     bool isint = Int32.TryParse(value,out iparse);
                     val.Value = isint ? iparse : 0;
                     break;
-                case DataType.DataTypeDouble:
+                case DataType.Float:
                     float fparse;
                     bool isfloat = float.TryParse(value, out fparse);
                     val.Value = isfloat ? fparse : 0f;
                     break;
-                case DataType.DataTypeBool:
+                case DataType.Flag:
                     bool bparse = false;
                     bool isbool = Boolean.TryParse(value, out bparse);
                     val.Value = isbool ? bparse : false;
                     break;
-                case DataType.DataTypeAnalogAlarmTarget:
+                case DataType.PerChannelTarget:
                     // Option lists match the cell text exactly and case-sensitively; an unmatched
                     // value stores option id 0.
                     var alarm = (p.Options.FirstOrDefault(x => x.phrasestring.Equals(value)));
                     val.Value = alarm != null ? alarm.id : 0;
                     break;
-                case DataType.DataTypeSamplePointType:
+                case DataType.Option:
                     var spt = (p.Options.FirstOrDefault(x => x.phrasestring.Equals(value)));
                     val.Value = spt != null ? spt.id : 0;
                     break;
-                case DataType.DataTypeAlphaNumericQuestion:
+                case DataType.Text:
                     // The cell text becomes the prompt of a single alphanumeric question, stored
                     // as a JSON array.
                     List<Question> questionParameter = new List<Question>();
@@ -168,7 +168,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                             NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
                         });
                     break;
-                case DataType.DataTypeAlarmTarget:
+                case DataType.PerChannelAlarm:
                     // Alarm target columns ignore the cell text and always store an empty JSON
                     // list, "[]".
                     List<AlarmTargetSetting> alarmTargetSetting = new List<AlarmTargetSetting>();

@@ -128,7 +128,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 UoMName = ch.DisplayUoM.Name,
                 UoMId = ch.DisplayUoM.Id,
                 ChannelId = ch.Id,
-                PropertyType = Data.ReadingPropertyTypes.Reading
+                PropertyType = Data.ReadingPropertyTypes.Channel
             };
 
             Serial = serial;
@@ -230,7 +230,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 case Data.ChannelReadingTypes.FactoryLinear:
                     Name += " Factory";
                     break;
-                case Data.ChannelReadingTypes.Calculated:
                 default:
                     break;
             }

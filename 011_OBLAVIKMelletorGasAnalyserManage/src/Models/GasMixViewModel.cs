@@ -218,7 +218,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             // CanExecute depends on CanEdit.
             Messenger.Default.Register<(Guid userId, List<UserPermission> permissions)>(this, MessengerTokens.UpdatePermissions, i =>
             {
-                this.CanEdit = i.permissions.Contains(UserPermission.SetID21);
+                this.CanEdit = i.permissions.Contains(UserPermission.EditGasMix);
                 this.EditGasMix.RaiseCanExecuteChanged();
             });
             Messenger.Default.Register<string>(this, MessengerTokens.RevertUnsavedChanges, i => this.OnCancel());
@@ -249,7 +249,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             Messenger.Default.Register<string>(this, MessengerTokens.CheckCanSaveMix, i => SaveMix.RaiseCanExecuteChanged());
             Messenger.Default.Register<(Guid userId, List<UserPermission> permissions)>(this, MessengerTokens.UpdatePermissions, i =>
             {
-                this.CanEdit = i.permissions.Contains(UserPermission.SetID21);
+                this.CanEdit = i.permissions.Contains(UserPermission.EditGasMix);
                 this.EditGasMix.RaiseCanExecuteChanged();
             });
             Messenger.Default.Register<string>(this, MessengerTokens.RevertUnsavedChanges, i => this.OnCancel());

@@ -520,7 +520,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
             switch (QuestionType)
             {
-                case QuestionTypes.NotDefined:
+                case QuestionTypes.None:
                     IsChoiceQuestion = false;
                     IsNumericQuestion = false;
                     break;
@@ -596,7 +596,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         {
             switch (value)
             {
-                case QuestionTypes.NotDefined:
+                case QuestionTypes.None:
                     IsChoiceQuestion = false;
                     IsNumericQuestion = false;
                     break;
@@ -625,7 +625,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             IsDirty = false;
             switch (QuestionType)
             {
-                case QuestionTypes.NotDefined:
+                case QuestionTypes.None:
                     // We treat the new question as alphanumeric by default
                     var alphanumericQuestion = new AlphanumericQuestion
                     {

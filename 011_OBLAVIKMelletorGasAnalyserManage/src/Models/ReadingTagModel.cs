@@ -68,7 +68,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         {
             get
             {
-                return Tag.TagType.Type == ReadingTagDataType.Options;
+                return Tag.TagType.Type == ReadingTagDataType.Option;
             }
         }
 
@@ -93,13 +93,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 case ReadingTagDataType.Text:
                     ValidateString(nameof(Answer), valString, true);
                     break;
-                case ReadingTagDataType.Integer:
+                case ReadingTagDataType.Int:
                     ValidateInt(nameof(Answer), valString);
                     break;
-                case ReadingTagDataType.Number:
+                case ReadingTagDataType.Float:
                     ValidateSingle(nameof(Answer), valString);
                     break;
-                case ReadingTagDataType.Options:
+                case ReadingTagDataType.Option:
                     ValidateOption(nameof(OptionAnswer), valString);
                     break;
             }
@@ -169,8 +169,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             var val = Convert.ToString(value);
             switch (Tag.TagType.Type)
             {
-                case ReadingTagDataType.Integer:
-                case ReadingTagDataType.Options:
+                case ReadingTagDataType.Int:
+                case ReadingTagDataType.Option:
                     if (int.TryParse(val, out var iResult))
                     {
                         Tag.Value = Convert.ToInt32(val);
@@ -180,7 +180,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     {
                         return 0;
                     }
-                case ReadingTagDataType.Number:
+                case ReadingTagDataType.Float:
                     // A null Number clears Answer but leaves Tag.Value as it was.
                     if (value == null) return null;
                     if (value.GetType() == typeof(double))

@@ -1,3 +1,4 @@
+using ExportOptions = OBLAVIK.Melletor.GasAnalyserManager.DataExport.ExportOptions;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.DataExport;
@@ -32,7 +33,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         public ReadingValueModel(ReadingValue rv)
         {
             DataValue = rv;
-            display = DataValue.ToLocalUnitsString(ExportOptions.UTC);
+            display = DataValue.ToLocalUnitsString(ExportOptions.None);
         }
 
         /// <summary>

@@ -285,39 +285,39 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
             foreach (var item in Config.SPP.PropertyProfiles)
             {
-                if (item.Value.Type == DataType.ChannelAlarmList)
+                if (item.Value.Type == DataType.PerChannelAlarm)
                 {
                     alarmpropertyname = item.Value.Name;
                 }
-                if (item.Value.Type == DataType.QuestionList)
+                if (item.Value.Type == DataType.Questions)
                 {
                     questionspropertyname = item.Value.Name;
                 }
-                if (item.Value.Property.Id == (int)PropertyProfilesType.FlowDeviceType)
+                if (item.Value.Property.Id == (int)PropertyTypeIds.FlowDeviceType)
                 {
                     flowdevicename = item.Value.Name;
                 }
-                if (item.Value.Property.Id == (int)PropertyProfilesType.PipeDiameter)
+                if (item.Value.Property.Id == (int)PropertyTypeIds.PipeDiameter)
                 {
                     pipename = item.Value.Name;
                 }
-                if (item.Value.Property.Id == (int)PropertyProfilesType.OrificeDiameter)
+                if (item.Value.Property.Id == (int)PropertyTypeIds.OrificeDiameter)
                 {
                     orificename = item.Value.Name;
                 }
-                if (item.Value.Property.Id == (int)PropertyProfilesType.PumpRunTime)
+                if (item.Value.Property.Id == (int)PropertyTypeIds.PumpRunTime)
                 {
                     pumpRunTime = item.Value.Name;
                 }
 
-                if (item.Value.Type == DataType.KeyValuePair || item.Value.Type == DataType.UnitOfMeasurement)
+                if (item.Value.Type == DataType.Option || item.Value.Type == DataType.FlowDeviceType)
                 {
                     OptionsList.Add(item.Value.Name, item.Value.Options);
                 }
                 // Every profile gets a default property so the name lookups further down find an
                 // entry even when the point has no stored value.
                 var div = new SamplePointPropertyModel(sp.Id,item.Value.Property, (UnitsOfMeasurement)null);
-                if (item.Value.Property.Id == (int)PropertyProfilesType.OrificeDiameter)
+                if (item.Value.Property.Id == (int)PropertyTypeIds.OrificeDiameter)
                 {
                     div.isOrifice = true;
                 }
@@ -467,7 +467,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     {
                         foreach (var item in Config.SPP.PropertyProfiles)
                         {
-                            if (item.Value.Property.Id == (int)PropertyProfilesType.PumpRunTime)
+                            if (item.Value.Property.Id == (int)PropertyTypeIds.PumpRunTime)
                             {
                                 // A run time of zero turns the tooltip into the pump warning; any
                                 // other number clears it.

@@ -61,7 +61,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             TopId = top;
             SecId = sec;
         }
-        public void Add(SamplePoint sp, bool selected)
+        public void Add(SamplePoint sp, bool selected = false)
         {
 
             // Unlike AddClone and AddRange, no label mask is passed here.
@@ -72,7 +72,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             // loading.
             Messenger.Default.Send(SecId, MessengerTokens.SPLoaded);
         }
-        public void AddRange(List<SamplePoint> splist, bool selected)
+        public void AddRange(List<SamplePoint> splist, bool selected = false)
         {
             List<SamplePointViewModel> toadd = new List<SamplePointViewModel>();
 
@@ -130,7 +130,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             return this.IndexOf(sel);
         }
 
-        public void AddClone(SamplePoint sp, bool selected)
+        public void AddClone(SamplePoint sp, bool selected = false)
         {            
             // The passed sample point is modified in place, taking the next negative id.
             sp.Id = newidcounter;

@@ -53,7 +53,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
             Tooltip = Property.Tooltip;
 
-            if (Type == DataType.Enum || Type == DataType.Flowdevice)
+            if (Type == DataType.Option || Type == DataType.FlowDeviceType)
             {
                 // Replaces the empty list; Options becomes null when Data holds JSON null, and the
                 // null check below covers that.

@@ -171,7 +171,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             string v = Convert.ToString(value);
             switch (Type)
             {
-                case DataType.Int:
+                case DataType.Int32:
                     int ent;
 
                     if (int.TryParse(v, out ent))
@@ -182,7 +182,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     }
                     // Text that is not an integer leaves Sppv unchanged and shows 0.
                     return 0;
-                case DataType.Single:
+                case DataType.Float:
                     if (value is null) return null;
                     double num;
                     if (value.GetType() == typeof(double))
@@ -214,15 +214,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     // The displayed value keeps the user's units while Sppv holds storage units.
                     return value;
 
-                case DataType.Bool:
+                case DataType.Flag:
 
                     Sppv.Value = value;
                     return Convert.ToBoolean(value);
-                case DataType.String:
+                case DataType.Text:
                     Sppv.Value = value;
                     return Convert.ToString(value);
-                case DataType.Enum:
-                case DataType.EnumMulti:
+                case DataType.Option:
+                case DataType.FlowDeviceType:
                     Sppv.Value = value;
                     return value;
                 default:
@@ -239,7 +239,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         {
             toPropagate = false;
             loaded = false;
-            if (Type == DataType.Single && Sppv_backup.Value != null)
+            if (Type == DataType.Float && Sppv_backup.Value != null)
             {
                 double num = Convert.ToDouble(Sppv_backup.Value);
 
@@ -299,9 +299,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             if (_value is null) return _value;
             switch (Type)
             {
-                case DataType.Bool:
+                case DataType.Flag:
                     return Convert.ToBoolean(_value);
-                case DataType.String:
+                case DataType.Text:
                     return Convert.ToString(_value);
                 default:
                     return _value;
@@ -354,7 +354,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 Messenger.Default.Register<(int id, int index)>(this, MessengerTokens.PipeDiameterChanged, i => OnPipeDiameterChanged(i));
                 Messenger.Default.Register<(int, bool)>(this, MessengerTokens.SamplePointOBLAVIKPlatesChanged, i => OnOBLAVIKPlatesChanged(i));
             }
-            if (Type == DataType.Single)
+            if (Type == DataType.Float)
             {
                 // A missing Single value starts as 0.
                 double num = Convert.ToDouble(sppv.Value ?? 0);
@@ -378,14 +378,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 {
                     switch (Type)
                     {
-                        case DataType.Enum:
+                        case DataType.Option:
                             Value = (int)0;
                             break;
-                        case DataType.Flowdevice:
+                        case DataType.FlowDeviceType:
                             // Flowdevice with no value starts at -1, so isOBLAVIKPlates is false.
                             Value = -1;
                             break;
-                        case DataType.Bool:
+                        case DataType.Flag:
                             Value = default(bool);
                             break;
                         default:
@@ -543,7 +543,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             {
                 // Among the remaining properties only Celsius-stored temperatures are converted
                 // again.
-                if (StorageUoM == UoM.TemperatureC)
+                if (StorageUoM == UoM.C_deg)
                 {
                     DisplayUoM = UoMConverter.GetDisplayUnitsFor((int)StorageUoM);
 
@@ -564,10 +564,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             string v = Convert.ToString(value);
             switch (Type)
             {
-                case DataType.Int:
+                case DataType.Int32:
                     return ValidateInt(nameof(Value), v, allownull);
 
-                case DataType.Single:
+                case DataType.Float:
                     return ValidateSingle(nameof(Value), v, allownull);
 
                 default:

@@ -623,10 +623,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
         private void OnUpdatePermissions(List<UserPermission> i)
         {
-            CanEdit = i.Contains(UserPermission.AmendSecondLevel);
-            CanCreateSP = i.Contains(UserPermission.AddSP);
-            CanEditSP = i.Contains(UserPermission.EditSP);
-            CanDeleteSP = i.Contains(UserPermission.DeleteSP);
+            CanEdit = i.Contains(UserPermission.EditSLG);
+            CanCreateSP = i.Contains(UserPermission.CreateID);
+            CanEditSP = i.Contains(UserPermission.EditID);
+            CanDeleteSP = i.Contains(UserPermission.DeleteID);
             EditorEnabled = true;
             NewSPCommand.RaiseCanExecuteChanged();
             NewMultiSPCommand.RaiseCanExecuteChanged();
@@ -1015,9 +1015,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         private void ExecuteCancel()
         {
             var response = configurationMessage.Prompt(Resources.CancelSPwarrningMessageLabel);
-            // Only a result of None from the prompt triggers a revert. Any other button leaves the
+            // Only Yes to the prompt triggers a revert. Any other button leaves the
             // edits in place.
-            if (response == MessageBoxResult.None)
+            if (response == PromptResults.Yes)
             {
                 RevertChanges();
             }           

@@ -534,7 +534,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             
             Messenger.Default.Register<(Guid, List<UserPermission> )>(this, MessengerTokens.UpdatePermissions, i =>
             {
-                CanEdit = i.Item2.Contains(UserPermission.TopLevelEdit);
+                CanEdit = i.Item2.Contains(UserPermission.EditTLG);
                 EditLevel.RaiseCanExecuteChanged();
             });
             // NOID is decided once at construction and is not recomputed when SetToplevel swaps
@@ -899,9 +899,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
         private void OnRemoveQuestion(QuestionModel q)
         {
-            // Only CollectSelect questions that belong to this site are removed here. Other types,
+            // Only site-level questions that belong to this site are removed here. Other types,
             // and questions of other sites, are ignored.
-            if (q.Type == QuestionType.CollectSelect && Questions.Any(question => question == q))
+            if (q.Type == QuestionLevel.TopLevel && Questions.Any(question => question == q))
             {
                 Questions.Remove(q);
                 IsDirty = true;

@@ -58,7 +58,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
         public async void Report(IInstrument instrument)
         {
             var info = instrument.Information;
-            var record = await service.GetInstrumentAsync(info.SerialNumber) ?? new Data.Instrument { SerialNumber = info.SerialNumber, ProductName = info.ProductName };
+            var record = await service.GetInstrumentAsync(info.SerialNumber) ?? new Data.Instrument { SerialNumber = info.SerialNumber };
             Messenger.Default.Send(new InstrumentDiscoveredMessage(record, instrument));
         }
 

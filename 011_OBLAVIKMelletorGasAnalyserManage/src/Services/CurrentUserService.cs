@@ -87,9 +87,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
             User = user;
 
             // Any one of the three account permissions is enough to see the user list.
-            canSeeUsers = user.Role.UserPermissions.Contains(UserPermission.AccountEdit)
-                || user.Role.UserPermissions.Contains(UserPermission.AccountCreate)
-                || user.Role.UserPermissions.Contains(UserPermission.AccountView);
+            canSeeUsers = user.Role.UserPermissions.Contains(UserPermission.EditUser)
+                || user.Role.UserPermissions.Contains(UserPermission.ApproveUser)
+                || user.Role.UserPermissions.Contains(UserPermission.EditUser);
         }
 
     }

@@ -47,7 +47,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
 
 
             // Semantic version ordering is used, so "1.10.0" is newer than "1.9.0".
-            return clientVersion < webVersion;
+            return clientVersion.ComparePrecedenceTo(webVersion) < 0;
         }
 
         private bool IsUrlAvailable(string url)

@@ -104,7 +104,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     triggerRuleDescriptions[TriggerRules.Above] = "Above";
                     triggerRuleDescriptions[TriggerRules.Between] = "Between";
                     triggerRuleDescriptions[TriggerRules.Below] = "Below";
-                    triggerRuleDescriptions[TriggerRules.Outside] = "Outside of";
+                    triggerRuleDescriptions[TriggerRules.OutsideOf] = "Outside of";
                 }
 
                 return triggerRuleDescriptions;
@@ -123,7 +123,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 return triggerTypeDescriptions ?? (triggerTypeDescriptions = new Dictionary<AlarmTargetTypes, string>
                 {
-                    {AlarmTargetTypes.AlarmOnly, "Alarm"},
+                    {AlarmTargetTypes.Alarm, "Alarm"},
                     {AlarmTargetTypes.Target, "Target"}
                 });
             }

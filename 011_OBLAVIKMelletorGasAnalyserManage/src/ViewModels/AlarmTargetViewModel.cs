@@ -167,7 +167,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             // A new row defaults to the GreaterThan rule and channel 0, which means nothing is
             // selected yet.
-            Value = new AlarmTargetSetting() { Rule = TriggerRules.GreaterThan };
+            Value = new AlarmTargetSetting() { Rule = TriggerRules.Above };
             IsNew = true;
         }
 
@@ -252,7 +252,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             // Only the between and outside rules use a second bound. The setter does nothing
             // because it exists only for binding.
-            get => value != null && (value.Rule == TriggerRules.PutOfBoundSet || value.Rule == TriggerRules.WithinBoundSet);
+            get => value != null && (value.Rule == TriggerRules.OutsideOf || value.Rule == TriggerRules.Between);
             set { }
         }
 
@@ -305,10 +305,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // tables.
                 triggerRuleDescriptions ??= new Dictionary<TriggerRules, string>
                     {
-                        [TriggerRules.GreaterThan] = "Above",
-                        [TriggerRules.WithinBoundSet] = "Between",
-                        [TriggerRules.LessThan] = "Below",
-                        [TriggerRules.PutOfBoundSet] = "Outside of"
+                        [TriggerRules.Above] = "Above",
+                        [TriggerRules.Between] = "Between",
+                        [TriggerRules.Below] = "Below",
+                        [TriggerRules.OutsideOf] = "Outside of"
                     };
                 return triggerRuleDescriptions;
             }
@@ -360,7 +360,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         private bool CheckValue2()
         {
-            if (Value.Rule == TriggerRules.WithinBoundSet || Value.Rule == TriggerRules.PutOfBoundSet)
+            if (Value.Rule == TriggerRules.Between || Value.Rule == TriggerRules.OutsideOf)
             {
                 if (!Value.Value2.HasValue)
                 {

@@ -127,7 +127,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             // An empty list and a list without WritePermanentData both turn admin controls off.
             if (permissions.Any())
             {
-                admincontrols = permissions.Contains(UserPermission.WritePermanentData);
+                admincontrols = permissions.Contains(UserPermission.UploadToInstrument);
                 return;
             }
             admincontrols = false;

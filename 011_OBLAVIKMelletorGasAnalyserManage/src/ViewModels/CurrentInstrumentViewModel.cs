@@ -141,7 +141,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         private readonly Dictionary<HardwarePlatform, MinMax> FlowFailLimits = new Dictionary<HardwarePlatform, MinMax>
         {
             { HardwarePlatform.Melletor, new MinMax(-380f, 100f) },
-            { HardwarePlatform.G5, new MinMax(-380f, 100f) }
+            { HardwarePlatform.G5000, new MinMax(-380f, 100f) }
         };
         private ChannelCollection instrumentchannels { get; set; }
 
@@ -306,14 +306,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 object resultGPSLocation = Enum.Parse(typeof(GPSLocation), userSettings.GPSLocation);
                 if (instrumentConfiguration != null)
                 {
-                    instrumentConfiguration.TryGetValue(ConfigurationId.GPS_gnssposition_439_43, out ConfigurationSetting gnssPositionIdSetting);
+                    instrumentConfiguration.TryGetValue(ConfigurationId.GPSPosition, out ConfigurationSetting gnssPositionIdSetting);
                     if (resultGPSLocation is GPSLocation location1)
                     {
                         switch (location1)
                         {
                             case GPSLocation.Manual:
                                 IsManualSetGpsSettings = true;
-                                instrumentConfiguration.TryGetValue(ConfigurationId.GPS_gnsswhichsats_44_42, out ConfigurationSetting gnssWhichSatsSetting);
+                                instrumentConfiguration.TryGetValue(ConfigurationId.GPSLocation, out ConfigurationSetting gnssWhichSatsSetting);
                                 if (gnssPositionIdSetting != null)
                                 {
                                     // A missing satellite entry counts as false.
@@ -338,16 +338,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         }
     
         /// <summary>
-        /// The restore command is sent only when Prompt returns MessageBoxResult.None, which this
-        /// class treats as confirmation. The information box is shown in a continuation without
+        /// The restore command is sent only when the user answers Yes to the prompt.
+        /// The information box is shown in a continuation without
         /// checking whether the command succeeded, and the continuation may run off the UI thread.
         /// </summary>
         private void RestoreToFactoryCalibration(Window w)
         {
             if (configurationMessage.Prompt("Are you sure you wish to restore the calibration of sensors to their factory settings?") ==
-                    MessageBoxResult.None)
+                    PromptResults.Yes)
             {
-                Instrument.Communications.ControlDeviceAsync(ControlCommands.Restorecaltofactory, value: null, CancellationToken.None).ContinueWith(
+                Instrument.Communications.ControlDeviceAsync(ControlCommands.RestoreToFactoryCalibration, data: null, CancellationToken.None).ContinueWith(
                         cw =>
                         {
                             MessageBox.Show("Calibration restored to factory settings.",
@@ -359,15 +359,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
     
 
         /// <summary>
-        /// The factory reset is sent only when Prompt returns MessageBoxResult.None. The message
+        /// The factory reset is sent only when the user answers Yes. The message
         /// box appears after the command task finishes, whatever its outcome.
         /// </summary>
         private void FactoryResetInstrument(Window w)
         {
             if (configurationMessage.Prompt("Are you sure you wish to factory reset the instrument?\n\nAll user data will be lost. This action cannot be undone.") ==
-                    MessageBoxResult.None)
+                    PromptResults.Yes)
             {
-                Instrument.Communications.ControlDeviceAsync(ControlCommands.Factoryreset, value: null, CancellationToken.None).ContinueWith(
+                Instrument.Communications.ControlDeviceAsync(ControlCommands.RestoreSystemToFactory, data: null, CancellationToken.None).ContinueWith(
                         cw =>
                         {
                             MessageBox.Show("Instrument instructed to perform a factory reset.",
@@ -448,7 +448,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         // The installed version string is converted to SemVersion for this
                         // comparison. If the file is older, the user must explicitly choose Yes to
                         // downgrade. An equal or newer version goes straight to the dialog.
-                        if (firmwareVersion > newVersion)
+                        if (SemVersion.Parse(firmwareVersion, SemVersionStyles.Any).ComparePrecedenceTo(newVersion) > 0)
                         {
                             if ((MessageBox.Show("Current instrument version is " + firmwareVersion + "." +
                                 Environment.NewLine +
@@ -457,14 +457,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                                 MessageBoxButton.YesNo, MessageBoxImage.Warning)) == MessageBoxResult.Yes)
                             {
                                 ((FirmwareUpdateDialogViewModel)(d.DataContext)).Initialize(firmwareVersion, newVersion != (SemVersion)null ? newVersion.ToString() : latestFirmwareVersion,
-                                    UpdateModes.Firmware, updatepath);
+                                    UpdateModes.All, updatepath);
                                 d.ShowDialog();
                             }
                         }
                         else
                         {
                             ((FirmwareUpdateDialogViewModel)(d.DataContext)).Initialize(firmwareVersion, newVersion != (SemVersion)null ? newVersion.ToString() : latestFirmwareVersion,
-                                UpdateModes.Firmware, updatepath);
+                                UpdateModes.All, updatepath);
                             d.ShowDialog();
                         }
                     }
@@ -486,7 +486,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             if (configurationMessage.Prompt(
             "Are you sure you wish to delete the selected items?\n\nThis action cannot be undone.") ==
-            MessageBoxResult.None)
+            PromptResults.Yes)
             {
                 deletionTask = Task.Run(() => DeleteSelectedData(window));
                 DeleteSelectedDataCommand.RaiseCanExecuteChanged();
@@ -500,11 +500,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         /// </summary>
         private async Task DeleteSelectedData(Window window)
         {
-            if (IsDeleteCalHistory && await DeleteArea(MemoryAreas.Cal, "Calibration history")) IsDeleteCalHistory = false;
-            if (IsDeleteEventLog && await DeleteArea(MemoryAreas.Event, "Event Log")) IsDeleteEventLog = false;
-            if (IsDeleteGasMixes && await DeleteArea(MemoryAreas.GasMix, "Gas Mixes")) IsDeleteGasMixes = false;
+            if (IsDeleteCalHistory && await DeleteArea(MemoryAreas.CalibrationActivity, "Calibration history")) IsDeleteCalHistory = false;
+            if (IsDeleteEventLog && await DeleteArea(MemoryAreas.EventLog, "Event Log")) IsDeleteEventLog = false;
+            if (IsDeleteGasMixes && await DeleteArea(MemoryAreas.GasBottles, "Gas Mixes")) IsDeleteGasMixes = false;
             if (IsDeleteReadings && await DeleteArea(MemoryAreas.Readings, "Readings")) IsDeleteReadings = false;
-            if (IsDeleteSamplePoints && await DeleteArea(MemoryAreas.Ids, "IDs")) IsDeleteSamplePoints = false;
+            if (IsDeleteSamplePoints && await DeleteArea(MemoryAreas.SamplePoints, "IDs")) IsDeleteSamplePoints = false;
             if (IsDeleteTechnicians && await DeleteArea(MemoryAreas.Technicians, "Technicians")) IsDeleteTechnicians = false;
             if (IsDeleteRoutes && await DeleteArea(MemoryAreas.Routes, "Routes")) IsDeleteRoutes = false;
         }
@@ -773,11 +773,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.TechLoginReq_5))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.TechnicianLoginEnabled))
                     {
                         if (value != isPromptForTechEnabled)
                         {
-                            instrumentConfiguration[ConfigurationId.TechLoginReq_5].UpdateValue(value);
+                            instrumentConfiguration[ConfigurationId.TechnicianLoginEnabled].UpdateValue(value);
                         }
                     }
                 }
@@ -805,11 +805,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Event_FreezeRecRate_13_23___39))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.CanEditID))
                     {
                         if (value != isAddEditIDEnabled)
                         {
-                            instrumentConfiguration[ConfigurationId.Event_FreezeRecRate_13_23___39]
+                            instrumentConfiguration[ConfigurationId.CanEditID]
                                 .UpdateValue(value);
                         }
                     }
@@ -826,11 +826,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Event_FreezeRec_Template_24_33___40))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.DefaultRecordTemperature))
                     {
                         if (value != defaultRecordTemperature)
                         {
-                            instrumentConfiguration[ConfigurationId.Event_FreezeRec_Template_24_33___40]
+                            instrumentConfiguration[ConfigurationId.DefaultRecordTemperature]
                                 .UpdateValue(value);
                         }
                     }
@@ -847,11 +847,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.FreezeRec_Template____41))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.DefaultRecordPressure))
                     {
                         if (value != defaultRecordPressure)
                         {
-                            instrumentConfiguration[ConfigurationId.FreezeRec_Template____41]
+                            instrumentConfiguration[ConfigurationId.DefaultRecordPressure]
                                 .UpdateValue(value);
                         }
                     }
@@ -868,11 +868,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Navigation_2))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.NavigationEnabled))
                     {
                         if (value != isNavigationEnabled)
                         {
-                            instrumentConfiguration[ConfigurationId.Navigation_2]
+                            instrumentConfiguration[ConfigurationId.NavigationEnabled]
                                 .UpdateValue(value);
                         }
                     }
@@ -901,11 +901,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Gen_Airpurgetimeondccharger_25_36))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.PowerOffPurgeTime))
                     {
                         if (value != powerOffAirPurgeDurationSeconds)
                         {
-                            instrumentConfiguration[ConfigurationId.Gen_Airpurgetimeondccharger_25_36]
+                            instrumentConfiguration[ConfigurationId.PowerOffPurgeTime]
                                 .UpdateValue(value);
                         }
                     }
@@ -922,11 +922,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoPow_Enable_7))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoPowerOffEnabled))
                     {
                         if (value != isAutoOffEnabled)
                         {
-                            instrumentConfiguration[ConfigurationId.AutoPow_Enable_7]
+                            instrumentConfiguration[ConfigurationId.AutoPowerOffEnabled]
                                 .UpdateValue(value);
                         }
                     }
@@ -943,11 +943,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoPow_Delay_6))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoPowerOffDelaysSeconds))
                     {
                         if (value != autoPowerDelaySeconds)
                         {
-                            instrumentConfiguration[ConfigurationId.AutoPow_Delay_6]
+                            instrumentConfiguration[ConfigurationId.AutoPowerOffDelaysSeconds]
                                 .UpdateValue(value);
                         }
                     }
@@ -964,11 +964,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.GPS_gnssposition_439_43))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.GPSPosition))
                     {
                         if (value != gpsPosition)
                         {
-                            instrumentConfiguration[ConfigurationId.GPS_gnssposition_439_43]
+                            instrumentConfiguration[ConfigurationId.GPSPosition]
                                 .UpdateValue(value);
                         }
                     }
@@ -985,11 +985,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.GPS_gnsswhichsats_44_42))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.GPSLocation))
                     {
                         if (value != gpsLocation)
                         {
-                            instrumentConfiguration[ConfigurationId.GPS_gnsswhichsats_44_42]
+                            instrumentConfiguration[ConfigurationId.GPSLocation]
                                 .UpdateValue(value);
                         }
                     }
@@ -1006,11 +1006,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Gen_ReadResidualN_37))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.ReadResidualN))
                     {
                         if (value != readResidualN)
                         {
-                            instrumentConfiguration[ConfigurationId.Gen_ReadResidualN_37]
+                            instrumentConfiguration[ConfigurationId.ReadResidualN]
                                 .UpdateValue(value);
                         }
                     }
@@ -1033,11 +1033,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Disp_AutoDimEnable_12))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.IsAutoDimEnabled))
                     {
                         if (value != isAutoDimEnabled)
                         {
-                            instrumentConfiguration[ConfigurationId.Disp_AutoDimEnable_12]
+                            instrumentConfiguration[ConfigurationId.IsAutoDimEnabled]
                                 .UpdateValue(value);
                         }
                     }
@@ -1054,11 +1054,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Disp_AutoDimDelay_13))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoDimDelaySeconds))
                     {
                         if (value != autoDimDelaySeconds)
                         {
-                            instrumentConfiguration[ConfigurationId.Disp_AutoDimDelay_13]
+                            instrumentConfiguration[ConfigurationId.AutoDimDelaySeconds]
                                 .UpdateValue(value);
                         }
                     }
@@ -1092,11 +1092,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Clk_DST_Status_14_17))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.InDST))
                     {
                         if (value != isInDST)
                         {
-                            instrumentConfiguration[ConfigurationId.Clk_DST_Status_14_17]
+                            instrumentConfiguration[ConfigurationId.InDST]
                                 .UpdateValue((byte)(value ? 1 : 0));
                         }
 
@@ -1117,11 +1117,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Use_GNSS_time_9))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.SetClockFromGNSS))
                     {
                         if (value != isSetClockByGNSSEnabled)
                         {
-                            instrumentConfiguration[ConfigurationId.Use_GNSS_time_9]
+                            instrumentConfiguration[ConfigurationId.SetClockFromGNSS]
                                 .UpdateValue(value);
                         }
 
@@ -1148,11 +1148,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.Clk_TimeZone_15_18))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.TimeZoneId))
                     {
                         if (value != selectedTimeZone)
                         {
-                            instrumentConfiguration[ConfigurationId.Clk_TimeZone_15_18]
+                            instrumentConfiguration[ConfigurationId.TimeZoneId]
                                 .UpdateValue(value.Id);
 
                             Set(ref selectedTimeZone, value);
@@ -1230,7 +1230,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 {
                     if (VersionUtils.VersionIsGreaterOrEqual(instrumentComms.Information.FirmwareVersion, PumpAndSolenoidVersion))
                     {
-                        instrumentComms.TurnOnOffSolenoid(DigitalOutputs.Solenoid, value ? DigitalStates.On : DigitalStates.Off, CancellationToken.None);
+                        instrumentComms.TurnOnOffSolenoid(DigitalOutputs.Solenoid1, value ? DigitalStates.On : DigitalStates.Off, CancellationToken.None);
                     }
                 }
 
@@ -1367,7 +1367,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
             if (configurationMessage.Prompt(
                     $"Are you sure you wish to delete all readings in {serialNumber}?\n\nThis action cannot be undone.") ==
-                MessageBoxResult.None)
+                PromptResults.Yes)
             {
                 try
                 {
@@ -1388,7 +1388,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
             if (configurationMessage.Prompt(
                     $"Are you sure you wish to delete all IDs in {serialNumber}?\n\nThis action cannot be undone.") ==
-                MessageBoxResult.None)
+                PromptResults.Yes)
             {
                 try
                 {
@@ -1458,9 +1458,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // here and lands in the general catch.
                 BatteryPercentage = (int)status.BatteryPercentage.Value;
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.LogAlltotalStorMax))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.MaximumReadingCount))
                 {
-                    var capacity = (int)instrumentConfiguration[ConfigurationId.LogAlltotalStorMax]
+                    var capacity = (int)instrumentConfiguration[ConfigurationId.MaximumReadingCount]
                         .Value;
 
                     // Capacities are capped at 4000 readings and 2000 IDs below. For example, a
@@ -1469,9 +1469,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     ReadingCount = status.QtyOfReadings.GetValueOrDefault();
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.LogIdStor_Max))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.MaximumSamplePointCount))
                 {
-                    var capacity = (int)instrumentConfiguration[ConfigurationId.LogIdStor_Max]
+                    var capacity = (int)instrumentConfiguration[ConfigurationId.MaximumSamplePointCount]
                         .Value;
 
                     SamplePointCapacity = capacity < 2000 ? capacity : 2000;
@@ -1481,9 +1481,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 LastUserGasCheckDate = status.LastUserGasCheckDate;
                 NextServiceDate = status.FactoryServiceDueDate;
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.HaveGNSS))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.GNSSInstalled))
                 {
-                    IsGNSSInstalled = (bool)instrumentConfiguration[ConfigurationId.HaveGNSS].Value;
+                    IsGNSSInstalled = (bool)instrumentConfiguration[ConfigurationId.GNSSInstalled].Value;
                 }
 
                 if (instrumentConfiguration.ContainsKey(ConfigurationId.BluetoothInstalled) && instrumentConfiguration[ConfigurationId.BluetoothInstalled] != null)
@@ -1498,26 +1498,26 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                 // Technician login is offered only when the instrument reports ATT_to_Vol_Conv as
                 // true and has a TechLoginReq entry.
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.ATT_to_Vol_Conv) && (bool)instrumentConfiguration[ConfigurationId.ATT_to_Vol_Conv].Value
-                    && instrumentConfiguration.ContainsKey(ConfigurationId.TechLoginReq_5))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.SetToVol) && (bool)instrumentConfiguration[ConfigurationId.SetToVol].Value
+                    && instrumentConfiguration.ContainsKey(ConfigurationId.TechnicianLoginEnabled))
                 {
-                    ConfigurationSetting setting = instrumentConfiguration[ConfigurationId.TechLoginReq_5];
+                    ConfigurationSetting setting = instrumentConfiguration[ConfigurationId.TechnicianLoginEnabled];
                     IsTechnicianLoginSupported = true;
                     IsPromptForTechEnabled = (bool)setting.Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoPow_Enable_7))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoPowerOffEnabled))
                 {
-                    IsAutoOffEnabled = (bool)instrumentConfiguration[ConfigurationId.AutoPow_Enable_7].Value;
+                    IsAutoOffEnabled = (bool)instrumentConfiguration[ConfigurationId.AutoPowerOffEnabled].Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoPow_Delay_6))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoPowerOffDelaysSeconds))
                 {
-                    AutoPowerDelaySeconds = (int)instrumentConfiguration[ConfigurationId.AutoPow_Delay_6]
+                    AutoPowerDelaySeconds = (int)instrumentConfiguration[ConfigurationId.AutoPowerOffDelaysSeconds]
                         .Value;
 
                     // Both delay-time flags are copied straight from the entry's IsReadOnly value.
-                    CanSetPowerOffDelayTime = instrumentConfiguration[ConfigurationId.AutoPow_Delay_6].IsReadOnly;
+                    CanSetPowerOffDelayTime = instrumentConfiguration[ConfigurationId.AutoPowerOffDelaysSeconds].IsReadOnly;
                 }
                 else
                 {
@@ -1529,58 +1529,58 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // again.
                 ConfigureGpsSettings();
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Disp_AutoDimEnable_12))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.IsAutoDimEnabled))
                 {
-                    IsAutoDimEnabled = (bool)instrumentConfiguration[ConfigurationId.Disp_AutoDimEnable_12]
+                    IsAutoDimEnabled = (bool)instrumentConfiguration[ConfigurationId.IsAutoDimEnabled]
                         .Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Disp_AutoDimDelay_13))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoDimDelaySeconds))
                 {
-                    AutoDimDelaySeconds = (int)instrumentConfiguration[ConfigurationId.Disp_AutoDimDelay_13]
+                    AutoDimDelaySeconds = (int)instrumentConfiguration[ConfigurationId.AutoDimDelaySeconds]
                         .Value;
 
-                    CanSetAutoDimDelayTime = instrumentConfiguration[ConfigurationId.Disp_AutoDimDelay_13].IsReadOnly;
+                    CanSetAutoDimDelayTime = instrumentConfiguration[ConfigurationId.AutoDimDelaySeconds].IsReadOnly;
                 }
                 else
                 {
                     CanSetAutoDimDelayTime = false;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Gen_Airpurgetimeondccharger_25_36))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.PowerOffPurgeTime))
                 {
-                    PowerOffAirPurgeDurationSeconds = (int)instrumentConfiguration[ConfigurationId.Gen_Airpurgetimeondccharger_25_36].Value;
+                    PowerOffAirPurgeDurationSeconds = (int)instrumentConfiguration[ConfigurationId.PowerOffPurgeTime].Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Restore_Factory_Cal))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.CanRestoreCalToFactory))
                 {
-                    isRestoreCalToFactoryAvailable = (bool)instrumentConfiguration[ConfigurationId.Restore_Factory_Cal].Value;
+                    isRestoreCalToFactoryAvailable = (bool)instrumentConfiguration[ConfigurationId.CanRestoreCalToFactory].Value;
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         RestoreFactoryCalibrationCommand.RaiseCanExecuteChanged();
                     });
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.DateTimePropWritePerm))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.CanSetAdvancedClock))
                 {
-                    CanSetAdvancedTimeParameters = (bool)instrumentConfiguration[ConfigurationId.DateTimePropWritePerm].Value;
+                    CanSetAdvancedTimeParameters = (bool)instrumentConfiguration[ConfigurationId.CanSetAdvancedClock].Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Clk_DST_Status_14_17))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.InDST))
                 {
-                    IsInDST = ((byte)instrumentConfiguration[ConfigurationId.Clk_DST_Status_14_17]
+                    IsInDST = ((byte)instrumentConfiguration[ConfigurationId.InDST]
                         .Value) != 0;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Use_GNSS_time_9))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.SetClockFromGNSS))
                 {
-                    IsSetClockByGNSSEnabled = (bool)instrumentConfiguration[ConfigurationId.Use_GNSS_time_9]
+                    IsSetClockByGNSSEnabled = (bool)instrumentConfiguration[ConfigurationId.SetClockFromGNSS]
                         .Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Clk_TimeZone_15_18))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.TimeZoneId))
                 {
-                    var tzid = (int)instrumentConfiguration[ConfigurationId.Clk_TimeZone_15_18]
+                    var tzid = (int)instrumentConfiguration[ConfigurationId.TimeZoneId]
                         .Value;
                     // A time zone Id not present in the list leaves the previous selection
                     // unchanged.
@@ -1591,29 +1591,29 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     }
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Event_FreezeRecRate_13_23___39))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.CanEditID))
                 {
-                    IsAddEditIDEnabled = (bool)instrumentConfiguration[ConfigurationId.Event_FreezeRecRate_13_23___39].Value;
+                    IsAddEditIDEnabled = (bool)instrumentConfiguration[ConfigurationId.CanEditID].Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Event_FreezeRec_Template_24_33___40))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.DefaultRecordTemperature))
                 {
-                    DefaultRecordTemperature = (bool)instrumentConfiguration[ConfigurationId.Event_FreezeRec_Template_24_33___40].Value;
+                    DefaultRecordTemperature = (bool)instrumentConfiguration[ConfigurationId.DefaultRecordTemperature].Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.FreezeRec_Template____41))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.DefaultRecordPressure))
                 {
-                    DefaultRecordPressure = (bool)instrumentConfiguration[ConfigurationId.FreezeRec_Template____41].Value;
+                    DefaultRecordPressure = (bool)instrumentConfiguration[ConfigurationId.DefaultRecordPressure].Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Navigation_2))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.NavigationEnabled))
                 {
-                    IsNavigationEnabled = (bool)instrumentConfiguration[ConfigurationId.Navigation_2].Value;
+                    IsNavigationEnabled = (bool)instrumentConfiguration[ConfigurationId.NavigationEnabled].Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.Gen_ReadResidualN_37))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.ReadResidualN))
                 {
-                    ReadResidualN = (bool)instrumentConfiguration[ConfigurationId.Gen_ReadResidualN_37].Value;
+                    ReadResidualN = (bool)instrumentConfiguration[ConfigurationId.ReadResidualN].Value;
                 }
 
                 // Populate module list
@@ -1633,16 +1633,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 if (modules.Any())
                 {
                     // Assumes the Melletor protocol implementation. When the transaction-option query
-                    // throws, the Legacy option is used for the history update.
+                    // throws, the Clear option is used for the history update.
                     var melletorInstrument = (MelletorProtocolInstrument)instrumentComms;
-                    var modoption = ModuleTransactionOption.Automatic;
+                    var modoption = ModuleTransactionOption.NoChanges;
                     try
                     {
-                        modoption = await melletorInstrument.GetTransactionOption();
+                        modoption = await melletorInstrument.GetDataWriteInSomDb();
                     }
                     catch (Exception)
                     {
-                        modoption = ModuleTransactionOption.Legacy;
+                        modoption = ModuleTransactionOption.Clear;
                     }
                     
                     InstrumentModulesHistory modHist = await connectedInstrumentsService.UpdateandGetInstrumentModulesHistory(SerialNumber, modules, modoption);
@@ -1972,14 +1972,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         public RelayCommand cancelChanges;
 
         /// <summary>
-        /// Proceeds only when Prompt returns MessageBoxResult.None. Unsaved new rows are removed,
+        /// Proceeds only when the user answers Yes. Unsaved new rows are removed,
         /// and the remaining rows return to their last backup. The new rows are copied into a list
         /// first, so removing them does not change the collection being enumerated.
         /// </summary>
         private void OnCancelChanges()
         {
             // Confirm Cancel
-            if (configurationMessage.Prompt(Resources.CancelConfirmationMessage) == MessageBoxResult.None)
+            if (configurationMessage.Prompt(Resources.CancelConfirmationMessage) == PromptResults.Yes)
             {
                 IEnumerable<AlarmTargetViewModel> newalarms = AlarmsAndTargetsSource.Where(x => x.IsNew).ToList();
 

@@ -372,20 +372,20 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             // If the service is not running, or there is no newer version, the method ends quietly
             // with no progress or failure message.
             var clientStatus = await oblavikUpdateService.CheckServiceStatusAsync();
-            if (clientStatus == QSMStatuses.Running)
+            if (clientStatus == UpdateStatuses.Success)
             {
                 SemVersion currentSemVersion = null;
                 if (currentVersion != null)
                 {
                     // Firmware strings starting with "G5 V" lose those four characters before
-                    // parsing, so "G5 V1.2.3" becomes "1.2.3". The false argument makes parsing
+                    // parsing, so "G5 V1.2.3" becomes "1.2.3". SemVersionStyles.Any makes parsing
                     // non-strict, and text that still will not parse throws inside this task.
                     if (currentVersion.StartsWith("G5 V"))
                     {
                         currentVersion = currentVersion.Substring(4);
                     }
 
-                    currentSemVersion = SemVersion.Parse(currentVersion, false);
+                    currentSemVersion = SemVersion.Parse(currentVersion, SemVersionStyles.Any);
                 }
 
                 var corefwappId = FirmwareUpdateAppIdMap.GetAppId(this.Instrument.Information, false);
@@ -398,8 +398,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         {
                             DownloadProgress status = null;
                             await oblavikUpdateService.StartDownloadAsync(updateResult);
-                            // Polls until the download leaves the Active state, and any state
-                            // other than Complete counts as a failed download. The loop has no
+                            // Polls until the download leaves the Downloading state, and any state
+                            // other than DownloadSuccess counts as a failed download. The loop has no
                             // delay between polls, and a null status would throw inside the loop
                             // before the null check below is reached.
                             do
@@ -407,9 +407,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                                 status = await oblavikUpdateService.GetApplicationStatusAsync(updateResult);
                                 this.ProgressPercentage = status.Percent;
                                 this.ProgressMessage = status.Message;
-                            } while (status.Status == AppStatuses.Active);
+                            } while (status.Status == AppStatuses.Downloading);
 
-                            if (status == null || status.Status != AppStatuses.Complete)
+                            if (status == null || status.Status != AppStatuses.DownloadSuccess)
                             {
                                 this.HasUpdateFailed = true;
                                 this.ProgressMessage = "Download failed";
@@ -425,7 +425,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         private void InstrumentFirmwareUpdate_ProgressReport(object sender, FirmwareUpdateProgressEventArgs e)
         {
-            if (e.Status == FirmwareUpdateStatuses.FilesReceived)
+            if (e.Status == FirmwareUpdateStatuses.WritingCompleted)
             {
                 Messenger.Default.Send<string>(string.Empty, MessengerTokens.FirmwareFilesUploadedSuccessfully);
                 return;
@@ -444,11 +444,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                this.HasUpdateFailed = (e.Reason == FirmwareUpdateReasons.Completed) ? false : true;
+                this.HasUpdateFailed = (e.Reason == FirmwareUpdateReasons.Success) ? false : true;
                 if (this.HasUpdateFailed == true)
                 {
                     UpdateErrorMessage = e.Reason.ToString();
-                    if (e.Reason == FirmwareUpdateReasons.Canceled)
+                    if (e.Reason == FirmwareUpdateReasons.CancelledByUser)
                     {
                         ProgressHistoryList.Add(new ReportMessage(ActivityResults.Failure, Resources.FirmwareUpdateCanceledByUserMessage));
                     }

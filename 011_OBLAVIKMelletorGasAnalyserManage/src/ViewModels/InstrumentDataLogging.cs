@@ -323,6 +323,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         /// <summary>
         /// Starts or Stops the injection and acquisition of data from the instrument
         /// </summary>
+        /// <summary>
+        /// Disconnecting the instruments stops a running log.
+        /// </summary>
+        private void DisconnectFromSelected()
+        {
+            if (LogActive) OnLogData();
+        }
+
         private void OnLogData()
         {
             

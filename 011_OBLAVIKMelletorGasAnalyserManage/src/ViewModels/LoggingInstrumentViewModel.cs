@@ -1,3 +1,4 @@
+using Channel = OBLAVIK.Instruments.Communications.Channel;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -165,7 +166,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 				OBLAVIK.Instruments.Communications.Data.InstrumentConfiguration config = await this.instrumentComms.GetConfigurationAsync(CancellationToken.None);
 				// The configuration value is cast straight to the flags enum; a missing key throws
 				// and is swallowed below.
-				this.SupportedReadingTypes = (ChannelReadingTypes) config[OBLAVIK.Instruments.Communications.Data.ConfigurationId.MelletorIndividualChannelReadingTypes].Value;
+				this.SupportedReadingTypes = (ChannelReadingTypes) config[OBLAVIK.Instruments.Communications.Data.ConfigurationId.SupportedReadingTypes].Value;
 
 				this.ProductName = info.ModelName;
 
@@ -192,7 +193,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 					.Select(x => x.Channel.Id).ToList();
 
 				// Reset before OR-ing so types from a previous session do not carry over.
-				this.selectedtypes = ChannelReadingTypes.None;
+				this.selectedtypes = default;
 				foreach (var ch in Channels)
 				{
 					if (ch.IsSelected)
@@ -211,7 +212,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 						{
 							// Without reading-type display each chosen channel logs only the plain
 							// Reading value.
-							this.selectedtypes |= ChannelReadingTypes.Reading;
+							this.selectedtypes |= ChannelReadingTypes.Filtered;
 						}
 					}
 				}
@@ -261,12 +262,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 						Instrumentid = this.Instrument.Data.Id,
 						InstrumentSerialNumber = this.Instrument.SerialNumber,
 						DeviceChannelId = reading.Id,
-						Value = reading.Values[ChannelReadingTypes.Reading],
-						ValueType = ChannelReadingTypes.Reading,
+						Value = reading.Values[ChannelReadingTypes.Filtered],
+						ValueType = ChannelReadingTypes.Filtered,
 						Property = iChannel.Property
 					};
 					dlValues.Add(dlRecord);
-					toJS.Add(iChannel.Serial + " - " + iChannel.Channel.Name, reading.Values[ChannelReadingTypes.Reading].Number);
+					toJS.Add(iChannel.Serial + " - " + iChannel.Channel.Name, reading.Values[ChannelReadingTypes.Filtered].Number);
 				}
 			}
 

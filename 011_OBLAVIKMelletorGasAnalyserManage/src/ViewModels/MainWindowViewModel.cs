@@ -32,11 +32,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             Messenger.Default.Register<string>(this, MessengerTokens.ServerConnectionChanged, async i =>
             {
                 if (!gam.OfflineMode && await gam.NeedLogin())
-                    Messenger.Default.Send(new NotificationMessage<string>(""), MessengerTokens.OpenUserAuthDialog);
+                    Messenger.Default.Send(new NotificationMessage<string>("", ""), MessengerTokens.OpenUserAuthDialog);
             });
             // Sent once the main window has registered for it, that is after its constructor.
             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
-                Messenger.Default.Send(new NotificationMessage<string>(""), MessengerTokens.OpenServerConnectionDialog)));
+                Messenger.Default.Send(new NotificationMessage<string>("", ""), MessengerTokens.OpenServerConnectionDialog)));
         }
 
         public string ApplicationTitle => Resources.AppTitle;

@@ -154,7 +154,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             if (confirmationPrompt.Prompt(
                     "Do you wish to delete the local storage? " + Environment.NewLine
                     + " Any new data that has been created or downloaded offline will be lost and not be recoverable")
-                == MessageBoxResult.Yes)
+                == PromptResults.Yes)
             {
                 this.Service.DeleteLocalStore();
                 // The status is set directly rather than verified again, because the store has

@@ -198,7 +198,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
     {
       // New questions start locked and are added as the last entry; the list is flagged dirty so
       // Save becomes available.
-      this.Questions.Add(new AlphanumericQuestion(), true, isLocked: true);
+      this.Questions.Add(new AlphanumericQuestion(), true, addedFromUI: true);
       this.Questions.IsDirty = true;
       SaveQuestions.RaiseCanExecuteChanged();
       AddQuestion.RaiseCanExecuteChanged();

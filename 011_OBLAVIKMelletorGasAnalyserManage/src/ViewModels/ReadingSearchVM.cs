@@ -513,7 +513,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             // Export is enabled only with Edit permission; CanExportReadings also needs at least
             // one reading loaded.
-            if (i.Contains(UserPermission.Edit))
+            if (i.Contains(UserPermission.EditID))
             {
                 this.CanExport = true;
             }

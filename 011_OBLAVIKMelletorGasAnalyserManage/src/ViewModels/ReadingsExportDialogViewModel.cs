@@ -314,12 +314,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             int ctr = 0;
             var result = new List<ExportColumn>();
-            result.Add(new ExportColumn { Name = "ID", Type = ExportColumnType.ID, ExportOrder = ctr });
+            result.Add(new ExportColumn { Name = "ID", Type = ExportColumnType.Samplepoint, ExportOrder = ctr });
             ctr++;
             result.Add(new ExportColumn
             {
                 Name = "Instrument",
-                Type = ExportColumnType.Instrument,
+                Type = ExportColumnType.InstrumentSerialNumber,
                 ExportOrder = ctr
             });
             ctr++;
@@ -330,7 +330,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 {
                     Name = p.Name,
                     Type = p.ChannelId != null
-                        ? ExportColumnType.Channel
+                        ? ExportColumnType.InstrumentChannel
                         : ExportColumnType.Reading,
                     Id = p.ChannelId == null ? p.Id : p.ChannelId,
                     ExportOrder = ctr,
@@ -558,28 +558,28 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 {
                     options = ExportOptions.GenerateHeaderSerialRow;
                 }
-                else if (this.Selected.FileType == ExportType.RUNGAS)
+                else if (this.Selected.FileType == ExportType.RunGas)
                 {
                     options = ExportOptions.GenerateHeaderUOMRow;
                 }
-                else if (this.Selected.FileType == ExportType.ProMax)
+                else if (this.Selected.FileType == ExportType.MPR)
                 {
                     options = ExportOptions.GenerateHeaderChannelRow;
                 }
 
                 if (string.IsNullOrWhiteSpace(this.Selected.FileNameTemplate))
                 {
-                    exportResult = ExportResult.FileNameTemplateNotSpecified;
+                    exportResult = ExportResult.FilenameTemplateIsEmpty;
                 }
 
                 if (string.IsNullOrWhiteSpace(this.Selected.SaveLocation))
                 {
-                    exportResult = ExportResult.FileSaveLocationNotSpecified;
+                    exportResult = ExportResult.SaveLocationNotSpecified;
                 }
 
                 if (!this.Selected.MapColumns.Any())
                 {
-                    exportResult = ExportResult.NoColumns;
+                    exportResult = ExportResult.NoColumnsSelected;
                 }
 
                 var filename = this.Selected.GetFilenameFromTemplate(this.ReadingsToExport);
@@ -590,11 +590,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 {
                     switch (this.Selected.FileType)
                     {
-                        case ExportType.csv:
+                        case ExportType.CSV:
                             filename += ".csv";
                             break;
 
-                        case ExportType.RUNGAS:
+                        case ExportType.RunGas:
                             filename += ".rungas.csv";
                             break;
 
@@ -606,7 +606,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                             filename += ".json";
                             break;
 
-                        case ExportType.ProMax:
+                        case ExportType.MPR:
                             filename += ".mpr";
                             break;
 
@@ -615,7 +615,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                             break;
 
                         default:
-                            exportResult = ExportResult.UnsupportedExportType;
+                            exportResult = ExportResult.UnsupportedFileType;
                             break;
                     }
                 }
@@ -627,19 +627,19 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // and no message is shown for it.
                 switch (exportResult)
                 {
-                    case ExportResult.FileNotWritable:
+                    case ExportResult.ErrorWritingToFile:
                         this.ExportError = "Could not write to folder";
                         return;
-                    case ExportResult.ExportError:
+                    case ExportResult.Error:
                         this.ExportError = "Error writing to file";
                         return;
-                    case ExportResult.FileNameTemplateNotSpecified:
+                    case ExportResult.FilenameTemplateIsEmpty:
                         this.ExportError = "A filename template was not specified";
                         return;
-                    case ExportResult.NoColumns:
+                    case ExportResult.NoColumnsSelected:
                         this.ExportError = "No columns selected for export";
                         return;
-                    case ExportResult.FileSaveLocationNotSpecified:
+                    case ExportResult.SaveLocationNotSpecified:
                         this.ExportError = "A destination folder was not specified";
                         return;
                     case ExportResult.Success:
@@ -710,7 +710,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                                     await this.gamService.GetUserEmailAsync();
                                 if (string.IsNullOrEmpty(smtpdetails.SMTPServer))
                                 {
-                                    exportResult = ExportResult.MissingSMTPServer;
+                                    exportResult = ExportResult.NoSMTPServerSet;
                                 }
                                 else
                                 {
@@ -720,7 +720,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                                             this.Selected.SaveLocation,
                                             filename,
                                             temporaryFile,
-                                            (this.Selected.FileType == ExportType.csv)
+                                            (this.Selected.FileType == ExportType.CSV)
                                             || (this.Selected.FileType == ExportType.DWSIM));
                                 }
 
@@ -736,31 +736,28 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                         switch (exportResult)
                         {
-                            case ExportResult.FileNotWritable:
+                            case ExportResult.ErrorWritingToFile:
                                 this.ExportError = "Could not write to folder";
                                 return;
-                            case ExportResult.ExportError:
+                            case ExportResult.Error:
                                 this.ExportError = "Error writing to file";
                                 return;
-                            case ExportResult.FileNameTemplateNotSpecified:
+                            case ExportResult.FilenameTemplateIsEmpty:
                                 this.ExportError = "A filename template was not specified";
                                 return;
-                            case ExportResult.NoColumns:
+                            case ExportResult.NoColumnsSelected:
                                 this.ExportError = "No columns selected for export";
                                 return;
-                            case ExportResult.FileSaveLocationNotSpecified:
+                            case ExportResult.SaveLocationNotSpecified:
                                 this.ExportError = "A destination folder was not specified";
                                 return;
-                            case ExportResult.UnsupportedExportType:
+                            case ExportResult.UnsupportedFileType:
                                 this.ExportError = "Specified type of file is not supported";
                                 return;
-                            case ExportResult.ExportFailed:
-                                this.ExportError = "Error during export operation";
-                                return;
-                            case ExportResult.SendEmailError:
+                            case ExportResult.ErrorExportingToEmail:
                                 this.ExportError = "Error while sending file by email";
                                 return;
-                            case ExportResult.MissingSMTPServer:
+                            case ExportResult.NoSMTPServerSet:
                                 this.ExportError = "SMTP server not set for current user";
                                 return;
                             case ExportResult.Success:

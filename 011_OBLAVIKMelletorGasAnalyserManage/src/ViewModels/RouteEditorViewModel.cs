@@ -847,7 +847,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             CanCreate = i.permissions.Contains(Data.UserPermission.CreateRoute);
             CanDelete = i.permissions.Contains(Data.UserPermission.DeleteRoute);
             CanEdit = i.permissions.Contains(Data.UserPermission.EditRoute);
-            CanUpload = i.permissions.Contains(Data.UserPermission.UploadToEdd);
+            CanUpload = i.permissions.Contains(Data.UserPermission.UploadToInstrument);
             // When edit permission is lost, editing is switched off. Granting the permission never
             // switches editing on.
             IsEditingEnabled = _isEditingEnabled && CanEdit;
@@ -1361,13 +1361,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             // Own activity is ignored unless the call syncs from offline. Activity at or before
             // LastSyncTime is skipped, so an activity is never applied twice.
-            if ((CurrentUser != da.User || SyncfromOffline) && da.TargetType == ObjectType.SamplingRoute && LastSyncTime < da.Timestamp)
+            if ((CurrentUser != da.User || SyncfromOffline) && da.TargetType == ObjectType.Route && LastSyncTime < da.Timestamp)
             {
                 bool isCurrentEdited = CurrentRoute?.Route.Id == da.TargetId;
 
                 switch (da.ActivityTipe)
                 {
-                    case DataActivityType.Insert:
+                    case DataActivityType.Create:
                         SamplingRoute newRoute = JsonConvert.DeserializeObject<SamplingRoute>(da.TargetItem);
                         SamplingRouteList.Add(new SamplingRouteModel(newRoute));
                         break;
@@ -1502,7 +1502,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // Before saving, activity by other users since LastSyncTime is merged in, so
                 // concurrent inserts, deletes and updates are reflected. LastSyncTime moves
                 // forward only after all of it is applied.
-                List<DataActivity> List = await gam.GetDataActivityAsync(LastSyncTime, null, ObjectType.SamplingRoute).ConfigureAwait(false);
+                List<DataActivity> List = await gam.GetDataActivityAsync(LastSyncTime, null, ObjectType.Route).ConfigureAwait(false);
                 foreach (DataActivity da in List)
                 {
                     if (da.User != CurrentUser)
@@ -1624,9 +1624,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     var service = vm.Service;
                     if (service != null && service.ConnectedInstruments.Any())
                     {
-                        if (vm.InstrumentConfiguration != null && vm.InstrumentConfiguration.ContainsKey(Instruments.Communications.Data.ConfigurationId.SetGPSLocation))
+                        if (vm.InstrumentConfiguration != null && vm.InstrumentConfiguration.ContainsKey(Instruments.Communications.Data.ConfigurationId.GNSSInstalled))
                             {
-                                vm.InstrumentConfiguration.TryGetValue(Instruments.Communications.Data.ConfigurationId.BaudRate, out var value);
+                                vm.InstrumentConfiguration.TryGetValue(Instruments.Communications.Data.ConfigurationId.GNSSEnabled, out var value);
                                 if (value != null && (bool)value.Value)
                                 {
                                     Skip = false;

@@ -369,9 +369,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     // not-connected message.
                     if (mainWindowViewModel.Service is ConnectedInstrumentsService sr && sr.ConnectedInstruments.Any()
                         && mainWindowViewModel.InstrumentConfiguration != null
-                        && mainWindowViewModel.InstrumentConfiguration.ContainsKey(ConfigurationId.ExternalGPS))
+                        && mainWindowViewModel.InstrumentConfiguration.ContainsKey(ConfigurationId.GNSSInstalled))
                     {
-                        mainWindowViewModel.InstrumentConfiguration.TryGetValue(ConfigurationId.SamplePointGPS, out var samplePointGPS);
+                        mainWindowViewModel.InstrumentConfiguration.TryGetValue(ConfigurationId.GNSSEnabled, out var samplePointGPS);
                         // Casts the stored value to bool; a non-bool value throws.
                         if (samplePointGPS is object && (bool)samplePointGPS.Value)
                         {

@@ -130,10 +130,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             CurrentUser = i.user;
             if (i.permissions.Any())
             {
-                createPermission = i.permissions.Contains(UserPermission.TechnicianCreate);
-                deletePermission = i.permissions.Contains(UserPermission.TechnicianDelete);
-                editPermission = i.permissions.Contains(UserPermission.TechnicianEdit);
-                uploadPermission = i.permissions.Contains(UserPermission.UploadTechniciansToCylinder);
+                createPermission = i.permissions.Contains(UserPermission.CreateTech);
+                deletePermission = i.permissions.Contains(UserPermission.DeleteTech);
+                editPermission = i.permissions.Contains(UserPermission.EditTech);
+                uploadPermission = i.permissions.Contains(UserPermission.UploadToInstrument);
 
                 CanCreate = true;
                 CanEdit = true;
@@ -470,18 +470,18 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 switch (da.ActivityTipe)
                 {
-                    case DataActivityType.Created:
+                    case DataActivityType.Create:
                         var tech = JsonConvert.DeserializeObject<Technician>(da.TargetItem);
                         TechnicianList.Add(new TechnicianViewModel(tech));
                         break;
-                    case DataActivityType.Deleted:
+                    case DataActivityType.Delete:
                         // A remote delete is ignored for a row with local unsaved edits, so the
                         // user's pending work is not discarded.
                         var t = TechnicianList.FirstOrDefault(x => x.Value.Id == da.TargetId);
                         if (t == null || t.IsDirty) break;
                         TechnicianList.Remove(t);
                         break;
-                    case DataActivityType.Updated:
+                    case DataActivityType.Update:
                         var tc = JsonConvert.DeserializeObject<Technician>(da.TargetItem);
                         // First throws if no row has this Id, so an update for a technician not in
                         // the list raises an exception.
@@ -502,7 +502,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 var Events = await gam.GetDataActivityAsync(
                         LastSyncTime,
                         null,
-                        ObjectType.Measurement);
+                        ObjectType.Technician);
                 foreach (var da in Events)
                 {
                     if (da.User != CurrentUser)

@@ -147,7 +147,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     // The login is checked by provider: a plain string for Windows accounts and an
                     // e-mail address otherwise. The check uses the Provider value at the moment
                     // the login changes.
-                    if (Provider == IdentityProvider.WindowsSecurity)
+                    if (Provider == IdentityProvider.AD)
                     {
                         ValidateString("LoginName", LoginName);
                     }
@@ -397,8 +397,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             userAccounts = usersAccountModels;
             Providers = new Dictionary<IdentityProvider, string>
             {
-                { IdentityProvider.WindowsSecurity, "Windows Account" },
-                { IdentityProvider.GAMSoft, "GAMSoft Account" }
+                { IdentityProvider.AD, "Windows Account" },
+                { IdentityProvider.GAM, "GAMSoft Account" }
             };
             Account = user;
             // Snapshot before the setter calls below, which assign each field its own value back.
@@ -437,8 +437,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             userAccounts = usersAccountModels;
             Providers = new Dictionary<IdentityProvider, string>
             {
-                { IdentityProvider.WindowsSecurity, "Windows Account" },
-                { IdentityProvider.GAMSoft, "GAMSoft Account" }
+                { IdentityProvider.AD, "Windows Account" },
+                { IdentityProvider.GAM, "GAMSoft Account" }
             };
             Account = user;
             BackUp();
@@ -511,7 +511,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         /// </summary>
         public void CheckPassword()
         {
-            if (Provider != IdentityProvider.WindowsSecurity)
+            if (Provider != IdentityProvider.AD)
             {
                 string pwdError_ = "";
                 ValidatePassword(Password, ConfirmPassword, out pwdError_);
@@ -550,7 +550,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         /// </summary>
         public bool CanSave()
         {
-            bool isWin = Provider == IdentityProvider.WindowsSecurity;
+            bool isWin = Provider == IdentityProvider.AD;
             bool name = isWin ? ValidateString("LoginName", LoginName) : ValidateEmail("LoginName", LoginName);
 
             bool first_valid = ValidateEmail();

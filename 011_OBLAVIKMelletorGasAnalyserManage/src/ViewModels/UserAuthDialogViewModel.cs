@@ -466,11 +466,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                 if (UseAD)
                 {
-                    newuser.IProvider = IdentityProvider.WindowsSecurity;
+                    newuser.IProvider = IdentityProvider.AD;
                 }
                 else
                 {
-                    newuser.IProvider = IdentityProvider.GAMSoft;
+                    newuser.IProvider = IdentityProvider.GAM;
                     newuser.Password = this.RegisterPassword;
                 }
 

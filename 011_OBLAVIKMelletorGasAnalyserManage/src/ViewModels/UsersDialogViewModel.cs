@@ -231,11 +231,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     IsAD = currentUser.User.IProvider == IdentityProvider.AD;
 
                     // Enable/disable interface buttons
-                    CanAddUser = currentUser.User.Role.UserPermissions.Contains(UserPermission.AddUsers);
+                    CanAddUser = currentUser.User.Role.UserPermissions.Contains(UserPermission.ApproveUser);
                     // Editing is gated on the AddUsers permission, the same one that enables
                     // adding.
-                    CanEditUser = currentUser.User.Role.UserPermissions.Contains(UserPermission.AddUsers);
-                    CanDeleteUser = currentUser.User.Role.UserPermissions.Contains(UserPermission.DeleteUsers);
+                    CanEditUser = currentUser.User.Role.UserPermissions.Contains(UserPermission.ApproveUser);
+                    CanDeleteUser = currentUser.User.Role.UserPermissions.Contains(UserPermission.DeleteUser);
 
                     // User accounts only accessible to users with permission to see users
                     if (currentUser.CanSeeUsers)
@@ -340,7 +340,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     // Accounts whose role can add users are administrator accounts: saving one is
                     // deferred to OnPasswordCheckComplete, which only runs the update once the
                     // password dialog reports success.
-                    if (SelectedAccount.Role.UserPermissions.Contains(UserPermission.AddUsers))
+                    if (SelectedAccount.Role.UserPermissions.Contains(UserPermission.ApproveUser))
                     {
                         // ask for the password for administrator changes
                         Messenger.Default.Send<string>(string.Empty, MessengerTokens.OpenConfirmPwdDialog);
@@ -458,7 +458,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             var usr = SelectedAccount;
             if (usr != null && usr.IsDirty)
             {
-                if (confirmationPrompt.Prompt(Resources.UsersPopupSaveUserMessage) == MessageBoxResult.Yes)
+                if (confirmationPrompt.Prompt(Resources.UsersPopupSaveUserMessage) == PromptResults.Yes)
                 {
                     // Only reached after the user agrees to save; declining discards the edits
                     // through OnCancelUserEdit instead.
