@@ -309,6 +309,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
 
         public Task<RequestResult> UpdateInstrumentAsync(Instrument instrument) => this.SendAsync(HttpMethod.Put, "api/Instruments/Update", instrument);
 
+        public Task<RequestResult> UpdateInstrumentAlarmsAsync(string serialNumber, List<AlarmTargetSetting> alarms) => this.SendAsync(HttpMethod.Put, $"api/Instruments/{Uri.EscapeDataString(serialNumber)}/UpdateAlarms", alarms);
+
+        public Task<InstrumentModulesHistory> GetInstrumentModulesHistoryAsync(string serialNumber) => this.GetAsync<InstrumentModulesHistory>($"api/Instruments/{Uri.EscapeDataString(serialNumber)}/ModuleHistory");
+
+        public Task<RequestResult> UpdateInstrumentModulesHistoryAsync(string serialNumber, InstrumentModulesHistory history) => this.SendAsync(HttpMethod.Post, $"api/Instruments/{Uri.EscapeDataString(serialNumber)}/ModuleHistory", history);
+
+        /// <summary>Deletes the instruments that no download or logging session refers to.</summary>
+        public Task<RequestResult> DeleteAllInstrumentsAsync() => this.SendAsync(HttpMethod.Delete, "api/Instruments", null);
+
         /// <summary>Gets the changes made since a time, leaving out the user given, of one object type.</summary>
         public Task<List<DataActivity>> GetDataActivityAsync(DateTime from, Guid? user, ObjectType type)
             => this.GetAsync<List<DataActivity>>($"api/DataActivity?from={Uri.EscapeDataString(from.ToString("o"))}&type={(int)type}" + (user.HasValue ? $"&user={user}" : string.Empty));

@@ -1,7 +1,6 @@
 using OBLAVIK.Instruments.Communications.MelletorProtocol.Data;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Extensions.Logging;
-using Newtonsoft.Json;
 using OBLAVIK.Instruments.Communications;
 using OBLAVIK.Instruments.Communications.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
@@ -172,13 +171,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
         /// <summary>
         /// Keeps the alarms with the instrument's record in the service.
         /// </summary>
-        public async Task UpdateInstrumentAlarms(string serialNumber, List<AlarmTargetSetting> alarms)
-        {
-            var record = await service.GetInstrumentAsync(serialNumber);
-            if (record == null) return;
-            record.DefaultAlarms = JsonConvert.SerializeObject(alarms);
-            await service.UpdateInstrumentAsync(record);
-        }
+        public Task UpdateInstrumentAlarms(string serialNumber, List<AlarmTargetSetting> alarms) => service.UpdateInstrumentAlarmsAsync(serialNumber, alarms);
 
         /// <summary>
         /// The channels of the service that the instrument has, which alarms can be set on.
@@ -191,18 +184,27 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
         }
 
         /// <summary>
-        /// The modules now fitted to the instrument, as its module history records.
+        /// Records the modules now fitted (unless the instrument reports no module changes) and
+        /// gives the instrument's module history from the service.
         /// </summary>
-        public Task<InstrumentModulesHistory> UpdateandGetInstrumentModulesHistory(string serialNumber, ModulesList modules, ModuleTransactionOption option)
+        public async Task<InstrumentModulesHistory> UpdateandGetInstrumentModulesHistory(string serialNumber, ModulesList modules, ModuleTransactionOption option)
         {
-            var history = new InstrumentModulesHistory();
-            history.AddRange(modules.Select(m => new InstrumentModuleRecord { InstrumentSerial = serialNumber, Position = m.Position, ModuleSerial = m.SerialNumber, CurrentlyFitted = true, TimeFitted = m.TimeFitted }));
-            return Task.FromResult(history);
+            if (option != ModuleTransactionOption.NoChanges)
+            {
+                var fitted = new InstrumentModulesHistory();
+                fitted.AddRange(modules.Select(m => new InstrumentModuleRecord { InstrumentSerial = serialNumber, Position = m.Position, ModuleSerial = m.SerialNumber, CurrentlyFitted = true, TimeFitted = m.TimeFitted ?? DateTime.Now }));
+                await service.UpdateInstrumentModulesHistoryAsync(serialNumber, fitted);
+            }
+            return await service.GetInstrumentModulesHistoryAsync(serialNumber) ?? new InstrumentModulesHistory();
         }
 
+        /// <summary>
+        /// Disconnects the instruments and deletes their records from the service.
+        /// </summary>
         public async Task DeleteAllInstruments()
         {
             foreach (var instrument in ConnectedInstruments.ToList()) Disconnect(instrument);
+            await service.DeleteAllInstrumentsAsync();
         }
     }
 }

@@ -328,6 +328,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 				if (inst.ConnectionState == InstrumentConnectionStates.Visible
 					&& inst.IsSelected)
 				{
+					this.connectedInstrumentsService.Connect(inst).FireAndForgetSafeAsync(null);
 				}
 			}
 		}

@@ -83,7 +83,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         public GasAnalyserManagerService GetGamServices() => gam;
 
         /// <summary>
-        /// Asks every editor to save what it holds; true when there was nothing left unsaved.
+        /// Asks the editors holding unsaved ID changes to save them (they save through their own
+        /// messages); the caller may then go on.
         /// </summary>
         public bool CheckUnsavedDataAndSaveIt()
         {
