@@ -1,0 +1,86 @@
+using OBLAVIK.Melletor.GasAnalyserManager.Client;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
+using OBLAVIK.Melletor.GasAnalyserManager.Data;
+using OBLAVIK.Melletor.GasAnalyserManager.Service.Client;
+using System;
+using System.IO;
+using Xunit;
+
+namespace Client.Tests
+{
+    /// <summary>
+    /// The client's settings and offline store, kept under %APPDATA%/OBLAVIK/GAM2 (here a
+    /// folder of the test's own).
+    /// </summary>
+    public class OfflineStoreTests : IDisposable
+    {
+        private readonly string appData = Path.Combine(Path.GetTempPath(), "client-tests-" + Guid.NewGuid().ToString("N"));
+
+        public OfflineStoreTests()
+        {
+            Environment.SetEnvironmentVariable("APPDATA", appData);
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(appData)) Directory.Delete(appData, true);
+        }
+
+        private static GasAnalyserManagerService SavedStore(Settings settings)
+        {
+            var gam = new GasAnalyserManagerService(settings) { OfflineStore = new LocalStore() };
+            var site = new TopLevelGroup { Id = 1, Name = "Site", Groups = new SecondLevelGroupList() };
+            var group = new SecondLevelGroup { Id = 2, ParentId = 1, Name = "Group", SamplePoints = new SamplePointCollection() };
+            group.SamplePoints.Add(new SamplePoint { Id = 3, Label = "ID1", ParentTopLevelGroupId = 1, ParentSecondLevelGroupId = 2 });
+            site.Groups.Add(group);
+            gam.OfflineStore.TopLevels.Add(site);
+            Assert.True(gam.SaveLocalStore());
+            return gam;
+        }
+
+        [Fact]
+        public void GoingOfflineLoadsTheSavedStore()
+        {
+            var settings = Settings.Load();
+            SavedStore(settings);
+
+            var gam = new GasAnalyserManagerService(Settings.Load());
+            Assert.Equal(StoreStatus.ValidLocalStorage, gam.GoOffline());
+            gam.SaveTimer.Stop();
+            Assert.True(gam.OfflineMode);
+            Assert.Equal("ID1", gam.OfflineStore.SPSearch[3].Label);
+            Assert.Equal("Group", gam.OfflineStore.SLGSearch[2].Name);
+        }
+
+        [Fact]
+        public void AnEditedOrDeletedStoreIsRefused()
+        {
+            var settings = Settings.Load();
+            var gam = SavedStore(settings);
+            var file = Path.Combine(appData, "OBLAVIK", "GAM2", "OfflineStore.json");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("ID1", "ID2"));
+
+            var offline = new GasAnalyserManagerService(Settings.Load());
+            Assert.Equal(StoreStatus.InvalidLocalStorage, offline.GoOffline());
+            Assert.False(offline.OfflineMode);
+
+            gam.DeleteLocalStore();
+            Assert.Equal(StoreStatus.NoLocalStorage, new GasAnalyserManagerService(Settings.Load()).VerifyStorage(false));
+        }
+
+        [Fact]
+        public void SettingsAreKeptBetweenRuns()
+        {
+            var settings = Settings.Load();
+            Assert.Equal("https://" + Environment.MachineName + ":7064/", settings.ServerUrl);
+
+            settings.ServerUrl = "https://127.0.0.1:5001/";
+            settings.Username = "admin";
+            settings.Save();
+
+            var loaded = Settings.Load();
+            Assert.Equal("https://127.0.0.1:5001/", loaded.ServerUrl);
+            Assert.Equal("admin", loaded.Username);
+        }
+    }
+}
