@@ -34,6 +34,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 if (!gam.OfflineMode && await gam.NeedLogin())
                     Messenger.Default.Send(new NotificationMessage<string>("", ""), MessengerTokens.OpenUserAuthDialog);
             });
+            // After the log-in the user's configuration comes with the request to load the sites.
+            Messenger.Default.Register<LevelConfig>(this, MessengerTokens.LoadTree, async config =>
+            {
+                TopLevelGroups = new TopLevelGroupModelList(await gam.GetSitesAsync() ?? new Data.TopLevelGroupList(), config);
+                RaisePropertyChanged(nameof(TopLevelGroups));
+                Messenger.Default.Send(new NewSitesAndGroupListAvailable(TopLevelGroups));
+            });
             // Sent once the main window has registered for it, that is after its constructor.
             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                 Messenger.Default.Send(new NotificationMessage<string>("", ""), MessengerTokens.OpenServerConnectionDialog)));

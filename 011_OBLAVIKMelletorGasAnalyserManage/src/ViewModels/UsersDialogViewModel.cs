@@ -302,6 +302,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     var id = Convert.ToInt32(lconfig.SPP.PropertyProfiles[pcid].Property.Description);
                     lconfig.SPP.PropertyProfiles[pcid].Property.Description = pl[id];
                 }
+                Messenger.Default.Send(lconfig, MessengerTokens.LoadTree);
               
             }
 
