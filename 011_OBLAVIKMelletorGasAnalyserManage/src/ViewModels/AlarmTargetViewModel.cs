@@ -146,7 +146,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     AddError(Value2Const, Properties.Resources.AlarmTartgetValue1Error);
                     isValid = false;
                 }
-                else
+                else if (isValid)
                 {
                     _ = RemoveError(Value1Const);
                     _ = RemoveError(Value2Const);
