@@ -1,0 +1,66 @@
+using OBLAVIK.Melletor.GasAnalyserManager.Client;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
+using OBLAVIK.Melletor.GasAnalyserManager.Data;
+using Service.Tests;
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Client.Tests
+{
+    /// <summary>
+    /// "Download to storage" from the service (003 in process), then going offline with it.
+    /// </summary>
+    [Collection("Service")]
+    public class DownloadStoreTests : IDisposable
+    {
+        private readonly ServiceFixture service;
+        private readonly string appData = Path.Combine(Path.GetTempPath(), "client-tests-" + Guid.NewGuid().ToString("N"));
+
+        public DownloadStoreTests(ServiceFixture service)
+        {
+            this.service = service;
+            Environment.SetEnvironmentVariable("APPDATA", appData);
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(appData)) Directory.Delete(appData, true);
+        }
+
+        /// <summary>GasAnalyserManagerService on the test server's HTTP client.</summary>
+        private class InProcessService : GasAnalyserManagerService
+        {
+            public InProcessService(Settings settings, System.Net.Http.HttpClient http) : base(settings)
+            {
+                this.client = http;
+            }
+        }
+
+        [Fact]
+        public async Task TheDownloadedStoreHoldsTheSitesAndGoesOffline()
+        {
+            var login = "offline" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.True((await service.RegisterAsync(login, "offline-password", ServiceFixture.AdministratorsGroup)).Result);
+            var settings = Settings.Load();
+            var gam = new InProcessService(settings, service.Client());
+            Assert.True((await gam.GetTokenAsync(login, "offline-password")).Value > 0);
+            var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = "Site " + login });
+            var group = await gam.CreateGroupAsync(new SecondLevelGroup { Name = "Group", ParentId = site.Value });
+            Assert.True((await gam.CreateSamplePointAsync(new SamplePoint { Label = "SP1", ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value })).Value > 0);
+
+            await gam.DownloadLocalStore();
+
+            var offline = new GasAnalyserManagerService(Settings.Load());
+            Assert.Equal(StoreStatus.ValidLocalStorage, offline.GoOffline());
+            offline.SaveTimer.Stop();
+            Assert.Equal(login, offline.OfflineStore.User.LoginName);
+            Assert.Contains(offline.OfflineStore.SPSearch.Values, sp => sp.Label == "SP1" && sp.ParentSecondLevelGroupId == group.Value);
+            Assert.Equal("Site " + login, offline.OfflineStore.TLGSearch[site.Value].Name);
+        }
+    }
+}
