@@ -48,7 +48,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         /// <value>
         /// The offline archive folder.
         /// </value>
-        public static string OfflineArchive => System.Environment.ExpandEnvironmentVariables(System.IO.Path.GetDirectoryName(OfflineFile)) + "OfflineStoreArchive\\";
+        public static string OfflineArchive => System.Environment.ExpandEnvironmentVariables(System.IO.Path.GetDirectoryName(OfflineFile)) + "\\OfflineStoreArchive\\";
 
         /// <summary>
         /// Gets the cached service information. This is obtained once a connection to server is established.
@@ -678,7 +678,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                             gm.Id = 0; // So that post does not choke on it
                             
                             // Update UI for what is current operation
-                            Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(true, "Upload route " + gm.MixName, 8, 9), MessengerTokens.StorageOperationUpdate);
+                            Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(true, "Upload gas mix " + gm.MixName, 8, 9), MessengerTokens.StorageOperationUpdate);
 
                             await this.CreateGasMixAsync(gm);
                         }

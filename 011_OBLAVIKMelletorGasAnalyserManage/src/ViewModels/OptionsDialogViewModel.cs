@@ -93,17 +93,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         public RelayCommand SyncStorage
         {
-            // The can-execute value is a bool captured when the command is first created, not a
-            // delegate. RaiseCanExecuteChanged in LocalStatus therefore does not re-evaluate it,
-            // and later changes to LocalStatus do not enable or disable the command.
+            // Enabled while the local store is valid; RaiseCanExecuteChanged in LocalStatus
+            // re-evaluates it.
             get => syncStorage ?? (syncStorage
-                       = new RelayCommand(() => { SyncStorageToDB(); }, LocalStatus == StoreStatus.ValidLocalStorage));
+                       = new RelayCommand(() => { SyncStorageToDB(); }, () => LocalStatus == StoreStatus.ValidLocalStorage));
         }
 
         public RelayCommand DeleteStorage
         {
             get => deleteStorage ?? (deleteStorage
-                       = new RelayCommand(() => { DeleteLocalStorage(); }, LocalStatus != StoreStatus.NoLocalStorage));
+                       = new RelayCommand(() => { DeleteLocalStorage(); }, () => LocalStatus != StoreStatus.NoLocalStorage));
         }
 
         public RelayCommand DownloadToStorage

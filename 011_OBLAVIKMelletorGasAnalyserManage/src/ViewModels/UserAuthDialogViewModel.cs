@@ -514,9 +514,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 // Fire-and-forget: the task is not awaited, so exceptions are not observed here.
                 case "LOGIN": OnLogIn(); break;
-                // Matching is case-sensitive, and this label is "Register", not "REGISTER", so it
-                // does not match the register tab.
-                case "Register": OnRegister(); break;
+                case "REGISTER": OnRegister(); break;
             }
         }
     }

@@ -9,9 +9,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
     {
         public ProWarningDialog()
         {
-            // Uses the CloseOptionsDialog token, so one close message shuts an open options dialog
-            // and this dialog together.
-            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<bool>(this, Helpers.MessengerTokens.CloseOptionsDialog, i =>
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<bool>(this, Helpers.MessengerTokens.CloseProWarningDialog, i =>
             {
                 this.OnCloseProWarningDialog(i);
             });
