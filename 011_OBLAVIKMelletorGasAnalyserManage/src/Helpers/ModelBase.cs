@@ -66,9 +66,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
             return ok;
         }
 
+        /// <summary>A value is required; spaces inside it only where allowed.</summary>
         public bool ValidateString(string propertyName, string value, bool isWhitespaceAllowed = false)
         {
-            return Check(propertyName, isWhitespaceAllowed || !string.IsNullOrWhiteSpace(value), "A value is required");
+            return Check(propertyName, !string.IsNullOrWhiteSpace(value), "A value is required")
+                && Check(propertyName, isWhitespaceAllowed || !value.Any(char.IsWhiteSpace), "Spaces are not allowed");
         }
 
         public bool ValidateInt(string propertyName, string value, bool allowNull = false)
