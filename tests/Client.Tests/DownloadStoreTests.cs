@@ -1,4 +1,5 @@
 using OBLAVIK.Melletor.GasAnalyserManager.Client;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using Service.Tests;
@@ -41,14 +42,19 @@ namespace Client.Tests
             }
         }
 
-        [Fact]
-        public async Task TheDownloadedStoreHoldsTheSitesAndGoesOffline()
+        private async Task<(InProcessService, string)> SignedInAsync()
         {
             var login = "offline" + Guid.NewGuid().ToString("N").Substring(0, 6);
             Assert.True((await service.RegisterAsync(login, "offline-password", ServiceFixture.AdministratorsGroup)).Result);
-            var settings = Settings.Load();
-            var gam = new InProcessService(settings, service.Client());
+            var gam = new InProcessService(Settings.Load(), service.Client());
             Assert.True((await gam.GetTokenAsync(login, "offline-password")).Value > 0);
+            return (gam, login);
+        }
+
+        [Fact]
+        public async Task TheDownloadedStoreHoldsTheSitesAndGoesOffline()
+        {
+            var (gam, login) = await SignedInAsync();
             var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = "Site " + login });
             var group = await gam.CreateGroupAsync(new SecondLevelGroup { Name = "Group", ParentId = site.Value });
             Assert.True((await gam.CreateSamplePointAsync(new SamplePoint { Label = "SP1", ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value })).Value > 0);
@@ -61,6 +67,35 @@ namespace Client.Tests
             Assert.Equal(login, offline.OfflineStore.User.LoginName);
             Assert.Contains(offline.OfflineStore.SPSearch.Values, sp => sp.Label == "SP1" && sp.ParentSecondLevelGroupId == group.Value);
             Assert.Equal("Site " + login, offline.OfflineStore.TLGSearch[site.Value].Name);
+        }
+
+        [Fact]
+        public async Task ImportedIdsLeaveOutTheSiteDuplicatesAndCreateTheRest()
+        {
+            var (gam, login) = await SignedInAsync();
+            var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = "Import " + login });
+            var group = await gam.CreateGroupAsync(new SecondLevelGroup { Name = "Group", ParentId = site.Value });
+            Assert.True((await gam.CreateSamplePointAsync(new SamplePoint { Label = "OLD1", ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value })).Value > 0);
+
+            var importer = new SamplePointImporter(gam);
+            importer.Initialise(new[] { "OLD1", "NEW1", "bad id" }.Select(l => new SamplePoint { Label = l, ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value }).ToList());
+            Assert.Equal("bad id", importer.RemoveIdsNotMatchingIdFormat("[A-Z0-9]+").Single().Label);
+            var duplicates = await importer.GetPotentialDuplicatesAsync();
+            Assert.Equal("OLD1", duplicates.Single().SPName);
+            importer.Remove(duplicates);
+            var imported = new System.Collections.Generic.List<string>();
+            await importer.ImportAsync(new SyncProgress(imported.Add));
+
+            Assert.Equal(new[] { "NEW1" }, imported);
+            Assert.Equal(new[] { "NEW1", "OLD1" }, (await gam.GetSamplePointsForGroupAsync(group.Value)).Select(sp => sp.Label).OrderBy(l => l));
+        }
+
+        /// <summary>Reports progress at once (Progress would post it later).</summary>
+        private class SyncProgress : IProgress<string>
+        {
+            private readonly Action<string> report;
+            public SyncProgress(Action<string> report) { this.report = report; }
+            public void Report(string value) => report(value);
         }
     }
 }
