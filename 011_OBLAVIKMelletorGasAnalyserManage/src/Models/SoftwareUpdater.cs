@@ -45,7 +45,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 			{
 				//Gather information about our version of the application
 				CurrentVersion = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;//version number with commit
-				ourVersion = new Version(CurrentVersion);
+				ourVersion = new Version(CurrentVersion.Split('+')[0]);
 			}
         }
 
