@@ -67,6 +67,9 @@ namespace Client.Tests
             Assert.Equal(login, offline.OfflineStore.User.LoginName);
             Assert.Contains(offline.OfflineStore.SPSearch.Values, sp => sp.Label == "SP1" && sp.ParentSecondLevelGroupId == group.Value);
             Assert.Equal("Site " + login, offline.OfflineStore.TLGSearch[site.Value].Name);
+
+            // Another user's store is not synchronised.
+            Assert.False(await gam.SyncOfflineToDB(Guid.NewGuid(), "PC"));
         }
 
         [Fact]

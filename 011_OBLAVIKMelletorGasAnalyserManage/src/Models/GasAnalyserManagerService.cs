@@ -684,16 +684,18 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                         }
                     }
                 }
+                else
+                {
+                    Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(false, "Error: Local storage belongs to different user",1, 7), MessengerTokens.StorageOperationUpdate);
+                    return false;
+                }
 
                 Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(false, "Upload complete"), MessengerTokens.StorageOperationUpdate);
 
-                // True is returned once the store verified, even when the user did not match and
-                // nothing was uploaded.
                 return true;
             }
 
             // This is reached only when VerifyStorage did not return ValidLocalStorage.
-            Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(false, "Error: Local storage belongs to different user",1, 7), MessengerTokens.StorageOperationUpdate);
             Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(false, "Error:Invalid local storage",1, 7), MessengerTokens.StorageOperationUpdate);
             return false;
         }
