@@ -24,16 +24,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         private object currentTreeItem;
         private bool isImportDialogOpen;
 
-        public MainWindowViewModel(GasAnalyserManagerService gam, ICurrentUser currentUser, ConnectedInstrumentsService service, UsersDialogViewModel usersDialogViewModel)
+        public MainWindowViewModel(GasAnalyserManagerService gam, Settings settings, ICurrentUser currentUser, ConnectedInstrumentsService service, UsersDialogViewModel usersDialogViewModel)
         {
             this.gam = gam;
             this.currentUser = currentUser;
             Service = service;
-            Messenger.Default.Register<string>(this, MessengerTokens.ServerConnectionChanged, async i =>
-            {
-                if (!gam.OfflineMode && await gam.NeedLogin())
-                    Messenger.Default.Send(new NotificationMessage<string>("", ""), MessengerTokens.OpenUserAuthDialog);
-            });
+            // Once connected, the users view model loads the signed-in user's data, or asks for a
+            // log-in when the service knows no current user.
+            Messenger.Default.Register<string>(this, MessengerTokens.ServerConnectionChanged, i =>
+                Messenger.Default.Send((settings.UseWin, false), MessengerTokens.UserAuthenticated));
             // After the log-in the user's configuration comes with the request to load the sites.
             Messenger.Default.Register<LevelConfig>(this, MessengerTokens.LoadTree, async config =>
             {
