@@ -48,7 +48,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         /// <value>
         /// The offline archive folder.
         /// </value>
-        public static string OfflineArchive => System.Environment.ExpandEnvironmentVariables(System.IO.Path.GetDirectoryName(OfflineFile)) + "OfflineStoreArchive\\";
+        public static string OfflineArchive => System.Environment.ExpandEnvironmentVariables(System.IO.Path.GetDirectoryName(OfflineFile)) + "\\OfflineStoreArchive\\";
 
         /// <summary>
         /// Gets the cached service information. This is obtained once a connection to server is established.
@@ -678,22 +678,24 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                             gm.Id = 0; // So that post does not choke on it
                             
                             // Update UI for what is current operation
-                            Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(true, "Upload route " + gm.MixName, 8, 9), MessengerTokens.StorageOperationUpdate);
+                            Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(true, "Upload gas mix " + gm.MixName, 8, 9), MessengerTokens.StorageOperationUpdate);
 
                             await this.CreateGasMixAsync(gm);
                         }
                     }
                 }
+                else
+                {
+                    Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(false, "Error: Local storage belongs to different user",1, 7), MessengerTokens.StorageOperationUpdate);
+                    return false;
+                }
 
                 Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(false, "Upload complete"), MessengerTokens.StorageOperationUpdate);
 
-                // True is returned once the store verified, even when the user did not match and
-                // nothing was uploaded.
                 return true;
             }
 
             // This is reached only when VerifyStorage did not return ValidLocalStorage.
-            Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(false, "Error: Local storage belongs to different user",1, 7), MessengerTokens.StorageOperationUpdate);
             Messenger.Default.Send<StorageProgressArgs>(new StorageProgressArgs(false, "Error:Invalid local storage",1, 7), MessengerTokens.StorageOperationUpdate);
             return false;
         }

@@ -1,3 +1,4 @@
+using OBLAVIK.Melletor.GasAnalyserManager.Service.Client;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -92,17 +93,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         public RelayCommand SyncStorage
         {
-            // The can-execute value is a bool captured when the command is first created, not a
-            // delegate. RaiseCanExecuteChanged in LocalStatus therefore does not re-evaluate it,
-            // and later changes to LocalStatus do not enable or disable the command.
+            // Enabled while the local store is valid; RaiseCanExecuteChanged in LocalStatus
+            // re-evaluates it.
             get => syncStorage ?? (syncStorage
-                       = new RelayCommand(() => { SyncStorageToDB(); }, LocalStatus == StoreStatus.ValidLocalStorage));
+                       = new RelayCommand(() => { SyncStorageToDB(); }, () => LocalStatus == StoreStatus.ValidLocalStorage));
         }
 
         public RelayCommand DeleteStorage
         {
             get => deleteStorage ?? (deleteStorage
-                       = new RelayCommand(() => { DeleteLocalStorage(); }, LocalStatus != StoreStatus.NoLocalStorage));
+                       = new RelayCommand(() => { DeleteLocalStorage(); }, () => LocalStatus != StoreStatus.NoLocalStorage));
         }
 
         public RelayCommand DownloadToStorage
@@ -153,7 +153,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             if (confirmationPrompt.Prompt(
                     "Do you wish to delete the local storage? " + Environment.NewLine
                     + " Any new data that has been created or downloaded offline will be lost and not be recoverable")
-                == MessageBoxResult.Yes)
+                == PromptResults.Yes)
             {
                 this.Service.DeleteLocalStore();
                 // The status is set directly rather than verified again, because the store has

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
-using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers.BindingProxy;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Properties;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
@@ -199,7 +198,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
     {
       // New questions start locked and are added as the last entry; the list is flagged dirty so
       // Save becomes available.
-      this.Questions.Add(new AlphanumericQuestion(), true, isLocked: true);
+      this.Questions.Add(new AlphanumericQuestion(), true, addedFromUI: true);
       this.Questions.IsDirty = true;
       SaveQuestions.RaiseCanExecuteChanged();
       AddQuestion.RaiseCanExecuteChanged();
