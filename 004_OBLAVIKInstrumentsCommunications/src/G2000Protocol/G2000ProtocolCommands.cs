@@ -455,7 +455,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         }
 
         /// <summary>
-        /// Only Output0 (the pump) with On or Off is acted on; anything else returns false without
+        /// Only Pump with On or Off is acted on; anything else returns false without
         /// sending.
         /// </summary>
         public async Task<bool> ControlOutputAsync(DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)

@@ -412,7 +412,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                 }
 
                 // Reading types are flags. Only the requested ones get a dictionary entry, and all
-                // of them share the same status. Linear100 takes the filtered value, Linear the
+                // of them share the same status. Filtered takes the filtered value, UserLinear the
                 // linear one, and Logarithmic the LinZ field.
                 if ((readingTypes & ChannelReadingTypes.Filtered) == ChannelReadingTypes.Filtered)
                 {

@@ -234,8 +234,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 						Status = (ReadingStatus)status
 					};
 
-				// Source fields map to reading types by different names: LinA to LinU, LinF to
-				// LinI, LinU to LinP. Keep this mapping when changing either side.
+				// Source fields map to reading types by different names: LinA to AgentLinear, LinF to
+				// FactoryLinear, LinU to UserLinear. Keep this mapping when changing either side.
 				reading.Values[ChannelReadingTypes.AgentLinear] =
 					new ChannelValue()
 					{

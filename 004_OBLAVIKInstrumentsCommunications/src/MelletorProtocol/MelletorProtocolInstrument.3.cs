@@ -328,7 +328,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             // The same size, length plus 2, is reused for the follow-up record requests and for
             // the closing command.
             uint querySize = (uint)(sql.Length + 2);
-            // This starts a transaction but does not end it; the EndTransaction call below closes
+            // This starts a transaction but does not end it; the Close call below closes
             // it.
             var dataResponse = await melletorCommands.ExecuteSQLQuery(
                 SQLFlags.Command | SQLFlags.Run | SQLFlags.Open,
