@@ -2,7 +2,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
 {
     /// <summary>
     /// Channel codes as the instrument reports them; the numbers follow MelletorInputChannel.ChannelNames
-    /// (gas n, its Peak variant 0x800 + n and Min variant 0x1000 + n).
+    /// (gas n, its Peak variant 0x800 + n and Min variant 0x1000 + n). The codes of N2 to
+    /// AnemometerFlow (13 to 20) are not given there and are chosen.
     /// </summary>
     public enum ChannelTypes
     {
@@ -63,6 +64,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
 
     /// <summary>
     /// Gas codes of the instrument's gas mixes; MelletorChannelTypes maps them to channel codes.
+    /// The codes are chosen: the gases follow their channel codes, and Balance_or_CO2 takes 0.
     /// </summary>
     public enum MelletorGasTypes
     {

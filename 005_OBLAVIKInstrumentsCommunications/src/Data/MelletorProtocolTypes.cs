@@ -34,6 +34,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         DateTime = 0x10,
         Multiple = 0x11,
         LengthPrefixedWideString = 0x12,
+        // The codes of Integer, Decimal and NullTerminatedWideString (which MelletorDataTypeInfo
+        // names) are chosen, the next free ones: the repo does not give them.
         Integer = 0x13,
         Decimal = 0x14,
         NullTerminatedWideString = 0x15,
