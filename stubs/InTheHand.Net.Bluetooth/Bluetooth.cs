@@ -20,11 +20,6 @@ namespace InTheHand.Net.Bluetooth
             this.address = address & 0xFFFFFFFFFFFFUL;
         }
 
-        public static BluetoothAddress Parse(string text)
-        {
-            return new BluetoothAddress(ulong.Parse(text.Replace(":", string.Empty), NumberStyles.HexNumber));
-        }
-
         public override string ToString()
         {
             return address.ToString("X12", CultureInfo.InvariantCulture);
@@ -60,11 +55,9 @@ namespace InTheHand.Net.Sockets
     /// <summary>RFCOMM client on the local radio; there is none on this host.</summary>
     public class BluetoothClient : IDisposable
     {
-        private Stream stream;
-
         public bool Connected
         {
-            get { return stream != null; }
+            get { return false; }
         }
 
         public IReadOnlyCollection<BluetoothDeviceInfo> DiscoverDevices()
@@ -79,15 +72,11 @@ namespace InTheHand.Net.Sockets
 
         public Stream GetStream()
         {
-            if (stream == null)
-                throw new InvalidOperationException("Not connected.");
-            return stream;
+            throw new InvalidOperationException("Not connected.");
         }
 
         public void Close()
         {
-            stream?.Dispose();
-            stream = null;
         }
 
         public void Dispose()

@@ -9,13 +9,11 @@ using System.Threading.Tasks;
 namespace OBLAVIK.Instruments.Communications.UPnP
 {
     /// <summary>
-    /// One answer to an SSDP search: the device description's location and the answer's headers.
+    /// One answer to an SSDP search: the device description's location.
     /// </summary>
     public class DeviceNotification
     {
         public string Location { get; set; }
-        public string SearchTarget { get; set; }
-        public string UniqueServiceName { get; set; }
     }
 
     /// <summary>
@@ -24,9 +22,9 @@ namespace OBLAVIK.Instruments.Communications.UPnP
     /// </summary>
     public class Ssdp
     {
-        public IPEndPoint MulticastEndPoint { get; set; } = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+        private static readonly IPEndPoint MulticastEndPoint = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
 
-        public TimeSpan SearchTime { get; set; } = TimeSpan.FromSeconds(3);
+        private static readonly TimeSpan SearchTime = TimeSpan.FromSeconds(3);
 
         public async Task<IEnumerable<DeviceNotification>> SearchAsync(string searchTarget)
         {
@@ -52,8 +50,7 @@ namespace OBLAVIK.Instruments.Communications.UPnP
                 if (headers.TryGetValue("LOCATION", out var location) && headers.TryGetValue("ST", out var st)
                     && st == searchTarget && !found.Any(f => f.Location == location))
                 {
-                    headers.TryGetValue("USN", out var usn);
-                    found.Add(new DeviceNotification { Location = location, SearchTarget = st, UniqueServiceName = usn });
+                    found.Add(new DeviceNotification { Location = location });
                 }
             }
             return found;
