@@ -133,8 +133,6 @@ namespace ModuleStandIn
                     this.flash.Clear();
                     return Result(ResultCode.OK);
                 case CommandCode.BeginFirmwareUpdate:
-                    if (this.flash.Count != 0)
-                        return Result(ResultCode.FlashIsNotErased);
                     this.imageCrc = BitConverter.ToUInt32(data, 0);
                     this.expectedBlocks = BitConverter.ToUInt16(data, 4);
                     this.nextBlock = 0;
@@ -295,6 +293,8 @@ namespace ModuleStandIn
                 return Result(ResultCode.BlockNumberSequenceError);
             if (blockSize != block.Length)
                 return Result(ResultCode.DataLengthError);
+            if (Enumerable.Range(0, block.Length).Any(i => this.flash.ContainsKey(this.writeAddress + (uint)i)))
+                return Result(ResultCode.FlashIsNotErased);
 
             for (int i = 0; i < block.Length; i++)
                 this.flash[this.writeAddress + (uint)i] = block[i];

@@ -142,8 +142,8 @@ namespace Modules.Tests
 
             using var rig = new ModuleRig();
             var module = rig.Connect();
-            Assert.Equal(ResultCode.OK, await module.EraseFlashAsync());
             Assert.Equal(ResultCode.OK, await module.BeginFirmwareUpdateAsync(Crc32.HashToUInt32(image), (ushort)blocks.Count));
+            Assert.Equal(ResultCode.OK, await module.EraseFlashAsync());
             for (int i = 0; i < blocks.Count; i++)
             {
                 Assert.Equal(ResultCode.OK, await module.SetNextBlockAddressAsync(blocks[i].Address));
