@@ -25,7 +25,7 @@ namespace Instruments.Tests
             var serial = "GP" + Guid.NewGuid().ToString("N").Substring(0, 6);
             var instrument = new ServiceProfile("IQ-" + serial, "_oblavik-iq._tcp", 19701, new[] { IPAddress.Loopback });
             instrument.AddProperty("dev_sn", serial);
-            instrument.AddProperty("product_name", "GEM Pro");
+            instrument.AddProperty("product_name", "Melletor Pro");
             // An instance without a serial number can't be reported.
             var nameless = new ServiceProfile("IQ-NOSN-" + serial, "_oblavik-iq._tcp", 19702, new[] { IPAddress.Loopback });
             using var advertiser = new ServiceDiscovery();
@@ -42,7 +42,7 @@ namespace Instruments.Tests
             var reported = Assert.Single(ours);
             Assert.IsType<MelletorProtocolInstrument>(reported);
             Assert.Equal(serial, reported.Information.SerialNumber);
-            Assert.Equal("GEM Pro", reported.Information.ModelName);
+            Assert.Equal("Melletor Pro", reported.Information.ModelName);
             Assert.Equal("19701", reported.Information.Port);
             Assert.Equal(HardwarePlatform.Melletor, reported.Information.Platform);
             Assert.False(reported.IsConnected);

@@ -198,7 +198,7 @@ namespace Instruments.Tests
                     lock (requests) requests.Add(context.Request.HttpMethod + " " + path);
                     if (path == "/ga5k/sys/status")
                         new XmlSerializer(typeof(Status)).Serialize(context.Response.OutputStream,
-                            new Status { SerialNumber = "G500123", ModelCode = "65", ModelName = "GA5000", Version = "2.1.0" });
+                            new Status { SerialNumber = "G500123", ModelCode = "65", ModelName = "G5000", Version = "2.1.0" });
                     else if (path == "/ga5k/config/System/Branding?detail=1")
                         new XmlSerializer(typeof(DeviceSettings)).Serialize(context.Response.OutputStream,
                             new DeviceSettings { new DeviceSetting { Category = "System", Name = "Branding", StringValue = "Melletor" } });

@@ -51,7 +51,7 @@ namespace Instruments.Tests
             var command = await peer.ReadCommandAsync();
             Assert.Equal(MelletorCommandIds.GET_BASE_CONFIGURATION, command.Id);
             peer.Reply(command.Id, 0,
-                V(MelletorDataTypes.U16, (ushort)IQModel.GEMPRO), V(MelletorDataTypes.LengthPrefixedString, "GEM Pro"),
+                V(MelletorDataTypes.U16, (ushort)IQModel.GEMPRO), V(MelletorDataTypes.LengthPrefixedString, "Melletor Pro"),
                 V(MelletorDataTypes.U16, (ushort)1), V(MelletorDataTypes.U16, (ushort)2), V(MelletorDataTypes.U16, (ushort)3),
                 V(MelletorDataTypes.LengthPrefixedString, "GP01234"), V(MelletorDataTypes.U8, (byte)1), V(MelletorDataTypes.Boolean, true));
             command = await peer.ReadCommandAsync();
