@@ -64,6 +64,7 @@ namespace Client.Tests
             var offline = new GasAnalyserManagerService(Settings.Load());
             Assert.Equal(StoreStatus.ValidLocalStorage, offline.GoOffline());
             offline.SaveTimer.Stop();
+            Assert.True(offline.OfflineMode);
             Assert.Equal(login, offline.OfflineStore.User.LoginName);
             Assert.Contains(offline.OfflineStore.SPSearch.Values, sp => sp.Label == "SP1" && sp.ParentSecondLevelGroupId == group.Value);
             Assert.Equal("Site " + login, offline.OfflineStore.TLGSearch[site.Value].Name);

@@ -39,20 +39,6 @@ namespace Client.Tests
         }
 
         [Fact]
-        public void GoingOfflineLoadsTheSavedStore()
-        {
-            var settings = Settings.Load();
-            SavedStore(settings);
-
-            var gam = new GasAnalyserManagerService(Settings.Load());
-            Assert.Equal(StoreStatus.ValidLocalStorage, gam.GoOffline());
-            gam.SaveTimer.Stop();
-            Assert.True(gam.OfflineMode);
-            Assert.Equal("ID1", gam.OfflineStore.SPSearch[3].Label);
-            Assert.Equal("Group", gam.OfflineStore.SLGSearch[2].Name);
-        }
-
-        [Fact]
         public void AnEditedOrDeletedStoreIsRefused()
         {
             var settings = Settings.Load();
