@@ -232,7 +232,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                     // Enable/disable interface buttons
                     CanAddUser = currentUser.User.Role.UserPermissions.Contains(UserPermission.ApproveUser);
-                    // Editing is gated on the AddUsers permission, the same one that enables
+                    // Editing is gated on the ApproveUser permission, the same one that enables
                     // adding.
                     CanEditUser = currentUser.User.Role.UserPermissions.Contains(UserPermission.ApproveUser);
                     CanDeleteUser = currentUser.User.Role.UserPermissions.Contains(UserPermission.DeleteUser);
