@@ -22,7 +22,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
     /// Finds instruments, keeps the connected ones and runs the jobs that talk to them (download,
     /// delete, alarm and route upload), one at a time, reporting each through the activity monitor.
     /// </summary>
-    public class ConnectedInstrumentsService : IProgress<IInstrument>
+    public class ConnectedInstrumentsService
     {
         private readonly GasAnalyserManagerService service;
         private readonly IInstrumentActivityStatus activity;
