@@ -627,10 +627,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // and no message is shown for it.
                 switch (exportResult)
                 {
-                    case ExportResult.ErrorWritingToFile:
+                    case ExportResult.CouldNotWriteToFolder:
                         this.ExportError = "Could not write to folder";
                         return;
-                    case ExportResult.Error:
+                    case ExportResult.ErrorWritingToFile:
                         this.ExportError = "Error writing to file";
                         return;
                     case ExportResult.FilenameTemplateIsEmpty:
@@ -736,10 +736,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                         switch (exportResult)
                         {
-                            case ExportResult.ErrorWritingToFile:
+                            case ExportResult.CouldNotWriteToFolder:
                                 this.ExportError = "Could not write to folder";
                                 return;
-                            case ExportResult.Error:
+                            case ExportResult.ErrorWritingToFile:
                                 this.ExportError = "Error writing to file";
                                 return;
                             case ExportResult.FilenameTemplateIsEmpty:
@@ -753,6 +753,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                                 return;
                             case ExportResult.UnsupportedFileType:
                                 this.ExportError = "Specified type of file is not supported";
+                                return;
+                            case ExportResult.Error:
+                                this.ExportError = "Error during export operation";
                                 return;
                             case ExportResult.ErrorExportingToEmail:
                                 this.ExportError = "Error while sending file by email";
