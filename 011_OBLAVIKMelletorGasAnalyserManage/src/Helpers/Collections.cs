@@ -22,10 +22,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
 
         public new void Add(TKey key, TValue value) { base.Add(key, value); OnChanged(); }
 
-        public new bool Remove(TKey key) { bool removed = base.Remove(key); if (removed) OnChanged(); return removed; }
-
-        public new void Clear() { base.Clear(); OnChanged(); }
-
         private void OnChanged()
         {
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
