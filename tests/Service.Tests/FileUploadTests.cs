@@ -8,9 +8,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using FubarDev.FtpServer;
-using FubarDev.FtpServer.FileSystem.DotNet;
-using Microsoft.Extensions.DependencyInjection;
 using OBLAVIK.Melletor.GasAnalyserManager.DataExport;
 using Xunit;
 
@@ -38,14 +35,7 @@ namespace Service.Tests
             var root = Directory.CreateTempSubdirectory("gam-ftp-").FullName;
             // The upload folder is there already: this server answers LIST of a missing folder as if it were empty.
             Directory.CreateDirectory(Path.Combine(root, "exports"));
-            var port = ServiceFixture.FreePort();
-            var services = new Microsoft.Extensions.DependencyInjection.ServiceCollection();
-            services.Configure<DotNetFileSystemOptions>(o => o.RootPath = root);
-            services.Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = port; });
-            services.AddFtpServer(b => b.UseDotNetFileSystem().EnableAnonymousAuthentication());
-            using var provider = services.BuildServiceProvider();
-            var ftp = provider.GetRequiredService<IFtpServerHost>();
-            await ftp.StartAsync(CancellationToken.None);
+            var (ftp, port) = await LoopbackFtpServer.StartAsync(root);
             try
             {
                 var client = service.Client();
@@ -64,7 +54,7 @@ namespace Service.Tests
             }
             finally
             {
-                await ftp.StopAsync(CancellationToken.None);
+                ftp.Dispose();
                 Directory.Delete(root, true);
             }
         }

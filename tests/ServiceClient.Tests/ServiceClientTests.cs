@@ -6,11 +6,7 @@ namespace ServiceClient.Tests
     using System.IO;
     using System.Linq;
     using System.Text;
-    using System.Threading;
     using System.Threading.Tasks;
-    using FubarDev.FtpServer;
-    using FubarDev.FtpServer.FileSystem.DotNet;
-    using Microsoft.Extensions.DependencyInjection;
     using OBLAVIK.Melletor.GasAnalyserManager.Data;
     using OBLAVIK.Melletor.GasAnalyserManager.DataExport;
     using Service.Tests;
@@ -226,14 +222,7 @@ namespace ServiceClient.Tests
             var client = this.NewClient();
             var root = Path.Combine(this.service.RunFolder, "ftp");
             Directory.CreateDirectory(Path.Combine(root, "exports"));
-            var port = ServiceFixture.FreePort();
-            var services = new Microsoft.Extensions.DependencyInjection.ServiceCollection();
-            services.Configure<DotNetFileSystemOptions>(o => o.RootPath = root);
-            services.Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = port; });
-            services.AddFtpServer(b => b.UseDotNetFileSystem().EnableAnonymousAuthentication());
-            using var provider = services.BuildServiceProvider();
-            var ftp = provider.GetRequiredService<IFtpServerHost>();
-            await ftp.StartAsync(CancellationToken.None);
+            var (ftp, port) = await LoopbackFtpServer.StartAsync(root);
             try
             {
                 var credentials = new UploadCredentials { Host = $"ftp://127.0.0.1:{port}", Type = UploadServerType.FTP, UserId = "anonymous", Password = "test@example.com" };
@@ -248,7 +237,7 @@ namespace ServiceClient.Tests
             }
             finally
             {
-                await ftp.StopAsync(CancellationToken.None);
+                ftp.Dispose();
             }
         }
 
