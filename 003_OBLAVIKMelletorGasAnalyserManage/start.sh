@@ -36,7 +36,7 @@ registration=/usr/share/OBLAVIK/SoftwareManagement/GAM2_SERVICE.json
 if [ ! -f "$db" ]; then
   service=$(tr a-f A-F < /proc/sys/kernel/random/uuid)
   user=$(tr a-f A-F < /proc/sys/kernel/random/uuid)
-  sqlite3 -bail "$db" < "$here/Database/GAMDB.sql"
+  sqlite3 -bail "$db" < "$here/Database/GAMDB.sql" >/dev/null
   sqlite3 -bail "$db" <<EOF
 .parameter set @database "'$(tr a-f A-F < /proc/sys/kernel/random/uuid)'"
 .parameter set @user "'$user'"

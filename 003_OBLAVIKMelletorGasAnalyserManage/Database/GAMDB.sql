@@ -4,6 +4,9 @@
 -- and 003's ApplicationDbContext (Identity's), then the lookup rows that the service reads.
 -- 003/start.sh applies it to a new database file.
 
+-- Write-ahead logging, kept in the file: a reader does not block a writer, as on SQL Server.
+PRAGMA journal_mode=WAL;
+
 CREATE TABLE "ActivityCodes" (
     "Id" INTEGER NOT NULL CONSTRAINT "PK_ActivityCodes" PRIMARY KEY,
     "Name" TEXT COLLATE NOCASE NULL
