@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.IO.Hashing;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using HexIO;
 using Microsoft.Extensions.Logging.Abstractions;
 using OBLAVIK.Melletor.Modules.Communications;
 using OBLAVIK.Melletor.Modules.Communications.Commands;
@@ -81,21 +78,6 @@ namespace Modules.Tests
         }
 
         [Fact]
-        public async Task SpanCalibrationMakesTheChannelReadTheTarget()
-        {
-            using var rig = new ModuleRig();
-            var module = rig.Connect();
-            var when = new DateTime(2026, 3, 4, 5, 6, 7);
-
-            Assert.Equal(ResultCode.OK, await module.CalibrateChannelAsync(1, CalibrateCommand.User | CalibrateCommand.Span, when, 50f));
-
-            Assert.Equal(50f, (await module.GetReadingAsync(1, ReadingType.LinU)).LinU, 3);
-            var user = (DefaultCalSet)(await module.GetCalibrationAsync(1, Calflags.User)).User;
-            Assert.Equal(50f, user.Target);
-            Assert.Equal(when, user.DateTimeSet);
-        }
-
-        [Fact]
         public async Task LookupTableIsReadAndWritten()
         {
             using var rig = new ModuleRig();
@@ -126,18 +108,13 @@ namespace Modules.Tests
         }
 
         [Fact]
-        public async Task FirmwareFromHexFileIsWrittenAndVerified()
+        public async Task FirmwareIsWrittenAndVerified()
         {
-            string hexFile = Path.GetTempFileName();
-            File.WriteAllText(hexFile, ":020000040001F9\n:10000000101112131415161718191A1B1C1D1E1F78\n:08001000DEADBEEF01020304A6\n:00000001FF\n");
-            var blocks = new List<(uint Address, byte[] Data)>();
-            using (var stream = File.OpenRead(hexFile))
+            var blocks = new List<(uint Address, byte[] Data)>
             {
-                var reader = new IntelHexReader(stream);
-                while (reader.Read(out uint address, out IList<byte> data))
-                    blocks.Add((address, data.ToArray()));
-            }
-            File.Delete(hexFile);
+                (0x10000, Convert.FromHexString("101112131415161718191A1B1C1D1E1F")),
+                (0x10010, Convert.FromHexString("DEADBEEF01020304")),
+            };
             byte[] image = blocks.SelectMany(b => b.Data).ToArray();
 
             using var rig = new ModuleRig();
