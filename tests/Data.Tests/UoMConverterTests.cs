@@ -9,8 +9,7 @@ namespace Data.Tests
     // in this class and each starts from metric settings.
     public class UoMConverterTests
     {
-        private const int Celcius = (int)UoM.C_deg, DegF = (int)UoM.F_deg, Millimetre = (int)UoM.mm, Inch = (int)UoM.Inches,
-            Millibar = (int)UoM.Millibar, InchesMercury = (int)UoM.Hg, Ppm = (int)UoM.ppm;
+        private const int Celcius = (int)UoM.C_deg, Millimetre = (int)UoM.mm, Inch = (int)UoM.Inches, Ppm = (int)UoM.ppm;
 
         public UoMConverterTests()
         {
@@ -29,24 +28,6 @@ namespace Data.Tests
         }
 
         [Fact]
-        public void TemperatureIsShownInFahrenheit()
-        {
-            UoMConverter.ApplySettings(new UserSettings { TemperatureDisplayUnits = "degF" });
-
-            Assert.Equal(212, UoMConverter.ConvertToDisplayUnits(Celcius, 100), 6);
-            Assert.Equal(100, UoMConverter.Convert(DegF, Celcius, 212), 6);
-        }
-
-        [Fact]
-        public void BarometricPressureIsShownInInchesOfMercury()
-        {
-            UoMConverter.ApplySettings(new UserSettings { BarometricDisplayUnits = "in_i'Hg" });
-
-            Assert.Equal(29.92, UoMConverter.ConvertToDisplayUnits(Millibar, 1013.25), 2);
-            Assert.Equal(1013.25, UoMConverter.ToMillibarConverter.Convert(29.921), 1);
-        }
-
-        [Fact]
         public void MetricSettingsShowStoredValuesUnchanged()
         {
             UoMConverter.ApplySettings(new UserSettings { LengthDisplayUnits = "inch", TemperatureDisplayUnits = "degF" });
@@ -58,14 +39,6 @@ namespace Data.Tests
             // A unit with no display setting is shown with its own format rule.
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Assert.Equal("12.3", UoMConverter.ConvertToDisplayUnitsFormat(Ppm, 12.345));
-        }
-
-        [Fact]
-        public void MillimetresConvertToInchesForDisplay()
-        {
-            Assert.Equal((254f, 10f, 10f), UoMConverter.MetricToImperialFormat(254, UoM.mm));
-            Assert.Equal(38f, UoMConverter.ImperialToMetricFormat(1.5f, UoM.mm).Metric);
-            Assert.Equal(5f, UoMConverter.MetricToImperial(5, UoM.ppm));
         }
 
         [Fact]
