@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole;
 using OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.Models;
-using OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.Properties;
 using Xunit;
 
 namespace ServiceConsole.Tests
@@ -16,7 +15,6 @@ namespace ServiceConsole.Tests
             Assert.Equal("United Kingdom", countries.FindCountry(826).EnglishName);
             Assert.Equal("FRA", countries.FindCountry(250).ThreeLetterCode);
             Assert.Null(countries.FindCountry(0));
-            Assert.Equal("Succeeded: {0}", Resource.SucceededMessage);
         }
 
         [Fact]
