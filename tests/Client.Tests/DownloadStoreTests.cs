@@ -68,6 +68,10 @@ namespace Client.Tests
             Assert.Equal(login, offline.OfflineStore.User.LoginName);
             Assert.Contains(offline.OfflineStore.SPSearch.Values, sp => sp.Label == "SP1" && sp.ParentSecondLevelGroupId == group.Value);
             Assert.Equal("Site " + login, offline.OfflineStore.TLGSearch[site.Value].Name);
+            // What is made offline goes into the store, marked for upload, and not to the service.
+            var made = await offline.CreateSamplePointAsync(new SamplePoint { Label = "SP2", ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value });
+            Assert.True((await offline.GetSamplePointsForGroupAsync(group.Value)).Single(sp => sp.Id == made.Value).CanEdit);
+            Assert.DoesNotContain(await gam.GetSamplePointsForGroupAsync(group.Value), sp => sp.Label == "SP2");
 
             // Another user's store is not synchronised.
             Assert.False(await gam.SyncOfflineToDB(Guid.NewGuid(), "PC"));

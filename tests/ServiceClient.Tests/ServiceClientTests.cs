@@ -196,8 +196,10 @@ namespace ServiceClient.Tests
                 Tags = new List<ReadingTag> { new ReadingTag { TagType = text, Value = "Gas leak at cap" } }
             };
 
-            var created = await client.CreateTagActivityAsync(activity);
-            Assert.True(created.Value > 0, created.Message);
+            Assert.Equal(2, (await client.CreateTagActivityAsync(activity)).Value);
+            using var db = this.service.Database();
+            var tagged = db.ReadingMaster.Find(reading).TagActivity;
+            Assert.Equal("Gas leak at cap", db.Tags.Single(t => t.TagActivity == tagged).StringValue);
         }
 
         [Fact]
@@ -269,8 +271,14 @@ namespace ServiceClient.Tests
             Assert.True(started.Value > 0, started.Message);
             session.Id = started.Value;
 
-            Assert.True((await client.SendLogDataAsync(session.Id, new DataLog { TimeStamp = DateTime.Now, LoggingSession = session, Values = new List<DataLogValue>() })).Value >= 0);
-            Assert.True((await client.EndSession(session.Id, DateTime.Now)).Value >= 0);
+            var pump = new DataLogValue { Instrumentid = instrument.Value, Property = new ReadingProperty { Name = "Pump", PropertyType = ReadingPropertyTypes.PumpStatus }, Value = new ChannelValue { Number = 1, Status = ReadingStatus.Good } };
+            var log = new DataLog { TimeStamp = DateTime.Now, LoggingSession = session, Values = new List<DataLogValue> { pump } };
+            Assert.Equal(1, (await client.SendLogDataAsync(session.Id, log)).Value);
+            await client.EndSession(session.Id, DateTime.Now);
+            Assert.Contains("is closed", (await client.SendLogDataAsync(session.Id, log)).Message);
+
+            var logged = await ServiceFixture.ReadAsync<List<DataLog>>(await this.service.Client().GetAsync($"api/DataLog?instrument={instrument.Value}&sessionname={session.SessionName}"));
+            Assert.Equal(1, ((ChannelValue)logged.Single().Values.Single().Value).Number);
         }
 
         [Fact]
@@ -280,7 +288,7 @@ namespace ServiceClient.Tests
             var name = Unique("Csv");
             var created = await client.CreateCsvMappingAsync(new CsvMapping { Name = name, Columns = "[]", Delimiter = ",", HasHeaders = true });
             Assert.True(created.Value > 0, created.Message);
-            Assert.Contains(await client.GetCsvMappingsAsync(), m => m.Name == name);
+            Assert.Contains(await client.GetCsvMappingsAsync(), m => m.Id == created.Value && m.Name == name && m.Delimiter == ",");
         }
 
         [Fact]
@@ -291,44 +299,9 @@ namespace ServiceClient.Tests
             config.MaxQtyIdQuestions += 1;
             Assert.True(await client.SaveAppConfigAsync(config) > 0);
             Assert.Equal(config.MaxQtyIdQuestions, (await client.GetAppConfigAsync()).MaxQtyIdQuestions);
-            Assert.NotNull(await client.GetPhrasesAsync());
+            Assert.Contains(await client.GetPhrasesAsync(), p => p.Id == 1 && p.Text == "Gas");
             Assert.NotEmpty(await client.GetChannelsAsync());
             Assert.NotEmpty(await client.GetUserGroupsAsync());
-        }
-
-        [Fact]
-        public async Task OfflineModeWorksFromTheStoreAndMarksWhatIsMadeThereForUpload()
-        {
-            // The store as DownloadLocalStore fetches it and LoadStorage indexes it.
-            var (client, _) = await this.SignedInClientAsync();
-            var store = new OBLAVIK.Melletor.GasAnalyserManager.Service.Client.LocalStore { User = await client.GetCurrentUser(), TopLevels = await client.GetSitesAsync(), Technicians = await client.GetTechniciansAsync() };
-            foreach (var tl in store.TopLevels)
-            {
-                store.TLGSearch.Add(tl.Id, tl);
-                foreach (var g in tl.Groups)
-                {
-                    store.SLGSearch.Add(g.Id, g);
-                    g.SamplePoints = await client.GetSamplePointsForGroupAsync(g.Id);
-                    g.SamplePoints.ForEach(p => store.SPSearch.Add(p.Id, p));
-                }
-            }
-
-            client.OfflineStore = store;
-            client.OfflineMode = true;
-
-            var site = await client.CreateSiteAsync(new TopLevelGroup { Name = Unique("Offline") });
-            var group = await client.CreateGroupAsync(new SecondLevelGroup { Name = "G", ParentId = site.Value });
-            var point = await client.CreateSamplePointAsync(new SamplePoint { Label = Unique("SP"), ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value });
-            var tech = await client.CreateTechnicianAsync(new Technician { TechID = "OF", Name = Unique("Tech") });
-
-            var stored = (await client.GetSitesAsync()).Single(s => s.Id == site.Value);
-            Assert.True(stored.CanEdit && stored.Groups.Single().CanEdit);
-            Assert.True((await client.GetSamplePointsForGroupAsync(group.Value)).Single(p => p.Id == point.Value).CanEdit);
-            Assert.Equal(1, (await client.GetTechniciansAsync()).Single(t => t.Id == tech.Value).CanEditId);
-            Assert.Equal(store.User.LoginName, (await client.GetCurrentUser()).LoginName);
-
-            client.OfflineMode = false;
-            Assert.DoesNotContain(await client.GetSitesAsync(), s => s.Name == stored.Name);
         }
 
         /// <summary>A ServiceClient that reaches the in-process service.</summary>
