@@ -80,10 +80,9 @@ namespace Export.Tests
             Assert.Equal(("BH1", "G50123"), ((string)reading["SPLabel"], (string)reading["DeviceSerial"]));
             Assert.Equal("2.5", (string)reading["Values"]["CH4 (%)"]["Value"]);
 
-            // SCS: each LSGAM CSV line becomes one base64 line of 2048-bit RSA blocks under the shipped public key.
-            var scs = Export(ExportType.SCS);
-            Assert.Equal(3, scs.Length);
-            Assert.All(scs, line => Assert.Equal(0, Convert.FromBase64String(line).Length % 256));
+            // SCS: each of the 3 LSGAM CSV lines becomes one base64 line of 256-byte RSA blocks; a line under
+            // the 214-byte block size takes noBlocks + 1 = 2 blocks.
+            Assert.Equal(new[] { 512, 512, 512 }, Export(ExportType.SCS).Select(line => Convert.FromBase64String(line).Length));
         }
 
         [Fact]
