@@ -18,12 +18,10 @@ namespace ControlzEx.Theming
         {
             Resources = new ResourceDictionary { Source = resourceAddress };
             Name = Resources["Theme.Name"] as string;
-            Provider = libraryThemeProvider;
         }
 
         public ResourceDictionary Resources { get; }
         public string Name { get; }
-        public LibraryThemeProvider Provider { get; }
     }
 
     public class Theme
@@ -55,7 +53,7 @@ namespace ControlzEx.Theming
             return themes.FirstOrDefault(t => app.Resources.MergedDictionaries.Contains(t.LibraryTheme.Resources));
         }
 
-        public Theme GetTheme(string name, bool ignoreCase = true)
+        public Theme GetTheme(string name, bool ignoreCase)
         {
             return themes.FirstOrDefault(t => string.Equals(t.Name, name, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
         }

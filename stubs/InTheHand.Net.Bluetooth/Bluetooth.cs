@@ -4,26 +4,14 @@
 // Only the members that 004 calls are here.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 
 namespace InTheHand.Net.Bluetooth
 {
-    /// <summary>A 48-bit Bluetooth device address.</summary>
+    /// <summary>A 48-bit Bluetooth device address; with no radio, none is ever found.</summary>
     public sealed class BluetoothAddress
     {
-        private readonly ulong address;
-
-        public BluetoothAddress(ulong address)
-        {
-            this.address = address & 0xFFFFFFFFFFFFUL;
-        }
-
-        public override string ToString()
-        {
-            return address.ToString("X12", CultureInfo.InvariantCulture);
-        }
     }
 
     /// <summary>Service class ids.</summary>
@@ -41,12 +29,6 @@ namespace InTheHand.Net.Sockets
     /// <summary>A device seen by a search.</summary>
     public class BluetoothDeviceInfo
     {
-        public BluetoothDeviceInfo(BluetoothAddress address, string deviceName)
-        {
-            DeviceAddress = address;
-            DeviceName = deviceName;
-        }
-
         public BluetoothAddress DeviceAddress { get; }
 
         public string DeviceName { get; }

@@ -19,7 +19,6 @@ namespace Zeroconf
     /// <summary>One advertised service of a host: its port and TXT records.</summary>
     public interface IService
     {
-        string Name { get; }
         int Port { get; }
         IReadOnlyList<IReadOnlyDictionary<string, string>> Properties { get; }
     }
@@ -107,7 +106,6 @@ namespace Zeroconf
                     .Select(x => x.Split('=', 2)).ToDictionary(x => x[0], x => x.Length > 1 ? x[1] : string.Empty);
                 host.ServiceList[instance.Value] = new Service
                 {
-                    Name = instance.Key,
                     Port = s?.Port ?? 0,
                     Properties = new List<IReadOnlyDictionary<string, string>> { properties }
                 };
@@ -131,7 +129,6 @@ namespace Zeroconf
 
         private class Service : IService
         {
-            public string Name { get; set; }
             public int Port { get; set; }
             public IReadOnlyList<IReadOnlyDictionary<string, string>> Properties { get; set; }
         }
