@@ -89,9 +89,10 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             return await melletorCommands.DeleteFileAsync(remoteFilename);
         }
 
+        /// <summary>Nothing calls it: a table is read through ExecuteCommandSQLQuery, with the caller's own SQL.</summary>
         public Task<DataTable> ReadTable(string table, string whereClause, int maxRecords, int offset)
         {
-            return ExecuteCommandSQLQuery($"SELECT * FROM {table} {whereClause} LIMIT {maxRecords} OFFSET {offset}");
+            return Task.FromException<DataTable>(new NotSupportedException("Use ExecuteCommandSQLQuery for a Melletor."));
         }
 
         public Task<int> WriteGenericAlarmsAsync(List<AlarmTargetSetting> Alarms, IProgress<CommunicationProgress> progress, CancellationToken token)
