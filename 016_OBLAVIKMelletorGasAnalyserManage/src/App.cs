@@ -35,6 +35,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole
             {
                 System.Windows.MessageBox.Show(Resource.CanRunOnlyOneMessage, (string)Current.Resources["AppName"], System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 Current.Shutdown();
+                return;
             }
 
             // Created without ownership only to test whether the analyser software already created
@@ -46,6 +47,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole
                 System.Windows.MessageBox.Show(Resource.CannotRunWithGanSoft, (string)Current.Resources["AppName"], System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 
                 Current.Shutdown();
+                return;
             }
             concurentMutex.Dispose();
 

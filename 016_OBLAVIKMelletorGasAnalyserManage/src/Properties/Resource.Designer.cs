@@ -96,7 +96,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to assign logon special privilege. Windows user cannot run as a service..
+        ///   Looks up a localized string similar to Failed to assign logon special privilege. Windows user {0} cannot run as a service..
         /// </summary>
         public static string FailedAssignLogonMessage {
             get {

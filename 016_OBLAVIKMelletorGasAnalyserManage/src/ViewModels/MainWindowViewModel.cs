@@ -799,19 +799,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
 
         private bool ValidateDatabasePage()
         {
-            // Runtime Integrated skips the checks on user names and passwords. Otherwise both must
-            // be non-Integrated with all four values filled in.
+            // An Integrated login needs no user name or password; a SQL login needs both, for the
+            // deployment and the runtime login each.
             IsDatabaseReady = IsRuntimeCredentialsValid && IsDeploymentCredentialsValid && !DatabaseNameisNotUnique
                                            && !string.IsNullOrEmpty(DatabaseName)
                                            && !string.IsNullOrEmpty(DatabaseServer)
                                            && ((databaseRuntimeAuthentication.Name == "Integrated")
-                                           || ((databaseDeploymentAuthentication.Name != "Integrated") &&
-                                           (
-
-                                           !string.IsNullOrEmpty(databaseRuntimeUsername) &&
-                                           !string.IsNullOrEmpty(databaseRuntimePassword) &&
-                                           !string.IsNullOrEmpty(databaseDeploymentUsername) &&
-                                           !string.IsNullOrEmpty(databaseDeploymentPassword))));
+                                           || (!string.IsNullOrEmpty(databaseRuntimeUsername) &&
+                                           !string.IsNullOrEmpty(databaseRuntimePassword)))
+                                           && ((databaseDeploymentAuthentication.Name == "Integrated")
+                                           || (!string.IsNullOrEmpty(databaseDeploymentUsername) &&
+                                           !string.IsNullOrEmpty(databaseDeploymentPassword)));
             return IsDatabaseReady;
         }
 
@@ -1296,9 +1294,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
                 }
             }
             IsSchemaUpdated = true;
-            // Called without await because the method returns void; see
-            // CreateDbLoginIfNeededAndUpdateRoles.
-            CreateDbLoginIfNeededAndUpdateRoles(context);
+            await CreateDbLoginIfNeededAndUpdateRoles(context);
         }
 
         private async Task SaveTheUser()
@@ -1795,29 +1791,29 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
                 if (!AssignLogonAsAService(ServiceAccountUsername, ServiceAccountPassword))
                 {
                     this.DeploymentLog += string.Format(Resource.FailedAssignLogonMessage, ServiceAccountUsername);
-                    // Returning from inside try still runs finally, so the page shows complete
-                    // after a failure to assign the logon right.
                     return;
                 }
 
                 AsymmetricKeyParameter key = null;
-                X509Certificate2 caCert =
+                // An own certificate is the one of that thumbprint in the machine's store; else a CA and
+                // a server certificate are made, and the CA is exported for the clients.
+                X509Certificate2 caCert = IsUsingOwnCertificate ? null :
                     SSLGenerator.CreateCertificateAuthorityCertificate($"CN=GAMServiceCA", PrivateKeyPassword, ref key);
 
-                SSLGenerator.AddCertificateToSpecifiedStore(caCert, StoreName.Root, StoreLocation.LocalMachine);
-                X509Certificate2 cert =
+                if (caCert != null) SSLGenerator.AddCertificateToSpecifiedStore(caCert, StoreName.Root, StoreLocation.LocalMachine);
+                X509Certificate2 cert = IsUsingOwnCertificate ? FindOwnCertificate() :
                     SSLGenerator.CreateSelfSignedCertificateBasedOnCertificateAuthorityPrivateKey(ServiceDomain,
                         $"CN=GAMServiceCA", key, PrivateKeyPassword);
                 // A non-zero result means the server certificate could not be placed in the
                 // GAMSoft store for the service account, and configuration stops.
-                if (SSLGenerator.AddCertificateToSpecifiedStore(cert, "GAMSoft",
+                int storeResult = SSLGenerator.AddCertificateToSpecifiedStore(cert, "GAMSoft",
                     StoreLocation.LocalMachine,
-                    ServiceAccountUsername) !=
-                    0)
+                    ServiceAccountUsername);
+                if (storeResult != 0)
                 {
                     this.IsConfigurationFinishedOK = false;
                     this.IsConfigurationRunning = false;
-                    this.DeploymentLog = Resource.TLSCertificateGenerationFailedMessage;
+                    this.DeploymentLog = string.Format(Resource.TLSCertificateGenerationFailedMessage, ServiceDomain, storeResult);
                     Application.Current.Dispatcher.Invoke(() => DatabaseNextCommand.RaiseCanExecuteChanged());
                     return;
 
@@ -1825,13 +1821,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
 
                 // The CA certificate is exported as PFX to the chosen path, overwriting any
                 // existing file there.
-                var rawData = caCert.Export(X509ContentType.Pfx);
-                using (BinaryWriter writer =
-                    new BinaryWriter(new FileStream(ExportedCertificatePath, FileMode.Create,
-                        FileAccess.Write)))
+                if (caCert != null)
                 {
-                    writer.Write(rawData);
-                    writer.Close();
+                    var rawData = caCert.Export(X509ContentType.Pfx);
+                    using (BinaryWriter writer =
+                        new BinaryWriter(new FileStream(ExportedCertificatePath, FileMode.Create,
+                            FileAccess.Write)))
+                    {
+                        writer.Write(rawData);
+                        writer.Close();
+                    }
                 }
 
                 this.IsServiceConfigured = true;
@@ -1866,17 +1865,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
             }
             finally
             {
-                this.IsVisibleStartButton = false;
+                // Runs after a return or the catch as well: only a run that got to its end is finished
+                // OK, and Start stays offered after a failure.
+                this.IsVisibleStartButton = !this.IsConfigurationFinishedOK;
                 this.IsVisibleCloseButton = true;
-                this.StartText = Resource.CompleteLabel;
-                // This finally runs after the catch as well, so IsConfigurationFinishedOK ends up
-                // true even when the run failed.
-                this.IsConfigurationFinishedOK = true;
+                this.StartText = string.Format(Resource.CompleteLabel, this.IsConfigurationFinishedOK);
                 this.ShowCheckBoxes = false;
+                this.IsConfigurationRunning = false;
+                this.IsBusy = false;
             }
-            this.IsBusy = false;
-            this.DeploymentLog = Resource.SucceededMessage;
-            this.IsConfigurationRunning = false;
+            this.DeploymentLog = string.Format(Resource.SucceededMessage, $"https://{ServiceDomain}:{ServicePort}");
         }
 
         private async Task PerformConfigurationDeployAsync()
@@ -1900,57 +1898,56 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
 
             DateTime creationTimeStamp = DateTime.UtcNow;
 
-            RegisteredUser user = new RegisteredUser()
-            {
-                CountryCode = SelectedCountry.Code,
-                EmailAddress = this.loginName,
-                FirstName = this.firstName,
-                LastName = this.lastName,
-                UserID = creatingUserId,
-                OrganisationName = this.organisationName
-            };
-
-            ComputerInfo computerInfo = new ComputerInfo()
-            {
-                ComputerName = Environment.MachineName,
-                OS = Environment.OSVersion.VersionString
-            };
-
-            RegistrationInformation databaseRegInfo = new RegistrationInformation()
-            {
-                InstallationId = databaseInstallationId,
-                ApplicationId = "GAM2_DATABASE",
-                InstallTimeUTC = DateTime.UtcNow,
-                ServiceInstallationId = serviceInstallationId,
-                Version = "1",
-                ComputerInfo = computerInfo,
-            };
-
-            RegistrationInformation serviceReg = new RegistrationInformation()
-            {
-                ApplicationId = "GAM2_SERVICE",
-                InstallTimeUTC = creationTimeStamp,
-                Version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion,
-                ComputerInfo = computerInfo,
-                InstallationId = serviceInstallationId,
-                User = user,
-            };
-            OBLAVIKSoftwareManagementClient appService = new OBLAVIKSoftwareManagementClient(OBLAVIKSoftwareServiceUrl, OBLAVIKSoftwareServiceKey);
-            LocalRegistration localRegistration = new LocalRegistration("GAM2_SERVICE");
-            // The local registration is written before the online registration.
-            // CheckForExistingService looks for this record, so the next launch offers update even
-            // if the deploy below fails.
-            await localRegistration.WriteAsync(serviceReg);
-
-            appService.InitialiseHttp();
-
-            var dbregresult = await appService.RegisterInstallationAsync(databaseRegInfo);
-            var regResult = await appService.RegisterInstallationAsync(serviceReg);
-            // Registration counts only if both the database and the service registration succeed.
-            this.IsInstallationRegistered = regResult.Value==SMRequestResult.SUCCEEDED && dbregresult.Value == SMRequestResult.SUCCEEDED;
-
             try
             {
+                RegisteredUser user = new RegisteredUser()
+                {
+                    CountryCode = SelectedCountry.Code,
+                    EmailAddress = this.registrationEmailAddress,
+                    FirstName = this.firstName,
+                    LastName = this.lastName,
+                    UserID = creatingUserId,
+                    OrganisationName = this.organisationName
+                };
+
+                ComputerInfo computerInfo = new ComputerInfo()
+                {
+                    ComputerName = Environment.MachineName,
+                    OS = Environment.OSVersion.VersionString
+                };
+
+                RegistrationInformation databaseRegInfo = new RegistrationInformation()
+                {
+                    InstallationId = databaseInstallationId,
+                    ApplicationId = "GAM2_DATABASE",
+                    InstallTimeUTC = DateTime.UtcNow,
+                    ServiceInstallationId = serviceInstallationId,
+                    Version = "1",
+                    ComputerInfo = computerInfo,
+                };
+
+                RegistrationInformation serviceReg = new RegistrationInformation()
+                {
+                    ApplicationId = "GAM2_SERVICE",
+                    InstallTimeUTC = creationTimeStamp,
+                    Version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion,
+                    ComputerInfo = computerInfo,
+                    InstallationId = serviceInstallationId,
+                    User = user,
+                };
+                OBLAVIKSoftwareManagementClient appService = new OBLAVIKSoftwareManagementClient(OBLAVIKSoftwareServiceUrl, OBLAVIKSoftwareServiceKey);
+                LocalRegistration localRegistration = new LocalRegistration("GAM2_SERVICE");
+                // The local registration is written before the online registration.
+                // CheckForExistingService looks for this record, so the next launch offers update even
+                // if the deploy below fails.
+                await localRegistration.WriteAsync(serviceReg);
+
+                appService.InitialiseHttp();
+
+                var dbregresult = await appService.RegisterInstallationAsync(databaseRegInfo);
+                var regResult = await appService.RegisterInstallationAsync(serviceReg);
+                // Registration counts only if both the database and the service registration succeed.
+                this.IsInstallationRegistered = regResult.Value==SMRequestResult.SUCCEEDED && dbregresult.Value == SMRequestResult.SUCCEEDED;
 
                 if (!IsExistingAccount(ServiceAccountUsername))
                 {
@@ -1964,32 +1961,37 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
                 }
 
                 AsymmetricKeyParameter key = null;
-                X509Certificate2 caCert =
+                // An own certificate is the one of that thumbprint in the machine's store; else a CA and
+                // a server certificate are made, and the CA is exported for the clients.
+                X509Certificate2 caCert = IsUsingOwnCertificate ? null :
                     SSLGenerator.CreateCertificateAuthorityCertificate($"CN=GAMServiceCA", PrivateKeyPassword, ref key);
 
-                SSLGenerator.AddCertificateToSpecifiedStore(caCert, StoreName.Root, StoreLocation.LocalMachine);
-                X509Certificate2 cert =
+                if (caCert != null) SSLGenerator.AddCertificateToSpecifiedStore(caCert, StoreName.Root, StoreLocation.LocalMachine);
+                X509Certificate2 cert = IsUsingOwnCertificate ? FindOwnCertificate() :
                     SSLGenerator.CreateSelfSignedCertificateBasedOnCertificateAuthorityPrivateKey(ServiceDomain,
                         $"CN=GAMServiceCA", key, PrivateKeyPassword);
-                if (SSLGenerator.AddCertificateToSpecifiedStore(cert, "GAMSoft",
+                int storeResult = SSLGenerator.AddCertificateToSpecifiedStore(cert, "GAMSoft",
                     StoreLocation.LocalMachine,
-                    ServiceAccountUsername) !=
-                    0)
+                    ServiceAccountUsername);
+                if (storeResult != 0)
                 {
                     this.IsConfigurationFinishedOK = false;
                     this.IsConfigurationRunning = false;
-                    this.DeploymentLog = Resource.TLSCertificateGenerationFailedMessage;
+                    this.DeploymentLog = string.Format(Resource.TLSCertificateGenerationFailedMessage, ServiceDomain, storeResult);
                     return;
                     
                 }
 
-                var rawData = caCert.Export(X509ContentType.Pfx);
-                using (BinaryWriter writer =
-                    new BinaryWriter(new FileStream(ExportedCertificatePath, FileMode.Create,
-                        FileAccess.Write)))
+                if (caCert != null)
                 {
-                    writer.Write(rawData);
-                    writer.Close();
+                    var rawData = caCert.Export(X509ContentType.Pfx);
+                    using (BinaryWriter writer =
+                        new BinaryWriter(new FileStream(ExportedCertificatePath, FileMode.Create,
+                            FileAccess.Write)))
+                    {
+                        writer.Write(rawData);
+                        writer.Close();
+                    }
                 }
 
                 this.IsServiceConfigured = true;
@@ -2104,7 +2106,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
 
                 await gamDb.SaveChangesAsync();
                 
-                CreateDbLoginIfNeededAndUpdateRoles(gamDb);
+                await CreateDbLoginIfNeededAndUpdateRoles(gamDb);
                 SaveConfiguration(csBuilder);
                 this.IsDatabaseConfigured = true;
                 StartService();
@@ -2125,17 +2127,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
             }
             finally
             {
-                this.IsVisibleStartButton = false;
+                this.IsVisibleStartButton = !this.IsConfigurationFinishedOK;
                 this.IsVisibleCloseButton = true;
-                this.StartText = Resource.CompleteLabel;
+                this.StartText = string.Format(Resource.CompleteLabel, this.IsConfigurationFinishedOK);
                 this.ShowCheckBoxes = false;
-                // Runs after the catch too, so a failed deploy also ends with
-                // IsConfigurationFinishedOK set to true.
-                this.IsConfigurationFinishedOK = true;
+                this.IsConfigurationRunning = false;
+                this.IsBusy = false;
             }
-            this.IsBusy = false;
-            this.DeploymentLog = Resource.SucceededMessage;
-            this.IsConfigurationRunning = false;
+            this.DeploymentLog = string.Format(Resource.SucceededMessage, $"https://{ServiceDomain}:{ServicePort}");
         }
 
         private SqlConnectionStringBuilder CreateBuilder()
@@ -2168,6 +2167,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
         private void SaveConfiguration(SqlConnectionStringBuilder csBuilder)
         {
             SaveableConfiguration configuration = new SaveableConfiguration();
+
+            // The builder holds the deployment login; the service connects with the runtime one.
+            csBuilder = new SqlConnectionStringBuilder(csBuilder.ConnectionString);
+            csBuilder.Remove("User ID");
+            csBuilder.Remove("Password");
+            csBuilder.IntegratedSecurity = (DatabaseRuntimeAuthentication.Name == "Integrated");
+            if (!csBuilder.IntegratedSecurity)
+            {
+                csBuilder.UserID = databaseRuntimeUsername ?? string.Empty;
+                csBuilder.Password = databaseRuntimePassword ?? string.Empty;
+            }
             
             // The indexer throws for a key the builder does not know; Trusted_Connection is a
             // recognised synonym, so it returns a value even when it was never set.
@@ -2210,10 +2220,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
                 {
                     configuration.Settings["GAMDBContext"] = csBuilder.ToString();
                 }
-
-                configuration.Settings["Urls"] = string.Format("https://{0}:{1}", ServiceDomain, ServicePort);
-                configuration.Settings["https_port"] = string.Format("{0}", ServicePort);
             }
+
+            // Both runs issue the certificate for ServiceDomain, so both save where the service listens.
+            configuration.Settings["Urls"] = string.Format("https://{0}:{1}", ServiceDomain, ServicePort);
+            configuration.Settings["https_port"] = string.Format("{0}", ServicePort);
+            configuration.Settings["ServiceDomain"] = ServiceDomain;
 
             if(!IsDeploy && !IsSignInEnabled)
             {
@@ -2230,11 +2242,20 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
             // "nosignin".
             configuration.Settings["SignIn"] = (!this.IsDeploy) && (loginName == "nosignin") && userExist? configuration.Settings["SignIn"]:this.IsSignInEnabled;
             configuration.Settings["LoginName"] = (!this.IsDeploy) && (loginName == "nosignin") && userExist ? values["LoginName"] : LoginName;
-            if (IsDeploy)
-            {
-                configuration.Settings["ServiceDomain"] = ServiceDomain;
-            }
             configuration.Save();
+        }
+
+        /// <summary>
+        /// The own certificate: the one of CertificateThumbprint in the machine's personal store.
+        /// </summary>
+        private X509Certificate2 FindOwnCertificate()
+        {
+            using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            {
+                store.Open(OpenFlags.ReadOnly);
+                return store.Certificates.Find(X509FindType.FindByThumbprint, CertificateThumbprint ?? string.Empty, false)
+                    .OfType<X509Certificate2>().FirstOrDefault() ?? throw new InvalidOperationException("No certificate with thumbprint " + CertificateThumbprint);
+            }
         }
 
         private static string QuoteSqlIdentifier(string name)
@@ -2247,12 +2268,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
             return (value ?? string.Empty).Replace("'", "''");
         }
 
-        /// <summary>
-        /// async void, so callers cannot await it: the login, user and role statements can still be
-        /// running, or fail unobserved, after the caller has moved on to saving configuration and
-        /// starting the service.
-        /// </summary>
-        private async void CreateDbLoginIfNeededAndUpdateRoles(OBLAVIKGasAnalyserManagerContext gamDb)
+        private async Task CreateDbLoginIfNeededAndUpdateRoles(OBLAVIKGasAnalyserManagerContext gamDb)
         {
             // Closing brackets are doubled so the name stays inside a bracketed identifier; for
             // example a]b becomes a]]b and the statement reads [a]]b].
