@@ -68,6 +68,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole
             bindingExpression?.UpdateTarget();
         }
 
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            ((MainWindowViewModel)DataContext).WindowClosingCommand.Execute(null);
+        }
+
         /// <summary>
         /// Once the user leaves the service password box, the account is no longer treated as new.
         /// </summary>
