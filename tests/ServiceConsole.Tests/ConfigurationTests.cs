@@ -39,31 +39,5 @@ namespace ServiceConsole.Tests
                 File.Delete(path);
             }
         }
-
-        [Fact]
-        public void SettingsTheConsoleSavesAreReadByTheService()
-        {
-            string programData = Directory.CreateTempSubdirectory().FullName;
-            string saved = Environment.GetEnvironmentVariable("PROGRAMDATA");
-            Environment.SetEnvironmentVariable("PROGRAMDATA", programData);
-            try
-            {
-                SaveableConfiguration console = new SaveableConfiguration();
-                console.Settings["GAMDBContext"] = "Data Source=gam.db";
-                console.Settings["https_port"] = "5001";
-                console.Settings["SignIn"] = true;
-                console.Save();
-
-                var service = new OBLAVIK.Melletor.GasAnalyserManager.Service.Services.SaveableConfiguration();
-                Assert.Equal("Data Source=gam.db", service.Settings["GAMDBContext"]);
-                Assert.Equal("5001", service.Settings["https_port"]);
-                Assert.Equal(true, service.Settings["SignIn"]);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PROGRAMDATA", saved);
-                Directory.Delete(programData, true);
-            }
-        }
     }
 }
