@@ -199,6 +199,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
             return group.Id;
         });
 
+        public Task<RequestResult> UpdateSiteAsync(TopLevelGroup site) => this.SendAsync(HttpMethod.Put, "api/Sites/Update", site);
+
+        public Task<RequestResult> DeleteSiteAsync(int siteId) => this.SendAsync(HttpMethod.Delete, $"api/Sites/{siteId}/Delete", null);
+
+        public Task<RequestResult> UpdateGroupAsync(SecondLevelGroup group) => this.SendAsync(HttpMethod.Put, $"api/Sites/{group.ParentId}/Groups/{group.Id}/Update", group);
+
+        public Task<RequestResult> DeleteGroupAsync(int siteId, int groupId) => this.SendAsync(HttpMethod.Delete, $"api/Sites/{siteId}/Groups/{groupId}/Delete", null);
+
         /// <summary>Gets the sample points of a site that have the labels given (a GET with a body, as the service reads it).</summary>
         public Task<SamplePointCollection> GetSamplePointsForSiteByNameAsync(int siteId, string[] labels)
             => this.OfflineMode ? Task.FromResult(Listed(new SamplePointCollection(), this.OfflineStore.SPSearch.Values.Where(p => p.ParentTopLevelGroupId == siteId && labels.Contains(p.Label))))
@@ -231,6 +239,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
             return 1;
         });
 
+        public Task<RequestResult> DeleteSamplePointAsync(int samplePointId) => this.SendAsync(HttpMethod.Delete, $"api/SamplePoints/Delete/{samplePointId}", null);
+
         /// <summary>Gets the sample point profiles, or only the one given.</summary>
         public Task<List<SamplePointProfile>> GetSamplePointProfilesListAsync(int? defaultId = null)
             => this.ReadAsync($"api/SamplePointSetup/Profiles/{defaultId}", s => s.ProfileList);
@@ -259,7 +269,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
 
         #region Technicians, gas mixes, instruments, activity
 
-        public Task<List<Technician>> GetTechniciansAsync() => this.ReadAsync("api/Technicians", s => s.Technicians);
+        /// <summary>Gets the technicians with their PINs (where the user may see them), so an update keeps them.</summary>
+        public Task<List<Technician>> GetTechniciansAsync() => this.ReadAsync("api/Technicians/Admin", s => s.Technicians);
 
         public Task<RequestResult> CreateTechnicianAsync(Technician technician) => this.WriteAsync(HttpMethod.Post, "api/Technicians", technician, s =>
         {
@@ -289,6 +300,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
             s.GasMixes.Add(mix);
             return mix.Id;
         });
+
+        public Task<RequestResult> UpdateGasMixAsync(GasMix mix) => this.SendAsync(HttpMethod.Put, "api/GasMixes/Update", mix);
+
+        public Task<RequestResult> DeleteGasMixAsync(GasMix mix) => this.SendAsync(HttpMethod.Delete, "api/GasMixes/Delete", mix);
 
         public async Task<InstrumentList> GetAllInstrumentsAsync() => await this.ReadAsync("api/Instruments", s => Listed(new InstrumentList(), s.Instruments ?? new List<Instrument>())).ConfigureAwait(false) ?? new InstrumentList();
 
@@ -437,6 +452,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
             s.CsvMaps.Add(mapping);
             return mapping.Id;
         });
+
+        public Task<RequestResult> UpdateCsvMappingAsync(CsvMapping mapping) => this.SendAsync(HttpMethod.Put, "api/CsvMappings/Update", mapping);
+
+        public Task<RequestResult> DeleteCsvMappingAsync(CsvMapping mapping) => this.SendAsync(HttpMethod.Delete, "api/CsvMappings/Delete", mapping);
 
         #endregion
 
