@@ -292,7 +292,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     Phrases = pl,
                     UserSettings = userSettings.First(),
                     Channels = await gam.GetChannelsAsync(),
-                    SPP = new SamplePointProfileModel(profileList.FirstOrDefault(), pl)
+                    SPP = new SamplePointProfileModel(profileList.FirstOrDefault(), pl),
+                    Settings = await gam.GetAppConfigAsync(),
+                    NoIDSP = await gam.GetNOIDSamplePoint()
                 };
                 
                 // Each property description holds a numeric phrase index that is replaced with the
