@@ -81,6 +81,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             : base(settings.ServerUrl, settings.Tkn)
         {
             this.settings = settings;
+            this.RegisterDataJobs();
         }
 
         #endregion
@@ -807,6 +808,258 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 return StoreStatus.LoadError;
             }
         }
+        #endregion
+
+        #region Data jobs: the loads, saves and deletes the editors ask for by message
+
+        /// <summary>
+        /// The sites tree the main window shows, handed on when it is loaded.
+        /// </summary>
+        private TopLevelGroupModelList sites;
+
+        /// <summary>
+        /// Registers for the messages by which the site, group, ID and CSV editors ask for their
+        /// data to be loaded, saved or deleted; each is answered through the service.
+        /// </summary>
+        private void RegisterDataJobs()
+        {
+            Messenger.Default.Register<NewSitesAndGroupListAvailable>(this, m => this.sites = m.Sender as TopLevelGroupModelList);
+            Messenger.Default.Register<NotificationMessage<TopLevelGroupModel>>(this, MessengerTokens.NewLevelConfirmed, async m => await this.SaveSiteAsync(m.Content));
+            Messenger.Default.Register<NotificationMessage<TopLevelGroupModel>>(this, MessengerTokens.UpdateConfirmed, async m => await this.SaveSiteAsync(m.Content));
+            Messenger.Default.Register<bool>(this, MessengerTokens.DeleteTLGConfirmed, async ok => await this.OnDeleteSiteConfirmed(ok));
+            Messenger.Default.Register<SaveChanges<SecondLevelGroupModel>>(this, async m => await this.SaveGroupAsync(m.ObjectToSave));
+            Messenger.Default.Register<bool>(this, MessengerTokens.DeleteSLGConfirmed, async ok => await this.OnDeleteGroupConfirmed(ok));
+            Messenger.Default.Register<(int, List<SamplePoint>)>(this, MessengerTokens.DeleteSPSelectedDB, async i => await this.DeleteSamplePointsAsync(i.Item2));
+            Messenger.Default.Register<SecondLevelGroupRefreshRequestMessage>(this, async m => await this.LoadGroupSamplePointsAsync(m.Id));
+            Messenger.Default.Register<(CsvMapping, bool)>(this, MessengerTokens.SaveCsvMappingToDB, async i => await this.SaveCsvMappingAsync(i.Item1, i.Item2));
+            Messenger.Default.Register<CsvMapping>(this, MessengerTokens.DeleteCsvMappingFromDBConfirmed, async m => await this.OnDeleteCsvMappingConfirmed(m));
+            Messenger.Default.Register<List<SamplePoint>>(this, MessengerTokens.ImportSPFromCsvComplete, async l => await this.ImportSamplePointsAsync(l, new Progress<string>()));
+        }
+
+        /// <summary>
+        /// Saves a site with its questions: creates it when new, taking the service's Id, else
+        /// updates it. A refusal is shown on the selected site's editor.
+        /// </summary>
+        /// <param name="site">The site.</param>
+        /// <returns>The service's answer.</returns>
+        public async Task<RequestResult> SaveSiteAsync(TopLevelGroupModel site)
+        {
+            var tlg = site.GetTopLevelGroup();
+            var result = tlg.Id == 0 ? await this.CreateSiteAsync(tlg).ConfigureAwait(true) : await this.UpdateSiteAsync(tlg).ConfigureAwait(true);
+            if (result.Value < 0)
+            {
+                Messenger.Default.Send(result.Message, MessengerTokens.DBErrorMessage);
+                return result;
+            }
+
+            if (tlg.Id == 0)
+            {
+                tlg.Id = result.Value;
+            }
+
+            site.IsDirty = false;
+            return result;
+        }
+
+        /// <summary>
+        /// Deletes the site asked about, the selected one; an unsaved one (Id 0) only leaves the tree.
+        /// </summary>
+        private async Task OnDeleteSiteConfirmed(bool confirmed)
+        {
+            var site = this.sites?.FirstOrDefault(s => s.Id == 0) ?? this.sites?.FirstOrDefault(s => s.IsSelected);
+            if (!confirmed || site == null)
+            {
+                return;
+            }
+
+            var result = site.Id == 0 ? new RequestResult() : await this.DeleteSiteAsync(site.Id).ConfigureAwait(true);
+            if (result.Value < 0)
+            {
+                Messenger.Default.Send(result.Message, MessengerTokens.DBErrorMessage);
+                return;
+            }
+
+            this.sites.Remove(site);
+        }
+
+        /// <summary>
+        /// Saves a group and then its new and changed IDs; the group hears the outcome.
+        /// </summary>
+        /// <param name="group">The group.</param>
+        /// <returns>A task.</returns>
+        public async Task SaveGroupAsync(SecondLevelGroupModel group)
+        {
+            var result = await this.SaveGroupAsync(group.Slg).ConfigureAwait(true);
+            bool saved = result.Value >= 0;
+            if (saved)
+            {
+                group.SamplePoints.SetGroups(group.ParentId, group.Id);
+                saved = await this.SaveSamplePointsAsync(group.SamplePoints).ConfigureAwait(true);
+            }
+
+            Messenger.Default.Send(new SaveChangesResult<SecondLevelGroupModel>(group, result.Value, saved ? SaveResult.SavedOK : SaveResult.SaveFailed) { ResultMessage = result.Message });
+        }
+
+        /// <summary>
+        /// Creates a group (the service refuses a name its site already has) or renames it; a new
+        /// group takes the service's Id.
+        /// </summary>
+        /// <param name="group">The group, with its site as ParentId.</param>
+        /// <returns>The service's answer.</returns>
+        public async Task<RequestResult> SaveGroupAsync(SecondLevelGroup group)
+        {
+            if (group.Id != 0)
+            {
+                return await this.UpdateGroupAsync(group).ConfigureAwait(true);
+            }
+
+            var result = await this.CreateGroupAsync(group).ConfigureAwait(true);
+            if (result.Value > 0)
+            {
+                group.Id = result.Value;
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Deletes the selected group with its IDs; an unsaved one (Id 0) only leaves its site.
+        /// </summary>
+        private async Task OnDeleteGroupConfirmed(bool confirmed)
+        {
+            var group = this.sites?.SelectMany(s => s.Groups).FirstOrDefault(g => g.IsSelected);
+            if (!confirmed || group == null)
+            {
+                return;
+            }
+
+            var result = group.Id == 0 ? new RequestResult() : await this.DeleteGroupAsync(group.ParentId, group.Id).ConfigureAwait(true);
+            if (result.Value < 0)
+            {
+                group.SaveResultMessage = result.Message;
+                return;
+            }
+
+            Messenger.Default.Send(group, MessengerTokens.DeleteSecondLevel);
+        }
+
+        /// <summary>
+        /// Saves the new and changed IDs of a group, each with its place in the group as its order;
+        /// a refused one is marked "not saved" on its row.
+        /// </summary>
+        /// <param name="points">The group's IDs.</param>
+        /// <returns>True when every ID was saved.</returns>
+        public async Task<bool> SaveSamplePointsAsync(SamplePointModels points)
+        {
+            bool saved = true;
+            foreach (var row in points.Where(p => p.ToSave).ToList())
+            {
+                var sp = row.GetSamplePoint();
+                sp.Order = points.IndexOf(row);
+                sp.ParentTopLevelGroupId = points.TopId;
+                sp.ParentSecondLevelGroupId = points.SecId;
+                var result = row.IsNew ? await this.CreateSamplePointAsync(sp).ConfigureAwait(true) : await this.UpdateSamplePointAsync(sp).ConfigureAwait(true);
+                if (result.Value < 0 || (row.IsNew && result.Value == 0))
+                {
+                    Messenger.Default.Send((sp.Id, sp.Label), MessengerTokens.SPNotSaved);
+                    saved = false;
+                    continue;
+                }
+
+                if (row.IsNew)
+                {
+                    row.SetNewId(result.Value);
+                }
+
+                Messenger.Default.Send(sp.Id, MessengerTokens.BackUpSP);
+            }
+
+            return saved;
+        }
+
+        /// <summary>
+        /// Deletes stored IDs (those a group has removed from its rows).
+        /// </summary>
+        /// <param name="samplePoints">The IDs.</param>
+        /// <returns>The labels of those the service did not delete.</returns>
+        public async Task<List<string>> DeleteSamplePointsAsync(List<SamplePoint> samplePoints)
+        {
+            var failed = new List<string>();
+            foreach (var sp in samplePoints)
+            {
+                var result = await this.DeleteSamplePointAsync(sp.Id).ConfigureAwait(true);
+                if (result.Value < 0)
+                {
+                    failed.Add(sp.Label);
+                    Messenger.Default.Send(result.Message, MessengerTokens.DBErrorMessage);
+                }
+            }
+
+            return failed;
+        }
+
+        /// <summary>
+        /// Loads a group's IDs from the service and hands them to the group (and the other
+        /// screens that asked). A shown group without unsaved rows is emptied first, so it
+        /// takes the IDs again.
+        /// </summary>
+        /// <param name="groupId">The group's Id.</param>
+        /// <returns>A task.</returns>
+        public async Task LoadGroupSamplePointsAsync(int groupId)
+        {
+            var points = await this.GetSamplePointsForGroupAsync(groupId).ConfigureAwait(true) ?? new SamplePointCollection();
+            var group = this.sites?.FindSecondLevelGroupModel(groupId);
+            if (group != null && group.SPLoaded && !group.IsDirtySecondLevelAndSamplePoints)
+            {
+                group.ClearSamplePoints();
+            }
+
+            Messenger.Default.Send((points, groupId), MessengerTokens.LoadSPForGroupComplete);
+        }
+
+        /// <summary>
+        /// Saves a CSV template, new or changed; the import dialog hears its Id.
+        /// </summary>
+        /// <param name="mapping">The template.</param>
+        /// <param name="isNew">Whether it is new.</param>
+        /// <returns>The service's answer.</returns>
+        public async Task<RequestResult> SaveCsvMappingAsync(CsvMapping mapping, bool isNew)
+        {
+            var result = isNew ? await this.CreateCsvMappingAsync(mapping).ConfigureAwait(true) : await this.UpdateCsvMappingAsync(mapping).ConfigureAwait(true);
+            Messenger.Default.Send((isNew ? result.Value : mapping.Id, isNew), MessengerTokens.SaveCsvMappingToDbComplete);
+            return result;
+        }
+
+        /// <summary>
+        /// Deletes a CSV template; the import dialog hears its Id.
+        /// </summary>
+        private async Task OnDeleteCsvMappingConfirmed(CsvMapping mapping)
+        {
+            await this.DeleteCsvMappingAsync(mapping).ConfigureAwait(true);
+            Messenger.Default.Send(mapping.Id, MessengerTokens.DeleteCsvMappingFromDbComplete);
+        }
+
+        /// <summary>
+        /// Imports IDs read from a CSV file into their group: those out of the site's ID format
+        /// and those the site already has are left out, the rest created; the group then reloads.
+        /// </summary>
+        /// <param name="samplePoints">The IDs, with their site and group.</param>
+        /// <param name="progress">Told each ID imported.</param>
+        /// <returns>A task.</returns>
+        public async Task ImportSamplePointsAsync(List<SamplePoint> samplePoints, IProgress<string> progress)
+        {
+            var importer = new SamplePointImporter(this);
+            importer.Initialise(samplePoints);
+            var format = this.sites?.FindById(samplePoints.FirstOrDefault()?.ParentTopLevelGroupId ?? 0)?.IdFormat;
+            if (!string.IsNullOrEmpty(format))
+            {
+                importer.RemoveIdsNotMatchingIdFormat(format);
+            }
+
+            importer.Remove(await importer.GetPotentialDuplicatesAsync().ConfigureAwait(true));
+            await importer.ImportAsync(progress).ConfigureAwait(true);
+        }
+
         #endregion
 
         #region private member functions

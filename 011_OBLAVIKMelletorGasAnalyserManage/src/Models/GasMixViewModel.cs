@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Command;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
@@ -16,7 +17,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
     /// </summary>
     public class GasMixViewModel : ModelBase
     {
-        private const string DefaultNewGasMixName = "New Gas Mix";
+        internal const string DefaultNewGasMixName = "New Gas Mix";
         private const string TAB_IDENTIFIER = "GAS_MIXES";
         private const int MaxGasCount = 10;
 
@@ -588,8 +589,120 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
     /// All mixes shown in the tab; CheckIsDirty is true if any mix or component has unsaved
     /// changes.
     /// </summary>
+    /// <summary>
+    /// The gas mixes of the service as the gas mix screen shows them: the mix being edited is
+    /// saved, and the selected one deleted, when their messages come; while one is edited the
+    /// list is locked.
+    /// </summary>
     public class GasMixModels : System.Collections.ObjectModel.ObservableCollection<GasMixViewModel>
     {
+        private readonly GasAnalyserManagerService gam;
+        private List<GasComponent> gases = new List<GasComponent>();
+        private GasMixViewModel selected;
+        private bool isEditing;
+
+        public GasMixModels()
+        {
+        }
+
+        public GasMixModels(GasAnalyserManagerService service)
+        {
+            gam = service;
+            Messenger.Default.Register<string>(this, MessengerTokens.SaveGasMixToDB, async i => await OnSaveGasMix(this.FirstOrDefault(m => m.EditorEnabled)));
+            Messenger.Default.Register<bool>(this, MessengerTokens.EditGasMix, i => IsEditing = i);
+            Messenger.Default.Register<string>(this, MessengerTokens.CancelGasEdit, i => OnCancelEdit());
+            Messenger.Default.Register<string>(this, MessengerTokens.DeleteGasMixConfirmed, async i => await DeleteAsync(Selected));
+        }
+
+        public GasMixViewModel Selected
+        {
+            get => selected;
+            set { selected = value; OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(nameof(Selected))); }
+        }
+
+        public bool IsEditing
+        {
+            get => isEditing;
+            set { isEditing = value; OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(nameof(IsEditing))); }
+        }
+
+        public RelayCommand NewMix => new RelayCommand(() =>
+        {
+            Add(new GasMixViewModel(GasMixViewModel.DefaultNewGasMixName, gases, this, null) { CanEdit = true });
+            Selected = this.Last();
+            Selected.EditGasMix.Execute(null);
+        });
+
+        /// <summary>Asks to confirm the delete of the selected mix (a new one goes at once).</summary>
+        public RelayCommand DeleteMix => new RelayCommand(() => Messenger.Default.Send(Selected?.Id ?? 0, MessengerTokens.DeleteGasMixConfirm));
+
+        /// <summary>Loads the mixes and the gases they can hold from the service.</summary>
+        public async Task LoadAsync()
+        {
+            var (mixes, components) = await gam.GetGasMixesAsync();
+            gases = components ?? new List<GasComponent>();
+            Clear();
+            foreach (var mix in mixes ?? new List<GasMix>())
+            {
+                Add(new GasMixViewModel(mix, gases, this, null) { CanEdit = true });
+            }
+        }
+
+        /// <summary>Creates or updates a mix; a new one takes the service's Id.</summary>
+        public async Task<RequestResult> SaveAsync(GasMixViewModel mix)
+        {
+            var gasMix = mix.GetGasMix();
+            var result = mix.Id == 0 ? await gam.CreateGasMixAsync(gasMix) : await gam.UpdateGasMixAsync(gasMix);
+            if (result.Value < 0)
+            {
+                mix.SaveMessage = result.Message;
+                return result;
+            }
+
+            if (mix.Id == 0)
+            {
+                mix.SetNewId(result.Value);
+            }
+            else
+            {
+                mix.BackUp();
+            }
+
+            return result;
+        }
+
+        private async Task OnSaveGasMix(GasMixViewModel mix)
+        {
+            if ((await SaveAsync(mix)).Value >= 0)
+            {
+                mix.EditorEnabled = false;
+                IsEditing = false;
+            }
+        }
+
+        /// <summary>Deletes a mix from the service (a new one only from the list).</summary>
+        public async Task<RequestResult> DeleteAsync(GasMixViewModel mix)
+        {
+            var result = mix == null || mix.Id == 0 ? new RequestResult() : await gam.DeleteGasMixAsync(mix.GetGasMix());
+            if (mix != null && result.Value >= 0)
+            {
+                Remove(mix);
+            }
+
+            return result;
+        }
+
+        private void OnCancelEdit()
+        {
+            // A new mix that is cancelled is dropped.
+            foreach (var mix in this.Where(m => m.Id == 0).ToList())
+            {
+                Remove(mix);
+            }
+
+            IsEditing = false;
+        }
+
         public List<GasMix> GetGasMixes() => this.Select(x => x.GetGasMix()).ToList();
         public bool CheckIsDirty
         {

@@ -247,6 +247,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             }
             set
             {
+                // A new position is saved like any other edit.
+                if (SP.Order != value && !Modified.Contains(nameof(Order))) Modified.Add(nameof(Order));
                 SP.Order = value;
             }
         }

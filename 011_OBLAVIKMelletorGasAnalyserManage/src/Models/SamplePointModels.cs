@@ -46,6 +46,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
                 }
             }
+            // The rows keep their new places as their order, which marks the moved ones to save.
+            for (int i = 0; i < Count; i++) this[i].Order = i;
         }
         public SamplePointModels(int top, int sec, LevelConfig config, string labelmask)
         {

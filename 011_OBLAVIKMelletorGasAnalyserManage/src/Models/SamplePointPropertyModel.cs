@@ -82,7 +82,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     // sent out again.
                     if (toPropagate)
                     {
-                        Messenger.Default.Send((SpId, Name, Value), MessengerTokens.PropagateSPChanges);
+                        Messenger.Default.Send((SpId, SecLvl, Name, Value), MessengerTokens.PropagateSPChanges);
                     }
                 }
 

@@ -344,7 +344,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 if (_changeOrderSP == null)
                 {
                     _changeOrderSP = new RelayCommand<ChangeOrderOption>(
-                        i => SamplePoints.ChangeOrder(i, selectedSP),
+                        i => { SamplePoints.ChangeOrder(i, selectedSP); SaveCommand.RaiseCanExecuteChanged(); },
                         i => CanOrderSp());
                 }
 
@@ -958,7 +958,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             Messenger.Default.Send(s);
             // The top-level save is requested after the group save message, so that the parent
             // saves in the same round.
-            Messenger.Default.Send("", MessengerTokens.SaveTopGroup);
+            Messenger.Default.Send(ParentId.ToString(), MessengerTokens.SaveTopGroup);
             SaveCommand.RaiseCanExecuteChanged();
             RaisePropertyChanged("IsDirtySecondLevelAndSamplePoints");
         }

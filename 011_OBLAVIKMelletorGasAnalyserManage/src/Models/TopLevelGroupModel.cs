@@ -527,9 +527,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             {
                 OnDeleteSecondLevel(i);
             });
+            // A group save names its site, so only that site is saved with it.
             Messenger.Default.Register<string>(this, MessengerTokens.SaveTopGroup, i =>
             {
-                OnSaveTopGroup();
+                if (i == Id.ToString()) OnSaveTopGroup();
             });
             
             Messenger.Default.Register<(Guid, List<UserPermission> )>(this, MessengerTokens.UpdatePermissions, i =>

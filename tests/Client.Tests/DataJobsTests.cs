@@ -1,0 +1,163 @@
+using GalaSoft.MvvmLight.Messaging;
+using OBLAVIK.Melletor.GasAnalyserManager.Client;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
+using OBLAVIK.Melletor.GasAnalyserManager.Data;
+using Service.Tests;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Client.Tests
+{
+    /// <summary>
+    /// The client's data jobs (sites, groups, IDs, technicians, routes, gas mixes, CSV templates)
+    /// through 011's models and GasAnalyserManagerService, against the service in process.
+    /// </summary>
+    [Collection("Service")]
+    public class DataJobsTests
+    {
+        private readonly ServiceFixture service;
+
+        public DataJobsTests(ServiceFixture service)
+        {
+            this.service = service;
+        }
+
+        /// <summary>A signed-in client (its message receivers alone on the messenger) and the configuration sign-in gives.</summary>
+        private async Task<(GasAnalyserManagerService, LevelConfig, string)> SignedInAsync()
+        {
+            Messenger.Reset();
+            var login = "data" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.True((await service.RegisterAsync(login, "data-password", ServiceFixture.AdministratorsGroup)).Result);
+            var gam = new DownloadStoreTests.InProcessService(Settings.Load(), service.Client());
+            Assert.True((await gam.GetTokenAsync(login, "data-password")).Value > 0);
+            var phrases = await gam.GetPhrasesAsync(9, 0);
+            var config = new LevelConfig
+            {
+                Phrases = phrases,
+                UserSettings = (await gam.GetUserSettingsAsync()).First(),
+                Channels = await gam.GetChannelsAsync(),
+                SPP = new SamplePointProfileModel((await gam.GetSamplePointProfilesListAsync(1)).FirstOrDefault(), phrases),
+                Settings = await gam.GetAppConfigAsync(),
+                NoIDSP = await gam.GetNOIDSamplePoint()
+            };
+            return (gam, config, login);
+        }
+
+        [Fact]
+        public async Task ASiteIsSavedWithItsQuestionThenUpdated()
+        {
+            var (gam, config, login) = await SignedInAsync();
+            var site = new TopLevelGroupModel(new TopLevelGroup { Name = "Site " + login }, config);
+            site.Questions.Add(new AlphanumericQuestion { Prompt = "Weather?" }, false);
+
+            Assert.True((await gam.SaveSiteAsync(site)).Value > 0);
+            Assert.True(site.Id > 0);
+            Assert.False(site.IsDirty);
+            site.Address = "1 Field Road";
+            Assert.True((await gam.SaveSiteAsync(site)).Value > 0);
+
+            var stored = (await gam.GetSitesAsync()).Single(s => s.Id == site.Id);
+            Assert.Equal("1 Field Road", stored.Address);
+            Assert.Equal("Weather?", stored.Questions.Single().Prompt);
+        }
+
+        [Fact]
+        public async Task AGroupIsCreatedRenamedAndADuplicateNameRefused()
+        {
+            var (gam, _, login) = await SignedInAsync();
+            var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = "Groups " + login });
+            var group = new SecondLevelGroup { Name = "North", ParentId = site.Value };
+
+            Assert.True((await gam.SaveGroupAsync(group)).Value > 0);
+            var duplicate = await gam.SaveGroupAsync(new SecondLevelGroup { Name = "north", ParentId = site.Value });
+            Assert.Equal(-1, duplicate.Value);
+            Assert.Contains("already exists", duplicate.Message);
+
+            group.Name = "South";
+            Assert.True((await gam.SaveGroupAsync(group)).Value > 0);
+            Assert.Equal("South", (await gam.GetSitesAsync()).Single(s => s.Id == site.Value).Groups.Single().Name);
+        }
+
+        [Fact]
+        public async Task IdsLoadInTheirOrderAndAreDeleted()
+        {
+            var (gam, _, login) = await SignedInAsync();
+            var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = "IDs " + login });
+            var group = await gam.CreateGroupAsync(new SecondLevelGroup { Name = "Group", ParentId = site.Value });
+            foreach (var (label, order) in new[] { ("ID1", 1), ("ID2", 0) })
+            {
+                Assert.True((await gam.CreateSamplePointAsync(new SamplePoint { Label = label, Order = order, ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value })).Value > 0);
+            }
+
+            // A screen asks for the group's IDs and hears them.
+            var loaded = new TaskCompletionSource<(SamplePointCollection, int)>();
+            Messenger.Default.Register<(SamplePointCollection, int)>(this, MessengerTokens.LoadSPForGroupComplete, i => loaded.TrySetResult(i));
+            Messenger.Default.Send(new SecondLevelGroupRefreshRequestMessage(group.Value, false, false));
+            var (points, groupId) = await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(group.Value, groupId);
+            Assert.Equal(new[] { "ID2", "ID1" }, points.Select(p => p.Label));
+
+            Assert.Empty(await gam.DeleteSamplePointsAsync(points.Where(p => p.Label == "ID1").ToList()));
+            Assert.Equal("ID2", (await gam.GetSamplePointsForGroupAsync(group.Value)).Single().Label);
+        }
+
+        [Fact]
+        public async Task AnEditedTechnicianKeepsItsPin()
+        {
+            var (gam, _, login) = await SignedInAsync();
+            var created = await gam.CreateTechnicianAsync(new Technician { Name = "Tech " + login, TechID = login.Substring(4), TechPin = "4321" });
+
+            var tech = (await gam.GetTechniciansAsync()).Single(t => t.Id == created.Value);
+            tech.Name = "Renamed " + login;
+            Assert.True((await gam.UpdateTechnicianAsync(tech)).Value > 0);
+
+            Assert.Equal("4321", (await gam.GetTechniciansAsync()).Single(t => t.Id == created.Value).TechPin);
+        }
+
+        [Fact]
+        public async Task AGasMixIsSavedReadAndDeleted()
+        {
+            var (gam, _, login) = await SignedInAsync();
+            var mixes = new GasMixModels(gam);
+            await mixes.LoadAsync();
+            var gases = (await gam.GetGasMixesAsync()).AllComponents;
+            var mix = new GasMixViewModel("Mix " + login, gases, mixes, null) { BottleSerial = "B" + login };
+            mix.Components.Add(new GasMixComponentModel(gases, null) { Concentration = "5" });
+            mixes.Add(mix);
+
+            Assert.True((await mixes.SaveAsync(mix)).Value > 0);
+            await mixes.LoadAsync();
+            var stored = mixes.Single(m => m.MixName == "Mix " + login);
+            Assert.Equal("B" + login, stored.BottleSerial);
+
+            mixes.Selected = stored;
+            Messenger.Default.Send("", MessengerTokens.DeleteGasMixConfirmed);
+            for (int i = 0; i < 50 && mixes.Contains(stored); i++) await Task.Delay(100);
+            await mixes.LoadAsync();
+            Assert.DoesNotContain(mixes, m => m.MixName == "Mix " + login);
+        }
+
+        [Fact]
+        public async Task ACsvTemplateIsSavedAndIdsImportedFromCsv()
+        {
+            var (gam, _, login) = await SignedInAsync();
+            (int Id, bool IsNew) saved = default;
+            Messenger.Default.Register<(int, bool)>(this, MessengerTokens.SaveCsvMappingToDbComplete, i => saved = i);
+            var result = await gam.SaveCsvMappingAsync(new CsvMapping { Name = "Template " + login, Delimiter = ",", HasHeaders = true }, true);
+            Assert.Equal((result.Value, true), saved);
+            Assert.Contains(await gam.GetCsvMappingsAsync(), m => m.Id == result.Value && m.Name == "Template " + login);
+
+            var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = "CSV " + login });
+            var group = await gam.CreateGroupAsync(new SecondLevelGroup { Name = "Group", ParentId = site.Value });
+            await gam.CreateSamplePointAsync(new SamplePoint { Label = "OLD", ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value });
+            var imported = new[] { "OLD", "NEW" }.Select(l => new SamplePoint { Label = l, ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value }).ToList();
+            await gam.ImportSamplePointsAsync(imported, new Progress<string>());
+
+            Assert.Equal(new[] { "NEW", "OLD" }, (await gam.GetSamplePointsForGroupAsync(group.Value)).Select(p => p.Label).OrderBy(l => l));
+        }
+    }
+}
