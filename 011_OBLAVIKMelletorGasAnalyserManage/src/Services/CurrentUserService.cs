@@ -68,6 +68,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
             }
         }
 
+        /// <summary>The main window shows Manage Users to the users who may see the user list.</summary>
+        public bool IsSuperAdmin => CanSeeUsers;
+
         /// <summary>
         /// Initializes a new instance of the <see cref="CurrentUserService"/> class.
         /// </summary>

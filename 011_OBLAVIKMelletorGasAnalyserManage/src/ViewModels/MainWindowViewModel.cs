@@ -1,12 +1,17 @@
 using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using OBLAVIK.Instruments.Communications.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Properties;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Services;
+using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using System;
-using System.Windows;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Windows.Data;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 {
@@ -19,6 +24,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
     {
         private readonly GasAnalyserManagerService gam;
         private readonly ICurrentUser currentUser;
+        private readonly Settings settings;
         private bool windowEnabled = true;
         private string currentTab;
         private object currentTreeItem;
@@ -28,26 +34,152 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             this.gam = gam;
             this.currentUser = currentUser;
+            this.settings = settings;
             Service = service;
+            // The handlers use only this object's fields: the messenger holds a handler by its
+            // target, and this view model lives as long as the application.
             // Once connected, the users view model loads the signed-in user's data, or asks for a
             // log-in when the service knows no current user.
-            Messenger.Default.Register<string>(this, MessengerTokens.ServerConnectionChanged, i =>
-                Messenger.Default.Send((settings.UseWin, false), MessengerTokens.UserAuthenticated));
+            Messenger.Default.Register<string>(this, MessengerTokens.ServerConnectionChanged, i => OnServerConnectionChanged());
             // After the log-in the user's configuration comes with the request to load the sites.
-            Messenger.Default.Register<LevelConfig>(this, MessengerTokens.LoadTree, async config =>
+            Messenger.Default.Register<LevelConfig>(this, MessengerTokens.LoadTree, config => OnLoadTree(config).FireAndForgetSafeAsync(Handler));
+            Messenger.Default.Register<NotificationMessage<ServerStatus>>(this, MessengerTokens.OperationalStatusChanged, OnOperationalStatusChanged);
+            // Sent once the main window has registered for it, that is after its constructor
+            // (posted to the UI thread's queue).
+            SynchronizationContext.Current?.Post(s =>
+                Messenger.Default.Send(new NotificationMessage<string>("", ""), MessengerTokens.OpenServerConnectionDialog), null);
+        }
+
+        private void OnServerConnectionChanged()
+        {
+            LastConnectionTime = DateTime.Now;
+            BlockingErrorOccured = false;
+            Messenger.Default.Send((settings.UseWin, false), MessengerTokens.UserAuthenticated);
+        }
+
+        private async System.Threading.Tasks.Task OnLoadTree(LevelConfig config)
+        {
+            IsLoadingConfig = true;
+            try
             {
                 TopLevelGroups = new TopLevelGroupModelList(await gam.GetSitesAsync() ?? new Data.TopLevelGroupList(), config);
                 RaisePropertyChanged(nameof(TopLevelGroups));
+                RaisePropertyChanged(nameof(Header));
+                RaisePropertyChanged(nameof(FilterLegend));
+                RaisePropertyChanged(nameof(Account));
+                RaisePropertyChanged(nameof(AccountDetails));
+                RaisePropertyChanged(nameof(ShowReadings));
                 Messenger.Default.Send(new NewSitesAndGroupListAvailable(TopLevelGroups));
-            });
-            // Sent once the main window has registered for it, that is after its constructor.
-            Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
-                Messenger.Default.Send(new NotificationMessage<string>("", ""), MessengerTokens.OpenServerConnectionDialog)));
+            }
+            finally
+            {
+                IsLoadingConfig = false;
+            }
+        }
+
+        /// <summary>
+        /// A failed service call shows in the logs and, until the next connection, in the error popup.
+        /// </summary>
+        private void OnOperationalStatusChanged(NotificationMessage<ServerStatus> status)
+        {
+            LastConnectionTime = DateTime.Now;
+            ScreenLogs.Add($"{LastConnectionTime:G} {status.Content} {status.Notification}".TrimEnd());
+            ErrorMessage = status.Content == ServerStatus.FailedToConnectToService ? Resources.FailedToConnectToService : null;
+            BlockingErrorOccured = ErrorMessage != null;
         }
 
         public string ApplicationTitle => Resources.AppTitle;
 
         public IErrorHandler Handler { get; } = new MainVMErrorHandler();
+
+        #region What the main window binds
+
+        // File menu. Each command opens the screen or view model that exists for it.
+        public RelayCommand ShowTlgDBCommand => new RelayCommand(() => Messenger.Default.Send("SitesTab", MessengerTokens.ChangeSelectedTab));
+        public RelayCommand ShowSiteOptionsCommand => new RelayCommand(() => CurrentSite?.OnEditLevel());
+        public RelayCommand ShowGroupOptionsCommand => new RelayCommand(() => { if (CurrentGroup != null) CurrentGroup.EditorEnabled = true; });
+        public RelayCommand ShowSamplePointCommand => ShowTlgDBCommand;
+        public RelayCommand ShowGasMixCommand => new RelayCommand(() => LoadGasMixes().FireAndForgetSafeAsync(Handler));
+        public RelayCommand ManageUsersCommand => new RelayCommand(() => Messenger.Default.Send("", MessengerTokens.OpenUsersDialog));
+        public RelayCommand ShowOptionsCommand => new RelayCommand(() => Messenger.Default.Send("", MessengerTokens.OpenOptionsDialog));
+        public RelayCommand ShowManageCsvTemplates => new RelayCommand(() => Messenger.Default.Send("CSVExportFormatTab", MessengerTokens.ChangeSelectedTab));
+
+        // Toolbar: Save Config saves the selected group's unsaved IDs; Refresh Data signs in again,
+        // which reloads the user's data and the sites.
+        public RelayCommand ForceConfigSaveCommand => new RelayCommand(() => CheckUnsavedDataAndSaveIt());
+        public RelayCommand RefreshConfigCommand => new RelayCommand(OnServerConnectionChanged);
+        public bool IsSaveAbleOperation => CurrentGroup != null;
+
+        /// <summary>The bump gas mixes, loaded by ShowGasMixCommand for their editor.</summary>
+        public GasMixModels GasMixes { get; } = new GasMixModels();
+
+        private async System.Threading.Tasks.Task LoadGasMixes()
+        {
+            var (mixes, components) = await gam.GetGasMixesAsync();
+            GasMixes.Clear();
+            foreach (var mix in mixes ?? new System.Collections.Generic.List<GasMix>())
+                GasMixes.Add(new GasMixViewModel(mix, components, GasMixes, new System.Collections.Generic.List<DataAccess.UoM>()));
+        }
+
+        // The sites tab: its header and the tree's filter, "site/group" (each part matches a name).
+        public string Header => TopLevelGroups.Config?.Settings?.TopLevelGroupCollectionName ?? Resources.AppTitle;
+        public string FilterLegend => $"{TopLevelGroups.Config?.Settings?.TopLevelGroupName}/{TopLevelGroups.Config?.Settings?.SecondLevelGroupName}";
+
+        private string filterText;
+        public string FilterText
+        {
+            get => filterText;
+            set
+            {
+                Set(ref filterText, value);
+                var parts = (value ?? "").Split('/');
+                CollectionViewSource.GetDefaultView(TopLevelGroups).Filter = o => ((TopLevelGroupModel)o).FilterNode(parts[0], parts.ElementAtOrDefault(1));
+            }
+        }
+
+        // The selected tree item as a site or as a group.
+        public TopLevelGroupModel CurrentSite => CurrentTreeItem as TopLevelGroupModel;
+        public SecondLevelGroupModel CurrentGroup => CurrentTreeItem as SecondLevelGroupModel;
+
+        // The signed-in user: Manage Users shows to those who may see the user list.
+        public ICurrentUser Account => currentUser;
+        public string AccountDetails => currentUser.User == null ? null : $"{currentUser.User.FirstName} {currentUser.User.LastName} ({currentUser.User.LoginName})";
+        public bool ShowReadings => currentUser.User != null;
+
+        /// <summary>The readings tab's view model.</summary>
+        public ReadingSearchVM ReadingVM => (ReadingSearchVM)App.ServiceProvider.GetService(typeof(ReadingSearchVM));
+
+        // Status: the service's operational status changes, the last connection, the sites loading.
+        public ObservableCollection<string> ScreenLogs { get; } = new ObservableCollection<string>();
+
+        private DateTime? lastConnectionTime;
+        public DateTime? LastConnectionTime
+        {
+            get => lastConnectionTime;
+            set => Set(ref lastConnectionTime, value);
+        }
+
+        private bool isLoadingConfig;
+        public bool IsLoadingConfig
+        {
+            get => isLoadingConfig;
+            set => Set(ref isLoadingConfig, value);
+        }
+
+        private bool blockingErrorOccured;
+        public bool BlockingErrorOccured
+        {
+            get => blockingErrorOccured;
+            set => Set(ref blockingErrorOccured, value);
+        }
+
+        private string errorMessage;
+        public string ErrorMessage
+        {
+            get => errorMessage;
+            set => Set(ref errorMessage, value);
+        }
+        #endregion
 
         public ConnectedInstrumentsService Service { get; }
 
@@ -60,7 +192,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         public object CurrentTreeItem
         {
             get => currentTreeItem;
-            set { Set(ref currentTreeItem, value); CanImportObjectEvent?.Invoke(this, EventArgs.Empty); }
+            set
+            {
+                Set(ref currentTreeItem, value);
+                RaisePropertyChanged(nameof(CurrentSite));
+                RaisePropertyChanged(nameof(CurrentGroup));
+                RaisePropertyChanged(nameof(IsSaveAbleOperation));
+                CanImportObjectEvent?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         public bool WindowEnabled
