@@ -139,6 +139,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client
             services.AddSingleton<UpdateDownloadService>();
             services.AddSingleton<MainWindowViewModel>();
 			services.AddSingleton<UsersDialogViewModel>();
+			services.AddSingleton<TechnicianEditorViewModel>();
+			services.AddSingleton<RouteEditorViewModel>();
 			// Scoped services resolved from the root provider act as one shared instance unless a
 			// scope is created.
 			services.AddScoped<ConnectedInstrumentsViewModel>();

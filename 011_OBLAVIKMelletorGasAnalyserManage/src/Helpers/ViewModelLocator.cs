@@ -24,5 +24,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
         public ConfirmPasswordDialogViewModel ConfirmPWDVM => App.GetServiceProvider().GetRequiredService<ConfirmPasswordDialogViewModel>();
         public ChangePasswordDialogViewModel ChangePWDVM => App.GetServiceProvider().GetRequiredService<ChangePasswordDialogViewModel>();
         public UsersDialogViewModel UsersDialogVM => App.GetServiceProvider().GetRequiredService<UsersDialogViewModel>();
+        public TechnicianEditorViewModel TechniciansVM => App.GetServiceProvider().GetRequiredService<TechnicianEditorViewModel>();
+        public RouteEditorViewModel RoutesVM => App.GetServiceProvider().GetRequiredService<RouteEditorViewModel>();
     }
 }

@@ -600,10 +600,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         private List<GasComponent> gases = new List<GasComponent>();
         private GasMixViewModel selected;
         private bool isEditing;
-
-        public GasMixModels()
-        {
-        }
+        private bool canEdit;
 
         public GasMixModels(GasAnalyserManagerService service)
         {
@@ -612,6 +609,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             Messenger.Default.Register<bool>(this, MessengerTokens.EditGasMix, i => IsEditing = i);
             Messenger.Default.Register<string>(this, MessengerTokens.CancelGasEdit, i => OnCancelEdit());
             Messenger.Default.Register<string>(this, MessengerTokens.DeleteGasMixConfirmed, async i => await DeleteAsync(Selected));
+            // The mixes loaded later take the permission the signed-in user was given.
+            Messenger.Default.Register<(Guid userId, List<UserPermission> permissions)>(this, MessengerTokens.UpdatePermissions, i => canEdit = i.permissions.Contains(UserPermission.EditGasMix));
         }
 
         public GasMixViewModel Selected
@@ -628,7 +627,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
         public RelayCommand NewMix => new RelayCommand(() =>
         {
-            Add(new GasMixViewModel(GasMixViewModel.DefaultNewGasMixName, gases, this, null) { CanEdit = true });
+            Add(new GasMixViewModel(GasMixViewModel.DefaultNewGasMixName, gases, this, null) { CanEdit = canEdit });
             Selected = this.Last();
             Selected.EditGasMix.Execute(null);
         });
@@ -644,7 +643,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             Clear();
             foreach (var mix in mixes ?? new List<GasMix>())
             {
-                Add(new GasMixViewModel(mix, gases, this, null) { CanEdit = true });
+                Add(new GasMixViewModel(mix, gases, this, null) { CanEdit = canEdit });
             }
         }
 

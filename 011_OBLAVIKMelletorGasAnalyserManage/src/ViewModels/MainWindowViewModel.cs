@@ -36,6 +36,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             this.currentUser = currentUser;
             this.settings = settings;
             Service = service;
+            GasMixes = new GasMixModels(gam);
             // The handlers use only this object's fields: the messenger holds a handler by its
             // target, and this view model lives as long as the application.
             // Once connected, the users view model loads the signed-in user's data, or asks for a
@@ -70,6 +71,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 RaisePropertyChanged(nameof(AccountDetails));
                 RaisePropertyChanged(nameof(ShowReadings));
                 Messenger.Default.Send(new NewSitesAndGroupListAvailable(TopLevelGroups));
+                // The editors enable what the signed-in user's role permits.
+                Messenger.Default.Send((currentUser.User.UserId, currentUser.User.Role?.UserPermissions ?? new System.Collections.Generic.List<UserPermission>()), MessengerTokens.UpdatePermissions);
             }
             finally
             {
@@ -99,7 +102,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         public RelayCommand ShowSiteOptionsCommand => new RelayCommand(() => CurrentSite?.OnEditLevel());
         public RelayCommand ShowGroupOptionsCommand => new RelayCommand(() => { if (CurrentGroup != null) CurrentGroup.EditorEnabled = true; });
         public RelayCommand ShowSamplePointCommand => ShowTlgDBCommand;
-        public RelayCommand ShowGasMixCommand => new RelayCommand(() => LoadGasMixes().FireAndForgetSafeAsync(Handler));
+        public RelayCommand ShowGasMixCommand => new RelayCommand(() =>
+        {
+            Messenger.Default.Send("GasMixesTab", MessengerTokens.ChangeSelectedTab);
+            GasMixes.LoadAsync().FireAndForgetSafeAsync(Handler);
+        });
         public RelayCommand ManageUsersCommand => new RelayCommand(() => Messenger.Default.Send("", MessengerTokens.OpenUsersDialog));
         public RelayCommand ShowOptionsCommand => new RelayCommand(() => Messenger.Default.Send("", MessengerTokens.OpenOptionsDialog));
         public RelayCommand ShowManageCsvTemplates => new RelayCommand(() => Messenger.Default.Send("CSVExportFormatTab", MessengerTokens.ChangeSelectedTab));
@@ -111,15 +118,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         public bool IsSaveAbleOperation => CurrentGroup != null;
 
         /// <summary>The bump gas mixes, loaded by ShowGasMixCommand for their editor.</summary>
-        public GasMixModels GasMixes { get; } = new GasMixModels();
-
-        private async System.Threading.Tasks.Task LoadGasMixes()
-        {
-            var (mixes, components) = await gam.GetGasMixesAsync();
-            GasMixes.Clear();
-            foreach (var mix in mixes ?? new System.Collections.Generic.List<GasMix>())
-                GasMixes.Add(new GasMixViewModel(mix, components, GasMixes, new System.Collections.Generic.List<DataAccess.UoM>()));
-        }
+        public GasMixModels GasMixes { get; }
 
         // The sites tab: its header and the tree's filter, "site/group" (each part matches a name).
         public string Header => TopLevelGroups.Config?.Settings?.TopLevelGroupCollectionName ?? Resources.AppTitle;

@@ -19,6 +19,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
             this.Style = (Style)this.FindResource(typeof(Window));
         }
 
+        /// <summary>
+        /// Closing the window asks, as the view model's closing command does, before unsaved edits are lost.
+        /// </summary>
+        private void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            ((ViewModels.QuestionEditorDialogViewModel)DataContext).WindowClosingCommand.Execute(e);
+        }
+
         private void OnCloseQuestionEditorDialog(bool i)
         {
             // Guards against a second close message; DialogResult may be set only once per
