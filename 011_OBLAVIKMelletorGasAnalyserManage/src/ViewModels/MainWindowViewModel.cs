@@ -71,8 +71,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 RaisePropertyChanged(nameof(AccountDetails));
                 RaisePropertyChanged(nameof(ShowReadings));
                 Messenger.Default.Send(new NewSitesAndGroupListAvailable(TopLevelGroups));
-                // The editors enable what the signed-in user's role permits.
-                Messenger.Default.Send((currentUser.User.UserId, currentUser.User.Role?.UserPermissions ?? new System.Collections.Generic.List<UserPermission>()), MessengerTokens.UpdatePermissions);
+                // The sites' models exist now: they take the signed-in user's permissions too.
+                if (currentUser.User?.Role != null)
+                    Messenger.Default.Send((currentUser.User.UserId, currentUser.User.Role.UserPermissions), MessengerTokens.UpdatePermissions);
             }
             finally
             {

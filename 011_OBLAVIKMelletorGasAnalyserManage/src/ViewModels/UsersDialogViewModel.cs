@@ -290,11 +290,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 var lconfig = new LevelConfig()
                 {
                     Phrases = pl,
+                    Settings = await gam.GetAppConfig(),
+                    NoIDSP = await gam.GetNOIDSamplePoint(),
                     UserSettings = userSettings.First(),
                     Channels = await gam.GetChannelsAsync(),
-                    SPP = new SamplePointProfileModel(profileList.FirstOrDefault(), pl),
-                    Settings = await gam.GetAppConfigAsync(),
-                    NoIDSP = await gam.GetNOIDSamplePoint()
+                    SPP = new SamplePointProfileModel(profileList.FirstOrDefault(), pl)
                 };
                 
                 // Each property description holds a numeric phrase index that is replaced with the
