@@ -587,12 +587,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
     /// <summary>
     /// All mixes shown in the tab; CheckIsDirty is true if any mix or component has unsaved
-    /// changes.
-    /// </summary>
-    /// <summary>
-    /// The gas mixes of the service as the gas mix screen shows them: the mix being edited is
-    /// saved, and the selected one deleted, when their messages come; while one is edited the
-    /// list is locked.
+    /// changes. They are the service's: the mix being edited is saved, and the selected one
+    /// deleted, when their messages come; while one is edited the list is locked.
     /// </summary>
     public class GasMixModels : System.Collections.ObjectModel.ObservableCollection<GasMixViewModel>
     {
