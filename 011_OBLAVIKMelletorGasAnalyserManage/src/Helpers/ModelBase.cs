@@ -66,11 +66,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
             return ok;
         }
 
-        /// <summary>A value is required; spaces inside it only where allowed.</summary>
+        /// <summary>A value is required (names and phone numbers may hold spaces).</summary>
         public bool ValidateString(string propertyName, string value, bool isWhitespaceAllowed = false)
         {
-            return Check(propertyName, !string.IsNullOrWhiteSpace(value), "A value is required")
-                && Check(propertyName, isWhitespaceAllowed || !value.Any(char.IsWhiteSpace), "Spaces are not allowed");
+            return Check(propertyName, !string.IsNullOrWhiteSpace(value), "A value is required");
         }
 
         public bool ValidateInt(string propertyName, string value, bool allowNull = false)

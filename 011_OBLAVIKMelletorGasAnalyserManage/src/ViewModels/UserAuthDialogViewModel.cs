@@ -229,10 +229,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 Set(ref _loginName, value);
                 // E-mail format is checked only for local accounts. A Windows name is not
-                // validated here.
+                // validated here. An empty name is no error (Log In needs one anyway), so it does
+                // not keep Register disabled.
                 if (!UseAD)
                 {
-                    ValidateEmail("LoginName", LoginName);
+                    ValidateEmail("LoginName", LoginName, true);
                 }
                 LoginUser.RaiseCanExecuteChanged();
             }
