@@ -938,8 +938,8 @@ INSERT INTO SamplePointPropertyDataTypes (Id, Description, IsGeneric) VALUES (0,
   (3, 'Text', 1), (4, 'Option', 1), (5, 'PerChannelAlarm', 0), (6, 'PerChannelTarget', 0), (7, 'FlowDeviceType', 0),
   (8, 'Questions', 0);
 INSERT INTO SamplePointPropertyTypes (Id, DataType, Name, DescriptionPhraseId, IsRequired, Minimum, Maximum, UoMId, Data, Width) VALUES
-  (1, 0, 'PumpRunTime', 7, 0, 0, 3600, 15, NULL, 100), (2, 4, 'SamplePointType', 8, 0, NULL, NULL, 0, NULL, 100),
-  (3, 3, 'Description', 9, 0, NULL, NULL, 0, NULL, 200), (4, 7, 'FlowDeviceType', 10, 0, NULL, NULL, 0, NULL, 100),
+  (1, 0, 'PumpRunTime', 7, 0, 0, 3600, 15, NULL, 100), (2, 4, 'SamplePointType', 8, 0, NULL, NULL, 0, '[]', 100),
+  (3, 3, 'Description', 9, 0, NULL, NULL, 0, NULL, 200), (4, 7, 'FlowDeviceType', 10, 0, NULL, NULL, 0, '[]', 100),
   (5, 1, 'Latitude', 11, 0, -90, 90, 20, NULL, 100), (6, 1, 'Longitude', 12, 0, -180, 180, 20, NULL, 100),
   (7, 1, 'PipeDiameter', 13, 0, 0, 10000, 10, NULL, 100), (8, 1, 'OrificeDiameter', 14, 0, 0, 10000, 10, NULL, 100),
   (9, 2, 'RelativePressure', 15, 0, NULL, NULL, 0, NULL, 100), (10, 2, 'ReadSystemPressure', 16, 0, NULL, NULL, 0, NULL, 100),

@@ -150,9 +150,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
 
         public Task<UserAccountData> GetCurrentUser() => this.ReadAsync("api/Account/CurrentUser", s => s.User);
 
-        public Task<List<UserAccountData>> GetUsersAccounts() => this.GetAsync<List<UserAccountData>>("api/Account/Accounts");
+        // Offline the store knows only its own user and that user's group.
+        public Task<List<UserAccountData>> GetUsersAccounts() => this.ReadAsync("api/Account/Accounts", s => new List<UserAccountData> { s.User });
 
-        public Task<List<UserGroup>> GetUserGroupsAsync() => this.GetAsync<List<UserGroup>>("api/Account/UserGroups");
+        public Task<List<UserGroup>> GetUserGroupsAsync() => this.ReadAsync("api/Account/UserGroups", s => new List<UserGroup> { s.User.Role });
 
         public async Task<LoginResult> UserRegistrationAsync(UserAccountData account)
         {

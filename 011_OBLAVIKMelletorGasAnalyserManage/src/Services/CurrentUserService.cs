@@ -1,3 +1,5 @@
+using GalaSoft.MvvmLight.Messaging;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using System;
@@ -93,6 +95,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
             canSeeUsers = user.Role.UserPermissions.Contains(UserPermission.EditUser)
                 || user.Role.UserPermissions.Contains(UserPermission.ApproveUser)
                 || user.Role.UserPermissions.Contains(UserPermission.EditUser);
+            // The edit, new, delete and save buttons follow the signed-in user's permissions.
+            Messenger.Default.Send((user.UserId, user.Role.UserPermissions), MessengerTokens.UpdatePermissions);
         }
 
     }

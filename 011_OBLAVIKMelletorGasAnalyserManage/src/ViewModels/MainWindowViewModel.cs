@@ -70,6 +70,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 RaisePropertyChanged(nameof(AccountDetails));
                 RaisePropertyChanged(nameof(ShowReadings));
                 Messenger.Default.Send(new NewSitesAndGroupListAvailable(TopLevelGroups));
+                // The sites' models exist now: they take the signed-in user's permissions too.
+                if (currentUser.User?.Role != null)
+                    Messenger.Default.Send((currentUser.User.UserId, currentUser.User.Role.UserPermissions), MessengerTokens.UpdatePermissions);
             }
             finally
             {

@@ -122,9 +122,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         /// Parametrised constructor
         /// </summary>
         /// <param name="service"></param>
-        public UsersDialogViewModel(GasAnalyserManagerService service, ICurrentUser currentUser)
+        public UsersDialogViewModel(GasAnalyserManagerService service, ICurrentUser currentUser, IMessageBox confirmationPrompt)
         {
-            confirmationPrompt = new UserPrompt();
+            this.confirmationPrompt = confirmationPrompt;
             this.gam = service;
             this.currentUser = currentUser;
             Handler = new ServiceErrorHandler();
@@ -265,7 +265,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         // informational and loading continues.
                         if (UserAccounts.Any(x => x.Role == null))
                         {
-                            MessageBox.Show(Resources.NewUsersRequireRoleText, (string)Application.Current.Resources["AppName"], MessageBoxButton.OK, MessageBoxImage.Information);
+                            ShowNewUsersRequireRole();
                         }
                     }
                     else
@@ -290,6 +290,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 var lconfig = new LevelConfig()
                 {
                     Phrases = pl,
+                    Settings = await gam.GetAppConfig(),
+                    NoIDSP = await gam.GetNOIDSamplePoint(),
                     UserSettings = userSettings.First(),
                     Channels = await gam.GetChannelsAsync(),
                     SPP = new SamplePointProfileModel(profileList.FirstOrDefault(), pl)
@@ -317,6 +319,18 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             SelectedAccount = UserAccounts.FirstOrDefault(account => account.LoginName.Equals(user?.LoginName, StringComparison.Ordinal));
             
         }
+        /// <summary>
+        /// A change to the signed-in user's own account (its role) applies to the open screens.
+        /// </summary>
+        private void OnAccountSaved(UserAccountData account)
+        {
+            if (account.UserId == currentUser.User?.UserId && account.Role != null)
+                currentUser.SetCurrentUser(account);
+        }
+
+        private static void ShowNewUsersRequireRole() =>
+            MessageBox.Show(Resources.NewUsersRequireRoleText, (string)Application.Current.Resources["AppName"], MessageBoxButton.OK, MessageBoxImage.Information);
+
         public void SortUserAccounts()
         {
             // Replaces the collection instead of reordering it in place, so bindings only see the
@@ -352,6 +366,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                     if (await gam.UpdateUserAccountAsync(account))
                     {
+                        OnAccountSaved(account);
                         SelectedAccount.BackUp();
                         SelectedAccount.SaveMessage = Resources.ChangesSavedText;
                         SelectedAccount.EditorEnabled = false;
@@ -412,6 +427,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                     if (await gam.UpdateUserAccountAsync(account))
                     {
+                        OnAccountSaved(account);
                         // Message handlers may resume off the UI thread after the awaited update,
                         // so bound state is changed through the dispatcher.
                         Application.Current.Dispatcher.Invoke(() =>
