@@ -80,6 +80,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client
 			// method are not logged through them.
 			SetupExceptionHandling();
 		}
+
+		/// <summary>
+		/// Offline, the store is saved at exit too: its timer saves only every 5 minutes.
+		/// </summary>
+		protected override void OnExit(ExitEventArgs e)
+		{
+			var gam = ServiceProvider?.GetService<Models.GasAnalyserManagerService>();
+			if (gam?.OfflineMode == true) gam.SaveLocalStore();
+			base.OnExit(e);
+		}
 		#endregion
 
 		#region private methods

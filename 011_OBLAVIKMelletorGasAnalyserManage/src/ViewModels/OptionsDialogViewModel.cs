@@ -107,9 +107,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         public RelayCommand DownloadToStorage
         {
-            // Constructed with false, so this command can never execute.
+            // Offline there is no service to download from: the store would be emptied.
             get => downloadToStorage ?? (downloadToStorage
-                       = new RelayCommand(() => { DownloadDBtoStorage(); }, false));
+                       = new RelayCommand(() => { DownloadDBtoStorage(); }, () => !Service.OfflineMode));
         }
 
         public RelayCommand AccessStorageArchive
@@ -732,6 +732,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             Settings = new UserSettingsModel();
 
             ShowStorageMenu = !service.OfflineMode;
+            // Sync and Delete follow the store found on opening.
+            LocalStatus = service.VerifyStorage(false);
             ShowImportMenu = true;
             Messenger.Default.Register<StorageProgressArgs>(this, MessengerTokens.StorageOperationUpdate, m => OnStorageProgress(m));
 

@@ -41,7 +41,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
             base.OnClosing(e);
-            ((OptionsDialogViewModel)this.DataContext).UnsubscribeEvents();
+            // Unsaved changes are asked about first; a close the user declines stays open.
+            ((OptionsDialogViewModel)this.DataContext).Closing.Execute(e);
+            if (!e.Cancel) ((OptionsDialogViewModel)this.DataContext).UnsubscribeEvents();
         }
     }
 }
