@@ -67,6 +67,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client
 			// The container is built before base.OnStartup, so services exist before the
 			// StartupUri window is created.
 			GetServiceProvider();
+			// The installation's registration is checked (and made) at each start.
+			ServiceProvider.GetRequiredService<SoftwareManagerService>().CheckAndRegister().FireAndForgetSafeAsync();
 
 			// Add the blue theme and select it for the application.
 			var blueTheme = new Theme(new LibraryTheme(new Uri("pack://application:,,,/OBLAVIK.Melletor.GasAnalyserManager.Client;component/Resources/RibbonThemes/MelletorTheme.xaml"), RibbonLibraryThemeProvider.DefaultInstance));

@@ -1,4 +1,5 @@
 using Microsoft.Deployment.WindowsInstaller;
+using Microsoft.Extensions.Configuration;
 using OBLAVIK.Software.Update.Data;
 using System;
 using System.IO;
@@ -28,13 +29,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
         public ReleaseChannels ReleaseChannel { get; private set; }
 
-        const string manifesturi = @"https://downloads.example/files/gamsoft-latest-version/";
-        const string updateuri = @"https://downloads.example/files/gamsoft-download/";
+        // The download host is the setting OBLAVIKSoftwareDownloadServer.
+        readonly string manifesturi;
+        readonly string updateuri;
 
         readonly Subject<DownloadProgress> updateProgressSubject = new Subject<DownloadProgress>();
 
-        public SoftwareUpdater()
+        public SoftwareUpdater(IConfiguration configuration)
         {
+            var host = configuration.GetValue<string>("OBLAVIKSoftwareDownloadServer");
+            manifesturi = host + "files/gamsoft-latest-version/";
+            updateuri = host + "files/gamsoft-download/";
 			var relProd = ProductInstallation.GetRelatedProducts(MSI_UpgradeCode).FirstOrDefault();
 			if (relProd != null)
 			{
@@ -50,12 +55,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         }
 
         /// <summary>
-        /// If there is an update available returns true otherwise returns false
+        /// If there is an update available returns true otherwise returns false; a failed check
+        /// throws, so it is not taken for "up to date".
         /// </summary>
         public bool CheckForUpdates()
         {
-            try
-            {
 				//download latest-version.txt to a temp file
 				var tempFile = Path.GetTempFileName();
 				using (var wc = new WebClient())
@@ -74,9 +78,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 				{
 					return true;
 				}
-			}
-			catch (Exception)
-			{ }
 
             return false;
         }

@@ -80,6 +80,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
                 catch(Exception)
                 {
                 }
+
+                // The new installation is registered with the software management server.
+                await RegisterInstallationAsync(RegistrationInfo);
             }
         }
     }

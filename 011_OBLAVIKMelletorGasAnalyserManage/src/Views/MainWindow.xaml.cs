@@ -234,6 +234,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
                   UnselectTab(i);
               });
 
+            Messenger.Default.Register<Exception>(
+              this,
+              MessengerTokens.RecordException,
+              OnRecordException);
+
+            Messenger.Default.Register<bool>(
+              this,
+              MessengerTokens.ProWarningChanged,
+              OnUpdateProWarning);
+
             Messenger.Default.Register<string>(
               this,
               MessengerTokens.FixTabSelection,
@@ -353,8 +363,29 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
             dlg.ShowDialog();
         }
 
+        /// <summary>
+        /// The Pro warning's "do not show" choice reaches the screens that upload to an instrument.
+        /// </summary>
         private void OnUpdateProWarning(bool r)
         {
+            Messenger.Default.Send(!r, MessengerTokens.SetProWarning);
+        }
+
+        /// <summary>
+        /// A recorded exception is shown; Close App in the dialog ends the application.
+        /// </summary>
+        private void OnRecordException(Exception ex)
+        {
+            Dispatcher.Invoke(() =>
+            {
+                var dlg = new ExceptionDialog { DataContext = new ExceptionDialogViewModel(ex.ToString()), Owner = GetWindow(this) };
+                if (dlg.ShowDialog() == true) Application.Current.Shutdown();
+            });
+        }
+
+        private void OnAbout(object sender, RoutedEventArgs e)
+        {
+            new AboutDialog { Owner = GetWindow(this) }.ShowDialog();
         }
 
         private void OnOpenMultiSPDialog((int siteId, string profile, int isolatedDistance, SamplePointViewModel samplePointVM, SamplePointProfileModel selectedModel) i)
