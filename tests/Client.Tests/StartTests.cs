@@ -24,6 +24,7 @@ namespace Client.Tests
         private readonly ServiceFixture service;
         private readonly string appData = Path.Combine(Path.GetTempPath(), "client-tests-" + Guid.NewGuid().ToString("N"));
         private readonly TaskCompletionSource<LevelConfig> loadTree = new TaskCompletionSource<LevelConfig>();
+        private readonly System.Collections.Generic.List<object> started = new System.Collections.Generic.List<object>();
 
         public StartTests(ServiceFixture service)
         {
@@ -35,6 +36,8 @@ namespace Client.Tests
         public void Dispose()
         {
             Messenger.Default.Unregister(this);
+            // The view models of this test hear no later test's messages.
+            started.ForEach(Messenger.Default.Unregister);
             if (Directory.Exists(appData)) Directory.Delete(appData, true);
         }
 
@@ -62,7 +65,9 @@ namespace Client.Tests
         private async Task<(LevelConfig, CurrentUserService)> StartAsync(GasAnalyserManagerService gam)
         {
             var currentUser = new CurrentUserService(gam);
-            var main = new MainWindowViewModel(gam, Settings.Load(), currentUser, null, new UsersDialogViewModel(gam, currentUser, null));
+            var users = new UsersDialogViewModel(gam, currentUser, null);
+            var main = new MainWindowViewModel(gam, Settings.Load(), currentUser, null, users);
+            started.AddRange(new object[] { main, users });
             GC.Collect();
             GC.WaitForPendingFinalizers();
             Messenger.Default.Send("", MessengerTokens.ServerConnectionChanged);

@@ -44,6 +44,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             // After the log-in the user's configuration comes with the request to load the sites.
             Messenger.Default.Register<LevelConfig>(this, MessengerTokens.LoadTree, config => OnLoadTree(config).FireAndForgetSafeAsync(Handler));
             Messenger.Default.Register<NotificationMessage<ServerStatus>>(this, MessengerTokens.OperationalStatusChanged, OnOperationalStatusChanged);
+            Messenger.Default.Register<string>(this, MessengerTokens.CheckUnsaved, i => OnCheckUnsaved());
             // Sent once the main window has registered for it, that is after its constructor
             // (posted to the UI thread's queue).
             SynchronizationContext.Current?.Post(s =>
@@ -112,6 +113,59 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         public RelayCommand ForceConfigSaveCommand => new RelayCommand(() => CheckUnsavedDataAndSaveIt());
         public RelayCommand RefreshConfigCommand => new RelayCommand(OnServerConnectionChanged);
         public bool IsSaveAbleOperation => CurrentGroup != null;
+
+        // Autosave: an unsaved change (CheckUnsaved) starts a countdown shown beside the Autosave
+        // button, at whose end the unsaved IDs are saved; the button turns autosave off and on.
+        private const int AutoSaveSeconds = 30;
+        private readonly SynchronizationContext uiContext = SynchronizationContext.Current;
+        private Timer autoSaveTimer;
+        private bool autosave = true;
+
+        public RelayCommand AutosaveConfigCommand => new RelayCommand(() =>
+        {
+            autosave = !autosave;
+            if (!autosave) StopAutoSave();
+        });
+
+        private bool isBeingAlertedToUnsavedData;
+        public bool IsBeingAlertedToUnsavedData
+        {
+            get => isBeingAlertedToUnsavedData;
+            set => Set(ref isBeingAlertedToUnsavedData, value);
+        }
+
+        private int remainingAutoSaveConfigTime;
+        public int RemainingAutoSaveConfigTime
+        {
+            get => remainingAutoSaveConfigTime;
+            set => Set(ref remainingAutoSaveConfigTime, value);
+        }
+
+        private void OnCheckUnsaved()
+        {
+            if (!autosave || IsBeingAlertedToUnsavedData) return;
+            RemainingAutoSaveConfigTime = AutoSaveSeconds;
+            IsBeingAlertedToUnsavedData = true;
+            autoSaveTimer = new Timer(_ => OnUiThread(OnAutoSaveTick), null, 1000, 1000);
+        }
+
+        private void OnAutoSaveTick()
+        {
+            if (!IsBeingAlertedToUnsavedData || --RemainingAutoSaveConfigTime > 0) return;
+            StopAutoSave();
+            CheckUnsavedDataAndSaveIt();
+        }
+
+        private void StopAutoSave()
+        {
+            autoSaveTimer?.Dispose();
+            IsBeingAlertedToUnsavedData = false;
+        }
+
+        private void OnUiThread(Action action)
+        {
+            if (uiContext == null) action(); else uiContext.Post(_ => action(), null);
+        }
 
         /// <summary>The bump gas mixes, loaded by ShowGasMixCommand for their editor.</summary>
         public GasMixModels GasMixes { get; } = new GasMixModels();
