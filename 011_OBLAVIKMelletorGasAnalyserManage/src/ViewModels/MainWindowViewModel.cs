@@ -87,7 +87,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         private void OnOperationalStatusChanged(NotificationMessage<ServerStatus> status)
         {
             LastConnectionTime = DateTime.Now;
-            ScreenLogs.Add($"{LastConnectionTime:G} {status.Content} {status.Notification}".TrimEnd());
+            var line = $"{LastConnectionTime:G} {status.Content} {status.Notification}".TrimEnd();
+            OnUiThread(() => ScreenLogs.Add(line));
             ErrorMessage = status.Content == ServerStatus.FailedToConnectToService ? Resources.FailedToConnectToService : null;
             BlockingErrorOccured = ErrorMessage != null;
         }
@@ -179,8 +180,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         }
 
         // The sites tab: its header and the tree's filter, "site/group" (each part matches a name).
-        public string Header => TopLevelGroups.Config?.Settings?.TopLevelGroupCollectionName ?? Resources.AppTitle;
-        public string FilterLegend => $"{TopLevelGroups.Config?.Settings?.TopLevelGroupName}/{TopLevelGroups.Config?.Settings?.SecondLevelGroupName}";
+        public string Header => TopLevelGroups.Config?.Settings?.TopLevelGroupCollectionName;
+        public string FilterLegend => TopLevelGroups.Config?.Settings == null ? null : $"{TopLevelGroups.Config.Settings.TopLevelGroupName}/{TopLevelGroups.Config.Settings.SecondLevelGroupName}";
 
         private string filterText;
         public string FilterText
