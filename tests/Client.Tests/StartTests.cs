@@ -30,6 +30,8 @@ namespace Client.Tests
         {
             this.service = service;
             Environment.SetEnvironmentVariable("APPDATA", appData);
+            // No receiver of an earlier test hears this one's messages.
+            Messenger.Reset();
             Messenger.Default.Register<LevelConfig>(this, MessengerTokens.LoadTree, c => loadTree.TrySetResult(c));
         }
 
