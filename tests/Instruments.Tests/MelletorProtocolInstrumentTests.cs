@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -9,57 +11,81 @@ using OBLAVIK.Instruments.Communications.MelletorProtocol;
 using OBLAVIK.Instruments.Communications.MelletorProtocol.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using Xunit;
+using Models = OBLAVIK.Instruments.Melletor.Models;
 
 namespace Instruments.Tests
 {
     /// <summary>
-    /// MelletorProtocolInstrument over a loopback TCP connection, through MelletorProtocolCommands,
-    /// with the peer speaking the protocol from 005's packet classes.
+    /// An instrument (stubs/MelletorInstrument) in a folder of its own, reached by
+    /// MelletorProtocolInstrument over a loopback TCP connection.
+    /// </summary>
+    internal sealed class ConnectedMelletor : IDisposable
+    {
+        public MelletorInstrument.MelletorInstrument Device { get; }
+        public MelletorProtocolInstrument Instrument { get; }
+
+        public ConnectedMelletor()
+        {
+            Device = new MelletorInstrument.MelletorInstrument(Path.Combine(Path.GetTempPath(), "melletor-" + Guid.NewGuid().ToString("N")));
+            Device.Start();
+            var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, Device.Port);
+            Instrument = new MelletorProtocolInstrument(client, NullLoggerFactory.Instance);
+        }
+
+        /// <summary>
+        /// Stores a reading as the instrument takes one in the field: at sample point BH01 (101) of
+        /// site 1, by technician AB (7), with its CH4 value.
+        /// </summary>
+        public void StoreReading(long id, DateTime time, double ch4)
+        {
+            using var db = Device.Open();
+            if (!db.SamplePoints.Any())
+            {
+                db.TopLevelGroup.Add(new Models.TopLevelGroup { Tlgid = 1, Name = "North" });
+                db.SecondLevelGroup.Add(new Models.SecondLevelGroup { Slgid = 1, ParentId = 1, Name = "Wells" });
+                db.SamplePoints.Add(new Models.SamplePoints { Id = 1, SamplePointId = 101, Label = "BH01", Description = "Borehole 1", ParentTlgid = 1, ParentSlgid = 1, RequireSystemPressure = 0, RequireH2s = 0 });
+                db.Technicians.Add(new Models.Technicians { Id = 1, TechnicianId = 7, ShortName = "AB", TechnicianName = "Ann Brown", PinCode = "1234", Language = "en" });
+                db.ReadingChannels.Add(new Models.ReadingChannels { Id = 1, ChnType = (long)ChannelTypes.CH4, ChnUoM = 3 });
+            }
+            db.ReadingMaster.Add(new Models.ReadingMaster { Id = id, TimeStampLow32 = (long)(time - DateTime.UnixEpoch).TotalSeconds, SamplePointId = 1, TechnicianId = 7, ShortName = "AB", TechnicianName = "Ann Brown" });
+            db.ReadingDetails.Add(new Models.ReadingDetails { Id = id, ReadingMasterId = id, ReadingChannelId = 1, Value = ch4 });
+            db.SaveChanges();
+        }
+
+        public void Dispose()
+        {
+            Instrument.Disconnect();
+            Device.Dispose();
+            Directory.Delete(Device.Folder, true);
+        }
+    }
+
+    /// <summary>
+    /// MelletorProtocolInstrument through MelletorProtocolCommands against the stand-in instrument.
     /// </summary>
     public class MelletorProtocolInstrumentTests
     {
-        private static MelletorPropertyValue V(MelletorDataTypes type, object value) => new MelletorPropertyValue(type, value);
-
         [Fact]
-        public async Task SetCurrentTime_puts_a_SET_TIME_frame_on_the_transport_and_takes_the_reply_status()
+        public async Task SetCurrentTime_sets_the_instrument_clock()
         {
-            using var peer = await MelletorPeer.StartAsync();
-            var instrument = new MelletorProtocolInstrument(peer.Client, NullLoggerFactory.Instance);
+            using var melletor = new ConnectedMelletor();
+            var time = new DateTime(2024, 5, 6, 7, 8, 9);
 
-            var set = instrument.SetCurrentTimeAsync(new DateTime(2024, 5, 6, 7, 8, 9), CancellationToken.None);
-            var command = await peer.ReadCommandAsync();
+            Assert.True(await melletor.Instrument.SetCurrentTimeAsync(time, CancellationToken.None));
 
-            Assert.Equal(new byte[]
-            {
-                0x1A, 21, 0, 7,                          // SET_TIME, 21 bytes follow, 7 properties
-                0x00, 0x03,                              // U8 flags: date and time
-                0x10, 0xE8, 0x07, 5, 6, 7, 8, 9,         // DateTime 2024-05-06 07:08:09
-                0x00, 0, 0x00, 0, 0x00, 0, 0x00, 0, 0x00, 0
-            }, command.Raw);
-
-            peer.Reply(command.Id, MelletorReplyStatues.COMMAND_OK);
-            Assert.True(await set);
+            var clock = await melletor.Instrument.GetCurrentTimeAsync(CancellationToken.None);
+            Assert.InRange(clock, time, time.AddSeconds(5));
         }
 
         [Fact]
         public async Task GetInformation_reads_the_base_configuration_and_the_brand()
         {
-            using var peer = await MelletorPeer.StartAsync();
-            var instrument = new MelletorProtocolInstrument(peer.Client, NullLoggerFactory.Instance);
+            using var melletor = new ConnectedMelletor();
 
-            var information = instrument.GetInformationAsync(CancellationToken.None);
-            var command = await peer.ReadCommandAsync();
-            Assert.Equal(MelletorCommandIds.GET_BASE_CONFIGURATION, command.Id);
-            peer.Reply(command.Id, 0,
-                V(MelletorDataTypes.U16, (ushort)IQModel.GEMPRO), V(MelletorDataTypes.LengthPrefixedString, "Melletor Pro"),
-                V(MelletorDataTypes.U16, (ushort)1), V(MelletorDataTypes.U16, (ushort)2), V(MelletorDataTypes.U16, (ushort)3),
-                V(MelletorDataTypes.LengthPrefixedString, "GP01234"), V(MelletorDataTypes.U8, (byte)1), V(MelletorDataTypes.Boolean, true));
-            command = await peer.ReadCommandAsync();
-            Assert.Equal(new object[] { (byte)ConfigurationTypes.TYPE_CFG_IDENTITY, (byte)IdentitySettings.IDENTITY_BRANDINGNAME, (byte)0 }, command.Properties.Select(p => p.Value));
-            peer.Reply(command.Id, 0, V(MelletorDataTypes.LengthPrefixedString, "Melletor"));
+            var result = await melletor.Instrument.GetInformationAsync(CancellationToken.None);
 
-            var result = await information;
-            Assert.Equal("GP01234", result.SerialNumber);
+            Assert.Equal("GP00001", result.SerialNumber);
             Assert.Equal("1.2.3", result.FirmwareVersion);
             Assert.Equal(IQModel.GEMPRO, result.Model);
             Assert.True(result.IsPro);
@@ -69,140 +95,57 @@ namespace Instruments.Tests
         [Fact]
         public async Task GetChannelReadings_gives_each_asked_reading_type_of_a_channel_with_its_status()
         {
-            using var peer = await MelletorPeer.StartAsync();
-            var instrument = new MelletorProtocolInstrument(peer.Client, NullLoggerFactory.Instance);
+            using var melletor = new ConnectedMelletor();
 
-            var readings = instrument.GetChannelReadingsAsync(new List<int> { 1 }, ChannelReadingTypes.Filtered | ChannelReadingTypes.Raw, CancellationToken.None);
-            var command = await peer.ReadCommandAsync();
-            Assert.Equal(MelletorCommandIds.GET_LIVE_READINGS, command.Id);
-            Assert.Equal((byte)24, command.Properties[0].Value);
-            Assert.Equal(new ushort[] { 1 }, command.Properties[1].Value);
-            peer.Reply(command.Id, 0, Rows(new[] { V(MelletorDataTypes.U16, (ushort)1), V(MelletorDataTypes.U8, (byte)0x06), V(MelletorDataTypes.U8, (byte)0),
-                V(MelletorDataTypes.U8, (byte)0), V(MelletorDataTypes.Single, 812f), V(MelletorDataTypes.Single, 42.5f) }));
+            // CH4 is the module's first channel: raw 2000, user calibration slope 0.01.
+            var readings = await melletor.Instrument.GetChannelReadingsAsync(new List<int> { (int)ChannelTypes.CH4 }, ChannelReadingTypes.Filtered | ChannelReadingTypes.Raw, CancellationToken.None);
 
-            // The channel list: an input channel (direction 0), code 1 (CH4), in % (unit 3).
-            command = await peer.ReadCommandAsync();
-            Assert.Equal(MelletorCommandIds.GET_CHANNELS, command.Id);
-            peer.Reply(command.Id, 0, Rows(new[] { V(MelletorDataTypes.U8, (byte)0), V(MelletorDataTypes.U16, (ushort)ChannelTypes.CH4),
-                V(MelletorDataTypes.U8, (byte)0), V(MelletorDataTypes.U8, (byte)1), V(MelletorDataTypes.U8, (byte)0), V(MelletorDataTypes.U8, (byte)3),
-                V(MelletorDataTypes.U8, (byte)3), V(MelletorDataTypes.U8, (byte)1), V(MelletorDataTypes.U8, (byte)0),
-                V(MelletorDataTypes.Single, -1f), V(MelletorDataTypes.Single, 0f), V(MelletorDataTypes.Single, 100f), V(MelletorDataTypes.Single, 101f) }));
-
-            var reading = Assert.Single(await readings);
-            Assert.Equal(1, reading.Id);
-            Assert.Equal(42.5, reading.Values[ChannelReadingTypes.Filtered].Number);
-            Assert.Equal(812, reading.Values[ChannelReadingTypes.Raw].Number);
-            Assert.Equal(ReadingStatus.OverRange, reading.Values[ChannelReadingTypes.Filtered].Status);
-        }
-
-        private static MelletorMultiplePropertyArray Rows(params MelletorPropertyValue[][] rows)
-        {
-            return new MelletorMultiplePropertyArray { Rows = rows.Select(r => r.ToList()).ToList() };
+            var reading = Assert.Single(readings);
+            Assert.Equal((int)ChannelTypes.CH4, reading.Id);
+            Assert.Equal(20, reading.Values[ChannelReadingTypes.Filtered].Number, 3);
+            Assert.Equal(2000, reading.Values[ChannelReadingTypes.Raw].Number);
+            Assert.Equal(ReadingStatus.Good, reading.Values[ChannelReadingTypes.Filtered].Status);
         }
 
         [Fact]
-        public async Task GetStatus_reads_the_status_reply_and_flags_counts_over_the_instrument_limits()
+        public async Task GetStatus_counts_the_stored_readings_and_flags_counts_over_the_instrument_limits()
         {
-            using var peer = await MelletorPeer.StartAsync();
-            var instrument = new MelletorProtocolInstrument(peer.Client, NullLoggerFactory.Instance);
+            using var melletor = new ConnectedMelletor();
+            melletor.StoreReading(1, new DateTime(2024, 6, 1, 12, 0, 0), 45.5);
+            melletor.StoreReading(2, new DateTime(2024, 6, 1, 13, 0, 0), 47.5);
+            await melletor.Instrument.GetCommandsInstance().SetConfigurationParameterAsync((byte)ConfigurationTypes.TYPE_CFG_IDENTITY, (byte)IdentitySettings.IDENTITY_MAXREADINGQTY, 0, (ushort)1);
 
-            var status = instrument.GetStatusAsync(CancellationToken.None);
-            var command = await peer.ReadCommandAsync();
-            Assert.Equal(MelletorCommandIds.GET_STATUS, command.Id);
-            peer.Reply(command.Id, 0,
-                V(MelletorDataTypes.U8, (byte)0xD0), V(MelletorDataTypes.LengthPrefixedString, "en-GB"), V(MelletorDataTypes.U8, (byte)30),
-                V(MelletorDataTypes.Date, new DateTime(2024, 1, 1)), V(MelletorDataTypes.Date, new DateTime(2025, 1, 1)),
-                V(MelletorDataTypes.U16, (ushort)120), V(MelletorDataTypes.U16, (ushort)5), V(MelletorDataTypes.DateTime, new DateTime(2024, 6, 1, 12, 0, 0)),
-                V(MelletorDataTypes.U8, (byte)GpsMode.GNSSSTATE_3DFIX), V(MelletorDataTypes.U8, (byte)1), V(MelletorDataTypes.U8, (byte)WifiMode.WIFI_CONNECTED),
-                V(MelletorDataTypes.Single, 3.7f), V(MelletorDataTypes.U8, (byte)0), V(MelletorDataTypes.LengthPrefixedString, "BAT1"));
+            var result = await melletor.Instrument.GetStatusAsync(CancellationToken.None);
 
-            // Then the sample point and reading limits, identity settings 4 and 3.
-            foreach (var (id, limit) in new[] { (IdentitySettings.IDENTITY_MAXSAMPLEPOINTQTY, (ushort)10), (IdentitySettings.IDENTITY_MAXREADINGQTY, (ushort)100) })
-            {
-                command = await peer.ReadCommandAsync();
-                Assert.Equal(MelletorCommandIds.GET_CONFIGURATION_PARAMETER, command.Id);
-                Assert.Equal(new object[] { (byte)ConfigurationTypes.TYPE_CFG_IDENTITY, (byte)id, (byte)0 }, command.Properties.Select(p => p.Value));
-                peer.Reply(command.Id, 0, V(MelletorDataTypes.U16, limit));
-            }
-
-            var result = await status;
-            Assert.Equal(80, result.BatteryPercentage);
-            Assert.Equal(70, result.AvailableMemoryPercentage);
-            Assert.Equal(120, result.QtyOfReadings);
-            Assert.Equal("BAT1", result.BatterySerial);
-            Assert.Contains(MelletorInstrumentStatusError.ReadingCountOutofBounds, instrument.StatusErrors);
-            Assert.DoesNotContain(MelletorInstrumentStatusError.SamplePointCountOutofBounds, instrument.StatusErrors);
+            Assert.Equal(2, result.QtyOfReadings);
+            Assert.Equal(new DateTime(2024, 6, 1, 13, 0, 0), result.TimeOfMostRecentReading);
+            Assert.Equal("BGP00001", result.BatterySerial);
+            Assert.Contains(MelletorInstrumentStatusError.ReadingCountOutofBounds, melletor.Instrument.StatusErrors);
+            Assert.DoesNotContain(MelletorInstrumentStatusError.SamplePointCountOutofBounds, melletor.Instrument.StatusErrors);
         }
 
         [Fact]
         public async Task ReadFile_copies_the_remote_file_block_by_block_and_closes_it()
         {
-            using var peer = await MelletorPeer.StartAsync();
-            var instrument = new MelletorProtocolInstrument(peer.Client, NullLoggerFactory.Instance);
-            var content = Enumerable.Range(0, 2000).Select(i => (byte)(i * 7)).ToArray();
+            using var melletor = new ConnectedMelletor();
             var local = Path.GetTempFileName();
 
-            var read = instrument.ReadFileAsync("/som.db", local, null, CancellationToken.None);
+            Assert.Equal(0, await melletor.Instrument.ReadFileAsync("/som.db", local, null, CancellationToken.None));
 
-            var open = await peer.ReadCommandAsync();
-            Assert.Equal(MelletorCommandIds.OPEN_FILE, open.Id);
-            Assert.Equal("/som.db", open.Properties[0].Value);
-            Assert.Equal((byte)FileOpenModes.READ, open.Properties[1].Value);
-            peer.Reply(open.Id, 0, V(MelletorDataTypes.U32, (uint)content.Length));
-            int offset = 0;
-            while (true)
-            {
-                var block = await peer.ReadCommandAsync();
-                if (block.Id == MelletorCommandIds.CLOSE_FILE)
-                {
-                    peer.Reply(block.Id, 0);
-                    break;
-                }
-                Assert.Equal(MelletorCommandIds.READ_FILE, block.Id);
-                var bytes = content.Skip(offset).Take((ushort)block.Properties[0].Value).ToArray();
-                offset += bytes.Length;
-                peer.Reply(block.Id, 0, V(MelletorDataTypes.Array, bytes));
-            }
-
-            Assert.Equal(0, await read);
-            Assert.Equal(content, File.ReadAllBytes(local));
+            Assert.Equal(File.ReadAllBytes(melletor.Device.DatabasePath), File.ReadAllBytes(local));
             File.Delete(local);
         }
 
         [Fact]
-        public async Task ExecuteCommandSQLQuery_builds_a_table_from_the_record_reply()
+        public async Task ExecuteCommandSQLQuery_builds_a_table_from_the_record_reply_and_the_records_that_follow()
         {
-            using var peer = await MelletorPeer.StartAsync();
-            var instrument = new MelletorProtocolInstrument(peer.Client, NullLoggerFactory.Instance);
+            using var melletor = new ConnectedMelletor();
 
-            var query = instrument.ExecuteCommandSQLQuery("select Id, Value from readings");
+            // More rows than one reply holds.
+            var result = await melletor.Instrument.ExecuteCommandSQLQuery("with recursive n(x) as (select 1 union all select x + 1 from n where x < 300) select x, 'row ' || x from n");
 
-            var command = await peer.ReadCommandAsync();
-            Assert.Equal(MelletorCommandIds.EXECUTE_SQL, command.Id);
-            Assert.Equal("select Id, Value from readings", command.Properties[2].Value);
-            var table = new MelletorTableValue
-            {
-                QueryIdentifier = 4711,
-                Properties = new[] { new MelletorPropertyType(MelletorDataTypes.U32, "Id"), new MelletorPropertyType(MelletorDataTypes.Double, "Value") },
-                TotalRecordsExpected = 2
-            };
-            table.Rows.Add(new() { 1u, 2.5 });
-            table.Rows.Add(new() { 2u, 3.5 });
-            table.CalculateRecordSize();
-            peer.Reply(command.Id, 0, V(MelletorDataTypes.Record, table));
-
-            command = await peer.ReadCommandAsync();
-            Assert.Equal(MelletorCommandIds.EXECUTE_SQL_GET_NEXT_RECORD, command.Id);
-            Assert.Equal(4711, command.Properties[2].Value);
-            peer.Reply(command.Id, MelletorReplyStatues.COMMAND_END_OF_RECORDS);
-
-            command = await peer.ReadCommandAsync();
-            Assert.Equal((ushort)SQLFlags.Close, command.Properties[0].Value);
-            peer.Reply(command.Id, 0);
-
-            var result = await query;
-            Assert.Equal(new[] { "Id", "Value" }, result.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
-            Assert.Equal(new object[] { 2u, 3.5 }, result.Rows[1].ItemArray);
+            Assert.Equal(300, result.Rows.Count);
+            Assert.Equal(new object[] { 300u, 300u, "row 300" }, result.Rows[299].ItemArray);
         }
     }
 }
