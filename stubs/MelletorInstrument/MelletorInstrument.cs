@@ -422,12 +422,13 @@ namespace MelletorInstrument
                 return Reply(command);
             }
             using var reader = sqlCommand.ExecuteReader();
+            // A table column has the type its table declares; an expression the type of its first value.
+            var declared = reader.GetSchemaTable().Rows.Cast<System.Data.DataRow>().Select(c => c["BaseTableName"] is string table && table != ""
+                ? new SqliteCommand($"select type from pragma_table_info('{table}') where name = '{c["BaseColumnName"]}'", connection).ExecuteScalar() as string : null).ToArray();
             var values = new List<object[]>();
-            var declared = new string[reader.FieldCount];
             while (reader.Read())
             {
                 values.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? null : reader.GetValue(i)).ToArray());
-                // An expression has no declared type: the type of its first value stands for it.
                 for (int i = 0; i < declared.Length; i++)
                     declared[i] ??= reader.IsDBNull(i) ? null : reader.GetDataTypeName(i);
             }

@@ -45,7 +45,7 @@ namespace Instruments.Tests
                 db.TopLevelGroup.Add(new Models.TopLevelGroup { Tlgid = 1, Name = "North" });
                 db.SecondLevelGroup.Add(new Models.SecondLevelGroup { Slgid = 1, ParentId = 1, Name = "Wells" });
                 db.SamplePoints.Add(new Models.SamplePoints { Id = 1, SamplePointId = 101, Label = "BH01", Description = "Borehole 1", ParentTlgid = 1, ParentSlgid = 1, RequireSystemPressure = 0, RequireH2s = 0 });
-                db.Technicians.Add(new Models.Technicians { Id = 1, TechnicianId = 7, ShortName = "AB", TechnicianName = "Ann Brown", PinCode = "1234", Language = "en" });
+                db.Technicians.Add(new Models.Technicians { Id = 2, TechnicianId = 7, ShortName = "AB", TechnicianName = "Ann Brown", PinCode = "1234", Language = "en" });
                 db.ReadingChannels.Add(new Models.ReadingChannels { Id = 1, ChnType = (long)ChannelTypes.CH4, ChnUoM = 3 });
             }
             db.ReadingMaster.Add(new Models.ReadingMaster { Id = id, TimeStampLow32 = (long)(time - DateTime.UnixEpoch).TotalSeconds, SamplePointId = 1, TechnicianId = 7, ShortName = "AB", TechnicianName = "Ann Brown" });

@@ -122,7 +122,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 progress.Report(new CommunicationProgress(ProgressStates.Transferring, 0, (int)prepResult.ReadingCount, 0, int.MaxValue));
 
             var readingDataTable = await ExecuteCommandSQLQueryMelletor("select rd.* from readingdetails rd inner join readingmaster on readingmaster.id = rd.readingmasterid ");
-            var techniciansTable = await ExecuteCommandSQLQueryMelletor("select Id,ShortName from technicians");
+            var techniciansTable = await ExecuteCommandSQLQueryMelletor("select TechnicianID,ShortName from technicians");
             await ExecuteCommandSQLQueryMelletor("select md.* from readingmodules md inner join readingmaster on readingmaster.id = md.readingmasterid");
 
             var topLevelGroupsTable = await ExecuteCommandSQLQueryMelletor("select TLGID, Name from TopLevelGroup where isdeleted<>1");
@@ -213,9 +213,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 
                 reading.Values = new List<ReadingValue>();
 
-                // This looks for a technician whose id equals column 5 of the reading row. If none
+                // This looks for the technician whose TechnicianID is the reading's (column 6). If none
                 // is found, no TECH.ID value is added.
-                var technician = techniciansTable.Rows.FirstOrDefault(t => (int) (uint) t[1] == (int) readingDb[5]);
+                var technician = techniciansTable.Rows.FirstOrDefault(t => (int) t[1] == (int) readingDb[6]);
                 if (technician != null)
                 {
                     var techId = technician[2] as string;
