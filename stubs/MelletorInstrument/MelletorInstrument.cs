@@ -186,11 +186,13 @@ namespace MelletorInstrument
                         }
                         var data = new MemoryStream();
                         var writer = new BinaryWriter(data);
-                        writer.Write((byte)reply.Properties.Count);
+                        writer.Write(new byte[] { reply.CommandId, reply.Status, 0, 0, (byte)reply.Properties.Count });
                         foreach (var p in reply.Properties)
                             p.Write(writer);
-                        stream.Write(new[] { reply.CommandId, reply.Status, (byte)data.Length, (byte)(data.Length >> 8) });
-                        stream.Write(data.ToArray());
+                        byte[] bytes = data.ToArray();
+                        bytes[2] = (byte)(bytes.Length - 4);
+                        bytes[3] = (byte)((bytes.Length - 4) >> 8);
+                        stream.Write(bytes);
                     }
                 }
                 catch (Exception ex) when (ex is EndOfStreamException || ex is IOException)

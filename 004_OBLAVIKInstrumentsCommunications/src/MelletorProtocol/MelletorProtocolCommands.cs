@@ -16,7 +16,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
     /// <summary>
     /// The Melletor command layer: each method sends one command (ids in MelletorCommandIds) over
     /// the protocol stream and reads its reply. Commands are sent one at a time, so a reply always
-    /// belongs to the command before it. A broken connection raises CommsError.
+    /// belongs to the command before it. A broken connection raises CommsError. The request and
+    /// reply layouts of the commands are chosen: the repo does not give them.
     /// </summary>
     public class MelletorProtocolCommands
     {

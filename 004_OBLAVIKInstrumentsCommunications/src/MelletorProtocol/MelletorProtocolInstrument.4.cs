@@ -225,9 +225,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                     }
                 }
 
-                // New device ids are handed out from the current row count, which includes
-                // soft-deleted rows. Each inserted mix takes the next id in turn.
-                int newMaxId = db.GasMixes.Count();
+                // New device ids follow the current row count, which includes soft-deleted rows:
+                // with 3 rows the first new mix gets 4. Each inserted mix takes the next id in turn.
+                int newMaxId = db.GasMixes.Count() + 1;
 
                 int count = 0;
 
