@@ -64,8 +64,9 @@ namespace MelletorInstrument
         public string ConnectionString => $"Data Source={DatabasePath};Pooling=False";
 
         /// <summary>
-        /// An instrument whose file system is folder; a new som.db gets the tables of 020 and the
-        /// instrument's one module (address 3, two channels: CH4 and CO2 in %, unit 3).
+        /// An instrument whose file system is folder; a new som.db gets the tables of 020, the lookup
+        /// rows of its units (3: %) and question types, and the instrument's one module (address 3,
+        /// two channels: CH4 and CO2 in %).
         /// </summary>
         public MelletorInstrument(string folder, int port = 0)
         {
@@ -87,6 +88,8 @@ namespace MelletorInstrument
                         create.ExecuteNonQuery();
                     }
                     db.Units.Add(new Units { UnitId = 3, Name = "%" });
+                    foreach (var type in Enum.GetValues<OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes>())
+                        db.QuestionTypes.Add(new OBLAVIK.Instruments.Melletor.Models.QuestionTypes { Id = (long)type + 1, Type = (long)type, Description = type.ToString() });
                     db.Modules.Add(new Modules { Id = 3, Type = (long)ModuleType.IRBenchDualPyro, NumberInChan = 2, SerialNumber = "M0001", BayNumber = 1, Present = 1 });
                     db.Channels.Add(new Channels { Id = (long)ChannelTypes.CH4, ShortName = "CH4", LongName = "Methane", Category = 1, UoM = 3 });
                     db.Channels.Add(new Channels { Id = (long)ChannelTypes.CO2, ShortName = "CO2", LongName = "Carbon dioxide", Category = 1, UoM = 3 });

@@ -78,6 +78,79 @@ namespace Instruments.Tests
             Assert.Equal((int)MelletorGasTypes.CH4, component.Gas.Id);
             Assert.Equal(50f, component.Concentration);
         }
+
+        /// <summary>Site North (1), group Wells (2), sample points BH01 (101) and BH02 (102), the first with a question.</summary>
+        private static TopLevelGroup Site()
+        {
+            var site = new TopLevelGroup { Id = 1, Name = "North", Groups = new SecondLevelGroupList() };
+            var wells = new SecondLevelGroup { Id = 2, ParentId = 1, Name = "Wells", SamplePoints = new SamplePointCollection() };
+            site.Groups.Add(wells);
+            wells.SamplePoints.Add(new SamplePoint { Id = 101, Label = "BH01", ParentTopLevelGroupId = 1, ParentSecondLevelGroupId = 2, QuestionList = new List<Question> { new NumericQuestion { Prompt = "Depth", Min = 0, Max = 50 } } });
+            wells.SamplePoints.Add(new SamplePoint { Id = 102, Label = "BH02", ParentTopLevelGroupId = 1, ParentSecondLevelGroupId = 2 });
+            return site;
+        }
+
+        [Fact]
+        public async Task Sample_points_upload_with_their_questions_through_the_database_swap()
+        {
+            using var melletor = new ConnectedMelletor();
+
+            var messages = new List<string>();
+            Assert.True(0 == await melletor.Instrument.WriteSamplePointConfigurationAsync(new TopLevelGroupList { Site() }, new SyncProgress(p => messages.Add(p.Message)), CancellationToken.None), string.Join("\n", messages));
+
+            using var db = melletor.Device.Open();
+            Assert.Equal(new long?[] { 101, 102 }, db.SamplePoints.OrderBy(sp => sp.SamplePointId).Select(sp => sp.SamplePointId));
+            Assert.Equal(("North", "Wells"), (db.TopLevelGroup.Single().Name, db.SecondLevelGroup.Single().Name));
+            var usage = db.SpquestionUsage.Single();
+            Assert.Equal("Depth", db.Question.Single(q => q.QuestionId == usage.QuestionId).Prompt);
+            Assert.Equal(101, db.SamplePoints.Single(sp => sp.Id == usage.SamplePointId).SamplePointId);
+        }
+
+        [Fact]
+        public async Task Routes_upload_with_their_members_through_the_database_swap()
+        {
+            using var melletor = new ConnectedMelletor();
+            var site = Site();
+            var wells = site.Groups[0];
+            var route = new SamplingRoute { Id = 5, Name = "Round", List = new System.Collections.ObjectModel.ObservableCollection<RouteItem>() };
+            route.List.Add(new RouteItem { Order = 1, TopLevelGroupId = 1, TopLevelGroup = site, SecondLevelGroupId = 2, SecondLevelGroup = wells, SamplePointId = 102, SamplePoint = wells.SamplePoints[1] });
+            route.List.Add(new RouteItem { Order = 2, TopLevelGroupId = 1, TopLevelGroup = site, SecondLevelGroupId = 2, SecondLevelGroup = wells, SamplePointId = 101, SamplePoint = wells.SamplePoints[0] });
+
+            Assert.Equal(0, await melletor.Instrument.WriteRoutesAsync(new List<SamplingRoute> { route }, NoProgress, CancellationToken.None));
+
+            using var db = melletor.Device.Open();
+            var stored = db.Routes.Single();
+            Assert.Equal((5L, "Round"), (stored.RouteId, stored.Name));
+            Assert.Equal(new long?[] { 102, 101 }, db.RouteItems.OrderBy(ri => ri.Sequence).Select(ri => ri.SamplePoint.SamplePointId));
+        }
+
+        [Fact]
+        public async Task Alarms_upload_through_the_database_swap()
+        {
+            using var melletor = new ConnectedMelletor();
+            var alarms = new List<AlarmTargetSetting> { new AlarmTargetSetting { ChannelId = (int)ChannelTypes.CH4, Type = AlarmTargetTypes.Alarm, Rule = TriggerRules.Above, Value1 = 5 } };
+
+            Assert.True(await melletor.Instrument.WriteGenericAlarmsAsync(alarms, NoProgress, CancellationToken.None) > 0);
+
+            using var db = melletor.Device.Open();
+            var alarm = db.GenericAlarm.Single();
+            Assert.Equal(((long)ChannelTypes.CH4, (long)TriggerRules.Above, 5.0), (alarm.ChannelId, alarm.TriggerRules, alarm.Value1.Value));
+        }
+
+        [Fact]
+        public async Task Readings_and_sample_points_delete_through_the_database_swap()
+        {
+            using var melletor = new ConnectedMelletor();
+            melletor.StoreReading(1, new DateTime(2024, 6, 1, 12, 0, 0), 45.5);
+
+            Assert.Equal(0, await melletor.Instrument.DeleteReadings(NoProgress, CancellationToken.None));
+            using (var db = melletor.Device.Open())
+                Assert.Equal((0, 0, 1), (db.ReadingMaster.Count(), db.ReadingDetails.Count(), db.SamplePoints.Count()));
+
+            Assert.Equal(0, await melletor.Instrument.DeleteSamplePoints(NoProgress, CancellationToken.None));
+            using (var db = melletor.Device.Open())
+                Assert.Equal(0, db.SamplePoints.Count());
+        }
     }
 
     /// <summary>Reports at once, on the reporting thread (Progress posts to the thread pool).</summary>
