@@ -15,7 +15,8 @@ namespace OBLAVIK.Melletor.DummyInstruments
     /// <summary>
     /// This implements IInstrument with fixed or random data and no hardware. Members it does not
     /// simulate throw NotImplementedException, so callers must only use the connect, channel,
-    /// reading, time, information, status, module and configuration members.
+    /// reading, download, delete, time, information, status, output, control, module, route, alarm,
+    /// firmware and configuration members.
     /// </summary>
     public class DummyInstrument : IInstrument
     {
@@ -24,6 +25,18 @@ namespace OBLAVIK.Melletor.DummyInstruments
         UnitsOfMeasurement uoms;
         Random rand;
         ChannelReadingTypes[] supportedTypes;
+        // What a simulated instrument keeps: its clock, outputs, stored readings and sample point
+        // ids, and what it was sent (routes, alarms, written settings, device controls).
+        TimeSpan clockOffset;
+        readonly Dictionary<DigitalOutputs, ushort> outputs = new Dictionary<DigitalOutputs, ushort>();
+        readonly List<Reading> storedReadings = new List<Reading>();
+        readonly List<int> sampleIds = new List<int>();
+        readonly Dictionary<ConfigurationId, object> writtenSettings = new Dictionary<ConfigurationId, object>();
+        public List<ControlCommands> Controls { get; } = new List<ControlCommands>();
+        public List<SamplingRoute> Routes { get; private set; } = new List<SamplingRoute>();
+        public List<AlarmTargetSetting> Alarms { get; private set; } = new List<AlarmTargetSetting>();
+        public bool PumpOn { get; private set; }
+        public bool SolenoidOpen { get; private set; }
         public InstrumentInformation Information { get; set; }
 
         public bool IsConnected { get; set; }
@@ -58,6 +71,24 @@ namespace OBLAVIK.Melletor.DummyInstruments
             Channels.Add(new Channel() { Id = DummyChannels.O2, Minimum = 0, Maximum = 25, Name = "O2", DisplayUoM = uoms.GetByDeviceId(1), InternalUoM = uoms.GetByDeviceId(1), ReadingTypes = supportedTypes });
             ChannelValues.Add(DummyChannels.O2, rand.Next(0, 25));
             Information = new InstrumentInformation() { FirmwareVersion = "0.0.1", ModelCode = 0, ModelName = "FAKE", SerialNumber = "FAKE00000" };
+            // 20 stored readings of the gas channels, two at each of 10 sample points.
+            for (int id = 1; id <= 10; id++)
+                sampleIds.Add(id);
+            for (int i = 0; i < 20; i++)
+                storedReadings.Add(TakeReading(i + 1, sampleIds[i % sampleIds.Count], DateTime.Now.AddMinutes(i - 20)));
+        }
+
+        private Reading TakeReading(long id, int samplePointId, DateTime time)
+        {
+            var reading = new Reading { Id = id, SamplePointId = samplePointId, SamplePointLabel = "ID" + samplePointId, TimeStamp = time, Values = new List<ReadingValue>(), Answers = new List<Answer>() };
+            foreach (var channel in Channels.FindAll(c => c.Id != DummyChannels.Ref))
+                reading.Values.Add(new ReadingValue { ReadingId = id, ChannelId = channel.Id, DeviceChannelId = channel.Id, Property = Property(channel), ValueType = ChannelReadingTypes.Filtered, Value = new ChannelValue { Number = ChannelValues[channel.Id], Status = ReadingStatus.Good } });
+            return reading;
+        }
+
+        private static ReadingProperty Property(Channel channel)
+        {
+            return new ReadingProperty { PropertyType = ReadingPropertyTypes.Channel, ChannelId = channel.Id, Name = channel.Name, UoMId = channel.InternalUoM.Id, UoMName = channel.InternalUoM.Name };
         }
 
         private UnitsOfMeasurement CreateUOM()
@@ -132,7 +163,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
         }
         public Task<DateTime> GetCurrentTimeAsync(CancellationToken cancellationToken)
         {
-            return Task.FromResult(DateTime.Now);
+            return Task.FromResult(DateTime.Now + clockOffset);
         }
         public Task<InstrumentInformation> GetInformationAsync(CancellationToken cancellationToken)
         {
@@ -141,28 +172,32 @@ namespace OBLAVIK.Melletor.DummyInstruments
         }
         public Task<InstrumentStatus> GetStatusAsync(CancellationToken cancellationToken)
         {
-            // These values are fixed apart from the dates. FactoryServiceDueDate is the current
+            // The counts are those of the stored readings and sample point ids; the battery and
+            // memory are fixed. FactoryServiceDueDate is the current
             // time and LastServiceDate is one hour before it, so both change on every call.
-            return Task.FromResult(new InstrumentStatus() { BatteryPercentage = 19, AvailableMemoryPercentage = 100, QtyOfIds = 10, QtyOfReadings = 20, FactoryServiceDueDate = DateTime.Now, LastServiceDate = DateTime.Now.Subtract(new TimeSpan(1, 0, 0)) });
+            return Task.FromResult(new InstrumentStatus() { BatteryPercentage = 19, AvailableMemoryPercentage = 100, QtyOfIds = sampleIds.Count, QtyOfReadings = storedReadings.Count, FactoryServiceDueDate = DateTime.Now, LastServiceDate = DateTime.Now.Subtract(new TimeSpan(1, 0, 0)) });
         }
         public Task<bool> ControlDeviceAsync(ControlCommands output, object data, CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            Controls.Add(output);
+            return Task.FromResult(true);
         }
 
         public Task<bool> ControlOutputAsync(DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            return ControlOutputAsync(output, (ushort)(newState == DigitalStates.On ? 1 : 0), cancellationToken);
         }
 
         public Task<bool> TurnOnOffPump(DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            PumpOn = newState == DigitalStates.On;
+            return Task.FromResult(true);
         }
 
         public Task<bool> TurnOnOffSolenoid(DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            SolenoidOpen = newState == DigitalStates.On;
+            return Task.FromResult(true);
         }
 
         public Task<byte> DebugOutputControlAsync(uint flags)
@@ -172,12 +207,29 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<bool> DeleteMemoryAreaAsync(MemoryAreas areas, CancellationToken token)
         {
-            throw new NotImplementedException();
+            switch (areas)
+            {
+                case MemoryAreas.Readings:
+                    storedReadings.Clear();
+                    break;
+                case MemoryAreas.SamplePoints:
+                    sampleIds.Clear();
+                    break;
+                case MemoryAreas.Alarms:
+                    Alarms = new List<AlarmTargetSetting>();
+                    break;
+                default:
+                    return Task.FromResult(false);
+            }
+            return Task.FromResult(true);
         }
 
         public Task<ReadingSet> GetReadingsAsync(IProgress<CommunicationProgress> progress, CancellationToken cancellationToken, bool reset)
         {
-            throw new NotImplementedException();
+            // The stored readings are served, as an instrument keeps them after a download.
+            var set = new ReadingSet { Readings = new List<Reading>(storedReadings), PropertyList = Channels.FindAll(c => c.Id != DummyChannels.Ref).ConvertAll(Property) };
+            progress?.Report(new CommunicationProgress(ProgressStates.CompletedOK, 1, 1, set.Readings.Count, set.Readings.Count));
+            return Task.FromResult(set);
         }
 
         public Task<EventLog> GetEventLogAsync(IProgress<int> percent, CancellationToken cancellationToken)
@@ -202,7 +254,8 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<bool> SetCurrentTimeAsync(DateTime time, CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            clockOffset = time - DateTime.Now;
+            return Task.FromResult(true);
         }
 
         public Task<int> WriteSamplePointConfigurationAsync(TopLevelGroupList topLeveLGroupList, IProgress<CommunicationProgress> progress, CancellationToken token)
@@ -254,17 +307,31 @@ namespace OBLAVIK.Melletor.DummyInstruments
             // The explicit int cast fixes the boxed type of this value as int.
             configuration[ConfigurationId.ExpectedRefPresent] = new ConfigurationSetting() { Value = (int)-155, IsReadOnly = true };
             configuration[ConfigurationId.BarometricPressureEnabled] = new ConfigurationSetting() { Value = false };
+            configuration[ConfigurationId.MaximumReadingCount] = new ConfigurationSetting() { Value = 1000, IsReadOnly = true };
+            // The settings written before stand in place of the defaults.
+            foreach (var written in writtenSettings)
+                configuration[written.Key].Value = written.Value;
             return Task.FromResult(configuration);
         }
 
         public Task<int> SetConfigurationAsync(InstrumentConfiguration configuration, CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            int written = 0;
+            foreach (var setting in configuration)
+            {
+                if (setting.Value != null && setting.Value.IsDirty && !setting.Value.IsReadOnly)
+                {
+                    writtenSettings[setting.Key] = setting.Value.Value;
+                    setting.Value.IsDirty = false;
+                    written++;
+                }
+            }
+            return Task.FromResult(written);
         }
 
         Task<IFirmwareUpdate> IInstrument.PrepareForFirmwareUpdateAsync(FirmwareUpdateConfiguration cfg, CancellationToken token)
         {
-            throw new NotImplementedException();
+            return Task.FromResult((IFirmwareUpdate)new DummyFirmwareUpdate { Configuration = cfg });
         }
 
         public Task<int> WriteFileAsync(string filename, string remoteTargetFile, FileMode fileMode, int blockSize, CancellationToken cancellationToken)
@@ -344,12 +411,14 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<int> WriteRoutesAsync(IList<SamplingRoute> routes, IProgress<CommunicationProgress> progress, CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            Routes = new List<SamplingRoute>(routes);
+            return Task.FromResult(0);
         }
 
         public Task<bool> ControlOutputAsync(DigitalOutputs output, ushort newState, CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            outputs[output] = newState;
+            return Task.FromResult(true);
         }
 
         public Task<Dictionary<byte, Dictionary<byte, object>>> GetConfigValuesAsync(string file, CancellationToken Token)
@@ -359,19 +428,47 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<int> WriteGenericAlarmsAsync(List<AlarmTargetSetting> Alarms, IProgress<CommunicationProgress> progress, CancellationToken token)
         {
-            throw new NotImplementedException();
+            this.Alarms = new List<AlarmTargetSetting>(Alarms);
+            return Task.FromResult(0);
         }
 
         public Task<int> DeleteReadings(IProgress<CommunicationProgress> progress, CancellationToken token)
         {
-            throw new NotImplementedException();
+            storedReadings.Clear();
+            return Task.FromResult(0);
         }
 
         public Task<int> DeleteSamplePoints(IProgress<CommunicationProgress> progress, CancellationToken token)
         {
-            throw new NotImplementedException();
+            sampleIds.Clear();
+            return Task.FromResult(0);
         }
     }
+    /// <summary>
+    /// The dummy's firmware update: an update file or folder that exists is taken at once.
+    /// </summary>
+    public class DummyFirmwareUpdate : IFirmwareUpdate
+    {
+        public FirmwareUpdateConfiguration Configuration { get; set; }
+        public FirmwareUpdateStatuses Status { get; set; }
+        public FirmwareUpdateReasons Reason { get; set; }
+        public event EventHandler<FirmwareUpdateCompletionEventArgs> Completed;
+        public event EventHandler<FirmwareUpdateProgressEventArgs> ProgressReport;
+
+        public void Start(string fileOrFolder)
+        {
+            bool found = File.Exists(fileOrFolder) || Directory.Exists(fileOrFolder);
+            Status = found ? FirmwareUpdateStatuses.FinishedSuccessfully : FirmwareUpdateStatuses.CannotStart;
+            Reason = found ? FirmwareUpdateReasons.Success : FirmwareUpdateReasons.NoUpdateImageFound;
+            ProgressReport?.Invoke(this, new FirmwareUpdateProgressEventArgs { Status = Status, Percentage = found ? 100 : 0 });
+            Completed?.Invoke(this, new FirmwareUpdateCompletionEventArgs(Reason));
+        }
+
+        public void Abort()
+        {
+        }
+    }
+
     /// <summary>
     /// These are public mutable static fields, not constants. Assigning to them after an instrument
     /// is built leaves its ChannelValues keyed by the old ids. Ref (33) is the only id outside the
