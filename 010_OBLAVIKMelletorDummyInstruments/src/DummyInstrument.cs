@@ -80,7 +80,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         private Reading TakeReading(long id, int samplePointId, DateTime time)
         {
-            var reading = new Reading { Id = id, SamplePointId = samplePointId, SamplePointLabel = "ID" + samplePointId, TimeStamp = time, Values = new List<ReadingValue>(), Answers = new List<Answer>() };
+            var reading = new Reading { Id = id, SamplePointId = samplePointId, SamplePointLabel = "ID" + samplePointId, SiteLabel = "Site 1", TimeStamp = time, Values = new List<ReadingValue>(), Answers = new List<Answer>() };
             foreach (var channel in Channels.FindAll(c => c.Id != DummyChannels.Ref))
                 reading.Values.Add(new ReadingValue { ReadingId = id, ChannelId = channel.Id, DeviceChannelId = channel.Id, Property = Property(channel), ValueType = ChannelReadingTypes.Filtered, Value = new ChannelValue { Number = ChannelValues[channel.Id], Status = ReadingStatus.Good } });
             return reading;
