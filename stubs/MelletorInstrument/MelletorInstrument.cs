@@ -328,6 +328,10 @@ namespace MelletorInstrument
                 File.Delete(Local((string)Arg(0)));
                 return Reply(command);
             }
+            if (id == MelletorCommandIds.GET_VERSION_INFO)
+                return Reply(command, V(T.LengthPrefixedString, "SoM"), V(T.LengthPrefixedString, FirmwareVersion.ToString()));
+            if (id == MelletorCommandIds.START_UPDATE_PROCESS)
+                return StartUpdate(command, (uint)Arg(0), (byte)Arg(1));
             if (id == MelletorCommandIds.HOT_SWAP_FILE)
                 return Reply(command, HotSwap(Local((string)Arg(0)), Local((string)Arg(1)), Local((string)Arg(2))));
             return Reply(command, MelletorReplyStatues.COMMAND_NOT_IMPLEMENTED);
@@ -581,6 +585,39 @@ namespace MelletorInstrument
             }
             File.Move(source, target);
             return 0;
+        }
+
+        /// <summary>
+        /// The update starts when /update/manifest.txt has the CRC given and names an update
+        /// package (FILE,name,crc,version) that is there with its CRC; the instrument then runs
+        /// the release the manifest names.
+        /// </summary>
+        private MelletorReply StartUpdate(MelletorCommand command, uint crc, byte flags)
+        {
+            string manifest = Local("/update/manifest.txt");
+            if (!File.Exists(manifest) || Crc(File.ReadAllBytes(manifest)) != crc)
+                return Reply(command, MelletorReplyStatues.COMMAND_INVALID_ARGUMENT);
+            var fields = File.ReadAllText(manifest).Split(',');
+            string package = fields.Length < 4 ? null : Local("/update/" + fields[1]);
+            if (package == null || !File.Exists(package) || Crc(File.ReadAllBytes(package)).ToString() != fields[2])
+                return Reply(command, MelletorReplyStatues.COMMAND_INVALID_ARGUMENT);
+            UpdateStarted = (crc, flags);
+            FirmwareVersion = SemVersion.Parse(fields[3], SemVersionStyles.Any);
+            return Reply(command);
+        }
+
+        /// <summary>The instrument's file CRC: CCITT (0x1021) from 0xffff, its value not cut to 16 bits.</summary>
+        private static uint Crc(byte[] data)
+        {
+            uint crc = 0xffff;
+            foreach (byte b in data)
+            {
+                uint entry = (uint)(((crc >> 8) & 0xff) ^ b) << 8;
+                for (int bit = 0; bit < 8; bit++)
+                    entry = (entry & 0x8000) != 0 ? ((entry << 1) ^ 0x1021) & 0xffff : (entry << 1) & 0xffff;
+                crc = (crc << 8) ^ entry;
+            }
+            return crc;
         }
 
         public void Dispose()

@@ -151,6 +151,29 @@ namespace Instruments.Tests
             using (var db = melletor.Device.Open())
                 Assert.Equal(0, db.SamplePoints.Count());
         }
+
+        [Fact]
+        public async Task A_firmware_update_uploads_its_package_and_starts_the_update()
+        {
+            using var melletor = new ConnectedMelletor();
+            // The updater joins its paths with a backslash (Windows); here that is part of each file name.
+            string folder = Path.Combine(melletor.Device.Folder, "..", Path.GetFileName(melletor.Device.Folder) + "-update") + "/";
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(folder + "\\manifest.xml", "<updates version=\"1.3.0\"><file name=\"app.bin\" version=\"1.3.0\" brand=\"*\" model=\"*\" type=\"5\" commandtype=\"0\" /></updates>");
+            File.WriteAllBytes(folder + "\\app.bin", Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray());
+            melletor.Instrument.Information = await melletor.Instrument.GetInformationAsync(CancellationToken.None);
+            var update = await melletor.Instrument.PrepareForFirmwareUpdateAsync(new FirmwareUpdateConfiguration(), CancellationToken.None);
+            var completed = new TaskCompletionSource<FirmwareUpdateCompletionEventArgs>();
+            update.Completed += (sender, e) => completed.TrySetResult(e);
+
+            update.Start(folder);
+
+            var result = await completed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.True(result.Reason == FirmwareUpdateReasons.Success, result.Message);
+            Assert.NotNull(melletor.Device.UpdateStarted);
+            Assert.Equal("1.3.0", (await melletor.Instrument.GetInformationAsync(CancellationToken.None)).FirmwareVersion);
+            Directory.Delete(folder, true);
+        }
     }
 
     /// <summary>Reports at once, on the reporting thread (Progress posts to the thread pool).</summary>
