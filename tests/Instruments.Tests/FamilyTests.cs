@@ -159,6 +159,29 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public async Task Inca_GetConfiguration_gives_the_capacities_of_the_capabilities_reply()
+        {
+            using var pty = new PtyPair();
+            var transport = new HIDTransport(pty.Host);
+            transport.Open();
+            var instrument = new IncaProtocolInstrument(transport);
+
+            var configuration = instrument.GetConfigurationAsync(CancellationToken.None);
+            Assert.Equal(Report(CommandCode.GetCapabilities), pty.Read(HIDTransport.ReportLength));
+            // 271 events, 500 readings, no feature flags, 200 ids (title and index channels 1, 2),
+            // in two packets as a packet holds 11 bytes.
+            pty.Write(Report(CommandCode.RSP_Capabilities, new byte[] { 0x0F, 0x01, 0xF4, 0x01, 0, 0, 0, 0, 200, 0, 1 }, Packet.PacketMarker.ETX));
+            pty.Read(HIDTransport.ReportLength);
+            pty.Write(Report(CommandCode.RSP_Capabilities, new byte[] { 2 }));
+            pty.Read(HIDTransport.ReportLength);
+
+            var result = await configuration;
+            Assert.Equal(500, result[ConfigurationId.MaximumReadingCount].Value);
+            Assert.Equal(200, result[ConfigurationId.MaximumSamplePointCount].Value);
+            transport.Close();
+        }
+
+        [Fact]
         public async Task Inca_a_reply_with_a_bad_checksum_throws()
         {
             using var pty = new PtyPair();

@@ -199,6 +199,29 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
         }
 
         /// <summary>
+        /// The capacities from the capabilities reply, the reading types of its channel readings
+        /// (instant, delayed, smoothed), and the pump as its only output; none can be written.
+        /// </summary>
+        public async Task<InstrumentConfiguration> GetConfigurationAsync(CancellationToken cancellationToken)
+        {
+            var payload = await ExecuteAsync(CommandCode.GetCapabilities);
+            var capabilities = new Capabilities(payload, payload.Length);
+            return new InstrumentConfiguration
+            {
+                [ConfigurationId.MaximumReadingCount] = new ConfigurationSetting((int)capabilities.MaxNoOfReadings, true),
+                [ConfigurationId.MaximumSamplePointCount] = new ConfigurationSetting((int)capabilities.MaxNoOfPIDs, true),
+                [ConfigurationId.CanControlPump] = new ConfigurationSetting(true, true),
+                [ConfigurationId.CanControlSolenoid] = new ConfigurationSetting(false, true),
+                [ConfigurationId.SupportedReadingTypes] = new ConfigurationSetting(ChannelReadingTypes.PeakMax | ChannelReadingTypes.Filtered | ChannelReadingTypes.UserLinear, true)
+            };
+        }
+
+        /// <summary>
+        /// The INCA's settings are read-only, so nothing is written.
+        /// </summary>
+        public Task<int> SetConfigurationAsync(InstrumentConfiguration configuration, CancellationToken cancellationToken) => Task.FromResult(0);
+
+        /// <summary>
         /// The INCA has no plug-in modules.
         /// </summary>
         public Task<ModulesList> GetInstalledModulesAsync(CancellationToken cancellationToken) => Task.FromResult(new ModulesList());
@@ -217,8 +240,6 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
         public Task<LocationInformation> GetLocationAsync() => throw NotSupported("The location");
         public Task<ReadingSet> GetReadingsAsync(IProgress<CommunicationProgress> progress, CancellationToken cancellationToken, bool resetMeasured) => throw NotSupported("Downloading readings");
         public Task<bool> GetGpsConfigurationAsync(CancellationToken cancellationToken) => throw NotSupported("The GPS configuration");
-        public Task<InstrumentConfiguration> GetConfigurationAsync(CancellationToken cancellationToken) => throw NotSupported("Reading the configuration");
-        public Task<int> SetConfigurationAsync(InstrumentConfiguration configuration, CancellationToken cancellationToken) => throw NotSupported("Writing the configuration");
         public Task<Dictionary<byte, Dictionary<byte, object>>> GetConfigValuesAsync(string file, CancellationToken Token) => throw NotSupported("Reading a configuration map");
         public Task<byte[]> ModulePassThroughAsync(byte moduleAddress, byte[] rawPacket) => throw NotSupported("Module pass-through");
         public Task<byte[]> ModulePassThroughAsync(byte moduleAddress, byte commandId, byte[] commandData) => throw NotSupported("Module pass-through");
