@@ -201,7 +201,7 @@ namespace Instruments.Tests
         }
 
         [Fact]
-        public async Task G5000_connects_over_http_and_switches_the_pump()
+        public async Task G5000_connects_over_http_switches_the_pump_and_deletes_readings()
         {
             var listenerPort = new TcpListener(IPAddress.Loopback, 0);
             listenerPort.Start();
@@ -218,7 +218,8 @@ namespace Instruments.Tests
                     HttpListenerContext context;
                     try { context = await http.GetContextAsync(); } catch (Exception) { return; }
                     var path = context.Request.Url.PathAndQuery;
-                    lock (requests) requests.Add(context.Request.HttpMethod + " " + path);
+                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    lock (requests) requests.Add(context.Request.HttpMethod + " " + path + (body == "" ? "" : " " + body));
                     if (path == "/ga5k/sys/status")
                         new XmlSerializer(typeof(Status)).Serialize(context.Response.OutputStream,
                             new Status { SerialNumber = "G500123", ModelCode = "65", ModelName = "G5000", Version = "2.1.0" });
@@ -237,8 +238,14 @@ namespace Instruments.Tests
             Assert.Equal("Melletor", instrument.Information.Brand);
             Assert.True(await instrument.TurnOnOffPump(DigitalOutputs.Pump, DigitalStates.On, CancellationToken.None));
 
-            http.Stop();
             Assert.Equal("POST /ga5k/hw/pump/1", requests.Last());
+            Assert.Equal(1, await instrument.DeleteReadings(null, CancellationToken.None));
+
+            http.Stop();
+            var delete = requests.Last();
+            Assert.StartsWith("POST /ga5k/files ", delete);
+            Assert.Contains("<FileName>readings</FileName>", delete);
+            Assert.Contains("<FileOp>Delete</FileOp>", delete);
         }
     }
 }

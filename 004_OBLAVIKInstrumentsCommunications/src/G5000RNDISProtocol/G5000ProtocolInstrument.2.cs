@@ -13,9 +13,9 @@ using Semver;
 namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
 {
     /// <summary>
-    /// The rest of IInstrument for the G5000 over USB RNDIS. The outputs and component versions go
-    /// through the instrument's HTTP interface; the database, file, module and SQL jobs belong to
-    /// the Melletor protocol and the G5000 interface has no request for them.
+    /// The rest of IInstrument for the G5000 over USB RNDIS. The outputs, component versions and
+    /// deletes go through the instrument's HTTP interface; the database, file reading, module and
+    /// SQL jobs belong to the Melletor protocol and the G5000 interface has no request for them.
     /// </summary>
     public partial class G5000ProtocolInstrument
     {
@@ -36,13 +36,18 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                 new SemVersion(a.FileVersion.Major, Math.Max(a.FileVersion.Minor, 0), Math.Max(a.FileVersion.Build, 0)))).ToList();
         }
 
+        public async Task<int> DeleteReadings(IProgress<CommunicationProgress> progress, CancellationToken token)
+            => await DeleteMemoryAreaAsync(MemoryAreas.Readings, token) ? 1 : 0;
+
+        public async Task<int> DeleteSamplePoints(IProgress<CommunicationProgress> progress, CancellationToken token)
+            => await DeleteMemoryAreaAsync(MemoryAreas.SamplePoints, token) ? 1 : 0;
+
         private static NotSupportedException NotSupported(string job) => new NotSupportedException(job + " is not offered by the G5000 RNDIS interface");
 
         public Task<EventLog> GetEventLogAsync(IProgress<int> percent, CancellationToken cancellationToken) => throw NotSupported("The event log");
         public Task<int> WriteSamplePointsCollectionAsync(SamplePointDataSet dataSet, IProgress<int> progress, CancellationToken token) => throw NotSupported("Writing sample points");
         public Task<int> WriteSamplePointConfigurationAsync(TopLevelGroupList topLeveLGroupList, IProgress<CommunicationProgress> progress, CancellationToken token) => throw NotSupported("Writing sample points");
         public Task<int> ReadFileAsync(string remoteFilename, string localFilename, IProgress<CommunicationProgress> progress, CancellationToken cancellationToken) => throw NotSupported("Reading a file");
-        public Task<int> DeleteFileAsync(string remoteFilename) => throw NotSupported("Deleting a file");
         public Task<LocationInformation> GetLocationAsync() => throw NotSupported("The location");
         public Task<ReadingSet> GetReadingsAsync(IProgress<CommunicationProgress> progress, CancellationToken cancellationToken, bool resetMeasured) => throw NotSupported("Downloading readings");
         public Task<bool> GetGpsConfigurationAsync(CancellationToken cancellationToken) => throw NotSupported("The GPS configuration");
@@ -60,7 +65,5 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
         public Task<int> WriteGasMixesAsync(IList<GasMix> mixes, bool replaceExisting, IProgress<CommunicationProgress> progress, CancellationToken cancellationToken) => throw NotSupported("Writing gas mixes");
         public Task<int> WriteRoutesAsync(IList<SamplingRoute> routes, IProgress<CommunicationProgress> progress, CancellationToken cancellationToken) => throw NotSupported("Writing routes");
         public Task<int> WriteGenericAlarmsAsync(List<AlarmTargetSetting> Alarms, IProgress<CommunicationProgress> progress, CancellationToken token) => throw NotSupported("Writing alarms");
-        public Task<int> DeleteReadings(IProgress<CommunicationProgress> progress, CancellationToken token) => throw NotSupported("Deleting readings");
-        public Task<int> DeleteSamplePoints(IProgress<CommunicationProgress> progress, CancellationToken token) => throw NotSupported("Deleting sample points");
     }
 }

@@ -482,11 +482,13 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
 
         /// <summary>
         /// Maps each flag to the device's memory area names; SamplePoints covers both IDs and
-        /// Comments. No recognised flag gives false.
+        /// Comments. No recognised flag gives false. Each area is deleted with the files request
+        /// (FileOp Delete) named by the area, the one delete request of the G5000 interface that
+        /// the repo gives; true when every area was deleted.
         /// </summary>
         public Task<bool> DeleteMemoryAreaAsync(MemoryAreas areas, CancellationToken token)
         {
-            return Task.Run(() =>
+            return Task.Run(async () =>
             {
                 var list = new List<String>();
 
@@ -520,10 +522,13 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                     list.Add("Technicians");
                 }
 
-                bool results = true;
-
                 if (list.Count == 0) return false;
 
+                bool results = true;
+                foreach (var area in list)
+                {
+                    results &= await DeleteFileAsync(area) == (int)HttpStatusCode.OK;
+                }
                 return results;
             }, token);
         }
@@ -545,6 +550,17 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
         public Task<byte> DebugOutputControlAsync(UInt32 flags)
         {
             throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// The files request with FileOp Delete, as WriteFileAsync sends it before a write; the raw
+        /// HTTP status is returned, as WriteFileAsync returns it.
+        /// </summary>
+        public async Task<int> DeleteFileAsync(string remoteFilename)
+        {
+            var fileTransfer = new FileTransfer { FileOp = "Delete", FilePath = Path.GetDirectoryName(remoteFilename), FileName = Path.GetFileName(remoteFilename) };
+            HttpResponseMessage response = await this.client.PostAsync("files", new XmlContent<FileTransfer>(fileTransfer));
+            return (int)response.StatusCode;
         }
 
         public async Task<int> WriteFileAsync(string filename, string remoteTargetFile, FileMode fileMode, int blockSize, IProgress<CommunicationProgress> progress, CancellationToken cancellationToken)
