@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging.Abstractions;
+using OBLAVIK.Instruments.Communications.Data;
 using OBLAVIK.Instruments.Communications.MelletorProtocol;
 using OBLAVIK.Instruments.Communications.MelletorProtocol.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
@@ -90,6 +91,21 @@ namespace Instruments.Tests
             Assert.Equal(IQModel.GEMPRO, result.Model);
             Assert.True(result.IsPro);
             Assert.Equal("Melletor", result.Brand);
+        }
+
+        [Fact]
+        public async Task A_changed_setting_is_written_once_and_read_back()
+        {
+            using var melletor = new ConnectedMelletor();
+            var configuration = await melletor.Instrument.GetConfigurationAsync(CancellationToken.None);
+            configuration[ConfigurationId.AutoPowerOffDelaysSeconds].UpdateValue(900);
+
+            Assert.Equal(1, await melletor.Instrument.SetConfigurationAsync(configuration, CancellationToken.None));
+            // The panel writes its configuration every 3 s: a written setting is not written again.
+            Assert.Equal(0, await melletor.Instrument.SetConfigurationAsync(configuration, CancellationToken.None));
+
+            var read = await melletor.Instrument.GetConfigurationAsync(CancellationToken.None);
+            Assert.Equal(900, read[ConfigurationId.AutoPowerOffDelaysSeconds].Value);
         }
 
         [Fact]
