@@ -411,9 +411,10 @@ namespace MelletorInstrument
 
         /// <summary>
         /// A statement (Run with Close) is run at once. A query (Run without Close) replies with a
-        /// Record: a record number column, then the columns of the query, typed from their declared
-        /// SQLite types (uint(n), int(n), real, text, wtext), every one nullable; the rows that do not
-        /// fit come with EXECUTE_SQL_GET_NEXT_RECORD. Close alone ends the open queries.
+        /// Record: a record number column (004 reads a query's columns from 1), then the columns of
+        /// the query, typed from their declared SQLite types (uint(n), int(n), real, text, wtext),
+        /// every one nullable; the rows that do not fit come with EXECUTE_SQL_GET_NEXT_RECORD. Close
+        /// alone ends the open queries.
         /// </summary>
         private MelletorReply ExecuteSql(MelletorCommand command, SQLFlags flags, string sql)
         {
