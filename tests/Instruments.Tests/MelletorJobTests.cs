@@ -8,6 +8,7 @@ using OBLAVIK.Instruments.Communications;
 using OBLAVIK.Instruments.Communications.MelletorProtocol.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using Xunit;
+using Models = OBLAVIK.Instruments.Melletor.Models;
 
 namespace Instruments.Tests
 {
@@ -24,10 +25,22 @@ namespace Instruments.Tests
         {
             using var melletor = new ConnectedMelletor();
             melletor.StoreReading(1, new DateTime(2024, 6, 1, 12, 0, 0), 45.5);
+            // A reading deleted on the instrument is downloaded once, then removed.
+            melletor.StoreReading(2, new DateTime(2024, 6, 1, 13, 0, 0), 47.5);
+            using (var db = melletor.Device.Open())
+            {
+                db.ReadingMaster.Find(2L).IsDeleted = 1;
+                db.Question.Add(new Models.Question { QuestionId = 1, Type = (long)QuestionTypes.Alphanumeric, Prompt = "Weather" });
+                db.Answers.Add(new Models.Answers { Id = 5, SamplePointId = 1, TimeStampLow32 = 1717243200, ReadingId = 1 });
+                db.AnswersString.Add(new Models.AnswersString { Id = 1, AnswerId = 5, QuestionId = 1, StringValue = "Dry" });
+                db.ReadingMaster.Find(1L).SpAnswerId = 5;
+                db.SaveChanges();
+            }
 
             var set = await melletor.Instrument.GetReadingsAsync(NoProgress, CancellationToken.None, false);
 
-            var reading = Assert.Single(set.Readings);
+            Assert.Equal(new[] { false, true }, set.Readings.Select(r => r.Isdeleted));
+            var reading = set.Readings[0];
             Assert.Equal(new DateTime(2024, 6, 1, 12, 0, 0), reading.TimeStamp);
             Assert.Equal(101, reading.SamplePointId);
             Assert.Equal("BH01", reading.SamplePointLabel);
@@ -36,8 +49,10 @@ namespace Instruments.Tests
             var ch4 = reading.Values.Single(v => v.ChannelId == 1);
             Assert.Equal("CH4", ch4.Property.Name);
             Assert.Equal(45.5, ((ChannelValue)ch4.Value).Number);
-            using var db = melletor.Device.Open();
-            Assert.Equal(1, db.ReadingMaster.Single().IsDownloaded);
+            var answer = Assert.Single(reading.Answers);
+            Assert.Equal(("Weather", "Dry"), (answer.Question.Prompt, Assert.Single(answer.Text)));
+            using (var db = melletor.Device.Open())
+                Assert.Equal(1, db.ReadingMaster.Single().IsDownloaded);
         }
 
         [Fact]
