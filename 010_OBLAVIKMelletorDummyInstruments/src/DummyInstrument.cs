@@ -32,11 +32,11 @@ namespace OBLAVIK.Melletor.DummyInstruments
         readonly List<Reading> storedReadings = new List<Reading>();
         readonly List<int> sampleIds = new List<int>();
         readonly Dictionary<ConfigurationId, object> writtenSettings = new Dictionary<ConfigurationId, object>();
-        public List<ControlCommands> Controls { get; } = new List<ControlCommands>();
-        public List<SamplingRoute> Routes { get; private set; } = new List<SamplingRoute>();
-        public List<AlarmTargetSetting> Alarms { get; private set; } = new List<AlarmTargetSetting>();
-        public bool PumpOn { get; private set; }
-        public bool SolenoidOpen { get; private set; }
+        readonly List<ControlCommands> controls = new List<ControlCommands>();
+        List<SamplingRoute> routes = new List<SamplingRoute>();
+        List<AlarmTargetSetting> alarms = new List<AlarmTargetSetting>();
+        bool pumpOn;
+        bool solenoidOpen;
         public InstrumentInformation Information { get; set; }
 
         public bool IsConnected { get; set; }
@@ -173,13 +173,13 @@ namespace OBLAVIK.Melletor.DummyInstruments
         public Task<InstrumentStatus> GetStatusAsync(CancellationToken cancellationToken)
         {
             // The counts are those of the stored readings and sample point ids; the battery and
-            // memory are fixed. FactoryServiceDueDate is the current
-            // time and LastServiceDate is one hour before it, so both change on every call.
+            // memory are fixed. FactoryServiceDueDate is the current time and LastServiceDate is
+            // one hour before it, so both change on every call.
             return Task.FromResult(new InstrumentStatus() { BatteryPercentage = 19, AvailableMemoryPercentage = 100, QtyOfIds = sampleIds.Count, QtyOfReadings = storedReadings.Count, FactoryServiceDueDate = DateTime.Now, LastServiceDate = DateTime.Now.Subtract(new TimeSpan(1, 0, 0)) });
         }
         public Task<bool> ControlDeviceAsync(ControlCommands output, object data, CancellationToken cancellationToken)
         {
-            Controls.Add(output);
+            controls.Add(output);
             return Task.FromResult(true);
         }
 
@@ -190,13 +190,13 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<bool> TurnOnOffPump(DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)
         {
-            PumpOn = newState == DigitalStates.On;
+            pumpOn = newState == DigitalStates.On;
             return Task.FromResult(true);
         }
 
         public Task<bool> TurnOnOffSolenoid(DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)
         {
-            SolenoidOpen = newState == DigitalStates.On;
+            solenoidOpen = newState == DigitalStates.On;
             return Task.FromResult(true);
         }
 
@@ -216,7 +216,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
                     sampleIds.Clear();
                     break;
                 case MemoryAreas.Alarms:
-                    Alarms = new List<AlarmTargetSetting>();
+                    alarms = new List<AlarmTargetSetting>();
                     break;
                 default:
                     return Task.FromResult(false);
@@ -411,7 +411,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<int> WriteRoutesAsync(IList<SamplingRoute> routes, IProgress<CommunicationProgress> progress, CancellationToken cancellationToken)
         {
-            Routes = new List<SamplingRoute>(routes);
+            this.routes = new List<SamplingRoute>(routes);
             return Task.FromResult(0);
         }
 
@@ -428,7 +428,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<int> WriteGenericAlarmsAsync(List<AlarmTargetSetting> Alarms, IProgress<CommunicationProgress> progress, CancellationToken token)
         {
-            this.Alarms = new List<AlarmTargetSetting>(Alarms);
+            alarms = new List<AlarmTargetSetting>(Alarms);
             return Task.FromResult(0);
         }
 
@@ -444,10 +444,11 @@ namespace OBLAVIK.Melletor.DummyInstruments
             return Task.FromResult(0);
         }
     }
+
     /// <summary>
     /// The dummy's firmware update: an update file or folder that exists is taken at once.
     /// </summary>
-    public class DummyFirmwareUpdate : IFirmwareUpdate
+    internal class DummyFirmwareUpdate : IFirmwareUpdate
     {
         public FirmwareUpdateConfiguration Configuration { get; set; }
         public FirmwareUpdateStatuses Status { get; set; }
@@ -468,7 +469,6 @@ namespace OBLAVIK.Melletor.DummyInstruments
         {
         }
     }
-
     /// <summary>
     /// These are public mutable static fields, not constants. Assigning to them after an instrument
     /// is built leaves its ChannelValues keyed by the old ids. Ref (33) is the only id outside the

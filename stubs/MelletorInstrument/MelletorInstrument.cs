@@ -45,6 +45,10 @@ namespace MelletorInstrument
         private ServiceDiscovery advertiser;
         private FileStream openFile;
         private TimeSpan clockOffset;
+        private bool pumpOn, solenoidOpen;
+        private readonly Dictionary<byte, ushort> outputs = new Dictionary<byte, ushort>();
+        // The device controls carried out, in order.
+        private readonly List<MelletorDeviceControls> controls = new List<MelletorDeviceControls>();
 
         public string Folder { get; }
         public string SerialNumber { get; set; } = "GP00001";
@@ -52,11 +56,6 @@ namespace MelletorInstrument
         public string ProductName { get; set; } = "Melletor Pro";
         public SemVersion FirmwareVersion { get; set; } = new SemVersion(1, 2, 3);
         public Dictionary<byte, ModuleStandIn.ModuleStandIn> SensorModules { get; } = new Dictionary<byte, ModuleStandIn.ModuleStandIn>();
-        public bool PumpOn { get; private set; }
-        public bool SolenoidOpen { get; private set; }
-        public Dictionary<byte, ushort> Outputs { get; } = new Dictionary<byte, ushort>();
-        /// <summary>The device controls carried out, in order.</summary>
-        public List<MelletorDeviceControls> Controls { get; } = new List<MelletorDeviceControls>();
         /// <summary>The update process started: the manifest's CRC and the flags.</summary>
         public (uint Crc, byte Flags)? UpdateStarted { get; private set; }
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -269,17 +268,17 @@ namespace MelletorInstrument
             }
             if (id == MelletorCommandIds.PUMP_ON || id == MelletorCommandIds.PUMP_OFF)
             {
-                PumpOn = id == MelletorCommandIds.PUMP_ON;
+                pumpOn = id == MelletorCommandIds.PUMP_ON;
                 return Reply(command);
             }
             if (id == MelletorCommandIds.SOLENOID_OPEN || id == MelletorCommandIds.SOLENOID_CLOSE)
             {
-                SolenoidOpen = id == MelletorCommandIds.SOLENOID_OPEN;
+                solenoidOpen = id == MelletorCommandIds.SOLENOID_OPEN;
                 return Reply(command);
             }
             if (id == MelletorCommandIds.CONTROL_DIGITAL_OUTPUT)
             {
-                Outputs[(byte)Arg(0)] = (ushort)Arg(1);
+                outputs[(byte)Arg(0)] = (ushort)Arg(1);
                 return Reply(command);
             }
             if (id == MelletorCommandIds.CONTROL_DEVICE)
@@ -287,7 +286,7 @@ namespace MelletorInstrument
                 var control = (MelletorDeviceControls)(byte)Arg(0);
                 if (!Enum.IsDefined(control))
                     return Reply(command, MelletorReplyStatues.COMMAND_INVALID_ARGUMENT);
-                Controls.Add(control);
+                controls.Add(control);
                 return Reply(command);
             }
             if (id == MelletorCommandIds.EXECUTE_SQL)
