@@ -25,16 +25,12 @@ namespace OBLAVIK.Melletor.DummyInstruments
         UnitsOfMeasurement uoms;
         Random rand;
         ChannelReadingTypes[] supportedTypes;
-        // What a simulated instrument keeps: its clock, outputs, stored readings and sample point
-        // ids, and what it was sent (routes, alarms, written settings, device controls).
+        // What a simulated instrument keeps and serves back: its clock, pump and solenoid, stored
+        // readings and sample point ids, and its written settings.
         TimeSpan clockOffset;
-        readonly Dictionary<DigitalOutputs, ushort> outputs = new Dictionary<DigitalOutputs, ushort>();
         readonly List<Reading> storedReadings = new List<Reading>();
         readonly List<int> sampleIds = new List<int>();
         readonly Dictionary<ConfigurationId, object> writtenSettings = new Dictionary<ConfigurationId, object>();
-        readonly List<ControlCommands> controls = new List<ControlCommands>();
-        List<SamplingRoute> routes = new List<SamplingRoute>();
-        List<AlarmTargetSetting> alarms = new List<AlarmTargetSetting>();
         bool pumpOn;
         bool solenoidOpen;
         public InstrumentInformation Information { get; set; }
@@ -172,14 +168,14 @@ namespace OBLAVIK.Melletor.DummyInstruments
         }
         public Task<InstrumentStatus> GetStatusAsync(CancellationToken cancellationToken)
         {
-            // The counts are those of the stored readings and sample point ids; the battery and
-            // memory are fixed. FactoryServiceDueDate is the current time and LastServiceDate is
+            // The counts are those of the stored readings and sample point ids, the pump and
+            // solenoid as last set; the battery and memory are fixed. FactoryServiceDueDate is the current time and LastServiceDate is
             // one hour before it, so both change on every call.
-            return Task.FromResult(new InstrumentStatus() { BatteryPercentage = 19, AvailableMemoryPercentage = 100, QtyOfIds = sampleIds.Count, QtyOfReadings = storedReadings.Count, FactoryServiceDueDate = DateTime.Now, LastServiceDate = DateTime.Now.Subtract(new TimeSpan(1, 0, 0)) });
+            return Task.FromResult(new InstrumentStatus() { BatteryPercentage = 19, AvailableMemoryPercentage = 100, QtyOfIds = sampleIds.Count, QtyOfReadings = storedReadings.Count,
+                PumpState = pumpOn ? PumpStates.On : PumpStates.Off, SolenoidState = solenoidOpen ? DigitalStates.On : DigitalStates.Off, FactoryServiceDueDate = DateTime.Now, LastServiceDate = DateTime.Now.Subtract(new TimeSpan(1, 0, 0)) });
         }
         public Task<bool> ControlDeviceAsync(ControlCommands output, object data, CancellationToken cancellationToken)
         {
-            controls.Add(output);
             return Task.FromResult(true);
         }
 
@@ -216,7 +212,6 @@ namespace OBLAVIK.Melletor.DummyInstruments
                     sampleIds.Clear();
                     break;
                 case MemoryAreas.Alarms:
-                    alarms = new List<AlarmTargetSetting>();
                     break;
                 default:
                     return Task.FromResult(false);
@@ -411,13 +406,11 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<int> WriteRoutesAsync(IList<SamplingRoute> routes, IProgress<CommunicationProgress> progress, CancellationToken cancellationToken)
         {
-            this.routes = new List<SamplingRoute>(routes);
             return Task.FromResult(0);
         }
 
         public Task<bool> ControlOutputAsync(DigitalOutputs output, ushort newState, CancellationToken cancellationToken)
         {
-            outputs[output] = newState;
             return Task.FromResult(true);
         }
 
@@ -428,7 +421,6 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<int> WriteGenericAlarmsAsync(List<AlarmTargetSetting> Alarms, IProgress<CommunicationProgress> progress, CancellationToken token)
         {
-            alarms = new List<AlarmTargetSetting>(Alarms);
             return Task.FromResult(0);
         }
 

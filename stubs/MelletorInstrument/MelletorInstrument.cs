@@ -2,8 +2,7 @@
 // protocol (004's MelletorProtocolCommands) on a TCP port of 127.0.0.1 with 005's command, reply
 // and property classes, and keeps its state as an instrument does: a folder standing for its file
 // system, with its database /som.db (020's SoMDBContext) that SQL queries, file transfers, the
-// database swap and deletes work on; its configuration parameters; its clock; pump, solenoid and
-// outputs; and its sensor modules, each a stubs/ModuleStandIn behind MODULE_PASS_THRU that also
+// database swap and deletes work on; its configuration parameters; its clock; and its sensor modules, each a stubs/ModuleStandIn behind MODULE_PASS_THRU that also
 // gives the live readings. A reply's length is counted from the bytes written, as a record's rows
 // vary in length. It can advertise itself over mDNS as the Wi-Fi discovery expects.
 // Run by hand: dotnet run --project stubs/MelletorInstrument -- [port (19701)] [folder (melletor)]
@@ -45,10 +44,6 @@ namespace MelletorInstrument
         private ServiceDiscovery advertiser;
         private FileStream openFile;
         private TimeSpan clockOffset;
-        private bool pumpOn, solenoidOpen;
-        private readonly Dictionary<byte, ushort> outputs = new Dictionary<byte, ushort>();
-        // The device controls carried out, in order.
-        private readonly List<MelletorDeviceControls> controls = new List<MelletorDeviceControls>();
 
         public string Folder { get; }
         public string SerialNumber { get; set; } = "GP00001";
@@ -266,29 +261,12 @@ namespace MelletorInstrument
                 var raw = (byte[])Arg(1);
                 return Reply(command, V(T.Array, module.Answer((CommandCode)raw[0], raw.Skip(3).ToArray())));
             }
-            if (id == MelletorCommandIds.PUMP_ON || id == MelletorCommandIds.PUMP_OFF)
-            {
-                pumpOn = id == MelletorCommandIds.PUMP_ON;
+            // The pump, solenoid and outputs switch; no reply of the protocol reads them back.
+            if (id == MelletorCommandIds.PUMP_ON || id == MelletorCommandIds.PUMP_OFF || id == MelletorCommandIds.SOLENOID_OPEN
+                || id == MelletorCommandIds.SOLENOID_CLOSE || id == MelletorCommandIds.CONTROL_DIGITAL_OUTPUT)
                 return Reply(command);
-            }
-            if (id == MelletorCommandIds.SOLENOID_OPEN || id == MelletorCommandIds.SOLENOID_CLOSE)
-            {
-                solenoidOpen = id == MelletorCommandIds.SOLENOID_OPEN;
-                return Reply(command);
-            }
-            if (id == MelletorCommandIds.CONTROL_DIGITAL_OUTPUT)
-            {
-                outputs[(byte)Arg(0)] = (ushort)Arg(1);
-                return Reply(command);
-            }
             if (id == MelletorCommandIds.CONTROL_DEVICE)
-            {
-                var control = (MelletorDeviceControls)(byte)Arg(0);
-                if (!Enum.IsDefined(control))
-                    return Reply(command, MelletorReplyStatues.COMMAND_INVALID_ARGUMENT);
-                controls.Add(control);
-                return Reply(command);
-            }
+                return Reply(command, Enum.IsDefined((MelletorDeviceControls)(byte)Arg(0)) ? MelletorReplyStatues.COMMAND_OK : MelletorReplyStatues.COMMAND_INVALID_ARGUMENT);
             if (id == MelletorCommandIds.EXECUTE_SQL)
                 return ExecuteSql(command, (SQLFlags)(ushort)Arg(0), (string)Arg(2));
             if (id == MelletorCommandIds.EXECUTE_SQL_GET_NEXT_RECORD)
@@ -334,6 +312,14 @@ namespace MelletorInstrument
             if (id == MelletorCommandIds.HOT_SWAP_FILE)
                 return Reply(command, HotSwap(Local((string)Arg(0)), Local((string)Arg(1)), Local((string)Arg(2))));
             return Reply(command, MelletorReplyStatues.COMMAND_NOT_IMPLEMENTED);
+        }
+
+        private static string DeclaredType(SqliteConnection connection, string table, string column)
+        {
+            using var query = new SqliteCommand("select type from pragma_table_info($table) where name = $column", connection);
+            query.Parameters.AddWithValue("$table", table);
+            query.Parameters.AddWithValue("$column", column);
+            return query.ExecuteScalar() as string;
         }
 
         private MelletorReply StatusReply(MelletorCommand command)
@@ -433,7 +419,7 @@ namespace MelletorInstrument
             using var reader = sqlCommand.ExecuteReader();
             // A table column has the type its table declares; an expression the type of its first value.
             var declared = reader.GetSchemaTable().Rows.Cast<System.Data.DataRow>().Select(c => c["BaseTableName"] is string table && table != ""
-                ? new SqliteCommand($"select type from pragma_table_info('{table}') where name = '{c["BaseColumnName"]}'", connection).ExecuteScalar() as string : null).ToArray();
+                ? DeclaredType(connection, table, (string)c["BaseColumnName"]) : null).ToArray();
             var values = new List<object[]>();
             while (reader.Read())
             {
