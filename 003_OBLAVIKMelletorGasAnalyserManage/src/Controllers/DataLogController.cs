@@ -212,9 +212,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             {
                 foreach (var v in data.Values)
                 {
-                    if (v.Value != null && v.Property.PropertyType == ReadingPropertyTypes.PumpStatus)
+                    // The pump status and the instrument's channels (the gas values) are kept; a
+                    // channel the service does not know by name is left out.
+                    var pumpStatus = v.Property.PropertyType == ReadingPropertyTypes.PumpStatus;
+                    if (v.Value != null && (pumpStatus || v.Property.PropertyType == ReadingPropertyTypes.Channel))
                     {
                         Channel pump = channels.GetChannel(HardwarePlatform.Melletor, v.Property.Name, (short)v.Property.UoMId, true);
+                        if (pump == null) continue;
                         ChannelValue vv = (ChannelValue)v.Value;
                         var rdgvalue = new DataAccess.DataLogValues()
                         {
@@ -222,7 +226,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                             Value = (float)vv.Number,
                             ValueStatus = (byte)vv.Status,
                             ChannelId = pump.Id,
-                            ValueType = (byte)ChannelReadingTypes.AgentLinear,
+                            ValueType = (byte)(pumpStatus ? ChannelReadingTypes.AgentLinear : v.ValueType),
                             InstrumentId=v.Instrumentid
                         };
                         db.DataLogValues.Add(rdgvalue);

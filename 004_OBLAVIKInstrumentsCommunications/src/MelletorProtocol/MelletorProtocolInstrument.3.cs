@@ -261,6 +261,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                         // Write is called without being awaited here, so the count reflects writes
                         // started, not confirmed.
                         s.Value.Write();
+                        s.Value.IsDirty = false;
                         writtenSettings++;
                     }
                 }

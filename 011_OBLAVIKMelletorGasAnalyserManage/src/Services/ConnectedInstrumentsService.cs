@@ -102,7 +102,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
             var result = ActivityResults.Success;
             try
             {
-                await job(instrument, new Progress<CommunicationProgress>(p => activity.Update(1, p.Message, p.Percentage)), cancellation.Token);
+                var run = job(instrument, new Progress<CommunicationProgress>(p => activity.Update(1, p.Message, p.Percentage)), cancellation.Token);
+                await run;
+                // The instrument jobs that answer with a count give -1 when the instrument refused.
+                if (run is Task<int> counted && counted.Result < 0)
+                {
+                    activity.AddReport(new ReportMessage(ActivityResults.Failure, title + ": the instrument refused"));
+                    result = ActivityResults.Failure;
+                }
             }
             catch (OperationCanceledException)
             {

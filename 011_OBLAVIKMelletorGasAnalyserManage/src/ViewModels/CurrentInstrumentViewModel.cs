@@ -338,9 +338,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         }
     
         /// <summary>
-        /// The restore command is sent only when the user answers Yes to the prompt.
-        /// The information box is shown in a continuation without
-        /// checking whether the command succeeded, and the continuation may run off the UI thread.
+        /// The restore command is sent only when the user answers Yes to the prompt; the
+        /// information box says whether the instrument did it.
         /// </summary>
         private void RestoreToFactoryCalibration(Window w)
         {
@@ -350,7 +349,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 Instrument.Communications.ControlDeviceAsync(ControlCommands.RestoreToFactoryCalibration, data: null, CancellationToken.None).ContinueWith(
                         cw =>
                         {
-                            MessageBox.Show("Calibration restored to factory settings.",
+                            MessageBox.Show(cw.Status == TaskStatus.RanToCompletion && cw.Result ? "Calibration restored to factory settings." : "The instrument could not restore the factory calibration.",
                                 (string)Application.Current.Resources["AppName"],
                                 MessageBoxButton.OK, MessageBoxImage.Information);
                         });
@@ -360,7 +359,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         /// <summary>
         /// The factory reset is sent only when the user answers Yes. The message
-        /// box appears after the command task finishes, whatever its outcome.
+        /// box appears after the command task finishes and says whether the instrument took it.
         /// </summary>
         private void FactoryResetInstrument(Window w)
         {
@@ -370,7 +369,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 Instrument.Communications.ControlDeviceAsync(ControlCommands.RestoreSystemToFactory, data: null, CancellationToken.None).ContinueWith(
                         cw =>
                         {
-                            MessageBox.Show("Instrument instructed to perform a factory reset.",
+                            MessageBox.Show(cw.Status == TaskStatus.RanToCompletion && cw.Result ? "Instrument instructed to perform a factory reset." : "The instrument did not take the factory reset.",
                                 (string)Application.Current.Resources["AppName"],
                                 MessageBoxButton.OK, MessageBoxImage.Information);
                         });
@@ -1632,13 +1631,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // If we have any modules we need to update our module history
                 if (modules.Any())
                 {
-                    // Assumes the Melletor protocol implementation. When the transaction-option query
-                    // throws, the Clear option is used for the history update.
-                    var melletorInstrument = (MelletorProtocolInstrument)instrumentComms;
-                    var modoption = ModuleTransactionOption.NoChanges;
+                    // Only the Melletor protocol reports its module transactions. When it does not
+                    // (other families) or the query throws, the Clear option is used for the history update.
+                    var modoption = ModuleTransactionOption.Clear;
                     try
                     {
-                        modoption = await melletorInstrument.GetDataWriteInSomDb();
+                        if (instrumentComms is MelletorProtocolInstrument melletorInstrument) modoption = await melletorInstrument.GetDataWriteInSomDb();
                     }
                     catch (Exception)
                     {

@@ -596,14 +596,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
 
 
-            // The log is sent before its Values are filled by the loop below, so what is stored
-            // depends on whether the service keeps a reference to it.
-            if (SaveToDB && CurrentSession.Id > 0)
-            {
-                //// Send Session DataLog ->
-                await gamservice.SendLogDataAsync(CurrentSession.Id, Log);
-            }
-
             //// Get Values
             foreach (var ins in Instruments)
             {
@@ -616,6 +608,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     AddValuesToChart(ins.SerialNumber, values.Item2, Log.TimeStamp);
                     row.AddValues(values.Item2);
                 }
+            }
+
+            // Sent once its Values are filled.
+            if (SaveToDB && CurrentSession.Id > 0)
+            {
+                //// Send Session DataLog ->
+                await gamservice.SendLogDataAsync(CurrentSession.Id, Log);
             }
 
             // The table is bound to the UI, so the insert goes through the dispatcher; index 0
