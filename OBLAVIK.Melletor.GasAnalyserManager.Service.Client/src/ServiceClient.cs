@@ -403,6 +403,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
             return config.Id;
         });
 
+        public Task<RequestResult> UpdateExportMappingAsync(ReadingsExportConfig config) => this.WriteAsync(HttpMethod.Put, "api/ReadingsExport/Update", config, s =>
+        {
+            s.ReadingsExports.RemoveAll(c => c.Id == config.Id);
+            s.ReadingsExports.Add(config);
+            return 1;
+        });
+
         public Task<RequestResult> DeleteExportMappingAsync(ReadingsExportConfig config) => this.SendAsync(HttpMethod.Delete, $"api/ReadingsExport/{config.Id}", null);
 
         /// <summary>Has the service upload a file to the FTP/SFTP server of its settings.</summary>

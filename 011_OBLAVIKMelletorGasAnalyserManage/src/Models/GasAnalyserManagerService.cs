@@ -20,7 +20,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
     /// Provides a service class to access the GasAnalyserManager2Service.
     /// </summary>
     /// <seealso cref="OBLAVIK.Melletor.GasAnalyserManager.Service.Client.ServiceClient" />
-    public class GasAnalyserManagerService : ServiceClient
+    public partial class GasAnalyserManagerService : ServiceClient
     {
         #region Fields
 
@@ -81,6 +81,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             : base(settings.ServerUrl, settings.Tkn)
         {
             this.settings = settings;
+            this.RegisterReadingJobs();
         }
 
         #endregion

@@ -38,6 +38,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
             discovery = new Discovery(loggerFactory);
             discovery.Found += (s, i) => Report(i);
             discovery.Disconnected += (s, i) => Messenger.Default.Send(new InstrumentDisconnectedMessage(i));
+            discovery.Searching += (s, searching) => Messenger.Default.Send(searching, MessengerTokens.SearchStatus);
+            Messenger.Default.Register<(TechnicianList, Window)>(this, MessengerTokens.UploadTech, t => UploadTechniciansAsync(t.Item2, t.Item1));
         }
 
         public ObservableCollection<Instrument> ConnectedInstruments { get; } = new ObservableCollection<Instrument>();
@@ -51,13 +53,18 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
         public void EndInstrumentSearch() => discovery.EndSearch();
 
         /// <summary>
-        /// A found instrument: its record from the service (a new one if the service has none) goes
-        /// to the instruments list with the way to talk to it.
+        /// A found instrument: its record from the service (created there when the service has none)
+        /// goes to the instruments list with the way to talk to it.
         /// </summary>
-        public async void Report(IInstrument instrument)
+        public async Task Report(IInstrument instrument)
         {
             var info = instrument.Information;
-            var record = await service.GetInstrumentAsync(info.SerialNumber) ?? new Data.Instrument { SerialNumber = info.SerialNumber };
+            var record = await service.GetInstrumentAsync(info.SerialNumber);
+            if (record == null)
+            {
+                record = new Data.Instrument { SerialNumber = info.SerialNumber, ModelName = info.ModelName, ModelCode = (short)info.ModelCode, FirmwareVersion = info.FirmwareVersion, TimeFirstConnected = DateTime.Now };
+                record.Id = Math.Max(0, (await service.CreateInstrumentAsync(record)).Value);
+            }
             Messenger.Default.Send(new InstrumentDiscoveredMessage(record, instrument));
         }
 
@@ -176,9 +183,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
         }
 
         /// <summary>
+        /// Writes the technicians of the editor to the instrument.
+        /// </summary>
+        public Task UploadTechniciansAsync(Window window, TechnicianList technicians)
+        {
+            return RunAsync(window, "Upload technicians", (instrument, progress, token) => instrument.Communications.WriteTechniciansAsync(technicians.Select(t => t.Value).ToList(), progress, token));
+        }
+
+        /// <summary>
         /// Keeps the alarms with the instrument's record in the service.
         /// </summary>
-        public Task UpdateInstrumentAlarms(string serialNumber, List<AlarmTargetSetting> alarms) => service.UpdateInstrumentAlarmsAsync(serialNumber, alarms);
+        public Task<RequestResult> UpdateInstrumentAlarms(string serialNumber, List<AlarmTargetSetting> alarms) => service.UpdateInstrumentAlarmsAsync(serialNumber, alarms);
 
         /// <summary>
         /// The channels of the service that the instrument has, which alarms can be set on.

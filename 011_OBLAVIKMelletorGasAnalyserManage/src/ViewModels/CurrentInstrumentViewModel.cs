@@ -1917,9 +1917,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         /// </summary>
         private async Task OnSaveAlarms()
         {
-            // Save into our storage
-            await connectedInstrumentsService.UpdateInstrumentAlarms(SerialNumber, AlarmsAndTargetsSource);
-
+            // Save into our storage; a refusal keeps the rows unsaved.
+            var saved = await connectedInstrumentsService.UpdateInstrumentAlarms(SerialNumber, AlarmsAndTargetsSource);
+            if (saved.Value < 0)
+            {
+                configurationMessage.ErrorMsg("The alarms could not be saved: " + saved.Message);
+                return;
+            }
 
             // This now isn't a 'new' alarm or target - so can be modified
             foreach (AlarmTargetViewModel a in AlarmsAndTargetsSource)

@@ -220,6 +220,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             }
         }
 
+        private RelayCommand mpExport;
+
+        /// <summary>
+        /// Asks for a MonitorPro file name (MPFileSave); the readings found are written to it when
+        /// the name comes back (MPFileSaveComplete).
+        /// </summary>
+        public RelayCommand MPExportCommand => this.mpExport ?? (this.mpExport = new RelayCommand(
+            () => { this.MPExportComplete = false; Messenger.Default.Send("", MessengerTokens.MPFileSave); },
+            () => CanTagReadings()));
+
         /// <summary>
         /// Tagging needs a non-empty result set and no fetch in progress, since a rerun search
         /// replaces CurrentSet.
@@ -500,6 +510,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 OnUpdatePermissions(i.Item2);
             });
 
+            Messenger.Default.Register<string>(this, MessengerTokens.MPFileSaveComplete, OnMPFileSaveComplete);
+
             Messenger.Default.Register<string>(
             this,
             MessengerTokens.SelectReadingFilter,
@@ -775,6 +787,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             this.MPExportComplete = false;
             this.MPExportFileName = "";
             Messenger.Default.Send(this.CurrentSet, MessengerTokens.StartTagReadings);
+        }
+
+        /// <summary>
+        /// Writes the readings found to the MonitorPro file chosen.
+        /// </summary>
+        public void OnMPFileSaveComplete(string fileName)
+        {
+            System.IO.File.WriteAllText(fileName, ImportDataReader.MonitorProConverter.ExportToMonitorProString(this.ExportSerial, this.CurrentSet.Readings));
+            this.MPExportFileName = fileName;
+            this.MPExportComplete = true;
         }
 
         private void OnTagReadingsComplete()

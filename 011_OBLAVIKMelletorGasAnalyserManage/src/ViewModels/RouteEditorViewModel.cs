@@ -1656,12 +1656,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     {
                         if (route.SelectedForUpl)
                         {
-                            // Each selected route is fetched again, and only routes that have
-                            // members are uploaded. Empty ones are named to the user, who may
-                            // continue with the rest.
-                            if ((await gam.GetRoutesAsync(route.Route.Id, true).ConfigureAwait(false)).Any(x => x.List.Any()))
+                            // Each selected route is fetched again with its members, and only
+                            // routes that have members are uploaded, as fetched. Empty ones are
+                            // named to the user, who may continue with the rest.
+                            var loaded = (await gam.GetRoutesAsync(route.Route.Id, true).ConfigureAwait(false)).FirstOrDefault(x => x.List.Any());
+                            if (loaded != null)
                             {
-                                routesList.Add(route);
+                                routesList.Add(new SamplingRouteModel(loaded));
                             }
                             else
                             {
