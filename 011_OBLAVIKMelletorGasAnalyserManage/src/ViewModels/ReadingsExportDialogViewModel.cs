@@ -823,6 +823,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             this.EditCommand.RaiseCanExecuteChanged();
         }
 
+        /// <summary>Closes the dialog (CloseReadingExportDialog).</summary>
+        public RelayCommand CloseCommand => new RelayCommand(() => Messenger.Default.Send(true, MessengerTokens.CloseReadingExportDialog));
+
         private void OnClosing(CancelEventArgs i)
         {
             if (this.Mappings.Any(x => x.IsDirty))
