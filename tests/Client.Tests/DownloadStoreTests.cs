@@ -34,7 +34,7 @@ namespace Client.Tests
         }
 
         /// <summary>GasAnalyserManagerService on the test server's HTTP client.</summary>
-        private class InProcessService : GasAnalyserManagerService
+        internal class InProcessService : GasAnalyserManagerService
         {
             public InProcessService(Settings settings, System.Net.Http.HttpClient http) : base(settings)
             {

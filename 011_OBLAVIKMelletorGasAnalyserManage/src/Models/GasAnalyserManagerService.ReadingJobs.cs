@@ -60,19 +60,20 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         }
 
         /// <summary>
-        /// Creates the mapping (taking the service's Id) when new, else updates it; a refusal is
-        /// shown as a database error.
+        /// Creates the mapping (taking the service's Id) when new (an Id of -1, or 0), else updates
+        /// it; a refusal is shown as a database error.
         /// </summary>
         public async Task<RequestResult> SaveReadingsExportMappingAsync(ReadingsExportModel mapping)
         {
             var config = mapping.GetExportConfig();
             config.User = mapping.User ?? (await this.GetCurrentUser().ConfigureAwait(true))?.UserId;
-            var result = config.Id == 0 ? await this.CreateExportMappingAsync(config).ConfigureAwait(true) : await this.UpdateExportMappingAsync(config).ConfigureAwait(true);
+            var isNew = config.Id <= 0;
+            var result = isNew ? await this.CreateExportMappingAsync(config).ConfigureAwait(true) : await this.UpdateExportMappingAsync(config).ConfigureAwait(true);
             if (result.Value < 0)
             {
                 Messenger.Default.Send(result.Message, MessengerTokens.DBErrorMessage);
             }
-            else if (config.Id == 0)
+            else if (isNew)
             {
                 mapping.Id = result.Value;
             }

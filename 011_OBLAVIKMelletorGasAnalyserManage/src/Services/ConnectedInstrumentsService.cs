@@ -39,7 +39,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
             discovery.Found += (s, i) => Report(i);
             discovery.Disconnected += (s, i) => Messenger.Default.Send(new InstrumentDisconnectedMessage(i));
             discovery.Searching += (s, searching) => Messenger.Default.Send(searching, MessengerTokens.SearchStatus);
-            Messenger.Default.Register<(TechnicianList, Window)>(this, MessengerTokens.UploadTech, t => UploadTechniciansAsync(t.Item2, t.Item1));
         }
 
         public ObservableCollection<Instrument> ConnectedInstruments { get; } = new ObservableCollection<Instrument>();

@@ -69,6 +69,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                             SelectedInstrument = found;
                     });
 
+            // The technician editor's upload goes to the instrument in focus.
+            Messenger.Default.Register<(TechnicianList, Window)>(this, MessengerTokens.UploadTech, t => this.connectedInstrumentsService.UploadTechniciansAsync(t.Item2, t.Item1));
+
             Messenger.Default.Register<(Guid, List<UserPermission>)> (this, MessengerTokens.UpdatePermissions, (i)=>
             {
                 OnUpdatePermissions(i.Item2);

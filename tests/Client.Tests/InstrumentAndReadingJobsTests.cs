@@ -1,0 +1,196 @@
+using GalaSoft.MvvmLight.Messaging;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Logging.Abstractions;
+using OBLAVIK.Melletor.DummyInstruments;
+using OBLAVIK.Melletor.GasAnalyserManager.Client;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Services;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels;
+using OBLAVIK.Melletor.GasAnalyserManager.Data;
+using OBLAVIK.Melletor.GasAnalyserManager.DataExport;
+using OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.ViewModels;
+using Service.Tests;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+using Instrument = OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels.Instrument;
+
+namespace Client.Tests
+{
+    /// <summary>
+    /// The instrument and readings jobs of the client against the service (003 in process) and the
+    /// dummy instrument (010), through the messages and classes the program joins them with.
+    /// </summary>
+    [Collection("Service")]
+    public class InstrumentAndReadingJobsTests
+    {
+        private readonly ServiceFixture service;
+
+        public InstrumentAndReadingJobsTests(ServiceFixture service)
+        {
+            this.service = service;
+        }
+
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        /// <summary>A signed-in client service, the only one hearing the messenger (which holds it weakly: the tests keep it alive).</summary>
+        private async Task<GasAnalyserManagerService> SignedInAsync()
+        {
+            Messenger.Reset();
+            var login = Unique("jobs");
+            Assert.True((await service.RegisterAsync(login, "jobs-password", ServiceFixture.AdministratorsGroup)).Result);
+            var gam = new DownloadStoreTests.InProcessService(Settings.Load(), service.Client());
+            Assert.True((await gam.GetTokenAsync(login, "jobs-password")).Value > 0);
+            return gam;
+        }
+
+        /// <summary>An instrument found (here the dummy, as ConnectToDummyInstrument reports it) is created in the service.</summary>
+        private static async Task<(DummyInstrument, OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument)> FindAsync(GasAnalyserManagerService gam)
+        {
+            var dummy = new DummyInstrument();
+            dummy.Information.SerialNumber = Unique("FAKE");
+            InstrumentDiscoveredMessage found = null;
+            Messenger.Default.Register<InstrumentDiscoveredMessage>(dummy, m => found = m);
+            await new ConnectedInstrumentsService(gam, null, null, NullLoggerFactory.Instance).Report(dummy);
+            Assert.Same(dummy, found.Communications);
+            return (dummy, found.DbRecord);
+        }
+
+        [Fact]
+        public async Task AFoundInstrumentIsCreatedInTheService()
+        {
+            var gam = await SignedInAsync();
+            var (dummy, record) = await FindAsync(gam);
+
+            var stored = await gam.GetInstrumentAsync(dummy.Information.SerialNumber);
+            Assert.True(record.Id > 0);
+            Assert.Equal((record.Id, "FAKE"), (stored.Id, stored.ModelName));
+        }
+
+        [Fact]
+        public async Task LiveLoggingStoresTheGasValues()
+        {
+            var gam = await SignedInAsync();
+            var (dummy, record) = await FindAsync(gam);
+            Assert.True(await dummy.ConnectAsync());
+            // Connected as ConnectedInstrumentsService.Connect leaves it (that method also lists it on the WPF dispatcher).
+            var connected = new Instrument(record);
+            typeof(Instrument).GetProperty(nameof(Instrument.Communications)).SetValue(connected, dummy);
+            var logging = new LoggingInstrumentViewModel(connected, false);
+            await logging.GetInstrumentInfo();
+            foreach (var channel in logging.Channels) channel.IsSelected = true;
+
+            var session = new ReadingLoggingSession { UserId = await gam.GetDefaultUserIdAsync(), ComputerName = "test", InstrumentsIDs = new List<int> { record.Id }, StartTime = DateTime.Now, SessionName = "gas", Interval = 10 };
+            session.Id = (await gam.StartSession(session)).Value;
+            var log = new DataLog { TimeStamp = DateTime.Now, LoggingSession = session, Values = (await logging.LogData(true)).toDB };
+            Assert.True((await gam.SendLogDataAsync(session.Id, log)).Value > 1);
+
+            using var db = new SqliteConnection(service.ConnectionString);
+            db.Open();
+            var query = db.CreateCommand();
+            query.CommandText = "SELECT c.Name FROM DataLogValues v JOIN DataLogMaster m ON m.Id = v.ReadingId JOIN Channels c ON c.Id = v.ChannelId WHERE m.LoggingSessionId = $s";
+            query.Parameters.AddWithValue("$s", session.Id);
+            var names = new List<string>();
+            using (var reader = query.ExecuteReader()) while (reader.Read()) names.Add(reader.GetString(0));
+            Assert.Contains("CH4", names);
+            Assert.Contains("O2", names);
+        }
+
+        [Fact]
+        public async Task TagsAreSavedOnTheReadings()
+        {
+            var gam = await SignedInAsync();
+            var (dummy, record) = await FindAsync(gam);
+            var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = Unique("Tags"), Questions = new List<Question>() });
+            var download = new ReadingDownloadActivity { InstrumentSerialNumber = record.SerialNumber, InstrumentId = record.Id, UserId = (await gam.GetCurrentUser()).UserId, UserName = "test", ComputerName = "test", TimeDownloadedUTC = DateTime.UtcNow };
+            Assert.True((await gam.CreateDownloadSessionAsync(download)).Value > 0);
+            var ch4 = (await gam.GetAllReadingPropertiesAsync()).First(p => p.Name == "CH4");
+            var reading = new Reading { SamplePointLabel = Unique("T"), SiteId = site.Value, TimeStamp = DateTime.Now, DownloadSession = download, Answers = new List<Answer>(), Values = new List<ReadingValue> { new ReadingValue { ChannelId = ch4.ChannelId, Property = ch4, ValueType = ChannelReadingTypes.UserLinear, Value = new ChannelValue { Number = 3, Status = ReadingStatus.Good } } } };
+            var readingId = (await gam.CreateReadingAsync(download.Id, reading)).Value;
+
+            // Tag readings: the dialog opens on the readings with the sites, and its save is answered.
+            (ReadingSet, ReadingTagTypeCollection, List<TagTopLevelOption>) opened = default;
+            RequestResult saved = null;
+            Messenger.Default.Register<(ReadingSet, ReadingTagTypeCollection, List<TagTopLevelOption>)>(this, MessengerTokens.OpenReadingTagsDialog, o => opened = o);
+            Messenger.Default.Register<RequestResult>(this, MessengerTokens.SaveTagActivityComplete, r => saved = r);
+            Messenger.Default.Send(new ReadingSet { Readings = new List<Reading> { reading } }, MessengerTokens.StartTagReadings);
+            await WaitAsync(() => opened.Item3 != null);
+            var siteOption = opened.Item3.Single(s => s.Id == site.Value);
+            Messenger.Default.Send(new ReadingTagActivity { TimeStamp = DateTime.Now, SiteId = siteOption.Id, TaggedReadingsIds = new List<long> { readingId }, Tags = new List<ReadingTag>() }, MessengerTokens.SaveTagActivity);
+            await WaitAsync(() => saved != null);
+
+            Assert.True(saved.Value > 0, saved.Message);
+            using var db = new SqliteConnection(service.ConnectionString);
+            db.Open();
+            var query = db.CreateCommand();
+            query.CommandText = "SELECT TagActivity FROM ReadingMaster WHERE Id = $r";
+            query.Parameters.AddWithValue("$r", readingId);
+            Assert.IsType<long>(query.ExecuteScalar());
+            GC.KeepAlive(gam);
+        }
+
+        [Fact]
+        public async Task AnExportMappingIsSavedAndOfferedAgain()
+        {
+            var gam = await SignedInAsync();
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            var mapping = new ReadingsExportModel(new List<ExportColumn> { new ExportColumn { Name = "ID", Type = ExportColumnType.Samplepoint } })
+            {
+                ConfigName = Unique("Map"), FileNameTemplate = "export", SaveLocation = folder
+            };
+            mapping.MapColumns.Add(mapping.ReadingColumns[0]);
+
+            string refused = null;
+            Messenger.Default.Register<string>(this, MessengerTokens.DBErrorMessage, m => refused = m);
+            Messenger.Default.Send(mapping, MessengerTokens.SaveReadingsExportMappingsToDB);
+            await WaitAsync(() => mapping.Id > 0 || refused != null);
+            Assert.True(refused == null, refused);
+            mapping.SaveLocation = Path.Combine(folder, "renamed");
+            Messenger.Default.Send(mapping, MessengerTokens.SaveReadingsExportMappingsToDB);
+
+            ReadingsExportConfigCollection offered = null;
+            Messenger.Default.Register<ReadingsExportConfigCollection>(this, MessengerTokens.GetReadingsExportMappingsComplete, c => offered = c);
+            await WaitAsync(() =>
+            {
+                Messenger.Default.Send("", MessengerTokens.GetReadingsExportMappings);
+                return offered?.Any(c => c.Id == mapping.Id && c.SaveLocation == mapping.SaveLocation) == true;
+            });
+            Assert.Contains("\"ID\"", offered.Single(c => c.Id == mapping.Id).Channels);
+            GC.KeepAlive(gam);
+        }
+
+        [Fact]
+        public async Task AGamV1ImportIsStored()
+        {
+            var gam = await SignedInAsync();
+            var site = Unique("GAMV1");
+            var root = Directory.CreateTempSubdirectory().FullName;
+            Directory.CreateDirectory(Path.Combine(root, site));
+            File.WriteAllText(Path.Combine(root, "Sites.xml"), $"<Sites><Site name=\"{site}\"><IDFilter/><Description>d</Description></Site></Sites>");
+            File.WriteAllText(Path.Combine(root, site, "Boreholes.xml"), "<BoreholeGroups><Group gname=\"North\"><Borehole ID=\"BH1\"><Questions/><Alarms/></Borehole><Borehole ID=\"BH2\"><Questions/><Alarms/></Borehole></Group></BoreholeGroups>");
+            var converter = new GAMV1DataConverter(await gam.GetChannelsAsync());
+            converter.LoadData(root);
+            converter.Import.SiteGroup.SiteList.Single().IsSelected = true;
+            var done = false;
+            Messenger.Default.Register<string>(this, MessengerTokens.ImportDataComplete, i => done = true);
+
+            // The import dialog's Import button (SaveToDB) sends ImportDataStart.
+            new DataImportDialogViewModel(converter).SaveToDB.Execute(null);
+            await WaitAsync(() => done);
+
+            var stored = (await gam.GetSitesAsync()).Single(s => s.Name == site);
+            var group = stored.Groups.Single(g => g.Name == "North");
+            Assert.Equal(new[] { "BH1", "BH2" }, (await gam.GetSamplePointsForGroupAsync(group.Id)).Select(p => p.Label).OrderBy(l => l));
+        }
+
+        private static async Task WaitAsync(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) await Task.Delay(100);
+            Assert.True(done());
+        }
+    }
+}
