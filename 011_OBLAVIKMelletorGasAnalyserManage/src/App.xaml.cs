@@ -67,6 +67,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client
 			// The container is built before base.OnStartup, so services exist before the
 			// StartupUri window is created.
 			GetServiceProvider();
+			// The installation's registration is checked (and made) at each start.
+			ServiceProvider.GetRequiredService<SoftwareManagerService>().CheckAndRegister().FireAndForgetSafeAsync();
 
 			// Add the blue theme and select it for the application.
 			var blueTheme = new Theme(new LibraryTheme(new Uri("pack://application:,,,/OBLAVIK.Melletor.GasAnalyserManager.Client;component/Resources/RibbonThemes/MelletorTheme.xaml"), RibbonLibraryThemeProvider.DefaultInstance));
@@ -79,6 +81,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client
 			// The handlers are attached only after startup, so exceptions thrown earlier in this
 			// method are not logged through them.
 			SetupExceptionHandling();
+		}
+
+		/// <summary>
+		/// Offline, the store is saved at exit too: its timer saves only every 5 minutes.
+		/// </summary>
+		protected override void OnExit(ExitEventArgs e)
+		{
+			var gam = ServiceProvider?.GetService<Models.GasAnalyserManagerService>();
+			if (gam?.OfflineMode == true) gam.SaveLocalStore();
+			base.OnExit(e);
 		}
 		#endregion
 
