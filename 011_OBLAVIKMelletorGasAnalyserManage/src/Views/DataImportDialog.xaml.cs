@@ -18,6 +18,18 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
         }
 
         /// <summary>
+        /// The DF3 file of a DataField import.
+        /// </summary>
+        private void OnBrowseDataField(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "DataField files (*.df3;*.csv)|*.df3;*.csv|All files (*.*)|*.*" };
+            if (dialog.ShowDialog() == true)
+            {
+                ((ImportDataReader.ViewModels.DataFieldDataConverter)((FrameworkElement)sender).DataContext).DataFieldFilename = dialog.FileName;
+            }
+        }
+
+        /// <summary>
         /// The DialogResult guard makes repeated close messages harmless; only the first sets the
         /// result and closes.
         /// </summary>

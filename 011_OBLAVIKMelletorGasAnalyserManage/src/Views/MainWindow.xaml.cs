@@ -57,6 +57,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
                     OnOpenOptionsDialog(i);
                 });
 
+            // The instrument panel's configuration button opens the settings too.
+            Messenger.Default.Register<OpenOptionDialogMessage>(this, m => OnOpenOptionsDialog(null));
+
             Messenger.Default.Register<(int siteId, string profile, int isolatedDistance, SamplePointViewModel samplePointVM, SamplePointProfileModel selectedModel)>(
                 this,
                 MessengerTokens.OpenMultiSPDialog,
