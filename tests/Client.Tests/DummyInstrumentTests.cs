@@ -53,7 +53,7 @@ namespace Client.Tests
             }
         }
 
-        private class Activity : IInstrumentActivityStatus
+        internal class Activity : IInstrumentActivityStatus
         {
             public ActivityResults Result;
             public List<string> Reports = new List<string>();

@@ -72,6 +72,26 @@ namespace Client.Tests
         }
 
         [Fact]
+        public async Task AnUploadTheInstrumentRefusesIsReportedAsAFailure()
+        {
+            var gam = await SignedInAsync();
+            // A Melletor that is no Pro model has no database to take alarms: the upload answers -1.
+            using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName) { Model = IQModel.GEM };
+            device.Start();
+            using var tcp = new System.Net.Sockets.TcpClient();
+            tcp.Connect(System.Net.IPAddress.Loopback, device.Port);
+            var connected = new Instrument(new OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument { SerialNumber = device.SerialNumber });
+            typeof(Instrument).GetProperty(nameof(Instrument.Communications)).SetValue(connected, new OBLAVIK.Instruments.Communications.MelletorProtocol.MelletorProtocolInstrument(tcp, NullLoggerFactory.Instance));
+            var activity = new DummyInstrumentTests.Activity();
+            var instruments = new ConnectedInstrumentsService(gam, activity, null, NullLoggerFactory.Instance);
+            instruments.ConnectedInstruments.Add(connected);
+
+            await instruments.UploadAlarms(null, new List<AlarmTargetSetting> { new AlarmTargetSetting { ChannelId = 1, Type = AlarmTargetTypes.Alarm, Rule = TriggerRules.Above, Value1 = 5 } }, false);
+
+            Assert.Equal(ActivityResults.Failure, activity.Result);
+        }
+
+        [Fact]
         public async Task LiveLoggingStoresTheGasValues()
         {
             var gam = await SignedInAsync();
