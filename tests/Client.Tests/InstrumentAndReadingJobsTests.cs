@@ -120,17 +120,24 @@ namespace Client.Tests
             Assert.Contains("O2", names);
         }
 
-        [Fact]
-        public async Task TagsAreSavedOnTheReadings()
+        /// <summary>A reading of CH4 downloaded from the found dummy into a new site, as the readings search finds it.</summary>
+        private static async Task<(Reading, int)> StoreReadingAsync(GasAnalyserManagerService gam)
         {
-            var gam = await SignedInAsync();
             var (dummy, record) = await FindAsync(gam);
-            var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = Unique("Tags"), Questions = new List<Question>() });
+            var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = Unique("Readings"), Questions = new List<Question>() });
             var download = new ReadingDownloadActivity { InstrumentSerialNumber = record.SerialNumber, InstrumentId = record.Id, UserId = (await gam.GetCurrentUser()).UserId, UserName = "test", ComputerName = "test", TimeDownloadedUTC = DateTime.UtcNow };
             Assert.True((await gam.CreateDownloadSessionAsync(download)).Value > 0);
             var ch4 = (await gam.GetAllReadingPropertiesAsync()).First(p => p.Name == "CH4");
             var reading = new Reading { SamplePointLabel = Unique("T"), SiteId = site.Value, TimeStamp = DateTime.Now, DownloadSession = download, Answers = new List<Answer>(), Values = new List<ReadingValue> { new ReadingValue { ChannelId = ch4.ChannelId, Property = ch4, ValueType = ChannelReadingTypes.UserLinear, Value = new ChannelValue { Number = 3, Status = ReadingStatus.Good } } } };
             var readingId = (await gam.CreateReadingAsync(download.Id, reading)).Value;
+            return (reading, readingId);
+        }
+
+        [Fact]
+        public async Task TagsAreSavedOnTheReadings()
+        {
+            var gam = await SignedInAsync();
+            var (reading, readingId) = await StoreReadingAsync(gam);
 
             // Tag readings: the dialog opens on the readings with the sites, and its save is answered.
             (ReadingSet, ReadingTagTypeCollection, List<TagTopLevelOption>) opened = default;
@@ -139,7 +146,7 @@ namespace Client.Tests
             Messenger.Default.Register<RequestResult>(this, MessengerTokens.SaveTagActivityComplete, r => saved = r);
             Messenger.Default.Send(new ReadingSet { Readings = new List<Reading> { reading } }, MessengerTokens.StartTagReadings);
             await WaitAsync(() => opened.Item3 != null);
-            var siteOption = opened.Item3.Single(s => s.Id == site.Value);
+            var siteOption = opened.Item3.Single(s => s.Id == reading.SiteId);
             Messenger.Default.Send(new ReadingTagActivity { TimeStamp = DateTime.Now, SiteId = siteOption.Id, TaggedReadingsIds = new List<long> { readingId }, Tags = new List<ReadingTag>() }, MessengerTokens.SaveTagActivity);
             await WaitAsync(() => saved != null);
 
@@ -154,13 +161,14 @@ namespace Client.Tests
         }
 
         [Fact]
-        public async Task AnExportMappingIsSavedAndOfferedAgain()
+        public async Task AnExportIsWrittenWithASavedMapping()
         {
             var gam = await SignedInAsync();
+            var (reading, _) = await StoreReadingAsync(gam);
             var folder = Directory.CreateTempSubdirectory().FullName;
             var mapping = new ReadingsExportModel(new List<ExportColumn> { new ExportColumn { Name = "ID", Type = ExportColumnType.Samplepoint } })
             {
-                ConfigName = Unique("Map"), FileNameTemplate = "export", SaveLocation = folder
+                ConfigName = Unique("Map"), FileNameTemplate = "export", SaveLocation = folder, FileType = ExportType.CSV
             };
             mapping.MapColumns.Add(mapping.ReadingColumns[0]);
 
@@ -180,6 +188,16 @@ namespace Client.Tests
                 return offered?.Any(c => c.Id == mapping.Id && c.SaveLocation == mapping.SaveLocation) == true;
             });
             Assert.Contains("\"ID\"", offered.Single(c => c.Id == mapping.Id).Channels);
+
+            // The export dialog on the readings found, with the mappings offered: Export writes the file.
+            var readings = new List<ReadingModel> { new ReadingModel(reading, new ChannelCollection(), 0, null) };
+            var dialog = new ReadingsExportDialogViewModel(gam, (await gam.GetCurrentUser()).UserId, readings, null, offered, new LSGAMExportInstrumentData("2.1.0"), null);
+            await WaitAsync(() => dialog.Mappings?.Any(m => m.Id == mapping.Id) == true);
+            dialog.Selected = dialog.Mappings.Single(m => m.Id == mapping.Id);
+            dialog.Export.Execute(null);
+            await WaitAsync(() => dialog.IsExportSuccessful || !string.IsNullOrEmpty(dialog.ExportError));
+            Assert.True(dialog.IsExportSuccessful, dialog.ExportError);
+            Assert.Contains(reading.SamplePointLabel, File.ReadAllText(dialog.ExportFileName));
             GC.KeepAlive(gam);
         }
 
