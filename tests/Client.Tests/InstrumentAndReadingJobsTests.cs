@@ -61,14 +61,26 @@ namespace Client.Tests
         }
 
         [Fact]
-        public async Task AFoundInstrumentIsCreatedInTheService()
+        public async Task ASearchFindsTheStandInAndCreatesItInTheService()
         {
             var gam = await SignedInAsync();
-            var (dummy, record) = await FindAsync(gam);
+            using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName) { SerialNumber = Unique("GP") };
+            device.Start();
+            device.Advertise();
+            InstrumentDiscoveredMessage found = null;
+            var searching = true;
+            Messenger.Default.Register<InstrumentDiscoveredMessage>(this, m => { if (m.DbRecord.SerialNumber == device.SerialNumber) found = m; });
+            Messenger.Default.Register<bool>(this, MessengerTokens.SearchStatus, s => searching = s);
+            var instruments = new ConnectedInstrumentsService(gam, null, null, NullLoggerFactory.Instance);
 
-            var stored = await gam.GetInstrumentAsync(dummy.Information.SerialNumber);
-            Assert.True(record.Id > 0);
-            Assert.Equal((record.Id, "FAKE"), (stored.Id, stored.ModelName));
+            // The Instruments tab's Search (ToggleInstrumentSearch) starts it, its Stop ends it.
+            instruments.BeginInstrumentSearch(OBLAVIK.Instruments.Communications.DiscoveryType.MelletorWIFI);
+            await WaitAsync(() => found != null);
+            instruments.EndInstrumentSearch();
+
+            Assert.False(searching);
+            var stored = await gam.GetInstrumentAsync(device.SerialNumber);
+            Assert.Equal((found.DbRecord.Id, device.ProductName), (stored.Id, stored.ModelName));
         }
 
         [Fact]
