@@ -67,7 +67,7 @@ namespace Service.Tests
         };
 
         [Fact]
-        public async Task A_logging_session_starts_logs_pump_status_ends_and_is_queried()
+        public async Task A_logging_session_starts_logs_pump_status_and_gas_ends_and_is_queried()
         {
             var (admin, instrument) = await InstrumentAsync();
             var name = DataJobs.Unique("Overnight");
@@ -79,15 +79,16 @@ namespace Service.Tests
                 SessionName = name, StartTime = start, Interval = 60, ComputerName = "BENCH", UserId = await client.GetAsync<Guid>("api/UserSettings/Default/Id"), InstrumentsIDs = new List<int> { instrument.Id }
             });
             var gas = new DataLogValue { Instrumentid = instrument.Id, Property = new ReadingProperty { Name = "CH4", PropertyType = ReadingPropertyTypes.Channel, UoMId = 3 }, Value = new ChannelValue { Number = 5 } };
-            Assert.Equal(1, await client.SendAsync<int>(HttpMethod.Post, $"api/DataLog/LogSession/{session}/LogData", new DataLog { TimeStamp = start.AddMinutes(1), Values = new List<DataLogValue> { Pump(instrument, 1), gas } }));
+            Assert.Equal(2, await client.SendAsync<int>(HttpMethod.Post, $"api/DataLog/LogSession/{session}/LogData", new DataLog { TimeStamp = start.AddMinutes(1), Values = new List<DataLogValue> { Pump(instrument, 1), gas } }));
             Assert.Equal(1, await client.SendAsync<int>(HttpMethod.Post, $"api/DataLog/LogSession/{session}/LogData", new DataLog { TimeStamp = start.AddMinutes(2), Values = new List<DataLogValue> { Pump(instrument, 0) } }));
             Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(HttpMethod.Put, $"api/DataLog/LogSession/{session}/End", start.AddMinutes(3))).StatusCode);
 
             var closed = await client.SendAsync(HttpMethod.Post, $"api/DataLog/LogSession/{session}/LogData", new DataLog { TimeStamp = start.AddMinutes(4), Values = new List<DataLogValue> { Pump(instrument, 1) } });
             Assert.Contains("is closed", await closed.Content.ReadAsStringAsync());
             var logs = await client.GetAsync<List<DataLog>>($"api/DataLog?instrument={instrument.Id}&sessionname={Uri.EscapeDataString(name)}");
-            Assert.Equal(new[] { 1.0, 0.0 }, logs.OrderBy(l => l.TimeStamp).Select(l => ((ChannelValue)l.Values.Single().Value).Number));
-            Assert.Equal("Pump", logs[0].Values[0].Property.Name);
+            logs = logs.OrderBy(l => l.TimeStamp).ToList();
+            Assert.Equal(new[] { 1.0, 0.0 }, logs.Select(l => ((ChannelValue)l.Values.Single(v => v.Property.Name == "Pump").Value).Number));
+            Assert.Equal(5.0, ((ChannelValue)logs[0].Values.Single(v => v.Property.Name == "CH4").Value).Number);
             Assert.Single(await client.GetAsync<List<DataLog>>($"api/DataLog?instrument={instrument.Id}&fromTime={start.AddMinutes(2):s}"));
         }
 
