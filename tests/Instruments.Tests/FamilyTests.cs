@@ -159,6 +159,29 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public async Task Inca_GetConfiguration_gives_the_capacities_of_the_capabilities_reply()
+        {
+            using var pty = new PtyPair();
+            var transport = new HIDTransport(pty.Host);
+            transport.Open();
+            var instrument = new IncaProtocolInstrument(transport);
+
+            var configuration = instrument.GetConfigurationAsync(CancellationToken.None);
+            Assert.Equal(Report(CommandCode.GetCapabilities), pty.Read(HIDTransport.ReportLength));
+            // 271 events, 500 readings, no feature flags, 200 ids (title and index channels 1, 2),
+            // in two packets as a packet holds 11 bytes.
+            pty.Write(Report(CommandCode.RSP_Capabilities, new byte[] { 0x0F, 0x01, 0xF4, 0x01, 0, 0, 0, 0, 200, 0, 1 }, Packet.PacketMarker.ETX));
+            pty.Read(HIDTransport.ReportLength);
+            pty.Write(Report(CommandCode.RSP_Capabilities, new byte[] { 2 }));
+            pty.Read(HIDTransport.ReportLength);
+
+            var result = await configuration;
+            Assert.Equal(500, result[ConfigurationId.MaximumReadingCount].Value);
+            Assert.Equal(200, result[ConfigurationId.MaximumSamplePointCount].Value);
+            transport.Close();
+        }
+
+        [Fact]
         public async Task Inca_a_reply_with_a_bad_checksum_throws()
         {
             using var pty = new PtyPair();
@@ -178,7 +201,7 @@ namespace Instruments.Tests
         }
 
         [Fact]
-        public async Task G5000_connects_over_http_and_switches_the_pump()
+        public async Task G5000_connects_over_http_switches_the_pump_and_deletes_readings()
         {
             var listenerPort = new TcpListener(IPAddress.Loopback, 0);
             listenerPort.Start();
@@ -195,7 +218,8 @@ namespace Instruments.Tests
                     HttpListenerContext context;
                     try { context = await http.GetContextAsync(); } catch (Exception) { return; }
                     var path = context.Request.Url.PathAndQuery;
-                    lock (requests) requests.Add(context.Request.HttpMethod + " " + path);
+                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    lock (requests) requests.Add(context.Request.HttpMethod + " " + path + (body == "" ? "" : " " + body));
                     if (path == "/ga5k/sys/status")
                         new XmlSerializer(typeof(Status)).Serialize(context.Response.OutputStream,
                             new Status { SerialNumber = "G500123", ModelCode = "65", ModelName = "G5000", Version = "2.1.0" });
@@ -214,8 +238,14 @@ namespace Instruments.Tests
             Assert.Equal("Melletor", instrument.Information.Brand);
             Assert.True(await instrument.TurnOnOffPump(DigitalOutputs.Pump, DigitalStates.On, CancellationToken.None));
 
-            http.Stop();
             Assert.Equal("POST /ga5k/hw/pump/1", requests.Last());
+            Assert.Equal(1, await instrument.DeleteReadings(null, CancellationToken.None));
+
+            http.Stop();
+            var delete = requests.Last();
+            Assert.StartsWith("POST /ga5k/files ", delete);
+            Assert.Contains("<FileName>readings</FileName>", delete);
+            Assert.Contains("<FileOp>Delete</FileOp>", delete);
         }
     }
 }
