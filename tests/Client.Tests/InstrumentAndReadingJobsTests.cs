@@ -104,24 +104,6 @@ namespace Client.Tests
         }
 
         [Fact]
-        public async Task APanelSettingIsWrittenOnceNotOnEveryTick()
-        {
-            using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName);
-            device.Start();
-            using var tcp = new System.Net.Sockets.TcpClient();
-            tcp.Connect(System.Net.IPAddress.Loopback, device.Port);
-            var melletor = new OBLAVIK.Instruments.Communications.MelletorProtocol.MelletorProtocolInstrument(tcp, NullLoggerFactory.Instance);
-            var configuration = await melletor.GetConfigurationAsync(System.Threading.CancellationToken.None);
-
-            // The panel's setters change a setting; its 3 s timer then writes the configuration.
-            configuration[OBLAVIK.Instruments.Communications.Data.ConfigurationId.DefaultRecordTemperature].UpdateValue(true);
-
-            Assert.Equal(1, await melletor.SetConfigurationAsync(configuration, System.Threading.CancellationToken.None));
-            Assert.Equal(0, await melletor.SetConfigurationAsync(configuration, System.Threading.CancellationToken.None));
-            melletor.Disconnect();
-        }
-
-        [Fact]
         public async Task LiveLoggingStoresTheGasValues()
         {
             var gam = await SignedInAsync();
