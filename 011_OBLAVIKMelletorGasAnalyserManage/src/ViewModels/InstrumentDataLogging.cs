@@ -307,6 +307,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             gamservice = service;
 
             connectedInstrumentsService.ConnectedInstruments.CollectionChanged += ConnectedInstruments_CollectionChanged;
+            // The Data Logging tab is built when first shown: the instruments connected before then are listed too.
+            foreach (var ins in connectedInstrumentsService.ConnectedInstruments) Instruments.AddInstrument(ins, ShowReadingTypes).FireAndForgetSafeAsync(Handler);
 
             // The handler is registered only for messages sent with the "CONNECTED_INSTRUMENTS"
             // token.
