@@ -43,8 +43,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         /// </summary>
         public async Task SaveTagActivityAsync(ReadingTagActivity activity)
         {
-            activity.Computer = activity.Computer ?? Environment.MachineName;
-            activity.User = activity.User ?? (await this.GetCurrentUser().ConfigureAwait(true))?.UserId;
             var result = await this.CreateTagActivityAsync(activity).ConfigureAwait(true);
             Messenger.Default.Send(result, MessengerTokens.SaveTagActivityComplete);
         }
