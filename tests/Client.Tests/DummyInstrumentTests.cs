@@ -63,7 +63,7 @@ namespace Client.Tests
             public void AddReport(ReportMessage message) => Reports.Add(message.Message);
         }
 
-        private class TestUser : ICurrentUser
+        internal class TestUser : ICurrentUser
         {
             public UserAccountData User { get; set; }
             public string LoginName { get; set; }

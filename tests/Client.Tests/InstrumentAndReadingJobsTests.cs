@@ -84,6 +84,50 @@ namespace Client.Tests
         }
 
         [Fact]
+        public async Task ReadingsDownloadFromTheStandInWithTheirTechnicianAndIdAndAreFound()
+        {
+            var gam = await SignedInAsync();
+            using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName) { SerialNumber = Unique("GP") };
+            var label = Unique("BH");
+            using (var som = device.Open())
+            {
+                // A reading taken in the field at an ID of the instrument's site, by technician AB.
+                som.TopLevelGroup.Add(new OBLAVIK.Instruments.Melletor.Models.TopLevelGroup { Tlgid = 1, Name = Unique("North") });
+                som.SecondLevelGroup.Add(new OBLAVIK.Instruments.Melletor.Models.SecondLevelGroup { Slgid = 1, ParentId = 1, Name = "Wells" });
+                som.SamplePoints.Add(new OBLAVIK.Instruments.Melletor.Models.SamplePoints { Id = 1, SamplePointId = 101, Label = label, ParentTlgid = 1, ParentSlgid = 1, RequireSystemPressure = 0, RequireH2s = 0 });
+                som.Technicians.Add(new OBLAVIK.Instruments.Melletor.Models.Technicians { Id = 2, TechnicianId = 7, ShortName = "AB", TechnicianName = "Ann Brown", PinCode = "1234", Language = "en" });
+                som.ReadingChannels.Add(new OBLAVIK.Instruments.Melletor.Models.ReadingChannels { Id = 1, ChnType = (long)OBLAVIK.Instruments.Communications.MelletorProtocol.Data.ChannelTypes.CH4, ChnUoM = 3 });
+                som.ReadingMaster.Add(new OBLAVIK.Instruments.Melletor.Models.ReadingMaster { Id = 1, TimeStampLow32 = (long)(DateTime.UtcNow.AddDays(-1) - DateTime.UnixEpoch).TotalSeconds, SamplePointId = 1, TechnicianId = 7, ShortName = "AB", TechnicianName = "Ann Brown" });
+                som.ReadingDetails.Add(new OBLAVIK.Instruments.Melletor.Models.ReadingDetails { Id = 1, ReadingMasterId = 1, ReadingChannelId = 1, Value = 45.5 });
+                som.SaveChanges();
+            }
+            device.Start();
+            using var tcp = new System.Net.Sockets.TcpClient();
+            tcp.Connect(System.Net.IPAddress.Loopback, device.Port);
+            var melletor = new OBLAVIK.Instruments.Communications.MelletorProtocol.MelletorProtocolInstrument(tcp, NullLoggerFactory.Instance);
+            // What the Wi-Fi search reads from the instrument's advertisement.
+            melletor.Information = new OBLAVIK.Instruments.Communications.InstrumentInformation { SerialNumber = device.SerialNumber, ModelName = device.ProductName };
+            InstrumentDiscoveredMessage found = null;
+            Messenger.Default.Register<InstrumentDiscoveredMessage>(this, m => found = m);
+            var activity = new DummyInstrumentTests.Activity();
+            var instruments = new ConnectedInstrumentsService(gam, activity, new DummyInstrumentTests.TestUser { LoginName = "test", User = await gam.GetCurrentUser() }, NullLoggerFactory.Instance);
+            await instruments.Report(melletor);
+            var connected = new Instrument(found.DbRecord);
+            typeof(Instrument).GetProperty(nameof(Instrument.Communications)).SetValue(connected, melletor);
+            instruments.ConnectedInstruments.Add(connected);
+
+            await instruments.DownloadReadingsAsync(null, false);
+
+            Assert.True(activity.Result == ActivityResults.Success, string.Join("\n", activity.Reports));
+            // The readings search: the ID ticked in the filter, the last week (ReadingSearchVM's query).
+            var id = (await gam.GetSamplePoints()).Single(p => p.Label == label);
+            var set = await gam.GetReadingsAsync(null, null, DateTime.Now.AddDays(-7), DateTime.Now.AddDays(1), null, new List<int> { id.Id }, new List<int>());
+            var reading = Assert.Single(set.Readings);
+            Assert.Equal((label, 45.5), (reading.SamplePointLabel, ((ChannelValue)reading.Values.Single(v => v.Property.Name == "CH4").Value).Number));
+            Assert.Contains(reading.Values, v => "AB".Equals(v.Value));
+        }
+
+        [Fact]
         public async Task AnUploadTheInstrumentRefusesIsReportedAsAFailure()
         {
             var gam = await SignedInAsync();

@@ -154,6 +154,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
                 if (created.Value <= 0) throw new InvalidOperationException(created.Message);
                 foreach (var reading in set.Readings)
                 {
+                    // A reading read from the instrument carries an empty session of its own; it belongs to this one.
+                    reading.DownloadSession = session;
                     var saved = await service.CreateReadingAsync(created.Value, reading);
                     if (saved.Value <= 0) throw new InvalidOperationException(saved.Message);
                 }
