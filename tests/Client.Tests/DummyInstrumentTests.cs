@@ -53,7 +53,7 @@ namespace Client.Tests
             }
         }
 
-        private class Activity : IInstrumentActivityStatus
+        internal class Activity : IInstrumentActivityStatus
         {
             public ActivityResults Result;
             public List<string> Reports = new List<string>();
@@ -63,7 +63,7 @@ namespace Client.Tests
             public void AddReport(ReportMessage message) => Reports.Add(message.Message);
         }
 
-        private class TestUser : ICurrentUser
+        internal class TestUser : ICurrentUser
         {
             public UserAccountData User { get; set; }
             public string LoginName { get; set; }
