@@ -867,7 +867,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         /// </summary>
         private async Task OnDeleteSiteConfirmed(bool confirmed)
         {
-            var site = this.sites?.FirstOrDefault(s => s.Id == 0) ?? this.sites?.FirstOrDefault(s => s.IsSelected);
+            var site = this.sites?.FirstOrDefault(s => s.IsSelected) ?? this.sites?.FirstOrDefault(s => s.Id == 0);
             if (!confirmed || site == null)
             {
                 return;

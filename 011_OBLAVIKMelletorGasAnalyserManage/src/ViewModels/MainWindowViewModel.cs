@@ -66,6 +66,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 TopLevelGroups = new TopLevelGroupModelList(await gam.GetSitesAsync() ?? new Data.TopLevelGroupList(), config);
                 RaisePropertyChanged(nameof(TopLevelGroups));
+                // A filter typed before the load applies to the new list too.
+                if (filterText != null) FilterText = filterText;
                 RaisePropertyChanged(nameof(Header));
                 RaisePropertyChanged(nameof(FilterLegend));
                 RaisePropertyChanged(nameof(Account));

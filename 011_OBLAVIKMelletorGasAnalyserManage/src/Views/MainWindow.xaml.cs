@@ -240,6 +240,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
             Messenger.Default.Register<Exception>(
               this,
               MessengerTokens.RecordException,
+              true,
               OnRecordException);
 
             Messenger.Default.Register<bool>(
