@@ -45,14 +45,6 @@ namespace Client.Tests
             };
         }
 
-        private class InProcessService : GasAnalyserManagerService
-        {
-            public InProcessService(Settings settings, System.Net.Http.HttpClient http) : base(settings)
-            {
-                this.client = http;
-            }
-        }
-
         internal class Activity : IInstrumentActivityStatus
         {
             public ActivityResults Result;
@@ -78,7 +70,7 @@ namespace Client.Tests
         {
             var login = "dummy" + Guid.NewGuid().ToString("N").Substring(0, 6);
             Assert.True((await service.RegisterAsync(login, "dummy-password", ServiceFixture.AdministratorsGroup)).Result);
-            var gam = new InProcessService(Settings.Load(), service.Client());
+            var gam = new DownloadStoreTests.InProcessService(Settings.Load(), service.Client());
             Assert.True((await gam.GetTokenAsync(login, "dummy-password")).Value > 0);
             var dummy = new DummyInstrument();
             dummy.Information.SerialNumber = "FAKE" + Guid.NewGuid().ToString("N").Substring(0, 5);

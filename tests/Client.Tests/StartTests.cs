@@ -43,19 +43,11 @@ namespace Client.Tests
             if (Directory.Exists(appData)) Directory.Delete(appData, true);
         }
 
-        private class InProcessService : GasAnalyserManagerService
-        {
-            public InProcessService(Settings settings, System.Net.Http.HttpClient http) : base(settings)
-            {
-                this.client = http;
-            }
-        }
-
-        private async Task<InProcessService> AdministratorAsync()
+        private async Task<DownloadStoreTests.InProcessService> AdministratorAsync()
         {
             var login = "start" + Guid.NewGuid().ToString("N").Substring(0, 6);
             Assert.True((await service.RegisterAsync(login, "start-password", ServiceFixture.AdministratorsGroup)).Result);
-            var gam = new InProcessService(Settings.Load(), service.Client());
+            var gam = new DownloadStoreTests.InProcessService(Settings.Load(), service.Client());
             Assert.True((await gam.GetTokenAsync(login, "start-password")).Value > 0);
             return gam;
         }
