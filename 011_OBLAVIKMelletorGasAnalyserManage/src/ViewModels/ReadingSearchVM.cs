@@ -675,6 +675,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             this.IsFetching = true;
             this.FindReadings.RaiseCanExecuteChanged();
             this.TagReadingsCommand.RaiseCanExecuteChanged();
+            this.MPExportCommand.RaiseCanExecuteChanged();
 
             if (this.SelectedIns != null)
             {
@@ -717,6 +718,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                             this.IsFetching = false;
                             this.FindReadings.RaiseCanExecuteChanged();
                             this.TagReadingsCommand.RaiseCanExecuteChanged();
+                            this.MPExportCommand.RaiseCanExecuteChanged();
                         });
                     });
             }
@@ -754,6 +756,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                              this.IsFetching = false;
                              this.FindReadings.RaiseCanExecuteChanged();
                              this.TagReadingsCommand.RaiseCanExecuteChanged();
+                             this.MPExportCommand.RaiseCanExecuteChanged();
                          });
                      });
             }
@@ -840,6 +843,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                 this.ExportReadings.RaiseCanExecuteChanged();
                 this.TagReadingsCommand.RaiseCanExecuteChanged();
+                this.MPExportCommand.RaiseCanExecuteChanged();
 
 
                 // Distances are only recalculated for a new result set when the distance column is
