@@ -28,21 +28,66 @@ namespace Client.Tests
 
         /// <summary>
         /// WPF does not run here: Window, in the signatures of the activity monitor and of the jobs
-        /// (which are given no window), resolves to an empty type of the same name.
+        /// (which are given no window), resolves to an empty type of the same name, and
+        /// Application.Current.Dispatcher.Invoke, by which the view models change what the views show,
+        /// to a dispatcher that runs the action on the calling thread; MessageBox.Show(text) throws.
         /// </summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void WindowWithoutWpf()
         {
-            System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += (context, name) =>
+            // WindowsBase stands in the shared framework too (a facade): the stand-in has a context of its own.
+            var windowsBaseContext = new System.Runtime.Loader.AssemblyLoadContext("WindowsBase");
+            System.Reflection.Assembly windowsBase = null;
+            Func<System.Runtime.Loader.AssemblyLoadContext, System.Reflection.AssemblyName, System.Reflection.Assembly> resolve = null;
+            resolve = (context, name) =>
             {
-                if (name.Name != "PresentationFramework") return null;
+                if (name.Name == "WindowsBase" && windowsBase != null) return windowsBase;
+                if (name.Name != "PresentationFramework" && name.Name != "WindowsBase") return null;
+                if (name.Name == "PresentationFramework") resolve(context, new System.Reflection.AssemblyName("WindowsBase") { Version = name.Version });
                 var assembly = new System.Reflection.Emit.PersistedAssemblyBuilder(new System.Reflection.AssemblyName(name.Name) { Version = name.Version }, typeof(object).Assembly);
-                assembly.DefineDynamicModule(name.Name).DefineType("System.Windows.Window", System.Reflection.TypeAttributes.Public).CreateType();
+                var module = assembly.DefineDynamicModule(name.Name);
+                if (name.Name == "WindowsBase")
+                {
+                    var dispatcher = module.DefineType("System.Windows.Threading.Dispatcher", System.Reflection.TypeAttributes.Public);
+                    var invoke = dispatcher.DefineMethod("Invoke", System.Reflection.MethodAttributes.Public, null, new[] { typeof(Action) }).GetILGenerator();
+                    invoke.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
+                    invoke.Emit(System.Reflection.Emit.OpCodes.Callvirt, typeof(Action).GetMethod("Invoke"));
+                    invoke.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    var dispatcherNew = dispatcher.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+                    var owner = module.DefineType("System.Windows.Threading.DispatcherObject", System.Reflection.TypeAttributes.Public);
+                    var get = owner.DefineMethod("get_Dispatcher", System.Reflection.MethodAttributes.Public, dispatcher, Type.EmptyTypes).GetILGenerator();
+                    get.Emit(System.Reflection.Emit.OpCodes.Newobj, dispatcherNew);
+                    get.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    owner.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+                    dispatcher.CreateType();
+                    owner.CreateType();
+                }
+                else
+                {
+                    module.DefineType("System.Windows.Window", System.Reflection.TypeAttributes.Public).CreateType();
+                    var application = module.DefineType("System.Windows.Application", System.Reflection.TypeAttributes.Public, windowsBase.GetType("System.Windows.Threading.DispatcherObject"));
+                    var applicationNew = application.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+                    var current = application.DefineMethod("get_Current", System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.Static, application, Type.EmptyTypes).GetILGenerator();
+                    current.Emit(System.Reflection.Emit.OpCodes.Newobj, applicationNew);
+                    current.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    application.CreateType();
+                    // The log's start checks its settings before it starts: a message box shown here fails the test.
+                    var result = module.DefineEnum("System.Windows.MessageBoxResult", System.Reflection.TypeAttributes.Public, typeof(int));
+                    var messageBox = module.DefineType("System.Windows.MessageBox", System.Reflection.TypeAttributes.Public);
+                    var show = messageBox.DefineMethod("Show", System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.Static, result, new[] { typeof(string) }).GetILGenerator();
+                    show.Emit(System.Reflection.Emit.OpCodes.Newobj, typeof(NotSupportedException).GetConstructor(Type.EmptyTypes));
+                    show.Emit(System.Reflection.Emit.OpCodes.Throw);
+                    result.CreateType();
+                    messageBox.CreateType();
+                }
                 var image = new System.IO.MemoryStream();
                 assembly.Save(image);
                 image.Position = 0;
+                if (name.Name == "WindowsBase") return windowsBase = windowsBaseContext.LoadFromStream(image);
                 return context.LoadFromStream(image);
             };
+            System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += resolve;
+            windowsBaseContext.Resolving += resolve;
         }
 
         internal class Activity : IInstrumentActivityStatus

@@ -156,14 +156,18 @@ namespace Client.Tests
             // Connected as ConnectedInstrumentsService.Connect leaves it (that method also lists it on the WPF dispatcher).
             var connected = new Instrument(record);
             typeof(Instrument).GetProperty(nameof(Instrument.Communications)).SetValue(connected, dummy);
-            var logging = new LoggingInstrumentViewModel(connected, false);
-            await logging.GetInstrumentInfo();
-            foreach (var channel in logging.Channels) channel.IsSelected = true;
+            var instruments = new ConnectedInstrumentsService(gam, null, null, NullLoggerFactory.Instance);
+            var logging = new InstrumentDataLoggingViewModel(instruments, gam, Settings.Load()) { SaveToDB = true, SessionName = Unique("gas") };
+            instruments.ConnectedInstruments.Add(connected);
+            await WaitAsync(() => logging.Instruments.Count == 1);
+            foreach (var channel in logging.Instruments[0].Channels) channel.IsSelected = true;
+            logging.Instruments[0].IsSelectedForDataLog = true;
 
-            var session = new ReadingLoggingSession { UserId = await gam.GetDefaultUserIdAsync(), ComputerName = "test", InstrumentsIDs = new List<int> { record.Id }, StartTime = DateTime.Now, SessionName = "gas", Interval = 10 };
-            session.Id = (await gam.StartSession(session)).Value;
-            var log = new DataLog { TimeStamp = DateTime.Now, LoggingSession = session, Values = (await logging.LogData(true)).toDB };
-            Assert.True((await gam.SendLogDataAsync(session.Id, log)).Value > 1);
+            // The Data Logging tab's Start: a session in the service and its first log of the instrument's values.
+            logging.LogData.Execute(null);
+            await WaitAsync(() => logging.LogDataTable.Count == 1);
+            var session = (ReadingLoggingSession)typeof(InstrumentDataLoggingViewModel).GetField("CurrentSession", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(logging);
+            logging.LogData.Execute(null);
 
             using var db = new SqliteConnection(service.ConnectionString);
             db.Open();
