@@ -71,20 +71,25 @@ namespace Client.Tests
                     current.Emit(System.Reflection.Emit.OpCodes.Newobj, applicationNew);
                     current.Emit(System.Reflection.Emit.OpCodes.Ret);
                     application.CreateType();
-                    // The log's start checks its settings before it starts: a message box shown here fails the test.
+                    // The view models check what they are given before a job: a message box shown here fails the test.
                     var result = module.DefineEnum("System.Windows.MessageBoxResult", System.Reflection.TypeAttributes.Public, typeof(int));
+                    var button = module.DefineEnum("System.Windows.MessageBoxButton", System.Reflection.TypeAttributes.Public, typeof(int));
+                    var image = module.DefineEnum("System.Windows.MessageBoxImage", System.Reflection.TypeAttributes.Public, typeof(int));
                     var messageBox = module.DefineType("System.Windows.MessageBox", System.Reflection.TypeAttributes.Public);
-                    var show = messageBox.DefineMethod("Show", System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.Static, result, new[] { typeof(string) }).GetILGenerator();
-                    show.Emit(System.Reflection.Emit.OpCodes.Newobj, typeof(NotSupportedException).GetConstructor(Type.EmptyTypes));
-                    show.Emit(System.Reflection.Emit.OpCodes.Throw);
-                    result.CreateType();
+                    foreach (var parameters in new[] { new[] { typeof(string) }, new[] { typeof(string), typeof(string), button }, new[] { typeof(string), typeof(string), button, image } })
+                    {
+                        var show = messageBox.DefineMethod("Show", System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.Static, result, parameters).GetILGenerator();
+                        show.Emit(System.Reflection.Emit.OpCodes.Newobj, typeof(NotSupportedException).GetConstructor(Type.EmptyTypes));
+                        show.Emit(System.Reflection.Emit.OpCodes.Throw);
+                    }
+                    foreach (var type in new[] { result, button, image }) type.CreateType();
                     messageBox.CreateType();
                 }
-                var image = new System.IO.MemoryStream();
-                assembly.Save(image);
-                image.Position = 0;
-                if (name.Name == "WindowsBase") return windowsBase = windowsBaseContext.LoadFromStream(image);
-                return context.LoadFromStream(image);
+                var file = new System.IO.MemoryStream();
+                assembly.Save(file);
+                file.Position = 0;
+                if (name.Name == "WindowsBase") return windowsBase = windowsBaseContext.LoadFromStream(file);
+                return context.LoadFromStream(file);
             };
             System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += resolve;
             windowsBaseContext.Resolving += resolve;

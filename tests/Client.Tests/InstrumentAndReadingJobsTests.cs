@@ -88,11 +88,11 @@ namespace Client.Tests
         {
             var gam = await SignedInAsync();
             using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName) { SerialNumber = Unique("GP") };
-            var label = Unique("BH");
+            var (label, site) = (Unique("BH"), Unique("North"));
             using (var som = device.Open())
             {
                 // A reading taken in the field at an ID of the instrument's site, by technician AB.
-                som.TopLevelGroup.Add(new OBLAVIK.Instruments.Melletor.Models.TopLevelGroup { Tlgid = 1, Name = Unique("North") });
+                som.TopLevelGroup.Add(new OBLAVIK.Instruments.Melletor.Models.TopLevelGroup { Tlgid = 1, Name = site });
                 som.SecondLevelGroup.Add(new OBLAVIK.Instruments.Melletor.Models.SecondLevelGroup { Slgid = 1, ParentId = 1, Name = "Wells" });
                 som.SamplePoints.Add(new OBLAVIK.Instruments.Melletor.Models.SamplePoints { Id = 1, SamplePointId = 101, Label = label, ParentTlgid = 1, ParentSlgid = 1, RequireSystemPressure = 0, RequireH2s = 0 });
                 som.Technicians.Add(new OBLAVIK.Instruments.Melletor.Models.Technicians { Id = 2, TechnicianId = 7, ShortName = "AB", TechnicianName = "Ann Brown", PinCode = "1234", Language = "en" });
@@ -119,10 +119,18 @@ namespace Client.Tests
             await instruments.DownloadReadingsAsync(null, false);
 
             Assert.True(activity.Result == ActivityResults.Success, string.Join("\n", activity.Reports));
-            // The readings search: the ID ticked in the filter, the last week (ReadingSearchVM's query).
+            // The Readings tab: the instrument's site ticked in the filter, Find. The filter is built as ReadingsFilters.Add builds it
+            // from the main window's sites (NewSitesAndGroupListAvailable), whose groups' models need WPF (App's static constructor).
+            var search = new ReadingSearchVM(gam, null, Settings.Load(), new SoftwareUpdater(new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build()));
             var id = (await gam.GetSamplePoints()).Single(p => p.Label == label);
-            var set = await gam.GetReadingsAsync(null, null, DateTime.Now.AddDays(-7), DateTime.Now.AddDays(1), null, new List<int> { id.Id }, new List<int>());
-            var reading = Assert.Single(set.Readings);
+            var north = new TopLevelFilter(site, id.ParentTopLevelGroupId);
+            north.SLFList.Add(new SecondLevelFilter("Wells", id.ParentSecondLevelGroupId, north.Id));
+            north.SLFList[0].SPFList.Add(new SamplePointFilter(label, id.Id, id.ParentSecondLevelGroupId, north.Id));
+            search.Filter.First().Filters.Add(north);
+            north.IsSelected = true;
+            search.FindReadings.Execute(null);
+            await WaitAsync(() => search.ReadingList.Count > 0);
+            var reading = Assert.Single(search.ReadingList).Reading;
             Assert.Equal((label, 45.5), (reading.SamplePointLabel, ((ChannelValue)reading.Values.Single(v => v.Property.Name == "CH4").Value).Number));
             Assert.Contains(reading.Values, v => "AB".Equals(v.Value));
         }
