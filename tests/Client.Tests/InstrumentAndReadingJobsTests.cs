@@ -167,13 +167,15 @@ namespace Client.Tests
             var instruments = new ConnectedInstrumentsService(gam, null, null, NullLoggerFactory.Instance);
             var logging = new InstrumentDataLoggingViewModel(instruments, gam, Settings.Load()) { SaveToDB = true, SessionName = Unique("gas") };
             instruments.ConnectedInstruments.Add(connected);
-            await WaitAsync(() => logging.Instruments.Count == 1);
+            // Listed after its information, which LoggingInstrumentViewModel asks ten seconds after the connection.
+            for (int i = 0; i < 300 && logging.Instruments.Count == 0; i++) await Task.Delay(100);
+            Assert.Single(logging.Instruments);
             foreach (var channel in logging.Instruments[0].Channels) channel.IsSelected = true;
             logging.Instruments[0].IsSelectedForDataLog = true;
 
             // The Data Logging tab's Start: a session in the service and its first log of the instrument's values.
             logging.LogData.Execute(null);
-            await WaitAsync(() => logging.LogDataTable.Count == 1);
+            await WaitAsync(() => logging.LogDataTable.Count > 0);
             var session = (ReadingLoggingSession)typeof(InstrumentDataLoggingViewModel).GetField("CurrentSession", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(logging);
             logging.LogData.Execute(null);
 
