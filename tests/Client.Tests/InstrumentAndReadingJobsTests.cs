@@ -88,11 +88,11 @@ namespace Client.Tests
         {
             var gam = await SignedInAsync();
             using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName) { SerialNumber = Unique("GP") };
-            var label = Unique("BH");
+            var (label, site) = (Unique("BH"), Unique("North"));
             using (var som = device.Open())
             {
                 // A reading taken in the field at an ID of the instrument's site, by technician AB.
-                som.TopLevelGroup.Add(new OBLAVIK.Instruments.Melletor.Models.TopLevelGroup { Tlgid = 1, Name = Unique("North") });
+                som.TopLevelGroup.Add(new OBLAVIK.Instruments.Melletor.Models.TopLevelGroup { Tlgid = 1, Name = site });
                 som.SecondLevelGroup.Add(new OBLAVIK.Instruments.Melletor.Models.SecondLevelGroup { Slgid = 1, ParentId = 1, Name = "Wells" });
                 som.SamplePoints.Add(new OBLAVIK.Instruments.Melletor.Models.SamplePoints { Id = 1, SamplePointId = 101, Label = label, ParentTlgid = 1, ParentSlgid = 1, RequireSystemPressure = 0, RequireH2s = 0 });
                 som.Technicians.Add(new OBLAVIK.Instruments.Melletor.Models.Technicians { Id = 2, TechnicianId = 7, ShortName = "AB", TechnicianName = "Ann Brown", PinCode = "1234", Language = "en" });
@@ -119,10 +119,18 @@ namespace Client.Tests
             await instruments.DownloadReadingsAsync(null, false);
 
             Assert.True(activity.Result == ActivityResults.Success, string.Join("\n", activity.Reports));
-            // The readings search: the ID ticked in the filter, the last week (ReadingSearchVM's query).
+            // The Readings tab: the instrument's site ticked in the filter, Find. The filter is built as ReadingsFilters.Add builds it
+            // from the main window's sites (NewSitesAndGroupListAvailable), whose groups' models need WPF (App's static constructor).
+            var search = new ReadingSearchVM(gam, null, Settings.Load(), new SoftwareUpdater(new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build()));
             var id = (await gam.GetSamplePoints()).Single(p => p.Label == label);
-            var set = await gam.GetReadingsAsync(null, null, DateTime.Now.AddDays(-7), DateTime.Now.AddDays(1), null, new List<int> { id.Id }, new List<int>());
-            var reading = Assert.Single(set.Readings);
+            var north = new TopLevelFilter(site, id.ParentTopLevelGroupId);
+            north.SLFList.Add(new SecondLevelFilter("Wells", id.ParentSecondLevelGroupId, north.Id));
+            north.SLFList[0].SPFList.Add(new SamplePointFilter(label, id.Id, id.ParentSecondLevelGroupId, north.Id));
+            search.Filter.First().Filters.Add(north);
+            north.IsSelected = true;
+            search.FindReadings.Execute(null);
+            await WaitAsync(() => search.ReadingList.Count > 0);
+            var reading = Assert.Single(search.ReadingList).Reading;
             Assert.Equal((label, 45.5), (reading.SamplePointLabel, ((ChannelValue)reading.Values.Single(v => v.Property.Name == "CH4").Value).Number));
             Assert.Contains(reading.Values, v => "AB".Equals(v.Value));
         }
@@ -156,14 +164,20 @@ namespace Client.Tests
             // Connected as ConnectedInstrumentsService.Connect leaves it (that method also lists it on the WPF dispatcher).
             var connected = new Instrument(record);
             typeof(Instrument).GetProperty(nameof(Instrument.Communications)).SetValue(connected, dummy);
-            var logging = new LoggingInstrumentViewModel(connected, false);
-            await logging.GetInstrumentInfo();
-            foreach (var channel in logging.Channels) channel.IsSelected = true;
+            var instruments = new ConnectedInstrumentsService(gam, null, null, NullLoggerFactory.Instance);
+            var logging = new InstrumentDataLoggingViewModel(instruments, gam, Settings.Load()) { SaveToDB = true, SessionName = Unique("gas") };
+            instruments.ConnectedInstruments.Add(connected);
+            // Listed after its information, which LoggingInstrumentViewModel asks ten seconds after the connection.
+            for (int i = 0; i < 300 && logging.Instruments.Count == 0; i++) await Task.Delay(100);
+            Assert.Single(logging.Instruments);
+            foreach (var channel in logging.Instruments[0].Channels) channel.IsSelected = true;
+            logging.Instruments[0].IsSelectedForDataLog = true;
 
-            var session = new ReadingLoggingSession { UserId = await gam.GetDefaultUserIdAsync(), ComputerName = "test", InstrumentsIDs = new List<int> { record.Id }, StartTime = DateTime.Now, SessionName = "gas", Interval = 10 };
-            session.Id = (await gam.StartSession(session)).Value;
-            var log = new DataLog { TimeStamp = DateTime.Now, LoggingSession = session, Values = (await logging.LogData(true)).toDB };
-            Assert.True((await gam.SendLogDataAsync(session.Id, log)).Value > 1);
+            // The Data Logging tab's Start: a session in the service and its first log of the instrument's values.
+            logging.LogData.Execute(null);
+            await WaitAsync(() => logging.LogDataTable.Count > 0);
+            var session = (ReadingLoggingSession)typeof(InstrumentDataLoggingViewModel).GetField("CurrentSession", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(logging);
+            logging.LogData.Execute(null);
 
             using var db = new SqliteConnection(service.ConnectionString);
             db.Open();
