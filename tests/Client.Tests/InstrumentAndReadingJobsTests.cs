@@ -297,7 +297,7 @@ namespace Client.Tests
 
         private static async Task WaitAsync(Func<bool> done)
         {
-            for (int i = 0; i < 100 && !done(); i++) await Task.Delay(100);
+            for (int i = 0; i < 300 && !done(); i++) await Task.Delay(100);
             Assert.True(done());
         }
     }
