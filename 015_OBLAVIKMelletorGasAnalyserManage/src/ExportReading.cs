@@ -146,6 +146,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
 
                         break;
 
+                    case ExportColumnType.Reading:
+                        // A reading property that is not a channel (TECH.ID, an answer) matches on
+                        // its name, as the export dialog names the column; its text is kept as is.
+                        eValue.Value = reading.Values.Where(x => x.Property.Name == column.Name).FirstOrDefault()?.Value;
+
+                        break;
+
                     case ExportColumnType.TimeStamp:
                         eValue.Value = reading.TimeStamp;
 

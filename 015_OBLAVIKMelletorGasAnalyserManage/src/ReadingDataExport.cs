@@ -317,6 +317,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
                                     sw.Write($"{ExportValue.Value}");
                                     break;
 
+                                case ExportColumnType.Reading:
                                 case ExportColumnType.InstrumentString:
                                      var valueString = ExportValue.Value.ToString();
                                      // Embedded line breaks become commas so each reading stays on
@@ -407,6 +408,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
                                 sw.Write($"{delim}{ExportValue.Value}");
                                 break;
 
+                            case ExportColumnType.Reading:
+                                sw.Write($"{delim}{StringToCSVCell(ExportValue.Value?.ToString())}");
+                                break;
+
                             case ExportColumnType.TimeStamp:
                                 DateTime dtTS = (DateTime) ExportValue.Value;
                                 // The "G" format uses the current culture, so the date text
@@ -485,6 +490,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
                                 }
 
                                 break;
+                            case ExportColumnType.Reading:
                             case ExportColumnType.InstrumentString:
                                 var str = reading.Values[column];
                                 string strvalue = str != null ? $"{str.Value}" : "";
@@ -545,6 +551,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
                             if (ReadingDataExport.ValueTypes.ContainsKey(channelId))
                             {
                                 returnString += WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, ReadingDataExport.ValueTypes[channelId], source, value);
+                                returnString += System.Environment.NewLine;
+                            }
+
+                            break;
+                        case ExportColumnType.Reading:
+                            // A reading property is named as in the file writer, by its name.
+                            var str = reading.Values[column];
+                            if (ReadingDataExport.StringTypes.ContainsKey(str.Name))
+                            {
+                                returnString += WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, ReadingDataExport.StringTypes[str.Name], source, $"{str.Value}");
                                 returnString += System.Environment.NewLine;
                             }
 

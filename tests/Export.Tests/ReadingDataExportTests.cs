@@ -15,7 +15,7 @@ namespace Export.Tests
 {
     public class ReadingDataExportTests
     {
-        static ExportReadings Readings()
+        static ExportReadings Readings(params ExportColumn[] more)
         {
             var reading = new Reading
             {
@@ -27,6 +27,7 @@ namespace Export.Tests
                         Property = new ReadingProperty { PropertyType = ReadingPropertyTypes.Channel, Name = "CH4", UoMId = 3 } },
                     new ReadingValue { ChannelId = 2, Value = new ChannelValue { Status = ReadingStatus.NoData },
                         Property = new ReadingProperty { PropertyType = ReadingPropertyTypes.Channel, Name = "CO2", UoMId = 3 } },
+                    new ReadingValue { Value = "JS", Property = new ReadingProperty { Id = 1, PropertyType = ReadingPropertyTypes.Text, Name = "TECH.ID" } },
                 },
             };
             var columns = new List<ExportColumn>
@@ -37,12 +38,13 @@ namespace Export.Tests
                 new ExportColumn { Type = ExportColumnType.InstrumentChannel, Id = 1, Name = "CH4", UoMName = "%" },
                 new ExportColumn { Type = ExportColumnType.InstrumentChannel, Id = 2, Name = "CO2", UoMName = "%" },
             };
+            columns.AddRange(more);
             return new ExportReadings(new List<Reading> { reading }, columns);
         }
 
-        static string[] Export(ExportType type)
+        static string[] Export(ExportType type, params ExportColumn[] more)
         {
-            var file = ReadingDataExport.GenerateExportFile(Readings(),
+            var file = ReadingDataExport.GenerateExportFile(Readings(more),
                 new ReadingExportSettings { ExportType = type, IncludeSerialNumber = true, ModelName = "G5000", FirmwareVersion = "1.2", SoftwareVersion = "3.4" });
             return File.ReadAllLines(file);
         }
@@ -70,6 +72,22 @@ namespace Export.Tests
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Assert.Equal(expected, Export(type));
+        }
+
+        [Fact]
+        public void WritesAReadingPropertyUnderItsHeading()
+        {
+            // The export dialog types a property that is not a channel (here the technician) as a Reading column.
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            var tech = new ExportColumn { Type = ExportColumnType.Reading, Id = 1, Name = "TECH.ID" };
+            foreach (var type in new[] { ExportType.CSV, ExportType.LSGAMCSV })
+            {
+                var lines = Export(type, tech).Select(l => l.Split(',')).ToArray();
+                Assert.Equal(lines[0].Length, lines[2].Length);
+                Assert.Equal("JS", lines[2][Array.IndexOf(lines[0], "TECH.ID")]);
+            }
+
+            Assert.Contains("\"03/05/2024 14:05:09\",\"SiteA\",\"BH1\",\"TECH.ID\",\"G50123\",\"JS\",\"\",\"\"", Export(ExportType.MPR, tech));
         }
 
         [Fact]
