@@ -87,8 +87,9 @@ namespace Service.Tests
             Assert.Contains("is closed", await closed.Content.ReadAsStringAsync());
             var logs = await client.GetAsync<List<DataLog>>($"api/DataLog?instrument={instrument.Id}&sessionname={Uri.EscapeDataString(name)}");
             logs = logs.OrderBy(l => l.TimeStamp).ToList();
-            Assert.Equal(new[] { 1.0, 0.0 }, logs.Select(l => ((ChannelValue)l.Values.Single(v => v.Property.Name == "Pump").Value).Number));
-            Assert.Equal(5.0, ((ChannelValue)logs[0].Values.Single(v => v.Property.Name == "CH4").Value).Number);
+            Assert.Equal(new[] { (1.0, ReadingPropertyTypes.PumpStatus), (0.0, ReadingPropertyTypes.PumpStatus) }, logs.Select(l => l.Values.Single(v => v.Property.Name == "Pump")).Select(v => (((ChannelValue)v.Value).Number, v.Property.PropertyType)));
+            var ch4 = logs[0].Values.Single(v => v.Property.Name == "CH4");
+            Assert.Equal((5.0, ReadingPropertyTypes.Channel, instrument.Id), (((ChannelValue)ch4.Value).Number, ch4.Property.PropertyType, ch4.Instrumentid));
             Assert.Single(await client.GetAsync<List<DataLog>>($"api/DataLog?instrument={instrument.Id}&fromTime={start.AddMinutes(2):s}"));
         }
 

@@ -107,7 +107,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         {
                             Name = channel.Name,
                             ChannelId = v.ChannelId,
-                            PropertyType = ReadingPropertyTypes.PumpStatus,
+                            PropertyType = channel.Name == "Pump" ? ReadingPropertyTypes.PumpStatus : ReadingPropertyTypes.Channel,
                             UoMName = channel.UoMName,
                             UoMId = (int)channel.UoM
                         };
@@ -125,6 +125,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         ValueType = (ChannelReadingTypes)(v.ValueType ?? 4),
                         ChannelId = v.ChannelId,
                         DeviceChannelId = v.DeviceChannelId,
+                        Instrumentid = v.InstrumentId.GetValueOrDefault(),
                         Property = dataProperty
                     });
                 }
