@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 // Builds the .dacpac that 016's deploy run loads (App.DacPacPath): args are the schema script, the
 // post-deployment script and the package to write.
-TSqlModel model = new TSqlModel(SqlServerVersion.Sql130, new TSqlModelOptions());
+TSqlModel model = new TSqlModel(SqlServerVersion.Sql120, new TSqlModelOptions());
 foreach (string batch in Regex.Split(File.ReadAllText(args[0]), @"^\s*GO\s*$", RegexOptions.Multiline).Where(b => !string.IsNullOrWhiteSpace(b)))
 {
     model.AddObjects(batch);
