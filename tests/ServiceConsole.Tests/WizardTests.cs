@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
+using System.Threading;
 using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Command;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.SqlServer.Dac;
 using Microsoft.SqlServer.Dac.Model;
@@ -40,12 +43,42 @@ namespace ServiceConsole.Tests
         private static readonly Lazy<System.Reflection.Assembly> Wpf = new Lazy<System.Reflection.Assembly>(() =>
         {
             var wpf = new PersistedAssemblyBuilder(new AssemblyName("PresentationFramework") { Version = new Version(10, 0, 0, 0) }, typeof(object).Assembly);
-            wpf.DefineDynamicModule("PresentationFramework").DefineType("System.Windows.Application", TypeAttributes.Public, typeof(object)).CreateType();
-            var image = new MemoryStream();
-            wpf.Save(image);
-            image.Position = 0;
-            return AssemblyLoadContext.Default.LoadFromStream(image);
+            var application = wpf.DefineDynamicModule("PresentationFramework").DefineType("System.Windows.Application", TypeAttributes.Public, WindowsBase.Value.GetType("System.Windows.Threading.DispatcherObject"));
+            var current = application.DefineMethod("get_Current", MethodAttributes.Public | MethodAttributes.Static, application, Type.EmptyTypes).GetILGenerator();
+            current.Emit(OpCodes.Newobj, application.DefineDefaultConstructor(MethodAttributes.Public));
+            current.Emit(OpCodes.Ret);
+            application.CreateType();
+            return Load(wpf, AssemblyLoadContext.Default);
         });
+
+        // Application.Current.Dispatcher.Invoke runs the action on the calling thread. WindowsBase stands in the
+        // shared framework too (a facade), so the stand-in has a context of its own.
+        private static readonly Lazy<System.Reflection.Assembly> WindowsBase = new Lazy<System.Reflection.Assembly>(() =>
+        {
+            var windowsBase = new PersistedAssemblyBuilder(new AssemblyName("WindowsBase") { Version = new Version(10, 0, 0, 0) }, typeof(object).Assembly);
+            var module = windowsBase.DefineDynamicModule("WindowsBase");
+            var dispatcher = module.DefineType("System.Windows.Threading.Dispatcher", TypeAttributes.Public);
+            var invoke = dispatcher.DefineMethod("Invoke", MethodAttributes.Public, null, new[] { typeof(Action) }).GetILGenerator();
+            invoke.Emit(OpCodes.Ldarg_1);
+            invoke.Emit(OpCodes.Callvirt, typeof(Action).GetMethod("Invoke"));
+            invoke.Emit(OpCodes.Ret);
+            var owner = module.DefineType("System.Windows.Threading.DispatcherObject", TypeAttributes.Public);
+            var get = owner.DefineMethod("get_Dispatcher", MethodAttributes.Public, dispatcher, Type.EmptyTypes).GetILGenerator();
+            get.Emit(OpCodes.Newobj, dispatcher.DefineDefaultConstructor(MethodAttributes.Public));
+            get.Emit(OpCodes.Ret);
+            owner.DefineDefaultConstructor(MethodAttributes.Public);
+            dispatcher.CreateType();
+            owner.CreateType();
+            return Load(windowsBase, new AssemblyLoadContext("WindowsBase"));
+        });
+
+        private static System.Reflection.Assembly Load(PersistedAssemblyBuilder assembly, AssemblyLoadContext context)
+        {
+            var image = new MemoryStream();
+            assembly.Save(image);
+            image.Position = 0;
+            return context.LoadFromStream(image);
+        }
 
         private static object Call(MainWindowViewModel vm, string method, params object[] args)
         {
@@ -85,14 +118,32 @@ namespace ServiceConsole.Tests
         }
 
         [Fact]
-        public async Task FailedDeployIsNotReportedFinished()
+        public async Task FailedDeployIsNotReportedFinishedAndCanBeStartedAgain()
         {
-            // The run names App (its .dacpac path), a WPF Application: a bare one stands for WPF's
-            // assembly here, so the run can be compiled off Windows.
-            AssemblyLoadContext.Default.Resolving += (context, name) => name.Name == "PresentationFramework" ? Wpf.Value : null;
+            // The run names App (its .dacpac path), a WPF Application, and re-queries the commands through its
+            // Dispatcher: stand-ins for WPF's assemblies here, so the run can be compiled off Windows.
+            AssemblyLoadContext.Default.Resolving += (context, name) => name.Name == "PresentationFramework" ? Wpf.Value : name.Name == "WindowsBase" ? WindowsBase.Value : null;
             // No country chosen on the Registration page: the run fails inside its try.
-            var vm = Pages(("isDeploy", true), ("isConfigurationRunning", true));
-            await (Task)Call(vm, "PerformConfigurationDeployAsync");
+            var vm = Pages(("isDeploy", true), ("isDatabaseReady", true));
+            // Start as the constructor makes it: its CanExecute is the constructor's lambda that reads the run's task
+            // (ldfld configurationTask), re-queried, as by the Start button, whenever it is raised.
+            FieldInfo run = typeof(MainWindowViewModel).GetField("configurationTask", BindingFlags.Instance | BindingFlags.NonPublic);
+            byte[] readsRun = new byte[] { 0x7B }.Concat(BitConverter.GetBytes(run.MetadataToken)).ToArray();
+            MethodInfo canStart = typeof(MainWindowViewModel).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
+                .Single(m => m.Name.StartsWith("<.ctor>") && m.ReturnType == typeof(bool) && m.GetMethodBody().GetILAsByteArray().AsSpan().IndexOf(readsRun) >= 0);
+            var start = new RelayCommand(() => Call(vm, "PerformConfiguration"), () => (bool)canStart.Invoke(vm, null));
+            var canExecute = new ConcurrentQueue<bool>();
+            start.CanExecuteChanged += (sender, e) => canExecute.Enqueue(start.CanExecute(null));
+            typeof(MainWindowViewModel).GetProperty("StartConfigurationCommand").SetValue(vm, start);
+            typeof(MainWindowViewModel).GetProperty("DatabaseNextCommand").SetValue(vm, new RelayCommand(() => { }));
+            vm.CloseAppCommand = new RelayCommand(() => { });
+            // The run goes on once the click has returned, as a run on a host outlasts it.
+            var clicked = new ManualResetEventSlim();
+            vm.PropertyChanged += (sender, e) => { if (e.PropertyName == nameof(vm.IsBusy) && vm.IsBusy) clicked.Wait(); };
+
+            start.Execute(null);
+            clicked.Set();
+            await (Task)run.GetValue(vm);
 
             Assert.False(vm.IsConfigurationFinishedOK);
             Assert.False(vm.IsConfigurationRunning);
@@ -100,6 +151,9 @@ namespace ServiceConsole.Tests
             Assert.True(vm.IsVisibleStartButton);
             Assert.StartsWith("Complete. Shutting down = False", vm.StartText);
             Assert.DoesNotContain("Succeeded", vm.DeploymentLog);
+            // Start is disabled while the run goes on, and re-queried where it ends: it can execute again.
+            Assert.True(SpinWait.SpinUntil(() => canExecute.Count == 2, TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { false, true }, canExecute);
         }
 
         [Fact]

@@ -1756,14 +1756,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
             {
                 if (this.IsUpdate)
                 {
-                    // The continuation marshals to the dispatcher because the work runs on a pool
-                    // thread, while commands must re-query on the UI thread.
-                    this.configurationTask = Task.Run(() => this.PerformConfigurationUpdateAsync()).ContinueWith(r => Application.Current.Dispatcher.Invoke(() => this.CloseAppCommand.RaiseCanExecuteChanged()));
+                    this.configurationTask = Task.Run(() => this.PerformConfigurationUpdateAsync());
                 }
                 else
                 {
-                    this.configurationTask = Task.Run(() => PerformConfigurationDeployAsync()).ContinueWith(r => Application.Current.Dispatcher.Invoke(() => this.CloseAppCommand.RaiseCanExecuteChanged()));
+                    this.configurationTask = Task.Run(() => PerformConfigurationDeployAsync());
                 }
+
+                // The continuation marshals to the dispatcher because the work runs on a pool
+                // thread, while commands must re-query on the UI thread. It follows the run's own task,
+                // which Start's CanExecute needs completed, so a failed run can be started again.
+                this.configurationTask.ContinueWith(r => Application.Current.Dispatcher.Invoke(() => { this.CloseAppCommand.RaiseCanExecuteChanged(); this.StartConfigurationCommand.RaiseCanExecuteChanged(); }));
             }
 
             IsConfigurationRunning = true;
@@ -1839,6 +1842,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
                 await ApplyDBUpdates();
                 if (this.IsNeedCreateNewUser)
                 {
+                    // The update has no Registration page: the new user's country is the one the
+                    // installation was registered with.
+                    this.SelectedCountry = this.SelectedCountry ?? Countries.FindCountry((await new LocalRegistration("GAM2_SERVICE").ReadAsync()).User.CountryCode);
                     await this.SaveTheUser();
                 }
 
