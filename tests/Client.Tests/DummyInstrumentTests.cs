@@ -70,6 +70,16 @@ namespace Client.Tests
                     var current = application.DefineMethod("get_Current", System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.Static, application, Type.EmptyTypes).GetILGenerator();
                     current.Emit(System.Reflection.Emit.OpCodes.Newobj, applicationNew);
                     current.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    // Application.Current.Resources, whose "AppName" titles the message boxes: an empty dictionary.
+                    var dictionary = module.DefineType("System.Windows.ResourceDictionary", System.Reflection.TypeAttributes.Public);
+                    var dictionaryNew = dictionary.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+                    var item = dictionary.DefineMethod("get_Item", System.Reflection.MethodAttributes.Public, typeof(object), new[] { typeof(object) }).GetILGenerator();
+                    item.Emit(System.Reflection.Emit.OpCodes.Ldnull);
+                    item.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    var resources = application.DefineMethod("get_Resources", System.Reflection.MethodAttributes.Public, dictionary, Type.EmptyTypes).GetILGenerator();
+                    resources.Emit(System.Reflection.Emit.OpCodes.Newobj, dictionaryNew);
+                    resources.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    dictionary.CreateType();
                     application.CreateType();
                     // The view models check what they are given before a job: a message box shown here fails the test.
                     var result = module.DefineEnum("System.Windows.MessageBoxResult", System.Reflection.TypeAttributes.Public, typeof(int));

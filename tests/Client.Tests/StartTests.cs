@@ -59,7 +59,7 @@ namespace Client.Tests
         private async Task<(LevelConfig, CurrentUserService)> StartAsync(GasAnalyserManagerService gam)
         {
             var currentUser = new CurrentUserService(gam);
-            var users = new UsersDialogViewModel(gam, currentUser, null);
+            var users = new UsersDialogViewModel(gam, currentUser);
             var main = new MainWindowViewModel(gam, Settings.Load(), currentUser, null, users);
             started.AddRange(new object[] { main, users });
             GC.Collect();

@@ -122,9 +122,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         /// Parametrised constructor
         /// </summary>
         /// <param name="service"></param>
-        public UsersDialogViewModel(GasAnalyserManagerService service, ICurrentUser currentUser, IMessageBox confirmationPrompt)
+        public UsersDialogViewModel(GasAnalyserManagerService service, ICurrentUser currentUser)
         {
-            this.confirmationPrompt = confirmationPrompt;
+            confirmationPrompt = new UserPrompt();
             this.gam = service;
             this.currentUser = currentUser;
             Handler = new ServiceErrorHandler();
@@ -265,7 +265,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         // informational and loading continues.
                         if (UserAccounts.Any(x => x.Role == null))
                         {
-                            ShowNewUsersRequireRole();
+                            MessageBox.Show(Resources.NewUsersRequireRoleText, (string)Application.Current.Resources["AppName"], MessageBoxButton.OK, MessageBoxImage.Information);
                         }
                     }
                     else
@@ -327,9 +327,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             if (account.UserId == currentUser.User?.UserId && account.Role != null)
                 currentUser.SetCurrentUser(account);
         }
-
-        private static void ShowNewUsersRequireRole() =>
-            MessageBox.Show(Resources.NewUsersRequireRoleText, (string)Application.Current.Resources["AppName"], MessageBoxButton.OK, MessageBoxImage.Information);
 
         public void SortUserAccounts()
         {
