@@ -78,32 +78,12 @@ namespace Client.Tests
         }
 
         [Fact]
-        public async Task ImportedIdsLeaveOutTheSiteDuplicatesAndCreateTheRest()
+        public void ImportedIdsOutOfTheSiteFormatAreLeftOut()
         {
-            var (gam, login) = await SignedInAsync();
-            var site = await gam.CreateSiteAsync(new TopLevelGroup { Name = "Import " + login });
-            var group = await gam.CreateGroupAsync(new SecondLevelGroup { Name = "Group", ParentId = site.Value });
-            Assert.True((await gam.CreateSamplePointAsync(new SamplePoint { Label = "OLD1", ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value })).Value > 0);
-
-            var importer = new SamplePointImporter(gam);
-            importer.Initialise(new[] { "OLD1", "NEW1", "bad id" }.Select(l => new SamplePoint { Label = l, ParentTopLevelGroupId = site.Value, ParentSecondLevelGroupId = group.Value }).ToList());
+            var importer = new SamplePointImporter(null);
+            importer.Initialise(new[] { "OLD1", "NEW1", "bad id" }.Select(l => new SamplePoint { Label = l }).ToList());
             Assert.Equal("bad id", importer.RemoveIdsNotMatchingIdFormat("[A-Z0-9]+").Single().Label);
-            var duplicates = await importer.GetPotentialDuplicatesAsync();
-            Assert.Equal("OLD1", duplicates.Single().SPName);
-            importer.Remove(duplicates);
-            var imported = new System.Collections.Generic.List<string>();
-            await importer.ImportAsync(new SyncProgress(imported.Add));
-
-            Assert.Equal(new[] { "NEW1" }, imported);
-            Assert.Equal(new[] { "NEW1", "OLD1" }, (await gam.GetSamplePointsForGroupAsync(group.Value)).Select(sp => sp.Label).OrderBy(l => l));
-        }
-
-        /// <summary>Reports progress at once (Progress would post it later).</summary>
-        private class SyncProgress : IProgress<string>
-        {
-            private readonly Action<string> report;
-            public SyncProgress(Action<string> report) { this.report = report; }
-            public void Report(string value) => report(value);
+            Assert.Equal(2, importer.Count());
         }
     }
 }

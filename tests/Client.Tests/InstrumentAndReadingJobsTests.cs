@@ -217,16 +217,14 @@ namespace Client.Tests
             Messenger.Default.Send(new ReadingSet { Readings = new List<Reading> { reading } }, MessengerTokens.StartTagReadings);
             await WaitAsync(() => opened.Item3 != null);
             var siteOption = opened.Item3.Single(s => s.Id == reading.SiteId);
-            Messenger.Default.Send(new ReadingTagActivity { TimeStamp = DateTime.Now, SiteId = siteOption.Id, TaggedReadingsIds = new List<long> { readingId }, Tags = new List<ReadingTag>() }, MessengerTokens.SaveTagActivity);
+            var text = opened.Item2.First(t => t.Type == ReadingTagDataType.Text);
+            Messenger.Default.Send(new ReadingTagActivity { TimeStamp = DateTime.Now, SiteId = siteOption.Id, TaggedReadingsIds = new List<long> { readingId }, Tags = new List<ReadingTag> { new ReadingTag { TagType = text, Value = "Gas leak at cap" } } }, MessengerTokens.SaveTagActivity);
             await WaitAsync(() => saved != null);
 
             Assert.True(saved.Value > 0, saved.Message);
-            using var db = new SqliteConnection(service.ConnectionString);
-            db.Open();
-            var query = db.CreateCommand();
-            query.CommandText = "SELECT TagActivity FROM ReadingMaster WHERE Id = $r";
-            query.Parameters.AddWithValue("$r", readingId);
-            Assert.IsType<long>(query.ExecuteScalar());
+            using var db = service.Database();
+            var tagged = db.ReadingMaster.Find((long)readingId).TagActivity;
+            Assert.Equal("Gas leak at cap", db.Tags.Single(t => t.TagActivity == tagged).StringValue);
             GC.KeepAlive(gam);
         }
 

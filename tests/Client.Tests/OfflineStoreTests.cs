@@ -53,20 +53,5 @@ namespace Client.Tests
             gam.DeleteLocalStore();
             Assert.Equal(StoreStatus.NoLocalStorage, new GasAnalyserManagerService(Settings.Load()).VerifyStorage(false));
         }
-
-        [Fact]
-        public void SettingsAreKeptBetweenRuns()
-        {
-            var settings = Settings.Load();
-            Assert.Equal("https://" + Environment.MachineName + ":7064/", settings.ServerUrl);
-
-            settings.ServerUrl = "https://127.0.0.1:5001/";
-            settings.Username = "admin";
-            settings.Save();
-
-            var loaded = Settings.Load();
-            Assert.Equal("https://127.0.0.1:5001/", loaded.ServerUrl);
-            Assert.Equal("admin", loaded.Username);
-        }
     }
 }

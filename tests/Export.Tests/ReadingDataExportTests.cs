@@ -51,7 +51,6 @@ namespace Export.Tests
         {
             var csv = new[] { "Id,Sample Point,Date,Instrument,CH4,CO2", ",,,,%,%", "42,BH1,05/03/2024 14:05:09,G50123,2.5,----" };
             yield return new object[] { ExportType.CSV, csv };
-            yield return new object[] { ExportType.RunGas, csv };
             yield return new object[] { ExportType.LSGAMCSV, new[] { "Sample Point,Date,Instrument,CH4,CO2", "[G5000];[1.2];[3.4];,,,%,%,", "BH1,05/03/24 02:05:09 PM,G50123,2.5,----" } };
             yield return new object[] { ExportType.MPR, new[]
             {

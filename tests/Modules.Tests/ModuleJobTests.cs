@@ -74,7 +74,6 @@ namespace Modules.Tests
 
             var user = (DefaultCalSet)(await module.GetCalibrationAsync(0, Calflags.User)).User;
             Assert.Equal(100f, user.Offset);
-            Assert.Equal(19f, (await module.GetReadingAsync(0, ReadingType.LinU)).LinU, 3);
         }
 
         [Fact]

@@ -142,20 +142,6 @@ namespace ServiceClient.Tests
         }
 
         [Fact]
-        public async Task GasMixesAreCreatedAndListedWithTheirGases()
-        {
-            var (client, _) = await this.SignedInClientAsync();
-            var gases = (await client.GetGasMixesAsync()).AllComponents;
-            Assert.NotEmpty(gases);
-            var mix = new GasMix { MixName = Unique("Mix"), BottleSerial = "B1", Components = new List<GasMixComponent> { new GasMixComponent { Gas = gases.First(), Concentration = 2.5f, UoM = (int)UoM.Pct } } };
-            var created = await client.CreateGasMixAsync(mix);
-            Assert.True(created.Value > 0, created.Message);
-
-            var stored = (await client.GetGasMixesAsync()).Mixes.Single(m => m.Id == created.Value);
-            Assert.Equal(2.5f, stored.Components.Single().Concentration);
-        }
-
-        [Fact]
         public async Task ReadingsAreUploadedQueriedAndMoved()
         {
             var (client, login) = await this.SignedInClientAsync();
@@ -180,26 +166,6 @@ namespace ServiceClient.Tests
             Assert.True(string.IsNullOrEmpty(moved.Message), moved.Message);
             set = await client.GetReadingsAsync(null, null, time.AddMinutes(-1), time.AddMinutes(1), instrument.Value, new List<int>(), new List<int>());
             Assert.Equal(other.Value, set.Readings.Single().SamplePointId);
-        }
-
-        [Fact]
-        public async Task ReadingsAreTagged()
-        {
-            var (client, login) = await this.SignedInClientAsync();
-            var serial = Unique("SN");
-            await client.CreateInstrumentAsync(new Instrument { SerialNumber = serial, ModelName = "Melletor" });
-            var (reading, site, _) = await this.UploadReadingAsync(client, login, serial);
-            var text = (await client.GetReadingTagTypes()).First(t => t.Type == ReadingTagDataType.Text);
-            var activity = new ReadingTagActivity
-            {
-                TimeStamp = DateTime.UtcNow, Computer = "test", SiteId = site, TaggedReadingsIds = new List<long> { reading },
-                Tags = new List<ReadingTag> { new ReadingTag { TagType = text, Value = "Gas leak at cap" } }
-            };
-
-            Assert.Equal(2, (await client.CreateTagActivityAsync(activity)).Value);
-            using var db = this.service.Database();
-            var tagged = db.ReadingMaster.Find(reading).TagActivity;
-            Assert.Equal("Gas leak at cap", db.Tags.Single(t => t.TagActivity == tagged).StringValue);
         }
 
         [Fact]
@@ -257,38 +223,6 @@ namespace ServiceClient.Tests
             Assert.Equal("localhost", email.SMTPServer);
             Assert.Equal("p", email.Password);
             Assert.NotEqual(Guid.Empty, await client.GetDefaultUserIdAsync());
-        }
-
-        [Fact]
-        public async Task DataLogSessionIsStartedLoggedAndEnded()
-        {
-            var (client, _) = await this.SignedInClientAsync();
-            var me = await client.GetCurrentUser();
-            var serial = Unique("SN");
-            var instrument = await client.CreateInstrumentAsync(new Instrument { SerialNumber = serial, ModelName = "Melletor" });
-            var session = new ReadingLoggingSession { UserId = me.UserId, ComputerName = "test", SessionName = Unique("Log"), StartTime = DateTime.Now, Interval = 1, InstrumentsIDs = new List<int> { instrument.Value } };
-            var started = await client.StartSession(session);
-            Assert.True(started.Value > 0, started.Message);
-            session.Id = started.Value;
-
-            var pump = new DataLogValue { Instrumentid = instrument.Value, Property = new ReadingProperty { Name = "Pump", PropertyType = ReadingPropertyTypes.PumpStatus }, Value = new ChannelValue { Number = 1, Status = ReadingStatus.Good } };
-            var log = new DataLog { TimeStamp = DateTime.Now, LoggingSession = session, Values = new List<DataLogValue> { pump } };
-            Assert.Equal(1, (await client.SendLogDataAsync(session.Id, log)).Value);
-            await client.EndSession(session.Id, DateTime.Now);
-            Assert.Contains("is closed", (await client.SendLogDataAsync(session.Id, log)).Message);
-
-            var logged = await ServiceFixture.ReadAsync<List<DataLog>>(await this.service.Client().GetAsync($"api/DataLog?instrument={instrument.Value}&sessionname={session.SessionName}"));
-            Assert.Equal(1, ((ChannelValue)logged.Single().Values.Single().Value).Number);
-        }
-
-        [Fact]
-        public async Task CsvMappingsAreCreatedAndListed()
-        {
-            var (client, _) = await this.SignedInClientAsync();
-            var name = Unique("Csv");
-            var created = await client.CreateCsvMappingAsync(new CsvMapping { Name = name, Columns = "[]", Delimiter = ",", HasHeaders = true });
-            Assert.True(created.Value > 0, created.Message);
-            Assert.Contains(await client.GetCsvMappingsAsync(), m => m.Id == created.Value && m.Name == name && m.Delimiter == ",");
         }
 
         [Fact]

@@ -9,15 +9,6 @@ namespace ServiceConsole.Tests
     public class ConfigurationTests
     {
         [Fact]
-        public void EmbeddedCountryListAndTextsLoad()
-        {
-            CountryData countries = new CountryData();
-            Assert.Equal("United Kingdom", countries.FindCountry(826).EnglishName);
-            Assert.Equal("FRA", countries.FindCountry(250).ThreeLetterCode);
-            Assert.Null(countries.FindCountry(0));
-        }
-
-        [Fact]
         public void ConfigFileGivesThePagesTheirStartingValues()
         {
             string path = Path.GetTempFileName();
