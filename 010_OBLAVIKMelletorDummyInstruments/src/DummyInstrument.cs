@@ -16,7 +16,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
     /// This implements IInstrument with fixed or random data and no hardware. Members it does not
     /// simulate throw NotImplementedException, so callers must only use the connect, channel,
     /// reading, download, delete, time, information, status, output, control, module, route, alarm,
-    /// firmware and configuration members.
+    /// technician and configuration members.
     /// </summary>
     public class DummyInstrument : IInstrument
     {
@@ -30,6 +30,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
         TimeSpan clockOffset;
         readonly List<Reading> storedReadings = new List<Reading>();
         readonly List<int> sampleIds = new List<int>();
+        readonly List<Technician> technicians = new List<Technician>();
         readonly Dictionary<ConfigurationId, object> writtenSettings = new Dictionary<ConfigurationId, object>();
         bool pumpOn;
         bool solenoidOpen;
@@ -303,6 +304,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
             configuration[ConfigurationId.ExpectedRefPresent] = new ConfigurationSetting() { Value = (int)-155, IsReadOnly = true };
             configuration[ConfigurationId.BarometricPressureEnabled] = new ConfigurationSetting() { Value = false };
             configuration[ConfigurationId.MaximumReadingCount] = new ConfigurationSetting() { Value = 1000, IsReadOnly = true };
+            configuration[ConfigurationId.MaximumSamplePointCount] = new ConfigurationSetting() { Value = 500, IsReadOnly = true };
             // The settings written before stand in place of the defaults.
             foreach (var written in writtenSettings)
                 configuration[written.Key].Value = written.Value;
@@ -326,7 +328,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         Task<IFirmwareUpdate> IInstrument.PrepareForFirmwareUpdateAsync(FirmwareUpdateConfiguration cfg, CancellationToken token)
         {
-            return Task.FromResult((IFirmwareUpdate)new DummyFirmwareUpdate { Configuration = cfg });
+            throw new NotImplementedException();
         }
 
         public Task<int> WriteFileAsync(string filename, string remoteTargetFile, FileMode fileMode, int blockSize, CancellationToken cancellationToken)
@@ -371,12 +373,15 @@ namespace OBLAVIK.Melletor.DummyInstruments
 
         public Task<int> WriteTechniciansAsync(List<Technician> list, IProgress<CommunicationProgress> progress, CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            // The written technicians replace those kept, as an upload replaces the instrument's list.
+            technicians.Clear();
+            technicians.AddRange(list);
+            return Task.FromResult(list.Count);
         }
 
         public Task<List<Technician>> ReadTechniciansAsync(CancellationToken cancellationToken)
         {
-            throw new NotImplementedException();
+            return Task.FromResult(new List<Technician>(technicians));
         }
 
         public Task<List<GasMix>> ReadGasMixesAsync(CancellationToken cancellationToken)
@@ -437,30 +442,6 @@ namespace OBLAVIK.Melletor.DummyInstruments
         }
     }
 
-    /// <summary>
-    /// The dummy's firmware update: an update file or folder that exists is taken at once.
-    /// </summary>
-    internal class DummyFirmwareUpdate : IFirmwareUpdate
-    {
-        public FirmwareUpdateConfiguration Configuration { get; set; }
-        public FirmwareUpdateStatuses Status { get; set; }
-        public FirmwareUpdateReasons Reason { get; set; }
-        public event EventHandler<FirmwareUpdateCompletionEventArgs> Completed;
-        public event EventHandler<FirmwareUpdateProgressEventArgs> ProgressReport;
-
-        public void Start(string fileOrFolder)
-        {
-            bool found = File.Exists(fileOrFolder) || Directory.Exists(fileOrFolder);
-            Status = found ? FirmwareUpdateStatuses.FinishedSuccessfully : FirmwareUpdateStatuses.CannotStart;
-            Reason = found ? FirmwareUpdateReasons.Success : FirmwareUpdateReasons.NoUpdateImageFound;
-            ProgressReport?.Invoke(this, new FirmwareUpdateProgressEventArgs { Status = Status, Percentage = found ? 100 : 0 });
-            Completed?.Invoke(this, new FirmwareUpdateCompletionEventArgs(Reason));
-        }
-
-        public void Abort()
-        {
-        }
-    }
     /// <summary>
     /// These are public mutable static fields, not constants. Assigning to them after an instrument
     /// is built leaves its ChannelValues keyed by the old ids. Ref (33) is the only id outside the

@@ -111,7 +111,8 @@ namespace MelletorInstrument
             Set(cfg, 44, T.U8, (byte)0);
             Set(cfg, 49, T.U8, (byte)1);
             Set(cfg, 50, T.U8, (byte)0);
-            foreach (int id in new[] { 5, 14, 23, 43, 45, 51 })
+            Set(cfg, 45, T.U8, (byte)0);
+            foreach (int id in new[] { 5, 14, 23, 43, 51 })
                 Set(cfg, id, T.Boolean, id == 5 || id == 14 || id == 51);
         }
 
@@ -237,7 +238,7 @@ namespace MelletorInstrument
             {
                 var now = DateTime.Now + clockOffset;
                 return Reply(command, V(T.U8, (byte)0), V(T.DateTime, null), V(T.DateTime, now), V(T.DateTime, now),
-                    settings[(4, 44)], V(T.U8, (bool)settings[(4, 45)].Value ? (byte)1 : (byte)0), V(T.U8, (byte)0), V(T.U8, (byte)0), V(T.U8, (bool)settings[(4, 43)].Value ? (byte)1 : (byte)0));
+                    settings[(4, 44)], settings[(4, 45)], V(T.U8, (byte)0), V(T.U8, (byte)0), V(T.U8, (bool)settings[(4, 43)].Value ? (byte)1 : (byte)0));
             }
             if (id == MelletorCommandIds.SET_TIME)
             {

@@ -29,6 +29,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
         private readonly ICurrentUser currentUser;
         private readonly Discovery discovery;
         private CancellationTokenSource cancellation;
+        private Instrument focused;
 
         public ConnectedInstrumentsService(GasAnalyserManagerService service, IInstrumentActivityStatus activity, ICurrentUser currentUser, ILoggerFactory loggerFactory)
         {
@@ -39,6 +40,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
             discovery.Found += (s, i) => Report(i);
             discovery.Disconnected += (s, i) => Messenger.Default.Send(new InstrumentDisconnectedMessage(i));
             discovery.Searching += (s, searching) => Messenger.Default.Send(searching, MessengerTokens.SearchStatus);
+            // The connected instrument in focus is the one the panel shows.
+            Messenger.Default.Register<ConnectedInstrumentFocusChanged>(this, m => focused = m.Instrument ?? focused);
         }
 
         public ObservableCollection<Instrument> ConnectedInstruments { get; } = new ObservableCollection<Instrument>();
@@ -95,12 +98,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
         public void CancelCurrentCommand() => cancellation?.Cancel();
 
         /// <summary>
-        /// Runs one job on the instrument in focus (the one selected for connection, else the first
-        /// connected) inside the activity monitor; the monitor shows how it ended.
+        /// Runs one job on the connected instrument in focus (else the first connected) inside the
+        /// activity monitor; the monitor shows how it ended.
         /// </summary>
         private async Task RunAsync(Window window, string title, Func<Instrument, IProgress<CommunicationProgress>, CancellationToken, Task> job)
         {
-            var instrument = ConnectedInstruments.Contains(InstrumentSelectedForConnection) ? InstrumentSelectedForConnection : ConnectedInstruments.FirstOrDefault();
+            var instrument = ConnectedInstruments.Contains(focused) ? focused : ConnectedInstruments.FirstOrDefault();
             if (instrument == null || IsCommunicationsTaskRunning) return;
             IsCommunicationsTaskRunning = true;
             cancellation = new CancellationTokenSource();

@@ -3,6 +3,8 @@ using System.Windows.Controls;
 using GalaSoft.MvvmLight.Messaging;
 using System.Windows.Forms;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.Client.UserControls
 {
@@ -18,6 +20,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.UserControls
             Messenger.Default.Register<string>(this, MessengerTokens.ExportLogToCSVSearch, (i) => { OnExportLogToCsvSearch(); });
 
 			InitializeComponent();
+
+            // The log grid has a column a logged channel, named as a row's values are (DataLogColumns, set at each start).
+            var logging = (InstrumentDataLoggingViewModel)DataContext;
+            logging.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName != nameof(InstrumentDataLoggingViewModel.DataLogColumns)) return;
+                LogGrid.Columns.Clear();
+                LogGrid.Columns.Add(new DataGridTextColumn { Header = "Timestamp", Binding = new System.Windows.Data.Binding(nameof(LoggingDataTableRow.TimeStamp)) });
+                foreach (var column in logging.DataLogColumns)
+                    LogGrid.Columns.Add(new DataGridTextColumn { Header = column, Binding = new System.Windows.Data.Binding(nameof(LoggingDataTableRow.LogValues) + "[" + column + "]") });
+            };
         }
 
         private void OnExportLogToCsvSearch()

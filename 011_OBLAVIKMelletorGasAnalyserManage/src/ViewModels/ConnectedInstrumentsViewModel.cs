@@ -65,9 +65,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // Selects the list entry whose serial number matches the newly connected
                 // instrument, if one is already listed.
                 var found = Instruments.FirstOrDefault(i => i.SerialNumber == m.Instrument.Information.SerialNumber);
-                        if(found != null)
+                        if(found != null && found != SelectedInstrument)
                             SelectedInstrument = found;
                     });
+
+            // A connected instrument put in focus from the instruments list shows in the panel.
+            Messenger.Default.Register<ConnectedInstrumentFocusChanged>(this, m =>
+            {
+                var shown = Instruments.FirstOrDefault(i => i.Instrument == m.Instrument);
+                if (shown != null && shown != SelectedInstrument)
+                    SelectedInstrument = shown;
+            });
 
             // The technician editor's upload goes to the instrument in focus.
             Messenger.Default.Register<(TechnicianList, Window)>(this, MessengerTokens.UploadTech, t => this.connectedInstrumentsService.UploadTechniciansAsync(t.Item2, t.Item1));

@@ -1032,11 +1032,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.IsAutoDimEnabled))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoBacklightEnabled))
                     {
                         if (value != isAutoDimEnabled)
                         {
-                            instrumentConfiguration[ConfigurationId.IsAutoDimEnabled]
+                            instrumentConfiguration[ConfigurationId.AutoBacklightEnabled]
                                 .UpdateValue(value);
                         }
                     }
@@ -1053,11 +1053,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 if (instrumentConfiguration != null)
                 {
-                    if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoDimDelaySeconds))
+                    if (instrumentConfiguration.ContainsKey(ConfigurationId.BacklightDimDelaySeconds))
                     {
                         if (value != autoDimDelaySeconds)
                         {
-                            instrumentConfiguration[ConfigurationId.AutoDimDelaySeconds]
+                            instrumentConfiguration[ConfigurationId.BacklightDimDelaySeconds]
                                 .UpdateValue(value);
                         }
                     }
@@ -1528,18 +1528,18 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // again.
                 ConfigureGpsSettings();
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.IsAutoDimEnabled))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoBacklightEnabled))
                 {
-                    IsAutoDimEnabled = (bool)instrumentConfiguration[ConfigurationId.IsAutoDimEnabled]
+                    IsAutoDimEnabled = (bool)instrumentConfiguration[ConfigurationId.AutoBacklightEnabled]
                         .Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.AutoDimDelaySeconds))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.BacklightDimDelaySeconds))
                 {
-                    AutoDimDelaySeconds = (int)instrumentConfiguration[ConfigurationId.AutoDimDelaySeconds]
+                    AutoDimDelaySeconds = (int)instrumentConfiguration[ConfigurationId.BacklightDimDelaySeconds]
                         .Value;
 
-                    CanSetAutoDimDelayTime = instrumentConfiguration[ConfigurationId.AutoDimDelaySeconds].IsReadOnly;
+                    CanSetAutoDimDelayTime = instrumentConfiguration[ConfigurationId.BacklightDimDelaySeconds].IsReadOnly;
                 }
                 else
                 {
@@ -1659,8 +1659,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 instrumentchannels = await connectedInstrumentsService.GetInstrumentAllarmableChannels(toa);
 
                 // The alarm rows are added on the UI thread, and their PropertyChanged is hooked
-                // so edits refresh the Add, Upload and Save buttons. A repeated load appends to
-                // AlarmsAndTargetsSource without clearing it.
+                // so edits refresh the Add, Upload and Save buttons. The stored alarms are listed by
+                // the first load only: a reload keeps the rows as they stand.
                 foreach (AlarmTargetSetting a in alarms)
                 {
                     AlarmTargetViewModel alarm = new AlarmTargetViewModel(a, instrumentchannels) { ChannelOptionsSource = instrumentchannels };
@@ -1671,6 +1671,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         alarm.PropertyChanged += Alarm_PropertyChanged;
                     });
                 }
+                alarms = new List<AlarmTargetSetting>();
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {

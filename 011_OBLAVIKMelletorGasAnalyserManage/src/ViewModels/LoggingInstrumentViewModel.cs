@@ -172,8 +172,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
 				List<Channel> channels = await this.instrumentComms.GetChannelsAsync(CancellationToken.None);
 				
+				// A Melletor sets no display unit (004): its channels are listed in the unit it reads.
 				foreach (Channel chan in channels)
-						if (chan.DisplayUoM != null)
+						if ((chan.DisplayUoM ??= chan.InternalUoM) != null)
 							Channels.Add(new InstrumentChannelFilter(this.SerialNumber, chan, this.showreadingtypes, false, this.SupportedReadingTypes));
 			}
 			catch
