@@ -60,6 +60,17 @@ namespace Client.Tests
             return (dummy, found.DbRecord);
         }
 
+        /// <summary>The stand-in Melletor on loopback, connected as ConnectedInstrumentsService.Connect leaves an instrument.</summary>
+        private static Instrument Connect(MelletorInstrument.MelletorInstrument device, OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument record)
+        {
+            device.Start();
+            var tcp = new System.Net.Sockets.TcpClient();
+            tcp.Connect(System.Net.IPAddress.Loopback, device.Port);
+            var connected = new Instrument(record) { ConnectionState = InstrumentConnectionStates.Connected };
+            typeof(Instrument).GetProperty(nameof(Instrument.Communications)).SetValue(connected, new OBLAVIK.Instruments.Communications.MelletorProtocol.MelletorProtocolInstrument(tcp, NullLoggerFactory.Instance));
+            return connected;
+        }
+
         [Fact]
         public async Task ASearchFindsTheStandInAndCreatesItInTheService()
         {
@@ -141,11 +152,7 @@ namespace Client.Tests
             var gam = await SignedInAsync();
             // A Melletor that is no Pro model has no database to take alarms: the upload answers -1.
             using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName) { Model = IQModel.GEM };
-            device.Start();
-            using var tcp = new System.Net.Sockets.TcpClient();
-            tcp.Connect(System.Net.IPAddress.Loopback, device.Port);
-            var connected = new Instrument(new OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument { SerialNumber = device.SerialNumber });
-            typeof(Instrument).GetProperty(nameof(Instrument.Communications)).SetValue(connected, new OBLAVIK.Instruments.Communications.MelletorProtocol.MelletorProtocolInstrument(tcp, NullLoggerFactory.Instance));
+            var connected = Connect(device, new OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument { SerialNumber = device.SerialNumber });
             var activity = new DummyInstrumentTests.Activity();
             var instruments = new ConnectedInstrumentsService(gam, activity, null, NullLoggerFactory.Instance);
             instruments.ConnectedInstruments.Add(connected);
@@ -156,14 +163,45 @@ namespace Client.Tests
         }
 
         [Fact]
-        public async Task LiveLoggingStoresTheGasValues()
+        public async Task TechniciansUploadToTheInstrumentInFocus()
         {
             var gam = await SignedInAsync();
+            var name = Unique("Tech ");
+            Assert.True((await gam.CreateTechnicianAsync(new Technician { Name = name, TechID = name.Substring(5), Language = "en" })).Value > 0);
             var (dummy, record) = await FindAsync(gam);
-            Assert.True(await dummy.ConnectAsync());
-            // Connected as ConnectedInstrumentsService.Connect leaves it (that method also lists it on the WPF dispatcher).
-            var connected = new Instrument(record);
-            typeof(Instrument).GetProperty(nameof(Instrument.Communications)).SetValue(connected, dummy);
+            var first = new Instrument(record) { ConnectionState = InstrumentConnectionStates.Connected };
+            typeof(Instrument).GetProperty(nameof(Instrument.Communications)).SetValue(first, dummy);
+            using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName) { SerialNumber = Unique("GP") };
+            var melletor = Connect(device, new OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument { SerialNumber = device.SerialNumber });
+            var activity = new DummyInstrumentTests.Activity();
+            var instruments = new ConnectedInstrumentsService(gam, activity, null, NullLoggerFactory.Instance);
+            instruments.ConnectedInstruments.Add(first);
+            instruments.ConnectedInstruments.Add(melletor);
+            // The panel's receiver of the editor's UploadTech; the Melletor, second connected, put in focus from the instruments list.
+            var panel = new ConnectedInstrumentsViewModel(instruments, null);
+            new InstrumentsViewModel(gam, null, instruments).SelectedInstrument = melletor;
+            // The Technicians tab, on loading, fills its list and then applies the signed-in user's permissions.
+            var editor = new TechnicianEditorViewModel(gam, null, instruments);
+            var user = await gam.GetCurrentUser();
+            await (Task)typeof(TechnicianEditorViewModel).GetMethod("Initialise", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, new[] { typeof(Guid), typeof(List<UserPermission>) }).Invoke(editor, new object[] { user.UserId, user.Role.UserPermissions });
+
+            Assert.True(editor.UploadCommand.CanExecute(null));
+            editor.UploadCommand.Execute(null);
+            await WaitAsync(() => !instruments.IsCommunicationsTaskRunning);
+
+            Assert.True(activity.Result == ActivityResults.Success, string.Join("\n", activity.Reports));
+            Assert.Contains(name, (await melletor.Communications.ReadTechniciansAsync(default)).Select(t => t.Name));
+            GC.KeepAlive(panel);
+        }
+
+        [Fact]
+        public async Task LiveLoggingOfAMelletorStoresItsGasValues()
+        {
+            var gam = await SignedInAsync();
+            // A Melletor's channels have no display unit (004).
+            using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName) { SerialNumber = Unique("GP") };
+            await gam.CreateInstrumentAsync(new OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument { SerialNumber = device.SerialNumber });
+            var connected = Connect(device, await gam.GetInstrumentAsync(device.SerialNumber));
             var instruments = new ConnectedInstrumentsService(gam, null, null, NullLoggerFactory.Instance);
             var logging = new InstrumentDataLoggingViewModel(instruments, gam, Settings.Load()) { SaveToDB = true, SessionName = Unique("gas") };
             instruments.ConnectedInstruments.Add(connected);
@@ -187,7 +225,7 @@ namespace Client.Tests
             var names = new List<string>();
             using (var reader = query.ExecuteReader()) while (reader.Read()) names.Add(reader.GetString(0));
             Assert.Contains("CH4", names);
-            Assert.Contains("O2", names);
+            Assert.Contains("CO2", names);
         }
 
         /// <summary>A reading of CH4 downloaded from the found dummy into a new site, as the readings search finds it.</summary>
