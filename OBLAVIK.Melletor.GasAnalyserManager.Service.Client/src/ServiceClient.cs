@@ -290,9 +290,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Client
 
         public Task<RequestResult> DeleteTechnicianAsync(int id) => this.WriteAsync(HttpMethod.Delete, $"api/Technicians/{id}", null, s => s.Technicians.RemoveAll(t => t.Id == id));
 
-        /// <summary>Gets the gas mixes and the gases they can hold.</summary>
-        public Task<(List<GasMix> Mixes, List<GasComponent> AllComponents)> GetGasMixesAsync()
-            => this.ReadAsync("api/GasMixes", s => (s.GasMixes, s.GasComponents));
+        /// <summary>Gets the gas mixes, the gases they can hold and their units (the offline store keeps no units).</summary>
+        public Task<(List<GasMix> Mixes, List<GasComponent> AllComponents, List<DataAccess.UoM> AllUoMs)> GetGasMixesAsync()
+            => this.ReadAsync("api/GasMixes", s => (s.GasMixes, s.GasComponents, (List<DataAccess.UoM>)null));
 
         public Task<RequestResult> CreateGasMixAsync(GasMix mix) => this.WriteAsync(HttpMethod.Post, "api/GasMixes/Create", mix, s =>
         {

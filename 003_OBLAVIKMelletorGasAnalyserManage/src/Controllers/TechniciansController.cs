@@ -218,7 +218,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             dbRec.CanEditId = editedTechnician.CanEditId == 1;
             dbRec.CanEditSettings = editedTechnician.CanEditSettings == 1;
             
-            dbRec.TechPin = !string.IsNullOrWhiteSpace(editedTechnician.TechPin) ? PinManager.EncodePW(editedTechnician.TechPin) : "";
+            // A caller who may not see PINs was sent none (Admin), so the stored PIN stays.
+            if (rep.GetUserAccount(id).Role.UserPermissions.Contains(Data.UserPermission.ACCESS_TECH_PIN))
+                dbRec.TechPin = !string.IsNullOrWhiteSpace(editedTechnician.TechPin) ? PinManager.EncodePW(editedTechnician.TechPin) : "";
             int changes = await db.SaveChangesAsync();
             if (changes > 0)
             {             

@@ -1027,17 +1027,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         public async Task<RequestResult> SaveCsvMappingAsync(CsvMapping mapping, bool isNew)
         {
             var result = isNew ? await this.CreateCsvMappingAsync(mapping).ConfigureAwait(true) : await this.UpdateCsvMappingAsync(mapping).ConfigureAwait(true);
-            Messenger.Default.Send((isNew ? result.Value : mapping.Id, isNew), MessengerTokens.SaveCsvMappingToDbComplete);
+            Messenger.Default.Send((isNew || result.Value < 0 ? result.Value : mapping.Id, isNew), MessengerTokens.SaveCsvMappingToDbComplete);
             return result;
         }
 
         /// <summary>
-        /// Deletes a CSV template; the import dialog hears its Id.
+        /// Deletes a CSV template; the import dialog hears its Id, or the service's refusal.
         /// </summary>
         private async Task OnDeleteCsvMappingConfirmed(CsvMapping mapping)
         {
-            await this.DeleteCsvMappingAsync(mapping).ConfigureAwait(true);
-            Messenger.Default.Send(mapping.Id, MessengerTokens.DeleteCsvMappingFromDbComplete);
+            var result = await this.DeleteCsvMappingAsync(mapping).ConfigureAwait(true);
+            Messenger.Default.Send(result.Value < 0 ? result.Value : mapping.Id, MessengerTokens.DeleteCsvMappingFromDbComplete);
         }
 
         /// <summary>

@@ -594,6 +594,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
     {
         private readonly GasAnalyserManagerService gam;
         private List<GasComponent> gases = new List<GasComponent>();
+        private List<DataAccess.UoM> uoms;
         private GasMixViewModel selected;
         private bool isEditing;
         private bool canEdit;
@@ -623,7 +624,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
         public RelayCommand NewMix => new RelayCommand(() =>
         {
-            Add(new GasMixViewModel(GasMixViewModel.DefaultNewGasMixName, gases, this, null) { CanEdit = canEdit });
+            Add(new GasMixViewModel(GasMixViewModel.DefaultNewGasMixName, gases, this, uoms) { CanEdit = canEdit });
             Selected = this.Last();
             Selected.EditGasMix.Execute(null);
         });
@@ -631,15 +632,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         /// <summary>Asks to confirm the delete of the selected mix (a new one goes at once).</summary>
         public RelayCommand DeleteMix => new RelayCommand(() => Messenger.Default.Send(Selected?.Id ?? 0, MessengerTokens.DeleteGasMixConfirm));
 
-        /// <summary>Loads the mixes and the gases they can hold from the service.</summary>
+        /// <summary>Loads the mixes, the gases they can hold and their units from the service.</summary>
         public async Task LoadAsync()
         {
-            var (mixes, components) = await gam.GetGasMixesAsync();
+            var (mixes, components, units) = await gam.GetGasMixesAsync();
             gases = components ?? new List<GasComponent>();
+            uoms = units;
             Clear();
             foreach (var mix in mixes ?? new List<GasMix>())
             {
-                Add(new GasMixViewModel(mix, gases, this, null) { CanEdit = canEdit });
+                Add(new GasMixViewModel(mix, gases, this, uoms) { CanEdit = canEdit });
             }
         }
 

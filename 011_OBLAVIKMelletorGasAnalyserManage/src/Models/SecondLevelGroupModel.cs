@@ -621,7 +621,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             Messenger.Default.Register<(int, HashSet<string>)>(this, MessengerTokens.SpWereDeleted, x => OnSpWereDeleted(x));
         }
 
-        private void OnUpdatePermissions(List<UserPermission> i)
+        internal void OnUpdatePermissions(List<UserPermission> i)
         {
             CanEdit = i.Contains(UserPermission.EditSLG);
             CanCreateSP = i.Contains(UserPermission.CreateID);

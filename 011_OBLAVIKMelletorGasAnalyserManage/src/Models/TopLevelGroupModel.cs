@@ -27,6 +27,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         private const int NotSavedId = 0; //When deleting a temporary element Id will be a 0
         private bool isDirty;
         private bool canEdit;
+        private List<UserPermission> permissions;
 
 
         /// <summary>
@@ -536,6 +537,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             Messenger.Default.Register<(Guid, List<UserPermission> )>(this, MessengerTokens.UpdatePermissions, i =>
             {
                 CanEdit = i.Item2.Contains(UserPermission.EditTLG);
+                permissions = i.Item2;
                 EditLevel.RaiseCanExecuteChanged();
             });
             // NOID is decided once at construction and is not recomputed when SetToplevel swaps
@@ -617,6 +619,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 foreach (var f in tlg.Groups)
                 {
                     Groups.Add(new SecondLevelGroupModel(this, f, Config, IdFormat));
+                    // A group rebuilt after sign-in (a revert, a sync) takes the signed-in user's permissions.
+                    if (permissions != null) Groups.Last().OnUpdatePermissions(permissions);
                 }
 
             FocusName = true;

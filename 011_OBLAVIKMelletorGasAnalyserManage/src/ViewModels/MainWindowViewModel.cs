@@ -46,6 +46,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             Messenger.Default.Register<LevelConfig>(this, MessengerTokens.LoadTree, config => OnLoadTree(config).FireAndForgetSafeAsync(Handler));
             Messenger.Default.Register<NotificationMessage<ServerStatus>>(this, MessengerTokens.OperationalStatusChanged, OnOperationalStatusChanged);
             Messenger.Default.Register<string>(this, MessengerTokens.CheckUnsaved, i => OnCheckUnsaved());
+            // After an offline store's sync the sites are loaded again, as Refresh Data loads them.
+            Messenger.Default.Register<string>(this, MessengerTokens.OfflineSyncComplete, i => OnServerConnectionChanged());
             // Sent once the main window has registered for it, that is after its constructor
             // (posted to the UI thread's queue).
             SynchronizationContext.Current?.Post(s =>
@@ -285,12 +287,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         public GasAnalyserManagerService GetGamServices() => gam;
 
         /// <summary>
-        /// Asks the editors holding unsaved ID changes to save them (they save through their own
-        /// messages); the caller may then go on.
+        /// Saves the selected group's unsaved IDs through the group's own Save; the caller may then
+        /// go on.
         /// </summary>
         public bool CheckUnsavedDataAndSaveIt()
         {
-            Messenger.Default.Send("", MessengerTokens.CheckSPToSave);
+            if (CurrentGroup?.SaveCommand.CanExecute(null) == true) CurrentGroup.SaveCommand.Execute(null);
             return true;
         }
     }

@@ -1177,6 +1177,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         try
                         {
                             var svc = new GasAnalyserManagerService(new Settings { ServerUrl = serviceUri });
+                            // Only the program's own service answers the data and reading messages.
+                            Messenger.Default.Unregister(svc);
                             var t = svc.Initialise();
                             // This blocks only the pool thread. A connection that throws is
                             // treated the same way as a Failed status.

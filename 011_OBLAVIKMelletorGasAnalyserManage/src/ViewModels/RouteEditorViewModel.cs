@@ -658,8 +658,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         foreach (var group in topSite.Groups)
                         {
                             // A group is kept only if the service reports sample points for it. A
-                            // site with no remaining groups is left out. For sites that are kept,
-                            // the Groups collection is replaced with the filtered one.
+                            // site with no remaining groups is left out. The sites are the main
+                            // tree's, so their own Groups stay as they are.
                             if (await IsExistsSamplePointsAsync(topSite.Id, group.Id))
                             {
                                 filteredGroups.Add(group);
@@ -668,7 +668,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         if (filteredGroups.Any())
                         {
                             NotEmptyTopLevelGroups.Add(topSite);
-                            topSite.Groups = filteredGroups;
                         }
                     }
                 }
@@ -727,6 +726,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         private async Task GetRoutes()
         {
             List<SamplingRoute> routes = await gam.GetRoutesAsync();
+            // Activities up to the load are in the list: a save replays only later ones.
+            LastSyncTime = DateTime.Now;
             SamplingRouteCollectionModel modelList = new SamplingRouteCollectionModel();
             if (routes != null)
             {

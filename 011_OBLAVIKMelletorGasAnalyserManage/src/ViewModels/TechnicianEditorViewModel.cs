@@ -714,6 +714,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 // Rows are shown ordered by TechID as text, so "10" sorts before "2".
                 var techs = (await gam.GetTechniciansAsync()).OrderBy(x => x.TechID);
+                // Activities up to the load are in the list: a save replays only later ones.
+                LastSyncTime = DateTime.Now;
                 TechnicianList = new TechnicianList();
                 // The handler is attached before the rows are added, so every loaded row gets its
                 // change handler through TechnicianListChanged.
