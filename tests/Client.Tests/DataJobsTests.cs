@@ -1,7 +1,11 @@
 using GalaSoft.MvvmLight.Messaging;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using OBLAVIK.Melletor.GasAnalyserManager.Client;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Services;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using Service.Tests;
 using System;
@@ -105,17 +109,80 @@ namespace Client.Tests
             Assert.Equal("ID2", (await gam.GetSamplePointsForGroupAsync(group.Value)).Single().Label);
         }
 
-        [Fact]
-        public async Task AnEditedTechnicianKeepsItsPin()
+        /// <summary>The main window's view model, which App's container gives with the service.</summary>
+        private async Task<MainWindowViewModel> MainWindowAsync(GasAnalyserManagerService gam)
         {
-            var (gam, _, login) = await SignedInAsync();
-            var created = await gam.CreateTechnicianAsync(new Technician { Name = "Tech " + login, TechID = login.Substring(4), TechPin = "4321" });
+            var main = new MainWindowViewModel(gam, Settings.Load(), new CurrentUserService(gam) { User = await gam.GetCurrentUser() }, null, null);
+            App.ServiceProvider = new Microsoft.Extensions.DependencyInjection.ServiceCollection().AddSingleton(main).AddSingleton(gam).BuildServiceProvider();
+            return main;
+        }
 
-            var tech = (await gam.GetTechniciansAsync()).Single(t => t.Id == created.Value);
-            tech.Name = "Renamed " + login;
-            Assert.True((await gam.UpdateTechnicianAsync(tech)).Value > 0);
+        /// <summary>
+        /// The main window's sites tree loaded (LoadTree) with a stored site whose group holds ID1 and
+        /// ID2, that group selected as the sites tab selects it (SitesView.OnSelectedItemChanged: the
+        /// site's labels cached, the group's IDs loaded).
+        /// </summary>
+        private async Task<(MainWindowViewModel, SecondLevelGroupModel)> TreeAsync(GasAnalyserManagerService gam, LevelConfig config, string login)
+        {
+            var stored = await gam.CreateSiteAsync(new TopLevelGroup { Name = "Tree " + login });
+            var group = await gam.CreateGroupAsync(new SecondLevelGroup { Name = "Group", ParentId = stored.Value });
+            foreach (var (label, order) in new[] { ("ID1", 0), ("ID2", 1) })
+            {
+                await gam.CreateSamplePointAsync(new SamplePoint { Label = label, Order = order, ParentTopLevelGroupId = stored.Value, ParentSecondLevelGroupId = group.Value });
+            }
+            var main = await MainWindowAsync(gam);
+            Messenger.Default.Send(config, MessengerTokens.LoadTree);
+            for (int i = 0; i < 300 && main.IsLoadingConfig; i++) await Task.Delay(100);
+            var model = main.TopLevelGroups.FindSecondLevelGroupModel(group.Value);
+            var site = main.TopLevelGroups.Single(s => s.Id == model.ParentId);
+            main.CurrentTreeItem = model;
+            model.IsSelected = true;
+            Messenger.Default.Send(model.ParentId, MessengerTokens.TreeElementChanged);
+            Messenger.Default.Send(new SecondLevelGroupRefreshRequestMessage(model.Id, false, false));
+            for (int i = 0; i < 100 && !(model.SPLoaded && site.LabelsCash?.Count == site.Groups.Count); i++) await Task.Delay(100);
+            Assert.Equal(new[] { "ID1", "ID2" }, model.SamplePoints.Select(p => p.Label));
+            return (main, model);
+        }
 
-            Assert.Equal("4321", (await gam.GetTechniciansAsync()).Single(t => t.Id == created.Value).TechPin);
+        [Fact]
+        public async Task SaveConfigSavesAnEditedId()
+        {
+            var (gam, config, login) = await SignedInAsync();
+            // The user's GPS setting "All" (a new user's "Manual" holds an ID invalid until an instrument with GPS is connected).
+            config.UserSettings.GPSLocation = "All";
+            var (main, group) = await TreeAsync(gam, config, login);
+            var saved = new TaskCompletionSource<SaveChangesResult<SecondLevelGroupModel>>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Messenger.Default.Register<SaveChangesResult<SecondLevelGroupModel>>(this, r => saved.TrySetResult(r));
+
+            group.SamplePoints.First().Label = "ID9";
+            main.ForceConfigSaveCommand.Execute(null);
+
+            Assert.Equal(SaveResult.SavedOK, (await saved.Task.WaitAsync(TimeSpan.FromSeconds(10))).Result);
+            Assert.Equal(new[] { "ID2", "ID9" }, (await gam.GetSamplePointsForGroupAsync(group.Id)).Select(p => p.Label).OrderBy(l => l));
+        }
+
+        [Fact]
+        public async Task AnIdDeleteLeavesANewGroupInTheTreesSite()
+        {
+            var (gam, config, login) = await SignedInAsync();
+            // The Routes tab's view model (a singleton RoutesView makes at start) hears the delete.
+            var routes = new RouteEditorViewModel(gam, null, null);
+            var (main, group) = await TreeAsync(gam, config, login);
+            var site = main.TopLevelGroups.Single(s => s.Id == group.ParentId);
+            // New Group (SitesView.OnNewGroup).
+            var added = new SecondLevelGroupModel(site, main.Account.User.Role.UserPermissions);
+            site.Groups.Add(added);
+            var filtered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            // The route editor has filtered its list when it refreshes its Add group.
+            routes.AddFocussedGroupItemCommand.CanExecuteChanged += (o, e) => filtered.TrySetResult(true);
+
+            // Delete IDs on the selected row, answered Yes.
+            group.SamplePoints.First().IsSelected = true;
+            Messenger.Default.Send(true, MessengerTokens.DeleteSPConfirmed);
+            await filtered.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+            Assert.Contains(added, site.Groups);
+            GC.KeepAlive(routes);
         }
 
         [Fact]
@@ -158,6 +225,25 @@ namespace Client.Tests
             await gam.ImportSamplePointsAsync(imported, new Progress<string>());
 
             Assert.Equal(new[] { "NEW", "OLD" }, (await gam.GetSamplePointsForGroupAsync(group.Value)).Select(p => p.Label).OrderBy(l => l));
+        }
+
+        [Fact]
+        public async Task ACsvTemplateSavedAfterAUrlTestIsStoredOnce()
+        {
+            var (gam, _, login) = await SignedInAsync();
+            // Settings, from which the CSV dialog opens, tests the service's address as it opens.
+            var updates = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["OBLAVIKSoftwareDownloadServer"] = "http://127.0.0.1:9/" }).Build();
+            var options = new OptionsDialogViewModel(new SoftwareUpdater(updates), gam, (await MainWindowAsync(gam)).Account, null);
+            for (int i = 0; i < 100 && !options.IsURINotGood; i++) await Task.Delay(100);
+            var answers = new List<(int, bool)>();
+            Messenger.Default.Register<(int, bool)>(this, MessengerTokens.SaveCsvMappingToDbComplete, i => { lock (answers) answers.Add(i); });
+
+            Messenger.Default.Send((new CsvMapping { Name = "Once " + login, Delimiter = ",", HasHeaders = true }, true), MessengerTokens.SaveCsvMappingToDB);
+            for (int i = 0; i < 100 && answers.Count == 0; i++) await Task.Delay(100);
+            await Task.Delay(1000);
+
+            var stored = (await gam.GetCsvMappingsAsync()).Single(m => m.Name == "Once " + login);
+            lock (answers) Assert.Equal(new[] { (stored.Id, true) }, answers);
         }
     }
 }

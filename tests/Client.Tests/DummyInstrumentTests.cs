@@ -31,6 +31,8 @@ namespace Client.Tests
         /// (which are given no window), resolves to an empty type of the same name, and
         /// Application.Current.Dispatcher.Invoke, by which the view models change what the views show,
         /// to a dispatcher that runs the action on the calling thread; MessageBox.Show(text) throws.
+        /// App's static constructor (the language and tooltip metadata it overrides) finds stand-ins
+        /// that do nothing, so the site and group models, which ask App for their services, load.
         /// </summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void WindowWithoutWpf()
@@ -42,7 +44,7 @@ namespace Client.Tests
             resolve = (context, name) =>
             {
                 if (name.Name == "WindowsBase" && windowsBase != null) return windowsBase;
-                if (name.Name != "PresentationFramework" && name.Name != "WindowsBase") return null;
+                if (name.Name != "PresentationFramework" && name.Name != "WindowsBase" && name.Name != "PresentationCore") return null;
                 if (name.Name == "PresentationFramework") resolve(context, new System.Reflection.AssemblyName("WindowsBase") { Version = name.Version });
                 var assembly = new System.Reflection.Emit.PersistedAssemblyBuilder(new System.Reflection.AssemblyName(name.Name) { Version = name.Version }, typeof(object).Assembly);
                 var module = assembly.DefineDynamicModule(name.Name);
@@ -53,6 +55,28 @@ namespace Client.Tests
                     invoke.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
                     invoke.Emit(System.Reflection.Emit.OpCodes.Callvirt, typeof(Action).GetMethod("Invoke"));
                     invoke.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    // InvokeAsync runs the action at once too; its operation is awaited as a completed task.
+                    var operation = module.DefineType("System.Windows.Threading.DispatcherOperation", System.Reflection.TypeAttributes.Public);
+                    var awaiter = operation.DefineMethod("GetAwaiter", System.Reflection.MethodAttributes.Public, typeof(System.Runtime.CompilerServices.TaskAwaiter), Type.EmptyTypes).GetILGenerator();
+                    awaiter.Emit(System.Reflection.Emit.OpCodes.Call, typeof(Task).GetProperty("CompletedTask").GetMethod);
+                    awaiter.Emit(System.Reflection.Emit.OpCodes.Callvirt, typeof(Task).GetMethod("GetAwaiter"));
+                    awaiter.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    var operationNew = operation.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+                    var invokeAsync = dispatcher.DefineMethod("InvokeAsync", System.Reflection.MethodAttributes.Public, operation, new[] { typeof(Action) }).GetILGenerator();
+                    invokeAsync.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
+                    invokeAsync.Emit(System.Reflection.Emit.OpCodes.Callvirt, typeof(Action).GetMethod("Invoke"));
+                    invokeAsync.Emit(System.Reflection.Emit.OpCodes.Newobj, operationNew);
+                    invokeAsync.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    operation.CreateType();
+                    // The dependency property system, as far as App's static constructor calls it.
+                    module.DefineType("System.Windows.DependencyObject", System.Reflection.TypeAttributes.Public).CreateType();
+                    var metadata = module.DefineType("System.Windows.PropertyMetadata", System.Reflection.TypeAttributes.Public);
+                    metadata.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+                    metadata.CreateType();
+                    var property = module.DefineType("System.Windows.DependencyProperty", System.Reflection.TypeAttributes.Public);
+                    property.DefineMethod("OverrideMetadata", System.Reflection.MethodAttributes.Public, null, new[] { typeof(Type), metadata }).GetILGenerator().Emit(System.Reflection.Emit.OpCodes.Ret);
+                    property.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+                    property.CreateType();
                     var dispatcherNew = dispatcher.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
                     var owner = module.DefineType("System.Windows.Threading.DispatcherObject", System.Reflection.TypeAttributes.Public);
                     var get = owner.DefineMethod("get_Dispatcher", System.Reflection.MethodAttributes.Public, dispatcher, Type.EmptyTypes).GetILGenerator();
@@ -62,9 +86,34 @@ namespace Client.Tests
                     dispatcher.CreateType();
                     owner.CreateType();
                 }
+                else if (name.Name == "PresentationCore")
+                {
+                    var language = module.DefineType("System.Windows.Markup.XmlLanguage", System.Reflection.TypeAttributes.Public);
+                    var get = language.DefineMethod("GetLanguage", System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.Static, language, new[] { typeof(string) }).GetILGenerator();
+                    get.Emit(System.Reflection.Emit.OpCodes.Ldnull);
+                    get.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    language.CreateType();
+                }
                 else
                 {
                     module.DefineType("System.Windows.Window", System.Reflection.TypeAttributes.Public).CreateType();
+                    var propertyType = windowsBase.GetType("System.Windows.DependencyProperty");
+                    foreach (var (owner, field) in new[] { ("System.Windows.FrameworkElement", "LanguageProperty"), ("System.Windows.Controls.ToolTipService", "ShowDurationProperty") })
+                    {
+                        var type = module.DefineType(owner, System.Reflection.TypeAttributes.Public);
+                        var stored = type.DefineField(field, propertyType, System.Reflection.FieldAttributes.Public | System.Reflection.FieldAttributes.Static | System.Reflection.FieldAttributes.InitOnly);
+                        var initialiser = type.DefineTypeInitializer().GetILGenerator();
+                        initialiser.Emit(System.Reflection.Emit.OpCodes.Newobj, propertyType.GetConstructor(Type.EmptyTypes));
+                        initialiser.Emit(System.Reflection.Emit.OpCodes.Stsfld, stored);
+                        initialiser.Emit(System.Reflection.Emit.OpCodes.Ret);
+                        type.CreateType();
+                    }
+                    var frameworkMetadata = module.DefineType("System.Windows.FrameworkPropertyMetadata", System.Reflection.TypeAttributes.Public, windowsBase.GetType("System.Windows.PropertyMetadata"));
+                    var metadataNew = frameworkMetadata.DefineConstructor(System.Reflection.MethodAttributes.Public, System.Reflection.CallingConventions.Standard, new[] { typeof(object) }).GetILGenerator();
+                    metadataNew.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
+                    metadataNew.Emit(System.Reflection.Emit.OpCodes.Call, windowsBase.GetType("System.Windows.PropertyMetadata").GetConstructor(Type.EmptyTypes));
+                    metadataNew.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    frameworkMetadata.CreateType();
                     var application = module.DefineType("System.Windows.Application", System.Reflection.TypeAttributes.Public, windowsBase.GetType("System.Windows.Threading.DispatcherObject"));
                     var applicationNew = application.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
                     var current = application.DefineMethod("get_Current", System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.Static, application, Type.EmptyTypes).GetILGenerator();

@@ -41,7 +41,7 @@ namespace Service.Tests
         }
 
         [Fact]
-        public async Task Pins_are_shown_only_to_a_role_allowed_to_see_them()
+        public async Task Pins_are_shown_only_to_a_role_allowed_to_see_them_and_kept_by_the_others_edits()
         {
             var admin = await service.AdministratorAsync();
             var id = await admin.SendAsync<int>(HttpMethod.Post, "api/Technicians", new Technician { Name = DataJobs.Unique("Pin tech"), TechID = Guid.NewGuid().ToString("N").Substring(0, 4), TechPin = "2468" });
@@ -49,9 +49,15 @@ namespace Service.Tests
             var user = await service.SignInAsync("pin-user", "pin-password");
 
             Assert.Equal("2468", (await admin.GetAsync<List<Technician>>($"api/Technicians/Admin/{id}")).Single().TechPin);
-            Assert.Equal("", (await user.GetAsync<List<Technician>>($"api/Technicians/Admin/{id}")).Single().TechPin);
-            using var db = service.Database();
-            Assert.NotEqual("2468", db.Technicians.Find(id).TechPin);
+            var seen = (await user.GetAsync<List<Technician>>($"api/Technicians/Admin/{id}")).Single();
+            Assert.Equal("", seen.TechPin);
+            using (var db = service.Database())
+                Assert.NotEqual("2468", db.Technicians.Find(id).TechPin);
+
+            // The user's edit (as the client's technician editor saves it) sends the empty PIN it was given.
+            seen.Name += " renamed";
+            Assert.Equal(1, await user.SendAsync<int>(HttpMethod.Put, "api/Technicians", seen));
+            Assert.Equal("2468", (await admin.GetAsync<List<Technician>>($"api/Technicians/Admin/{id}")).Single().TechPin);
         }
 
         [Fact]
