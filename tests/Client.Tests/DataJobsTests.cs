@@ -110,7 +110,7 @@ namespace Client.Tests
         }
 
         /// <summary>The main window's view model, which App's container gives with the service.</summary>
-        private async Task<MainWindowViewModel> MainWindowAsync(GasAnalyserManagerService gam)
+        internal static async Task<MainWindowViewModel> MainWindowAsync(GasAnalyserManagerService gam)
         {
             var main = new MainWindowViewModel(gam, Settings.Load(), new CurrentUserService(gam) { User = await gam.GetCurrentUser() }, null, null);
             App.ServiceProvider = new Microsoft.Extensions.DependencyInjection.ServiceCollection().AddSingleton(main).AddSingleton(gam).BuildServiceProvider();

@@ -163,6 +163,53 @@ namespace Client.Tests
         }
 
         [Fact]
+        public async Task ThePanelOfAConnectedMelletorLoadsOnceAndWritesATickedSetting()
+        {
+            var gam = await SignedInAsync();
+            using var device = new MelletorInstrument.MelletorInstrument(Directory.CreateTempSubdirectory().FullName) { SerialNumber = Unique("GP") };
+            await gam.CreateInstrumentAsync(new OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument { SerialNumber = device.SerialNumber });
+            // An alarm saved for the instrument before, which its panel lists.
+            await gam.UpdateInstrumentAlarmsAsync(device.SerialNumber, new List<AlarmTargetSetting> { new AlarmTargetSetting { ChannelId = 1, Type = AlarmTargetTypes.Alarm, Rule = TriggerRules.Above, Value1 = 5 } });
+            device.Start();
+            var tcp = new System.Net.Sockets.TcpClient();
+            tcp.Connect(System.Net.IPAddress.Loopback, device.Port);
+            // The instruments list's entry, as the Wi-Fi search leaves it: the record and the way to talk to the instrument.
+            var found = new Instrument(await gam.GetInstrumentAsync(device.SerialNumber));
+            found.AddComunicationsChannel(new OBLAVIK.Instruments.Communications.MelletorProtocol.MelletorProtocolInstrument(tcp, NullLoggerFactory.Instance) { Information = new OBLAVIK.Instruments.Communications.InstrumentInformation { SerialNumber = device.SerialNumber, ModelName = device.ProductName } });
+            var instruments = new ConnectedInstrumentsService(gam, null, null, NullLoggerFactory.Instance);
+            // App's container gives the panel's load the main window's view model, with the user's settings of the sign-in.
+            (await DataJobsTests.MainWindowAsync(gam)).TopLevelGroups.Config.UserSettings = (await gam.GetUserSettingsAsync()).First();
+            var panels = new ConnectedInstrumentsViewModel(instruments, new UpdateDownloadService());
+
+            var selections = 0;
+            Messenger.Default.Register<ConnectedInstrumentFocusChanged>(this, m => selections++);
+
+            // Connect: the instrument is listed and its panel selected once, which loads it once.
+            Assert.True(await instruments.Connect(found));
+            Assert.Equal(1, selections);
+            var panel = panels.SelectedInstrument;
+            await WaitAsync(() => !panel.IsPopulating && (panel.LatestFirmwareVersion != null || panel.HasErrorOccurred));
+            // "Auto dim" unticked on the panel: its timer writes it to the instrument.
+            panel.IsAutoDimEnabled = false;
+            using var check = new System.Net.Sockets.TcpClient();
+            check.Connect(System.Net.IPAddress.Loopback, device.Port);
+            var instrument = new OBLAVIK.Instruments.Communications.MelletorProtocol.MelletorProtocolInstrument(check, NullLoggerFactory.Instance);
+            await WaitAsync(() => !(bool)instrument.GetConfigurationAsync(default).Result[OBLAVIK.Instruments.Communications.Data.ConfigurationId.AutoBacklightEnabled].Value);
+            // Another instrument connected (the dummy), then the Melletor's panel chosen again in the panel's list: it reloads.
+            var (dummy, record) = await FindAsync(gam);
+            var other = new Instrument(record);
+            other.AddComunicationsChannel(dummy);
+            await instruments.Connect(other);
+            var reloaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            panel.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(panel.IsPopulating) && !panel.IsPopulating) reloaded.TrySetResult(); };
+            panels.SelectedInstrument = panel;
+            await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+            Assert.Single(panel.AlarmsAndTargetsSource);
+            GC.KeepAlive(panels);
+        }
+
+        [Fact]
         public async Task TechniciansUploadToTheInstrumentInFocus()
         {
             var gam = await SignedInAsync();
