@@ -131,7 +131,7 @@ namespace Client.Tests
 
             Assert.True(activity.Result == ActivityResults.Success, string.Join("\n", activity.Reports));
             // The Readings tab: the instrument's site ticked in the filter, Find. The filter is built as ReadingsFilters.Add builds it
-            // from the main window's sites (NewSitesAndGroupListAvailable), whose groups' models need WPF (App's static constructor).
+            // from the main window's sites (NewSitesAndGroupListAvailable).
             var search = new ReadingSearchVM(gam, null, Settings.Load(), new SoftwareUpdater(new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build()));
             var id = (await gam.GetSamplePoints()).Single(p => p.Label == label);
             var north = new TopLevelFilter(site, id.ParentTopLevelGroupId);
