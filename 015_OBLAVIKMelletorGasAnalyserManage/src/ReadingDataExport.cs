@@ -555,16 +555,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
                             }
 
                             break;
-                        case ExportColumnType.Reading:
-                            // A reading property is named as in the file writer, by its name.
-                            var str = reading.Values[column];
-                            if (ReadingDataExport.StringTypes.ContainsKey(str.Name))
-                            {
-                                returnString += WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, ReadingDataExport.StringTypes[str.Name], source, $"{str.Value}");
-                                returnString += System.Environment.NewLine;
-                            }
-
-                            break;
                     }
                 }
             }
