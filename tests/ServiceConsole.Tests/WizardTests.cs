@@ -104,6 +104,7 @@ namespace ServiceConsole.Tests
                 Assert.Contains("Password=r-secret", connection);
                 Assert.DoesNotContain("deployer", connection);
                 Assert.Contains("Initial Catalog=GasAnalyserManager", connection);
+                Assert.Contains("Encrypt=False", connection);
                 Assert.Equal("https://gam.example.com:5001", service.Settings["Urls"]);
                 Assert.Equal(5001, int.Parse((string)service.Settings["https_port"]));
                 Assert.Equal("gam.example.com", service.Settings["ServiceDomain"]);

@@ -1577,6 +1577,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
                 new DbContextOptionsBuilder<OBLAVIKGasAnalyserManagerContext>();
             SqlConnectionStringBuilder sqlConnectionString = new SqlConnectionStringBuilder();
             sqlConnectionString.DataSource = DatabaseServer;
+            // Unencrypted, as the code was written for (the library's default before 4.0): a server with its own certificate takes it.
+            sqlConnectionString.Encrypt = false;
             // Master is opened with the deployment credentials to check the server version,
             // whether the name is free, and the right to create databases.
             sqlConnectionString.IntegratedSecurity = (DatabaseDeploymentAuthentication.Name == "Integrated");
@@ -1694,6 +1696,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
             optionsBuilder = new DbContextOptionsBuilder<OBLAVIKGasAnalyserManagerContext>();
             sqlConnectionString = new SqlConnectionStringBuilder();
             sqlConnectionString.DataSource = DatabaseServer;
+            sqlConnectionString.Encrypt = false;
             sqlConnectionString.IntegratedSecurity = (DatabaseRuntimeAuthentication.Name == "Integrated");
             if (!sqlConnectionString.IntegratedSecurity)
             {
@@ -2147,6 +2150,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.ViewModels
         {
             SqlConnectionStringBuilder csBuilder = new SqlConnectionStringBuilder();
             csBuilder.DataSource = DatabaseServer;
+            // Unencrypted, as the Test's strings: the runtime string saved from it carries this to the service.
+            csBuilder.Encrypt = false;
             
             csBuilder.IntegratedSecurity = (DatabaseDeploymentAuthentication.Name == "Integrated");
             if (!csBuilder.IntegratedSecurity)
