@@ -161,6 +161,52 @@ namespace Client.Tests
             Assert.Equal(new[] { "ID2", "ID9" }, (await gam.GetSamplePointsForGroupAsync(group.Id)).Select(p => p.Label).OrderBy(l => l));
         }
 
+        /// <summary>The service's address as Settings tests it: a loopback listener handing each request on to the service in process.</summary>
+        private string ServiceAddress()
+        {
+            var address = $"http://127.0.0.1:{ServiceFixture.FreePort()}/";
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(address);
+            listener.Start();
+            var http = service.Client();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var context = await listener.GetContextAsync();
+                    using var answer = await http.GetAsync(context.Request.Url.PathAndQuery.TrimStart('/'));
+                    context.Response.StatusCode = (int)answer.StatusCode;
+                    await answer.Content.CopyToAsync(context.Response.OutputStream);
+                    context.Response.Close();
+                }
+            });
+            return address;
+        }
+
+        [Fact]
+        public async Task AGpsLocationChangedInSettingsLetsAnEditedIdBeSaved()
+        {
+            var (gam, config, login) = await SignedInAsync();
+            gam.ServerUrl = ServiceAddress();
+            // A new user's GPS location "Manual", with no instrument with GPS connected, holds an edited ID invalid.
+            var (main, group) = await TreeAsync(gam, config, login);
+            var saved = new TaskCompletionSource<SaveChangesResult<SecondLevelGroupModel>>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Messenger.Default.Register<SaveChangesResult<SecondLevelGroupModel>>(this, r => saved.TrySetResult(r));
+            group.SamplePoints.First().Label = "ID9";
+
+            // Settings: GPS location "All", Save.
+            var updates = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["OBLAVIKSoftwareDownloadServer"] = "http://127.0.0.1:9/" }).Build();
+            var options = new OptionsDialogViewModel(new SoftwareUpdater(updates), gam, main.Account, null);
+            for (int i = 0; i < 100 && !(options.IsURIGood && options.Channels.Count > 0); i++) await Task.Delay(100);
+            options.Settings.GPSLocation = GPSLocation.All;
+            options.SaveCommand.Execute(null);
+            for (int i = 0; i < 100 && !group.SaveCommand.CanExecute(null); i++) await Task.Delay(100);
+            main.ForceConfigSaveCommand.Execute(null);
+
+            Assert.Equal(SaveResult.SavedOK, (await saved.Task.WaitAsync(TimeSpan.FromSeconds(10))).Result);
+            Assert.Equal(new[] { "ID2", "ID9" }, (await gam.GetSamplePointsForGroupAsync(group.Id)).Select(p => p.Label).OrderBy(l => l));
+        }
+
         [Fact]
         public async Task AnIdDeleteLeavesANewGroupInTheTreesSite()
         {

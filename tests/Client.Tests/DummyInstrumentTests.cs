@@ -177,6 +177,8 @@ namespace Client.Tests
         [Fact]
         public async Task The_dummys_stored_readings_download_into_the_service()
         {
+            // No receivers of earlier tests: the panels there refresh their counts when a download ends.
+            GalaSoft.MvvmLight.Messaging.Messenger.Reset();
             var login = "dummy" + Guid.NewGuid().ToString("N").Substring(0, 6);
             Assert.True((await service.RegisterAsync(login, "dummy-password", ServiceFixture.AdministratorsGroup)).Result);
             var gam = new DownloadStoreTests.InProcessService(Settings.Load(), service.Client());

@@ -162,6 +162,81 @@ namespace Client.Tests
             Assert.Equal(ActivityResults.Failure, activity.Result);
         }
 
+        /// <summary>The connected instruments and their panels, App's container giving the panel's load the main window's view model, with the user's settings of the sign-in.</summary>
+        private static async Task<(ConnectedInstrumentsService, ConnectedInstrumentsViewModel)> PanelsAsync(GasAnalyserManagerService gam)
+        {
+            var instruments = new ConnectedInstrumentsService(gam, null, null, NullLoggerFactory.Instance);
+            (await DataJobsTests.MainWindowAsync(gam)).TopLevelGroups.Config.UserSettings = (await gam.GetUserSettingsAsync()).First();
+            return (instruments, new ConnectedInstrumentsViewModel(instruments, new UpdateDownloadService()));
+        }
+
+        /// <summary>The panel in focus once its load has ended.</summary>
+        private static async Task<CurrentInstrumentViewModel> LoadedAsync(ConnectedInstrumentsViewModel panels)
+        {
+            var panel = panels.SelectedInstrument;
+            await WaitAsync(() => !panel.IsPopulating && (panel.LatestFirmwareVersion != null || panel.HasErrorOccurred));
+            return panel;
+        }
+
+        /// <summary>An instrument with a G5000's configuration (004's fixed values, two of them null), the dummy answering the rest.</summary>
+        public class G5000Configured : System.Reflection.DispatchProxy
+        {
+            internal DummyInstrument Dummy;
+            private readonly OBLAVIK.Instruments.Communications.G5000RNDISProtocol.G5000ProtocolInstrument g5000 = new(NullLoggerFactory.Instance);
+
+            protected override object Invoke(System.Reflection.MethodInfo method, object[] args)
+                => method.Invoke(method.Name == nameof(OBLAVIK.Instruments.Communications.IInstrument.GetConfigurationAsync) ? g5000 : Dummy, args);
+        }
+
+        [Fact]
+        public async Task APanelLoadsAG5000sConfigurationToItsEnd()
+        {
+            var gam = await SignedInAsync();
+            var (dummy, record) = await FindAsync(gam);
+            var g5000 = System.Reflection.DispatchProxy.Create<OBLAVIK.Instruments.Communications.IInstrument, G5000Configured>();
+            ((G5000Configured)(object)g5000).Dummy = dummy;
+            var found = new Instrument(record);
+            found.AddComunicationsChannel(g5000);
+            var (instruments, panels) = await PanelsAsync(gam);
+
+            Assert.True(await instruments.Connect(found));
+            var panel = await LoadedAsync(panels);
+
+            Assert.False(panel.HasErrorOccurred, panel.ErrorMessage);
+            Assert.NotEmpty(panel.InstrumentModules);
+            GC.KeepAlive(panels);
+        }
+
+        [Fact]
+        public async Task AlarmsSavedOnAConnectedInstrumentAreThoseItsNextPanelLists()
+        {
+            var gam = await SignedInAsync();
+            var (dummy, record) = await FindAsync(gam);
+            var found = new Instrument(record);
+            found.AddComunicationsChannel(dummy);
+            var (instruments, panels) = await PanelsAsync(gam);
+            Assert.True(await instruments.Connect(found));
+            var panel = await LoadedAsync(panels);
+
+            // Alarms: Add, the row's channel and value, Save.
+            panel.AddRowCommand.Execute(null);
+            var row = panel.CurrentAlarm;
+            row.ChannelId = row.ChannelOptionsSource.First().Id;
+            row.Value1 = "7";
+            Assert.True(panel.SaveAlarms.CanExecute(null));
+            panel.SaveAlarms.Execute(null);
+            await WaitAsync(() => !row.IsDirty);
+            // The panel's Disconnect, then Connect again.
+            Messenger.Default.Send(new DisconnectFromInstrument(), "CONNECTED_INSTRUMENTS");
+            Assert.Empty(instruments.ConnectedInstruments);
+            Assert.True(await instruments.Connect(found));
+            var next = await LoadedAsync(panels);
+
+            Assert.NotSame(panel, next);
+            Assert.Equal(7, Assert.Single(next.AlarmsAndTargetsSource).Value.Value1);
+            GC.KeepAlive(panels);
+        }
+
         [Fact]
         public async Task ThePanelOfAConnectedMelletorLoadsOnceAndWritesATickedSetting()
         {
@@ -176,10 +251,7 @@ namespace Client.Tests
             // The instruments list's entry, as the Wi-Fi search leaves it: the record and the way to talk to the instrument.
             var found = new Instrument(await gam.GetInstrumentAsync(device.SerialNumber));
             found.AddComunicationsChannel(new OBLAVIK.Instruments.Communications.MelletorProtocol.MelletorProtocolInstrument(tcp, NullLoggerFactory.Instance) { Information = new OBLAVIK.Instruments.Communications.InstrumentInformation { SerialNumber = device.SerialNumber, ModelName = device.ProductName } });
-            var instruments = new ConnectedInstrumentsService(gam, null, null, NullLoggerFactory.Instance);
-            // App's container gives the panel's load the main window's view model, with the user's settings of the sign-in.
-            (await DataJobsTests.MainWindowAsync(gam)).TopLevelGroups.Config.UserSettings = (await gam.GetUserSettingsAsync()).First();
-            var panels = new ConnectedInstrumentsViewModel(instruments, new UpdateDownloadService());
+            var (instruments, panels) = await PanelsAsync(gam);
 
             var selections = 0;
             Messenger.Default.Register<ConnectedInstrumentFocusChanged>(this, m => selections++);
@@ -187,8 +259,7 @@ namespace Client.Tests
             // Connect: the instrument is listed and its panel selected once, which loads it once.
             Assert.True(await instruments.Connect(found));
             Assert.Equal(1, selections);
-            var panel = panels.SelectedInstrument;
-            await WaitAsync(() => !panel.IsPopulating && (panel.LatestFirmwareVersion != null || panel.HasErrorOccurred));
+            var panel = await LoadedAsync(panels);
             // "Auto dim" unticked on the panel: its timer writes it to the instrument.
             panel.IsAutoDimEnabled = false;
             using var check = new System.Net.Sockets.TcpClient();

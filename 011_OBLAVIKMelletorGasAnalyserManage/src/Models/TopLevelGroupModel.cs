@@ -536,9 +536,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             
             Messenger.Default.Register<(Guid, List<UserPermission> )>(this, MessengerTokens.UpdatePermissions, i =>
             {
-                CanEdit = i.Item2.Contains(UserPermission.EditTLG);
-                permissions = i.Item2;
-                EditLevel.RaiseCanExecuteChanged();
+                OnUpdatePermissions(i.Item2);
             });
             // NOID is decided once at construction and is not recomputed when SetToplevel swaps
             // the group.
@@ -708,6 +706,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 IsSelected = false;
                 FocusName = false;
             }
+        }
+
+        /// <summary>
+        /// The signed-in user's permissions: a site loaded with the tree hears them, a new site is
+        /// given them; its groups rebuilt later take them too.
+        /// </summary>
+        internal void OnUpdatePermissions(List<UserPermission> i)
+        {
+            CanEdit = i.Contains(UserPermission.EditTLG);
+            permissions = i;
+            EditLevel.RaiseCanExecuteChanged();
         }
 
         private void OnDeleteSecondLevel(SecondLevelGroupModel i)

@@ -1,6 +1,7 @@
 using OBLAVIK.Instruments.Communications.MelletorProtocol.Data;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 using OBLAVIK.Instruments.Communications;
 using OBLAVIK.Instruments.Communications.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
@@ -99,9 +100,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
 
         /// <summary>
         /// Runs one job on the connected instrument in focus (else the first connected) inside the
-        /// activity monitor; the monitor shows how it ended.
+        /// activity monitor; the monitor shows how it ended, and the panels refresh the count the job changes.
         /// </summary>
-        private async Task RunAsync(Window window, string title, Func<Instrument, IProgress<CommunicationProgress>, CancellationToken, Task> job)
+        private async Task RunAsync(Window window, string title, Func<Instrument, IProgress<CommunicationProgress>, CancellationToken, Task> job, MessengerTokens? count = null)
         {
             var instrument = ConnectedInstruments.Contains(focused) ? focused : ConnectedInstruments.FirstOrDefault();
             if (instrument == null || IsCommunicationsTaskRunning) return;
@@ -134,6 +135,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
                 IsCommunicationsTaskRunning = false;
             }
             activity.End(result);
+            if (count != null) Messenger.Default.Send(string.Empty, count.Value);
         }
 
         /// <summary>
@@ -163,17 +165,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
                     if (saved.Value <= 0) throw new InvalidOperationException(saved.Message);
                 }
                 activity.AddReport(new ReportMessage(ActivityResults.Info, set.Readings.Count + " readings downloaded"));
-            });
+            }, MessengerTokens.UpdateReadingsCount);
         }
 
         public Task DeleteReadings(Window window)
         {
-            return RunAsync(window, "Delete readings", (instrument, progress, token) => instrument.Communications.DeleteReadings(progress, token));
+            return RunAsync(window, "Delete readings", (instrument, progress, token) => instrument.Communications.DeleteReadings(progress, token), MessengerTokens.UpdateReadingsCount);
         }
 
         public Task DeleteSamplepoints(Window window)
         {
-            return RunAsync(window, "Delete IDs", (instrument, progress, token) => instrument.Communications.DeleteSamplePoints(progress, token));
+            return RunAsync(window, "Delete IDs", (instrument, progress, token) => instrument.Communications.DeleteSamplePoints(progress, token), MessengerTokens.UpdateSamplePointCount);
         }
 
         public Task UploadAlarms(Window window, List<AlarmTargetSetting> alarms, bool showWarning)
@@ -195,9 +197,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Services
         }
 
         /// <summary>
-        /// Keeps the alarms with the instrument's record in the service.
+        /// Keeps the alarms with the instrument's record in the service and, once saved there, with
+        /// the connected instrument, whose next panel lists them.
         /// </summary>
-        public Task<RequestResult> UpdateInstrumentAlarms(string serialNumber, List<AlarmTargetSetting> alarms) => service.UpdateInstrumentAlarmsAsync(serialNumber, alarms);
+        public async Task<RequestResult> UpdateInstrumentAlarms(string serialNumber, List<AlarmTargetSetting> alarms)
+        {
+            var saved = await service.UpdateInstrumentAlarmsAsync(serialNumber, alarms);
+            var instrument = ConnectedInstruments.FirstOrDefault(i => i.SerialNumber == serialNumber);
+            // A copy, as the service keeps it: the panel's rows go on editing the settings they hold.
+            if (saved.Value >= 0 && instrument != null) instrument.Alarms = JsonConvert.DeserializeObject<List<AlarmTargetSetting>>(JsonConvert.SerializeObject(alarms));
+            return saved;
+        }
 
         /// <summary>
         /// The channels of the service that the instrument has, which alarms can be set on.

@@ -1605,7 +1605,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     DefaultRecordPressure = (bool)instrumentConfiguration[ConfigurationId.DefaultRecordPressure].Value;
                 }
 
-                if (instrumentConfiguration.ContainsKey(ConfigurationId.NavigationEnabled))
+                if (instrumentConfiguration.ContainsKey(ConfigurationId.NavigationEnabled) && instrumentConfiguration[ConfigurationId.NavigationEnabled] != null)
                 {
                     IsNavigationEnabled = (bool)instrumentConfiguration[ConfigurationId.NavigationEnabled].Value;
                 }

@@ -18,6 +18,7 @@ using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using OBLAVIK.Melletor.GasAnalyserManager.DataExport;
 using OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader;
 using OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.ViewModels;
+using OBLAVIK.Melletor.MeasurementConversion;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 {
@@ -1063,7 +1064,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                     await Service.UpdateUserEmailAsync(em);
 
+                    // The open screens read the settings where the sign-in put them, and their units from the converter.
+                    MainWindowViewModel.TopLevelGroups.Config.UserSettings = us;
+                    UoMConverter.ApplySettings(us);
                     Messenger.Default.Send(us, MessengerTokens.UserSettingsChanged);
+                    Messenger.Default.Send(us, MessengerTokens.UoMFormatChanged);
                     Messenger.Default.Send(new GPSLocationOrPostionMessage());
                     Messenger.Default.Send(new GPSLocationMessage());
 

@@ -26,6 +26,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
 
         private void OnDisconnect(object sender, RoutedEventArgs e) => Messenger.Default.Send(new DisconnectFromInstrument(), "INSTRUMENTS");
 
+        // The panel's own Disconnect: the instrument it shows, and a running data log stops.
+        private void OnDisconnectConnected(object sender, RoutedEventArgs e) => Messenger.Default.Send(new DisconnectFromInstrument(), "CONNECTED_INSTRUMENTS");
+
         private void OnDummy(object sender, RoutedEventArgs e) => Messenger.Default.Send(new DummyInstrument(), MessengerTokens.ConnectToDummyInstrument);
     }
 }

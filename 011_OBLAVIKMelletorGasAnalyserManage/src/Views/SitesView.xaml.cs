@@ -4,6 +4,7 @@ using OBLAVIK.Melletor.GasAnalyserManager.Client.Models;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -41,6 +42,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
         private void OnNewSite(object sender, RoutedEventArgs e)
         {
             ViewModel.TopLevelGroups.Add(new TopLevelGroup { Name = string.Empty }, true, true);
+            // A new site takes the signed-in user's permissions, as a loaded one does.
+            ViewModel.TopLevelGroups.Last().OnUpdatePermissions(ViewModel.Account.User?.Role?.UserPermissions ?? new List<UserPermission>());
         }
 
         private void OnNewGroup(object sender, RoutedEventArgs e)
