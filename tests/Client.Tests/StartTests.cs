@@ -54,7 +54,8 @@ namespace Client.Tests
 
         /// <summary>
         /// The main window's view model as the Locator gives it, the server connection made after a
-        /// garbage collection (the messenger holds its handlers weakly); returns LoadTree's config.
+        /// garbage collection (the messenger holds its handlers weakly); returns LoadTree's config
+        /// once the tree's load has ended.
         /// </summary>
         private async Task<(LevelConfig, CurrentUserService)> StartAsync(GasAnalyserManagerService gam)
         {
@@ -62,10 +63,15 @@ namespace Client.Tests
             var users = new UsersDialogViewModel(gam, currentUser);
             var main = new MainWindowViewModel(gam, Settings.Load(), currentUser, null, users);
             started.AddRange(new object[] { main, users });
+            // The tree's load that LoadTree starts ends before the test does, so the sites list it
+            // sends as it ends (NewSitesAndGroupListAvailable) reaches no later test's screens.
+            var treeLoaded = new TaskCompletionSource<bool>();
+            main.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(main.IsLoadingConfig) && !main.IsLoadingConfig) treeLoaded.TrySetResult(true); };
             GC.Collect();
             GC.WaitForPendingFinalizers();
             Messenger.Default.Send("", MessengerTokens.ServerConnectionChanged);
             var config = await loadTree.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            await treeLoaded.Task.WaitAsync(TimeSpan.FromSeconds(30));
             GC.KeepAlive(main);
             return (config, currentUser);
         }

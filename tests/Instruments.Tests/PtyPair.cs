@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Instruments.Tests
 {
@@ -32,7 +33,9 @@ namespace Instruments.Tests
             var buffer = new byte[count];
             for (int read = 0; read < count;)
             {
-                var n = Device.ReadAsync(buffer, read, count - read);
+                // On a thread of its own: a read queued to a busy thread pool may start after the timeout.
+                var start = read;
+                var n = Task.Factory.StartNew(() => Device.Read(buffer, start, count - start), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                 if (!n.Wait(5000) || n.Result == 0)
                     throw new TimeoutException($"{read} of {count} bytes came");
                 read += n.Result;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace OBLAVIK.Instruments.Communications.IncaProtocol
@@ -51,14 +52,17 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
         public void Flush() => device?.Flush();
 
         /// <summary>
-        /// Reads until length bytes have come; a closed device raises Disconnected.
+        /// Reads until length bytes have come; a closed device raises Disconnected. Each read blocks
+        /// a thread of its own, so the timeout counts from the read's start even when the thread
+        /// pool has no thread free.
         /// </summary>
         public int ReadBytes(byte[] buffer, int offset, int length)
         {
             int total = 0;
             while (total < length)
             {
-                var read = device.ReadAsync(buffer, offset + total, length - total);
+                var (stream, start, count) = (device, offset + total, length - total);
+                var read = Task.Factory.StartNew(() => stream.Read(buffer, start, count), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                 if (!read.Wait(ReadTimeout))
                 {
                     throw new TimeoutException($"No report from {DevicePath} within {ReadTimeout} ms");
