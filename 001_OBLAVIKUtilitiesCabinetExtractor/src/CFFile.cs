@@ -48,9 +48,9 @@ namespace OBLAVIK.Utilities.CabinetExtractor
 			date = br.ReadUInt16();
 			time = br.ReadUInt16();
 			attribs = br.ReadUInt16();
-			// Reads a null-terminated name of at most 50 bytes, so longer names are cut off and
-			// the stream is left mid-name.
-			Name = br.ReadAnsiString(50);
+			// Reads a null-terminated name of at most 256 bytes, the cabinet format's limit for
+			// file names.
+			Name = br.ReadAnsiString(256);
 		}
 	}
 }
