@@ -98,10 +98,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.Models
                         Prompt = "Select comment";
                     }
                     var singleQ = new SingleChoiceQuestion() { Prompt = Prompt, OptionList = new List<string>()};
-                    // Indexes are used unchecked here, so one outside the comment list throws.
+                    // Indexes outside the comment list are dropped silently.
                     foreach (int i in Index)
                     {
-                        singleQ.OptionList.Add(CommentList[i]);
+                        if (i >= 0 && i < CommentList.Count)
+                        {
+                            singleQ.OptionList.Add(CommentList[i]);
+                        }
                     }
                     return singleQ;
                 case "SelectComments":
