@@ -123,6 +123,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.ViewModels
         /// </summary>
         private async void Import()
         {
+            try
+            {
             this.ImportMessages = string.Empty;
             this.ImportStatusMessage = "Starting...";
             this.ImportLog = new StringBuilder();
@@ -212,6 +214,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ImportDataReader.ViewModels
             }
 
             ShowProgress = true;
+            }
+            catch (Exception ex)
+            {
+                this.ImportMessages = ex.Message;
+                this.ImportStatusMessage = "Finished with errors.";
+            }
         }
 
         /// <summary>
