@@ -330,7 +330,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     }
                     db.InstrumentModulesHistory.Add(new InstrumentModulesHistory()
                     {
-                        InstrumentSerial = item.InstrumentSerial,
+                        InstrumentSerial = serial,
                         ModuleSerial = item.ModuleSerial,
                         Position = item.Position,
                         CurrentlyFitted = true,
