@@ -49,6 +49,27 @@ namespace Service.Tests
         }
 
         [Fact]
+        public async Task A_tag_value_that_cannot_be_stored_leaves_no_tag_activity()
+        {
+            var (admin, instrument, _, siteId, _) = await ReadingsTests.DownloadAsync(service);
+            var barometric = (await admin.GetAsync<ReadingTagTypeCollection>("api/ReadingTags/TagTypes/3")).Single();
+            int before;
+            using (var db = service.Database())
+                before = db.TagActivities.Count();
+
+            var response = await admin.SendAsync(HttpMethod.Post, "api/ReadingTags/TagActivity/Create", new ReadingTagActivity
+            {
+                TimeStamp = DateTime.UtcNow, InstrumentId = instrument.Id, SiteId = siteId,
+                TaggedReadingsIds = new List<long>(),
+                Tags = new List<ReadingTag> { new ReadingTag { TagType = barometric, Value = "not a number" } }
+            });
+
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            using (var db = service.Database())
+                Assert.Equal(before, db.TagActivities.Count());
+        }
+
+        [Fact]
         public async Task Export_configurations_are_created_listed_for_their_user_or_shared_updated_and_deleted()
         {
             var admin = await service.AdministratorAsync();

@@ -50,25 +50,29 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     SiteId = activity.SiteId
                 };
 
-                db.TagActivities.Add(dbactivity);
-                int result = await db.SaveChangesAsync();
-
-                if (result < 0)
-                    return BadRequest("Failed to save tag activity");
-
-                foreach(ReadingTag tag in activity.Tags)
+                using (var transaction = await db.Database.BeginTransactionAsync())
                 {
-                    db.Tags.Add(CreateTag(dbactivity.Id, tag));
-                }
+                    db.TagActivities.Add(dbactivity);
+                    int result = await db.SaveChangesAsync();
 
-                var readings = await db.ReadingMaster.Where(x => activity.TaggedReadingsIds.Contains(x.Id)).ToListAsync();
-                foreach(ReadingMaster reading in readings)
-                {
-                    reading.TagActivity = dbactivity.Id;
-                }
+                    if (result < 0)
+                        return BadRequest("Failed to save tag activity");
 
-                result = await db.SaveChangesAsync();
-                return Ok(result);
+                    foreach(ReadingTag tag in activity.Tags)
+                    {
+                        db.Tags.Add(CreateTag(dbactivity.Id, tag));
+                    }
+
+                    var readings = await db.ReadingMaster.Where(x => activity.TaggedReadingsIds.Contains(x.Id)).ToListAsync();
+                    foreach(ReadingMaster reading in readings)
+                    {
+                        reading.TagActivity = dbactivity.Id;
+                    }
+
+                    result = await db.SaveChangesAsync();
+                    transaction.Commit();
+                    return Ok(result);
+                }
             }
             catch(Exception ex)
             {
