@@ -101,9 +101,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 dbExport.ExportTo = exportMapping.ExportTo;
                 dbExport.User = exportMapping.User;
 
+                bool hasChanges = db.ChangeTracker.HasChanges();
                 int rowsAffected = await db.SaveChangesAsync();
 
-                if (rowsAffected > 0)
+                if (rowsAffected > 0 || !hasChanges)
                 {
                     return Ok();
                 }
