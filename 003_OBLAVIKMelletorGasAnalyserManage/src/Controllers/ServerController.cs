@@ -62,7 +62,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 Database = dbConnectionString.InitialCatalog,
                 IsIntegratedSecurity = dbConnectionString.IntegratedSecurity,
                 Username = dbConnectionString.UserID,
-                Password = dbConnectionString.Password
+                Password = null
             };
 
             serviceInfo.ServiceVersion = Assembly.GetEntryAssembly()
@@ -83,7 +83,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     if (status == ServerStatus.ConnectionIsGood)
                         try
                         {
-                            var systemData = DatabaseContext.SystemData.First();
+                            var systemData = DatabaseContext.SystemData.FirstOrDefault();
                             if (systemData != null)
                             {
                                 var registration = new LocalRegistration("GAM2_SERVICE");
@@ -91,7 +91,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                                 serviceInfo.DatabaseVersion = systemData.Dbversion;
 
-                                var identification = DatabaseContext.Identification.First();
+                                var identification = DatabaseContext.Identification.FirstOrDefault();
 
                                 if (identification != null)
                                 {
@@ -167,7 +167,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 Database = dbConnectionString.InitialCatalog,
                 IsIntegratedSecurity = dbConnectionString.IntegratedSecurity,
                 Username = dbConnectionString.UserID,
-                Password = dbConnectionString.Password
+                Password = null
             };
         }
 
