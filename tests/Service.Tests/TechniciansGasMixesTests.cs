@@ -32,6 +32,9 @@ namespace Service.Tests
             Assert.Equal(1, listed.CanEditId);
             Assert.Null(listed.TechPin);
             listed.Name = name + " Jr";
+            // Saved back as it was read, without its PIN, it keeps the stored one.
+            Assert.Equal(1, await admin.SendAsync<int>(HttpMethod.Put, "api/Technicians", listed));
+            Assert.Equal("4321", (await admin.GetAsync<List<Technician>>($"api/Technicians/Admin/{id}")).Single().TechPin);
             listed.TechPin = "9999";
             Assert.Equal(1, await admin.SendAsync<int>(HttpMethod.Put, "api/Technicians", listed));
             Assert.Equal(name + " Jr", (await service.Client().GetAsync<List<Technician>>($"api/Technicians/{id}")).Single().Name);

@@ -218,8 +218,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             dbRec.CanEditId = editedTechnician.CanEditId == 1;
             dbRec.CanEditSettings = editedTechnician.CanEditSettings == 1;
             
-            // A caller who may not see PINs was sent none (Admin), so the stored PIN stays.
-            if (rep.GetUserAccount(id).Role.UserPermissions.Contains(Data.UserPermission.ACCESS_TECH_PIN))
+            // A caller who may not see PINs was sent none (Admin), and a technician read without
+            // its PIN carries none, so in both cases the stored PIN stays.
+            if (rep.GetUserAccount(id).Role.UserPermissions.Contains(Data.UserPermission.ACCESS_TECH_PIN) && editedTechnician.TechPin != null)
                 dbRec.TechPin = !string.IsNullOrWhiteSpace(editedTechnician.TechPin) ? PinManager.EncodePW(editedTechnician.TechPin) : "";
             int changes = await db.SaveChangesAsync();
             if (changes > 0)
