@@ -46,8 +46,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
         }
 
         /// <summary>
-        /// This overwrites cred.Password with the protected value, so the caller's object and the
-        /// cached Credentials both hold the protected string afterwards, not the plain one.
+        /// This overwrites cred.Password with the protected value, so the caller's object holds the
+        /// protected string afterwards, not the plain one.
         /// </summary>
         public string SaveCredentials(UploadCredentials cred)
         {
@@ -56,7 +56,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
             // Null fields are left out of the JSON, so a missing value reads back as null on
             // DecodeCredentials.
             string json = JsonConvert.SerializeObject(cred,new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            Credentials = cred;
+            Credentials = DecodeCredentials(json);
 
             return json;
         }
@@ -306,7 +306,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                 request.Method = WebRequestMethods.Ftp.ListDirectoryDetails;
                 request.Credentials = new NetworkCredential(Credentials.UserId, Credentials.Password);
                 // Any exception, including a server refusal, is read as "folder does not exist".
-                return request.GetResponse() != null;
+                using (var response = request.GetResponse())
+                {
+                    return response != null;
+                }
             }
             catch
             {
