@@ -101,12 +101,12 @@ namespace OBLAVIK.Instruments.Communications
             switch (deviceDataDevice)
             {
                 case CommunicationDataTypes.Byte:
-                    // Values are unboxed as int, so a boxed byte or ushort throws
-                    // InvalidCastException.
-                    writer.Write((byte)((int)value));
+                    // Values are converted to int first, so a boxed byte, ushort or int is
+                    // accepted.
+                    writer.Write((byte)Convert.ToInt32(value));
                     break;
                 case CommunicationDataTypes.UInt16:
-                    writer.Write((UInt16)((int)value));
+                    writer.Write((UInt16)Convert.ToInt32(value));
                     break;
                 case CommunicationDataTypes.AnsiStringNullTerminated:
                     string str = (string)value;
@@ -139,8 +139,8 @@ namespace OBLAVIK.Instruments.Communications
         public static string TrimAtNullTerminator(this string v)
         {
             int i = v.IndexOf('\0');
-            // A null at index 0 is not trimmed, since only positions above 0 cut the string.
-            if (i > 0)
+            // A null at index 0 gives an empty string.
+            if (i >= 0)
             {
                 return v.Substring(0, i);
             }
