@@ -64,6 +64,29 @@ namespace Instruments.Tests
             transport.Close();
         }
 
+        [Fact]
+        public async Task G2000_a_refused_EEPROM_read_does_not_block_the_next_command()
+        {
+            using var pty = new PtyPair();
+            var transport = new SerialTransport(pty.Host);
+            transport.Open();
+            var instrument = new G2000ProtocolInstrument(transport, NullLoggerFactory.Instance);
+
+            var refused = Task.Run(() => instrument.ModelCode);
+            // '<' 'R', address, length, checksum.
+            pty.Read(7);
+            pty.Write(new[] { (byte)'%', (byte)'%' });
+            Assert.Equal(G2000SerialProtocol.ExceptionCommandNotSupported, (await Assert.ThrowsAsync<InstrumentCommunicationsException>(() => refused)).ErrorCode);
+
+            // On a thread of its own, as a lock still held would block the caller.
+            var time = Task.Run(() => instrument.GetCurrentTimeAsync(CancellationToken.None));
+            Assert.Equal(new byte[] { (byte)'<', (byte)'t', (byte)('<' + 't') }, pty.Read(3));
+            var data = new byte[] { 7, 8, 9, 6, 5, 24 };
+            pty.Write(new[] { (byte)'>' }.Concat(data).Append((byte)data.Sum(b => b)).ToArray());
+            Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), await time);
+            transport.Close();
+        }
+
         /// <summary>
         /// A G2000's side of the EEPROM read ('R') and write ('E') commands and the supported
         /// features (15), until the port closes.

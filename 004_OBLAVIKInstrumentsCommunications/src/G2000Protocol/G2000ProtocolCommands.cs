@@ -266,14 +266,21 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
             operation.Wait();
 
-            SendCommand(GetEEPROMBytesCommand, packet, packet.Length);
-
             int oldReadTimeout = transport.ReadTimeout;
-            transport.ReadTimeout = 2000;
-            byte[] Buffer = GetReply(length);
-            operation.Release();
+            byte[] Buffer;
+            try
+            {
+                SendCommand(GetEEPROMBytesCommand, packet, packet.Length);
 
-            transport.ReadTimeout = oldReadTimeout;
+                transport.ReadTimeout = 2000;
+                Buffer = GetReply(length);
+            }
+            finally
+            {
+                operation.Release();
+
+                transport.ReadTimeout = oldReadTimeout;
+            }
             return Buffer;
         }
 
@@ -295,11 +302,16 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
             operation.Wait();
 
-            transport.WriteBytes(txBuffer, 0, txBuffer.Length);
+            try
+            {
+                transport.WriteBytes(txBuffer, 0, txBuffer.Length);
 
-            await GetReplyAsync(0);
-
-            operation.Release();
+                await GetReplyAsync(0);
+            }
+            finally
+            {
+                operation.Release();
+            }
         }
 
         protected Task WriteEEPROMAsync(ushort address, byte byteValue)
@@ -508,7 +520,10 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                byte chksum = 0;
                byte replyHeader = ReadByte(ref chksum);
                if (replyHeader != ReplyHeaderSuccess)
+               {
+                   operation.Release();
                    throw new InstrumentCommunicationsException(4, lastCommand, $"Got {replyHeader}");
+               }
 
                // The reply gives a 16-bit record count; each record is a 7-byte header plus 12
                // bytes of parameters.
@@ -531,6 +546,8 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                    entry.EventTypeId = logHeaderBuffer[0];
 
+                   ReadBytes(logParametersBuffer, 0, 12, ref chksum);
+
                    try
                    {
                        // Header bytes are event type, hour, minute, second, two day/month bytes
@@ -544,12 +561,9 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                            entry.Time = new DateTime(logHeaderBuffer[6] + 1998, logHeaderBuffer[5], logHeaderBuffer[4], logHeaderBuffer[1], logHeaderBuffer[2], logHeaderBuffer[3]);
                        }
 
-                       // The parameter bytes are read only after the date and the event type both
-                       // decode; if either throws, those 12 bytes stay unread and the stream is
-                       // out of step for the next record.
+                       // The parameter bytes are read before the date and the event type are
+                       // decoded, so if either throws the stream stays in step for the next record.
                        EventLogDecodeRecord decodeRecord = g2000EventLogDecoder.FindEventType(entry.EventTypeId);
-
-                       ReadBytes(logParametersBuffer, 0, 12, ref chksum);
 
                        entry.Data = decodeRecord.DecodeMessageArguments(logParametersBuffer);
                    }
@@ -1029,6 +1043,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     }
 
                 case CommunicationDataTypes.BEInt16:
+                case CommunicationDataTypes.BEUInt16:
                     {
                         i32Value = 0;
 
@@ -1045,11 +1060,11 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                             i32Value = (short)value;
                         }
 
-                        // The divisor is applied in the same direction as when reading, so with a
-                        // divisor of 1 a value of 125 is sent as 12.
+                        // The divisor is applied in the reverse direction to reading, so with a
+                        // divisor of 1 a value of 125 is sent as 1250.
                         if (property.Divisor > 0)
                         {
-                            i32Value /= (int)Math.Pow(10, property.Divisor);
+                            i32Value *= (int)Math.Pow(10, property.Divisor);
                         }
 
                         // A negative value keeps its two's-complement low 16 bits, so -1 is sent
@@ -1059,6 +1074,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     }
 
                 case CommunicationDataTypes.BEInt32:
+                case CommunicationDataTypes.BEUInt32:
                     {
                         i32Value = 0;
 
@@ -1077,7 +1093,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                         if (property.Divisor > 0)
                         {
-                            i32Value /= (int)Math.Pow(10, property.Divisor);
+                            i32Value *= (int)Math.Pow(10, property.Divisor);
                         }
 
                         bw.WriteBEInt32(i32Value);
@@ -1252,14 +1268,14 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 // LAT and LONG fields with no unit are given degrees so that the unit lookup can
                 // match them.
-                Property Lat = DownloadFormat.FirstOrDefault(p => p.Name == "LAT");
+                Property Lat = DownloadFormat?.FirstOrDefault(p => p.Name == "LAT");
 
                 if (Lat != null && string.IsNullOrEmpty(Lat.UoMName))
                 {
                     Lat.UoMName = "°";
                 }
 
-                Lat = DownloadFormat.FirstOrDefault(p => p.Name == "LONG");
+                Lat = DownloadFormat?.FirstOrDefault(p => p.Name == "LONG");
 
                 if (Lat != null && string.IsNullOrEmpty(Lat.UoMName))
                 {
@@ -1292,6 +1308,11 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                 // The download format is read first, under its own hold on the lock, because it
                 // sets how many bytes each stored reading uses.
                 List<Property> commsDataItemList = GetReadingDownloadFormatAsync();
+                if (commsDataItemList == null)
+                {
+                    progress.Report(new CommunicationProgress(ProgressStates.CompletedWithErrors, 0, 0, 0));
+                    return null;
+                }
 
                 CommandPacket readingDataCommand = new CommandPacket(GetReadingsCurrentMode);
                 List<ReadingProperty> readingPropertyList = new List<ReadingProperty>();
@@ -1426,7 +1447,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     progress.Report(new CommunicationProgress(ProgressStates.Ready, 0, tests, 0));
 
                     // If no CODE field is present this index ends equal to the field count, not
-                    // -1, so the indexOfCode >= 0 test below always passes.
+                    // -1, so the tests below compare each index with the field count.
                     int indexOfCode;
                     for (indexOfCode = 0; indexOfCode < commsDataItemList.Count; indexOfCode++)
                     {
@@ -1448,10 +1469,12 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                         Reading item = new Reading() { DownloadSession = downloadActivity };
                         List<ReadingValue> readingValues = new List<ReadingValue>(commsDataItemList.Count);
+                        Byte readingStartChksum = chksum;
 
                         do
                         {
                             readingValues.Clear();
+                            chksum = readingStartChksum;
                             item.Values = readingValues;
 
                             foreach (Property commsDataItem in commsDataItemList)
@@ -1473,18 +1496,19 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                             // CODE becomes the sample point label and DATE the timestamp, so both
                             // are taken out of the per-reading value list.
-                            if (indexOfCode >= 0)
-                            {
+                            if (indexOfCode < commsDataItemList.Count)
                                 item.SamplePointLabel = readingValues[indexOfCode].Value.ToString();
 
+                            if (indexOfDate < commsDataItemList.Count && readingValues[indexOfDate].Value is DateTime)
                                 item.TimeStamp = (DateTime)readingValues[indexOfDate].Value;
 
-                                // DATE is removed before CODE; when DATE sits after CODE in the
-                                // format, removing CODE first would shift DATE down by one and the
-                                // wrong entry would go.
+                            // DATE is removed before CODE; when DATE sits after CODE in the
+                            // format, removing CODE first would shift DATE down by one and the
+                            // wrong entry would go.
+                            if (indexOfDate < commsDataItemList.Count)
                                 item.Values.RemoveAt(indexOfDate);
+                            if (indexOfCode < commsDataItemList.Count)
                                 item.Values.RemoveAt(indexOfCode);
-                            }
 
                             byte replyChecksum = ReadByte();
 
@@ -1528,10 +1552,10 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                     operation.Release();
 
-                    // The property list is trimmed in the same order as each reading's values so
-                    // that the two lists stay aligned by position.
-                    readingPropertyList.RemoveAt(indexOfDate);
-                    readingPropertyList.RemoveAt(indexOfCode);
+                    // The DATE and CODE properties are found by name, because repeated fields
+                    // share one property and positions differ from the field list.
+                    readingPropertyList.Remove(readingPropertyList.Find(p => p.Name == "DATE"));
+                    readingPropertyList.Remove(readingPropertyList.Find(p => p.Name == "CODE"));
 
                     progress.Report(new CommunicationProgress(ProgressStates.CompletedOK, tests, tests, 0));
 
@@ -1715,9 +1739,10 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 case CommunicationDataTypes.TimeDateDMY1998:
                     {
+                        bytes = ReadBytes(6, ref chksum);
+
                         try
                         {
-                            bytes = ReadBytes(6, ref chksum);
                             // Date fields are sent as hour, minute, second, day, month and a year
                             // offset from 1998; a byte of 5 gives 2003.
                             DateTime t = new DateTime(bytes[5] + 1998, bytes[4], bytes[3], bytes[0], bytes[1], bytes[2]);
