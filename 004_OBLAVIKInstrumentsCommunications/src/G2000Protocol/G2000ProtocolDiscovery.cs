@@ -92,8 +92,8 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                 // Wait for tasks to finish
                 try
                 {
-                    // PortDiscoveryTask is async void, so each task finishes at its first await,
-                    // and this wait does not cover the rest of the port work.
+                    // PortDiscoveryTask runs synchronously, so each task covers the whole port
+                    // work.
                     Task.WaitAll(discoveryTasks.ToArray(), 30000);
                 }
                 catch
@@ -109,7 +109,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         /// Keeps trying 38400 then 19200 baud until the port token is cancelled or an instrument
         /// answers.
         /// </summary>
-        private async void PortDiscoveryTask(object data)
+        private void PortDiscoveryTask(object data)
         {
             var port = (string) data;
 
@@ -138,7 +138,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                             // Gives the instrument 1.5 seconds to settle at the new baud rate
                             // before the handshake.
                             Thread.Sleep(1500);
-                            var discoveryConnected = await p.DiscoveryConnectAsync();
+                            var discoveryConnected = p.DiscoveryConnectAsync().GetAwaiter().GetResult();
                             if (discoveryConnected)
                             {
                                 p.Information.Port = port;
