@@ -163,7 +163,8 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         private void ReadBytesReverseOrder( byte[] buffer, int offset, int length, ref byte csum )
         {
             byte[] buffer1 = new byte[length];
-            transport.ReadBytes( buffer1, 0, length );
+            byte readSum = 0;
+            ReadBytes( buffer1, 0, length, ref readSum );
             int localOffset = 0;
             for( int ii = length - 1; ii >= 0; ii-- )
             {
@@ -315,7 +316,8 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
             if (expectedDataLength > 0)
             {
-                transport.ReadBytes(buffer, 2, expectedDataLength);
+                byte readSum = 0;
+                ReadBytes(buffer, 2, expectedDataLength, ref readSum);
             }
 
             if (CalcChecksum(buffer, expectedDataLength + 1) != buffer[expectedDataLength + 1])
@@ -361,7 +363,8 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 if (expectedDataLength > 0)
                 {
-                    transport.ReadBytes(buffer, 2, expectedDataLength);
+                    byte readSum = 0;
+                    ReadBytes(buffer, 2, expectedDataLength, ref readSum);
                 }
 
                 if (CalcChecksum(buffer, expectedDataLength + 1) != buffer[expectedDataLength + 1])
@@ -412,12 +415,11 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         }
 
         /// <summary>
-        /// ReadBytes has already added this byte to checksum, and it is added again here, so it
-        /// counts twice in the sum.
+        /// Reads one byte and adds it to checksum once.
         /// </summary>
         protected byte ReadNextByte( ref byte checksum )
         {
-            byte [] buffer = ReadBytes( 1, ref checksum );
+            byte [] buffer = new byte[] { ReadByte() };
             checksum += buffer[0];
             return buffer[0];
         }
@@ -426,12 +428,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         {
             byte [] buffer = new byte[bytesToRead];
 
-            transport.ReadBytes( buffer, 0, bytesToRead);
-
-            foreach( byte b in buffer)
-            {
-                checksum += b;
-            }
+            ReadBytes( buffer, 0, bytesToRead, ref checksum );
 
             return buffer;
         }
