@@ -208,7 +208,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol.Data
     }
 
 	[XmlRoot("channels")]
-    [XmlType(TypeName = "channel")]
+    [XmlType(TypeName = "channels")]
 	public class GasChannels : List<GasChannel>
 	{
 	}
@@ -295,10 +295,10 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol.Data
 				{
 					return Double.NaN;
 				}
-				// Parsed once with the current culture, then cached. Later changes to LinStr are
+				// Parsed once with the invariant culture, then cached. Later changes to LinStr are
 				// not seen. A non-numeric string throws FormatException. Empty or null gives NaN
 				// without caching.
-				this.lin = Double.Parse(LinStr);
+				this.lin = Double.Parse(LinStr, System.Globalization.CultureInfo.InvariantCulture);
 				return lin.Value;
 			}
 		}
@@ -318,7 +318,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol.Data
 				}
 				// Same caching rule as Lin. The first successful parse of LinZStr is kept for the
 				// life of the object.
-				this.linz = Double.Parse(LinZStr);
+				this.linz = Double.Parse(LinZStr, System.Globalization.CultureInfo.InvariantCulture);
 				return linz.Value;
 			}
 		}
