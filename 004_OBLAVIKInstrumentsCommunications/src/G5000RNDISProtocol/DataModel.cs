@@ -285,12 +285,12 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
 		}
 
 		/// <summary>
-		/// Compares the raw strings ordinally, not as versions, so "10" sorts before "9". Throws if
+		/// Compares the strings as parsed versions, so "10" sorts after "9". Throws if
 		/// either VersionString is null.
 		/// </summary>
 		public virtual bool IsNewerThan(ManifestItem compareWith)
 		{
-			if (this.VersionString.CompareTo(compareWith.VersionString) > 0)
+			if (ParseVersion(this.VersionString).CompareTo(ParseVersion(compareWith.VersionString)) > 0)
 				return true;
 			return false;
 		}
