@@ -45,11 +45,11 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
 
 
         /// <summary>
-        /// Starts as true. Update sets it true again only when no instrument was supplied. After
+        /// Starts as false. Update sets it true only when no instrument was supplied. After
         /// the restart it decides whether to build a new instrument object or to rediscover over
         /// the network.
         /// </summary>
-        bool wasInSerialModeBeforeStart = true;
+        bool wasInSerialModeBeforeStart = false;
 
         /// <summary>
         /// Constructor used when we only have a serial number to start with. We don't know whether
@@ -120,12 +120,12 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
 
             // CancellationToken.None means the task always starts. Cancellation is seen only
             // through the checks on cancelUpdateToken inside Update.
-            updateTask = Task.Factory.StartNew((a) => Update(), CancellationToken.None, TaskCreationOptions.LongRunning);
+            updateTask = Task.Factory.StartNew((a) => Update(), CancellationToken.None, TaskCreationOptions.LongRunning).Unwrap();
         }
 
 
 
-        async void Update()
+        async Task Update()
         {
             try
             {
@@ -144,9 +144,14 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                     await Task.Delay(1500);
     
 
-                    // Passing CancellationToken.None means the discovery loop keeps searching
-                    // until an instrument with this serial number answers.
-                    instrument = await discovery.DiscoverAsync(serialNumber, CancellationToken.None);
+                    // The discovery loop keeps searching until an instrument with this serial
+                    // number answers or the update is cancelled.
+                    instrument = await discovery.DiscoverAsync(serialNumber, cancelUpdateToken);
+
+                    if (cancelUpdateToken.IsCancellationRequested)
+                    {
+                        return;
+                    }
                 }
 
                 // Check we've got RNDIS connected
@@ -485,7 +490,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
 
                 logger.LogDebug("Waiting 25 seconds before trying to reconnect");
                 // Fixed wait to let the instrument restart before any reconnection attempt.
-                await Task.Delay(25000);
+                await Task.Delay(25000, cancelUpdateToken);
 
                 if (wasInSerialModeBeforeStart)
                 {
@@ -505,6 +510,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                     Reason = FirmwareUpdateReasons.DidNotRestart;
                     ReportProgress(FirmwareUpdateStatuses.FinishedWithFailure);
                     Completed?.Invoke(this, new FirmwareUpdateCompletionEventArgs(Reason));
+                    return;
                 }
 
 
@@ -515,6 +521,11 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
             }
             catch (Exception ex)
             {
+                if (cancelUpdateToken.IsCancellationRequested)
+                {
+                    return;
+                }
+
                 // Catches every failure in the sequence, including unzip errors, manifest parsing
                 // errors and the package path check.
                 logger.LogError("Error occurred {ex} {stack}", ex.Message, ex.StackTrace );
