@@ -56,7 +56,10 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                 System.Uri _device = new System.Uri(result.Location);
 
                 G5000ProtocolInstrument instrument = new G5000ProtocolInstrument("http://" + _device.Host + "/ga5k/", loggerFactory);
-                await instrument.ConnectAsync(true);
+                if (!await instrument.ConnectAsync(true))
+                {
+                    continue;
+                }
                 discovery.OnFound(instrument);
 
             }
@@ -66,7 +69,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                 waitCancel.Set();
             });
 
-            waitCancel.WaitOne();
+            cancellationToken.WaitHandle.WaitOne();
 
             discoveryLogger.LogDebug("G5000ProtocolDiscovery ended SSDP search");
             return 0;
@@ -122,7 +125,7 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
                 });
 
                 // Waits 5 seconds between searches, or less if cancellation is requested.
-                waitCancel.WaitOne(5000);
+                cancellationToken.WaitHandle.WaitOne(5000);
 
                 if (cancellationToken.IsCancellationRequested)
                 {
