@@ -31,7 +31,7 @@ namespace OBLAVIK.Instruments.Communications
             objectToSerialise = value;
 
             Headers.ContentType = new MediaTypeHeaderValue("application/xml");
-            Headers.ContentEncoding.Add("utf-8");
+            Headers.ContentType.CharSet = "utf-8";
             
         }
 
@@ -199,16 +199,13 @@ namespace OBLAVIK.Instruments.Communications
         public static string ContentAsJson(this HttpResponseMessage response)
         {
 
-            // The body is encoded as a JSON string literal, so it comes back quoted and escaped.
-            return Newtonsoft.Json.JsonConvert.SerializeObject(response.Content.ReadAsStringAsync().Result);
+            return response.Content.ReadAsStringAsync().Result;
 
         }
         public static string ContentAsXml(this HttpResponseMessage response)
         {
 
-            // Uses the same JSON encoding as ContentAsJson, so the XML body comes back quoted and
-            // escaped.
-            return Newtonsoft.Json.JsonConvert.SerializeObject(response.Content.ReadAsStringAsync().Result);
+            return response.Content.ReadAsStringAsync().Result;
 
         }
         public static string ContentAsString(this HttpResponseMessage response)
