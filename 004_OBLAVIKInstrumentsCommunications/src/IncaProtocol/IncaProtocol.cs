@@ -61,8 +61,8 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
                 foreach (Packet p in tx.Packets)
                 {
                     Write(p.ToArray());
-                    // A NAK reply is read again up to three more times before moving on, but
-                    // nothing is resent in between.
+                    // A NAK reply causes the packet to be resent and read again up to three more
+                    // times before moving on.
                     int numRetries = 3;
 
                     Packet res;
@@ -76,6 +76,12 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
 
                         if (res.CommandCode == CommandCode.NAK)
                         {
+                            x.Success = false;
+                            if (numRetries > 0)
+                            {
+                                Write(p.ToArray());
+                            }
+
                             if (res.Payload[0] == 0x46)
                             {
                             }
