@@ -63,13 +63,20 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
                                 Console.WriteLine($"{property.Name} = {property.Value}");
                             }
 
-                            HIDTransport transport = new HIDTransport(value2);
+                            try
+                            {
+                                HIDTransport transport = new HIDTransport(value2);
 
-                            transport.Open();
+                                transport.Open();
 
-                            IncaProtocolInstrument inca = new IncaProtocolInstrument(transport);
-                            await inca.ConnectAsync();
-                            progress.Report(inca);
+                                IncaProtocolInstrument inca = new IncaProtocolInstrument(transport);
+                                await inca.ConnectAsync();
+                                progress.Report(inca);
+                            }
+                            catch (Exception ex)
+                            {
+                                discoveryLogger.LogError(ex, "Failed to connect to device {DeviceId}", value2);
+                            }
                         }
                     }
 
@@ -116,13 +123,20 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
                                 Console.WriteLine($"{property.Name} = {property.Value}");
                             }
 
-                            HIDTransport transport = new HIDTransport(value2);
+                            try
+                            {
+                                HIDTransport transport = new HIDTransport(value2);
 
-                            transport.Open();
+                                transport.Open();
 
-                            IncaProtocolInstrument inca = new IncaProtocolInstrument(transport);
-                            await inca.ConnectAsync();
-                            this.discoveryManager.OnFound(inca);
+                                IncaProtocolInstrument inca = new IncaProtocolInstrument(transport);
+                                await inca.ConnectAsync();
+                                this.discoveryManager.OnFound(inca);
+                            }
+                            catch (Exception ex)
+                            {
+                                discoveryLogger.LogError(ex, "Failed to connect to device {DeviceId}", value2);
+                            }
                         }
                     }
 
@@ -144,8 +158,8 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
         }
 
         /// <summary>
-        /// This is async void, so an exception from opening or connecting is not seen by any
-        /// caller. The discovery manager takes priority over progress when both have been set.
+        /// This is async void, so an exception from opening or connecting is caught and logged
+        /// here. The discovery manager takes priority over progress when both have been set.
         /// </summary>
         private async void DeviceInsertedEvent(object sender, EventArrivedEventArgs e)
         {
@@ -156,19 +170,26 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
                 Console.WriteLine($"{property.Name} = {property.Value}");
             }
 
-            HIDTransport transport = new HIDTransport(instance.GetPropertyValue("DeviceId") as string);
-
-            transport.Open();
-
-            IncaProtocolInstrument inca = new IncaProtocolInstrument(transport);
-            await inca.ConnectAsync();
-            if (this.discoveryManager != null)
+            try
             {
-                this.discoveryManager.OnFound(inca);
+                HIDTransport transport = new HIDTransport(instance.GetPropertyValue("DeviceId") as string);
+
+                transport.Open();
+
+                IncaProtocolInstrument inca = new IncaProtocolInstrument(transport);
+                await inca.ConnectAsync();
+                if (this.discoveryManager != null)
+                {
+                    this.discoveryManager.OnFound(inca);
+                }
+                else
+                {
+                    this.progress?.Report(inca);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                this.progress?.Report(inca);
+                discoveryLogger.LogError(ex, "Failed to connect to inserted device");
             }
         }
     }
