@@ -39,7 +39,7 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
                 StringBuilder value_builder = new StringBuilder();
                 while ((next_char = stream.ReadByte()) != 0)
                 {
-                    value_builder.Append((char)next_char);
+                    value_builder.Append(encoding.GetChars(new byte[] { next_char }));
                 }
                 this[key] = value_builder.ToString();
                 
