@@ -15,6 +15,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
     {
         private MelletorProtocolInstrument instrument;
         private Task updateTask;
+        private TaskCompletionSource<bool> updateDone;
         private string sourceImage;
         private string serialNumber;
         private ILogger logger;
@@ -137,7 +138,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
             // LongRunning gives the update its own thread. Passing CancellationToken.None means
             // the task starts even if Abort has already been called.
-            this.updateTask = Task.Factory.StartNew((a) => this.Update(), CancellationToken.None, TaskCreationOptions.LongRunning);
+            this.updateDone = new TaskCompletionSource<bool>();
+            Task.Factory.StartNew((a) => this.Update(), CancellationToken.None, TaskCreationOptions.LongRunning);
+            this.updateTask = this.updateDone.Task;
         }
 
         /// <summary>
@@ -240,6 +243,13 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 //Write the update to the instrument process.cmd and manifest.txt + zipped update package
                 bool result = false;
                 var writeResult = await this.UploadFilesAsync(updateFolder, updatezip);
+
+                //exit if the update is cancelled
+                if (cancelUpdateToken.IsCancellationRequested)
+                {
+                    return;
+                }
+
                 // A write result of 0 means every requested upload succeeded. Any other value
                 // skips the start command and ends in failure.
                 if (writeResult == 0)
@@ -273,12 +283,21 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             }
             catch (Exception ex)
             {
+                if (cancelUpdateToken.IsCancellationRequested)
+                {
+                    return;
+                }
+
                 // Any exception, including from unzip or manifest loading, ends with
                 // ExceptionOccurred. The stack trace is carried in Tag.
                 this.logger.LogError("Error occurred {ex} {stack}" , ex.Message, ex.StackTrace);
                 this.Reason = FirmwareUpdateReasons.ExceptionOccurred;
                 this.ReportProgress(FirmwareUpdateStatuses.FinishedWithFailure, 0, ex.Message);
                 this.Completed?.Invoke(this, new FirmwareUpdateCompletionEventArgs(this.Reason, ex.Message) { Tag = ex.StackTrace });
+            }
+            finally
+            {
+                this.updateDone?.TrySetResult(true);
             }
         }
 
