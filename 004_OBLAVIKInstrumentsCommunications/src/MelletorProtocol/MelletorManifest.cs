@@ -165,10 +165,11 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 				}
             }
 
-            // Only the date is in the name, so a second package on the same day finds the file
-            // already there, and ZipFile.Open in Create mode throws.
+            // Only the date is in the name, so a second package on the same day replaces the
+            // earlier zip, just as manifest.txt and process.cmd are rewritten.
             string dateTime = "FWUpdate_" + DateTime.Now.ToString("yyyyMMdd") +".zip";
             string zipname = updateFolder + @"\" + dateTime;
+            File.Delete(zipname);
             using (ZipArchive package = System.IO.Compression.ZipFile.Open(zipname, ZipArchiveMode.Create))
             {
 
