@@ -314,10 +314,6 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
                 readingSet.Readings.Add(reading);
 
-                // Cancellation returns the empty set rather than the readings gathered so far.
-                if (cancellationToken.IsCancellationRequested)
-                    return enptyReadingsSet;
-
                 // Deletes run after the reading has been added to the returned set, so a reading
                 // flagged as deleted is still returned once. Child rows in readingmodules and
                 // readingdetails go before the readingmaster row.
@@ -332,9 +328,12 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 ToDelete.Clear();
 
                 // Each reading is marked as downloaded as soon as it is processed. If cancellation
-                // stops the loop later, the readings already marked are not fetched again, even
-                // though the call then returns the empty set.
+                // stops the loop later, the readings already marked are not fetched again, so the
+                // call returns the readings gathered so far.
                 await ExecuteCommandSQL($"Update readingmaster set isdownloaded = 1 where id = {reading.Id}");
+
+                if (cancellationToken.IsCancellationRequested)
+                    return readingSet;
             }
             // This runs only after every reading has been processed. It clears the measured flag
             // on all sample points, not only those in this download.
