@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace OBLAVIK.Instruments.Communications.Data
 {
@@ -26,12 +27,12 @@ namespace OBLAVIK.Instruments.Communications.Data
         /// <summary>
         /// Contains the lambda to call to write the config back to the instrument.
         /// </summary>
-        public Action<object>? Writer { get; set; } = null;
+        public Func<object, Task>? Writer { get; set; } = null;
         /// <summary>
         /// Every constructor starts a setting clean, with IsDirty false. Only UpdateValue and the
         /// int conversion mark a setting dirty.
         /// </summary>
-        internal ConfigurationSetting(object value, bool isReadOnly = false, Action<object>? commitWriter = null)
+        internal ConfigurationSetting(object value, bool isReadOnly = false, Func<object, Task>? commitWriter = null)
         {
             this.IsDirty = false;
             this.IsReadOnly = isReadOnly;
@@ -39,7 +40,7 @@ namespace OBLAVIK.Instruments.Communications.Data
             this.Writer = commitWriter;
         }
 
-        internal ConfigurationSetting( bool value, bool isReadOnly = false, Action<object>? commitWriter = null )
+        internal ConfigurationSetting( bool value, bool isReadOnly = false, Func<object, Task>? commitWriter = null )
         {
             this.IsDirty = false;
             this.IsReadOnly = isReadOnly;
@@ -47,7 +48,7 @@ namespace OBLAVIK.Instruments.Communications.Data
             this.Writer = commitWriter;
         }
 
-        internal ConfigurationSetting( short i16Value, bool isReadOnly = false, Action<object>? commitWriter = null )
+        internal ConfigurationSetting( short i16Value, bool isReadOnly = false, Func<object, Task>? commitWriter = null )
         {
             this.IsDirty = false;
             this.IsReadOnly = isReadOnly;
@@ -55,7 +56,7 @@ namespace OBLAVIK.Instruments.Communications.Data
             this.Writer = commitWriter;
         }
 
-        internal ConfigurationSetting( int i32Value, bool isReadOnly = false, Action<object>? commitWriter = null )
+        internal ConfigurationSetting( int i32Value, bool isReadOnly = false, Func<object, Task>? commitWriter = null )
         {
             this.IsDirty = false;
             this.IsReadOnly = isReadOnly;
@@ -72,7 +73,7 @@ namespace OBLAVIK.Instruments.Communications.Data
             return new ConfigurationSetting { Value = intValue, IsDirty = true };
         }
 
-        internal void SetWriter( Action<object> p )
+        internal void SetWriter( Func<object, Task> p )
         {
             this.Writer = p;
         }
@@ -80,9 +81,9 @@ namespace OBLAVIK.Instruments.Communications.Data
         /// <summary>
         /// Throws NullReferenceException if no Writer has been set.
         /// </summary>
-        internal void Write()
+        internal Task Write()
         {
-            Writer.Invoke(Value);
+            return Writer.Invoke(Value);
         }
 
         public void UpdateValue(object newValue)

@@ -177,10 +177,10 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                 var configuration = new InstrumentConfiguration
                 {
                     [ConfigurationId.FlowFailPoint] = new ConfigurationSetting(ReadEEPROMInt16(EEPROMAddresses.FlowFailPoint), false,
-                        value => WriteEEPROMAsync(EEPROMAddresses.FlowFailPoint, Convert.ToInt16(value)).Wait()),
+                        value => WriteEEPROMAsync(EEPROMAddresses.FlowFailPoint, Convert.ToInt16(value))),
                     [ConfigurationId.TechnicianLoginInstalled] = new ConfigurationSetting(Flag(EEPROMAddresses.TechnicianLoginInstalled), true),
                     [ConfigurationId.TechnicianLoginEnabled] = new ConfigurationSetting(Flag(EEPROMAddresses.TechnicianLoginEnabled), false,
-                        value => WriteEEPROMAsync(EEPROMAddresses.TechnicianLoginEnabled, (byte)(Convert.ToBoolean(value) ? 1 : 0)).Wait()),
+                        value => WriteEEPROMAsync(EEPROMAddresses.TechnicianLoginEnabled, (byte)(Convert.ToBoolean(value) ? 1 : 0))),
                     [ConfigurationId.IsMCertsCertified] = new ConfigurationSetting(Flag(EEPROMAddresses.IsMCertsCertified), true),
                     [ConfigurationId.InternalFlowInstalled] = new ConfigurationSetting(Flag(EEPROMAddresses.InternalFlowInstalled), true),
                     [ConfigurationId.GNSSInstalled] = new ConfigurationSetting(Flag(EEPROMAddresses.GPSFItted), true),
@@ -213,7 +213,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     cancellationToken.ThrowIfCancellationRequested();
                     if (setting != null && setting.IsDirty && !setting.IsReadOnly && setting.Writer != null)
                     {
-                        setting.Write();
+                        setting.Write().Wait();
                         setting.IsDirty = false;
                         written++;
                     }

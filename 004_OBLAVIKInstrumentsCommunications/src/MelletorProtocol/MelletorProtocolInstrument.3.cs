@@ -239,7 +239,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// </summary>
         /// <param name="settingsToChange">The current configuration of the instrument.</param>
         /// <param name="token">The cancellation token.</param>
-        public Task<int> SetConfigurationAsync(InstrumentConfiguration settingsToChange, CancellationToken token)
+        public async Task<int> SetConfigurationAsync(InstrumentConfiguration settingsToChange, CancellationToken token)
         {
             try
             {
@@ -252,20 +252,19 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                     // written and the method returns -1 rather than a count.
                     if (token.IsCancellationRequested)
                     {
-                        return Task.FromResult(-1);
+                        return -1;
                     }
                     // Only settings that are changed, writable and have a writer are sent. A null
                     // entry is skipped.
                     if (s.Value != null && s.Value.IsDirty && !s.Value.IsReadOnly && s.Value.Writer != null)
                     {
-                        // Write is called without being awaited here, so the count reflects writes
-                        // started, not confirmed.
-                        s.Value.Write();
+                        // Each write is awaited, so the count reflects writes that completed.
+                        await s.Value.Write();
                         s.Value.IsDirty = false;
                         writtenSettings++;
                     }
                 }
-                return Task.FromResult(writtenSettings);
+                return writtenSettings;
             }
             catch (OperationCanceledException) { throw; }
             catch (AggregateException) { throw new OperationCanceledException(); }
@@ -557,23 +556,23 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                 // The edited database is uploaded under a separate name. HotSwapDb runs only after
                 // the upload, so the device database is replaced only once the full file is on the
                 // device.
-                await WriteFileAsync(localDbCopy, "/som_updated.db", System.IO.FileMode.Create, blocksize, new Progress<CommunicationProgress>((c) =>
+                int copyresult = await WriteFileAsync(localDbCopy, "/som_updated.db", System.IO.FileMode.Create, blocksize, new Progress<CommunicationProgress>((c) =>
                 {
                     // Convert this to our progress model
 
                     progress.Report(new CommunicationProgress(ProgressStates.Transferring, 4, 4, 0, int.MaxValue) { Percentage = c.Percentage });
                 }), token);
 
-                if (token.IsCancellationRequested)
+                if (token.IsCancellationRequested || copyresult != 0)
                 {
                     CleanTempFile(localDbCopy);
                     return -1;
                 }
-                await HotSwapDb(progress, 4, token);
+                byte swapresult = await HotSwapDb(progress, 4, token);
 
                 CleanTempFile(localDbCopy);
 
-                return result;
+                return swapresult != 0 ? -1 : result;
 
             }
             catch (Exception e)
