@@ -56,6 +56,23 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public async Task A_download_cancelled_part_way_returns_every_reading_it_marked_downloaded()
+        {
+            using var melletor = new ConnectedMelletor();
+            melletor.StoreReading(1, new DateTime(2024, 6, 1, 12, 0, 0), 45.5);
+            melletor.StoreReading(2, new DateTime(2024, 6, 1, 13, 0, 0), 47.5);
+            using var cancel = new CancellationTokenSource();
+            // The second reading's progress report cancels the download.
+            var progress = new SyncProgress(p => { if (p.State == ProgressStates.Transferring && p.Stage == 1) cancel.Cancel(); });
+
+            var set = await melletor.Instrument.GetReadingsAsync(progress, cancel.Token, false);
+
+            using var db = melletor.Device.Open();
+            Assert.Equal(2, set.Readings.Count);
+            Assert.Equal(2, db.ReadingMaster.Count(r => r.IsDownloaded == 1));
+        }
+
+        [Fact]
         public async Task Technicians_upload_through_the_database_swap_and_read_back()
         {
             using var melletor = new ConnectedMelletor();
@@ -137,6 +154,19 @@ namespace Instruments.Tests
             var stored = db.Routes.Single();
             Assert.Equal((5L, "Round"), (stored.RouteId, stored.Name));
             Assert.Equal(new long?[] { 102, 101 }, db.RouteItems.OrderBy(ri => ri.Sequence).Select(ri => ri.SamplePoint.SamplePointId));
+        }
+
+        [Fact]
+        public async Task A_whole_site_route_item_stores_its_sample_points_in_sequence()
+        {
+            using var melletor = new ConnectedMelletor();
+            var route = new SamplingRoute { Id = 6, Name = "Site round", List = new System.Collections.ObjectModel.ObservableCollection<RouteItem>() };
+            route.List.Add(new RouteItem { Order = 1, TopLevelGroupId = 1, TopLevelGroup = Site() });
+
+            Assert.Equal(0, await melletor.Instrument.WriteRoutesAsync(new List<SamplingRoute> { route }, NoProgress, CancellationToken.None));
+
+            using var db = melletor.Device.Open();
+            Assert.Equal(new long[] { 0, 1 }, db.RouteItems.OrderBy(ri => ri.Sequence).Select(ri => ri.Sequence));
         }
 
         [Fact]

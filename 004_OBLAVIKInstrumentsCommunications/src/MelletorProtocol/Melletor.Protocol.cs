@@ -177,7 +177,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
 				// The edited copy is uploaded under a separate name, and the live database is only
 				// replaced by the hot swap that follows.
-				await WriteFileAsync(tmpFile, "/som_updated.db", FileMode.Create, this.blocksize, new Progress<CommunicationProgress>(x =>
+				int copyresult = await WriteFileAsync(tmpFile, "/som_updated.db", FileMode.Create, this.blocksize, new Progress<CommunicationProgress>(x =>
 				{
 					x.Stage = 2;
 					x.NumberOfStages = 3;
@@ -185,13 +185,19 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 					prg.Report(x);
 				}), token);
 
+				if (copyresult != 0)
+				{
+					File.Delete(tmpFile);
+					return -1;
+				}
+
 				// The hot swap must come after the upload has finished, or the device would swap
 				// in a partial file.
-				await HotSwapDb(prg, 3, token);
+				byte swapresult = await HotSwapDb(prg, 3, token);
 
 				File.Delete(tmpFile);
 
-				return rows;
+				return swapresult != 0 ? -1 : rows;
 			}
 			else
 			{

@@ -354,22 +354,22 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
                 // The edited copy is written under a separate name. The live som.db is only
                 // replaced by the hot swap that follows.
-                await WriteFileAsync(localDbCopy, "/som_updated.db", FileMode.Create, blocksize, new Progress<CommunicationProgress>(a => progress.Report(new CommunicationProgress(ProgressStates.Transferring, 3, 3, 0, int.MaxValue, null) { Percentage = a.Percentage })), token);
+                int copyresult = await WriteFileAsync(localDbCopy, "/som_updated.db", FileMode.Create, blocksize, new Progress<CommunicationProgress>(a => progress.Report(new CommunicationProgress(ProgressStates.Transferring, 3, 3, 0, int.MaxValue, null) { Percentage = a.Percentage })), token);
 
-                if (token.IsCancellationRequested)
+                if (token.IsCancellationRequested || copyresult != 0)
                 {
                     CleanTempFile(localDbCopy);
 
                     return -1;
                 }
 
-                // The swap result is reported through progress but not returned; the caller
-                // receives the SaveChanges row count instead.
-                await HotSwapDb(progress, 3, token);
+                // The swap result is reported through progress. A failed swap returns -1;
+                // otherwise the caller receives the SaveChanges row count.
+                byte swapresult = await HotSwapDb(progress, 3, token);
 
                 CleanTempFile(localDbCopy);
 
-                return res;
+                return swapresult != 0 ? -1 : res;
             }
             catch (Exception ex)
             {
@@ -421,8 +421,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                     return -1;
                 }
 
-                // A non-zero copy result is only acted on after the swap has already been
-                // attempted.
+                // A non-zero copy result stops the operation before the swap is attempted.
                 int copyresult = await WriteFileAsync(localDbCopy, "/som_updated.db", FileMode.Create, blocksize, new Progress<CommunicationProgress>(a => progress.Report(new CommunicationProgress(ProgressStates.Transferring, currentStage, totalStages, 0, int.MaxValue, null) { Percentage = a.Percentage })), cancellationToken);
 
                 if (cancellationToken.IsCancellationRequested)
@@ -432,16 +431,15 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                     return -1;
                 }
 
+                if (copyresult != 0)
+                {
+                    CleanTempFile(localDbCopy);
+                    throw new InstrumentCommunicationsException(res, 0, "Could not copy " + localDbCopy);
+                }
+
                 byte swapresult = await HotSwapDb(progress, totalStages, cancellationToken);
 
                 CleanTempFile(localDbCopy);
-
-                // This exception is raised after the temporary file is gone, and the catch block
-                // below turns it into -1.
-                if (copyresult != 0)
-                {
-                    throw new InstrumentCommunicationsException(res, 0, "Could not copy " + localDbCopy);
-                }
 
                 return swapresult;
             }
@@ -565,10 +563,10 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
                                 var newItem = new Instruments.Melletor.Models.RouteItems();
                                 {
-                                    // Sample points from a top-level group all take the shared
-                                    // sequenceCount, which this method never increments, rather
-                                    // than their own order.
-                                    newItem.Sequence = sequenceCount;
+                                    // Sample points from a top-level group take consecutive
+                                    // values of the shared sequenceCount rather than their own
+                                    // order.
+                                    newItem.Sequence = sequenceCount++;
                                     newItem.SamplePoint = db.SamplePoints.FirstOrDefault(rsp => rsp.SamplePointId == samplepoint.Id);
                                     newItem.Route = newRoute;
                                 };
@@ -656,16 +654,17 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
                 int copyresult = await WriteFileAsync(localDbCopy, "/som_updated.db", FileMode.Create, blocksize, new Progress<CommunicationProgress>(a => progress.Report(new CommunicationProgress(ProgressStates.Transferring, currentStage, totalStages, 0, int.MaxValue, null) { Percentage = a.Percentage })), token);
 
+                if (copyresult != 0)
+                {
+                    CleanTempFile(localDbCopy);
+                    throw new InstrumentCommunicationsException(res, 0, "Could not copy " + localDbCopy);
+                }
+
                 byte swapresult = await HotSwapDb(progress, totalStages, token);
 
                 // File.Delete is called directly here and does not go through the File.Exists
                 // check in CleanTempFile.
                 File.Delete(localDbCopy);
-
-                if (copyresult != 0)
-                {
-                    throw new InstrumentCommunicationsException(res, 0, "Could not copy " + localDbCopy);
-                }
 
                 return swapresult;
             }
@@ -708,14 +707,15 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
                 int copyresult = await WriteFileAsync(localDbCopy, "/som_updated.db", FileMode.Create, blocksize, new Progress<CommunicationProgress>(a => progress.Report(new CommunicationProgress(ProgressStates.Transferring, currentStage, totalStages, 0, int.MaxValue, null) { Percentage = a.Percentage })), token);
 
+                if (copyresult != 0)
+                {
+                    CleanTempFile(localDbCopy);
+                    throw new InstrumentCommunicationsException(res, 0, "Could not copy " + localDbCopy);
+                }
+
                 byte swapresult = await HotSwapDb(progress, totalStages, token);
 
                 File.Delete(localDbCopy);
-
-                if (copyresult != 0)
-                {
-                    throw new InstrumentCommunicationsException(res, 0, "Could not copy " + localDbCopy);
-                }
 
                 return swapresult;
             }
