@@ -59,7 +59,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
         /// <summary>
         /// Looks the type up by its short Name, for example "UInt16". Names not listed throw
         /// KeyNotFoundException. The keys "Uint16", "Int8", "Int" and "UInt" are not .NET short
-        /// type names, so UInt16 and SByte are not found.
+        /// type names; "UInt16" and "SByte" are listed as well.
         /// </summary>
         public static MelletorDataTypes GetTypeAsMelletorDataType(Type type)
         {
@@ -102,8 +102,10 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
             { "Boolean", MelletorDataTypes.Boolean },
             { "Byte", MelletorDataTypes.U8 },
             { "Int8", MelletorDataTypes.S8 },
+            { "SByte", MelletorDataTypes.S8 },
             { "Int16", MelletorDataTypes.S16 },
             { "Uint16", MelletorDataTypes.U16 },
+            { "UInt16", MelletorDataTypes.U16 },
             { "Int32", MelletorDataTypes.S32 },
             { "Int", MelletorDataTypes.S32 },
             { "UInt", MelletorDataTypes.U32 },
