@@ -103,7 +103,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
 
             // The table holds names with their size, for example "uint(2)", so a bare base name
             // only matches unsized entries such as "real", "text" and "wtext".
-            var type = Entries.FirstOrDefault(e => e.SQLiteTypeName == baseType );
+            int bracketSize = size;
+            var type = Entries.FirstOrDefault(e => e.SQLiteTypeName == baseType && (bracketSize == -1 || e.MelletorTypeSize == -1 || e.MelletorTypeSize == bracketSize));
 
             if (type == null) {
                 // Falls back to the full, unlowered string, which is how sized names like "int(4)"
