@@ -64,10 +64,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                                 }
                             case MelletorDataTypes.LengthPrefixedWideString:
                                 {
-                                    // Two bytes per character is assumed here, but Write encodes
-                                    // UTF-8, so non-ASCII text can make this differ from the bytes
-                                    // actually written.
-                                    s = ((string) Value).Length * 2; // Include WideString
+                                    // This counts the UTF-8 bytes that Write encodes.
+                                    s = Encoding.UTF8.GetByteCount((string) Value); // Include WideString
                                     s += 2; // 2 == UInt16
                                     break;
                                 }
@@ -316,8 +314,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                         value = br.ReadBytes(count);
                         break;
                     }
-                // Only U16 arrays are decoded. Other element types flagged as arrays fall through
-                // and give null.
+                // U16 arrays are decoded here. Other element types flagged as arrays are decoded
+                // element by element in the default case.
                 case MelletorDataTypes.U16 | MelletorDataTypes.Array:
                     {
                         UInt16 count = br.ReadUInt16();
@@ -340,6 +338,17 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                         value = new MelletorTableDataRows(br, queryIdentifier);
                         break;
                     }
+                default:
+                    if ((dt & MelletorDataTypes.Array) == MelletorDataTypes.Array)
+                    {
+                        MelletorDataTypes elementType = (MelletorDataTypes) (byte) (dt & ~MelletorDataTypes.Array);
+                        UInt16 count = br.ReadUInt16();
+                        object[] values = new object[count];
+                        for (int i = 0; i < count; i++)
+                            values[i] = ReadValue(elementType, br);
+                        value = values;
+                    }
+                    break;
             }
             
             // For nullable types the payload has already been read, so the indicator only decides
@@ -387,7 +396,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             {
                 // A null indicator of 1 means null. A fixed-size type is then padded with zeros so
                 // the record keeps a constant layout. Variable-size types fall through and are
-                // written normally.
+                // written normally, a null ASCII string being written as an empty one.
                 bw.Write((byte)((value == null || value == DBNull.Value) ? 1 : 0));
                 if ((value == null || value == DBNull.Value))
                 {
@@ -396,6 +405,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                         bw.WriteRepeatingBytes(MelletorDataTypeInfo.SizeList[dataType], (byte) 0);
                         return 1 + MelletorDataTypeInfo.SizeList[dataType];
                     }
+                    else if (dataType == MelletorDataTypes.LengthPrefixedString || dataType == MelletorDataTypes.NullTerminatedString)
+                        value = String.Empty;
                 }
             }
 
