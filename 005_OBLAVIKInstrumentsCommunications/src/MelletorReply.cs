@@ -26,9 +26,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 			Status = br.ReadByte();
 			DataLength = br.ReadUInt16();
 
-            // Data is decoded only when the length is greater than 4; shorter payloads leave
+            // Data is decoded only when the length is greater than 0; an empty payload leaves
             // Properties as it was.
-            if (DataLength > 4)
+            if (DataLength > 0)
 				DecodeData(br);
 			
 		}
@@ -40,9 +40,9 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
         /// <returns></returns>
         public override byte[] ToBytes()
         {
-            // Adds one byte per property on top of the 4-byte header before the property sizes are
-            // summed.
-            var packetSize = 4 + (Properties == null ? 0 : Properties.Count);
+            // Adds one byte for the property count (when there are properties) on top of the
+            // 4-byte header before the property sizes are summed.
+            var packetSize = 4 + (Properties == null || Properties.Count == 0 ? 0 : 1);
 
             if (Properties != null)
             {
@@ -68,9 +68,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
             if (Properties != null && Properties.Count > 0)
             {
-                // Writes a 2-byte property count, unlike the 1-byte count in MelletorCommand and
-                // WriteToStream.
-                writer.Write((UInt16)(Properties == null ? 0 : Properties.Count));
+                // Writes a 1-byte property count, as in MelletorCommand and WriteToStream.
+                writer.Write((byte)(Properties == null ? 0 : Properties.Count));
                 foreach (var p in Properties)
                 {
                     p.Write(writer);
