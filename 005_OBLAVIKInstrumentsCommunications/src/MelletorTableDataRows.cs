@@ -69,6 +69,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
         public MelletorTableDataRows(int recordSize, IList<MelletorPropertyType> properties)
         {
+            RecordSize = (UInt16)recordSize;
+            Properties = properties;
             Rows = new List<List<object>>();
         }
 
