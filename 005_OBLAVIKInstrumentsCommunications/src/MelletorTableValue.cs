@@ -8,11 +8,14 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
     {
         public Int32 QueryIdentifier { get; set; }
 
+        private static readonly Random IdentifierSource = new Random();
+
         public MelletorTableValue()
         {
             // The random identifier is used as the key in MelletorTableCache, so two tables that get
             // the same value overwrite each other's cached layout.
-            QueryIdentifier = new Random().Next();
+            lock (IdentifierSource)
+                QueryIdentifier = IdentifierSource.Next();
             Rows = new List<List<object>>();
         }
 
