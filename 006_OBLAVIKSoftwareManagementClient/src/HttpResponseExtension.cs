@@ -29,7 +29,7 @@ namespace OBLAVIK.Software.Management.Client
         public static string ContentAsJson(this HttpResponseMessage response)
         {
             var result = response.Content.ReadAsStringAsync().Result;
-            return JsonConvert.SerializeObject(result);
+            return result;
         }
 
         public static string ContentAsString(this HttpResponseMessage response)

@@ -19,7 +19,7 @@ namespace OBLAVIK.Software.Update.Client
         return default;
       }
     }
-    public static string ContentAsJson(this HttpResponseMessage response) => JsonConvert.SerializeObject(response.Content.ReadAsStringAsync().Result);
+    public static string ContentAsJson(this HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
 
     public static string ContentAsString(this HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result.Replace("\"", "");
   }
