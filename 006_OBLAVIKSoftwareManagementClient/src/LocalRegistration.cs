@@ -24,7 +24,7 @@ namespace OBLAVIK.Software.Management.Client
             RegistrationInformation regInfo = null;
             // FileMode.Open throws when the file or folder does not exist; callers must handle a
             // machine that has not yet been registered.
-            using (var sr = new FileStream(filePath, FileMode.Open))
+            using (var sr = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 regInfo = await JsonSerializer.DeserializeAsync<RegistrationInformation>(sr);
                 sr.Close();
