@@ -170,10 +170,21 @@ namespace OBLAVIK.Software.Update.Client
       {
         //Ok, new updater version is extracted, perform update
         var status = response.ContentAsType<ExtractionStatus>();
+        if (status == null || string.IsNullOrEmpty(status.ExecutableFile))
+        {
+          return UpdateStatuses.ServiceCommsError;
+        }
 
-        Process.Start(new ProcessStartInfo(status.ExecutableFile ?? "")).WaitForExit();
+        Process.Start(new ProcessStartInfo(status.ExecutableFile)).WaitForExit();
+        return UpdateStatuses.Success;
       }
-      return 0;
+
+      if (response.StatusCode == HttpStatusCode.NotFound)
+      {
+        return UpdateStatuses.ServiceNotFound;
+      }
+
+      return UpdateStatuses.ServiceCommsError;
     }
 
     public async Task<DownloadProgress> GetApplicationStatusAsync(ApplicationUpdateInfo application)
@@ -205,7 +216,13 @@ namespace OBLAVIK.Software.Update.Client
       {
         return response.ContentAsType<int>();
       }
-      return 0;
+
+      if (response.StatusCode == HttpStatusCode.NotFound)
+      {
+        return UpdateStatuses.ServiceNotFound;
+      }
+
+      return UpdateStatuses.ServiceCommsError;
     }
 
     public async Task<ServiceConfiguration> GetServiceConfigurationAsync()
