@@ -52,6 +52,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client
 			{
 				MessageBox.Show(global::OBLAVIK.Melletor.GasAnalyserManager.Client.Properties.Resources.CanRunOnlyOneMessage, (string)Application.Current.Resources["AppName"], MessageBoxButton.OK, MessageBoxImage.Error);
 				Current.Shutdown();
+				// Shutdown is only queued, so the main window is not loaded either.
+				StartupUri = null;
+				return;
 			}
 
 			//Ensure data can't be corrupted by opening as admin and concurently
@@ -60,6 +63,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client
 			{
 				MessageBox.Show(global::OBLAVIK.Melletor.GasAnalyserManager.Client.Properties.Resources.CannotRunWithAdminConsoleMessage, (string)Application.Current.Resources["AppName"], MessageBoxButton.OK, MessageBoxImage.Error);
 				Current.Shutdown();
+				// Shutdown is only queued, so the main window is not loaded either.
+				StartupUri = null;
+				return;
 			}
 			concurentMutex.Dispose();
 			GC.KeepAlive(applicationMutex);
