@@ -4,8 +4,8 @@ using System.Windows.Data;
 namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
 {
     /// <summary>
-    /// Multi-binding OR: true if any bound value is true. Every value must be a bool, or the cast
-    /// throws.
+    /// Multi-binding OR: true if any bound value is true. Values that are not a bool count as
+    /// false.
     /// </summary>
     public class BooleanOrConverter : IMultiValueConverter
     {
@@ -13,7 +13,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
         {
             foreach (object value in values)
             {
-                if ((bool)value)
+                if (value is bool && (bool)value)
                     return true;
             }
             return false;
