@@ -36,8 +36,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
         /// <param name="begin">The begin message.</param>
         public void Begin(BeginInstrumentActivity begin)
         {
-            // If the sender is not a Window, the window is null. End later sets IsEnabled on that
-            // parent window.
+            // If the sender is not a Window, the window is null and End does not re-enable any
+            // window.
             Begin(begin.Sender as Window, begin.Title, begin.SerialNumber, begin.Stages);
         }
 
@@ -148,9 +148,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
                     }
 
                     model.StageDescription = result.ToString();
-                    // This re-enables the window that started the activity. It fails if Begin was
-                    // given no window.
-                    parentWindow.IsEnabled = true;
+                    // This re-enables the window that started the activity. It is skipped if Begin
+                    // was given no window.
+                    if (parentWindow != null)
+                        parentWindow.IsEnabled = true;
 
                     model.OperationIsInProgress = false;
                 });
