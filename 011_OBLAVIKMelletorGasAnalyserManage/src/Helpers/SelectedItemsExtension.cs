@@ -45,8 +45,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
         private static void CollectionObject_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var obj = (DependencyObject)sender;
-            // Only the items added by this change are stored, not the whole current selection.
-            obj.SetValue(SelectedItemsProperty, e.AddedItems);
+            // The whole current selection is stored; single-selection selectors fall back to the added items.
+            IList selected = sender is ListBox listBox ? listBox.SelectedItems
+                : sender is MultiSelector multiSelector ? multiSelector.SelectedItems
+                : e.AddedItems;
+            obj.SetValue(SelectedItemsProperty, new ArrayList(selected));
         }
     }
 }
