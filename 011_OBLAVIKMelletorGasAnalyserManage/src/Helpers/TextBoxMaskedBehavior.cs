@@ -36,7 +36,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
             return (string)obj.GetValue(TextMaskProperty);
         }
 
-        public static void SetTextMask(TextBox comboBox, bool value)
+        public static void SetTextMask(TextBox comboBox, string value)
         {
             comboBox.SetValue(TextMaskProperty, value);
         }
