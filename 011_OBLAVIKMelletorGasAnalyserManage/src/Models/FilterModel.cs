@@ -61,7 +61,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             isLocalUpdate = true;
             GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<SecondLevelGroupModel>(this, Helpers.MessengerTokens.DeleteSecondLevelFilter, i => OnDeleteSecondlevelFilter(i));
             GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<(int, int, bool)>(this, Helpers.MessengerTokens.SelectSlgFilter, i => OnSelectSlgFilter(i));
-            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<(int, int, bool)>(this, Helpers.MessengerTokens.SelectSPFilter, i => OnSelectSlgFilter(i));
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<(int, int, bool)>(this, Helpers.MessengerTokens.SelectSPFilter, i => OnSelectSPFilter(i));
         }
 
         private void OnSelectSlgFilter((int, int, bool) i)
@@ -72,7 +72,17 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             isLocalUpdate = false;
             if (Id == i.Item1)
             {
-                IsSelected = i.Item3;
+                IsSelected = SLFList.All(t => t.IsSelected == true);
+            }
+            isLocalUpdate = true;
+        }
+
+        private void OnSelectSPFilter((int, int, bool) i)
+        {
+            isLocalUpdate = false;
+            if (Id == i.Item1)
+            {
+                IsSelected = SLFList.All(t => t.Id == i.Item2 ? !t.SPFList.Any(p => !p.IsSelected) : t.IsSelected == true);
             }
             isLocalUpdate = true;
         }
