@@ -56,7 +56,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             {
                 Set(() => Gas, ref gas, value);
                 mixComponent.Gas = value;
+                // The unit list is rebuilt with new items (a bound ComboBox then drops its
+                // selection), so the unit is picked again by Id; one the new gas lacks becomes "%".
+                // The UoM setter revalidates the concentration for the new gas.
+                var uomId = uom?.Id;
                 FillUoMList();
+                if (uomId != null)
+                {
+                    UoM = GasUoMs.FirstOrDefault(um => um.Id == uomId) ?? GasUoMs.First();
+                }
                 RaisePropertyChanged("CanEditValue");
                 // Asks the owning mix view model to re-evaluate SaveMix.
                 Messenger.Default.Send<string>("", MessengerTokens.CheckCanSaveMix);
