@@ -45,12 +45,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             get => isDirty;
             set
             {
-                if (isDirty != value)
-                {
-                    // Sent before the field changes, so listeners reacting to CheckUnsaved still
-                    // read the old IsDirty value.
-                    Messenger.Default.Send<string>("", MessengerTokens.CheckUnsaved);
-                }
+                bool changed = isDirty != value;
 
                 Set(ref isDirty, value);
                 // Clearing the mix flag also clears every component flag, so CheckisDirty cannot
@@ -61,6 +56,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     {
                         component.IsDirty = false;
                     }
+                }
+
+                if (changed)
+                {
+                    // Sent after the flags change, so listeners reacting to CheckUnsaved read
+                    // the new IsDirty value.
+                    Messenger.Default.Send<string>("", MessengerTokens.CheckUnsaved);
                 }
             }
         }
@@ -467,6 +469,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 BottleSerial = backup_GasMix.BottleSerial;
                 ExpiryDate = backup_GasMix.ExpiryDate;
                 Description = backup_GasMix.Description;
+                EnablePump = backup_GasMix.RunPump;
                 SamplePointLabel = backup_GasMix.SamplePointLabel;
                 Components.Clear();
                 foreach (GasMixComponent bu in backup_GasMix.Components)
