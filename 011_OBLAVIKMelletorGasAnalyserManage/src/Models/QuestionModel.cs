@@ -734,9 +734,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     return Resources.MinimumCantEmptyMessage;
                 }
 
-                // Unparseable text leaves dValue at 0. That is why the format error below is
-                // suppressed when dValue is 0.
-                double.TryParse(checkingValue.ToString(), out double dValue);
+                // Unparseable text is rejected here. A parsed value of 0 still suppresses the
+                // format error below.
+                if (!double.TryParse(checkingValue.ToString(), out double dValue))
+                {
+                    return string.IsNullOrWhiteSpace(checkingValue.ToString())
+                        ? Resources.MinimumCantEmptyMessage
+                        : string.Format(Resources.MinimumShouldMatchFormatMessage, this.FormatText);
+                }
 
                 //don't check the value itself -
                 //we need to check the number of digits after formatting
@@ -813,7 +818,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
             // Checking the general lenght - we check it here to avoid unnecessary calculations
             // when the lenght could be already defined as incorrect
-            if (checkingValue.Length != sharedFormat.Length)
+            if (checkingValue.Length > sharedFormat.Length)
             {
                 return false;
             }
@@ -821,14 +826,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             // Checking decimal separator
             if (sharedFormat.Contains(DotChar))
             {
-                // The position of the separator comes from the current culture, but the split
-                // below always uses '.'.
+                // The position of the separator comes from the current culture, and the value
+                // is split on the same separator below.
                 var decimalSeparator = Convert.ToChar(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                 var formatDecimalSeparator = sharedFormat.IndexOf(DotChar);     // Should be a fixed-point type format
                 var valueDecimalSeparator = checkingValue.IndexOf(decimalSeparator);
 
                 // First of all we check, that if the separators are in place
-                if (formatDecimalSeparator != valueDecimalSeparator)
+                if (valueDecimalSeparator > formatDecimalSeparator)
                 {
                     return false;
                 }
@@ -836,7 +841,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
             // Splitting the format to digit groups (as we have the separator position)
             var splittedFormat = sharedFormat.Split(DotChar);
-            var splittedValue = checkingValue.Split(DotChar);
+            var splittedValue = checkingValue.Split(Convert.ToChar(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator));
 
             // Checking the first group
             if (splittedValue[0].Length > splittedFormat[0].Length)
@@ -872,7 +877,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     return Resources.MaximumCantEmptyMessage;
                 }
 
-                double.TryParse(checkingValue.ToString(), out double dValue);
+                if (!double.TryParse(checkingValue.ToString(), out double dValue))
+                {
+                    return string.IsNullOrWhiteSpace(checkingValue.ToString())
+                        ? Resources.MaximumCantEmptyMessage
+                        : string.Format(Resources.MaximumShouldMatchFormatMessage, this.FormatText);
+                }
 
                 //don't check the value itself, but number of digits after formatting
                 //small values are checked for error anyway
