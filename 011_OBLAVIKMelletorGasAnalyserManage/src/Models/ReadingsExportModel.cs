@@ -411,20 +411,20 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
         /// <summary>
         /// Replaces {T}, {C}, {I}, {F} and {L} in the template. Throws when readings is empty; {T},
-        /// {C} and {I} come from the first reading. "hh" is the 12-hour clock, so 14:05:09 gives
-        /// "020509".
+        /// {C} and {I} come from the first reading. "HH" is the 24-hour clock, so 14:05:09 gives
+        /// "140509".
         /// </summary>
         public string GetFilenameFromTemplate(List<ReadingModel> readings)
         {
             var sampleReading = readings.First();
             var t = FileNameTemplate;
-            t = t.Replace("{T}", sampleReading.Reading.DownloadSession.TimeDownloadedUTC.ToString("yyyyMMddThhmmss"));
+            t = t.Replace("{T}", sampleReading.Reading.DownloadSession.TimeDownloadedUTC.ToString("yyyyMMddTHHmmss"));
             t = t.Replace("{C}", sampleReading.Reading.DownloadSession.ComputerName);
             t = t.Replace("{I}", sampleReading.Instrument);
             // {F} and {L} are the earliest and latest readings by Reading.TimeStamp, but the Time
             // property is what gets formatted. Ordering is skipped when the token is absent.
-            if (t.Contains("{F}")) { t = t.Replace("{F}", readings.OrderBy(x => x.Reading.TimeStamp).First().Time.ToString("yyyyMMddThhmmss")); }
-            if (t.Contains("{L}")) { t = t.Replace("{L}", readings.OrderByDescending(x => x.Reading.TimeStamp).First().Time.ToString("yyyyMMddThhmmss")); }
+            if (t.Contains("{F}")) { t = t.Replace("{F}", readings.OrderBy(x => x.Reading.TimeStamp).First().Time.ToString("yyyyMMddTHHmmss")); }
+            if (t.Contains("{L}")) { t = t.Replace("{L}", readings.OrderByDescending(x => x.Reading.TimeStamp).First().Time.ToString("yyyyMMddTHHmmss")); }
             return t;
         }
 
