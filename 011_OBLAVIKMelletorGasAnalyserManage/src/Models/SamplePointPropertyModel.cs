@@ -160,9 +160,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         private object SetValue(object value)
         {
 
-            // A null value is accepted only when allownull is set; otherwise it becomes an empty
-            // string and goes through the type rules below.
-            if (allownull == true && value is null)
+            // An empty value (null, or "" for a number) is stored as null only when allownull is
+            // set; otherwise it goes through the type rules below.
+            if (allownull == true && (value is null || ((Type == DataType.Int32 || Type == DataType.Float) && Convert.ToString(value) == string.Empty)))
             {
                 Sppv.Value = value;
                 return value;
@@ -279,7 +279,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             toPropagate = false;
             loaded = false;
 
-            SetValue(value);
+            Value = value;
             if (Sppv.PropertyTypeId == 4)
             {
 
@@ -329,7 +329,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             Sppv = sppv;
             SpId = spid;
             SecLvl = sec;
-            allownull = spp.Required;
+            allownull = !spp.Required;
 
 
             Type = (DataType)spp.TypeId;
