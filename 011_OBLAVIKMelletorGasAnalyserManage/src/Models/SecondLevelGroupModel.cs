@@ -518,8 +518,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                                 .Where(x => x.SPLoaded || x.Name == this.Name).Select(x => x.Id));
 
                             bool cachedGroupsMatch =
-                                _topLevelGroupModel.LabelsCash.Where(gr => !excludedGroupIds.Contains(gr.Key))
-                                .Any(x => x.Value.Contains(model.Label));
+                                _topLevelGroupModel.LabelsCash?.Where(gr => !excludedGroupIds.Contains(gr.Key))
+                                .Any(x => x.Value.Contains(model.Label)) == true;
 
                             isNonUniqueInSavedSPs = loadedGroupsMatch || cachedGroupsMatch;
                         }
@@ -801,7 +801,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
         public bool FilterNode(string filterSec)
         {
-            return string.IsNullOrWhiteSpace(filterSec) || Name.ToUpper().Contains(filterSec.ToUpper());
+            return string.IsNullOrWhiteSpace(filterSec) || (Name ?? string.Empty).ToUpper().Contains(filterSec.ToUpper());
         }
 
         private void OnCheckSPToSave()

@@ -657,7 +657,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             // filter in place.
             if (string.IsNullOrWhiteSpace(filterTop)) return true;
 
-            bool upto = Name.ToUpper().Contains(filterTop.ToUpper());
+            bool upto = (Name ?? string.Empty).ToUpper().Contains(filterTop.ToUpper());
 
             // The sub-group filter is applied even when the site name itself does not match, so
             // the child view stays filtered consistently.
@@ -848,12 +848,21 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 // loading returns early and does not start a second load. Readers can therefore
                 // see a partly filled cache until every group has been fetched.
                 LabelsCash = new Dictionary<int, HashSet<string>>();
-                foreach (var group in Groups)
+                try
                 {
-                    var samples = await service.GetSamplePointsForGroupAsync(group.Id);
-                    // Labels are stored case-insensitively, so "A1" and "a1" count as the same
-                    // label. Add throws if two groups share an Id.
-                    LabelsCash.Add(group.Id, samples.Select(x => x.Label).ToHashSet(StringComparer.OrdinalIgnoreCase));
+                    // Unsaved groups (Id 0) have no stored labels to fetch.
+                    foreach (var group in Groups.Where(g => g.Id != NotSavedId).ToList())
+                    {
+                        var samples = await service.GetSamplePointsForGroupAsync(group.Id);
+                        // Labels are stored case-insensitively, so "A1" and "a1" count as the same
+                        // label. If two groups share an Id, the later one replaces the earlier entry.
+                        LabelsCash[group.Id] = samples.Select(x => x.Label).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                    }
+                }
+                catch (Exception)
+                {
+                    // A failed load leaves no cache, so the next message for this site loads again.
+                    LabelsCash = null;
                 }
             }
         }
