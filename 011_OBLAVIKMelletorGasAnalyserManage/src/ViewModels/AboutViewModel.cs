@@ -152,6 +152,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             // Support details depend on the logged-in user held by the main window view model.
             // With no such view model or no user, every support field stays empty and hidden.
+            try
+            {
             var mainWindowViewModel = (MainWindowViewModel)App.ServiceProvider.GetService(typeof(MainWindowViewModel));
             if (mainWindowViewModel != null)
             {
@@ -181,6 +183,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         IsVisiblePhone = !string.IsNullOrEmpty(supportInformation.SupportPhone);
                     }
                 }
+            }
+            }
+            catch (Exception)
+            {
+                // Support details are optional; when they cannot be fetched the fields stay empty and hidden.
             }
         }
     }
