@@ -308,12 +308,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         /// </returns>
         private (bool Result, List<AlarmTargetViewModel> DuplicatedChannels) ValidateDuplicateAlarm()
         {
-            // Only new rows with a name are checked, and only against each other. Every member of
-            // a duplicated group is returned; for example, two new rows named CO2 give two
+            // New rows with a name are checked against every named row, new or existing. Every
+            // member of a duplicated group is returned; for example, two rows named CO2 give two
             // entries.
-            var duplicatedChannelAlarms = this.AlarmList.Where(x => x != null && x.Name != null && x.IsNew).
+            var duplicatedChannelAlarms = this.AlarmList.Where(x => x != null && x.Name != null).
                          GroupBy(x => x.Name).
-                         Where(g => g.Count() > 1).
+                         Where(g => g.Count() > 1 && g.Any(x => x.IsNew)).
                          SelectMany(g => g).ToList();
 
             if (duplicatedChannelAlarms.Any())
