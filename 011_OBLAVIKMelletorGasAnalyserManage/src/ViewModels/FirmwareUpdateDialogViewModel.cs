@@ -214,7 +214,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             CloseAction();
         }
 
-        private void CancelUpdate()
+        private async void CancelUpdate()
         {
             if (MessageBox.Show(Resources.DoUWantCancelFWUpdateMessage, Resources.CancelUpdateHeader, MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.Yes) == MessageBoxResult.No)
             {
@@ -222,16 +222,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             }
 
             // Three cases are handled here: a task still running is cancelled through its token
-            // and waited on, which blocks the UI thread until it ends; a prepared device update is
+            // and awaited until it ends; a prepared device update is
             // aborted and its Completed handler finishes the cleanup; otherwise nothing has
             // started yet and the window simply closes.
-            if (updateTask != null && updateTask.Status == TaskStatus.Running)
+            if (updateTask != null && !updateTask.IsCompleted)
             {
                 if (updateCancellationTokenSource != null)
                 {
                     ProgressHistoryList.Add(new ReportMessage(ActivityResults.Warnings, "Cancelling..."));
                     updateCancellationTokenSource.Cancel();
-                    updateTask.Wait();
+                    await updateTask;
                     ProgressHistoryList.Add(new ReportMessage(ActivityResults.Warnings, "Cancelled."));
                     IsCheckboxEnabled = true;
                     CanCancel = false;
@@ -325,16 +325,40 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             // local image and passed directly to the device update.
             if (string.IsNullOrWhiteSpace(UpdatePath))
             {
-                updateTask = ExecuteUpdateTask();
+                updateTask = RunUpdateAsync(ExecuteUpdateTask);
             }
             else
             {
-                updateTask = ExecuteUpdateFromFileTask();
+                updateTask = RunUpdateAsync(ExecuteUpdateFromFileTask);
             }
 
             StartCommand.RaiseCanExecuteChanged();
             IsUpdateStarted = true;
             isUpdateFinishedSuccessfully = false;
+        }
+
+        private async Task RunUpdateAsync(Func<Task> update)
+        {
+            try
+            {
+                await update();
+            }
+            catch (Exception ex)
+            {
+                instrumentFirmwareUpdate?.Abort();
+                if (!(ex is OperationCanceledException))
+                {
+                    HasUpdateFailed = true;
+                    UpdateErrorMessage = ex.Message;
+                    ProgressHistoryList.Add(new ReportMessage(ActivityResults.Failure, ex.Message));
+                }
+
+                CanCancel = false;
+                CanClose = true;
+                IsCheckboxEnabled = true;
+                IsUpdateStarted = false;
+                CloseCommand.RaiseCanExecuteChanged();
+            }
         }
 
         private async Task ExecuteUpdateFromFileTask()
@@ -369,8 +393,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             instrumentFirmwareUpdate.ProgressReport += InstrumentFirmwareUpdate_ProgressReport;
             var oblavikUpdateService = new UpdaterClient();
 
-            // If the service is not running, or there is no newer version, the method ends quietly
-            // with no progress or failure message.
+            // If the service is not running, or there is no newer version, the method throws and
+            // RunUpdateAsync reports the failure.
             var clientStatus = await oblavikUpdateService.CheckServiceStatusAsync();
             if (clientStatus == UpdateStatuses.Success)
             {
@@ -404,6 +428,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                             // before the null check below is reached.
                             do
                             {
+                                updateCancellationTokenSource.Token.ThrowIfCancellationRequested();
                                 status = await oblavikUpdateService.GetApplicationStatusAsync(updateResult);
                                 this.ProgressPercentage = status.Percent;
                                 this.ProgressMessage = status.Message;
@@ -411,16 +436,20 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                             if (status == null || status.Status != AppStatuses.DownloadSuccess)
                             {
-                                this.HasUpdateFailed = true;
                                 this.ProgressMessage = "Download failed";
-                                return;
+                                throw new InvalidOperationException("Download failed");
                             }
                         }
 
+                        updateCancellationTokenSource.Token.ThrowIfCancellationRequested();
                         instrumentFirmwareUpdate.Start(updateResult.DownloadedImageFile);
+                        return;
                     }
                 }
             }
+
+            updateCancellationTokenSource.Token.ThrowIfCancellationRequested();
+            throw new InvalidOperationException("The update service is not running or has no newer firmware.");
         }
 
         private void InstrumentFirmwareUpdate_ProgressReport(object sender, FirmwareUpdateProgressEventArgs e)
