@@ -173,9 +173,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 		public Instrument(OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument inst)
 		{
 			dbInstrument = inst;
-			// Any recorded connection time marks the instrument Connected on load, even when it is
-			// not attached now.
-			ConnectionState = inst.TimeMostRecentConnection.HasValue ? InstrumentConnectionStates.Connected : InstrumentConnectionStates.Disconnected;
+			// A loaded instrument starts Disconnected; it has no communications channel until one
+			// is attached.
+			ConnectionState = InstrumentConnectionStates.Disconnected;
 			CurrentActivity = string.Empty;
 			Alarms = new List<AlarmTargetSetting>();
 
