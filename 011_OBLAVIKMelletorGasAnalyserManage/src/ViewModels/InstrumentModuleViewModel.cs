@@ -82,8 +82,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
           return false;
         }
 
-        // True when the due date is still in the future, and false when no date is set.
-        return module.NextServiceDueDate.Value > DateTime.Now;
+        // True when the due date has already passed, and false when no date is set.
+        return module.NextServiceDueDate.Value < DateTime.Now;
       }
 
       set
