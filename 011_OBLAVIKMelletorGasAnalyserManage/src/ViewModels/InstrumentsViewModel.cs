@@ -338,10 +338,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 			var instr = await gam.GetAllInstrumentsAsync();
 		
 				// The result is cast to a concrete List; any other collection type throws
-				// InvalidCastException here.
+				// InvalidCastException here. A record already listed keeps its entry, so a
+				// connected or just-found instrument keeps its state and channels.
 				foreach (var i in (List<Data.Instrument>)instr)
 				{
-					this.Instruments.Add(new Instrument(i));
+					if (this.Instruments.FindSerialNumber(i.SerialNumber) == null)
+					{
+						this.Instruments.Add(new Instrument(i));
+					}
 				}
 
                 // Sorted by connection state, same ordering as after each discovery.
