@@ -636,7 +636,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             // An updated sample point overwrites any cached copy so later distance checks use its
             // new position.
             SamplePointCacheRecord cache = new SamplePointCacheRecord(spm.samplePoint);
-            this.samplePointCache[spm.samplePoint.Id] = cache;
+            lock (this.samplePointCache)
+            {
+                this.samplePointCache[spm.samplePoint.Id] = cache;
+            }
             IEnumerable<ReadingModel> readings = this.ReadingList.Where(r => r.Reading.SamplePointId == spm.samplePoint.Id);
             foreach (ReadingModel readingModel in readings)
             {
@@ -711,6 +714,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         OnReadingsQueryComplete(set);
                     }).ContinueWith((a) =>
                     {
+                        if (a.IsFaulted)
+                        {
+                            Messenger.Default.Send<Exception>(a.Exception.GetBaseException(), MessengerTokens.RecordException);
+                        }
                         // Continuations run on a pool thread; command state and bound properties
                         // are changed on the UI dispatcher.
                         Application.Current.Dispatcher.Invoke(() =>
@@ -751,6 +758,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                          OnReadingsQueryComplete(set);
                     }).ContinueWith((a) =>
                      {
+                         if (a.IsFaulted)
+                         {
+                             Messenger.Default.Send<Exception>(a.Exception.GetBaseException(), MessengerTokens.RecordException);
+                         }
                          Application.Current.Dispatcher.Invoke(() =>
                          {
                              this.IsFetching = false;
@@ -887,6 +898,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             set
             {
                 Set(ref this.isSPDistanceShowing, value);
+                this.isDistancesVisible = value;
                 this.ShowDistancesChanged();
             }
         }
@@ -899,19 +911,21 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 // A new calculation starts only when none is running, so toggling on repeatedly
                 // does not start overlapping loops over ReadingList.
-                if (this.calculateDistancesTask == null || this.calculateDistancesTask.Status != TaskStatus.Running)
+                if (this.calculateDistancesTask == null || this.calculateDistancesTask.IsCompleted)
                 {
                     this.calculateDistancesTask = this.StartCalculateDistances(this.cancelTaskSource.Token);
                 }
             }
             else
             {
-                if (this.calculateDistancesTask != null && this.calculateDistancesTask.Status == TaskStatus.Running)
+                if (this.calculateDistancesTask != null && !this.calculateDistancesTask.IsCompleted)
                 {
                     // Cancellation only sets the token; the loop stops before the next reading.
-                    // The same source is reused afterwards, so once cancelled every later
-                    // calculation started with its token stops before doing any work.
+                    // A fresh source is created and the cancelled task dropped, so turning the
+                    // column on again starts a new calculation at once.
                     this.cancelTaskSource.Cancel();
+                    this.cancelTaskSource = new CancellationTokenSource();
+                    this.calculateDistancesTask = null;
                 }
             }
         }
@@ -937,11 +951,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         private Task StartCalculateDistances(CancellationToken cancellationToken)
         {
+            List<ReadingModel> readings = this.ReadingList.ToList();
             Task calculateDistancesTask = Task.Run(async () =>
             {
-                // Enumerates the bound ReadingList from a pool thread; if a new query replaces the
-                // list meanwhile, the enumeration can throw.
-                foreach (ReadingModel reading in this.ReadingList)
+                // Enumerates a copy of ReadingList taken when the calculation starts, so a new
+                // query replacing the list does not disturb it.
+                foreach (ReadingModel reading in readings)
                 {
                     if (cancellationToken.IsCancellationRequested)
                     {
@@ -967,9 +982,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             // Cache hit avoids a service call per reading; readings sharing a sample point trigger
             // only one lookup.
-            if (this.samplePointCache.ContainsKey(samplePointId))
+            lock (this.samplePointCache)
             {
-                return this.samplePointCache[samplePointId];
+                if (this.samplePointCache.ContainsKey(samplePointId))
+                {
+                    return this.samplePointCache[samplePointId];
+                }
             }
 
             try
@@ -977,7 +995,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // Failures are reported through the messenger and return null, so the caller skips
                 // that reading and keeps going with the rest.
                 SamplePointCacheRecord cache = new SamplePointCacheRecord(await this.service.GetSamplePointAsync(samplePointId));
-                this.samplePointCache[samplePointId] = cache;
+                lock (this.samplePointCache)
+                {
+                    this.samplePointCache[samplePointId] = cache;
+                }
                 return cache;
             }
             catch (Exception e)
