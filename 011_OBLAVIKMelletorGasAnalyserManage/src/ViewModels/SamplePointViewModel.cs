@@ -170,10 +170,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         public IEnumerable GetErrors(string propertyName)
         {
-            // A null, empty or unknown key returns every error, so a whole-object query sees all
-            // messages.
-            if (string.IsNullOrEmpty(propertyName) || !_validationErrors.ContainsKey(propertyName))
+            // A null or empty key returns every error, so a whole-object query sees all
+            // messages; an unknown key returns no errors.
+            if (string.IsNullOrEmpty(propertyName))
                 return GetAllErrorsList();
+            if (!_validationErrors.ContainsKey(propertyName))
+                return new List<string>();
             return _validationErrors[propertyName];
         }
 
@@ -428,7 +430,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 var gpsManualDeviceNotConnectedValidationOk = propertyKey == LongitudeName
                                          && validationResult == Resources.EnableGPSLocationMessageManualDeviceNotConnected;
 
-                if (orfiiceIsException)
+                if (orfiiceIsException || gpsOffValidationOk || gpsManualDeviceNotConnectedValidationOk)
                 {
                     raishErrorsChanged = RemoveExistingError(realPropertyKey);
                 }
@@ -447,15 +449,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             }
 
 
-            // External errors are merged on every validation run. When no rule error exists, the
-            // external list itself is stored, so later appends to it also change the external
-            // list.
+            // External errors are merged on every validation run. When no rule error exists, a
+            // copy of the external list is stored.
             if (_externalErrors.ContainsKey(realPropertyKey))
             {
                 if (_validationErrors.ContainsKey(realPropertyKey))
                     _validationErrors[realPropertyKey].AddRange(_externalErrors[realPropertyKey]);
                 else if (_externalErrors[realPropertyKey].Any())
-                    _validationErrors[realPropertyKey] = _externalErrors[realPropertyKey];
+                    _validationErrors[realPropertyKey] = new List<string>(_externalErrors[realPropertyKey]);
                 raishErrorsChanged = true;
             }
 
