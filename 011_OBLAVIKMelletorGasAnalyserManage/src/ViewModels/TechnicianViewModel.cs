@@ -241,13 +241,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             if (inEdit) return;
             inEdit = true;
-            // The snapshot takes only ID, name and language; PIN and CanEditId are not restored on
+            // The snapshot takes ID, name, language, PIN and CanEditId so all are restored on
             // cancel.
             backupCopy = new Technician()
             {
                 TechID = value.TechID,
                 Name = value.Name,
-                Language = value.Language
+                Language = value.Language,
+                TechPin = value.TechPin,
+                CanEditId = value.CanEditId
             };
         }
         public void CancelEdit()
@@ -261,6 +263,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 TechId = backupCopy.TechID;
                 Name = backupCopy.Name;
                 Language = backupCopy.Language;
+                TechPin = backupCopy.TechPin;
+                CanEditId = backupCopy.CanEditId;
                 backupCopy = null;
             }
         }
@@ -386,34 +390,41 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         internal void SyncValue(Technician targetItem)
         {
-            // A clean record simply takes over the new object, which also becomes the baseline for
-            // later merges.
+            // A clean record simply takes over the new object, and a copy of it becomes the
+            // baseline for later merges.
             if (!IsDirty)
             {
                 value = targetItem;
-                backupCopy = targetItem;
-                this.RaisePropertyChanged("SyncValue");
+                backupCopy = new Technician()
+                {
+                    TechID = targetItem.TechID,
+                    Name = targetItem.Name,
+                    Language = targetItem.Language,
+                    TechPin = targetItem.TechPin,
+                    CanEditId = targetItem.CanEditId
+                };
+                this.RaisePropertyChanged(string.Empty);
             }
             else
             {
                 // A dirty record keeps the user's edited fields and takes the incoming value only
                 // for fields still equal to the last baseline.
-                if (value.Name == backupCopy.Name)
+                if (backupCopy != null && value.Name == backupCopy.Name)
                 {
                     value.Name = targetItem.Name;
                 }
 
-                if (value.TechID == backupCopy.TechID)
+                if (backupCopy != null && value.TechID == backupCopy.TechID)
                 {
                     value.TechID = targetItem.TechID;
                 }
 
-                if (value.Language == backupCopy.Language)
+                if (backupCopy != null && value.Language == backupCopy.Language)
                 {
                     value.Language = targetItem.Language;
                 }
 
-                if (value.CanEditId == backupCopy.CanEditId)
+                if (backupCopy != null && value.CanEditId == backupCopy.CanEditId)
                 {
                     value.CanEditId = targetItem.CanEditId;
                 }
