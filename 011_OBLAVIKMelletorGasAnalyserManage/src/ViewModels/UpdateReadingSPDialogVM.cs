@@ -58,8 +58,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 Set(() => SelectedGroup, ref selectedGroup, value);
                 // A group whose sample points are not yet loaded asks for them, and the list fills
-                // when LoadSPForGroupComplete arrives. A null group would throw here.
-                if (!value.SPLoaded)
+                // when LoadSPForGroupComplete arrives. A null group empties the list.
+                if (value == null)
+                {
+                    SPS.Clear();
+                }
+                else if (!value.SPLoaded)
                 {
                     Messenger.Default.Send(new SecondLevelGroupRefreshRequestMessage(value.SecId, false, false));
                 }
@@ -127,10 +131,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         private void OnLoadSPForGroupComplete((SamplePointCollection sps, int grpId) i)
         {
-            // The group matching the reply is loaded, but the list is refilled from SelectedGroup,
-            // which may be a different group if the selection changed meanwhile.
+            // The group matching the reply is loaded, and the list is refilled only if that group
+            // is still the selected one.
             var g = Groups.FirstOrDefault(x => x.SecId == i.grpId);
             g?.LoadSpCollection(i.sps, cfg.MaxSamplePointIdLength);
+            if (SelectedGroup == null || SelectedGroup.SecId != i.grpId)
+            {
+                return;
+            }
 
             SPS.Clear();
             foreach (var sp in SelectedGroup.SelectableSP)
@@ -149,9 +157,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         private bool CanUpdateReadingSP()
         {
-            // Runs on every CanExecute query, so the last save error is cleared whenever command
-            // state is re-evaluated.
-            SaveError = "";
             // Saving needs a group and a sample point, and the sample point must pass its own
             // validation.
             return SelectedGroup != null && Selected != null && Selected.IsValid;
