@@ -1,5 +1,7 @@
 using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -28,6 +30,17 @@ namespace Client.Tests
             Assert.False(alarm.HasErrors);
             Assert.Equal(2f, alarm.Value.Value1);
             Assert.Equal(8f, alarm.Value.Value2);
+        }
+
+        [Fact]
+        public void AWindowsAccountWithADomainLoginCanBeSaved()
+        {
+            var admins = new UserGroup { GroupId = Guid.NewGuid(), GroupName = "System Administrators", UserPermissions = new List<UserPermission>() };
+            var data = new UserAccountData { UserId = Guid.NewGuid(), LoginName = @"OFFICE\ann", FirstName = "Ann", LastName = "Brown", MobilePhone = "0123", IProvider = IdentityProvider.AD, Role = admins };
+            var account = new UserAccountModel(data, new List<UserGroup> { admins }, new List<UserAccountData> { data });
+
+            Assert.True(account.CanSave());
+            Assert.Null(account.GetErrors("LoginName"));
         }
     }
 }

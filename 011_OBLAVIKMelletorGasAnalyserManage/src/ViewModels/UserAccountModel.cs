@@ -331,8 +331,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 return provider;
             }
 
-            // Provider is not checked here, and this setter does not set IsDirty, so changing only
-            // the provider leaves Save disabled.
+            // Changing the provider sets IsDirty and re-checks the login against the new provider.
             set
             {
                 if (provider != value)
@@ -340,6 +339,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     Modified = true;
                     Account.IProvider = value;
                     Set(ref provider, value);
+                    IsDirty = true;
+                    if (Provider == IdentityProvider.AD)
+                    {
+                        ValidateString("LoginName", LoginName);
+                    }
+                    else
+                    {
+                        ValidateEmail("LoginName", LoginName);
+                    }
                     Save.RaiseCanExecuteChanged();
                 }
             }
@@ -421,7 +429,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 ? nilgrp
                 : UserGroups.FirstOrDefault(x => x.GroupId == user.Role.GroupId));
             // Provider is set before Password so CheckPassword knows whether to validate.
-            // LoginName is set earlier, though, so it was validated against the default provider.
+            // LoginName is set earlier and checked against the default provider; a different
+            // provider re-checks it in the Provider setter.
             Provider = user.IProvider;
             Password = user.Password;
             ConfirmPassword = user.Password;
@@ -553,13 +562,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             bool isWin = Provider == IdentityProvider.AD;
             bool name = isWin ? ValidateString("LoginName", LoginName) : ValidateEmail("LoginName", LoginName);
 
-            bool first_valid = ValidateEmail();
-
             bool inDb = false;
 
-            // The uniqueness check runs only for a well-formed e-mail. A Windows login that is not
-            // an e-mail therefore leaves inDb false and blocks saving.
-            if (first_valid)
+            // The uniqueness check runs only for a login that is well-formed for its provider.
+            if (name)
             {
                 inDb = ValidateEmailsInDb();
             }
@@ -620,6 +626,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             FirstName = Account_backup.FirstName;
             LastName = Account_backup.LastName;
             Password = Account_backup.Password;
+            ConfirmPassword = Account_backup.Password;
             MobilePhone = Account_backup.MobilePhone;
             ResetPwd = Account_backup.ResetPWD;
             // The backup's role is assigned directly, not looked up in UserGroups, so the combo
