@@ -365,15 +365,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         }
 
         /// <summary>
-        /// Fails on any recorded validation error or any empty field. The mobile phone is required
-        /// even for Windows sign-in.
+        /// Fails on any recorded validation error or any empty field; the password fields are not
+        /// required for Windows sign-in. The mobile phone is required even for Windows sign-in.
         /// </summary>
         private bool CanRegisterUser()
         {
             return !(HasErrors ||
                 string.IsNullOrEmpty(RegName) ||
-                string.IsNullOrEmpty(RegisterPassword) ||
-                string.IsNullOrEmpty(RegisterPasswordConfirm) ||
+                (!UseAD && (string.IsNullOrEmpty(RegisterPassword) ||
+                string.IsNullOrEmpty(RegisterPasswordConfirm))) ||
                 string.IsNullOrEmpty(FirstName) ||
                 string.IsNullOrEmpty(LastName) ||
                 string.IsNullOrEmpty(MobilePhone));
