@@ -221,6 +221,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 {
                     // User not authenticated, return to login page
                     Messenger.Default.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage<string>("", ""), MessengerTokens.OpenUserAuthDialog);
+                    return;
                 }
                 else
                 {
