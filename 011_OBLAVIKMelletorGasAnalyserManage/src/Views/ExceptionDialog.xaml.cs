@@ -15,12 +15,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
         public ExceptionDialog()
         {
             // Registering before InitializeComponent means a close request sent while the window
-            // is still being built is already handled. Nothing here unregisters, so the messenger
-            // keeps this registration after the window closes.
+            // is still being built is already handled. The registration is removed once the
+            // window has closed.
             Messenger.Default.Register<NotificationMessage<bool>>(
                 this,
                 MessengerTokens.CloseExceptionDialog,
                 i => OnCloseExceptionDialog(i));
+            Closed += (s, e) => Messenger.Default.Unregister(this);
 
             InitializeComponent();
             Style = (Style)FindResource(typeof(Window));
