@@ -16,6 +16,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
             {
                 this.OnCloseServerConnectionDialog(i);
             });
+            this.Closed += (s, e) => GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister(this);
             InitializeComponent();
 
             this.Style = (Style)this.FindResource(typeof(Window));
@@ -23,9 +24,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
 
         private void OnCloseServerConnectionDialog(GalaSoft.MvvmLight.Messaging.NotificationMessage<bool> i)
         {
-            // Unlike the other dialogs there is no guard, so a second close message would set
-            // DialogResult on a closed window and throw.
-            DialogResult = i.Content;
+            // The registration is removed when the window closes, so later close messages are not
+            // received; DialogResult can only be set when the window was shown modally.
+            try
+            {
+                DialogResult = i.Content;
+            }
+            catch (System.InvalidOperationException)
+            {
+            }
             Close();
         }
     }
