@@ -15,6 +15,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Common
          { "KW", ("KW", "e3BTU/h") }, { "e3BTU/h", ("KW", "e3BTU/h") },
          { "m3/h", ("m3/h", "scfm") }, { "scfm", ("m3/h", "scfm") },
          { "metrespersecond", ("metrespersecond", "feetpersecond") }, { "feetpersecond", ("metrespersecond", "feetpersecond") },
-         { "g", ("g", "ounces") } };
+         { "g", ("g", "ounces") }, { "ounces", ("g", "ounces") } };
     }
 }
