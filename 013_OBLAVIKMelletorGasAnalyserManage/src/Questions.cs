@@ -2,6 +2,7 @@ using JsonSubTypes;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace OBLAVIK.Melletor.GasAnalyserManager.Data
 {
@@ -62,8 +63,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         public override int GetHashCode()
         {
             int hash = Prompt == null ? 0 : Prompt.GetHashCode();
-            int hash2 = OptionList == null ? 0 : OptionList.GetHashCode();
+            int hash2 = OptionList == null ? 0 : string.Join("\n", OptionList).GetHashCode();
             return QuestionType.GetHashCode() ^ hash ^ hash2;
+        }
+
+        public override bool Equals(object obj)
+        {
+            ChoiceQuestion q = obj as ChoiceQuestion;
+            if (q == null || !base.Equals(obj))
+                return false;
+            return OptionList == null ? q.OptionList == null : q.OptionList != null && OptionList.SequenceEqual(q.OptionList);
         }
     }
 
