@@ -153,7 +153,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
                 Order = this.Order,
                 ParentSecondLevelGroupId = this.ParentSecondLevelGroupId,
                 ParentTopLevelGroupId = this.ParentTopLevelGroupId,
-                PropertyList = this.PropertyList,
+                PropertyList = this.PropertyList.Select(p => new SamplePointPropertyValue { Id = p.Id, PropertyTypeId = p.PropertyTypeId, PropertyDataTypeId = p.PropertyDataTypeId, Value = p.Value }).ToList(),
                 QuestionList = this.QuestionList,
                 TimeCreatedUTC = this.TimeCreatedUTC,
                 TimeDeletedUTC = this.TimeDeletedUTC,
