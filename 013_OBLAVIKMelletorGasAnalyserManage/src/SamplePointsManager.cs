@@ -56,6 +56,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
                     if (ri.SecondLevelGroupId != null)
                     {
                         SecondLevelGroup currentSLG = null;
+                        bool isNewSLG = false;
                         if (!currentTLG.Groups.Exists(g => g.Id == ri.SecondLevelGroupId))
                         {
                             // Once a site has been reduced to "all groups" (empty list, not new),
@@ -70,6 +71,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
                                 currentTLG.Groups.Add(clonedSLG);
 
                                 currentSLG = clonedSLG;
+                                isNewSLG = true;
                             }
 
                         }
@@ -83,7 +85,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
                         {
                             // An item naming a group but no point means the whole group, so its
                             // point list is cleared and refilled in the second pass.
-                            if (ri.SamplePointId != null && ri.SamplePoint != null)
+                            if (ri.SamplePointId != null && ri.SamplePoint != null && (isNewSLG || currentSLG.SamplePoints.Count > 0))
                             {
                                 if (!currentSLG.SamplePoints.Exists(g => g.Id == ri.SamplePointId))
                                 {
