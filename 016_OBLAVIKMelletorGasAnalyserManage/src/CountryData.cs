@@ -38,7 +38,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole
             var result = new CountryData();
             var serializer = new JsonSerializer();
             using (var sr = new StreamReader(Assembly.GetExecutingAssembly()
-                .GetManifestResourceStream("OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.CountryData.json")))
+                .GetManifestResourceStream("OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole.Resources.CountryData.json")))
             using (var reader = new JsonTextReader(sr))
             {
                 result.countryData = serializer.Deserialize<List<Country>>(reader);
