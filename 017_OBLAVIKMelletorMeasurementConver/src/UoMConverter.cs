@@ -189,12 +189,13 @@ namespace OBLAVIK.Melletor.MeasurementConversion
           if (lengthDisplayUnits.Id == MillimetreId)
           {
             MillimetreConverter = null;
+            ToMillimetreConverter = null;
           }
           else
           {
             MillimetreConverter = Millimetre.GetConvertor(lengthDisplayUnits.Name);
             // The converter back to millimetres always starts from Inch, whatever length unit was
-            // chosen, and is kept when the user switches back to millimetres.
+            // chosen, and is cleared when the user switches back to millimetres.
             ToMillimetreConverter = Inch.GetConvertor("millimeter");
           }
 
@@ -217,9 +218,8 @@ namespace OBLAVIK.Melletor.MeasurementConversion
         else
         {
           MillibarConverter = Millibar.GetConvertor(barometricDisplayUnits.Name);
-          // The reverse converter starts from inches of mercury even when inches of water was
-          // chosen.
-          ToMillibarConverter = InchesMercury.GetConvertor("mbar");
+          // The reverse converter starts from the chosen barometric unit.
+          ToMillibarConverter = barometricDisplayUnits.GetConvertor("mbar");
         }
 
         CurrentDisplayUnits[MilliBarId] = MillibarConverter;

@@ -36,6 +36,7 @@ namespace Data.Tests
             Assert.Equal(254, UoMConverter.ConvertToDisplayUnits(Millimetre, 254));
             Assert.Equal(100, UoMConverter.ConvertToDisplayUnits(Celcius, 100));
             Assert.Null(UoMConverter.MillimetreConverter);
+            Assert.Equal(254f, (float)UoMConverter.ConvertFromCurrentToMillimetre(254));
             // A unit with no display setting is shown with its own format rule.
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Assert.Equal("12.3", UoMConverter.ConvertToDisplayUnitsFormat(Ppm, 12.345));
