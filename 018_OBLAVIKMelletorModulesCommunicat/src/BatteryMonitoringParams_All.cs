@@ -106,7 +106,7 @@ namespace OBLAVIK.Melletor.Modules.Communications
                 offset += 4;
 
                 this.TimeToEmpty = BitConverter.ToUInt32(data, offset);
-                offset += 4;
+                offset += 8;
 
                 this.TimeToFull = BitConverter.ToUInt32(data, offset);
             }
