@@ -93,6 +93,9 @@ namespace Modules.Tests
 
             Assert.Equal(9, new CalibrateChannel(2, CalibrateCommand.Save, when, null).ToBytes().Length);
             Assert.Equal(new byte[] { 2, 0 }, new CalibrateChannel(2, CalibrateCommand.Cancel, null, null).ToBytes());
+            // The whole codes carry no timestamp or span, whatever Zero or Span bits they hold.
+            Assert.Equal(new byte[] { 2, 0xe0 }, new CalibrateChannel(2, CalibrateCommand.Free, null, null).ToBytes());
+            Assert.Equal(new byte[] { 2, 0xd0 }, new CalibrateChannel(2, CalibrateCommand.RestoreToFactoryCalibration, null, null).ToBytes());
         }
     }
 }

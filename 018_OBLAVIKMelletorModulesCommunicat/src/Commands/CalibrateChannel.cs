@@ -46,11 +46,13 @@ namespace OBLAVIK.Melletor.Modules.Communications.Commands
 
             int len = 2;
             // Save is checked first because 0xf0 also carries the Zero and Span bits; without the
-            // check it would be sized as a span command and get the extra four bytes.
+            // check it would be sized as a span command and get the extra four bytes. The other
+            // whole codes (0xc0-0xe0) carry no timestamp, whatever Zero or Span bits they hold.
             if (command == CalibrateCommand.Save)
                 len += 7;
-            else if ((command & CalibrateCommand.Zero) != 0 ||
-                     (command & CalibrateCommand.Span) != 0)
+            else if ((command & CalibrateCommand.RestoreToAgentCalibration) != CalibrateCommand.RestoreToAgentCalibration &&
+                     ((command & CalibrateCommand.Zero) != 0 ||
+                      (command & CalibrateCommand.Span) != 0))
             {
                 len += 7;
                 if ((command & CalibrateCommand.Span) != 0)
@@ -60,8 +62,9 @@ namespace OBLAVIK.Melletor.Modules.Communications.Commands
             Data[0] = channelId;
             Data[1] = (byte)command;
             if (command == CalibrateCommand.Save ||
-                (command & CalibrateCommand.Zero) != 0 || 
-                (command & CalibrateCommand.Span) != 0)
+                ((command & CalibrateCommand.RestoreToAgentCalibration) != CalibrateCommand.RestoreToAgentCalibration &&
+                 ((command & CalibrateCommand.Zero) != 0 || 
+                  (command & CalibrateCommand.Span) != 0)))
             {
                 // With no timestamp the seven bytes stay zero, but the length stays the same.
                 if (timeStamp.HasValue)
