@@ -307,7 +307,10 @@ namespace OBLAVIK.Melletor.Modules.Communications
         /// </summary>
         public async Task<Commands.ResultCode> SetDateAsync(Commands.DateRequest dateType, DateTime? newValue)
         {
-            Commands.SetDates sd = new Commands.SetDates(dateType, newValue ?? new DateTime(0, 0, 0));
+            Commands.SetDates sd = new Commands.SetDates(dateType, newValue ?? DateTime.MinValue);
+            // A cleared date is sent as all zeros, which GetDateAsync reads back as null.
+            if (newValue == null)
+                Array.Clear(sd.Data, 1, 7);
 
 
             return (Commands.ResultCode)(await SendAndReceiveAsync(
