@@ -127,11 +127,12 @@ namespace OBLAVIK.Melletor.Modules.Communications
                 catch (ModuleCommunicationsException e)
                 {
                     this.ErrorLog.Add(e.ToString());
-                    // Only a retry failure closes the port here; for other statuses the next pass
-                    // makes a new transport anyway.
-                    if (e.StatusCode == PacketStatuses.RetryFailure)
+                    // The port is closed here for every status, as the next pass makes a new
+                    // transport on the same port.
+                    if (smt != null)
                     {
                         smt.Close();
+                        smt = null;
                     }
 
                     // The module may well have been found but something went 
