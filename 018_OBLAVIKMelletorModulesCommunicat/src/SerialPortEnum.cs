@@ -56,6 +56,7 @@ namespace OBLAVIK.Melletor.Modules.Communications
 		{
 			// ActivePorts must be filled before the enumeration trees are scanned, because
 			// CheckForPort discards any name not in it.
+			ListOfPorts.Clear();
 			GetSerialPorts();
 		}
 
