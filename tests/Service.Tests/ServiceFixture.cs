@@ -78,7 +78,7 @@ namespace Service.Tests
             {
                 connection.Open();
                 using var command = connection.CreateCommand();
-                command.CommandText = File.ReadAllText(Path.Combine(RepositoryFolder(), "003_OBLAVIKMelletorGasAnalyserManage", "Database", "GAMDB.sql"));
+                command.CommandText = File.ReadAllText(Path.Combine(RepositoryFolder(), "OBLAVIK.Melletor.GasAnalyserManager.Service", "Database", "GAMDB.sql"));
                 command.ExecuteNonQuery();
             }
 
