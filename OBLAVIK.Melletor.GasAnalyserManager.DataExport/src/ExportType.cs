@@ -1,26 +1,35 @@
+using OBLAVIK.Melletor.GasAnalyserManager.DataExport;
+using System.ComponentModel;
+
 namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
 {
     /// <summary>
-    /// Config for exporting readings to files
+    /// The type converter lets bound lists show each Description text instead of the member name,
+    /// so keep every member's Description attribute.
     /// </summary>
+    [TypeConverter(typeof(EnumDescriptionTypeConverter))]
     public enum ExportType
     {
-        // Delimited values file consisting of the downloaded readings with unit of measurements
-        CSV,
-
-        // JSON file of the downloaded readings
-        JSON,
-
-        // Delimited values in the LSGAM software export style
-        LSGAMCSV,
-
-        // Quoted comma seperated values, one line per reading variable
-        MPR,
-
-        // Delimited values file in the same layout as CSV
-        RunGas,
-
-        // LSGAM style file, RSA encrypted line by line and written as base64
-        SCS
+		[Description("CSV file")]
+		CSV,
+		[Description("JSON file")]
+		JSON,
+		[Description("LSGAM CSV file")]
+		LSGAMCSV,
+		[Description("Monitor Pro file")]
+		MPR,
+		[Description("RunGas file")]
+		RunGas,
+		[Description("SCS file")]
+        SCS,
+		// Formats the client offers that no exporter here writes (the export answers UnsupportedFileType)
+		[Description("CEDA Trend file")]
+		CEDATrend,
+		[Description("Binary file")]
+		BinaryFile,
+		[Description("DWSIM file")]
+		DWSIM,
+		[Description("ChemCAD file")]
+		ChemCAD,
     }
 }

@@ -1,9 +1,12 @@
 namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
 {
     /// <summary>
-    /// No server kinds are defined yet, so Type is always the default 0.
+    /// Members take implicit values starting at zero, so FTP is the default for an unset value.
     /// </summary>
     public enum UploadServerType
     {
+        FTP,
+        SFTP,
+        Unsupported,
     }
 }
