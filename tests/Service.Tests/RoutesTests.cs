@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Service.Tests
 {
-    /// <summary>Sampling routes (RoutesController, in the rollup file).</summary>
+    /// <summary>Sampling routes (RoutesController).</summary>
     [Collection("Service")]
     public class RoutesTests
     {
