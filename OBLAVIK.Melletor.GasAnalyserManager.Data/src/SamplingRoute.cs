@@ -43,7 +43,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
 
                     if (ril.SecondLevelGroupId != null)
                     {
-                        SecondLevelGroup tlg = null;
+                        SecondLevelGroup foundSLG = null;
                         // Matched by reference, so foundTLG is the same object that was just
                         // assigned, or null.
                         TopLevelGroup foundTLG = fullList.Find(t => t == ril.TopLevelGroup);
@@ -53,22 +53,22 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
                             {
                                 if (slg.Id == ril.SecondLevelGroupId)
                                 {
-                                    tlg = slg;
+                                    foundSLG = slg;
                                     break;
                                 }
                             }
                         }
 
-                        if (tlg != null)
+                        if (foundSLG != null)
                         {
-                            ril.SecondLevelGroup = tlg;
+                            ril.SecondLevelGroup = foundSLG;
 
                             if (ril.SamplePointId != null)
                             {
                                 SamplePoint sp = null;
                                 // A null SamplePoints on the group throws here and is counted
                                 // through the catch below.
-                                foreach (SamplePoint tsp in tlg.SamplePoints)
+                                foreach (SamplePoint tsp in foundSLG.SamplePoints)
                                 {
                                     if (tsp.Id == ril.SamplePointId)
                                     {

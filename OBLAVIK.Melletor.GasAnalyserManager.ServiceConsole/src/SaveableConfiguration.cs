@@ -24,13 +24,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.ServiceConsole
           try
           {
            JsonSerializer serializer = JsonSerializer.CreateDefault();
-            using (TextReader tWriter = new StreamReader(Environment.ExpandEnvironmentVariables(SettingsFile)))
+            using (TextReader textReader = new StreamReader(Environment.ExpandEnvironmentVariables(SettingsFile)))
             {
-            JsonTextReader reader = new JsonTextReader(tWriter);
+            JsonTextReader reader = new JsonTextReader(textReader);
             // Nested values come back as Json.NET types, and whole numbers as long, so a saved 5
             // reads back as 5L.
             this.Settings = (Dictionary<string, object>)serializer.Deserialize(reader, typeof(Dictionary<string, object>));
-            tWriter.Close();
+            textReader.Close();
             }
          }
          catch (Exception)

@@ -218,15 +218,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     var pumpStatus = v.Property.PropertyType == ReadingPropertyTypes.PumpStatus;
                     if (v.Value != null && (pumpStatus || v.Property.PropertyType == ReadingPropertyTypes.Channel))
                     {
-                        Channel pump = channels.GetChannel(HardwarePlatform.Melletor, v.Property.Name, (short)v.Property.UoMId, true);
-                        if (pump == null) continue;
+                        Channel channel = channels.GetChannel(HardwarePlatform.Melletor, v.Property.Name, (short)v.Property.UoMId, true);
+                        if (channel == null) continue;
                         ChannelValue vv = (ChannelValue)v.Value;
                         var rdgvalue = new DataAccess.DataLogValues()
                         {
                             ReadingId = dbrdg.Id,
                             Value = (float)vv.Number,
                             ValueStatus = (byte)vv.Status,
-                            ChannelId = pump.Id,
+                            ChannelId = channel.Id,
                             ValueType = (byte)(pumpStatus ? ChannelReadingTypes.AgentLinear : v.ValueType),
                             InstrumentId=v.Instrumentid
                         };

@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using public_Instruments = OBLAVIK.Melletor.GasAnalyserManager.Data.Instrument;
 using OBLAVIK.Melletor.GasAnalyserManager.DataAccess;
-using public_InstrumentAlarms = OBLAVIK.Melletor.GasAnalyserManager.Data.InstrumentList;
+using public_InstrumentList = OBLAVIK.Melletor.GasAnalyserManager.Data.InstrumentList;
 using public_InstrumentModulesHistory = OBLAVIK.Melletor.GasAnalyserManager.Data.InstrumentModulesHistory;
 using InstrumentModulesHistory = OBLAVIK.Melletor.GasAnalyserManager.DataAccess.InstrumentModulesHistory;
 using OBLAVIK.Melletor.GasAnalyserManager.Service.Services;
@@ -37,9 +37,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
         /// <returns>Instruments</returns>
         // GET: api/Instruments
         [HttpGet]
-        public async Task<ActionResult<public_InstrumentAlarms>> GetInstruments(int? id, string serialNumber)
+        public async Task<ActionResult<public_InstrumentList>> GetInstruments(int? id, string serialNumber)
         {
-            var list = new public_InstrumentAlarms();
+            var list = new public_InstrumentList();
             var instList = await db.Instruments.Where(i => ((id.HasValue == false && string.IsNullOrEmpty(serialNumber)) || (id.HasValue && i.Id == id || (serialNumber != null && serialNumber == i.SerialNumber)))).ToListAsync();
             foreach (var s in instList)
             {

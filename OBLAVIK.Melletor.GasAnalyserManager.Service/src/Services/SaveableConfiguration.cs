@@ -46,11 +46,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                 Directory.CreateDirectory(dir);
             }
             // Overwrites the whole file with the current dictionary.
-            using (TextWriter reader = new StreamWriter(Environment.ExpandEnvironmentVariables(SettingsFile)))
+            using (TextWriter textWriter = new StreamWriter(Environment.ExpandEnvironmentVariables(SettingsFile)))
             {
-                var jsonWriter = new JsonTextWriter(reader);
+                var jsonWriter = new JsonTextWriter(textWriter);
                 serializer.Serialize(jsonWriter, this.Settings);
-                reader.Close();
+                textWriter.Close();
             }
         }
     }
