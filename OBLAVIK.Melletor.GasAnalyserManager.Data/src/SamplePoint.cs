@@ -44,7 +44,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         public List<AlarmTargetSetting> ChannelAlarmList
         {
             get {
-                SamplePointPropertyValue val = PropertyList.Find (p => p.PropertyTypeId == 11);
+                SamplePointPropertyValue val = PropertyList.Find (p => p.PropertyTypeId == SamplePointProperty.SupportsAlarms);
                 if(val == null || val.Value == null)
                 {
                     return new List<AlarmTargetSetting>();
@@ -57,13 +57,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
             }
             set
             {
-                SamplePointPropertyValue val = PropertyList.Find(p => p.PropertyTypeId == 11);
+                SamplePointPropertyValue val = PropertyList.Find(p => p.PropertyTypeId == SamplePointProperty.SupportsAlarms);
                 if (val == null)
                 {
                     val = new SamplePointPropertyValue
                     {
-                        PropertyDataTypeId = 5,
-                        PropertyTypeId = 11
+                        PropertyDataTypeId = PropertyDataType.Alarm,
+                        PropertyTypeId = SamplePointProperty.SupportsAlarms
                     };
                     PropertyList.Add(val);
                 }
@@ -75,7 +75,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
         public List<Question> QuestionList
         {
             get {
-                SamplePointPropertyValue val = PropertyList.Find(p => p.PropertyTypeId == 13);
+                SamplePointPropertyValue val = PropertyList.Find(p => p.PropertyTypeId == SamplePointProperty.Questions);
                 if (val == null || val.Value == null)
                 {
                     return new List<Question>();
@@ -90,13 +90,13 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
             }
             set
             {
-                SamplePointPropertyValue val = PropertyList.Find(p => p.PropertyTypeId == 13);
+                SamplePointPropertyValue val = PropertyList.Find(p => p.PropertyTypeId == SamplePointProperty.Questions);
                 if (val == null)
                 {
                     val = new SamplePointPropertyValue
                     {
-                        PropertyDataTypeId = 8,
-                        PropertyTypeId = 13
+                        PropertyDataTypeId = PropertyDataType.Question,
+                        PropertyTypeId = SamplePointProperty.Questions
                     };
                     PropertyList.Add(val);
                 }
@@ -123,11 +123,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Data
 
             foreach (SamplePointProperty spp in profile.PropertyList)
             {
-                if (spp.Id == 13)
+                if (spp.Id == SamplePointProperty.Questions)
                 {
                     QuestionList = new List<Question>();
                 }
-                else if(spp.Id == 11)
+                else if(spp.Id == SamplePointProperty.SupportsAlarms)
                 {
                     ChannelAlarmList = new List<AlarmTargetSetting>();
                 }

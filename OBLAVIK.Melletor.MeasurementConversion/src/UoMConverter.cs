@@ -59,9 +59,8 @@ namespace OBLAVIK.Melletor.MeasurementConversion
 
       CurrentDisplayUnits[MilliBarId] = null;
       CurrentDisplayUnits[MillimetreId] = null;
-      // Same key as CelciusId; seeding these ids to null keeps them unconverted until
-      // ApplySettings runs.
-      CurrentDisplayUnits[7] = null;
+      // Seeding these ids to null keeps them unconverted until ApplySettings runs.
+      CurrentDisplayUnits[CelciusId] = null;
       CurrentDisplayUnits[InchId] = null;
       CurrentDisplayUnits[InchMercuryId] = null;
       CurrentDisplayUnits[InchWaterId] = null;

@@ -158,7 +158,7 @@ namespace OBLAVIK.Software.Update.Client
       {
         return response.ContentAsType<AppStatuses>();
       }
-      return 0;
+      return AppStatuses.NotStarted;
     }
 
     public async Task<int> UpdateApplicationAsync(ApplicationUpdateInfo application)

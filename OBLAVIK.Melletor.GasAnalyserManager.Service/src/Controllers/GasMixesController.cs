@@ -122,7 +122,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 return BadRequest("Gas components for " + gasMix.MixName + " could not be saved.");
             }
 
-            auditLogger.Log(userId, 1, null, 12, Guid.Empty, dbNewMix, dbNewMix.Id);
+            auditLogger.Log(userId, ActivityCodes.Create, null, ObjectTypes.GasMix, Guid.Empty, dbNewMix, dbNewMix.Id);
 
             return dbNewMix.Id;
         }
@@ -183,7 +183,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 if (changes > 0)
                 {
-                    auditLogger.Log(userId, 2, null, 12, Guid.Empty, gasMix, gasMix.Id);
+                    auditLogger.Log(userId, ActivityCodes.Update, null, ObjectTypes.GasMix, Guid.Empty, gasMix, gasMix.Id);
                     return Ok();
                 }
 
@@ -213,7 +213,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 if (deletions > 0)
                 {
-                    auditLogger.Log(userId, 3, null, 12, Guid.Empty, gasMix.Id, gasMix.Id);
+                    auditLogger.Log(userId, ActivityCodes.Delete, null, ObjectTypes.GasMix, Guid.Empty, gasMix.Id, gasMix.Id);
                     return Ok();
                 }
 

@@ -244,7 +244,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                 // If a flow element is set the orifice for the sample point to this value
                 var flowDeviceProperty = set.Values.Where(x => x.Property.PropertyType == ReadingPropertyTypes.FlowDevice).FirstOrDefault();
-                if (flowDeviceProperty != null && ((ChannelValue)flowDeviceProperty.Value).Number == 13)
+                if (flowDeviceProperty != null && ((ChannelValue)flowDeviceProperty.Value).Number == QEDPLATES)
                 {
                     var orificeDiameter = set.Values.Where(x => x.Property.PropertyType == ReadingPropertyTypes.OrificePlate).FirstOrDefault();
                     if (orificeDiameter != null)
@@ -687,11 +687,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
         {
             switch (propertyId)
             {
-                case QEDPLATES:
+                case SamplePointProperty.Questions:
                     return new SamplePointPropertyValue
                     {
                         PropertyDataTypeId = (int)DataType.Questions,
-                        PropertyTypeId = QEDPLATES,
+                        PropertyTypeId = SamplePointProperty.Questions,
                         Value = "[]"
                     };
 
@@ -746,7 +746,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         {
                             PropertyTypeId = propertyId,
                             Value = set.FlowDeviceTypeID,
-                            PropertyDataTypeId = 7
+                            PropertyDataTypeId = (int)DataType.FlowDeviceType
                         };
                     }
                 case (int)SamplePointPropertyIds.SampleType:
@@ -755,7 +755,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         {
                             PropertyTypeId = propertyId,
                             Value = set.SamplePointTypeID,
-                            PropertyDataTypeId = 0
+                            PropertyDataTypeId = (int)DataType.Int32
                         };
                     }
                 case (int)SamplePointPropertyIds.OrificePlateDiameter:
@@ -764,7 +764,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         {
                             PropertyTypeId = propertyId,
                             Value = set.OrificeDiameter,
-                            PropertyDataTypeId = 1
+                            PropertyDataTypeId = (int)DataType.Float
                         };
                     }
                 case (int)SamplePointPropertyIds.PipeDiameter:
@@ -773,7 +773,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         {
                             PropertyTypeId = propertyId,
                             Value = set.PipeDiameter,
-                            PropertyDataTypeId = 1
+                            PropertyDataTypeId = (int)DataType.Float
                         };
                     }
                 case (int)SamplePointPropertyIds.PumpRunTime:
@@ -782,7 +782,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         {
                             PropertyTypeId = propertyId,
                             Value = set.PumpRuntime,
-                            PropertyDataTypeId = 0
+                            PropertyDataTypeId = (int)DataType.Int32
                         };
                     }
                 case (int)SamplePointPropertyIds.RequireSystemPressure:
@@ -791,7 +791,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                         {
                             PropertyTypeId = propertyId,
                             Value = set.RequireSystemPressure,
-                            PropertyDataTypeId = 2
+                            PropertyDataTypeId = (int)DataType.Flag
                         };
                     }
                 default:
@@ -807,7 +807,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
         private async Task UpdateSPOrificePanel(int id, double diameter)
         {
             var sppv = await db.SamplePointPropertyValues
-                                        .Where(spv => spv.SamplePointId == id && spv.SamplePointPropertyTypeId == 8)
+                                        .Where(spv => spv.SamplePointId == id && spv.SamplePointPropertyTypeId == (int)SamplePointPropertyIds.OrificePlateDiameter)
                                         .ToListAsync();
             if (sppv.Any())
             {

@@ -169,7 +169,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     if (res > 0)
                     {
                         samplePoint.Id = dbRec.Id;
-                        this.auditLogger.Log(userId, (short)ActivityCodes.Create, null, (short)ObjectTypes.SamplePoint, Guid.Empty, samplePoint, dbRec.Id);
+                        this.auditLogger.Log(userId, ActivityCodes.Create, null, ObjectTypes.SamplePoint, Guid.Empty, samplePoint, dbRec.Id);
                     }
                     else
                     {
@@ -284,7 +284,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                         if (saveResult > 0)
                         {
-                            this.auditLogger.Log(userId, (short)ActivityCodes.Update, null, (short)ObjectTypes.SamplePoint, Guid.Empty, samplePoint, samplePoint.Id);
+                            this.auditLogger.Log(userId, ActivityCodes.Update, null, ObjectTypes.SamplePoint, Guid.Empty, samplePoint, samplePoint.Id);
                             return this.Ok();
                         }
                         else
@@ -331,7 +331,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
                     if (result > 0)
                     {
-                        this.auditLogger.Log(userId, (short)ActivityCodes.Delete, null, (short)ObjectTypes.SamplePoint, Guid.Empty, samplePoint, samplePointId);
+                        this.auditLogger.Log(userId, ActivityCodes.Delete, null, ObjectTypes.SamplePoint, Guid.Empty, samplePoint, samplePointId);
                         return this.Ok();
                     }
                     else

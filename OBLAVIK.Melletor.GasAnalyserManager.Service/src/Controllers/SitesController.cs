@@ -473,10 +473,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<TopLevelGroups>(user,
-                    (Int16) ActivityCodes.Create, // Activity type
-                    null, // Source
-                    (Int16) 3, // App Code
-                    Guid.Empty, // Feature
+                    ActivityCodes.Create, // Activity type
+                    null, // Message
+                    ObjectTypes.TLG, // Object type
+                    Guid.Empty, // Object guid
                     siteRecord,
                     siteRecord.Id
                 );
@@ -569,10 +569,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<TopLevelGroup>(user,
-                    (Int16)ActivityCodes.Update, // Activity type
-                    null, // Source
-                    (Int16)3, // App Code
-                    Guid.Empty, // Feature
+                    ActivityCodes.Update, // Activity type
+                    null, // Message
+                    ObjectTypes.TLG, // Object type
+                    Guid.Empty, // Object guid
                     topLevelGroup.Clone(true),
                     existingSite.Id
                 );
@@ -664,10 +664,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<int>(user,
-                    (Int16)ActivityCodes.Delete, // Activity type
-                    null, // Source
-                    (Int16)3, // App Code
-                    Guid.Empty, // Feature
+                    ActivityCodes.Delete, // Activity type
+                    null, // Message
+                    ObjectTypes.TLG, // Object type
+                    Guid.Empty, // Object guid
                     existingGroup.Id,
                     existingGroup.Id
                 );
@@ -792,10 +792,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<SecondLevelGroup>(user,
-                    (Int16)ActivityCodes.Create, // Activity type
-                    null, // Source
-                    (Int16)4, // App Code
-                    Guid.Empty, // Feature
+                    ActivityCodes.Create, // Activity type
+                    null, // Message
+                    ObjectTypes.SLG, // Object type
+                    Guid.Empty, // Object guid
                     secondLevelGroup,
                     groupRecord.Id
                 );
@@ -885,10 +885,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<SecondLevelGroup>(user,
-                    (Int16)ActivityCodes.Update, // Activity type
-                    null, // Source
-                    (Int16)4, // App Code
-                    Guid.Empty, // Feature
+                    ActivityCodes.Update, // Activity type
+                    null, // Message
+                    ObjectTypes.SLG, // Object type
+                    Guid.Empty, // Object guid
                     secondLevelGroup.Clone(true),
                     groupId
                 );
@@ -973,10 +973,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 
                 // Log activity
                 auditLogger.Log<SecondLevelGroups>(user,
-                    (Int16)ActivityCodes.Delete, // Activity type
-                    null, // Source
-                    (Int16)4, // App Code
-                    Guid.Empty, // Feature
+                    ActivityCodes.Delete, // Activity type
+                    null, // Message
+                    ObjectTypes.SLG, // Object type
+                    Guid.Empty, // Object guid
                     existingGroup,
                     groupId
                 );

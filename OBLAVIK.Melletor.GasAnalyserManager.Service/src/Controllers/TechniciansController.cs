@@ -50,9 +50,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
         {
             List<DataAccess.Technicians> records = await db.Technicians.Where(technician => (id == null || technician.Id == id) && technician.TimeDeletedUtc.HasValue == false)
                                                            .ToListAsync();
-            List<DataAccess.Technicians> recordsList = records;
             var techInfo = new List<Technician>();
-            foreach (DataAccess.Technicians record in recordsList)
+            foreach (DataAccess.Technicians record in records)
             {
                 Technician tech = new Technician
                 {
@@ -93,9 +92,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             
             List<DataAccess.Technicians> records = await db.Technicians.Where(technician => (id == null || technician.Id == id) && technician.TimeDeletedUtc.HasValue == false)
                 .ToListAsync();
-            List<DataAccess.Technicians> recordsList = records;
             var techInfo = new List<Technician>();
-            foreach (DataAccess.Technicians record in recordsList)
+            foreach (DataAccess.Technicians record in records)
             {
                 Technician tech = new Technician
                 {
@@ -156,8 +154,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                     .Where(technician => (technician.Name == newTechnician.Name ||
                                           technician.TechId == newTechnician.TechID) && technician.TimeDeletedUtc == null).Select(technician => technician.Id)
                     .ToListAsync();
-                List<int> technicianIds = existingRecords;
-                if (technicianIds.Count > 0)
+                if (existingRecords.Count > 0)
                 {
                     return BadRequest("Cannot create a Technician with the same Initials or Name as an existing Technician");
                 }
@@ -179,7 +176,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 int changes = await db.SaveChangesAsync();
                 if (changes > 0)
                 {
-                    activityLogger.Log(id, 1, null, 8, Guid.Empty, dbRec, dbRec.Id);
+                    activityLogger.Log(id, ActivityCodes.Create, null, ObjectTypes.Technician, Guid.Empty, dbRec, dbRec.Id);
                 }
                 return dbRec.Id;
             }
@@ -225,7 +222,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             int changes = await db.SaveChangesAsync();
             if (changes > 0)
             {             
-                activityLogger.Log(id, 2, null, 8, Guid.Empty, editedTechnician,editedTechnician.Id);
+                activityLogger.Log(id, ActivityCodes.Update, null, ObjectTypes.Technician, Guid.Empty, editedTechnician,editedTechnician.Id);
             }
             return changes;
         }
@@ -248,7 +245,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             int changes = await db.SaveChangesAsync();
             if (changes > 0)
             {
-                activityLogger.Log(user, 3, null, 8, Guid.Empty,id ,id);
+                activityLogger.Log(user, ActivityCodes.Delete, null, ObjectTypes.Technician, Guid.Empty,id ,id);
             }
 
             return changes;

@@ -47,11 +47,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
         public async Task<ActionResult<Guid>> GetDefaultUserIdAsync()
         {
 
-            List<DataAccess.Users> temp = await db.Users.Select(user => user)
+            List<DataAccess.Users> existingRecords = await db.Users.Select(user => user)
                 .Take(1).ToListAsync();
        
-
-            List<DataAccess.Users> existingRecords = temp;
             return existingRecords.First().Id;
         }
 

@@ -22,8 +22,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
             // by injection, so it can outlive a scoped context.
             var connString = (string)configuration.Settings["GAMDBContext"];
             var options = new DbContextOptionsBuilder<OBLAVIKGasAnalyserManagerContext>().UseSqlServer(connString);
-            var dbContext = new OBLAVIKGasAnalyserManagerContext(options.Options);
-            db = dbContext;
+            db = new OBLAVIKGasAnalyserManagerContext(options.Options);
             CacheProperties();
         }
 

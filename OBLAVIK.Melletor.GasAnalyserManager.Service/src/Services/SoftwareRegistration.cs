@@ -56,9 +56,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                 };
 
                 var result = await sms.RegisterInstallationAsync(registration);
-                // A result value of 0 counts as success and marks the client as registered (1);
+                // A result of SUCCEEDED counts as success and marks the client as registered (1);
                 // anything else keeps it at 0 so it is tried again next time.
-                client.Status = result.Value == 0 ? (byte)1 : (byte)0;
+                client.Status = result.Value == SMRequestResult.SUCCEEDED ? 1 : 0;
             }
 
             // One save after the loop, so if a registration call throws, no status changes from
