@@ -300,8 +300,7 @@ namespace OBLAVIK.Melletor.DummyInstruments
             // The value is a combination of the reading-type flags.
             configuration[ConfigurationId.SupportedReadingTypes] = new ConfigurationSetting() { Value = ChannelReadingTypes.Integer10thPercision | ChannelReadingTypes.Filtered | ChannelReadingTypes.Integer100thPercision };
             configuration[ConfigurationId.AveragingTime] = new ConfigurationSetting() { Value = 5, IsReadOnly = true };
-            // The explicit int cast fixes the boxed type of this value as int.
-            configuration[ConfigurationId.ExpectedRefPresent] = new ConfigurationSetting() { Value = (int)-155, IsReadOnly = true };
+            configuration[ConfigurationId.ExpectedRefPresent] = new ConfigurationSetting() { Value = -155, IsReadOnly = true };
             configuration[ConfigurationId.BarometricPressureEnabled] = new ConfigurationSetting() { Value = false };
             configuration[ConfigurationId.MaximumReadingCount] = new ConfigurationSetting() { Value = 1000, IsReadOnly = true };
             configuration[ConfigurationId.MaximumSamplePointCount] = new ConfigurationSetting() { Value = 500, IsReadOnly = true };

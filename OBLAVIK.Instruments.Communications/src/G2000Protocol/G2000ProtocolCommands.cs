@@ -163,7 +163,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         {
             get
             {
-                return ReadEEPROMBytes(0x34, 1)[0];
+                return ReadEEPROMBytes(G2000EEPROMAddresses.Model, 1)[0];
             }
         }
 
@@ -189,7 +189,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     }
                     catch (InstrumentCommunicationsException ex)
                     {
-                        if (ex.ErrorCode == 1)
+                        if (ex.ErrorCode == ExceptionCommandNotSupported)
                         {
                             supportsSerialNumberCommand = false;
                         }
@@ -201,7 +201,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 if (!supportsSerialNumberCommand)
                 {
-                    SerialNumber = ReadEEPROMBytes(0x36, 4);
+                    SerialNumber = ReadEEPROMBytes(G2000EEPROMAddresses.SerialNumber, 4);
                 }
 
                 StringBuilder SerialNumberString = new StringBuilder(6);
@@ -284,9 +284,9 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
             return Buffer;
         }
 
-        protected short ReadEEPROMInt16(ushort flowFailPoint)
+        protected short ReadEEPROMInt16(ushort address)
         {
-            return new BinaryReader(new MemoryStream(ReadEEPROMBytes(flowFailPoint, 2))).ReadInt16BE();
+            return new BinaryReader(new MemoryStream(ReadEEPROMBytes(address, 2))).ReadInt16BE();
         }
 
         protected async Task WriteEEPROMAsync(ushort address, byte[] bytes, int count)
@@ -425,7 +425,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
             if (pumpStatus > PumpOn)
             {
                 throw new InstrumentCommunicationsException(
-                    5,
+                    ExceptionUnexpectedByte,
                     PumpStatus,
                     string.Format("Expected pump status to be 0 or 1, received {0}", pumpStatus));
             }
@@ -487,7 +487,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
             if (output == DigitalOutputs.Pump)
             {
                 DataPacket dataPacket = new DataPacket();
-                dataPacket.Add((byte)(newState == DigitalStates.On ? 1 : 0));
+                dataPacket.Add(newState == DigitalStates.On ? PumpOn : PumpOff);
 
                 operation.Wait();
                 SendCommand(PumpCommand, dataPacket, dataPacket.Length);
@@ -522,7 +522,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                if (replyHeader != ReplyHeaderSuccess)
                {
                    operation.Release();
-                   throw new InstrumentCommunicationsException(4, lastCommand, $"Got {replyHeader}");
+                   throw new InstrumentCommunicationsException(ExceptionExpectedReplyStart, lastCommand, $"Got {replyHeader}");
                }
 
                // The reply gives a 16-bit record count; each record is a 7-byte header plus 12
@@ -984,7 +984,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     }
 
                     //reinitialise the packet of data
-                    commandPacket = new CommandPacket(0xff);
+                    commandPacket = new CommandPacket(NoCommand);
 
                     pointsTransferred++;
 
@@ -1111,26 +1111,26 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                         if (value.GetType() == typeof(byte[]))
                         {
-                            byte[] bureau = value as byte[];
+                            byte[] bytes = value as byte[];
 
                             // Byte arrays are cut or padded with zeroes to exactly NativeLength,
                             // so the fixed record size holds.
-                            if (bureau.Length > property.NativeLength)
+                            if (bytes.Length > property.NativeLength)
                             {
-                                bw.Write(bureau, 0, property.NativeLength);
+                                bw.Write(bytes, 0, property.NativeLength);
                             }
-                            else if (bureau.Length < property.NativeLength)
+                            else if (bytes.Length < property.NativeLength)
                             {
-                                bw.Write(bureau);
+                                bw.Write(bytes);
 
-                                for (int remaining = property.NativeLength - bureau.Length; remaining-- > 0;)
+                                for (int remaining = property.NativeLength - bytes.Length; remaining-- > 0;)
                                 {
                                     bw.Write((byte)0);
                                 }
                             }
                             else
                             {
-                                bw.Write(bureau);
+                                bw.Write(bytes);
                             }
                         }
 
@@ -1151,7 +1151,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
             // 0x3E is used as the checksum seed, standing in for the reply header byte that was
             // already consumed.
-            byte chksum = 0x3E;
+            byte chksum = ReplyStart;
             byte[] fieldCount = new byte[1];
 
             int count = int.Parse(ReadBytesAsStringTo(3, (byte)'P', ref chksum).ToString());
@@ -1465,7 +1465,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                     for (ushort test = 0; test < tests; test++)
                     {
                         //Retry loop
-                        int attemptsLeft = 0;
+                        int attempts = 0;
 
                         Reading item = new Reading() { DownloadSession = downloadActivity };
                         List<ReadingValue> readingValues = new List<ReadingValue>(commsDataItemList.Count);
@@ -1519,7 +1519,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                             }
                             else
                             {
-                                if (attemptsLeft < 3)
+                                if (attempts < 3)
                                 {
                                     WriteByte(78);
                                 }
@@ -1529,12 +1529,12 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
                                 }
                             }
                         }
-                        while (attemptsLeft++ < 3);
+                        while (attempts++ < 3);
 
-                        // attemptsLeft only exceeds 3 when every attempt failed, so the download
+                        // attempts only exceeds 3 when every attempt failed, so the download
                         // stops and returns the readings gathered so far, reported as
                         // CompletedWithErrors.
-                        if (attemptsLeft > 3)
+                        if (attempts > 3)
                         {
                             operation.Release();
                             progress.Report(new CommunicationProgress(ProgressStates.CompletedWithErrors, test, tests, 0));

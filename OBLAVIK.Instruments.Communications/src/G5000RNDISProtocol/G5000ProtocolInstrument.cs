@@ -205,9 +205,9 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol
             // Battery percentage comes from logical channel 56 in the full channel list. Battery
             // volts come from the separate hardware channel 15 request.
             var channelData = await GetAllChannelReadingsAsync();
-            var GasReading = await this.GetChannelReadingAsync(15);
+            var batteryVoltsReading = await this.GetChannelReadingAsync(15);
 
-            status.BatteryVolts = (Single)(GasReading.Lin);
+            status.BatteryVolts = (Single)(batteryVoltsReading.Lin);
             // If logical channel 56 is not in the response, this lookup fails.
             status.BatteryPercentage = (Single)(channelData.GetByLogicalChannel(56).Lin);
             

@@ -103,7 +103,6 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 		/// <returns></returns>
 		public async Task<int> UpdateDb(IProgress<CommunicationProgress> progress, List<AlarmTargetSetting> Alarms, CancellationToken token)
 		{
-			var prg = progress;
 
 			// Only the Pro models (GAPRO, GEMPRO, BIOGASPRO) have a database to update; other models get an error
 			// report and -1.
@@ -112,7 +111,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 				var rows = 0;
 				// Progress reports use a fixed three-stage layout: 1 download, 2 edit and upload,
 				// 3 hot swap.
-				prg.Report(new CommunicationProgress(ProgressStates.Initialising, 1, 3, 0, int.MaxValue, null));
+				progress.Report(new CommunicationProgress(ProgressStates.Initialising, 1, 3, 0, int.MaxValue, null));
 
 				var tmpFile = Path.GetTempFileName();
 				await ReadFileAsync("/som.db", tmpFile, new Progress<CommunicationProgress>(x =>
@@ -120,7 +119,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 					x.Stage = 1;
 					x.NumberOfStages = 3;
 					x.State = ProgressStates.Initialising;
-					prg.Report(x);
+					progress.Report(x);
 				}), token);
 
 				try
@@ -149,7 +148,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 						count++;
 						// Integer percentage of alarms added; for 3 alarms it reports 33, 66, 100.
 						// An empty list never enters the loop, so there is no division by zero.
-						prg.Report(new CommunicationProgress(ProgressStates.Transferring, 2, 3, 0, int.MaxValue, null) { Percentage = (count * 100 / Alarms.Count) });
+						progress.Report(new CommunicationProgress(ProgressStates.Transferring, 2, 3, 0, int.MaxValue, null) { Percentage = (count * 100 / Alarms.Count) });
 					}
 
 					// Deletions and insertions are written in one SaveChanges call; the return
@@ -158,7 +157,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 				}
 				catch (Exception ex)
 				{
-					prg.Report(new CommunicationProgress(ProgressStates.CompletedWithErrors, 2, 0, 0, int.MaxValue, null)
+					progress.Report(new CommunicationProgress(ProgressStates.CompletedWithErrors, 2, 0, 0, int.MaxValue, null)
 					{
 						Percentage = 100,
 						Message = ex.ToString()
@@ -171,7 +170,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
 				if (rows<0)
 				{
-					prg.Report(new CommunicationProgress(ProgressStates.CompletedWithErrors, 2, 0, 0, int.MaxValue, null) { Percentage = 100 });
+					progress.Report(new CommunicationProgress(ProgressStates.CompletedWithErrors, 2, 0, 0, int.MaxValue, null) { Percentage = 100 });
 					return -1;
 				}
 
@@ -182,7 +181,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 					x.Stage = 2;
 					x.NumberOfStages = 3;
 					x.State = ProgressStates.Transferring;
-					prg.Report(x);
+					progress.Report(x);
 				}), token);
 
 				if (copyresult != 0)
@@ -193,7 +192,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
 				// The hot swap must come after the upload has finished, or the device would swap
 				// in a partial file.
-				byte swapresult = await HotSwapDb(prg, 3, token);
+				byte swapresult = await HotSwapDb(progress, 3, token);
 
 				File.Delete(tmpFile);
 
@@ -201,7 +200,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 			}
 			else
 			{
-				prg.Report(new CommunicationProgress(ProgressStates.CompletedWithErrors, 2, 0, 0, int.MaxValue, null) { Percentage = 100, Message = "Model type not supported" });
+				progress.Report(new CommunicationProgress(ProgressStates.CompletedWithErrors, 2, 0, 0, int.MaxValue, null) { Percentage = 100, Message = "Model type not supported" });
 				return -1;
 			}
 		}

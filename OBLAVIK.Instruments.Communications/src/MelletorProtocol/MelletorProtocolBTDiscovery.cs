@@ -83,7 +83,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             }
 
             // The result is always 0, whatever the number of devices found.
-            return (int)0;
+            return 0;
         }
 
     }

@@ -82,36 +82,36 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
             foreach (var number in numericTable.Rows)
             {
-                var ansenceAS = answerList.Find(a => (int) a.Id==(int) number[2]);
+                var numericAnswerSet = answerList.Find(a => (int) a.Id==(int) number[2]);
                 var question = questionsList
                     .FirstOrDefault(q => (int)q.ID==(int)number[3]);
-                var ansence = ansenceAS.Answers.Find(a => a.Question == question);
-                if (ansence == null)
+                var numericAnswer = numericAnswerSet.Answers.Find(a => a.Question == question);
+                if (numericAnswer == null)
                 {
-                    ansence = new Answer {AnswerId = (uint) number[1], Question = question};
-                    ansenceAS.Answers.Add(ansence);
+                    numericAnswer = new Answer {AnswerId = (uint) number[1], Question = question};
+                    numericAnswerSet.Answers.Add(numericAnswer);
                 }
 
                 // A null numeric answer is stored as an empty string, so it still counts as an
                 // answer.
                 var txt = number[4]?.ToString() ?? string.Empty;
-                ansence.Text.Add(txt);
+                numericAnswer.Text.Add(txt);
             }
 
             foreach (var alphaAnswer in stringsTable.Rows)
             {
-                var anseAS = answerList.Find(a => (int) a.Id == (int) alphaAnswer[2]);
+                var stringAnswerSet = answerList.Find(a => (int) a.Id == (int) alphaAnswer[2]);
                 var question = questionsList
                     .FirstOrDefault(q => (int)q.ID == (int)alphaAnswer[3]);
-                var ansejwer = anseAS.Answers.Find(a => a.Question == question);
-                if (ansejwer == null)
+                var stringAnswer = stringAnswerSet.Answers.Find(a => a.Question == question);
+                if (stringAnswer == null)
                 {
-                    ansejwer = new Answer() {AnswerId = (uint) alphaAnswer[1], Question = question};
-                    anseAS.Answers.Add(ansejwer);
+                    stringAnswer = new Answer() {AnswerId = (uint) alphaAnswer[1], Question = question};
+                    stringAnswerSet.Answers.Add(stringAnswer);
                 }
 
                 // A null string answer is added as null.
-                ansejwer.Text.Add(alphaAnswer[4] as string);
+                stringAnswer.Text.Add(alphaAnswer[4] as string);
             }
            
             var channels = await ExecuteCommandSQLQueryMelletor("SELECT ID,ChnType,ChnUoM FROM ReadingChannels");

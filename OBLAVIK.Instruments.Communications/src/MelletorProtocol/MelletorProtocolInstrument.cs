@@ -271,14 +271,14 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
 
         public async Task<bool> TurnOnOffPump(Communications.Data.DigitalOutputs output, DigitalStates newState, CancellationToken cancellationToken)
         {
-            byte statusReg = newState == DigitalStates.On ? MelletorCommandIds.PUMP_ON : MelletorCommandIds.PUMP_OFF;
-            return await melletorCommands.TurnOnOffPump(statusReg) == 0;
+            byte commandId = newState == DigitalStates.On ? MelletorCommandIds.PUMP_ON : MelletorCommandIds.PUMP_OFF;
+            return await melletorCommands.TurnOnOffPump(commandId) == 0;
         }
 
         public async Task<bool> TurnOnOffSolenoid(Communications.Data.DigitalOutputs output, DigitalStates newState, System.Threading.CancellationToken cancellationToken)
         {
-            byte statusReg = (newState == DigitalStates.On ? MelletorCommandIds.SOLENOID_OPEN : MelletorCommandIds.SOLENOID_CLOSE);
-            return await melletorCommands.TurnOnOffSolenoid(statusReg) == 0;
+            byte commandId = (newState == DigitalStates.On ? MelletorCommandIds.SOLENOID_OPEN : MelletorCommandIds.SOLENOID_CLOSE);
+            return await melletorCommands.TurnOnOffSolenoid(commandId) == 0;
         }
 
         public async Task<bool> ControlOutputAsync(Communications.Data.DigitalOutputs output, ushort newState, CancellationToken cancellationToken)
