@@ -2,7 +2,7 @@
 -- deploys, for the SQL Server stand-in (stubs/Microsoft.EntityFrameworkCore.SqlServer), which hands on
 -- to SQLite. The tables of both DbContexts, 014's OBLAVIKGasAnalyserManagerContext (with OpenIddict's)
 -- and 003's ApplicationDbContext (Identity's), then the lookup rows that the service reads.
--- 003/start.sh applies it to a new database file.
+-- OBLAVIK.Melletor.GasAnalyserManager.Service/start.sh applies it to a new database file.
 
 -- Write-ahead logging, kept in the file: a reader does not block a writer, as on SQL Server.
 PRAGMA journal_mode=WAL;

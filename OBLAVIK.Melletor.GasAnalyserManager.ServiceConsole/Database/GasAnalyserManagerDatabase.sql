@@ -2,7 +2,7 @@
 -- OBLAVIKGasAnalyserManagerContext (with OpenIddict's) and 003's ApplicationDbContext (Identity's), and
 -- the role the service console (016) adds the runtime login to. 016's build packages it with DacFx into
 -- GasAnalyserManagerDatabase.dacpac (Database/DacpacBuilder), which the console's deploy run loads.
--- PostDeployment.sql holds the lookup rows. 003/Database/GAMDB.sql is the same schema for SQLite.
+-- PostDeployment.sql holds the lookup rows. OBLAVIK.Melletor.GasAnalyserManager.Service/Database/GAMDB.sql is the same schema for SQLite.
 
 CREATE ROLE [AppServiceRole];
 GO

@@ -1,7 +1,7 @@
 -- The lookup rows the service and the console's deploy run read (the System Administrators group, the
 -- MasterCfg secured object, the schema version 1 in SystemData, ...), run by DacFx after it deploys the
 -- tables of GasAnalyserManagerDatabase.sql: the post-deployment script of the .dacpac. The same rows as
--- 003/Database/GAMDB.sql.
+-- OBLAVIK.Melletor.GasAnalyserManager.Service/Database/GAMDB.sql.
 
 INSERT INTO [System].[ActivityCodes] (Id, Name) VALUES (1, 'Create'), (2, 'Update'), (3, 'Delete'), (4, 'Access');
 INSERT INTO [System].[ObjectTypes] (Id, Name) VALUES (0, 'System'), (1, 'UserGroup'), (2, 'User'), (3, 'TLG'), (4, 'SLG'),

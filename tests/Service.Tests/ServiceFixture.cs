@@ -27,7 +27,7 @@ using Xunit;
 namespace Service.Tests
 {
     /// <summary>
-    /// The service (003) in process, set up the way 003/start.sh sets it up: PROGRAMDATA and LOCALAPPDATA
+    /// The service (003) in process, set up the way OBLAVIK.Melletor.GasAnalyserManager.Service/start.sh sets it up: PROGRAMDATA and LOCALAPPDATA
     /// in a folder of the run, ServerSettings.json written through the service's own SaveableConfiguration,
     /// a certificate for ServiceDomain in the store "GAMSoft", a new SQLite database from Database/GAMDB.sql
     /// with the installation's Identification and Clients rows, the local registration file, and the
