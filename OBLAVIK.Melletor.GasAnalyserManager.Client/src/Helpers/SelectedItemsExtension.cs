@@ -37,7 +37,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
         /// </summary>
         private static void OnSelectedItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var obj = (FrameworkElement)d;
             ((Selector)d).SelectionChanged -= CollectionObject_SelectionChanged;
             ((Selector)d).SelectionChanged += CollectionObject_SelectionChanged;
         }

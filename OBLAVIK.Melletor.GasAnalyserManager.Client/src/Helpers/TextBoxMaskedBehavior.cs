@@ -17,14 +17,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
                 new UIPropertyMetadata(false, OnIsEnabledChanged));
 
         [System.Windows.AttachedPropertyBrowsableForType(typeof(System.Windows.Controls.TextBox))]
-        public static bool GetIsEnabled(TextBox comboBox)
+        public static bool GetIsEnabled(TextBox textBox)
         {
-            return (bool)comboBox.GetValue(IsEnabledProperty);
+            return (bool)textBox.GetValue(IsEnabledProperty);
         }
 
-        public static void SetIsEnabled(TextBox comboBox, bool value)
+        public static void SetIsEnabled(TextBox textBox, bool value)
         {
-            comboBox.SetValue(IsEnabledProperty, value);
+            textBox.SetValue(IsEnabledProperty, value);
         }
         
         public static readonly DependencyProperty TextMaskProperty =
@@ -36,21 +36,21 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
             return (string)obj.GetValue(TextMaskProperty);
         }
 
-        public static void SetTextMask(TextBox comboBox, string value)
+        public static void SetTextMask(TextBox textBox, string value)
         {
-            comboBox.SetValue(TextMaskProperty, value);
+            textBox.SetValue(TextMaskProperty, value);
         }
 
         private static void OnIsEnabledChanged(DependencyObject target, DependencyPropertyChangedEventArgs e)
         {
-            var comboBox = target as TextBox;
+            var textBox = target as TextBox;
             if ((bool)e.NewValue)
             {
-                comboBox.TextChanged += textBox_TextChanged;
+                textBox.TextChanged += textBox_TextChanged;
             }
             else
             {
-                comboBox.TextChanged -= textBox_TextChanged;
+                textBox.TextChanged -= textBox_TextChanged;
             }
         }
 

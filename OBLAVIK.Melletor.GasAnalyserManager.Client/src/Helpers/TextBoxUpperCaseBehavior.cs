@@ -14,14 +14,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
             new UIPropertyMetadata(false, OnIsEnabledChanged));
 
         [AttachedPropertyBrowsableForType(typeof(TextBox))]
-        public static bool GetIsEnabled(TextBox comboBox)
+        public static bool GetIsEnabled(TextBox textBox)
         {
-            return (bool)comboBox.GetValue(IsEnabledProperty);
+            return (bool)textBox.GetValue(IsEnabledProperty);
         }
 
-        public static void SetIsEnabled(TextBox comboBox, bool value)
+        public static void SetIsEnabled(TextBox textBox, bool value)
         {
-            comboBox.SetValue(IsEnabledProperty, value);
+            textBox.SetValue(IsEnabledProperty, value);
         }
 
         static void OnIsEnabledChanged(DependencyObject target, DependencyPropertyChangedEventArgs e)

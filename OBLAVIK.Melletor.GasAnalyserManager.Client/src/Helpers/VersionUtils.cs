@@ -29,15 +29,15 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers
             {
                 // A part that is not an integer on either side gives false, e.g. "1.2b" against
                 // "1.1".
-                if (int.TryParse(firstVersions[i], out var thisVersions) &&
-                    int.TryParse(secondVersions[i], out var thisVersion))
+                if (int.TryParse(firstVersions[i], out var firstPart) &&
+                    int.TryParse(secondVersions[i], out var secondPart))
                 {
-                    if (thisVersions < thisVersion)
+                    if (firstPart < secondPart)
                     {
                         return false;
                     }
 
-                    if (thisVersions > thisVersion)
+                    if (firstPart > secondPart)
                     {
                         return true;
                     }

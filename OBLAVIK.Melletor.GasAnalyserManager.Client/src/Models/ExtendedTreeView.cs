@@ -12,14 +12,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         public ExtendedTreeView()
             : base()
         {
-            this.SelectedItemChanged += new RoutedPropertyChangedEventHandler<object>(___ICH);
+            this.SelectedItemChanged += new RoutedPropertyChangedEventHandler<object>(ExtendedTreeView_SelectedItemChanged);
         }
 
         /// <summary>
         /// A null selection is not copied, so clearing the tree selection leaves the last selected
         /// item in the bound property.
         /// </summary>
-        private void ___ICH(object sender,RoutedPropertyChangedEventArgs<object> e)
+        private void ExtendedTreeView_SelectedItemChanged(object sender,RoutedPropertyChangedEventArgs<object> e)
         {
             if (base.SelectedItem != null)
             {
@@ -30,7 +30,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
         public object SelectedItem_
         {
-            get { return (object)base.GetValue(SelectedItem_Property); }
+            get { return base.GetValue(SelectedItem_Property); }
             // Setting this from a binding does not change which tree node is selected; the copy
             // only runs from the tree to the property.
             set { base.SetValue(SelectedItem_Property, value); }

@@ -712,7 +712,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             // false return rather than thrown.
             try
             {
-                var serializer = JsonSerializer.Create();
                 var folder = System.Environment.ExpandEnvironmentVariables(System.IO.Path.GetDirectoryName(OfflineFile));
 
                 if (!System.IO.Directory.Exists(folder))
@@ -1069,11 +1068,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         /// </summary>
         /// <param name="file">The file.</param>
         /// <returns>The store status - invalid if error</returns>
-        private StoreStatus LoadStorage(string file)
+        private StoreStatus LoadStorage(string json)
         {
             // Text that deserialises to null, such as an empty file, is reported as LoadError
             // instead of valid storage.
-            this.OfflineStore = JsonConvert.DeserializeObject<LocalStore>(file, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            this.OfflineStore = JsonConvert.DeserializeObject<LocalStore>(json, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
             if (this.OfflineStore == null)
             {
                 return StoreStatus.LoadError;

@@ -236,7 +236,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             // always include % volume
             var pcent = new GasUoM()
             {
-                Id = 3,
+                Id = PercentId,
                 Name = "%"
             };
             uomlist.Add(pcent);

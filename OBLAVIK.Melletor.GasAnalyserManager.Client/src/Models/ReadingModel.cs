@@ -97,19 +97,19 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 // Property types 5 and 6 hold the sample point's latitude and longitude. An entry
                 // that is missing is added before its value is set, so the save always carries
                 // both.
-                var latPV = sp.PropertyList.Find(p => p.PropertyTypeId == 5);
+                var latPV = sp.PropertyList.Find(p => p.PropertyTypeId == PropertyTypeIds.Latitude);
                 if (latPV == null)
                 {
                     latPV = new SamplePointPropertyValue
-                    { PropertyDataTypeId = 1, PropertyTypeId = 5 };
+                    { PropertyDataTypeId = PropertyDataType.Float, PropertyTypeId = PropertyTypeIds.Latitude };
                     sp.PropertyList.Add(latPV);
                 }
                 latPV.Value = latitude;
-                var longPV = sp.PropertyList.Find(p => p.PropertyTypeId == 6);
+                var longPV = sp.PropertyList.Find(p => p.PropertyTypeId == PropertyTypeIds.Longitude);
                 if (longPV == null)
                 {
                     longPV = new SamplePointPropertyValue
-                    { PropertyDataTypeId = 1, PropertyTypeId = 6 };
+                    { PropertyDataTypeId = PropertyDataType.Float, PropertyTypeId = PropertyTypeIds.Longitude };
                     sp.PropertyList.Add(longPV);
                 }
                 longPV.Value = longitude;

@@ -295,19 +295,19 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 {
                     questionspropertyname = item.Value.Name;
                 }
-                if (item.Value.Property.Id == (int)PropertyTypeIds.FlowDeviceType)
+                if (item.Value.Property.Id == PropertyTypeIds.FlowDeviceType)
                 {
                     flowdevicename = item.Value.Name;
                 }
-                if (item.Value.Property.Id == (int)PropertyTypeIds.PipeDiameter)
+                if (item.Value.Property.Id == PropertyTypeIds.PipeDiameter)
                 {
                     pipename = item.Value.Name;
                 }
-                if (item.Value.Property.Id == (int)PropertyTypeIds.OrificeDiameter)
+                if (item.Value.Property.Id == PropertyTypeIds.OrificeDiameter)
                 {
                     orificename = item.Value.Name;
                 }
-                if (item.Value.Property.Id == (int)PropertyTypeIds.PumpRunTime)
+                if (item.Value.Property.Id == PropertyTypeIds.PumpRunTime)
                 {
                     pumpRunTime = item.Value.Name;
                 }
@@ -319,7 +319,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 // Every profile gets a default property so the name lookups further down find an
                 // entry even when the point has no stored value.
                 var div = new SamplePointPropertyModel(sp.Id,item.Value.Property, (UnitsOfMeasurement)null);
-                if (item.Value.Property.Id == (int)PropertyTypeIds.OrificeDiameter)
+                if (item.Value.Property.Id == PropertyTypeIds.OrificeDiameter)
                 {
                     div.isOrifice = true;
                 }
@@ -469,7 +469,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     {
                         foreach (var item in Config.SPP.PropertyProfiles)
                         {
-                            if (item.Value.Property.Id == (int)PropertyTypeIds.PumpRunTime)
+                            if (item.Value.Property.Id == PropertyTypeIds.PumpRunTime)
                             {
                                 // A run time of zero turns the tooltip into the pump warning; any
                                 // other number clears it.

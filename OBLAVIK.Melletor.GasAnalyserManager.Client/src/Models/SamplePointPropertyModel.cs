@@ -32,7 +32,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         /// <summary>
         /// True only for property type 4 when the chosen option value equals QEDPLATE.
         /// </summary>
-        public bool isOBLAVIKPlates => Sppv.PropertyTypeId == 4 && this.Value != null && Convert.ToInt32(this.Value) == QEDPLATE;
+        public bool isOBLAVIKPlates => Sppv.PropertyTypeId == PropertyTypeIds.FlowDeviceType && this.Value != null && Convert.ToInt32(this.Value) == QEDPLATE;
         public bool isOrifice { get; set; }
         public DataType Type { get; private set; }
         public UoM StorageUoM { get; private set; }
@@ -63,7 +63,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 Set(() => Value, ref _value, newvalue);
                 if (loaded)
                 {
-                    if (Sppv.PropertyTypeId == 4)
+                    if (Sppv.PropertyTypeId == PropertyTypeIds.FlowDeviceType)
                     {
                         Messenger.Default.Send((SpId, isOBLAVIKPlates), MessengerTokens.FlowDeviceChanged);
                     }
@@ -198,7 +198,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
                     // Types 7 and 8 are entered in display units and converted to storage units
                     // before they are stored.
-                    if (Sppv.PropertyTypeId == 8 || Sppv.PropertyTypeId == 7)
+                    if (Sppv.PropertyTypeId == PropertyTypeIds.OrificeDiameter || Sppv.PropertyTypeId == PropertyTypeIds.PipeDiameter)
                     {
                         double newvalue = UoMConverter.ConvertFromDisplayUnits(DisplayUoM.Id, num);
                         Sppv.Value = newvalue;
@@ -246,7 +246,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 // Direct cast assumes the backed-up value is boxed as a double.
                 storageValue = (double)Sppv_backup.Value;
 
-                if (Sppv_backup.PropertyTypeId == 7 || Sppv_backup.PropertyTypeId == 8)
+                if (Sppv_backup.PropertyTypeId == PropertyTypeIds.PipeDiameter || Sppv_backup.PropertyTypeId == PropertyTypeIds.OrificeDiameter)
 
                     Value =  UoMConverter.ConvertToDisplayUnits((int)StorageUoM, num);
                 else
@@ -259,7 +259,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 Value = Sppv_backup.Value;
 
             }
-            if (Sppv.PropertyTypeId == 4)
+            if (Sppv.PropertyTypeId == PropertyTypeIds.FlowDeviceType)
             {
 
                 Messenger.Default.Send(SpId, MessengerTokens.CancelFlowDeviceChanged);
@@ -280,7 +280,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             loaded = false;
 
             Value = value;
-            if (Sppv.PropertyTypeId == 4)
+            if (Sppv.PropertyTypeId == PropertyTypeIds.FlowDeviceType)
             {
 
                 Messenger.Default.Send((SpId, isOBLAVIKPlates), MessengerTokens.FlowDeviceChanged);
@@ -342,11 +342,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
             Name = spp.Name;
 
-            if (spp.Id == 7)
+            if (spp.Id == PropertyTypeIds.PipeDiameter)
             {
                 PipeList = new PipeValues(spp.UomId);
             }
-            if (spp.Id == 8)
+            if (spp.Id == PropertyTypeIds.OrificeDiameter)
             {
                 OrificeList = new OrificeValues();
                 // Only the orifice property (id 8) listens for pipe diameter and plate changes of
@@ -361,7 +361,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
                 storageValue = num;
 
-                if (sppv.PropertyTypeId == 7 || sppv.PropertyTypeId == 8)
+                if (sppv.PropertyTypeId == PropertyTypeIds.PipeDiameter || sppv.PropertyTypeId == PropertyTypeIds.OrificeDiameter)
 
                     Value = UoMConverter.ConvertToDisplayUnitsAndRound((int)StorageUoM, num, OrficePlateRounding);
 
@@ -379,7 +379,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     switch (Type)
                     {
                         case DataType.Option:
-                            Value = (int)0;
+                            Value = 0;
                             break;
                         case DataType.FlowDeviceType:
                             // Flowdevice with no value starts at -1, so isOBLAVIKPlates is false.
@@ -488,11 +488,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             Type = (DataType)spp.TypeId;
             StorageUoM = (UoM)spp.UomId;
 
-            if (spp.Id == 7)
+            if (spp.Id == PropertyTypeIds.PipeDiameter)
             {
                 PipeList = new PipeValues(spp.UomId);
             }
-            if (spp.Id == 8)
+            if (spp.Id == PropertyTypeIds.OrificeDiameter)
             {
                 OrificeList = new OrificeValues();
                 Messenger.Default.Register<(int id, int index)>(this, MessengerTokens.PipeDiameterChanged, i => OnPipeDiameterChanged(i));
@@ -515,14 +515,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             loaded = false;
 
 
-            if (Sppv.PropertyTypeId == 7)
+            if (Sppv.PropertyTypeId == PropertyTypeIds.PipeDiameter)
             {
                 PipeList.UpdateListUoM();
 
                 DisplayUoM = UoMConverter.GetDisplayUnitsFor((int)StorageUoM);
 
 
-                double newvalue = UoMConverter.ConvertToDisplayUnitsAndRound((int)StorageUoM, (double)storageValue, OrficePlateRounding);
+                double newvalue = UoMConverter.ConvertToDisplayUnitsAndRound((int)StorageUoM, storageValue, OrficePlateRounding);
 
                 var contains = PipeList.Where(x => Math.Abs(x - newvalue) < 0.001);
                 if (contains.Any())
@@ -548,7 +548,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                     DisplayUoM = UoMConverter.GetDisplayUnitsFor((int)StorageUoM);
 
 
-                    Value = UoMConverter.ConvertToDisplayUnits((int)StorageUoM, (double)storageValue);
+                    Value = UoMConverter.ConvertToDisplayUnits((int)StorageUoM, storageValue);
 
                 }
 

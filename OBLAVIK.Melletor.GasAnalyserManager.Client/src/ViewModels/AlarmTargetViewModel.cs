@@ -227,9 +227,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
         {
             get
             {
-                // The cast assumes ChannelOptionsSource is a List<Channel>. Channel 0 shows the
-                // "(Select)" placeholder.
-                return Value.ChannelId == 0 ? "(Select)" : ((List<Channel>)ChannelOptionsSource).Find(f => f.Id == Value.ChannelId).Name;
+                // Channel 0 shows the "(Select)" placeholder.
+                return Value.ChannelId == unselectedChanel ? "(Select)" : ChannelOptionsSource.Find(f => f.Id == Value.ChannelId).Name;
             }
         }
 
@@ -462,7 +461,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         private bool CheckChannel()
         {
-            if (Value.ChannelId == 0)
+            if (Value.ChannelId == unselectedChanel)
             {
                 Message = Properties.Resources.MustSpecifyChanelMessage;
                 return false;

@@ -1448,7 +1448,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 InstrumentStatus status = await instrumentComms.GetStatusAsync(CancellationToken.None);
                 IsMelletor = info.Platform == HardwarePlatform.Melletor;
                 // Pro is decided purely by membership of the model code in this fixed set.
-                IsMelletorPro = (info.ModelCode == 2 || info.ModelCode == 4 || info.ModelCode == 7);
+                IsMelletorPro = (info.ModelCode == (int)IQModel.GAPRO || info.ModelCode == (int)IQModel.GEMPRO || info.ModelCode == (int)IQModel.BIOGASPRO);
                 instrumentConfiguration = await instrumentComms.GetConfigurationAsync(CancellationToken.None);
                 // The main window view model receives the same configuration object, so changes
                 // through either view model land in one shared instance.

@@ -252,7 +252,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // full path.
                 if (value.Length > 50)
                 {
-                    var truncatePath = Path.GetDirectoryName(value);
                     fileNameExtract = Path.GetFileName(value) ?? "";
                 }
                 else

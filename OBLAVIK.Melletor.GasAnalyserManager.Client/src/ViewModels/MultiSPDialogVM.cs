@@ -269,8 +269,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 RaisePropertyChanged(nameof(HasErrors));
                 return;
             }
-            // 0x23 is '#' and 0x40 is '@'; counts the wildcard positions that the values fill.
-            var length = this.LabelMask.Count(c => (c == 0x23 || c == 0x40));
+            // Counts the wildcard positions that the values fill.
+            var length = this.LabelMask.Count(c => (c == NumberWildcard || c == LetterWildCard));
             if (this.StartValue.Length != length)
             {
                 AddError(nameof(StartValue), Resources.StartAndEndLenMustMatchWildcardLenText);
@@ -439,7 +439,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     lastindex = position;
                     // Raw char increment; a value of ':' or '[' marks overflow and is resolved
                     // below.
-                    var ch = builderStart[lastindex]++;
+                    builderStart[lastindex]++;
                     var mask = lastindex;
                     while(mask >= 0)
                     {

@@ -46,7 +46,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // the full path.
                 if (value.Length > 50)
                 {
-                    string path = System.IO.Path.GetDirectoryName(value);
                     displayName = System.IO.Path.GetFileName(value) ?? "";
                 }
                 else
@@ -1025,8 +1024,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // value that is not a boxed double would still throw InvalidCastException.
                 try
                 {
-                    this.Latitude = (float)(double)sp.PropertyList.Find(p => p.PropertyTypeId == 5).Value;
-                    this.Longitude = (float)(double)sp.PropertyList.Find(p => p.PropertyTypeId == 6).Value;
+                    this.Latitude = (float)(double)sp.PropertyList.Find(p => p.PropertyTypeId == PropertyTypeIds.Latitude).Value;
+                    this.Longitude = (float)(double)sp.PropertyList.Find(p => p.PropertyTypeId == PropertyTypeIds.Longitude).Value;
                 }
                 catch (NullReferenceException) { }
             }

@@ -185,7 +185,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // value clears the displayed name but leaves the previous Uri in place.
                 if (value.Length > 50)
                 {
-                    var dir = Path.GetDirectoryName(value);
                     shortname = Path.GetFileName(value) ?? "";
                 }
                 else

@@ -1172,7 +1172,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     return false;
                 }
 
-                // Bug 18396: New Sample point Group with the same Id
+                // New Sample point Group with the same Id
                 if (newRouteItem.Data.SamplePointId != null)
                 {
                     // if sp to add, but existing itemlist already has group only
@@ -1181,7 +1181,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     {
                         return false;
                     }
-                    // bug 19221
+                    // or its whole site is already in the route
                     if (existingRouteItem.Data.TopLevelGroupId == newRouteItem.Data.TopLevelGroupId &&
                         existingRouteItem.Data.SecondLevelGroupId == null )
                     {
@@ -1523,7 +1523,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             bool savedOk = result.Value > 0;
             Application.Current?.Dispatcher.Invoke(() =>
             {
-                //#128/#97 this is the only location where the editor communicates with the other tab, for project specification
+                //this is the only location where the editor communicates with the other tab, for project specification
                 // observers, after the project has been saved/modified, the new instance of type sampling route is required
                 // because the wrapper-model looses relevant information
                 // since it is intended to be a persist effect, sactly at this location the Value is primarily introduced

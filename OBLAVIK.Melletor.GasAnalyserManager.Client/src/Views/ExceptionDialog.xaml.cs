@@ -33,10 +33,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
         /// <param name="i">The i.</param>
         private void OnCloseExceptionDialog(NotificationMessage<bool> i)
         {
-            // The cast assumes the sender sent a GenericMessage<bool>; any other
-            // NotificationMessage type gives null and throws here. The bool content becomes the
-            // dialog result.
-            DialogResult = (i as GenericMessage<bool>).Content;
+            // The bool content becomes the dialog result.
+            DialogResult = i.Content;
             Close();
         }
     }

@@ -107,9 +107,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Views
                MessengerTokens.OpenDataImportDialog,
                i =>
                {
-                   // The cast selects the ImportDataConverter overload; without it the call would
-                   // not resolve to a method taking DataFieldDataConverter.
-                   OnOpenDataImportDialog((ImportDataConverter)i);
+                   OnOpenDataImportDialog(i);
                });
 
             Messenger.Default.Register<(ReadingSet currentReading, ReadingTagTypeCollection tags, List<TagTopLevelOption> topLevelOptions)>(
