@@ -163,15 +163,12 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         private void ReadBytesReverseOrder( byte[] buffer, int offset, int length, ref byte csum )
         {
             byte[] buffer1 = new byte[length];
-            byte readSum = 0;
-            ReadBytes( buffer1, 0, length, ref readSum );
+            ReadBytes( buffer1, 0, length, ref csum );
             int localOffset = 0;
             for( int ii = length - 1; ii >= 0; ii-- )
             {
                 buffer[ii] = buffer1[localOffset++];
             }
-
-            CalcChecksum( buffer, offset, length, ref csum );
         }
 
         /// <summary>
@@ -419,9 +416,7 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
         /// </summary>
         protected byte ReadNextByte( ref byte checksum )
         {
-            byte [] buffer = new byte[] { ReadByte() };
-            checksum += buffer[0];
-            return buffer[0];
+            return ReadByte( ref checksum );
         }
 
         protected byte[] ReadBytes( int bytesToRead, ref byte checksum )
