@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 
@@ -143,14 +144,15 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
     }
 
     /// <summary>
-    /// This is process-wide shared state keyed by query identifier. It uses plain Dictionary, and
-    /// entries are only ever added or overwritten.
+    /// This is process-wide shared state keyed by query identifier, written by the queries of
+    /// every connected instrument at once, so its dictionaries are concurrent ones. Entries are
+    /// only ever added or overwritten.
     /// </summary>
     public static class MelletorTableCache
     {
-        public static Dictionary<int, UInt16> RecordSize = new Dictionary<int, ushort>();
-        public static Dictionary<int, UInt16> MaximumRecordsPerRequest = new Dictionary<int, ushort>();
-        public static Dictionary<int, IList<MelletorPropertyType>> Properties = new Dictionary<int, IList<MelletorPropertyType>>();
+        public static ConcurrentDictionary<int, UInt16> RecordSize = new ConcurrentDictionary<int, ushort>();
+        public static ConcurrentDictionary<int, UInt16> MaximumRecordsPerRequest = new ConcurrentDictionary<int, ushort>();
+        public static ConcurrentDictionary<int, IList<MelletorPropertyType>> Properties = new ConcurrentDictionary<int, IList<MelletorPropertyType>>();
 
         public static void Add(Int32 id, UInt16 recordSize, UInt16 maxRecordsPerRequest,
             IList<MelletorPropertyType> properties)
