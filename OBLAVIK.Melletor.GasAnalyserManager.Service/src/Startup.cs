@@ -114,7 +114,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service
           options.AllowPasswordFlow();
 
           // Set the access token lifetime.
-          options.SetAccessTokenLifetime(new TimeSpan(DateTime.MaxValue.Ticks - DateTime.Now.AddYears(1000).Ticks)); //For a real product one would need to consider refresh tokens etc
+          options.SetAccessTokenLifetime(TimeSpan.FromDays(1)); //No refresh tokens: once a day is up the client asks the user to sign in again
           options.DisableScopeValidation();   //No validation of scope - not a secure product
 
           options.AcceptAnonymousClients();

@@ -1,3 +1,5 @@
+using GalaSoft.MvvmLight.Messaging;
+using OBLAVIK.Melletor.GasAnalyserManager.Client.Helpers;
 using OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels;
 using OBLAVIK.Melletor.GasAnalyserManager.Data;
 using System;
@@ -33,6 +35,30 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void ALoadedAlarmKeepsItsStoredValues()
+        {
+            var alarm = new AlarmTargetViewModel(new AlarmTargetSetting { ChannelId = 1, Rule = TriggerRules.Between, Value1 = 1.234f, Value2 = null }, new ChannelCollection());
+
+            Assert.Equal(1.234f, alarm.Value.Value1);
+            Assert.Null(alarm.Value.Value2);
+            Assert.False(alarm.IsDirty);
+        }
+
+        [Fact]
+        public void ATechnicianCannotBeDeletedWithoutTheDeletePermission()
+        {
+            var editor = new TechnicianEditorViewModel(null, null, null);
+            editor.TechnicianList = new TechnicianList { new TechnicianViewModel(new Technician { Id = 1, TechID = "1", Name = "Ann", Language = "en" }) { IsSelected = true } };
+            Messenger.Default.Send((Guid.NewGuid(), new List<UserPermission> { UserPermission.EditTech }), MessengerTokens.UpdatePermissions);
+
+            editor.EditCommand.Execute(null);
+
+            Assert.True(editor.IsEditingEnabled);
+            Assert.False(editor.DeleteCommand.CanExecute(null));
+            Messenger.Default.Unregister(editor);
+        }
+
+        [Fact]
         public void AWindowsAccountWithADomainLoginCanBeSaved()
         {
             var admins = new UserGroup { GroupId = Guid.NewGuid(), GroupName = "System Administrators", UserPermissions = new List<UserPermission>() };
@@ -41,6 +67,22 @@ namespace Client.Tests
 
             Assert.True(account.CanSave());
             Assert.Null(account.GetErrors("LoginName"));
+        }
+
+        [Fact]
+        public void AStoredAccountKeepsItsPasswordUnlessANewOneIsTyped()
+        {
+            var admins = new UserGroup { GroupId = Guid.NewGuid(), GroupName = "System Administrators", UserPermissions = new List<UserPermission>() };
+            var data = new UserAccountData { UserId = Guid.NewGuid(), LoginName = "ann@example.com", FirstName = "Ann", LastName = "Brown", MobilePhone = "0123", IProvider = IdentityProvider.GAM, Role = admins };
+            var stored = new UserAccountModel(data, new List<UserGroup> { admins }, new List<UserAccountData> { data });
+            var added = new UserAccountData { LoginName = "bob@example.com", FirstName = "Bob", LastName = "Brown", MobilePhone = "0123", IProvider = IdentityProvider.GAM, Role = admins };
+
+            Assert.True(stored.CanSave());
+            stored.Password = "new";
+            Assert.False(stored.CanSave());
+            var unsaved = new UserAccountModel(added, new List<UserGroup> { admins }, new List<UserAccountData> { data });
+            Assert.False(unsaved.CanSave());
+            Assert.Equal("A password is required", unsaved.PwdError);
         }
     }
 }

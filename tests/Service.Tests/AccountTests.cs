@@ -45,6 +45,7 @@ namespace Service.Tests
 
             Assert.Equal(HttpStatusCode.OK, granted.StatusCode);
             Assert.False(string.IsNullOrEmpty(token["access_token"].ToString()));
+            Assert.InRange(long.Parse(token["expires_in"].ToString()), 1, 24 * 60 * 60);
             Assert.Equal("invalid_grant", wrong["error"]);
             Assert.Equal("invalid_grant", unknown["error"]);
         }
@@ -71,7 +72,7 @@ namespace Service.Tests
             var groups = await ServiceFixture.ReadAsync<List<UserGroup>>(await service.Client().GetAsync("api/Account/UserGroups"));
 
             var listed = accounts.Single(a => a.LoginName == "listed");
-            Assert.Equal("listed-password", listed.Password);
+            Assert.Null(listed.Password);
             Assert.Equal("Users", listed.Role.GroupName);
             Assert.Equal(27, groups.Single(g => g.GroupName == ServiceFixture.AdministratorsGroup).UserPermissions.Count);
             Assert.Contains(UserPermission.ExportReadings, groups.Single(g => g.GroupName == "Users").UserPermissions);
@@ -95,6 +96,30 @@ namespace Service.Tests
             Assert.Equal("Renamed", current.FirstName);
             Assert.Equal("Users", current.Role.GroupName);
             Assert.Equal("invalid_grant", (await Error(await service.RequestTokenAsync("updated", "old-password")))["error"]);
+        }
+
+        [Fact]
+        public async Task A_user_without_user_rights_changes_only_its_own_account_and_not_its_role()
+        {
+            var admin = await service.AdministratorAsync();
+            await service.RegisterAsync("plain", "plain-password", "Users");
+            var plain = await service.SignInAsync("plain", "plain-password");
+            var accounts = await ServiceFixture.ReadAsync<List<UserAccountData>>(await admin.GetAsync("api/Account/Accounts"));
+            var own = accounts.Single(a => a.LoginName == "plain");
+            var other = accounts.Single(a => a.LoginName == "admin");
+            own.FirstName = "Changed";
+
+            Assert.True(await ServiceFixture.ReadAsync<bool>(await plain.PutAsJsonAsync("api/Account/UpdateUserAccount", own)));
+            own.Role = other.Role;
+            Assert.Equal(HttpStatusCode.Forbidden, (await plain.PutAsJsonAsync("api/Account/UpdateUserAccount", own)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await plain.PutAsJsonAsync("api/Account/UpdateUserAccount", other)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await plain.PutAsJsonAsync("api/Account/DeleteUserAccount", other)).StatusCode);
+
+            var current = await ServiceFixture.ReadAsync<UserAccountData>(await plain.GetAsync("api/Account/CurrentUser"));
+            Assert.Equal("Changed", current.FirstName);
+            Assert.Equal("Users", current.Role.GroupName);
+            await service.SignInAsync("plain", "plain-password");
+            await service.SignInAsync("admin", "admin-password");
         }
 
         [Fact]

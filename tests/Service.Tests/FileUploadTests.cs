@@ -27,7 +27,7 @@ namespace Service.Tests
         public FileUploadTests(ServiceFixture service) => this.service = service;
 
         private async Task<int> SetCredentialsAsync(UploadCredentials credentials) =>
-            await service.Client().SendAsync<int>(HttpMethod.Post, "api/FileUpload/SetCredentials", credentials);
+            await (await service.AdministratorAsync()).SendAsync<int>(HttpMethod.Post, "api/FileUpload/SetCredentials", credentials);
 
         [Fact]
         public async Task Ftp_credentials_are_kept_protected_tested_and_a_file_is_uploaded_into_its_folder()
@@ -42,7 +42,9 @@ namespace Service.Tests
                 Assert.Equal(1, await SetCredentialsAsync(new UploadCredentials { Type = UploadServerType.FTP, Host = $"ftp://127.0.0.1:{port}", UserId = "anonymous", Password = "gam@example.com" }));
 
                 Assert.Equal(1, await client.GetAsync<int>("api/FileUpload"));
-                var stored = await client.GetAsync<UploadCredentials>("api/FileUpload/Credentials");
+                Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/FileUpload/Credentials")).StatusCode);
+                Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("api/FileUpload/SetCredentials", null)).StatusCode);
+                var stored = await (await service.AdministratorAsync()).GetAsync<UploadCredentials>("api/FileUpload/Credentials");
                 Assert.Equal("gam@example.com", stored.Password);
                 using (var db = service.Database())
                     Assert.DoesNotContain("gam@example.com", db.Configuration.Single(c => c.Name == "UploadServerConfiguration").StringValue);

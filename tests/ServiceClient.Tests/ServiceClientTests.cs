@@ -187,7 +187,7 @@ namespace ServiceClient.Tests
         [Fact]
         public async Task FilesAreUploadedToTheFtpServerOfTheStoredCredentials()
         {
-            var client = this.NewClient();
+            var (client, _) = await this.SignedInClientAsync();
             var root = Path.Combine(this.service.RunFolder, "ftp");
             Directory.CreateDirectory(Path.Combine(root, "exports"));
             var (ftp, port) = await LoopbackFtpServer.StartAsync(root);

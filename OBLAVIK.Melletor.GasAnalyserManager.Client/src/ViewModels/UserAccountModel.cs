@@ -571,8 +571,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             }
 
             string perr = "";
-            // Windows accounts skip the password check. PwdError is still set to an empty string.
-            bool ok_pwd = (isWin) || ValidatePassword(Password, ConfirmPassword, out perr);
+            // Windows accounts, and a stored account given no new password (the service keeps its
+            // own), skip the password check. PwdError is still set to an empty string.
+            bool ok_pwd = (isWin) || (!IsNew && string.IsNullOrEmpty(Password) && string.IsNullOrEmpty(ConfirmPassword))
+                || ValidatePassword(Password, ConfirmPassword, out perr);
             PwdError = perr;
             bool ok_f = ValidateString("FirstName", FirstName);
             bool ok_l = ValidateString("LastName", LastName);

@@ -166,6 +166,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
                 return BadRequest("No user account data provided");
             }
 
+            // Another user's account, or a role, is changed only by a user who may approve users
+            var caller = GetCurrentUserData().Value;
+            if (caller?.Role?.UserPermissions.Contains(UserPermission.ApproveUser) != true
+                && (data.UserId != caller?.UserId || data.Role?.GroupId != caller.Role?.GroupId))
+            {
+                return Forbid(OpenIddict.Validation.AspNetCore.OpenIddictValidationAspNetCoreDefaults.AuthenticationScheme);
+            }
+
             return rep.UpdateUser(data);
         }
 
@@ -177,6 +185,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             if (data == null)
             {
                 return BadRequest("No user account data provided");
+            }
+
+            if (GetCurrentUserData().Value?.Role?.UserPermissions.Contains(UserPermission.DeleteUser) != true)
+            {
+                return Forbid(OpenIddict.Validation.AspNetCore.OpenIddictValidationAspNetCoreDefaults.AuthenticationScheme);
             }
 
             var user = await _userManager.FindByNameAsync(data.LoginName);

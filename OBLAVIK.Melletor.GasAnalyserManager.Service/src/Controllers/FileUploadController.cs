@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -64,6 +65,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
             return BadRequest(message);
         }
 
+        [Authorize(AuthenticationSchemes = OpenIddict.Validation.AspNetCore.OpenIddictValidationAspNetCoreDefaults.AuthenticationScheme)]
         [HttpPost("SetCredentials")]
         public ActionResult<int> SetCredentials([FromBody] UploadCredentials credentials)
         {
@@ -92,6 +94,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Controllers
 
             return changes;
         }
+        [Authorize(AuthenticationSchemes = OpenIddict.Validation.AspNetCore.OpenIddictValidationAspNetCoreDefaults.AuthenticationScheme)]
         [HttpGet("Credentials")]
         public async Task<ActionResult<UploadCredentials>> GetCredentialsAsync()
         {

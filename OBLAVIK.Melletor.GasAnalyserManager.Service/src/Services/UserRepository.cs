@@ -221,7 +221,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                                     UserId = user.Id,
                                     FirstName = user.FirstName,
                                     LastName = user.LastName,
-                                    Password = user.IdentityProvider == (int)IdentityProvider.GAM ? UManager.DecodePW(user.Password) : "",
                                     LoginName = user.LoginName,
                                     MobilePhone = user.MobilePhone,
                                     IProvider = (IdentityProvider)user.IdentityProvider,
@@ -255,7 +254,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                 user.FirstName = data.FirstName;
                 if (string.IsNullOrWhiteSpace(data.Password) && data.IProvider == IdentityProvider.AD)
                     data.Password = "windowslogin";
-                user.Password = UManager.EncodePW(data.Password);
+                // The accounts list carries no passwords: an account sent back without one keeps its own
+                if (!string.IsNullOrEmpty(data.Password))
+                    user.Password = UManager.EncodePW(data.Password);
                 user.LastName = data.LastName;
                 user.IsPasswordExpired = data.ResetPWD;
                 user.MobilePhone = data.MobilePhone;
