@@ -154,11 +154,28 @@ namespace Client.Tests
             var saved = new TaskCompletionSource<SaveChangesResult<SecondLevelGroupModel>>(TaskCreationOptions.RunContinuationsAsynchronously);
             Messenger.Default.Register<SaveChangesResult<SecondLevelGroupModel>>(this, r => saved.TrySetResult(r));
 
+            // A label typed back to the saved one is the label the ID holds again.
+            group.SamplePoints.Last().Label = "ID8";
+            group.SamplePoints.Last().Label = "ID2";
+            Assert.Equal("ID2", group.SamplePoints.Last().GetSamplePoint().Label);
             group.SamplePoints.First().Label = "ID9";
             main.ForceConfigSaveCommand.Execute(null);
 
             Assert.Equal(SaveResult.SavedOK, (await saved.Task.WaitAsync(TimeSpan.FromSeconds(10))).Result);
             Assert.Equal(new[] { "ID2", "ID9" }, (await gam.GetSamplePointsForGroupAsync(group.Id)).Select(p => p.Label).OrderBy(l => l));
+        }
+
+        [Fact]
+        public async Task AGroupRenamedThenRevertedIsNoDuplicateOfItself()
+        {
+            var (gam, config, login) = await SignedInAsync();
+            var (_, group) = await TreeAsync(gam, config, login);
+
+            group.Name = "Renamed";
+            typeof(SecondLevelGroupModel).GetMethod("RevertChanges", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(group, null);
+
+            Assert.Equal("Group", group.Name);
+            Assert.False(group.HasErrors);
         }
 
         /// <summary>The service's address as Settings tests it: a loopback listener handing each request on to the service in process.</summary>

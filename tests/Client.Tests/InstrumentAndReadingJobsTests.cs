@@ -260,6 +260,8 @@ namespace Client.Tests
             Assert.True(await instruments.Connect(found));
             Assert.Equal(1, selections);
             var panel = await LoadedAsync(panels);
+            // The Melletor's delays are writable, so the panel offers them.
+            Assert.True(panel.CanSetPowerOffDelayTime && panel.CanSetAutoDimDelayTime);
             // "Auto dim" unticked on the panel: its timer writes it to the instrument.
             panel.IsAutoDimEnabled = false;
             using var check = new System.Net.Sockets.TcpClient();

@@ -64,8 +64,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 else
                 {
                     // Validation still runs here so any earlier error on the field is
-                    // re-evaluated.
+                    // re-evaluated, and the working SamplePoint takes the saved label back.
                     ValidateStringVsPattern(nameof(Label), value, labelmask, maxsize);
+                    SP.Label = value;
 
                     Modified.Remove(nameof(Label));
                 }

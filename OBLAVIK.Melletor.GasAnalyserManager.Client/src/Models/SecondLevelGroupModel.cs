@@ -408,9 +408,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
             // parent has the same name, compared without regard to case.
             var hasError = true;
 
-            // The parent's Groups may include this model. A group whose stored name already equals
-            // the typed value is then reported as a duplicate of itself.
-            if (_topLevelGroupModel != null && _topLevelGroupModel.Groups.Any(g => g.Name != null && g.Name.Equals(value, StringComparison.OrdinalIgnoreCase)))
+            // The parent's Groups may include this model, which is passed over, so a group whose
+            // stored name already equals the typed value is not a duplicate of itself.
+            if (_topLevelGroupModel != null && _topLevelGroupModel.Groups.Any(g => g != this && g.Name != null && g.Name.Equals(value, StringComparison.OrdinalIgnoreCase)))
             {
                 AddError(propertyName, Resources.DuplicateGroupErrorMessage);
                 hasError = false;

@@ -182,11 +182,12 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             ChannelOptionsSource = chs;
             Value = v;
             // The text fields are filled after Value is set so HasSecondValue can see the rule. A
-            // null stored number is shown as "0.00".
-            Value1 = v.Value1.GetValueOrDefault().ToString("F");
+            // null stored number is shown as "0.00". The fields are filled directly, not through
+            // the setters, so the rounded text is not parsed back into the stored values.
+            value1 = v.Value1.GetValueOrDefault().ToString("F");
             if (HasSecondValue)
             {
-                Value2 = v.Value2.GetValueOrDefault().ToString("F");
+                value2 = v.Value2.GetValueOrDefault().ToString("F");
             }
             IsNew = false;
             try
@@ -206,8 +207,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 Value.ChannelId = unselectedChanel;
             }
-            // The setters above raise IsDirty, so it is cleared last to mark a freshly loaded row
-            // as unchanged.
+            // IsDirty is cleared last to mark a freshly loaded row as unchanged.
             IsDirty = false;
         }
 

@@ -1515,8 +1515,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     AutoPowerDelaySeconds = (int)instrumentConfiguration[ConfigurationId.AutoPowerOffDelaysSeconds]
                         .Value;
 
-                    // Both delay-time flags are copied straight from the entry's IsReadOnly value.
-                    CanSetPowerOffDelayTime = instrumentConfiguration[ConfigurationId.AutoPowerOffDelaysSeconds].IsReadOnly;
+                    // Both delay-time flags are the inverse of the entry's IsReadOnly value.
+                    CanSetPowerOffDelayTime = !instrumentConfiguration[ConfigurationId.AutoPowerOffDelaysSeconds].IsReadOnly;
                 }
                 else
                 {
@@ -1539,7 +1539,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     AutoDimDelaySeconds = (int)instrumentConfiguration[ConfigurationId.BacklightDimDelaySeconds]
                         .Value;
 
-                    CanSetAutoDimDelayTime = instrumentConfiguration[ConfigurationId.BacklightDimDelaySeconds].IsReadOnly;
+                    CanSetAutoDimDelayTime = !instrumentConfiguration[ConfigurationId.BacklightDimDelaySeconds].IsReadOnly;
                 }
                 else
                 {

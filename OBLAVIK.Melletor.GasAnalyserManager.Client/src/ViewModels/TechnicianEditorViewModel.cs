@@ -430,7 +430,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         private bool CanDeleteTechnician()
         {
-            return canDelete && TechnicianList?.Any(x => x.IsSelected) == true;
+            return canDelete && deletePermission && TechnicianList?.Any(x => x.IsSelected) == true;
         }
 
         private void ChangeOrder(ChangeOrderOption option)
