@@ -164,6 +164,34 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public void G2000_a_text_question_is_written_as_its_type_then_its_prompt()
+        {
+            var bytes = new OBLAVIK.Melletor.GasAnalyserManager.Data.AlphanumericQuestion { Prompt = "Weather" }.ToG2000ProtocolFormat(new List<string>());
+
+            Assert.Equal(new byte[] { 0x00 }.Concat(System.Text.Encoding.UTF8.GetBytes("Weather")).Append((byte)0).ToArray(), bytes);
+        }
+
+        [Fact]
+        public void Inca_an_enum_list_entry_with_a_non_numeric_left_side_is_skipped_and_the_next_one_still_read()
+        {
+            var bytes = new byte[] { 3 }.Concat(System.Text.Encoding.ASCII.GetBytes("1=On\0" + "x=Skip\0" + "2=Off\0")).ToArray();
+
+            var list = new EnumLabelList(bytes, bytes.Length);
+
+            Assert.Equal(new[] { (1, "On"), (2, "Off") }, list.Select(e => (e.ID, e.Label)));
+        }
+
+        [Fact]
+        public void G5000_an_event_read_by_the_xml_serializer_keeps_its_time_stamp()
+        {
+            var xml = "<EventItem><ID>1</ID><TimeStamp>3600</TimeStamp><EventID>2</EventID><Data>0A</Data></EventItem>";
+
+            var item = (OBLAVIK.Instruments.Communications.G5000RNDISProtocol.Data.EventItem)new XmlSerializer(typeof(OBLAVIK.Instruments.Communications.G5000RNDISProtocol.Data.EventItem)).Deserialize(new StringReader(xml));
+
+            Assert.Equal(new DateTime(1970, 1, 1, 1, 0, 0), item.Time);
+        }
+
+        [Fact]
         public async Task Inca_GetCurrentTime_sends_one_report_and_acknowledges_the_time_reply()
         {
             using var pty = new PtyPair();

@@ -139,6 +139,21 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public async Task A_site_choice_question_without_options_uploads_with_its_site()
+        {
+            using var melletor = new ConnectedMelletor();
+            var site = Site();
+            site.Questions = new List<Question> { new SingleChoiceQuestion { Prompt = "Weather" } };
+
+            var messages = new List<string>();
+            Assert.True(0 == await melletor.Instrument.WriteSamplePointConfigurationAsync(new TopLevelGroupList { site }, new SyncProgress(p => messages.Add(p.Message)), CancellationToken.None), string.Join("\n", messages));
+
+            using var db = melletor.Device.Open();
+            var usage = db.SiteQuestionUsage.Single();
+            Assert.Equal("Weather", db.Question.Single(q => q.QuestionId == usage.QuestionId).Prompt);
+        }
+
+        [Fact]
         public async Task Routes_upload_with_their_members_through_the_database_swap()
         {
             using var melletor = new ConnectedMelletor();

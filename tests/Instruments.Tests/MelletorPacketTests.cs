@@ -42,6 +42,23 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public void A_reading_written_with_only_its_minimum_or_only_its_maximum_reads_back_that_value()
+        {
+            var reading = new MelletorReading { Minimum = 1f, Maximum = 9f };
+
+            var minimum = new MelletorReading(1, MelletorReadingTypes.Minimum, reading.ToPropertyList(false, false, false, false, false, true, false));
+            var maximum = new MelletorReading(1, MelletorReadingTypes.Maximum, reading.ToPropertyList(false, false, false, false, false, false, true));
+
+            Assert.Equal((1f, 9f), (minimum.Minimum, maximum.Maximum));
+        }
+
+        [Fact]
+        public void A_location_without_satellites_reports_none_in_the_solution()
+        {
+            Assert.Equal((byte)0, new LocationInformation { SatelliteCount = 0 }.ToPropertyList()[11].Value);
+        }
+
+        [Fact]
         public void The_update_checksum_is_CRC_CCITT_in_its_low_16_bits_or_a_byte_sum()
         {
             var data = System.Text.Encoding.ASCII.GetBytes("123456789");

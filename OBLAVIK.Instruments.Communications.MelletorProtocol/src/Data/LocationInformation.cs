@@ -46,7 +46,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
                 new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)this.HDOP),
                 new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)this.VDOP),
                 new MelletorPropertyValue(MelletorDataTypes.U32, (UInt32)1), //SatsInView
-                new MelletorPropertyValue(MelletorDataTypes.U8, (byte)(this.SatelliteCount - 1)), //SatsInSolution
+                new MelletorPropertyValue(MelletorDataTypes.U8, (byte)Math.Max(this.SatelliteCount - 1, 0)), //SatsInSolution
                 new MelletorPropertyValue(MelletorDataTypes.U8, (byte)this.SatelliteCount), //SatsUsed
                 new MelletorPropertyValue(MelletorDataTypes.S32, (int)this.Altitude),
                 new MelletorPropertyValue(MelletorDataTypes.S32, (int)0), //GeoidalSeparation

@@ -100,11 +100,11 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
             if (includeFiltered) {
                 retVal.Add( new MelletorPropertyValue(MelletorDataTypes.Single, Filtered));
             }
-            // The flag named includePeak adds Minimum, and includeMinimum adds Maximum.
-            if (includePeak) {
+            // includeMinimum adds Minimum, and includePeak adds Maximum.
+            if (includeMinimum) {
                 retVal.Add( new MelletorPropertyValue(MelletorDataTypes.Single, Minimum));
             }
-            if (includeMinimum) {
+            if (includePeak) {
                 retVal.Add(new MelletorPropertyValue(MelletorDataTypes.Single, Maximum));
             }
 

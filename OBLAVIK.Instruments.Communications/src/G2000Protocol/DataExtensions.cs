@@ -38,10 +38,10 @@ namespace OBLAVIK.Instruments.Communications.G2000Protocol
 
                 writer.Write(questionType);
 
-                // Text questions carry no prompt: the type byte and a zero terminator make up the
-                // whole two-byte record.
+                // Text questions carry their prompt as it is, with nothing added, then the zero terminator.
                 if (question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.Alphanumeric)
                 {
+                    writer.Write(Encoding.UTF8.GetBytes(question.Prompt ?? string.Empty));
                     writer.Write((byte)0);
                     return ms.ToArray();
                 }

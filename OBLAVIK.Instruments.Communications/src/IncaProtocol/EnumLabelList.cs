@@ -38,14 +38,14 @@ namespace OBLAVIK.Instruments.Communications.IncaProtocol
                 int v;
                 // An entry whose left side is not a number is skipped, but its text is still
                 // stepped over so the next entry stays aligned.
+                numChars = 0;
+                while (idx + numChars < maxLen && cp[idx + numChars] != 0)
+                {
+                    numChars++;
+                }
+
                 if (int.TryParse(x, out v))
                 {
-                    numChars = 0;
-                    while (idx + numChars < maxLen && cp[idx + numChars] != 0)
-                    {
-                        numChars++;
-                    }
-
                     EnumLabel e = new EnumLabel(v, Encoding.ASCII.GetString(cp, idx, numChars));
                     this.Add(e);
                 }

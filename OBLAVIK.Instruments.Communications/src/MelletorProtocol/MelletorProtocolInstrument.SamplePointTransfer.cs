@@ -189,7 +189,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                                         // rows. Other question types fall through with just a
                                         // prompt and type.
                                         case ChoiceQuestion _ when question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.MultipleChoice || question.QuestionType == OBLAVIK.Melletor.GasAnalyserManager.Data.QuestionTypes.SingleChoice:
-                                            foreach (var option in (question as OBLAVIK.Melletor.GasAnalyserManager.Data.ChoiceQuestion).OptionList)
+                                            foreach (var option in (question as OBLAVIK.Melletor.GasAnalyserManager.Data.ChoiceQuestion).OptionList ?? Enumerable.Empty<string>())
                                             {
                                                 var row = new QuestionChoices();
                                                 row.Question = questionRow;

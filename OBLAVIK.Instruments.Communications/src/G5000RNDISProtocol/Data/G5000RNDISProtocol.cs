@@ -759,11 +759,10 @@ namespace OBLAVIK.Instruments.Communications.G5000RNDISProtocol.Data
 		public uint ID { get; set; }
 
 		/// <summary>
-		/// Because this is internal, XmlSerializer skips it. After deserialization TimeStamp stays
-		/// 0 and Time reports the epoch.
+		/// Seconds since 1970, from which Time is worked out.
 		/// </summary>
 		[XmlElement("TimeStamp", Order = 1)]
-		internal Int64 TimeStamp { get; set; }
+		public Int64 TimeStamp { get; set; }
 
 		[XmlElement("EventID", Order = 2)]
 		public uint EventID { get; set; }
