@@ -53,14 +53,13 @@ namespace OBLAVIK.Melletor.Modules.Communications
         private ILogger logger;
 
         /// <summary>
-        /// The moduleAddress argument is overwritten with 0, so Address always starts at 0 and must
-        /// be set through the property.
+        /// Address starts at the moduleAddress argument (0 by default) and can be changed through
+        /// the property.
         /// </summary>
         public SerialModuleTransport(ILogger logger, string port, int baudRate, byte moduleAddress = 0x00)
         {
             this.portName = port;
             this.baudRate = baudRate;
-            moduleAddress = 0;
             this.Address = moduleAddress;
             this.logger = logger;
         }

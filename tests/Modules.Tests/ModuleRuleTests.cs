@@ -44,6 +44,29 @@ namespace Modules.Tests
         }
 
         [Fact]
+        public async Task CommandGoesToTheAddressTheTransportIsGiven()
+        {
+            using var rig = new ModuleRig(startStandIn: false);
+            var module = new SerialModuleTransport(null, rig.ModulePort, 57600);
+            module.Open();
+            var host = new SerialModuleTransport(null, rig.HostPort, 57600, 1);
+            host.Open();
+            try
+            {
+                await host.WriteCommandAsync(new ModuleCommand(CommandCode.GetStatus, null));
+                var sync = new byte[1];
+                await module.ReadBytesAsync(sync, 0, 1);
+                Assert.Equal(0x55, sync[0]);
+                Assert.Equal((byte)1, (await SerialPacket.ReadAsync(module)).Address);
+            }
+            finally
+            {
+                host.Close();
+                module.Close();
+            }
+        }
+
+        [Fact]
         public async Task OneByteReplyIsTheModulesErrorCode()
         {
             using var rig = new ModuleRig();
