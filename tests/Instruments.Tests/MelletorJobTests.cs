@@ -139,6 +139,20 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public async Task A_sample_point_alarm_sent_twice_is_stored_once()
+        {
+            using var melletor = new ConnectedMelletor();
+            var site = Site();
+            site.Groups[0].SamplePoints[1].ChannelAlarmList = new List<AlarmTargetSetting> { new AlarmTargetSetting { ChannelId = (int)ChannelTypes.CH4, Type = AlarmTargetTypes.Alarm, Rule = TriggerRules.Above, Value1 = 5 } };
+
+            Assert.Equal(0, await melletor.Instrument.WriteSamplePointConfigurationAsync(new TopLevelGroupList { site }, NoProgress, CancellationToken.None));
+            Assert.Equal(0, await melletor.Instrument.WriteSamplePointConfigurationAsync(new TopLevelGroupList { site }, NoProgress, CancellationToken.None));
+
+            using var db = melletor.Device.Open();
+            Assert.Equal(102, db.SpecificAlarm.Single().SamplePointId);
+        }
+
+        [Fact]
         public async Task A_site_choice_question_without_options_uploads_with_its_site()
         {
             using var melletor = new ConnectedMelletor();

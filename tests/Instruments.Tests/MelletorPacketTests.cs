@@ -59,6 +59,26 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public async Task A_status_cell_voltage_is_sent_as_a_single()
+        {
+            var stream = new MemoryStream();
+            var reply = new MelletorReply(0x05, 0x00);
+            reply.Properties.Add(new MelletorStatus { CellVoltage = 3.5f }.ToPropertyList()[11]);
+            reply.WriteToStream(stream);
+            stream.Position = 0;
+
+            Assert.Equal(3.5f, (await MelletorReply.CreateFromStreamAsync(stream)).Properties[0].Value);
+        }
+
+        [Fact]
+        public void A_real_column_of_four_bytes_is_a_single()
+        {
+            Assert.Equal(MelletorDataTypes.Single, MelletorDataTypeInfo.FromSQLType("real(4)", out int single));
+            Assert.Equal(MelletorDataTypes.Double, MelletorDataTypeInfo.FromSQLType("real", out int real));
+            Assert.Equal((4, 8), (single, real));
+        }
+
+        [Fact]
         public void The_update_checksum_is_CRC_CCITT_in_its_low_16_bits_or_a_byte_sum()
         {
             var data = System.Text.Encoding.ASCII.GetBytes("123456789");

@@ -80,6 +80,24 @@ namespace Instruments.Tests
         }
 
         [Fact]
+        public async Task An_instrument_reached_over_an_open_connection_connects_again_after_a_disconnect()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "melletor-" + Guid.NewGuid().ToString("N"));
+            using (var device = new MelletorInstrument.MelletorInstrument(folder, 19701))
+            {
+                device.Start();
+                var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, device.Port);
+                var instrument = new MelletorProtocolInstrument(client, NullLoggerFactory.Instance);
+                instrument.Disconnect();
+
+                Assert.True(await instrument.ConnectAsync());
+                instrument.Disconnect();
+            }
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
         public async Task GetInformation_reads_the_base_configuration_and_the_brand()
         {
             using var melletor = new ConnectedMelletor();

@@ -155,8 +155,8 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol.Data
                 }
                 case "real":
                 {
-                    melletorProtocolSize = 8;
-                    return MelletorDataTypes.Double;
+                    melletorProtocolSize = parameterSize == 4 ? 4 : 8;
+                    return parameterSize == 4 ? MelletorDataTypes.Single : MelletorDataTypes.Double;
                 }
             }
             // Appends the size to "int" so that one switch selects by width, for example "int"

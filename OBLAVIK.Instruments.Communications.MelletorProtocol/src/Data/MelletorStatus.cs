@@ -127,7 +127,7 @@
                             new MelletorPropertyValue(MelletorDataTypes.U8, GPSState),
                             new MelletorPropertyValue(MelletorDataTypes.U8, BluetoothMode),
                             new MelletorPropertyValue(MelletorDataTypes.U8, WiFiMode),
-                            new MelletorPropertyValue(MelletorDataTypes.U32, CellVoltage)
+                            new MelletorPropertyValue(MelletorDataTypes.Single, CellVoltage)
                         };
                     }
                 }

@@ -112,6 +112,11 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
                         context.SamplePointsUsage.RemoveRange(context.SamplePointsUsage.ToArray());
                     }
 
+                    if (context.SpecificAlarm.Any())
+                    {
+                        context.SpecificAlarm.RemoveRange(context.SpecificAlarm.ToArray());
+                    }
+
                     // Deletions are written first, within the transaction, so the inserts below
                     // start from empty tables.
                     context.SaveChanges();

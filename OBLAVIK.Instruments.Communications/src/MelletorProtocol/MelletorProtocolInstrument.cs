@@ -139,6 +139,7 @@ namespace OBLAVIK.Instruments.Communications.MelletorProtocol
             this.loggerFactory = loggerFactory;
             instrumentLogger = loggerFactory.CreateLogger<MelletorProtocolInstrument>();
             this.tcpConnection = tcpConnection;
+            ipAddress = ((IPEndPoint)tcpConnection.Client.RemoteEndPoint).Address;
             IsConnected = true;
 
             MelletorProtocol vp = new MelletorProtocol(tcpConnection.GetStream(), loggerFactory);
