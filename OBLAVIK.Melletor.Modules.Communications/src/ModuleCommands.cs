@@ -490,7 +490,7 @@ namespace OBLAVIK.Melletor.Modules.Communications
             Commands.ResetLifetime resetLife = new Commands.ResetLifetime(type, channel, maxlife);
             return (Commands.ResultCode)(await SendAndReceiveAsync(
                 new ModuleCommand(
-                    Commands.CommandCode.ResetMinMax,
+                    Commands.CommandCode.ResetLifetime,
                     resetLife.ToBytes()
                 ),
             3)).Payload[0];

@@ -67,6 +67,28 @@ namespace Modules.Tests
         }
 
         [Fact]
+        public async Task LifetimesAreResetWithTheResetLifetimeCommand()
+        {
+            using var rig = new ModuleRig(startStandIn: false);
+            var module = new SerialModuleTransport(null, rig.ModulePort, 57600);
+            module.Open();
+            try
+            {
+                var reset = rig.Connect().ResetLifeTimeAsync(DeviceTypeCode.Input, 1);
+                await module.ReadBytesAsync(new byte[1], 0, 1);
+                var command = await SerialPacket.ReadAsync(module);
+                Assert.Equal(CommandCode.ResetLifetime, command.CommandCode);
+                byte[] frame = SerialPacket.Create(command.Address, command.Sequence, command.CommandCode, new byte[] { 0 }).ToBytes();
+                module.SerialPort.Write(frame, 0, frame.Length);
+                Assert.Equal(ResultCode.OK, await reset);
+            }
+            finally
+            {
+                module.Close();
+            }
+        }
+
+        [Fact]
         public async Task OneByteReplyIsTheModulesErrorCode()
         {
             using var rig = new ModuleRig();
