@@ -211,6 +211,7 @@ namespace OBLAVIK.Software.Update.Client
     {
       var response = await new HttpRequestBuilder(this.httpClient, HttpMethod.Post, this.ServiceUrl)
                                       .AddRequestUri("Service/Configuration")
+                                      .AddContent(new StringContent(JsonConvert.SerializeObject(configuration), Encoding.UTF8, "application/json"))
                                       .SendAsync();
       if (response.IsSuccessStatusCode)
       {

@@ -26,6 +26,18 @@ namespace Data.Tests
         }
 
         [Fact]
+        public async Task TheServiceIsSentTheConfigurationGiven()
+        {
+            using var server = new LoopbackServer { Body = "0" };
+            var client = new UpdaterClient(server.Url + "api");
+
+            Assert.Equal(0, await client.ConfigureServiceAsync(new OBLAVIK.Software.Update.Data.ServiceConfiguration { IsAutomatedDownloadEnabled = true }));
+
+            Assert.Equal("/api/Service/Configuration", server.LastPath);
+            Assert.Contains("\"IsAutomatedDownloadEnabled\":true", server.LastBody);
+        }
+
+        [Fact]
         public async Task NoUpdateInformationWhenTheServiceRefuses()
         {
             using var server = new LoopbackServer { Status = HttpStatusCode.NotFound };
