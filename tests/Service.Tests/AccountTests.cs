@@ -85,6 +85,8 @@ namespace Service.Tests
             await service.RegisterAsync("updated", "old-password");
             var groups = await ServiceFixture.ReadAsync<List<UserGroup>>(await service.Client().GetAsync("api/Account/UserGroups"));
             var user = (await ServiceFixture.ReadAsync<List<UserAccountData>>(await admin.GetAsync("api/Account/Accounts"))).Single(a => a.LoginName == "updated");
+            user.LastName = "Waiting";
+            Assert.True(await ServiceFixture.ReadAsync<bool>(await admin.PutAsJsonAsync("api/Account/UpdateUserAccount", user)));
             user.FirstName = "Renamed";
             user.Password = "new-password";
             user.Role = groups.Single(g => g.GroupName == "Users");

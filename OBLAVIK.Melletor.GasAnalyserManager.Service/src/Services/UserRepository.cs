@@ -267,9 +267,9 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Service.Services
                 var gm = db.GroupMembers.Where(g => g.MemberId == data.UserId).FirstOrDefault();
                 if (gm != null)
                 {
-                    gm.GroupId = data.Role.GroupId;
+                    gm.GroupId = data.Role?.GroupId ?? gm.GroupId;
                 }
-                else
+                else if (data.Role != null)
                 {
                     GroupMembers groupmember = new GroupMembers()
                     {
