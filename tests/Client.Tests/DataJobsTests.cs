@@ -171,11 +171,49 @@ namespace Client.Tests
             var (gam, config, login) = await SignedInAsync();
             var (_, group) = await TreeAsync(gam, config, login);
 
+            var revert = typeof(SecondLevelGroupModel).GetMethod("RevertChanges", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             group.Name = "Renamed";
-            typeof(SecondLevelGroupModel).GetMethod("RevertChanges", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(group, null);
+            revert.Invoke(group, null);
 
             Assert.Equal("Group", group.Name);
             Assert.False(group.HasErrors);
+
+            // Edited and reverted again, the group and its ID go back to their saved names once more.
+            group.Name = "Again";
+            group.SamplePoints.First().Label = "ID7";
+            revert.Invoke(group, null);
+            group.Name = "Twice";
+            group.SamplePoints.First().Label = "ID6";
+            revert.Invoke(group, null);
+            Assert.Equal(("Group", "ID1"), (group.Name, group.SamplePoints.First().Label));
+        }
+
+        [Fact]
+        public async Task AGroupSelectedBeforeAnyRouteIsLoadedCanBeAdded()
+        {
+            var (gam, config, login) = await SignedInAsync();
+            var (_, group) = await TreeAsync(gam, config, login);
+            var routes = new RouteEditorViewModel(gam, null, null);
+
+            routes.SelectedSourceItem = group;
+
+            Assert.True(routes.AddFocussedGroupItemCommand.CanExecute(null));
+            Messenger.Default.Unregister(routes);
+        }
+
+        [Fact]
+        public async Task ATechnicianUpdateTheServiceRefusesStaysUnsaved()
+        {
+            var (gam, _, login) = await SignedInAsync();
+            var editor = new TechnicianEditorViewModel(gam, null, null) { LastSyncTime = DateTime.Now };
+            // A technician another user has deleted meanwhile.
+            var gone = new TechnicianViewModel(new Technician { Id = int.MaxValue, TechID = "9", Name = "Gone " + login, Language = "en" }) { IsDirty = true };
+            editor.TechnicianList = new TechnicianList { gone };
+
+            Assert.False(await editor.ExecuteSave());
+            Assert.NotEqual("Saved successfully", editor.SaveResultMessage);
+            Assert.True(gone.IsDirty);
+            Messenger.Default.Unregister(editor);
         }
 
         /// <summary>The service's address as Settings tests it: a loopback listener handing each request on to the service in process.</summary>

@@ -53,5 +53,18 @@ namespace Client.Tests
             gam.DeleteLocalStore();
             Assert.Equal(StoreStatus.NoLocalStorage, new GasAnalyserManagerService(Settings.Load()).VerifyStorage(false));
         }
+
+        [Fact]
+        public void AStoreThatCannotBeWrittenKeepsTheOldOneValid()
+        {
+            var gam = SavedStore(Settings.Load());
+            using (new FileStream(Path.Combine(appData, "OBLAVIK", "GAM2", "OfflineStore.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                gam.OfflineStore.TopLevels[0].Name = "Renamed";
+                Assert.False(gam.SaveLocalStore());
+            }
+
+            Assert.Equal(StoreStatus.ValidLocalStorage, new GasAnalyserManagerService(Settings.Load()).VerifyStorage(false));
+        }
     }
 }

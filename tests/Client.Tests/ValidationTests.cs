@@ -45,6 +45,23 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void ACancelledAlarmGoesBackToItsStoredValuesEachTime()
+        {
+            var channels = new ChannelCollection { new Channel { Id = 1, Name = "CH4" } };
+            var alarm = new AlarmTargetViewModel(new AlarmTargetSetting { ChannelId = 1, Rule = TriggerRules.Above, Value1 = 5 }, channels);
+
+            alarm.Value1 = "7";
+            alarm.Reset();
+            alarm.Value1 = "9";
+            alarm.Reset();
+            Assert.Equal((5f, 5f.ToString("F")), (alarm.Value.Value1, alarm.Value1));
+
+            var unknown = new AlarmTargetViewModel(new AlarmTargetSetting { ChannelId = 99, Rule = TriggerRules.Above, Value1 = 5 }, channels);
+            unknown.Reset();
+            Assert.Equal("(Select)", unknown.Name);
+        }
+
+        [Fact]
         public void ATechnicianCannotBeDeletedWithoutTheDeletePermission()
         {
             var editor = new TechnicianEditorViewModel(null, null, null);

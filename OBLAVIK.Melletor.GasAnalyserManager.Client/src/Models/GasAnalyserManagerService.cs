@@ -725,12 +725,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 // The hash is taken from the same string that is written to disk, so the saved
                 // hash matches the file byte for byte.
                 var hash = ComputeHash(jsonReadings);
-                // The hash is saved to settings before the file is written. If the write then
-                // throws, the method returns false and the old file no longer matches the new
-                // hash.
+                // The hash is saved to settings after the file is written. If the write throws,
+                // the method returns false and the old file still matches the old hash.
+                System.IO.File.WriteAllText(System.Environment.ExpandEnvironmentVariables(OfflineFile), jsonReadings);
                 this.settings.StoreHash = hash;
                 this.settings.Save();
-                System.IO.File.WriteAllText(System.Environment.ExpandEnvironmentVariables(OfflineFile), jsonReadings);
 
                 return true;
 

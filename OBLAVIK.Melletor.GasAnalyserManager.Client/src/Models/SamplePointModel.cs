@@ -104,9 +104,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
 
             if (Modified.Any())
             {
-                // SP now refers to the backup object itself, so later edits to SP also change
-                // SP_backup until the next BackUp call.
-                SP = SP_backup;
+                // SP becomes a copy of the backup, so later edits to SP leave SP_backup as saved.
+                SP = Cloner<SamplePoint>.Clone(SP_backup);
                 Label = SP_backup.Label;
                 foreach (var name in Properties.Keys)
                 {
@@ -427,8 +426,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
         }
         public int? FindPropertyIdByType(int type)
         {
-            // Compares the entry Id with the type argument, not PropertyTypeId.
-            return SP.PropertyList.Find(x => x.Id == type)?.Id;
+            return SP.PropertyList.Find(x => x.PropertyTypeId == type)?.Id;
         }
         void OnPropagateSPChanges((int, string, object) i)
         {

@@ -1039,9 +1039,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.Models
                 // Rows go back to their stored order after a drag or reorder.
                 SamplePoints.Sort(n => n.Order, true);
             }
-            // Slg becomes the snapshot itself, not a copy. Edits after a revert therefore change
-            // the snapshot until the next successful save replaces it.
-            Slg = preEditCopyOfGroup;
+            // Slg becomes a copy of the snapshot, so edits after a revert leave the snapshot as saved.
+            Slg = Cloner<SecondLevelGroup>.Clone(preEditCopyOfGroup);
             Name = preEditCopyOfGroup.Name;
             IsDirty = false;
 

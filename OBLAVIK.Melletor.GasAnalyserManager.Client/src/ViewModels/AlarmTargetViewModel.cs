@@ -218,9 +218,16 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         public void Reset()
         {
-            // Reset restores the backup object itself rather than a copy, and that backup is null
-            // if BackUp never ran.
-            Value = value_backup;
+            // Reset restores a copy of the backup, so later edits leave the backup as saved. A row
+            // that never had a backup keeps its setting. The text fields show the restored values.
+            Value = Cloner<AlarmTargetSetting>.Clone(value_backup) ?? Value;
+            value1 = Value.Value1.GetValueOrDefault().ToString("F");
+            if (HasSecondValue)
+            {
+                value2 = Value.Value2.GetValueOrDefault().ToString("F");
+            }
+            RaisePropertyChanged(Value1Const);
+            RaisePropertyChanged(Value2Const);
         }
 
         public string Name

@@ -225,7 +225,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             // Each IsDelete* setter and DeletionMessage re-raise CanExecuteChanged so the button
             // follows both conditions.
             DeleteSelectedDataCommand = new RelayCommand<Window>(DeleteSelectedDataCommandHandler,
-                ce => (deletionTask == null || deletionTask.Status != TaskStatus.Running) &&
+                ce => (deletionTask == null || deletionTask.IsCompleted) &&
                 (IsDeleteCalHistory || IsDeleteEventLog || isDeleteReadings || isDeleteRoutes ||
                 IsDeleteSamplePoints || IsDeleteGasMixes || IsDeleteTechnicians || isDeleteGroups));
             ResetInstrumentCommand = new RelayCommand<Window>(FactoryResetInstrument, false);

@@ -1069,7 +1069,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 {
                     // A group already in the route disables adding it again. The match is on its
                     // name, compared case-sensitively, not on its id.
-                    if (CurrentRouteMembers.Any(r => r.SecondLevelParent != null && r.SecondLevelParent.Name.Equals(model.Name, StringComparison.Ordinal)))
+                    if (CurrentRouteMembers != null && CurrentRouteMembers.Any(r => r.SecondLevelParent != null && r.SecondLevelParent.Name.Equals(model.Name, StringComparison.Ordinal)))
                     {
                         return false;
                     }
@@ -1077,7 +1077,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                 if (_currentTreeItem is TopLevelGroupModel topModel)
                 {
-                    if (CurrentRouteMembers.Any(r => r.TopLevelParent != null && r.TopLevelParent.Name.Equals(topModel.Name, StringComparison.Ordinal)))
+                    if (CurrentRouteMembers != null && CurrentRouteMembers.Any(r => r.TopLevelParent != null && r.TopLevelParent.Name.Equals(topModel.Name, StringComparison.Ordinal)))
                     {
                         return false;
                     }
@@ -1503,7 +1503,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // Before saving, activity by other users since LastSyncTime is merged in, so
                 // concurrent inserts, deletes and updates are reflected. LastSyncTime moves
                 // forward only after all of it is applied.
-                List<DataActivity> List = await gam.GetDataActivityAsync(LastSyncTime, null, ObjectType.Route).ConfigureAwait(false);
+                List<DataActivity> List = await gam.GetDataActivityAsync(LastSyncTime, null, ObjectType.Route);
                 foreach (DataActivity da in List)
                 {
                     if (da.User != CurrentUser)

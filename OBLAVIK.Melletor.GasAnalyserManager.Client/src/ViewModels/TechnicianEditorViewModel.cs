@@ -556,8 +556,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     else
                     {
                         requestResult = await gam.UpdateTechnicianAsync(technicianViewModel.Value);
-                        // The update result is not checked, so the row is marked clean whatever
-                        // the server answered.
+                        // A refused update keeps the row dirty and selected, as a failed create does.
+                        if (requestResult.Value <= 0)
+                        {
+                            savedOk = false;
+                            technicianViewModel.IsSelected = true;
+                            break;
+                        }
+
                         technicianViewModel.IsDirty = false;
                     }
 
@@ -593,7 +599,7 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             }
             
             // On failure this shows the message of the last request made. That may come from a
-            // delete rather than from the failing create.
+            // delete rather than from the failing create or update.
             SaveResultMessage = savedOk ? "Saved successfully" : requestResult.Message;
 
             if (savedOk)
