@@ -124,6 +124,10 @@ namespace Modules.Tests
             Assert.Equal(agent.DateTimeSet, read.DateTimeSet);
             Assert.Equal(1.2f, read.Slope);
             Assert.Equal(0f, ((DefaultCalSet)record.User).Slope);
+
+            // Written back, a set asked for is sent alone: channel, flags, then that set's bytes.
+            byte[] written = new SetCalibration(Calflags.Agent, 3, record).ToBytes();
+            Assert.Equal(new byte[] { 3, (byte)Calflags.Agent }.Concat(agent.GetBytes()), written);
         }
 
         [Fact]

@@ -38,30 +38,30 @@ namespace OBLAVIK.Melletor.Modules.Communications.Commands
         }
 
         /// <summary>
-        /// The flag byte and length are worked out from which sets are present, but the copy is
-        /// driven by f. If f asks for a set that is null, that access throws. If f holds fewer sets
-        /// than are present, the tail of the result stays zero.
+        /// The flag byte and length are worked out from the sets that f asks for and that are
+        /// present, and the copy is driven by f. If f asks for a set that is null, that access
+        /// throws.
         /// </summary>
         public byte[] ToBytes(Calflags f)
         {
             int len = 0;
             byte flags = 0;
-            if (Common != null)
+            if (Common != null && (f & Calflags.Common) != 0)
             {
                 flags |= 0b1000;
                 len += Common.DataLength;
             }
-            if (User != null)
+            if (User != null && (f & Calflags.User) != 0)
             {
                 flags |= 0b0001;
                 len += User.DataLength;
             }
-            if (Agent != null)
+            if (Agent != null && (f & Calflags.Agent) != 0)
             {
                 flags |= 0b0010;
                 len += Agent.DataLength;
             }
-            if (Manufacturing != null)
+            if (Manufacturing != null && (f & Calflags.Manufacturing) != 0)
             {
                 flags |= 0b0100;
                 len += Manufacturing.DataLength;
