@@ -542,15 +542,23 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.DataExport
                     switch (column.Type)
                     {
                         case ExportColumnType.InstrumentChannel:
-                        // Both column types are mapped by ChannelId here, unlike the file writer,
-                        // which maps string columns by name.
-                        case ExportColumnType.InstrumentString:
                             var channel = reading.Values[column];
                             string value = channel != null ? $"{channel.Value}" : "";
                             var channelId = channel.ChannelId;
                             if (ReadingDataExport.ValueTypes.ContainsKey(channelId))
                             {
                                 returnString += WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, ReadingDataExport.ValueTypes[channelId], source, value);
+                                returnString += System.Environment.NewLine;
+                            }
+
+                            break;
+                        // String columns are mapped by name, as the file writer maps them.
+                        case ExportColumnType.InstrumentString:
+                            var str = reading.Values[column];
+                            string strvalue = str != null ? $"{str.Value}" : "";
+                            if (ReadingDataExport.StringTypes.ContainsKey(str.Name))
+                            {
+                                returnString += WriteMPRLine(reading.TimeStamp, reading.SiteLabel, reading.SPLabel, ReadingDataExport.StringTypes[str.Name], source, strvalue);
                                 returnString += System.Environment.NewLine;
                             }
 

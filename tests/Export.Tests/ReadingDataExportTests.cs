@@ -90,6 +90,17 @@ namespace Export.Tests
         }
 
         [Fact]
+        public void TheReportStringNamesAStringColumnByItsName()
+        {
+            // An instrument string column whose id is also a gas channel's.
+            var tech = new ExportColumn { Type = ExportColumnType.InstrumentString, Id = 1, Name = "TECH.ID" };
+            var lines = ReadingDataExport.SaveToMPRString(true, Readings(tech)).Split(Environment.NewLine);
+
+            Assert.Contains(lines, l => l.Contains("\"TECH.ID\",\"G50123\",\"\"JS\"\""));
+            Assert.Single(lines, l => l.Contains("CH4 (%)"));
+        }
+
+        [Fact]
         public void WritesJsonAndEncryptedScs()
         {
             var json = JObject.Parse(string.Join("\n", Export(ExportType.JSON)));
