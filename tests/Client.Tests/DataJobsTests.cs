@@ -216,6 +216,102 @@ namespace Client.Tests
             Messenger.Default.Unregister(editor);
         }
 
+        [Fact]
+        public async Task ATechniciansNameIsCheckedAgainstTheOthersAlsoAfterASave()
+        {
+            var (gam, _, login) = await SignedInAsync();
+            foreach (var name in new[] { "Ann", "Bob" })
+            {
+                Assert.True((await gam.CreateTechnicianAsync(new Technician { Name = name + login, TechID = name[0] + login.Substring(4), Language = "en" })).Value > 0);
+            }
+            // The Technicians tab, on loading, fills its list and then applies the signed-in user's permissions.
+            var editor = new TechnicianEditorViewModel(gam, null, null);
+            var user = await gam.GetCurrentUser();
+            await (Task)typeof(TechnicianEditorViewModel).GetMethod("Initialise", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, new[] { typeof(Guid), typeof(List<UserPermission>) }).Invoke(editor, new object[] { user.UserId, user.Role.UserPermissions });
+            var ann = editor.TechnicianList.Single(t => t.Name == "Ann" + login);
+            var bob = editor.TechnicianList.Single(t => t.Name == "Bob" + login);
+            editor.EditCommand.Execute(null);
+
+            // Bob given Ann's name is flagged; Ann renamed, Bob's name is his alone again.
+            bob.Name = ann.Name;
+            Assert.False(bob.IsValid);
+            ann.Name = "Cy" + login;
+            Assert.True(bob.IsValid);
+
+            // Saved, then edited again without a reload: Ann given Bob's name is flagged.
+            Assert.True(await editor.ExecuteSave());
+            editor.EditCommand.Execute(null);
+            ann.Name = bob.Name;
+            Assert.False(ann.IsValid);
+            Messenger.Default.Unregister(editor);
+        }
+
+        private class AnswersYes : IMessageBox
+        {
+            public PromptResults Prompt(string message) => PromptResults.Yes;
+            public void ErrorMsg(string message) { }
+        }
+
+        [Fact]
+        public async Task ANewRouteIsStoredInTheOrderShownAndDeletingEveryRouteShowsNone()
+        {
+            var (gam, config, login) = await SignedInAsync();
+            // The Routes tab's view model hears the sites tree and the user's permissions.
+            var routes = new RouteEditorViewModel(gam, new AnswersYes(), null);
+            var (main, group) = await TreeAsync(gam, config, login);
+            for (int i = 0; i < 100 && routes.SamplingRouteList == null; i++) await Task.Delay(100);
+
+            // New, a name, then ID1 added and ID2 put above it (no member selected).
+            routes.NewCommand.Execute(null);
+            routes.RouteName = "Route " + login;
+            routes.SelectedSourceItem = group;
+            var points = group.SamplePoints.Select(p => p.GetSamplePoint()).ToList();
+            foreach (var point in points)
+            {
+                routes.FirstSelectedRouteMember = null;
+                routes.AddFocusedSamplePoints(new List<SamplePoint> { point });
+            }
+            Assert.True(await routes.ExecuteSave());
+
+            var stored = (await gam.GetRoutesAsync()).Single(r => r.Name == "Route " + login);
+            var members = (await gam.GetRoutesAsync(stored.Id, true)).Single().List.OrderBy(m => m.Order).Select(m => m.SamplePointId);
+            Assert.Equal(routes.CurrentRouteMembers.Select(m => m.Data.SamplePointId), members);
+            Assert.Equal(points.Select(p => (int?)p.Id).Reverse(), members);
+
+            // Every route ticked, Remove, answered Yes.
+            foreach (var route in routes.SamplingRouteList) route.SelectedForUpl = true;
+            routes.RemoveCommand.Execute(null);
+            for (int i = 0; i < 100 && !(routes.SamplingRouteList.Count == 0 && main.WindowEnabled); i++) await Task.Delay(100);
+            Assert.Null(routes.RouteName);
+            Messenger.Default.Unregister(routes);
+        }
+
+        [Fact]
+        public async Task SettingsAskAboutUnsavedEditsOnlyWhenThereAreAny()
+        {
+            var (gam, _, _) = await SignedInAsync();
+            var account = (await MainWindowAsync(gam)).Account;
+            // Settings opened while the service did not answer (its load fails), its address then tested good.
+            var silent = new DownloadStoreTests.InProcessService(Settings.Load(), new System.Net.Http.HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }) { ServerUrl = ServiceAddress() };
+            var updates = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["OBLAVIKSoftwareDownloadServer"] = "http://127.0.0.1:9/" }).Build();
+            var options = new OptionsDialogViewModel(new SoftwareUpdater(updates), silent, account, null);
+            for (int i = 0; i < 100 && !options.IsURIGood; i++) await Task.Delay(100);
+            Messenger.Default.Send(new OBLAVIK.Melletor.GasAnalyserManager.Service.Client.StorageProgressArgs(false, "Done", 100, 100), MessengerTokens.StorageOperationUpdate);
+
+            // Closed untouched: no question.
+            var closing = new System.ComponentModel.CancelEventArgs();
+            options.Closing.Execute(closing);
+            Assert.False(closing.Cancel);
+
+            // An edit whose save fails, then closed: the unsaved-changes question (the message box, which throws here).
+            options.MaxIdLabelLength = 9;
+            options.SaveCommand.Execute(null);
+            Assert.True(options.HasSaveFailed);
+            var asked = Assert.Throws<System.Reflection.TargetInvocationException>(() => options.Closing.Execute(new System.ComponentModel.CancelEventArgs()));
+            Assert.IsType<NotSupportedException>(asked.InnerException);
+            Messenger.Default.Unregister(options);
+        }
+
         /// <summary>The service's address as Settings tests it: a loopback listener handing each request on to the service in process.</summary>
         private string ServiceAddress()
         {

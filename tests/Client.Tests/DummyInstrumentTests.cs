@@ -68,6 +68,29 @@ namespace Client.Tests
                     invokeAsync.Emit(System.Reflection.Emit.OpCodes.Newobj, operationNew);
                     invokeAsync.Emit(System.Reflection.Emit.OpCodes.Ret);
                     operation.CreateType();
+                    // So do InvokeAsync(action, priority) and InvokeAsync<TResult>(func, priority), as the route editor focuses its name field.
+                    var priority = module.DefineEnum("System.Windows.Threading.DispatcherPriority", System.Reflection.TypeAttributes.Public, typeof(int));
+                    priority.CreateType();
+                    var withPriority = dispatcher.DefineMethod("InvokeAsync", System.Reflection.MethodAttributes.Public, operation, new[] { typeof(Action), priority }).GetILGenerator();
+                    withPriority.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
+                    withPriority.Emit(System.Reflection.Emit.OpCodes.Callvirt, typeof(Action).GetMethod("Invoke"));
+                    withPriority.Emit(System.Reflection.Emit.OpCodes.Newobj, operationNew);
+                    withPriority.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    var operationOf = module.DefineType("System.Windows.Threading.DispatcherOperation`1", System.Reflection.TypeAttributes.Public, operation);
+                    operationOf.DefineGenericParameters("TResult");
+                    var operationOfNew = operationOf.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+                    operationOf.CreateType();
+                    var withResult = dispatcher.DefineMethod("InvokeAsync", System.Reflection.MethodAttributes.Public);
+                    var result = withResult.DefineGenericParameters("TResult")[0];
+                    var function = typeof(Func<>).MakeGenericType(result);
+                    withResult.SetReturnType(operationOf.MakeGenericType(result));
+                    withResult.SetParameters(function, priority);
+                    var withResultCode = withResult.GetILGenerator();
+                    withResultCode.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
+                    withResultCode.Emit(System.Reflection.Emit.OpCodes.Callvirt, System.Reflection.Emit.TypeBuilder.GetMethod(function, typeof(Func<>).GetMethod("Invoke")));
+                    withResultCode.Emit(System.Reflection.Emit.OpCodes.Pop);
+                    withResultCode.Emit(System.Reflection.Emit.OpCodes.Newobj, System.Reflection.Emit.TypeBuilder.GetConstructor(operationOf.MakeGenericType(result), operationOfNew));
+                    withResultCode.Emit(System.Reflection.Emit.OpCodes.Ret);
                     // The dependency property system, as far as App's static constructor calls it.
                     module.DefineType("System.Windows.DependencyObject", System.Reflection.TypeAttributes.Public).CreateType();
                     var metadata = module.DefineType("System.Windows.PropertyMetadata", System.Reflection.TypeAttributes.Public);
@@ -135,7 +158,7 @@ namespace Client.Tests
                     var button = module.DefineEnum("System.Windows.MessageBoxButton", System.Reflection.TypeAttributes.Public, typeof(int));
                     var image = module.DefineEnum("System.Windows.MessageBoxImage", System.Reflection.TypeAttributes.Public, typeof(int));
                     var messageBox = module.DefineType("System.Windows.MessageBox", System.Reflection.TypeAttributes.Public);
-                    foreach (var parameters in new[] { new[] { typeof(string) }, new[] { typeof(string), typeof(string), button }, new[] { typeof(string), typeof(string), button, image } })
+                    foreach (var parameters in new[] { new[] { typeof(string) }, new[] { typeof(string), typeof(string), button }, new[] { typeof(string), typeof(string), button, image }, new[] { typeof(string), typeof(string), button, image, result } })
                     {
                         var show = messageBox.DefineMethod("Show", System.Reflection.MethodAttributes.Public | System.Reflection.MethodAttributes.Static, result, parameters).GetILGenerator();
                         show.Emit(System.Reflection.Emit.OpCodes.Newobj, typeof(NotSupportedException).GetConstructor(Type.EmptyTypes));

@@ -207,6 +207,37 @@ namespace Client.Tests
             GC.KeepAlive(panels);
         }
 
+        /// <summary>An instrument whose status gives no battery level (as the INCA's), the dummy answering the rest.</summary>
+        public class WithoutBatteryLevel : System.Reflection.DispatchProxy
+        {
+            internal DummyInstrument Dummy;
+
+            protected override object Invoke(System.Reflection.MethodInfo method, object[] args)
+            {
+                var result = method.Invoke(Dummy, args);
+                if (result is Task<OBLAVIK.Instruments.Communications.Data.InstrumentStatus> status) status.Result.BatteryPercentage = null;
+                return result;
+            }
+        }
+
+        [Fact]
+        public async Task APanelLoadsAnInstrumentWithoutABatteryLevelToItsEnd()
+        {
+            var gam = await SignedInAsync();
+            var (dummy, record) = await FindAsync(gam);
+            var instrument = System.Reflection.DispatchProxy.Create<OBLAVIK.Instruments.Communications.IInstrument, WithoutBatteryLevel>();
+            ((WithoutBatteryLevel)(object)instrument).Dummy = dummy;
+            var found = new Instrument(record);
+            found.AddComunicationsChannel(instrument);
+            var (instruments, panels) = await PanelsAsync(gam);
+
+            Assert.True(await instruments.Connect(found));
+            var panel = await LoadedAsync(panels);
+
+            Assert.False(panel.HasErrorOccurred, panel.ErrorMessage);
+            GC.KeepAlive(panels);
+        }
+
         [Fact]
         public async Task AlarmsSavedOnAConnectedInstrumentAreThoseItsNextPanelLists()
         {

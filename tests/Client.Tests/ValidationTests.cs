@@ -35,6 +35,23 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void AnAlarmRowIsValidAgainOnceItsTextOrItsRuleIsRight()
+        {
+            // A stored value typed wrong, then typed back as it was.
+            var alarm = new AlarmTargetViewModel(new AlarmTargetSetting { ChannelId = 1, Rule = TriggerRules.Above, Value1 = 5 }, new ChannelCollection());
+            alarm.Value1 = "x";
+            alarm.Value1 = 5f.ToString("F");
+            Assert.False(alarm.HasErrors);
+
+            // A bounded rule with equal bounds, changed to a rule of one value.
+            var bounded = new AlarmTargetViewModel(TriggerRules.Between, new ChannelCollection());
+            bounded.Value1 = "5";
+            bounded.Value2 = "5";
+            bounded.Rule = TriggerRules.Above;
+            Assert.False(bounded.HasErrors);
+        }
+
+        [Fact]
         public void ALoadedAlarmKeepsItsStoredValues()
         {
             var alarm = new AlarmTargetViewModel(new AlarmTargetSetting { ChannelId = 1, Rule = TriggerRules.Between, Value1 = 1.234f, Value2 = null }, new ChannelCollection());

@@ -117,9 +117,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 AddError(Value1Const, Properties.Resources.AlarmTargetValueInvalidNumericValue);
                 isValid = false;
             }
-            else if (Value.Value1 != attemptValue1) // This is to prevent recursivity !!!
+            else
             {
-                Value.Value1 = attemptValue1;
+                if (Value.Value1 != attemptValue1) // This is to prevent recursivity !!!
+                    Value.Value1 = attemptValue1;
                 _ = RemoveError(Value1Const);
             }
 
@@ -131,9 +132,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     AddError(Value2Const, Properties.Resources.AlarmTargetValueInvalidNumericValue);
                     isValid = false;
                 }
-                else if (Value.Value2 != attemptValue2)  // This is to prevent recursivity !!!
+                else
                 {
-                    Value.Value2 = attemptValue2;
+                    if (Value.Value2 != attemptValue2)  // This is to prevent recursivity !!!
+                        Value.Value2 = attemptValue2;
                     _ = RemoveError(Value2Const);
                 }
 
@@ -158,6 +160,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     AddError(Value1Const, Properties.Resources.AlarmTartgetValue2Error);
                     isValid = false;
                 }
+            }
+            else
+            {
+                // A single-value rule has no second field and no ordering to check.
+                _ = RemoveError(Value2Const);
             }
             return isValid;
         }

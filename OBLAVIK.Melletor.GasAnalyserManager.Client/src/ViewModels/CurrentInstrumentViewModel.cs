@@ -182,8 +182,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             {
                 showwarning = i;
             });
-            // With instrumentComms unset, the pump setter reaches the firmware-version check on a
-            // null reference.
+            // With instrumentComms unset, the pump is only marked stopped: no command is sent.
+            canExecuteCommandForPump = false;
             IsPumpRunning = false;
             // Forces the alarm buttons to evaluate their CanExecute against the empty collection.
             AddRowCommand.RaiseCanExecuteChanged();
@@ -1453,9 +1453,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 // The main window view model receives the same configuration object, so changes
                 // through either view model land in one shared instance.
                 viewModel.InstrumentConfiguration = instrumentConfiguration;
-                // Value is read without a null check, so a status with no battery value throws
-                // here and lands in the general catch.
-                BatteryPercentage = (int)status.BatteryPercentage.Value;
+                // A status with no battery value (the INCA's) shows 0.
+                BatteryPercentage = (int)status.BatteryPercentage.GetValueOrDefault();
 
                 if (instrumentConfiguration.ContainsKey(ConfigurationId.MaximumReadingCount))
                 {
@@ -1705,11 +1704,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                     ? firmwareVersion.Substring(4)
                     : FirmwareVersion;
                 LatestFirmwareVersion = "";
-                // The out argument writes the backing field directly, without notification. The
-                // property is then reassigned so the view updates; it was cleared to "" first so
-                // the change is seen even if the value is the same as before.
-                updatedownloadservice.CheckIfUpdateAvailable(FirmwareVersion, out latestFirmwareVersion);
-                LatestFirmwareVersion = latestFirmwareVersion;
+                // The version found is given to the property, not its backing field, so the view
+                // is told of it.
+                updatedownloadservice.CheckIfUpdateAvailable(FirmwareVersion, out string latestVersion);
+                LatestFirmwareVersion = latestVersion;
 
             }
             catch (HttpRequestException)

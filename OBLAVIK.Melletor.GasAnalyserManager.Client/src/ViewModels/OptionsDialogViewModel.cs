@@ -24,8 +24,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 {
     /// <summary>
     /// View model for the options dialog. Edits are tracked through IsDirty, which is set by any
-    /// property change other than IsDirty or CurrentTab once loading has finished, and closing asks
-    /// for confirmation while it is set.
+    /// property change other than IsDirty, CurrentTab or a status property once loading has
+    /// finished, and closing asks for confirmation while it is set.
     /// </summary>
     public class OptionsDialogViewModel : ModelBase
     {
@@ -668,6 +668,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
         bool needUpdate = true;
 
+        private static readonly HashSet<string> statusProperties = new HashSet<string>
+        {
+            nameof(ShowStorageMenu), nameof(ShowImportMenu), nameof(StorageOpValue), nameof(StorageOpMax), nameof(StorageOpRunning),
+            nameof(OperationMessage), nameof(LocalStatus), nameof(AllowEdit), nameof(ReleaseVersion), nameof(LatestVersion),
+            nameof(IsNewerVersionAvailable), nameof(IsUpToDate), nameof(UpdateStatusMessage), nameof(Percentage), nameof(IsURIGood),
+            nameof(IsURINotGood), nameof(UriTestResult), nameof(IsReadyForEdit), nameof(HasSaveFailed), nameof(HasErrors)
+        };
+
         private SoftwareUpdater softwareUpdater;
         private Task checkTask;
 
@@ -755,10 +763,11 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 needUpdate = true;
      
                 // The dirty-tracking handler is attached only after loading, so the property sets
-                // made while loading settings do not mark the dialog as changed.
+                // made while loading settings do not mark the dialog as changed. Nor do the status
+                // properties that the address test, storage progress and the update check set.
                 PropertyChanged += (sender, e) =>
                 {
-                    if (e.PropertyName != "IsDirty" && e.PropertyName != "CurrentTab")
+                    if (e.PropertyName != "IsDirty" && e.PropertyName != "CurrentTab" && !statusProperties.Contains(e.PropertyName))
                     {
                         IsDirty = true;
                     }
@@ -1079,6 +1088,8 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             catch (Exception)
             {
                 HasSaveFailed = true;
+                // The dialog stays open with the edits, so closing it asks about them again.
+                isForceClose = false;
                 return;
             }
             finally

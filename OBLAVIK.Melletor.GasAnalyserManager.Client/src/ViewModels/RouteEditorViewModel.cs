@@ -1444,6 +1444,10 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                         CurrentRoute = SamplingRouteList[0];
                         CurrentRoute.SelectedForUpl = true;
                     }
+                    else
+                    {
+                        CurrentRoute = null;
+                    }
 
                     if (CurrentRoute == null)
                     {
@@ -1548,7 +1552,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
             model.Route.List = list;
             RequestResult reqResult;
-           
+            // Routes are renumbered 1..n in list order before they are sent, so the saved order
+            // follows the on-screen order, also where items were inserted in the middle.
+            int order = 1;
+            foreach (RouteItem item in model.Route.List)
+            {
+                item.Order = order++;
+            }
+
             if (model.Route.Id == 0)
             {
                 reqResult = await gam.CreateRouteAsync(model.Route).ConfigureAwait(false);
@@ -1558,14 +1569,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
             }
             else
             {
-                // Existing routes are renumbered 1..n in list order before the update, so the
-                // saved order follows the on-screen order. New routes keep the Order values given
-                // at insertion, which start at 0 and can repeat after inserts in the middle.
-                int order = 1;
-                foreach (RouteItem item in model.Route.List)
-                {
-                    item.Order = order++;
-                }
                 reqResult = await gam.UpdateRouteAsync(model.Route).ConfigureAwait(false);
             }
             _usePreviousRoute = false;

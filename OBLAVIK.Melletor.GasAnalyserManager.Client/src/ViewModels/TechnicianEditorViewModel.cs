@@ -195,9 +195,14 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
                 if (e.PropertyName == "Name")
                 {
                     // A name is a duplicate when more than one row has it, including this row.
-                    // Only the row that changed is flagged.
+                    // Only the row that changed is flagged; a row whose name is no longer shared
+                    // loses its flag.
                     bool hasDup = TechnicianList.Count(x => x.Name == t.Name) > 1;
                     t.UpdateExternalErrors(e.PropertyName, Resources.CannotTechnicianNameNotUniqueMessage, hasDup);
+                    foreach (var other in TechnicianList.Where(x => TechnicianList.Count(y => y.Name == x.Name) == 1))
+                    {
+                        other.UpdateExternalErrors(e.PropertyName, Resources.CannotTechnicianNameNotUniqueMessage, false);
+                    }
                 }
                 UpdateMustHavePin();
                 SaveCommand.RaiseCanExecuteChanged();
@@ -566,10 +571,6 @@ namespace OBLAVIK.Melletor.GasAnalyserManager.Client.ViewModels
 
                         technicianViewModel.IsDirty = false;
                     }
-
-                    // The handler is detached from every row that was sent. Those rows stop
-                    // re-validating and stop refreshing commands until the list is reloaded.
-                    technicianViewModel.PropertyChanged -= OnTechnicianChanged;
                 }
             }
 
